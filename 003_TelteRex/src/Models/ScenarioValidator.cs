@@ -1,0 +1,4 @@
+using TelteRex.Licensing;
+using TelteRex.Services;
+
+namespace TelteRex.Models;

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace TelteRex.ViewModels;
+
+public partial class PlantTestAnalysisViewModel : ObservableObject
+{
+}

@@ -1,0 +1,477 @@
+using System.IO.Compression;
+using System.IO.Ports;
+using System.Linq;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using TelteRex.Models;
+using TelteRex.Services;
+using NCalc;
+
+namespace TelteRex.ViewModels;
+
+/// <summary>
+/// 起動からテスト結果確認までを1つの作業面で管理する生産ライン本体の実験台ViewModel。
+/// </summary>
+public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
+{
+    public PlantTestWorkspaceViewModel()
+        : this(assemblyCatalog: null, preview: null, analysis: null)
+    {
+    }
+    /// <summary>
+    /// Every service is optional; each use below goes through a null check or ?., so the workspace
+    /// can be built with none of them.
+    /// </summary>
+    public PlantTestWorkspaceViewModel(
+        PlantTestAssemblyCatalog? assemblyCatalog = null,
+        PlantTestLivePreviewService? preview = null,
+        PlantTestEvidenceAnalysisService? analysis = null)
+    {
+        Preview = preview;
+        Analysis = analysis;
+        _assemblyCatalog = assemblyCatalog;
+
+        // 設計プロファイルから選べるタグ一覧をリアルタイムプレビューのタグピッカーに注入します。
+        Preview?.SetDesignTagOptionsResolver(() => DesignTagPickerOptions);
+        // The runner has to exist before any property setter below runs, because IsConnected,
+        // HasActiveTest, Criteria and ConnectionStatus all read straight from it.
+        _runner = new PlantTestRunner(
+            new PlantTestDesignEvaluationService(),
+            _equipmentCatalog.DefaultCanonicalPath);
+        TelteRex.Models.PlantTestAcceptanceProfile profile = TelteRex.Models.PlantTestAcceptanceProfile.CreateDefault();
+        _runner.ApplyEvidenceCriteria(profile);
+        AcceptanceProfileName = "フィールド現地調整の比較確認";
+        EvidenceIdentity = "";
+        OperatorNote = "";
+        // _loadingPlan is held true only while OperatorAcknowledgement is reset, so change
+        // handlers that check the flag skip plan validation during this one assignment.
+        _loadingPlan = true;
+        OperatorAcknowledgement = false;
+        _loadingPlan = false;
+        // The evaporator, condenser, flow and rating-basis profiles are applied with updatePower
+        // false. The capacity and building are then worked out once, from the final rating basis,
+        // just below.
+        ApplyEvaporatorProfile(_selectedEvaporatorType, updatePower: false);
+        ApplyCondenserProfile(SelectedCondenserType, updatePower: false);
+        ApplyFlowProfile(SelectedFlowClass, updatePower: false);
+        ApplyRatingBasis(RatingBasis, updatePower: false);
+        // Add_Building を起動したランナー自身を追跡対象にし、
+        // 個々の現場データの検索処理まで列挙しない。
+        SetProcessMonitoring(TelteRex.Models.PlantTestProcessOwnership.CreateCurrentApplication(), null);
+        (double capacityKw, double cop) = _machineDesign.CalculateFullLoadCapacityKw(
+            RatingBasis,
+            FullLoadCapacityKw,
+            CurrentDesignCop);
+        // The calculated capacity is written back before CurrentBuilding is set. Setting
+        // FullLoadCapacityKw also runs RefreshBuildingFromMachineDesign through its change
+        // handler.
+        FullLoadCapacityKw = capacityKw;
+        CurrentBuilding = _machineDesign.ApplyCapacityToBuilding(
+            RatingBasis,
+            capacityKw,
+            cop,
+            SelectedEvaporatorType,
+            EvaporatorEnteringCelsius,
+            EvaporatorLeavingCelsius,
+            EvaporatorFlowKgPerSecond);
+        // Ambient is 35.0 °C for ES1-NORMAL-COOLING and 32.0 °C for any other basis.
+        AmbientCelsius = RatingBasis == "ES1-NORMAL-COOLING" ? 35.0 : 32.0;
+        // The load source is 20.0 °C for ES1-NORMAL-COOLING, 21.0 °C for ES1-HIGH-LIFT-BIAS and
+        // 15.0 °C for anything else.
+        AssemblyLoadSourceCelsius = RatingBasis == "ES1-NORMAL-COOLING" ? 20.0 : RatingBasis == "ES1-HIGH-LIFT-BIAS" ? 21.0 : 15.0;
+        Analysis?.SetWorkingDirectory(WorkingDirectory);
+        // The plan is validated before checkpoints are loaded, and calibration is refreshed last,
+        // with scheduleLookup false so no lookup is scheduled during construction.
+        ValidatePlan();
+        LoadPersistedCheckpoints();
+        RefreshCalibrationState(scheduleLookup: false);
+    }
+    public PlantTestSetupCatalog PresetCatalog => _presetCatalog;
+    public PlantTestEquipmentCatalog EquipmentCatalog => _equipmentCatalog;
+    public PlantTestAssemblyCatalog? AssemblyCatalog => _assemblyCatalog;
+    public PlantTestReliabilityCatalog ReliabilityCatalog => _reliabilityCatalog;
+    public PlantTestLivePreviewService? Preview { get; }
+    public PlantTestEvidenceAnalysisService? Analysis { get; private set; }
+    public IReadOnlyList<PlantTestStageOption> Stages => _stages;
+    public IReadOnlyList<SystemPointDisplayUnitSystem> UnitSystems { get; } =
+    [
+        SystemPointDisplayUnitSystem.Si,
+        SystemPointDisplayUnitSystem.Inch
+    ];
+    private PlantTestPhaseProfile SelectedPhaseProfile => _phaseProfileCatalog.Get(SelectedStageIndex);
+    public int StageCount => _stages.Count;
+    /// <summary>
+    /// The connection state lives in the runner, and this property never stores it. Setting the
+    /// value it already has does nothing.
+    /// </summary>
+    public bool IsConnected
+    {
+        get => _runner.LiveConnected;
+        set
+        {
+            if (value == _runner.LiveConnected)
+            {
+                return;
+            }
+            if (value)
+            {
+                Connect();
+                return;
+            }
+
+            // On disconnect, the summary stage order is restored before the runtime is torn down.
+            RestoreSummaryStageOrder();
+            DisconnectRuntime();
+        }
+    }
+    public string ConnectionStatus => _runner.ConnectionStatus;
+    public bool HasActiveTest => _runner.HasActiveTest;
+    /// <summary>
+    /// Analysis.StrictNamingEnabled follows this flag, but only when an analysis service is
+    /// present. A service attached later does not pick up the current value here.
+    /// </summary>
+    public bool AdvancedMode
+    {
+        get => _advancedMode;
+        set
+        {
+            if (_advancedMode == value)
+            {
+                return;
+            }
+
+            _advancedMode = value;
+            if (Analysis != null)
+            {
+                Analysis.StrictNamingEnabled = value;
+            }
+
+            OnPropertyChanged();
+        }
+    }
+    public IList<TelteRex.Models.PlantTestAcceptanceCriterion> Criteria => _runner.Criteria;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanOpenDesignFilePath))] private string designFilePath = "";
+    [ObservableProperty]
+    private PlantTestDesignSizing? designSizing;
+    [ObservableProperty]
+    private string? designCalculationSummary;
+    partial void OnDesignSizingChanged(PlantTestDesignSizing? value) => RaiseSizingDisplayProperties();
+    partial void OnDesignCalculationSummaryChanged(string? value) =>
+        OnPropertyChanged(nameof(DesignCalculationSummaryDisplay));
+
+    [ObservableProperty]
+    private string systemEnvironmentSummary = "";
+    [ObservableProperty]
+    private string measurementSamplingSummary = "";
+    [ObservableProperty]
+    private bool isPrepareVisible = true;
+    [ObservableProperty]
+    private bool isMeasurementVisible;
+    [ObservableProperty]
+    private bool isDecisionVisible;
+    [ObservableProperty]
+    private bool isCompletionVisible;
+    [ObservableProperty]
+    private int selectedStageIndex;
+    /// <summary>
+    /// マシン定格の入口判定に使う、前段条件の評価状態（1=成立 / 0=不成立。4=不明）。
+    /// 計算整定員を切替えるものではなく、前段条件と受入評価を色で結ぶ目印にだけ使う。
+    /// </summary>
+    [ObservableProperty]
+    private int selectedOperatingConditionIndex;
+    /// <summary>
+    /// While installingPreview is set, the process refresh is skipped. The preview is still entered
+    /// or paused, so a stage change always leaves playback matching IsPreview.
+    /// </summary>
+    partial void OnSelectedStageIndexChanged(int value)
+    {
+        if (!installingPreview)
+        {
+            RefreshProcess();
+        }
+        OnPropertyChanged(nameof(IsPreview));
+        OnPropertyChanged(nameof(CanStart));
+        OnPropertyChanged(nameof(HasEquipmentNotice));
+        if (Preview != null)
+        {
+            if (IsPreview)
+            {
+                Preview.Enter();
+            }
+            else
+            {
+                Preview.PausePlayback();
+            }
+        }
+    }
+    [ObservableProperty]
+    private SystemPointDisplayUnitSystem selectedUnitSystem = SystemPointDisplayUnitSystem.Si;
+    /// <summary>
+    /// Order matters here. The services and the criterion items switch units first, and then the
+    /// display, results, recent samples and trends are rebuilt from one runner snapshot in the new
+    /// unit.
+    /// </summary>
+    partial void OnSelectedUnitSystemChanged(SystemPointDisplayUnitSystem value)
+    {
+        Preview?.SetUnitSystem(value);
+        Analysis?.SetUnitSystem(value);
+        RaiseSizingDisplayProperties();
+        RaiseUnitProperties();
+
+        // 表示単位だけを切り替えても、監視条件より古い測定値が
+        // 新しい単位の結果として残らないよう、数値結果も同じ基準で再構成します。
+        foreach (PlantTestCriterionItem item in AcceptanceCriteria)
+        {
+            item.SetUnitSystem(value);
+        }
+
+        TelteRex.Models.PlantTestRunnerSnapshot snapshot = _runner.Snapshot;
+        UpdateCurrentDisplay(snapshot.CurrentSample);
+        Replace(
+            Results,
+            snapshot.Criteria.Select(item => new PlantTestCriterionResultItem(item, value)));
+        // Only the newest 120 samples are shown, newest first. For example, 500 stored samples
+        // give samples 381 to 500 listed from 500 down.
+        Replace(
+            RecentSamples,
+            snapshot.RecentSamples.TakeLast(120).Reverse().Select(item => CreateLiveSampleItem(item, value)));
+        // Trends are redrawn only when the snapshot holds samples, so an empty run keeps the
+        // existing trend points.
+        if (snapshot.RecentSamples.Count > 0)
+        {
+            UpdateTrends(snapshot.RecentSamples, snapshot.RecentSignalSamples);
+        }
+
+        // The summary is re-formatted only when a validation has already run. Before that,
+        // ValidationSummary is left as it is.
+        if (_lastValidation != null)
+        {
+            ValidationSummary = FormatValidationSummary(_lastValidation);
+        }
+    }
+    [ObservableProperty]
+    private string temperatureAxis = "";
+    [ObservableProperty]
+    private PointCollection enteringTrendPoints = [];
+    [ObservableProperty]
+    private PointCollection leavingTrendPoints = [];
+    [ObservableProperty]
+    private PointCollection setpointTrendPoints = [];
+    [ObservableProperty]
+    private PointCollection loadTrendPoints = [];
+    [ObservableProperty]
+    private PointCollection powerTrendPoints = [];
+    [ObservableProperty]
+    private string powerAxis = "";
+    [ObservableProperty]
+    private double trendContentWidth = 980;
+    /// <summary>
+    /// 判定タブ内の合格証跡、合格基準、数値結果のサブビュー選択位置。
+    /// </summary>
+    [ObservableProperty]
+    private int selectedResultsViewIndex;
+    /// <summary>
+    /// 外部編集で採用前の保存済み名簿を保護している間に true になる。
+    /// アセンブリ未採用の新規作成を禁止するのではなく、証跡の矛盾を先に止めるために使う。
+    /// </summary>
+    [ObservableProperty]
+    private bool hasAssemblyEditorErrors;
+    [ObservableProperty]
+    private bool trendFollowingLive = true;
+    partial void OnTrendFollowingLiveChanged(bool value) => UpdateMiniTrends(_displayTrendSamples);
+    /// <summary>
+    /// Indicators and mini trends are refreshed on every change. Re-validation is skipped while a
+    /// plan is loading or a test is active, so a running measurement keeps its original plan.
+    /// </summary>
+    partial void OnCondenserTypeChanged(TelteRex.Models.PlantTestCondenserType value)
+    {
+        // 種別が変わると評価指標も変わるため、表示を更新して計画を再検証します。
+        UpdateSummaryIndicators(_summarySample);
+        UpdateMiniTrends(_displayTrendSamples);
+        if (_loadingPlan || IsActive)
+        {
+            return;
+        }
+
+        ValidatePlan();
+    }
+    partial void OnHeatCapacityChanged(double value) => OnPropertyChanged(nameof(HeatCapacityDisplay));
+    /// <summary>
+    /// Only the evaporator-side inputs and the full-load capacity rebuild the building from the
+    /// machine design. Condenser and ambient changes update only their display text.
+    /// </summary>
+    partial void OnFullLoadCapacityKwChanged(double value)
+    {
+        OnPropertyChanged(nameof(FullLoadCapacityDisplay));
+        RefreshBuildingFromMachineDesign();
+    }
+    partial void OnEvaporatorEnteringCelsiusChanged(double value)
+    {
+        OnPropertyChanged(nameof(EvaporatorEnteringDisplay));
+        RefreshBuildingFromMachineDesign();
+    }
+    partial void OnEvaporatorLeavingCelsiusChanged(double value)
+    {
+        OnPropertyChanged(nameof(EvaporatorLeavingDisplay));
+        RefreshBuildingFromMachineDesign();
+    }
+    partial void OnEvaporatorFlowKgPerSecondChanged(double value)
+    {
+        OnPropertyChanged(nameof(EvaporatorFlowDisplay));
+        RefreshBuildingFromMachineDesign();
+    }
+    partial void OnCondenserEnteringCelsiusChanged(double value) =>
+        OnPropertyChanged(nameof(CondenserEnteringDisplay));
+    partial void OnCondenserLeavingCelsiusChanged(double value) =>
+        OnPropertyChanged(nameof(CondenserLeavingDisplay));
+    partial void OnCondenserFlowKgPerSecondChanged(double value) =>
+        OnPropertyChanged(nameof(CondenserFlowDisplay));
+    partial void OnAmbientCelsiusChanged(double value) =>
+        OnPropertyChanged(nameof(AmbientTemperatureDisplay));
+    partial void OnAssemblyLoadSourceCelsiusChanged(double? value) =>
+        OnPropertyChanged(nameof(AssemblyLoadSourceDisplay));
+    partial void OnUseVariableEvaporatorFlowChanged(bool value) => NotifyBuildingFlowProperties();
+    [ObservableProperty]
+    private bool showTrendAxes = true;
+    partial void OnShowTrendAxesChanged(bool value) => UpdateMiniTrends(_displayTrendSamples);
+
+    [ObservableProperty]
+    private double _temperatureAxisMinimum;
+    [ObservableProperty]
+    private double _temperatureAxisMaximum;
+    [ObservableProperty]
+    private double _powerAxisMaximum;
+
+    /// <summary>
+    /// 主画面のトレンドグラフ表示倍率。計測データや証跡には保存しない描画専用値。
+    /// </summary>
+    [ObservableProperty]
+    private double trendZoom = 1.0;
+    partial void OnTrendZoomChanged(double value) => UpdateMiniTrends(_displayTrendSamples);
+    [ObservableProperty]
+    private bool isFullScreenMode;
+
+    /// <summary>
+    /// フルスクリーンモードのトレンドグラフ表示倍率。
+    /// </summary>
+    [ObservableProperty]
+    private double fullScreenTrendZoom = 1.0;
+    /// <summary>
+    /// 運転前数分・実負荷回復1時間・受入判定30分のARSPを測定前に選択します。
+    /// </summary>
+    [ObservableProperty]
+    private PlantTestMeasurementMode measurementMode = PlantTestMeasurementMode.OperatingAcceptance;
+    [ObservableProperty]
+    private int currentPhaseIndex;
+    [ObservableProperty]
+    private bool isPhaseCompleted;
+    [ObservableProperty]
+    private bool showPhaseGuidance;
+    [ObservableProperty]
+    private string nextPhaseTiming = "--";
+    [ObservableProperty]
+    private double progressPercent;
+    [ObservableProperty]
+    private string currentLoad = "--";
+    [ObservableProperty]
+    private double currentLoadPercent;
+    [ObservableProperty]
+    private string currentLoadCapacity = "--";
+    [ObservableProperty]
+    private string currentEvaporator = "--";
+    [ObservableProperty]
+    private string currentCondenser = "--";
+    [ObservableProperty]
+    private string currentFlow = "--";
+    /// <summary>
+    /// 測定中に切り替えた系統・仕様は、途中のデータへ遡及適用せず
+    /// 次回開始する測定の条件として扱います。
+    /// </summary>
+    public string PlanChangeTiming =>
+        IsMeasurementActive ? "現在の測定へ反映しない" : "次回開始に反映";
+    [ObservableProperty]
+    private string evidencePath = "";
+    /// <summary>
+    /// Changing the evidence path tells the analysis service and re-checks whether
+    /// FindAssemblyFromInputCommand can run.
+    /// </summary>
+    partial void OnEvidencePathChanged(string value)
+    {
+        Analysis?.SetEvidencePath(value);
+        ((IRelayCommand)FindAssemblyFromInputCommand).NotifyCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// selectedのテスト参照情報が指す場所を外部アプリとして開けるかどうかです。
+    /// </summary>
+    public bool CanOpenDesignFilePath => Uri.TryCreate(DesignFilePath, UriKind.Absolute, out _);
+    [ObservableProperty]
+    private string reportPath = "";
+
+    /// <summary>
+    /// These paths depend on both ReportPath and MeasurementMode. This handler covers only
+    /// ReportPath changes.
+    /// </summary>
+    partial void OnReportPathChanged(string value)
+    {
+        OnPropertyChanged(nameof(LatestFacePath));
+        OnPropertyChanged(nameof(LatestFaceExists));
+        OnPropertyChanged(nameof(HasVerificationFace));
+        ((IRelayCommand)OpenLatestFaceCommand).NotifyCanExecuteChanged();
+    }
+    public string? LatestFacePath => _phaseProfileCatalog.ResolveArtifactPath(ReportPath, MeasurementMode);
+    public bool HasVerificationFace =>
+        _phaseProfileCatalog.TryResolvePath(ReportPath, MeasurementMode, out _);
+    /// <summary>
+    /// LatestFaceExists returns the same value as HasVerificationFace.
+    /// </summary>
+    public bool LatestFaceExists => HasVerificationFace;
+
+    /// <summary>
+    /// 接続中に自動抬升した顕在冷却能力の表示文。
+    /// 自動採点、保存済み証跡、手動補正の計測値には混ぜず、
+    /// 結果や機器ギャラリーで監査経路を読むための分離表示に使う。
+    /// </summary>
+    public string FitCapacityDisplay =>
+        Analysis?.FitCapacityDisplay ?? PlantTestEvidenceAnalysisService.NoFitCapacityMessage;
+
+    /// <summary>
+    /// 自動抬升した冷却能力が、どの保存シグナル参照から復元されたかを示す表示文。
+    /// </summary>
+    public string FitCapacityLineageDisplay =>
+        Analysis?.FitCapacityLineageDisplay ?? PlantTestEvidenceAnalysisService.NoFitCapacityMessage;
+    public bool IsCurrentEvidenceFacePath => Analysis?.IsCurrentFacePath ?? false;
+
+    [ObservableProperty]
+    private string operatorNote = "";
+    [ObservableProperty]
+    private string acceptanceProfileName = "";
+    [ObservableProperty]
+    private string evidenceIdentity = "";
+    /// <summary>
+    /// This defaults to the signed-in Windows user name and can be edited before sign-off.
+    /// </summary>
+    [ObservableProperty]
+    private string operatorName = Environment.UserName;
+    [ObservableProperty]
+    private string qualitySignatures = "";
+    [ObservableProperty]
+    private bool operatorAcknowledgement;
+    [ObservableProperty,
+        NotifyCanExecuteChangedFor(nameof(MarkDecisionRecordedCommand))]
+    private bool decisionRecorded;
+    [ObservableProperty]
+    private bool p1Acknowledgement;
+    [ObservableProperty]
+    private bool p2Acknowledgement;
+    [ObservableProperty]
+    private bool p3Acknowledgement;
+    [ObservableProperty]
+    private string legacyEvidenceWarning = "";
+    [ObservableProperty]
+    private bool hasLegacyEvidenceWarning;
+}

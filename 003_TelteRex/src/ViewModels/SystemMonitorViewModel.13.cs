@@ -1,0 +1,163 @@
+using System.Text.Json;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using TelteRex.Models;
+using TelteRex.Views;
+
+namespace TelteRex.ViewModels;
+
+public partial class SystemMonitorViewModel : ViewModelBase
+{
+    partial void OnWorkspaceShareUnitsChanged(bool value)
+    {
+        // Runs even before the workspace is ready, and the change is saved straight away.
+        RefreshWorkspaceFrame();
+        SaveWorkspace();
+    }
+
+    partial void OnWorkspaceDrawerOpenChanged(bool value)
+    {
+        // Both plots re-read their selection whenever the drawer opens or closes; a plot that is
+        // null is skipped.
+        UpperPlot?.RefreshSelection();
+        LowerPlot?.RefreshSelection();
+    }
+
+    partial void OnWorkspaceShowAxesChanged(bool value)
+    {
+        // Unlike the separation and shared-units handlers, this one redraws only and never saves.
+        if (_workspaceReady) RefreshWorkspaceFrame();
+    }
+
+    partial void OnWorkspaceSeparationChanged(double value)
+    {
+        // Non-finite input (NaN or infinity) falls back to 15; finite values are held to 0..60, so
+        // 75 becomes 60 and -5 becomes 0.
+        var clamped = double.IsFinite(value) ? Math.Clamp(value, 0, 60) : 15;
+        // Writing the clamped value re-enters this handler with an in-range value, which then does
+        // the refresh and save, so returning here avoids doing them twice.
+        if (value != clamped) { WorkspaceSeparation = clamped; return; }
+        // Changes made before the workspace is ready only store the value; no redraw or save
+        // happens.
+        if (!_workspaceReady) return;
+        RefreshWorkspaceFrame();
+        SaveWorkspace();
+    }
+
+    [RelayCommand] private void RecordWorkspace() => ToggleRecording();
+    [RelayCommand] private void ExportWorkspaceReport() => ExportHistoryReport();
+
+    [RelayCommand] private void StartMonitoring() => StartSampling();
+    [RelayCommand] private void StopMonitoring() => StopSampling();
+    /// <summary>
+    /// Passes the opposite of the current pause state, so each call flips between paused and
+    /// running.
+    /// </summary>
+    [RelayCommand] private void TogglePause() => PauseSampling(!IsSamplingPaused);
+    [RelayCommand] private void StartTestSession() => StartTesting();
+    [RelayCommand] private void EndTestSession() => EndTesting();
+    [RelayCommand] private void ExportTestReport() => AskExportReport();
+
+    [RelayCommand] private void ClearHistory() => ClearSamples();
+    [RelayCommand] private void ToggleNormalized() => IsNormalized = !IsNormalized;
+    [RelayCommand] private void ToggleOverlayMode() => ChartMixed = !ChartMixed;
+
+    [RelayCommand] private void JumpToLive() => WorkspaceLive();
+
+    [RelayCommand]
+    private void SetTimeWindow(object? parameter)
+    {
+        // Parameters that are not a numeric string are ignored and the time window stays as it is.
+        if (parameter is string text && int.TryParse(text, out var secs))
+            SetWindow(secs);
+    }
+
+    [RelayCommand] private void ResetPanelYAxisScale(ChartPanelVm panel) => panel.ResetYAxisZoom();
+    /// <summary>
+    /// Zoom factors 0.8 and 1.25 are reciprocals, so one increase followed by one decrease returns
+    /// the axis to where it started.
+    /// </summary>
+    [RelayCommand] private void IncreasePanelYAxisScale(ChartPanelVm panel) => panel.AdjustYAxisZoom(0.8);
+    [RelayCommand] private void DecreasePanelYAxisScale(ChartPanelVm panel) => panel.AdjustYAxisZoom(1.25);
+
+    [RelayCommand]
+    private void ToggleGroup(string? name) => SelectGroup(name);
+
+    [RelayCommand] private void ToggleChannel(MonitorChannel channel) => ToggleChannelVisibility(channel);
+
+    [RelayCommand] private void AddDefaultChannels() => AddSelectedMonitorChannels();
+
+    [RelayCommand]
+    private void ApplyChannelPreset(string? name) => ApplyPresetByName(name);
+
+    [RelayCommand] private void TogglePresetPointFilter(PresetPointFilterVm point) => TogglePresetPoint(point);
+
+    [RelayCommand] private void SelectAllPresetPoints() => SetPresetPointsOn();
+
+    [RelayCommand] private void ClearPresetPoints() => SetPresetPointsOn(false);
+
+    [RelayCommand] private void TogglePresetCompressorFilter(PresetCompressorFilterVm compressor) => TogglePresetCompressor(compressor);
+
+    [RelayCommand] private void SelectAllPresetCompressors() => SetPresetCompressorsOn();
+
+    [RelayCommand] private void ClearPresetCompressors() => SetPresetCompressorsOn(false);
+
+    [RelayCommand] private void TogglePresetComparePoint(PresetPointFilterVm point) => TogglePresetCompare(point);
+    [RelayCommand] private void SaveCurrentMonitorLayout() => SaveCurrentMonitorLayoutRecipe();
+    [RelayCommand] private void ApplySavedMonitorLayout(SavedMonitorLayoutVm layout) => ApplySavedMonitorLayoutRecipe(layout);
+    [RelayCommand] private void DeleteSavedMonitorLayout(SavedMonitorLayoutVm layout) => DeleteSavedMonitorLayoutRecipe(layout);
+    [RelayCommand] private void ApplyPlantMonitorRange(PlantMonitorLaneVm lane) => ApplyPlantSignalRange(lane);
+    [RelayCommand] private void ResetPlantMonitorDefaults() => ResetPlantSignalDefaults();
+    [RelayCommand] private void OpenWorkspaceColorPicker() => OpenWorkspacePicker();
+    [RelayCommand] private void CloseWorkspaceColorPicker() => CloseWorkspacePicker();
+    [RelayCommand] private void ChooseWorkspaceColor(string? hex) => ChooseWorkspaceSignalColor(hex);
+    [RelayCommand] private void ApplyWorkspaceColor() => ApplyWorkspaceSignalColor();
+    [RelayCommand] private void ResetWorkspaceColor() => ResetWorkspaceSignalColor();
+
+    [RelayCommand] private void SelectWorkspacePlot(MonitorWorkspacePlot plot) => SelectWorkspacePanel(plot);
+    [RelayCommand] private void ApplyWorkspaceView() => ApplyWorkspaceRange();
+    [RelayCommand] private void RestoreWorkspaceView() => RestoreWorkspaceTimeRange();
+    [RelayCommand] private void ToggleWorkspaceFreeze() => ToggleWorkspaceTimeRangePause();
+    [RelayCommand] private void WorkspaceLive() => FollowWorkspaceLive();
+    [RelayCommand] private void ToggleWorkspaceDrawer() => WorkspaceDrawerOpen = !WorkspaceDrawerOpen;
+    [RelayCommand] private void OpenWorkspaceInjection() => OpenWorkspaceFaultInjection();
+    [RelayCommand] private void FitWorkspaceSignal() => FitSelectedWorkspaceSignal();
+    [RelayCommand] private void FitWorkspaceLimits() => FitSelectedWorkspaceLimits();
+    [RelayCommand] private void ApplyWorkspaceRange() => ApplySelectedWorkspaceSignalRange();
+
+    /// <summary>
+    /// Fifteen fixed colours for signals.
+    /// </summary>
+    private static readonly string[] Palette =
+    { "#F4A340", "#4FC3F7", "#81C784", "#E57373", "#CE93D8", "#80DEEA",
+      "#FFF176", "#BCAAA4", "#90CAF9", "#F48FB1", "#A5D6A7", "#FF8A65",
+      "#80CBC4", "#EF9A9A", "#C5E1A5" };
+
+    /// <summary>
+    /// Preset files may contain comments and trailing commas, and property names match regardless
+    /// of case.
+    /// </summary>
+    private static readonly JsonSerializerOptions ChannelPresetJsonOptions = new()
+    {
+        PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true,
+    };
+
+}
+
+public partial class SystemMonitorViewModel
+{
+    /// <summary>
+    /// A null input encodes as an empty string, so callers always get a string back.
+    /// </summary>
+    internal static string Markup_Escape(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+
+    internal static void Markup_Fill(int plot, System.Collections.Generic.IEnumerable<MonitorWorkspaceSignal> signals, int count = 4)
+    {
+        // Duplicate Ids count only once, and at most count distinct signals, four by default, are
+        // put on the plot and made visible and logged; the rest are left as they were.
+        foreach (var s in signals.DistinctBy(s => s.Id).Take(count))
+        { s.Plot = plot; s.IsVisible = true; s.Logging = true; }
+    }
+}

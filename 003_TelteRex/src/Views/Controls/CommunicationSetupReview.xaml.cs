@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TelteRex.Views.Controls;
+
+public partial class CommunicationSetupReview : UserControl
+{
+    public CommunicationSetupReview()
+    {
+        InitializeComponent();
+    }
+}
