@@ -447,6 +447,9 @@ using System.Linq;
                 _xmlIndex = 0;
                 value_current = 0;
             }
+            public CPoint(int decimal_precision) : this(decimal_precision, enUnit.none)
+            {
+            }
             public CPoint(int decimal_precision, enUnit unit)
             {
                 Precision = decimal_precision;
@@ -515,6 +518,13 @@ using System.Linq;
             /// Copies the value, precision, index and locator from another point, but only when the
             /// units match or this point has none. The unit itself is not copied. NaN is ignored.
             /// </summary>
+            /// <summary>
+            /// A point holding a value, with its precision chosen from the magnitude as in the
+            /// located constructor.
+            /// </summary>
+            public CPoint(double value) : this(value, enUnit.none, "", 0) {
+            }
+
             public void SetValue(CPoint c) {
                 if (Double.IsNaN(c.Value)) {
                     return;
