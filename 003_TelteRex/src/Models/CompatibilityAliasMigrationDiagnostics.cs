@@ -2,14 +2,6 @@ using System.Text.Json;
 
 namespace TelteRex.Models;
 
-public enum CompatibilityAliasMigrationState
-{
-    Resolved,
-    Partial,
-    Ambiguous,
-    Unresolved
-}
-
 /// <summary>
 /// Records one alias's migration outcome; SuggestedBinding stays null unless a binding could be
 /// proposed.

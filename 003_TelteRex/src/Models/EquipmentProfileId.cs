@@ -43,19 +43,6 @@ public sealed record EquipmentProfileReference(
     public override string ToString() => $"{Id} r{Revision}";
 }
 
-/// <summary>
-/// Bit flags, so tables can be combined; None means no table.
-/// </summary>
-[Flags]
-public enum RawModbusTable
-{
-    None = 0,
-    Coil = 1 << 0,
-    DiscreteInput = 1 << 1,
-    HoldingRegister = 1 << 2,
-    InputRegister = 1 << 3
-}
-
 public sealed record EquipmentNativeRegisterMetadata(
     [property: JsonPropertyName("table")] RawModbusTable Table,
     [property: JsonPropertyName("address")] int Address,

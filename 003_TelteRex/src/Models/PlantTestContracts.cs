@@ -16,7 +16,8 @@ public enum PlantTestOutcome
 public enum PlantTestInterpolation
 {
     Step,
-    Ramp
+    Ramp,
+    Linear
 }
 
 /// <summary>

@@ -1,14 +1,5 @@
 namespace TelteRex.Models;
 
-public enum PlantTestCriterionSeverity { Information, Warning, Fail }
-/// <summary>
-/// Stored plans may hold these members as numbers, so new kinds should be appended at the end
-/// rather than inserted.
-/// </summary>
-public enum PlantTestCriterionKind { Minimum, Maximum, Band, StableWithinTolerance, PassPercent, PreserveChillerPotential, NoProtectionTrip }
-public enum PlantTestInterpolation { Hold, Linear, Ramp, Step }
-public enum PlantTestDiagnosticSeverity { Information, Warning, Error }
-
 public sealed class PlantTestPhaseDefinition
 {
     [System.Text.Json.Serialization.JsonPropertyName("id")] public string Id { get; set; } = string.Empty;

@@ -74,7 +74,9 @@ public enum SystemPointQuality
     Stale,
     Invalid,
     Disabled,
-    ConfigurationError
+    ConfigurationError,
+    Uncertain,
+    Bad
 }
 
 /// <summary>

@@ -30,7 +30,7 @@ namespace TelteRex.Services
         /// <summary>
         /// Type of threshold comparison to perform
         /// </summary>
-        public AlertType AlertType { get; set; } = AlertType.Manual;
+        public AlertType AlertType { get; set; } = AlertType.ManualFault;
 
         /// <summary>
         /// Parameters that can be configured through the UI
@@ -67,38 +67,6 @@ namespace TelteRex.Services
     }
 
     /// <summary>
-    /// Defines the threshold comparison direction for alert conditions
-    /// </summary>
-    public enum ThresholdDirection
-    {
-        /// <summary>
-        /// Alert triggers when value exceeds threshold
-        /// </summary>
-        Over,
-
-        /// <summary>
-        /// Alert triggers when value goes under threshold
-        /// </summary>
-        Under
-    }
-
-    /// <summary>
-    /// Enumeration of available alert types
-    /// </summary>
-    public enum AlertType
-    {
-        /// <summary>
-        /// Manual alert that can be user-configured with simple bit toggle
-        /// </summary>
-        Manual = 0,
-        
-        /// <summary>
-        /// Condition-based alert that monitors conditions and triggers based on parameters
-        /// </summary>
-        Condition = 1
-    }
-
-    /// <summary>
     /// Parameters for condition-based alert configuration
     /// </summary>
     public class AlertConditionParameters
@@ -130,27 +98,27 @@ namespace TelteRex.Services
         
         /// <summary>
         /// Hysteresis value for alarm threshold - prevents alarm clearing until value returns past this point
-        /// For 'Over' direction: alarm clears when value drops below (AlarmLimit - Hysteresis)
-        /// For 'Under' direction: alarm clears when value rises above (AlarmLimit + Hysteresis)
+        /// For Rising direction: alarm clears when value drops below (AlarmLimit - Hysteresis)
+        /// For Falling direction: alarm clears when value rises above (AlarmLimit + Hysteresis)
         /// </summary>
         public double? AlarmHysteresis { get; set; }
         
         /// <summary>
         /// Hysteresis value for fault threshold - prevents fault clearing until value returns past this point
-        /// For 'Over' direction: fault clears when value drops below (FaultLimit - Hysteresis)
-        /// For 'Under' direction: fault clears when value rises above (FaultLimit + Hysteresis)
+        /// For Rising direction: fault clears when value drops below (FaultLimit - Hysteresis)
+        /// For Falling direction: fault clears when value rises above (FaultLimit + Hysteresis)
         /// </summary>
         public double? FaultHysteresis { get; set; }
         
         /// <summary>
-        /// Whether thresholds are checked with 'Over' (>=) or 'Under' (&lt;=) comparison
+        /// Whether thresholds are checked as Rising (>=) or Falling (&lt;=)
         /// </summary>
-        public ThresholdDirection Direction { get; set; } = ThresholdDirection.Over;
+        public ThresholdDirection Direction { get; set; } = ThresholdDirection.Rising;
         
         /// <summary>
         /// Factor used to calculate ALARM boundary relative to FAULT boundary when only FaultLimit is set
-        /// For Over direction: Alarm = Fault * factor (e.g., Fault * 0.98)
-        /// For Under direction: Alarm = Fault / factor (e.g., Fault / 0.98)
+        /// For Rising direction: Alarm = Fault * factor (e.g., Fault * 0.98)
+        /// For Falling direction: Alarm = Fault / factor (e.g., Fault / 0.98)
         /// </summary>
         public double? AlarmFaultFactor { get; set; }
         

@@ -3,16 +3,6 @@ namespace TelteRex.Services;
 using System.Collections.Generic;
 using TelteRex.Models;
 
-/// <summary>
-/// Ordered from least to most severe, so the numeric value rises with severity.
-/// </summary>
-public enum EquipmentProfileDiagnosticSeverity
-{
-    Information,
-    Warning,
-    Error
-}
-
 public sealed record EquipmentProfileDiagnostic(
     EquipmentProfileDiagnosticSeverity Severity,
     string Code,

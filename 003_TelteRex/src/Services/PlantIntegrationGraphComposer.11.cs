@@ -204,5 +204,4 @@ public sealed partial class PlantIntegrationGraphComposer
     private sealed record SignalSource(string NodeId, string Port);
     private sealed record CircuitLiquidRouteGroup(string Side, string MonitoringLocation, ProjectValveActuatorGroupDefinition Group);
     private sealed record FlashTankInletFlowResult(SignalSource Total, IReadOnlyDictionary<string, SignalSource> BySide);
-    private sealed partial record CircuitSignal(int CircuitNumber, SignalSource Capacity, SignalSource MassFlow);
 }

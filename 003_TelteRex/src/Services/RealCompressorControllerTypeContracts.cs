@@ -24,22 +24,6 @@ public interface ICompressorTypeUiAdapter
 }
 
 /// <summary>
-/// Tells a chart which kind of quantity a value is, such as pressure or temperature.
-/// </summary>
-public enum CompressorChartValueKind
-{
-    Scalar,
-    Pressure,
-    Temperature,
-    Power,
-    Current,
-    Voltage,
-    Percent,
-    Rpm,
-    Superheat
-}
-
-/// <summary>
 /// Per-type register behavior: the point catalog, defaults, publishing and external reads.
 /// </summary>
 public interface ICompressorTypeRuntimeAdapter

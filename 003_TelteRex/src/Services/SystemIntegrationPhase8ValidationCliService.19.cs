@@ -136,17 +136,6 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         public void NotifyLicenseChanged() => LicenseChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private sealed partial record ReferenceExampleResult(
-        string Name,
-        string ProjectPath,
-        string TestPlanPath,
-        ProjectPlantTopologyDefinition Topology,
-        VisualIntegrationGraphDocument Graph,
-        bool ProjectValid,
-        bool TestPlanValid,
-        string ProjectDiagnostics
-    );
-
     /// <summary>
     /// Navigation stub: requests are only raised as events, no page is shown, and going back is
     /// never possible.
