@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json.Serialization;
 using PidLab.Core;
-using PidLab.Core.Ipc;
 
 namespace TelteRex.Models;
 

@@ -117,3 +117,24 @@ public sealed class ChillerControllerConnectionDefaults
     [JsonPropertyName("startingUnitId")]
     public byte StartingUnitId { get; set; } = 1;
 }
+
+/// <summary>
+/// One compressor entry of a chiller model; no member is read yet.
+/// </summary>
+public sealed class ChillerCompressorDefinition
+{
+}
+
+/// <summary>
+/// Reference to a validation scenario of a chiller model; no member is read yet.
+/// </summary>
+public sealed class ChillerValidationScenarioReference
+{
+}
+
+/// <summary>
+/// Where a chiller model definition came from; no member is read yet.
+/// </summary>
+public sealed class ChillerModelSource
+{
+}

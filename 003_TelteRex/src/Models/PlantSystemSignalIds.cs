@@ -1,5 +1,3 @@
-using TelteRex.Services.Core.Environment;
-using Modbus.Core;
 using System;
 
 namespace TelteRex.Models;

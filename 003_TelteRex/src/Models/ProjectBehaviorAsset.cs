@@ -1,4 +1,3 @@
-using PidLab.Core.Equipment;
 
 namespace TelteRex.Models;
 

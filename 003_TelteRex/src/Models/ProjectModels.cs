@@ -284,11 +284,11 @@ public sealed class ProjectProtocolAdapterDefinition
     public SystemPointDataType DataType { get; set; } = SystemPointDataType.FloatingPoint;
 
     /// <summary>
-    /// Stored as the enum member name produced by ToString, so renaming a UiDimension member
-    /// changes which saved values are matched.
+    /// Stored as a dimension name, as EngineeringUnitDefinition.Dimension holds it; the default is
+    /// "Ratio".
     /// </summary>
     [JsonPropertyName("dimension")]
-    public string Dimension { get; set; } = UiDimension.Ratio.ToString();
+    public string Dimension { get; set; } = EngineeringUnits.Ratio.Dimension;
 
     /// <summary>
     /// Null means the adapter maps the whole value; an index selects a single bit.

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PidLab.Core.Integration;
 
 namespace TelteRex.Models;
 
@@ -151,11 +150,11 @@ public sealed class ProjectProtocolMapEntryDefinition
     public string UnitSymbol { get; set; } = string.Empty;
 
     /// <summary>
-    /// Stored as the enum member's name rather than its numeric value. The default is the name of
-    /// UnitDimension.None.
+    /// Stored as a dimension name, as EngineeringUnitDefinition.Dimension holds it. The default is
+    /// the unitless dimension, "None".
     /// </summary>
     [JsonPropertyName("dimension")]
-    public string Dimension { get; set; } = nameof(UnitDimension.None);
+    public string Dimension { get; set; } = EngineeringUnits.Unitless.Dimension;
 
     [JsonPropertyName("precision")]
     public double Precision { get; set; } = 0.01;

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TelteRex.Core.Diagnostics;
-using TelteRex.Core.SystemDs.Domain;
 
 namespace TelteRex.Models;
 

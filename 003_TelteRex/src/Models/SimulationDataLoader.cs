@@ -458,4 +458,56 @@ namespace TelteRex.Models
         [JsonPropertyName("description")]
         public string Description { get; set; } = "Runtime logging of simulated values to CSV";
     }
+    /// <summary>
+    /// Surge and choke limits from formulas of the speed percentage; applied only when enabled.
+    /// </summary>
+    public class SurgeChokeCalculationSettings
+    {
+        [JsonPropertyName("enabled")]
+        public bool Enabled { get; set; }
+
+        [JsonPropertyName("speedPercentFormula")]
+        public string SpeedPercentFormula { get; set; } = "";
+
+        [JsonPropertyName("surgeLimitFormula")]
+        public string SurgeLimitFormula { get; set; } = "";
+
+        [JsonPropertyName("chokeLimitFormula")]
+        public string ChokeLimitFormula { get; set; } = "";
+    }
+
+    /// <summary>
+    /// Power calculation: "LookupTable" interpolates the speed-to-power table, "Polynomial" uses
+    /// the alternative polynomial when it is enabled.
+    /// </summary>
+    public class PowerCalculationSettings
+    {
+        [JsonPropertyName("method")]
+        public string Method { get; set; } = "";
+
+        [JsonPropertyName("lookupTable")]
+        public List<PowerLookupPoint>? LookupTable { get; set; }
+
+        [JsonPropertyName("alternativePolynomial")]
+        public AlternativePolynomialSettings? AlternativePolynomial { get; set; }
+    }
+
+    /// <summary>
+    /// Polynomial used instead of the lookup table when enabled.
+    /// </summary>
+    public class AlternativePolynomialSettings
+    {
+        [JsonPropertyName("enabled")]
+        public bool Enabled { get; set; }
+
+        [JsonPropertyName("coefficients")]
+        public PolynomialCoefficients? Coefficients { get; set; }
+    }
+
+    /// <summary>
+    /// Demand behavior settings of a compressor model; no member is read yet.
+    /// </summary>
+    public class DemandBehaviorSettings
+    {
+    }
 } // namespace TelteRex.Models

@@ -1,5 +1,3 @@
-using PidLab.Core.Runtime;
-using PidLab.Core.Validation;
 
 namespace TelteRex.Models;
 

@@ -18,8 +18,8 @@ public class StateSimulationTable
     public CompressorState State { get; set; }
 
     /// <summary>
-    /// Selects which axis GetValues interpolates along; any value other than TimeBased is treated
-    /// as demand-based.
+    /// Selects which axis GetValues interpolates along; any value other than TimeBasedInterpolation is
+    /// treated as demand-based.
     /// </summary>
     [JsonPropertyName("lookupMode")]
     public LookupMode LookupMode { get; set; }
@@ -75,7 +75,7 @@ public class StateSimulationTable
 
         // Only one axis drives the lookup: time-based tables ignore demand here and demand-based
         // tables ignore time.
-        var (p1, p2) = LookupMode == LookupMode.TimeBased
+        var (p1, p2) = LookupMode == LookupMode.TimeBasedInterpolation
             ? FindSurroundingPointsByTime(timeInState)
             : FindSurroundingPointsByDemand(demand);
 
@@ -89,13 +89,13 @@ public class StateSimulationTable
         var values = GetValues(demand, timeInState);
         var metadata = new Dictionary<string, SimulatedValue>();
 
-        var method = LookupMode == LookupMode.TimeBased
+        var method = LookupMode == LookupMode.TimeBasedInterpolation
             ? InterpolationMethod.TimeBased
             : InterpolationMethod.DemandBased;
 
         // The context reports only the axis actually used, formatted to one decimal place, for
         // example "Demand=42.5%".
-        string lookupContext = LookupMode == LookupMode.TimeBased
+        string lookupContext = LookupMode == LookupMode.TimeBasedInterpolation
             ? $"Time={timeInState:F1}s"
             : $"Demand={demand:F1}%";
 
@@ -175,7 +175,7 @@ public class StateSimulationTable
         // zero on duplicate keys and yields p1's values.
         var factor = LookupMode switch
         {
-            LookupMode.TimeBased =>
+            LookupMode.TimeBasedInterpolation =>
                 p2.TimeInState - p1.TimeInState > 0
                     ? (timeInState - p1.TimeInState) / (p2.TimeInState - p1.TimeInState)
                     : 0,
@@ -388,4 +388,158 @@ public class StateSimulationTableSet
         table.State = state;
         Tables[state] = table;
     }
+}
+
+/// <summary>
+/// Metadata about a whole table set: the compressor it was trained for, its sources and the
+/// per-state coverage that BehaviorTableMetadataService rebuilds from the tables.
+/// </summary>
+public class TableSetMetadata
+{
+    [JsonPropertyName("schemaVersion")]
+    public string SchemaVersion { get; set; } = string.Empty;
+
+    [JsonPropertyName("compressorType")]
+    public string CompressorType { get; set; } = string.Empty;
+
+    [JsonPropertyName("compressorModel")]
+    public string CompressorModel { get; set; } = string.Empty;
+
+    [JsonPropertyName("series")]
+    public string Series { get; set; } = string.Empty;
+
+    [JsonPropertyName("model")]
+    public string Model { get; set; } = string.Empty;
+
+    [JsonPropertyName("refrigerant")]
+    public string? Refrigerant { get; set; }
+
+    [JsonPropertyName("liftMode")]
+    public string LiftMode { get; set; } = string.Empty;
+
+    [JsonPropertyName("behaviorKey")]
+    public string BehaviorKey { get; set; } = string.Empty;
+
+    [JsonPropertyName("trainingDate")]
+    public DateTime? TrainingDate { get; set; }
+
+    [JsonPropertyName("sourceFiles")]
+    public List<string> SourceFiles { get; set; } = new();
+
+    [JsonPropertyName("totalSourceFiles")]
+    public int TotalSourceFiles { get; set; }
+
+    [JsonPropertyName("totalDataPoints")]
+    public int TotalDataPoints { get; set; }
+
+    [JsonPropertyName("stateCoverage")]
+    public Dictionary<CompressorState, int> StateCoverage { get; set; } = new();
+
+    [JsonPropertyName("sourceTypeByState")]
+    public Dictionary<CompressorState, string> SourceTypeByState { get; set; } = new();
+
+    [JsonPropertyName("demandRangeCoverage")]
+    public Dictionary<CompressorState, BehaviorTableDemandRangeCoverage> DemandRangeCoverage { get; set; } = new();
+
+    [JsonPropertyName("stateCoverageDetails")]
+    public Dictionary<CompressorState, BehaviorTableStateCoverage> StateCoverageDetails { get; set; } = new();
+
+    [JsonPropertyName("validationStatus")]
+    public string ValidationStatus { get; set; } = string.Empty;
+
+    [JsonPropertyName("validationDate")]
+    public DateTime? ValidationDate { get; set; }
+
+    [JsonPropertyName("warnings")]
+    public List<string> Warnings { get; set; } = new();
+}
+
+/// <summary>
+/// Demand and time-in-state range covered by one state table; with no data points the ranges stay
+/// zero.
+/// </summary>
+public class BehaviorTableDemandRangeCoverage
+{
+    [JsonPropertyName("dataPointCount")]
+    public int DataPointCount { get; set; }
+
+    [JsonPropertyName("demandMin")]
+    public double DemandMin { get; set; }
+
+    [JsonPropertyName("demandMax")]
+    public double DemandMax { get; set; }
+
+    [JsonPropertyName("timeMinSeconds")]
+    public double TimeMinSeconds { get; set; }
+
+    [JsonPropertyName("timeMaxSeconds")]
+    public double TimeMaxSeconds { get; set; }
+}
+
+/// <summary>
+/// Summary of one state table: how many points it holds, how it is looked up and where it came
+/// from.
+/// </summary>
+public class BehaviorTableStateCoverage
+{
+    [JsonPropertyName("dataPointCount")]
+    public int DataPointCount { get; set; }
+
+    [JsonPropertyName("lookupMode")]
+    public string LookupMode { get; set; } = string.Empty;
+
+    [JsonPropertyName("origin")]
+    public string Origin { get; set; } = string.Empty;
+
+    [JsonPropertyName("sourceType")]
+    public string SourceType { get; set; } = string.Empty;
+
+    [JsonPropertyName("demandMin")]
+    public double DemandMin { get; set; }
+
+    [JsonPropertyName("demandMax")]
+    public double DemandMax { get; set; }
+
+    [JsonPropertyName("durationSeconds")]
+    public double DurationSeconds { get; set; }
+}
+
+/// <summary>
+/// One operating regime of the RUNNING table: the data points whose load index falls between
+/// LoadIndexMin and LoadIndexMax. A regime without both bounds is never selected by load.
+/// </summary>
+public class RunningRegime
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("description")]
+    public string Description { get; set; } = string.Empty;
+
+    [JsonPropertyName("loadIndexMin")]
+    public double? LoadIndexMin { get; set; }
+
+    [JsonPropertyName("loadIndexMax")]
+    public double? LoadIndexMax { get; set; }
+
+    [JsonPropertyName("weight")]
+    public double Weight { get; set; }
+
+    [JsonPropertyName("pointIndexes")]
+    public List<int> PointIndexes { get; set; } = new();
+}
+
+/// <summary>
+/// A user-placed anchor of a synthetic curve; a fixed anchor is not moved by curve fitting.
+/// </summary>
+public class SyntheticAnchorPoint
+{
+    [JsonPropertyName("x")]
+    public double X { get; set; }
+
+    [JsonPropertyName("y")]
+    public double Y { get; set; }
+
+    [JsonPropertyName("isFixed")]
+    public bool IsFixed { get; set; }
 }
