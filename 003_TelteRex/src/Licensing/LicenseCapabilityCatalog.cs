@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace TelteRex.Licensing;
 
+public sealed record LicenseCapability(string Id, string Name, string Description, string Icon);
+
 /// <summary>
 /// Supplies stable feature identifiers, user-facing names, icons, and detail text.
 /// </summary>

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TelteRex.Helpers;
-using TelteRex.Licensing.Models;
 
 namespace TelteRex.Licensing
 {

@@ -85,7 +85,7 @@ namespace TelteRex.Licensing
         public void SetPublicKey(string publicKey)
         {
             _publicKey = publicKey;
-            _validator = new LicenseValidator(publicKey, opsecEnabled: true, 
+            _validator = new LicenseValidator(publicKey, enableMachineBinding: true, 
                                               _enableTimeManipulationDetection);
         }
 

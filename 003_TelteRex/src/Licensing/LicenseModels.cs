@@ -7,7 +7,8 @@ public enum LicenseEdition
 {
     Starter,
     Test,
-    Engineering
+    Engineering,
+    Evaluation
 }
 
 public enum LicenseType

@@ -519,7 +519,7 @@ namespace TelteRex.Licensing
 
                 // A time-limited license may omit its edition, but when one is given it must be
                 // Engineering.
-                if (licenseData.LicenseType == LicenseType.TimeLimited &&
+                if (licenseData.LicenseType == LicenseType.Trial &&
                     licenseData.Edition is not null &&
                     !string.Equals(licenseData.Edition, "Engineering", StringComparison.OrdinalIgnoreCase))
                 {

@@ -6,14 +6,6 @@ namespace TelteRex.Licensing;
 // The permanent Engineering trial is a per-user fact: it survives deleting
 // any one release.
 
-internal enum SetupLicenseNotice
-{
-    None,
-    TrialAvailable,
-    LicenseRequired,
-    TrialActive
-}
-
 /// <summary>
 /// Picks the activation for one release slot and keeps two per-user markers beside the release
 /// folders: the trial receipt and the license-required flag.
