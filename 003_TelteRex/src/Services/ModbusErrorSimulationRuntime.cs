@@ -20,11 +20,11 @@ public sealed class ModbusErrorSimulationRuntime
                 return;
             }
 
-            // Counts below 1 become 1, and the delay is clamped to 0–120 000 ms. Once always fires
-            // exactly one time.
+            // Counts below 1 become 1, and the delay is clamped to 0–120 000 ms. NextRequest always
+            // fires exactly one time.
             var requestCount = Math.Max(1, rule.RequestCount);
             var delay = Math.Clamp(rule.DelayMilliseconds, 0, 120_000);
-            if (rule.TriggerMode == ModbusErrorSimulationTriggerMode.Once)
+            if (rule.TriggerMode == ModbusErrorSimulationTriggerMode.NextRequest)
             {
                 requestCount = 1;
             }
