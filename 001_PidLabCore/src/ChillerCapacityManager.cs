@@ -3,14 +3,14 @@ namespace PidLab.Core;
 /// <summary>
 /// Order must match PreviewCapacityMode because values are cast across by number.
 /// </summary>
-public enum TelrirelDemandEventMode
+public enum KiltechDemandEventMode
 {
     Cap,
     HoldLast,
     HoldFixed
 }
 
-public enum TelrirelRecoveryMode
+public enum KiltechRecoveryMode
 {
     LabSupervisor,
     LegacyTemperatureGate,

@@ -53,7 +53,7 @@ public sealed class ChillerCsvExport
 
 			Set("Phase","Test phase",s.TestPhase.ToString());
 			Set("Mode","Control mode",s.Manual?"Manual":"Automatic");
-			Set("Constraint","Constraint",s.Constraint==ChillerConstraint.Running?null:s.Constraint.ToString());
+			Set("Constraint","Constraint",s.Constraint==ChillerConstraint.None?null:s.Constraint.ToString());
 			Set("Controller","Controller state",s.ControllerState);Set("Controller","PID hold reason",s.ControllerHoldReason);
 			Set("Demand event","Demand event",s.DemandLimitRemainingSeconds>0?$"{s.DemandEventMode.GetValueOrDefault()} {s.DemandLimitPercent?.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture)}%":null);
 			// When the setpoint or test phase changes, the band event is closed first. This starts

@@ -3,7 +3,7 @@ namespace PidLab.Core;
 /// <summary>
 /// A TurboT6WVTPHd unit must rate 300–700 kW; any other model must rate exactly 1600 kW.
 /// </summary>
-public sealed record ChillerUnit{public CompressorModel Model{get;init;} public double CapacityKw{get;init;}=300; public int StartOrder{get;init;}=1; public int StopOrder{get;init;}=1; public void Validate(){if(!Enum.IsDefined(Model)||!double.IsFinite(CapacityKw)||(Model==CompressorModel.TurboT6WVTPHd?CapacityKw<300||CapacityKw>700:CapacityKw!=1600))throw new ArgumentException("TT capacity must be 300–700 kW; VTX capacity is 1600 kW.");}}
+public sealed record ChillerUnit{public CompressorModel Model{get;init;} public double CapacityKw{get;init;}=300; public int StartOrder{get;init;}=1; public int StopOrder{get;init;}=1; public void Validate(){if(!Enum.IsDefined(Model)||!double.IsFinite(CapacityKw)||(Model==CompressorModel.TT?CapacityKw<300||CapacityKw>700:CapacityKw!=1600))throw new ArgumentException("TT capacity must be 300–700 kW; VTX capacity is 1600 kW.");}}
 public sealed record ChillerMachine{
  public ChillerCoolingType CoolingType{get;init;}
  public double DesignCapacityKw{get;init;}=900;

@@ -59,7 +59,7 @@ public enum ControlMode
 public enum ControllerAlgorithm
 {
     Parallel,
-    Telrirel
+    Kiltech
 }
 
 public enum UnitSystem

@@ -103,11 +103,11 @@ public sealed class ChillerHistory {
             var wasActive = previous?.DemandLimitRemainingSeconds > 0;
             if (active && !wasActive)
                 Events.Add(new ChillerEvent(s.Time, "limitstart", null, ChillerConstraint.None, s.DemandLimitPercent,
-                    s.DemandEventMode is KiltechDemandEventMode.Capacity or KiltechDemandEventMode.LoadShed
+                    s.DemandEventMode is KiltechDemandEventMode.Cap or KiltechDemandEventMode.HoldFixed
                         ? s.DemandEventMode.ToString() : null));
             if (!active && wasActive)
                 Events.Add(new ChillerEvent(s.Time, "limitend", null, ChillerConstraint.None, null,
-                    previous!.DemandEventMode is KiltechDemandEventMode.Capacity or KiltechDemandEventMode.LoadShed
+                    previous!.DemandEventMode is KiltechDemandEventMode.Cap or KiltechDemandEventMode.HoldFixed
                         ? previous.DemandEventMode.ToString() : null));
             foreach (var unit in s.Compressors) {
                 // A compressor missing from the previous sample reads as null. It is then treated

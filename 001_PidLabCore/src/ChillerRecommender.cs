@@ -71,8 +71,8 @@ public static class ChillerRecommender
             // Integral gain is scaled down for a model holding more water than the machine's
             // default settings. Example: twice the water halves Ki.
             var smallWaterGain = model.WaterLitres / machine.CreateSettings().WaterLitres;
-            var ramp = machine.CoolingType == ChillerCoolingType.VariableSpeed ? 0.12 : Band;
-            // Example: variable speed, scale 2, equal water gives Ki 0.24; the clamp keeps extreme
+            var ramp = machine.CoolingType == ChillerCoolingType.WaterCooled ? 0.12 : Band;
+            // Example: water-cooled, scale 2, equal water gives Ki 0.24; the clamp keeps extreme
             // water ratios within 0.005..5.
             var gain = Math.Clamp(ramp * scale / smallWaterGain, 0.005, 5);
             Consider(baseModel with { Kp = p, Ki = gain, Kd = 0, ScanSeconds = model.Kiltech == null ? 1 : model.ScanSeconds, FilterSeconds = 1 });

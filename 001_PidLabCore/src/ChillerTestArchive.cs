@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using Kiltech.Runtime;
 namespace PidLab.Core;
 public sealed record ChillerRecording(ChillerCase Applied, ChillerSample[] Samples, double Elapsed, double Temperature, double Iae, bool Finished)
 {

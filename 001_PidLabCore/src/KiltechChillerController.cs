@@ -46,16 +46,16 @@ public sealed class KiltechChillerController : IChillerController, ILoopControll
             IntegralEnabled = settings.IntegralEnabled,
             DerivativeEnabled = settings.DerivativeEnabled
         };
-        const SharedTypes.enUnit dimensionless = SharedTypes.enUnit.eOPCValue;
+        const SharedTypes.enUnit dimensionless = SharedTypes.enUnit.none;
         pid.PBand.SetValue(settings.PBand, dimensionless);
         pid.IntegralGain.SetValue(settings.IntegralGain, dimensionless);
         pid.DerivativeGain.SetValue(settings.DerivativeGain, dimensionless);
         pid.DeadBand.SetValue(settings.DeadBand, dimensionless);
-        pid.MinimumOP.SetValue(settings.MinimumOutput, SharedTypes.enUnit.ePercent);
-        pid.MaximumOutput.SetValue(settings.MaximumOutput, SharedTypes.enUnit.ePercent);
-        pid.MaxSlewRate.SetValue(settings.MaxSlewRate, SharedTypes.enUnit.ePercent);
-        pid.StartPosition = new(settings.StartPosition, SharedTypes.enUnit.ePercent, "", 0);
-        pid.StartTime.SetValue(settings.StartTime, SharedTypes.enUnit.eSeconds);
+        pid.MinimumOP.SetValue(settings.MinimumOutput, SharedTypes.enUnit.percent);
+        pid.MaximumOutput.SetValue(settings.MaximumOutput, SharedTypes.enUnit.percent);
+        pid.MaxSlewRate.SetValue(settings.MaxSlewRate, SharedTypes.enUnit.percent);
+        pid.StartPosition = new(settings.StartPosition, SharedTypes.enUnit.percent, "", 0);
+        pid.StartTime.SetValue(settings.StartTime, SharedTypes.enUnit.second);
         // One zero-input loop pass right after configuration primes the runtime state before the
         // first real scan.
         pid.loop(0, 0, interval);
@@ -105,20 +105,20 @@ public sealed class KiltechChillerController : IChillerController, ILoopControll
                 ? capturedDemand
                 : scheduled.Percent;
         pid.OutputCeiling = DemandLimitPercent;
-        // Any active demand event except ReleaseToControl pins the output in manual, ahead of
+        // Any active demand event except Cap pins the output in manual, ahead of
         // every other mode, unless an operator hand or a stop is in force.
-        if (demandActive && !manual && !stopped && scheduled is not null && scheduled.Mode != KiltechDemandEventMode.ReleaseToControl)
+        if (demandActive && !manual && !stopped && scheduled is not null && scheduled.Mode != KiltechDemandEventMode.Cap)
         {
             handCommand = DemandLimitPercent!.Value;
-            pid.OverrideValue.SetValue(handCommand, SharedTypes.enUnit.ePercent);
-            pid.State = RuntimePid.enState.eManualStable;
+            pid.OverrideValue.SetValue(handCommand, SharedTypes.enUnit.percent);
+            pid.State = RuntimePid.enState.Hand;
             recoveryHeld = true;
             first = false;
             wasManual = true;
             HoldReason = scheduled.Mode == KiltechDemandEventMode.HoldLast ? "Hold last demand" : "Hold set demand";
             return;
         }
-        if (settings.RecoveryMode == KiltechRecoveryMode.Legacy)
+        if (settings.RecoveryMode == KiltechRecoveryMode.LabSupervisor)
         {
             SelectMode(manual, command, stopped);
             HoldReason = stopped ? "Stopped" : manual ? "Operator Hand" : "Lab supervisor";
@@ -147,14 +147,14 @@ public sealed class KiltechChillerController : IChillerController, ILoopControll
             // min(selected, handCommand), so it may only unload.
             if (!manual && !staging && error <= 0)
             {
-                pid.State = RuntimePid.enState.eAutomatic;
+                pid.State = RuntimePid.enState.Run;
                 pid.OutputCeiling = Math.Min(selected, handCommand);
                 HoldReason = "Protected unloading";
             }
             else
             {
-                pid.OverrideValue.SetValue(handCommand, SharedTypes.enUnit.ePercent);
-                pid.State = RuntimePid.enState.eManualStable;
+                pid.OverrideValue.SetValue(handCommand, SharedTypes.enUnit.percent);
+                pid.State = RuntimePid.enState.Hand;
             }
         }
         else
@@ -169,13 +169,13 @@ public sealed class KiltechChillerController : IChillerController, ILoopControll
                 // reaches 0.
                 HandIncrementPerScan = Math.Clamp(maxRise + .025 * Math.Min(0, LwtSlopeCelsiusPerMinute), 0, maxRise);
                 handCommand = Math.Min(settings.MaximumOutput, handCommand + HandIncrementPerScan);
-                pid.OverrideValue.SetValue(handCommand, SharedTypes.enUnit.ePercent);
-                pid.State = RuntimePid.enState.eManualStable;
+                pid.OverrideValue.SetValue(handCommand, SharedTypes.enUnit.percent);
+                pid.State = RuntimePid.enState.Hand;
                 HoldReason = "Legacy temperature gate";
             }
             else
             {
-                pid.State = RuntimePid.enState.eAutomatic;
+                pid.State = RuntimePid.enState.Run;
                 recoveryHeld = false; HoldReason = "Automatic regulation";
             }
         }
@@ -186,17 +186,17 @@ public sealed class KiltechChillerController : IChillerController, ILoopControll
     {
         if (stopped)
         {
-            pid.State = RuntimePid.enState.eOff;
+            pid.State = RuntimePid.enState.Stop;
             first = true; wasManual = false;
             return;
         }
         if (manual)
         {
-            pid.OverrideValue.SetValue(command, SharedTypes.enUnit.ePercent);
-            pid.State = RuntimePid.enState.eManualStable;
+            pid.OverrideValue.SetValue(command, SharedTypes.enUnit.percent);
+            pid.State = RuntimePid.enState.Hand;
         }
-        else if (first) pid.State = RuntimePid.enState.eStartUp;
-        else if (wasManual) pid.State = RuntimePid.enState.eAutomatic;
+        else if (first) pid.State = RuntimePid.enState.Ramp;
+        else if (wasManual) pid.State = RuntimePid.enState.Run;
         first = false; wasManual = manual;
     }
 

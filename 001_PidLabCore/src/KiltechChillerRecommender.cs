@@ -156,9 +156,9 @@ public static class KiltechChillerRecommender
                     runWeight += 0.05;
                     peak = Math.Max(peak, error);
                 }
-                // Undershoot is measured only before Finishing and only when the plant starts at
+                // Undershoot is measured only before ShuttingDown and only when the plant starts at
                 // or above setpoint, so a cold start is not penalized.
-                if ((int)phase < (int)ChillerTestPhase.Finishing &&
+                if ((int)phase < (int)ChillerTestPhase.ShuttingDown &&
                     model.InitialTemperature >= setpoint)
                     pullDown = Math.Max(pullDown, setpoint - sample.Temperature);
                 if (!ChillerRecommender.InBand(sample))

@@ -117,7 +117,7 @@ public sealed record KiltechSettings
             MinimumOutput = Point(field.MinimumOP, MinimumOutput),
             MaximumOutput = Point(field.MaximumOutput, MaximumOutput),
             MaxSlewRate = Point(field.MaxSlewRate, MaxSlewRate),
-            StartPosition = new CPoint(StartPosition, enUnit.Undefined, "", 0).Value
+            StartPosition = new CPoint(StartPosition, enUnit.none, "", 0).Value
         };
         // Rounding can push a value past a bound, for example minimum and maximum collapsing
         // together, so the rounded record is checked again.

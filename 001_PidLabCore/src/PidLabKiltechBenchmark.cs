@@ -1,13 +1,12 @@
 using System;
 using System.Security.Cryptography;
-using Kiltech.Runtime;
 
 namespace PidLab.Core
 {
     public sealed record KiltechRecoveryTest
     {
         public bool Enabled { get; init; } = true;
-        public KiltechDemandEventMode Mode { get; init; } = KiltechDemandEventMode.ManualHand;
+        public KiltechDemandEventMode Mode { get; init; } = KiltechDemandEventMode.HoldFixed;
         public double LimitStartSeconds { get; init; } = 900;
         public double LimitDurationSeconds { get; init; } = 120;
         public double LimitPercent { get; init; } = 45;

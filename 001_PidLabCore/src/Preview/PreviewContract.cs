@@ -24,7 +24,7 @@ public enum PreviewCapacityExecution
 public enum PreviewCapacityMode
 {
     /// <summary>
-    /// Must keep the same order as TelrirelDemandEventMode; the schedule casts between the two by
+    /// Must keep the same order as KiltechDemandEventMode; the schedule casts between the two by
     /// numeric value.
     /// </summary>
     Cap,

@@ -30,7 +30,7 @@ public static class PreviewEngine
         var findings = input.Diagnostics.ToBuilder();
         var samples = ImmutableArray.CreateBuilder<PreviewSample>();
         var events = ImmutableArray.CreateBuilder<PreviewEvent>();
-        TelrirelSettings? effectivePid = null;
+        KiltechSettings? effectivePid = null;
         // A cancelled or incomplete input returns before any check runs, so diagnostics from the
         // input are returned unchanged.
         if (cancellationToken.IsCancellationRequested) return Result(false, true);
@@ -134,7 +134,7 @@ public static class PreviewEngine
                 effectivePid = input.Preparation.NativePid.Normalize();
                 // RecoveryMode None and an enabled recovery test are both rejected. Capacity
                 // changes must come only from phase-associated capacity actions.
-                if (effectivePid.RecoveryMode == global::Telrirel.Runtime.RecoveryMode.None ||
+                if (effectivePid.RecoveryMode == KiltechRecoveryMode.LabSupervisor ||
                     effectivePid.RecoveryTest?.Enabled == true)
                     Err("NativePid", "Use Legacy/Enhanced and phase-associated capacity actions.");
             }
@@ -148,7 +148,7 @@ public static class PreviewEngine
             // ModelInput finding.
             var units = input.Compressors.Select(c => new ChillerUnit
             {
-                Model = c.Family == PreviewCompressorFamily.TT ? CompressorModel.TT : CompressorModel.VT,
+                Model = c.Family == PreviewCompressorFamily.TT ? CompressorModel.TT : CompressorModel.VTX,
                 CapacityKw = PreviewEngine.Value(c.BaseCoolingCapacityKw),
                 StartOrder = PreviewEngine.RankInteger(PreviewEngine.Value(c.StartOrder)),
                 StopOrder = PreviewEngine.RankInteger(PreviewEngine.Value(c.StopOrder)),
@@ -157,7 +157,7 @@ public static class PreviewEngine
             if (electrical.Any(v => v > 100_000)) Err("ElectricalRating", "Electrical ratings exceed model capability.");
             var settings = new ChillerSettings
             {
-                Telrirel = effectivePid,
+                Kiltech = effectivePid,
                 Compressors = units.Length,
                 Units = units,
                 CapacityKw = units.Average(u => u.CapacityKw),
@@ -334,7 +334,7 @@ public static class PreviewEngine
                     Compressors = sample.Compressors.Select((c, i) => new PreviewCompressorSample(
                         input.Compressors[i].DeviceId, input.Compressors[i].Number, c.Phase, c.Command, c.Starts,
                         units[i].CapacityKw * c.Command / 100 * simulation.CoolingFactor,
-                        c.Phase == ChillerState.Off ? 0 : electrical[i] * (0.15 + 0.85 * c.Command / 100) * simulation.ElectricalFactor))
+                        c.Phase == CompressorPhase.Off ? 0 : electrical[i] * (0.15 + 0.85 * c.Command / 100) * simulation.ElectricalFactor))
                         .ToImmutableArray(),
                 });
                 // Progress is reported on the first sample, every 200th sample, and the final

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace PidLab.Core.Preview;
 
-public sealed record PreviewInput(
+public sealed partial record PreviewInput(
     PreviewIdentity Identity,
     PreviewCoolingType CoolingType,
     PreviewFluid Fluid,

@@ -3,10 +3,10 @@ using System.Text.Json.Serialization;
 
 namespace PidLab.Core.Preview;
 
-public sealed record PreviewInput
+public sealed partial record PreviewInput
 {
     // Current firmware-era PID gains exposed by the ESP32 core.
-    public required double Kp { get; init; }
+    public double Kp { get; init; }
 
     public double Ki { get; init; }
 
@@ -62,7 +62,7 @@ public sealed record PreviewHeadroomRecommendation
     }
 }
 
-public sealed record PreviewResult : ReplayResponseMetrics
+public sealed partial record PreviewResult : ReplayResponseMetrics
 {
     /// <summary>
     /// Defaults to an all-zero recommendation marked feasible, so a result built without headroom
@@ -81,7 +81,7 @@ public sealed record PreviewRequest
     public required ReplayInput Trace { get; init; }
 }
 
-public sealed record PreviewTuningChange(string Parameter, double CurrentValue, double RecommendedValue)
+public sealed record PreviewTuningChange(string Parameter, double CurrentValue, double RecommendedValue, string Unit)
 {
     /// <summary>
     /// Magnitude only, so a drop and a rise of the same size compare equal; the direction comes
@@ -90,7 +90,7 @@ public sealed record PreviewTuningChange(string Parameter, double CurrentValue, 
     public double AbsoluteChange => Math.Abs(RecommendedValue - CurrentValue);
 }
 
-public sealed record PreviewPhaseProposal(string Phase, string Action, string Rationale);
+public sealed record PreviewPhaseProposal(string PhaseId, string Name, double BeforeSeconds, double AfterSeconds, PreviewInterpolation Shape, string Rationale);
 
 public sealed record PreviewRecommendation(
     PreviewInput BaselineInput,

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Kiltech.Runtime;
 
 namespace PidLab.Core.Preview;
 

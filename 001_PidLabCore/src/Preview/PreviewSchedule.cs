@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Immutable;
 using System.Linq;
-using Telrirel.Runtime;
 
 namespace PidLab.Core.Preview;
 
@@ -77,7 +76,7 @@ public sealed class PreviewSchedule : IChillerInputSchedule
             return from is { } value ? Mix(value, end ?? value) : null;
         }
 
-        TelrirelScheduledDemand? capacity = null;
+        KiltechScheduledDemand? capacity = null;
         // No capacity action is reported at or after the end of the run.
         if (seconds < DurationSeconds - Tolerance && actions.Length > 0)
         {
@@ -97,7 +96,7 @@ public sealed class PreviewSchedule : IChillerInputSchedule
             if (low2 > 0 && seconds < candidate.End - Tolerance)
                 capacity = new(
                     candidate.Action.Id,
-                    (TelrirelDemandEventMode)candidate.Action.Mode,
+                    (KiltechDemandEventMode)candidate.Action.Mode,
                     candidate.Action.DemandPercent,
                     candidate.End - seconds);
         }

@@ -1,4 +1,4 @@
-using DriverRefrigerant = PidLab.Core.RefrigerantProperties.RefrigerantType;
+using DriverRefrigerant = TelteRex.Services.RefrigerantProperties.RefrigerantType;
 
 namespace TelteRex.Services;
 
