@@ -8,19 +8,6 @@ namespace TelteRex.ViewModels;
 
 public sealed partial class HomeSystemOverviewViewModel : ObservableObject
 {
-    [ObservableProperty] private double _estimateIntegralBand;
-    [ObservableProperty] private double _estimateDerivativeBand;
-    [ObservableProperty] private double _estimateInputMultiplier;
-    [ObservableProperty] private double _estimateLoopSeconds;
-    [ObservableProperty] private double _estimateInitialIntegral;
-    [ObservableProperty] private bool _estimateProportionalEnabled;
-    [ObservableProperty] private bool _estimateIntegralEnabled;
-    [ObservableProperty] private bool _estimateDerivativeEnabled;
-    [ObservableProperty] private bool _estimateForwardActing;
-    [ObservableProperty] private bool _estimateUseControllerMeasurement;
-    [ObservableProperty] private int _estimateControllerCurve;
-    [ObservableProperty] private int _estimateTemperatureInput;
-
     partial void OnSelectedCircuitChanged(int value)
     {
         // A new circuit changes which compressors are listed, so paging restarts at the first page

@@ -10,28 +10,6 @@ namespace TelteRex.ViewModels;
 
 public sealed partial class PlantCompositionViewModel : ObservableObject
 {
-    [ObservableProperty]
-    public partial string? AssemblyChannelResults { get; set; }
-    [ObservableProperty]
-    public partial string? AssemblyPhysicsResults { get; set; }
-    [ObservableProperty]
-    public partial AssemblySchematic PlantSchematic { get; set; }
-    [ObservableProperty]
-    public partial string? OperatingMachineTitle { get; set; }
-    [ObservableProperty]
-    public partial string? OperatingMachineWater { get; set; }
-    [ObservableProperty]
-    public partial string? OperatingMachineCompressors { get; set; }
-    [ObservableProperty]
-    public partial string? OperatingMachineChannels { get; set; }
-    [ObservableProperty]
-    public partial string? OperatingAuthority { get; set; }
-    [ObservableProperty]
-    public partial string? AssemblyValidationError { get; set; }
-    [ObservableProperty]
-    public partial bool IsAssemblyActive { get; set; }
-    [ObservableProperty]
-    public partial AssemblyIoDeviceChoice? SelectedOperatingIo { get; set; }
     partial void OnSelectedOperatingIoChanged(AssemblyIoDeviceChoice? value)
     {
         // Rows belong to the previous device, so they and the row selection are cleared before the
@@ -40,8 +18,6 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         SelectedOperatingIoRow = null;
         RefreshSelectedOperatingMachine();
     }
-    [ObservableProperty]
-    public partial AssemblyIoOperatingRow? SelectedOperatingIoRow { get; set; }
     partial void OnSelectedOperatingIoRowChanged(AssemblyIoOperatingRow? value)
     {
         // Only a writable row maps to a manual input, matched on both the selected machine and the
@@ -51,34 +27,18 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             : null;
         ApplyOperatingInputCommand.NotifyCanExecuteChanged();
     }
-    [ObservableProperty]
-    public partial MachineSignalSourceChoice? SelectedSignalSource { get; set; }
     partial void OnSelectedSignalSourceChanged(MachineSignalSourceChoice? value)
     {
         AddSignalLinkCommand.NotifyCanExecuteChanged();
     }
-    [ObservableProperty]
-    public partial MachineSignalTargetChoice? SelectedSignalTarget { get; set; }
     partial void OnSelectedSignalTargetChanged(MachineSignalTargetChoice? value)
     {
         AddSignalLinkCommand.NotifyCanExecuteChanged();
     }
-    [ObservableProperty]
-    public partial MachineSignalLinkRow? SelectedSignalLink { get; set; }
     partial void OnSelectedSignalLinkChanged(MachineSignalLinkRow? value)
     {
         RemoveSignalLinkCommand.NotifyCanExecuteChanged();
     }
-    [ObservableProperty]
-    public partial string WaterConfigurationJson { get; set; }
-    [ObservableProperty]
-    public partial string WaterCatalog { get; set; }
-    [ObservableProperty]
-    public partial string? WaterResults { get; set; }
-    [ObservableProperty]
-    public partial string? WaterAssemblyReview { get; set; }
-    [ObservableProperty]
-    public partial string WaterDraftError { get; set; }
     partial void OnWaterDraftErrorChanged(string value)
     {
         // Any non-empty draft error stops a running assembly; an empty string only refreshes the
@@ -93,8 +53,6 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         OnPropertyChanged(nameof(FileStatus));
         RefreshPlantPresentation(false);
     }
-    [ObservableProperty]
-    public partial int ComposerPage { get; set; }
     /// <summary>
     /// The previous and next commands' enabled state follows the page, so both are re-evaluated on
     /// every change.
@@ -194,40 +152,5 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         OperatingInputValue = state.Value is bool flag
             ? (flag ? "1" : "0")
             : Convert.ToString(state.Value, CultureInfo.CurrentCulture) ?? "0";
-    }
-    [RelayCommand(CanExecute = nameof(CanConfigureCompressors))]
-    private void LoadCompressorConfiguration()
-    {
-        // A failed load or apply leaves the stored JSON unchanged and shows the error message
-        // instead.
-        try
-        {
-            SetCompressorConfigurationJson(
-                VirtualOilSiteMap.LoadSelection(
-                    CompressorConfigurationJson,
-                    AssemblyDraft.CompressorCatalogText,
-                    SelectedMachine.Id));
-        }
-        catch (Exception exception)
-        {
-            CompressorConfigurationError = VirtualOilCompressorConfigurationStore.Message(exception);
-        }
-    }
-    [RelayCommand(CanExecute = nameof(CanConfigureCompressors))]
-    private void ApplyCompressorConfiguration()
-    {
-        try
-        {
-            // The full set of machine ids is passed along with the selected machine.
-            SetCompressorConfigurationJson(
-                VirtualOilSiteMap.ApplySelection(
-                    CompressorConfigurationJson,
-                    SelectedMachine.Id,
-                    Machines.Select(machine => machine.Id)));
-        }
-        catch (Exception exception)
-        {
-            CompressorConfigurationError = VirtualOilCompressorConfigurationStore.Message(exception);
-        }
     }
 }

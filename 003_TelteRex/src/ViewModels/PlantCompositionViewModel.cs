@@ -17,6 +17,9 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
     private Window? _applicationOwner;
     private string? _compressorEditorMachine;
     private readonly Func<bool> _confirmDiscard;
+    /// <summary>
+    /// The selected machine (card).
+    /// </summary>
     [ObservableProperty]
     private PlantMachineCard? _selectedMachine;
     private AssemblyDesignProposal? _designProposal;
@@ -31,7 +34,6 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
     private AssemblyDesignStrategyChoice _selectedDesignStrategy;
     [ObservableProperty]
     private bool _designAllowOutsideLimits;
-    private bool _designUseUsUnits;
     [ObservableProperty]
     private MachineLogicInput? _selectedLogicInput;
     [ObservableProperty]

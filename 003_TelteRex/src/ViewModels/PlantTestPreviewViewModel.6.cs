@@ -6,66 +6,6 @@ namespace TelteRex.ViewModels;
 
 public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
 {
-    [ObservableProperty]
-    private double _zoom;
-
-    [ObservableProperty]
-    private double _panSeconds;
-
-    [ObservableProperty]
-    private double _cursorSeconds;
-
-    [ObservableProperty]
-    private PreviewResult? _result;
-
-    [ObservableProperty]
-    private PreviewResult? _comparison;
-
-    [ObservableProperty]
-    private PreviewInput? _resultInput;
-
-    [ObservableProperty]
-    private string _profile;
-
-    [ObservableProperty]
-    private string _assumptionReason;
-
-    [ObservableProperty]
-    private bool _proportionalEnabled;
-
-    [ObservableProperty]
-    private bool _integralEnabled;
-
-    [ObservableProperty]
-    private bool _derivativeEnabled;
-
-    [ObservableProperty]
-    private bool _forwardActing;
-
-    [ObservableProperty]
-    private bool _antiWindupEnabled;
-
-    [ObservableProperty]
-    private bool _trackSelectedOutput;
-
-    [ObservableProperty]
-    private PlantTestPhaseItem? _selectedPhase;
-
-    [ObservableProperty]
-    private PreviewActionEditor? _selectedAction;
-
-    [ObservableProperty]
-    private PreviewRecommendation? _recommendation;
-
-    [ObservableProperty]
-    private bool _includeStaging;
-
-    [ObservableProperty]
-    private string _comparisonCaption;
-
-    [ObservableProperty]
-    private string _transferReview;
-
     partial void OnShowPidContributionsChanged(bool value) => RefreshContributions();
 
     partial void OnStateChanged(string value)
