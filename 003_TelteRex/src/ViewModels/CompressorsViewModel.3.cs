@@ -20,52 +20,6 @@ namespace TelteRex.ViewModels;
 
 public partial class CompressorsViewModel : ViewModelBase
 {
-    private readonly CompressorsModbusServerService _modbusService;
-    private readonly ISettingsService _settingsService;
-    private readonly SystemPointFoundationService _systemPointFoundation;
-    private readonly DispatcherTimer _modbusSyncTimer;
-    private readonly DispatcherTimer _logTimer;
-    private readonly CompressorLogger _compressorLogger;
-    private bool _suppressMatchingBehaviorSourceAlignment;
-    private bool _suppressWorkingConfigurationSynchronization;
-    private readonly CommunicationStopOperation _serverStop = new();
-    private bool _pendingWorkingConfigurationCountChange;
-    private bool _pendingWorkingConfigurationRefreshAll;
-    private bool _workingConfigurationRefreshQueued;
-    private IReadOnlyList<IPAddress>? _assignedIpAddresses;
-    private readonly object _workingConfigurationChangeGate = new();
-    private readonly HashSet<int> _pendingWorkingConfigurationCompressorNumbers = new();
-
-    public bool PrimaryBehaviorSelectedModelAvailable { get; }
-    public bool IsServerStopping { get; set; }
-
-    // Configuration
-    public int CompressorCount { get; set; }
-
-    // System Connection Settings
-    public ModbusConnectionType ConnectionType { get; set; }
-    public string IpAddress { get; set; } = "";
-    public int TcpPort { get; set; }
-    public string SerialPortName { get; set; } = "";
-    public int BaudRate { get; set; }
-    public int DataBits { get; set; }
-    public Parity Parity { get; set; }
-    public StopBits StopBits { get; set; }
-
-    // State
-    public bool IsServerRunning { get; set; }
-    public string StatusMessage { get; set; } = "";
-    public CompressorInstanceViewModel? SelectedBehaviorCompressor { get; set; }
-
-    /// <summary>
-    /// TT Serial performance profile for the whole simulator. This is a serial
-    /// transport setting, not a TT application register.
-    /// </summary>
-    public bool UseFastSerial { get; set; }
-
-    public IRelayCommand StartServerCommand { get; }
-    public IRelayCommand StopServerCommand { get; }
-
     /// <summary>
     /// Every compressor with the same behavior identity is given the changed compressor's table
     /// source mode. The alignment flag is held meanwhile so the assignments here can be told apart

@@ -17,72 +17,12 @@ namespace TelteRex.ViewModels
 {
     public partial class CompressorsViewModel : ViewModelBase
     {
-        [ObservableProperty]
-        private bool _ttTrainingExists = false;
-
-        [ObservableProperty]
-        private bool _vtTrainingExists = false;
-
-        [ObservableProperty]
-        private string _ttTrainingInfo = "No file selected";
-
-        [ObservableProperty]
-        private string _vtTrainingInfo = "No file selected";
-
-        [ObservableProperty]
-        private string _ttCsvStatus = "Not exported";
-
-        [ObservableProperty]
-        private string _vtCsvStatus = "Not exported";
-
-        [ObservableProperty]
-        private bool _isTraining = false;
-
-        [ObservableProperty]
-        private string _trainingStatusLevel = "success";
-
-        [ObservableProperty]
-        private string _trainingStatusSummary = "Per compressor CSVs";
-
-        [ObservableProperty]
-        private bool _hasTtCompressors = false;
-
-        [ObservableProperty]
-        private bool _hasVtCompressors = false;
-
-        [ObservableProperty]
-        private CompressorInstanceViewModel? _selectedBehaviorCompressor;
-
-        [ObservableProperty]
-        private bool _ttHasIncompleteStates = false;
-
-        [ObservableProperty]
-        private bool _vtHasIncompleteStates = false;
-
         /// <summary>
         /// These hold the raw CSV field strings per row for each compressor type, kept separate
         /// from the displayed info strings.
         /// </summary>
         private List<List<string>> _ttRowRawCsvFieldValues = new();
         private List<List<string>> _vtRowRawCsvFieldValues = new();
-
-        [ObservableProperty]
-        private bool _isCsvFileLoaded = false;
-
-        [ObservableProperty]
-        private string _csvPlaybackFileName = "No file loaded";
-
-        [ObservableProperty]
-        private string _csvPlaybackFileInfo = "Load a CSV to enable";
-
-        [ObservableProperty]
-        private bool _useFastSerial;
-
-        [ObservableProperty]
-        private CompressorInstanceViewModel? _selectedLiveCompressor;
-
-        [ObservableProperty]
-        private int _selectedLiveTabIndex;
 
         partial void OnCompressorCountChanged(int value)
         {

@@ -142,6 +142,10 @@ public partial class CompressorsViewModel : ViewModelBase
     private bool _suppressModeValidation;
     private bool _suppressModeSelectionSync;
 
+    /// <summary>
+    /// TT Serial performance profile for the whole simulator. This is a serial
+    /// transport setting, not a TT application register.
+    /// </summary>
     [ObservableProperty] private bool _useFastSerial;
 
     private (string Title, string Message, object[] Arguments)? _captureMessage;
