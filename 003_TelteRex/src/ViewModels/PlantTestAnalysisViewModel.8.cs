@@ -8,62 +8,6 @@ namespace TelteRex.ViewModels;
 
 public partial class PlantTestAnalysisViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _controllerQualityRange = "Valve-roundtrip log rows appear here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _controllerOwnershipRange = "Setpoint command ownership appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _controllerTimeRange = "Controller histories use the selected run timeline.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _hasControllerEvidence;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _isControllerCommandNormalized;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _thermalEnteringTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _thermalRecordedLeavingTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _thermalCandidateLeavingTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _thermalSetpointTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _thermalFlowTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.Geometry _thermalEventMarkerGeometry = System.Windows.Media.Geometry.Empty;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _thermalStatus = "Thermal traces appear here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _thermalTemperatureRange = "Temperature range appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _thermalFlowRange = "Flow range appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _thermalTimeRange = "Thermal timeline appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _hasThermalEvidence;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _vesselLevelTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _vesselMassFlowInTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _vesselMassFlowOutTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _vesselNetMassFlowTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private System.Windows.Media.PointCollection _vesselBoundaryResidualTrendPoints = [];
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _vesselStatus = "Vessel traces appear here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _vesselLevelRange = "Level range appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _vesselFlowRange = "Flow range appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _vesselNetFlowRange = "Net flow range appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _vesselBoundaryResidualRange = "Residual range appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _vesselTimeRange = "Vessel timeline appears here after a run is selected.";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _hasVesselTrend;
     /// <summary>
     /// Runs on every SelectedRun change, including a change to null. Each branch below must leave
     /// the run-dependent state in its no-run form when value is null.

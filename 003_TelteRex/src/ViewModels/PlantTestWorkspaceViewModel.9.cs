@@ -94,14 +94,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     public PlantTestEquipmentCatalog EquipmentCatalog => _equipmentCatalog;
     public PlantTestAssemblyCatalog? AssemblyCatalog => _assemblyCatalog;
     public PlantTestReliabilityCatalog ReliabilityCatalog => _reliabilityCatalog;
-    public PlantTestLivePreviewService? Preview { get; }
-    public PlantTestEvidenceAnalysisService? Analysis { get; private set; }
     public IReadOnlyList<PlantTestStageOption> Stages => _stages;
-    public IReadOnlyList<SystemPointDisplayUnitSystem> UnitSystems { get; } =
-    [
-        SystemPointDisplayUnitSystem.Si,
-        SystemPointDisplayUnitSystem.Inch
-    ];
     private PlantTestPhaseProfile SelectedPhaseProfile => _phaseProfileCatalog.Get(SelectedStageIndex);
     public int StageCount => _stages.Count;
     /// <summary>
@@ -155,10 +148,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     }
     public IList<TelteRex.Models.PlantTestAcceptanceCriterion> Criteria => _runner.Criteria;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanOpenDesignFilePath))] private string designFilePath = "";
-    [ObservableProperty]
-    private PlantTestDesignSizing? designSizing;
-    [ObservableProperty]
-    private string? designCalculationSummary;
     partial void OnDesignSizingChanged(PlantTestDesignSizing? value) => RaiseSizingDisplayProperties();
     partial void OnDesignCalculationSummaryChanged(string? value) =>
         OnPropertyChanged(nameof(DesignCalculationSummaryDisplay));
@@ -175,8 +164,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     private bool isDecisionVisible;
     [ObservableProperty]
     private bool isCompletionVisible;
-    [ObservableProperty]
-    private int selectedStageIndex;
     /// <summary>
     /// マシン定格の入口判定に使う、前段条件の評価状態（1=成立 / 0=不成立。4=不明）。
     /// 計算整定員を切替えるものではなく、前段条件と受入評価を色で結ぶ目印にだけ使う。
@@ -208,8 +195,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
             }
         }
     }
-    [ObservableProperty]
-    private SystemPointDisplayUnitSystem selectedUnitSystem = SystemPointDisplayUnitSystem.Si;
     /// <summary>
     /// Order matters here. The services and the criterion items switch units first, and then the
     /// display, results, recent samples and trends are rebuilt from one runner snapshot in the new
@@ -253,36 +238,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
             ValidationSummary = FormatValidationSummary(_lastValidation);
         }
     }
-    [ObservableProperty]
-    private string temperatureAxis = "";
-    [ObservableProperty]
-    private PointCollection enteringTrendPoints = [];
-    [ObservableProperty]
-    private PointCollection leavingTrendPoints = [];
-    [ObservableProperty]
-    private PointCollection setpointTrendPoints = [];
-    [ObservableProperty]
-    private PointCollection loadTrendPoints = [];
-    [ObservableProperty]
-    private PointCollection powerTrendPoints = [];
-    [ObservableProperty]
-    private string powerAxis = "";
-    [ObservableProperty]
-    private double trendContentWidth = 980;
-    /// <summary>
-    /// 判定タブ内の合格証跡、合格基準、数値結果のサブビュー選択位置。
-    /// </summary>
-    [ObservableProperty]
-    private int selectedResultsViewIndex;
-    /// <summary>
-    /// 外部編集で採用前の保存済み名簿を保護している間に true になる。
-    /// アセンブリ未採用の新規作成を禁止するのではなく、証跡の矛盾を先に止めるために使う。
-    /// </summary>
-    [ObservableProperty]
-    private bool hasAssemblyEditorErrors;
-    [ObservableProperty]
-    private bool trendFollowingLive = true;
-    partial void OnTrendFollowingLiveChanged(bool value) => UpdateMiniTrends(_displayTrendSamples);
     /// <summary>
     /// Indicators and mini trends are refreshed on every change. Re-validation is skipped while a
     /// plan is loading or a test is active, so a running measurement keeps its original plan.
@@ -336,23 +291,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(AssemblyLoadSourceDisplay));
     partial void OnUseVariableEvaporatorFlowChanged(bool value) => NotifyBuildingFlowProperties();
     [ObservableProperty]
-    private bool showTrendAxes = true;
-    partial void OnShowTrendAxesChanged(bool value) => UpdateMiniTrends(_displayTrendSamples);
-
-    [ObservableProperty]
-    private double _temperatureAxisMinimum;
-    [ObservableProperty]
-    private double _temperatureAxisMaximum;
-    [ObservableProperty]
-    private double _powerAxisMaximum;
-
-    /// <summary>
-    /// 主画面のトレンドグラフ表示倍率。計測データや証跡には保存しない描画専用値。
-    /// </summary>
-    [ObservableProperty]
-    private double trendZoom = 1.0;
-    partial void OnTrendZoomChanged(double value) => UpdateMiniTrends(_displayTrendSamples);
-    [ObservableProperty]
     private bool isFullScreenMode;
 
     /// <summary>
@@ -371,58 +309,17 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     private bool isPhaseCompleted;
     [ObservableProperty]
     private bool showPhaseGuidance;
-    [ObservableProperty]
-    private string nextPhaseTiming = "--";
-    [ObservableProperty]
-    private double progressPercent;
-    [ObservableProperty]
-    private string currentLoad = "--";
-    [ObservableProperty]
-    private double currentLoadPercent;
-    [ObservableProperty]
-    private string currentLoadCapacity = "--";
-    [ObservableProperty]
-    private string currentEvaporator = "--";
-    [ObservableProperty]
-    private string currentCondenser = "--";
-    [ObservableProperty]
-    private string currentFlow = "--";
     /// <summary>
     /// 測定中に切り替えた系統・仕様は、途中のデータへ遡及適用せず
     /// 次回開始する測定の条件として扱います。
     /// </summary>
     public string PlanChangeTiming =>
         IsMeasurementActive ? "現在の測定へ反映しない" : "次回開始に反映";
-    [ObservableProperty]
-    private string evidencePath = "";
-    /// <summary>
-    /// Changing the evidence path tells the analysis service and re-checks whether
-    /// FindAssemblyFromInputCommand can run.
-    /// </summary>
-    partial void OnEvidencePathChanged(string value)
-    {
-        Analysis?.SetEvidencePath(value);
-        ((IRelayCommand)FindAssemblyFromInputCommand).NotifyCanExecuteChanged();
-    }
 
     /// <summary>
     /// selectedのテスト参照情報が指す場所を外部アプリとして開けるかどうかです。
     /// </summary>
     public bool CanOpenDesignFilePath => Uri.TryCreate(DesignFilePath, UriKind.Absolute, out _);
-    [ObservableProperty]
-    private string reportPath = "";
-
-    /// <summary>
-    /// These paths depend on both ReportPath and MeasurementMode. This handler covers only
-    /// ReportPath changes.
-    /// </summary>
-    partial void OnReportPathChanged(string value)
-    {
-        OnPropertyChanged(nameof(LatestFacePath));
-        OnPropertyChanged(nameof(LatestFaceExists));
-        OnPropertyChanged(nameof(HasVerificationFace));
-        ((IRelayCommand)OpenLatestFaceCommand).NotifyCanExecuteChanged();
-    }
     public string? LatestFacePath => _phaseProfileCatalog.ResolveArtifactPath(ReportPath, MeasurementMode);
     public bool HasVerificationFace =>
         _phaseProfileCatalog.TryResolvePath(ReportPath, MeasurementMode, out _);
