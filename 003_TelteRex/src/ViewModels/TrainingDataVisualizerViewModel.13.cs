@@ -9,45 +9,6 @@ using TelteRex.Windows;
 namespace TelteRex.ViewModels;
 
 public partial class TrainingDataVisualizerViewModel : ViewModelBase {
-    [ObservableProperty]
-    private bool _isBehaviorEditorFocusMode;
-    [ObservableProperty]
-    private bool _trainingManagementExpanded = true;
-    [ObservableProperty]
-    private bool _stateCoverageExpanded = false;
-    [ObservableProperty]
-    private bool _statusEventInjectorExpanded = true;
-    [ObservableProperty]
-    private bool _anchorEditorExpanded = true;
-    [ObservableProperty]
-    private bool _vtCapacityStatusInjectorExpanded = false;
-    [ObservableProperty]
-    private bool _fullVariableViewExpanded = true;
-    [ObservableProperty]
-    private bool _showFaultPowerLossInFullVariableView = true;
-    [ObservableProperty]
-    private bool _statusBitTimelineExpanded = true;
-    [ObservableProperty]
-    private bool _applyBehaviorTableLimitOverrides;
-    [ObservableProperty]
-    private bool _hasUnsavedChanges;
-    [ObservableProperty]
-    private GanttTimeline _ganttTimeline = GanttTimeline.Empty;
-    [ObservableProperty]
-    private double _statusBitTimelineCanvasWidth = 1340;
-    [ObservableProperty]
-    private string _dshTuningMarginText = string.Empty;
-    [ObservableProperty]
-    private string _dshTuningSummary = string.Empty;
-    [ObservableProperty]
-    private bool _dshTuningFailed;
-    [ObservableProperty]
-    private Geometry _calculatedCurrentGeometry = Geometry.Empty;
-    [ObservableProperty]
-    private string _electricalConsistencySummary = string.Empty;
-    [ObservableProperty]
-    private bool _hasElectricalConsistencyWarning;
-
     partial void OnIsMetricChanged(bool value) => RefreshBehaviorData(false);
 
     /// <summary>
@@ -228,28 +189,4 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase {
     partial void OnStatusBitTimelineCanvasWidthChanged(double value) {
         BuildGanttTimeline();
     }
-
-    [RelayCommand]
-    private void ToggleTrainedModel() => ShowSyntheticComparison = !ShowSyntheticComparison;
-
-    [RelayCommand]
-    private void ToggleBehaviorEditorFocusMode() => IsBehaviorEditorFocusMode = !IsBehaviorEditorFocusMode;
-
-    [RelayCommand]
-    private void ToggleTrainingManagement() => TrainingManagementExpanded = !TrainingManagementExpanded;
-
-    [RelayCommand]
-    private void ToggleStateCoverage() => StateCoverageExpanded = !StateCoverageExpanded;
-
-    [RelayCommand]
-    private void ToggleStatusEventInjector() => StatusEventInjectorExpanded = !StatusEventInjectorExpanded;
-
-    [RelayCommand]
-    private void ToggleAnchorEditor() => AnchorEditorExpanded = !AnchorEditorExpanded;
-
-    [RelayCommand]
-    private void ToggleVtCapacityStatusInjector() => VtCapacityStatusInjectorExpanded = !VtCapacityStatusInjectorExpanded;
-
-    [RelayCommand]
-    private void ToggleStatusBitTimeline() => StatusBitTimelineExpanded = !StatusBitTimelineExpanded;
 }

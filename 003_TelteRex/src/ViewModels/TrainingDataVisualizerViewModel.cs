@@ -61,11 +61,6 @@ namespace TelteRex.ViewModels
         [ObservableProperty] private bool _statusEventInjectorExpanded;
         [ObservableProperty] private bool _showFaultPowerLossInFullVariableView;
         [ObservableProperty] private bool _statusBitTimelineExpanded;
-        /// <summary>
-        /// This is a plain property, unlike the other expanded flags, so toggling it raises no
-        /// change notification.
-        /// </summary>
-        public bool TrainedModelExpanded { get; set; }
 
         [ObservableProperty] private bool _applyBehaviorTableLimitOverrides = true;
         private StateSimulationTableSet? _tableSet;
