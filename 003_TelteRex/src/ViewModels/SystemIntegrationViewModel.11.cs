@@ -13,18 +13,6 @@ namespace TelteRex.ViewModels;
 
 public sealed partial class SystemIntegrationViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    private ProtocolEndpointDraftItem? _selectedProtocolEndpoint;
-
-    [ObservableProperty]
-    private bool _isProtocolBulkEditing;
-
-    [ObservableProperty]
-    private bool _isProtocolDraftStatusExpanded;
-
-    [ObservableProperty]
-    private string _communicationReviewStatus;
-
     private void RebuildTopology(SystemPointSnapshot snapshot)
     {
         // The tree is rebuilt from scratch on every snapshot. Devices are grouped under their

@@ -14,33 +14,8 @@ namespace TelteRex.ViewModels;
 
 public sealed partial class SystemIntegrationViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(
-        nameof(GuidedCommunicationReviewBrush))]
-    private bool _guidedTransportActivationFailed;
-
-    [ObservableProperty]
-    private string _guidedActivationRecovery =
-        "Use Show technical details to review the " +
-        "failed condition safely.";
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(
-        nameof(HasGuidedActivationDetails))]
-    private string _guidedActivationDetails =
-        string.Empty;
-
-    [ObservableProperty]
-    private bool _guidedActivationFailed;
-
-    [ObservableProperty]
-    private bool _isWorkspaceHeaderExpanded = false;
-
     partial void OnIsWorkspaceHeaderExpandedChanged(bool value)
         => OnPropertyChanged(nameof(WorkspaceHeaderChevron));
-
-    [ObservableProperty]
-    private ModularSignalWorkspaceViewModel? _modularWorkspace;
 
     partial void OnModularWorkspaceChanged(
         ModularSignalWorkspaceViewModel? value)
@@ -99,12 +74,6 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
 
     [ObservableProperty]
     private string _workflowStatus = string.Empty;
-
-    [ObservableProperty]
-    private bool _isEquipmentAdvancedExpanded;
-
-    [ObservableProperty]
-    private bool _isProtocolProfileDetailsExpanded;
 
     partial void OnSelectedProtocolEndpointChanged(
         ProtocolEndpointDraftItem? value)

@@ -134,7 +134,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
     [ObservableProperty] private string _selectedQuality = AllQualities;
     [ObservableProperty] private string _selectedSource = AllSources;
     [ObservableProperty] private SystemPointDisplayUnitSystem _selectedUnitSystem =
-        SystemPointDisplayUnitSystem.SiKilowatt;
+        SystemPointDisplayUnitSystem.Engineering;
     [ObservableProperty] private SystemPointExplorerItem? _selectedPoint;
     [ObservableProperty] private bool _showAdvancedDetails;
     [ObservableProperty] private bool _hasEngineeringTuningAccess;
@@ -222,11 +222,6 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
     public const int ModularWorkspaceIndex = 9;
 
     [ObservableProperty] private ModularSignalWorkspaceViewModel? _modularWorkspace;
-    /// <summary>
-    /// Module-setup workspace to return to; starts at workspace index 5.
-    /// </summary>
-    private int _lastModuleSetupWorkspace = 5;
-    [ObservableProperty] private string _workflowStatus = " ";
     [ObservableProperty] private bool _isEquipmentAdvancedExpanded;
     [ObservableProperty] private bool _isProtocolProfileDetailsExpanded;
 }
