@@ -14,99 +14,7 @@ namespace TelteRex.ViewModels
     public partial class SystemMonitorViewModel : ViewModelBase
     {
         [ObservableProperty]
-        private string _activePresetKey = "pf713";
-
-        [ObservableProperty]
-        private string _activePresetLabel = "PF713流速調整";
-
-        [ObservableProperty]
-        private string _plantCursorTime = "今";
-
-        [ObservableProperty]
-        private string _workspaceColorText = "#00FF00";
-
-        [ObservableProperty]
-        private bool _workspaceColorInvalid;
-
-        [ObservableProperty]
-        private bool _workspaceColorPickerOpen;
-
-        [ObservableProperty]
-        private int _workspaceTargetPlot = 1;
-
-        [ObservableProperty]
-        private int _workspaceToolTab;
-
-        [ObservableProperty]
-        private string _workspaceView = "auto";
-
-        [ObservableProperty]
-        private string _workspaceEquipmentFilter = "all";
-
-        [ObservableProperty]
-        private string _workspaceSearch = string.Empty;
-
-        [ObservableProperty]
-        private bool _workspaceSelectedOnly;
-
-        [ObservableProperty]
-        private bool _workspaceFrozen;
-
-        [ObservableProperty]
-        private string _workspacePhase = "久遠";
-
-        [ObservableProperty]
-        private string _workspaceProtection = "對象未知";
-
-        [ObservableProperty]
-        private string _workspaceInjection = "無注入";
-
-        [ObservableProperty]
-        private string _workspaceHint = "原曲線、H1 與 H2 都來自監看流水帳；解讀時只對照同一條時間軸。";
-
-        [ObservableProperty]
-        private string _workspaceInspection = "尚未啟動監看，讀取到資料後會在這裡摘要現在、最近和這段秒數內的變化。";
-
-        [ObservableProperty]
-        private MonitorWorkspaceSignal? _workspaceSelectedSignal;
-
-        [ObservableProperty]
-        private string _workspaceMinimumText = string.Empty;
-
-        [ObservableProperty]
-        private string _workspaceMaximumText = string.Empty;
-
-        [ObservableProperty]
-        private bool _workspaceShareUnits;
-
-        [ObservableProperty]
-        private bool _workspaceDrawerOpen;
-
-        [ObservableProperty]
-        private bool _workspaceScaleExpanded;
-
-        [ObservableProperty]
-        private bool _workspaceShowAxes = true;
-
-        [ObservableProperty]
-        private double _workspaceSeparation = 3;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(CanResumeLive))]
-        [NotifyPropertyChangedFor(nameof(CanStartMonitor))]
-        [NotifyPropertyChangedFor(nameof(CanSuspendMonitor))]
-        [NotifyPropertyChangedFor(nameof(MonitorPauseTargetLabel))]
-        [NotifyPropertyChangedFor(nameof(MonitorPrimaryActionLabel))]
-        [NotifyPropertyChangedFor(nameof(MonitorPrimaryActionGlyph))]
-        [NotifyPropertyChangedFor(nameof(MonitorStopTargetLabel))]
-        [NotifyPropertyChangedFor(nameof(MonitorWorkspaceState))]
-        private bool _isRunning;
-
-        [ObservableProperty]
         private bool _isPlantMonitoringRunning;
-
-        [ObservableProperty]
-        private double _timeWindowSeconds = 300;
 
         partial void OnIsRunningChanged(bool value)
         {
@@ -147,27 +55,16 @@ namespace TelteRex.ViewModels
             }
         }
 
-        [ObservableProperty]
-        private double _chartWidth = 1260;
-
         partial void OnChartWidthChanged(double value)
         {
             RebuildAll();
             RequestTimeAxisRebuild?.Invoke();
         }
 
-        [ObservableProperty]
-        private double _cursorRatio = 0.75;
-
         partial void OnCursorRatioChanged(double value)
         {
             RebuildAll();
         }
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(MonitorModeLabel))]
-        [NotifyPropertyChangedFor(nameof(CanResumeLive))]
-        private bool _isLiveMode = true;
 
         partial void OnIsLiveModeChanged(bool value)
         {
@@ -175,18 +72,11 @@ namespace TelteRex.ViewModels
             RequestTimeAxisRebuild?.Invoke();
         }
 
-        [ObservableProperty]
-        private double _panOffsetSec;
-
         partial void OnPanOffsetSecChanged(double value)
         {
             RaiseChartStatusProperties();
             OnPropertyChanged(nameof(ScrollPosition));
         }
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(MonitorLayoutDraftContextHint))]
-        private string _testSessionName = string.Empty;
 
         /// <summary>
         /// After the workspace is ready, changing the session name does not refresh the saved
@@ -203,10 +93,6 @@ namespace TelteRex.ViewModels
             RefreshSavedMonitorLayouts();
         }
 
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(MonitorLayoutDraftContextHint))]
-        private string _monitorLayoutDraftScopeKind = LocalMonitorLayoutDraft.GlobalScopeKind;
-
         /// <summary>
         /// A new scope kind gets a suggested scope value only while the value is blank, so a value
         /// the operator typed is kept.
@@ -221,17 +107,10 @@ namespace TelteRex.ViewModels
             OnPropertyChanged(nameof(MonitorLayoutDraftContextHint));
         }
 
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(MonitorLayoutDraftContextHint))]
-        private string _monitorLayoutDraftScopeValue = "global";
-
         partial void OnMonitorLayoutDraftScopeValueChanged(string value)
         {
             OnPropertyChanged(nameof(MonitorLayoutDraftContextHint));
         }
-
-        [ObservableProperty]
-        private double _plantMonitorWindowSeconds = 20;
 
         /// <summary>
         /// The flag lets code set this property without pushing the value back into the quality
