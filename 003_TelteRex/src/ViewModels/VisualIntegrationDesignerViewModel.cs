@@ -66,10 +66,6 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
     [ObservableProperty]
     private bool _isPlantConfigurationOpen;
     [ObservableProperty]
-    private PlantCondenserType _selectedCondenserType = PlantCondenserType.Water;
-    [ObservableProperty]
-    private SystemPointDisplayUnitSystem _selectedUnitSystem = SystemPointDisplayUnitSystem.English;
-    [ObservableProperty]
     private bool _hasUnsavedPlantTestChanges;
 
     [ObservableProperty]
