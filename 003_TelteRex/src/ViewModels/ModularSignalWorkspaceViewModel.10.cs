@@ -12,60 +12,6 @@ namespace TelteRex.ViewModels;
 
 public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private ScopedIoPointSource? _selectedScenarioPoint;
-
-    [ObservableProperty]
-    private ModularLocalStimulusRow? _selectedScenarioRow;
-
-    [ObservableProperty]
-    private string _scenarioValue;
-
-    [ObservableProperty]
-    private string _assemblyName;
-
-    [ObservableProperty]
-    private string _assemblyInstanceName;
-
-    [ObservableProperty]
-    private string _assemblySummary;
-
-    [ObservableProperty]
-    private ModularBehaviorRunChoice? _selectedBehaviorCompressor;
-
-    [ObservableProperty]
-    private string _behaviorAssetStatus;
-
-    [ObservableProperty]
-    private string _behaviorState;
-
-    [ObservableProperty]
-    private string _behaviorOutputSummary;
-
-    [ObservableProperty]
-    private double _behaviorDemand;
-
-    [ObservableProperty]
-    private bool _behaviorInterlock;
-
-    [ObservableProperty]
-    private bool _behaviorPowerAvailable;
-
-    [ObservableProperty]
-    private bool _behaviorFault;
-
-    [ObservableProperty]
-    private string _behaviorSupplyVoltage;
-
-    [ObservableProperty]
-    private string _capacityFluidId;
-
-    [ObservableProperty]
-    private string _capacityFluidDescription;
-
-    [ObservableProperty]
-    private string _capacityHeatCapacity;
-
     private void RefreshWaterLoopDraft()
     {
         // The selection is remembered by Id because the list is rebuilt with new items; it falls

@@ -11,12 +11,6 @@ namespace TelteRex.ViewModels
 {
     public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
     {
-        public TelteRex.Models.ModularCompressorPoint SelectedCompressorCommand { get; set; }
-        public TelteRex.Models.ModularCompressorPoint SelectedCompressorFeedback { get; set; }
-        public TelteRex.Models.ScopedIoPointSource SelectedCompressorCommandSource { get; set; }
-        public TelteRex.Models.ScopedIoPointSource SelectedCompressorFeedbackTarget { get; set; }
-        public TelteRex.Models.ModularCompressorConnection SelectedCompressorConnection { get; set; }
-
         private void RefreshCompressorSignals()
         {
             // The references are captured before the lists are cleared so the same points can be
@@ -63,17 +57,6 @@ namespace TelteRex.ViewModels
                 return;
             Edit(() => Session.DisconnectCompressorConnection(SelectedCompressorConnection.WriterNodeId), "Compressor connection removed from the draft. Activate to apply; unused ModelFeedback I/O still needs a writer or role change.");
         }
-
-        public TelteRex.Services.ModularCoolingTowerDefinition SelectedCoolingTower { get; set; }
-        public ModularWaterChoice SelectedTowerReturn { get; set; }
-        public TelteRex.Models.ScopedIoPointSource SelectedTowerSource { get; set; }
-        public string SelectedTowerInput { get; set; }
-        public string TowerConductance { get; set; }
-        public string TowerMaximumRejection { get; set; }
-        public string TowerApproach { get; set; }
-        public string TowerNewWetBulb { get; set; }
-        public string TowerTestInputValue { get; set; }
-        public string TowerConnectionStatus { get; set; }
 
         public IReadOnlyList<string> TowerInputs => ModularSignalWorkspaceService.CoolingTowerInputs;
 
