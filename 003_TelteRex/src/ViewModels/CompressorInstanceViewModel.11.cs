@@ -170,51 +170,6 @@ namespace TelteRex.ViewModels
         #endregion
 #region FIELDS
         #region OBSERVABLE FIELDS
-        [ObservableProperty] private string selectedModel;
-        [ObservableProperty] private TelteRex.Services.RefrigerantProperties.RefrigerantType selectedRefrigerant;
-        [ObservableProperty] private CompressorBehaviorIdentity behaviorIdentity;
-        [ObservableProperty] private CompressorModelProfileResolution modelProfileResolution;
-        [ObservableProperty] private CompressorBehaviorTableResolution behaviorTableResolution;
-        [ObservableProperty] private CompressorBehaviorTableSourceMode behaviorTableSourceMode = CompressorBehaviorTableSourceMode.None;
-        [ObservableProperty] private TemperatureUnit temperatureUnit;
-
-        // UI visibility
-        [ObservableProperty] private bool isExpanded = false;
-        [ObservableProperty] private bool isEnabled;
-        [ObservableProperty] private bool isRunning;
-        [ObservableProperty] private bool hasAlarm = false;
-        [ObservableProperty] private string headerText;
-
-        // Access + Popups
-        [ObservableProperty] private CompressorAccessLevel accessLevel = CompressorAccessLevel.Level1;
-        [ObservableProperty] private bool isAccessPopupOpen;
-
-        [ObservableProperty] private int ttOemAccessCode = OemDefaults.TtOemAccessCode;
-        [ObservableProperty] private int vtOemUserId = OemDefaults.VtOemUserId;
-        [ObservableProperty] private int vtOemAccessCode = OemDefaults.VtOemAccessCode;
-
-        // Shutdown
-        [ObservableProperty] private double shutdownSpeed = 0;
-        [ObservableProperty] private int shutdownTimerSetting = 0;
-        [ObservableProperty] private int shutdownTimeRemaining = 0;
-        [ObservableProperty] private int shutdownTimerSettingMaxValue = 120;
-        [ObservableProperty] private bool controlledAssistShutdownOnInterlockOpen = true;
-
-        [ObservableProperty] private TableOrigin simDataOrigin;
-        [ObservableProperty] private double demand;
-        [ObservableProperty] private double speedFromDemand;
-        // Drive inputs
-        [ObservableProperty] private double speedPercent;
-        [ObservableProperty] private bool isSpeedOverride;
-        // Digital inputs
-        [ObservableProperty] private bool interlock;
-        // Analog inputs
-        [ObservableProperty] private bool isVanePositionOverride;
-        [ObservableProperty] private bool isStepper1Override;
-        [ObservableProperty] private bool isStepper2Override;
-        [ObservableProperty] private bool hasExplicitStepper1EnableTarget;
-        [ObservableProperty] private double stepper1;
-        [ObservableProperty] private double stepper2;
         #endregion
 
         #region NON-OBSERVABLE FIELDS 

@@ -11,17 +11,11 @@ namespace TelteRex.ViewModels;
 /// </summary>
 public partial class CompressorInstanceViewModel : ObservableObject, IDisposable, ICompressorPopupStateHost
 {
-    [ObservableProperty]
-    private double ifvPosition;
-
     partial void OnIfvPositionChanged(double value)
     {
         // The runtime point publishes the VT-converted IFV position, not the raw property value.
         UpdateRuntimePointFromProperty(nameof(IfvPosition), GetPublishedVtIfvPosition());
     }
-
-    [ObservableProperty]
-    private double suctionPressure;
 
     /// <summary>
     /// Called when the suction pressure is changed; auto-computes sat temperature & restores superheat.
@@ -62,9 +56,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(SuctionPressure));
     }
 
-    [ObservableProperty]
-    private double suctionTemperature;
-
     /// <summary>
     /// Called when the suction temperature is changed directly; auto-computes superheat.
     /// </summary>
@@ -84,9 +75,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(SuctionTemperatureDisplay));
     }
 
-    [ObservableProperty]
-    private double suctionSatTemperature;
-
     /// <summary>
     /// Called when the suction sat temperature is changed; triggers display updates.
     /// </summary>
@@ -95,9 +83,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateRuntimePointFromProperty(nameof(SuctionSatTemperature), value, RuntimePointSource.DerivedValueCalculation);
         OnPropertyChanged(nameof(SuctionSatTemperatureDisplay));
     }
-
-    [ObservableProperty]
-    private double suctionSuperheat;
 
     /// <summary>
     /// Called when the suction superheat is changed; auto-computes suction temperature.
@@ -116,9 +101,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(SuctionSuperheatDisplay));
         RaiseSystemPointSliderRangePropertyChanges(nameof(SuctionSuperheat));
     }
-
-    [ObservableProperty]
-    private double dischargePressure;
 
     /// <summary>
     /// Called when the discharge pressure is changed; auto-computes sat temperature & restores superheat.
@@ -153,9 +135,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(DischargePressure));
     }
 
-    [ObservableProperty]
-    private double dischargeTemperature;
-
     /// <summary>
     /// Called when the discharge temperature is changed directly; auto-computes superheat.
     /// </summary>
@@ -173,9 +152,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(DischargeTemperature));
     }
 
-    [ObservableProperty]
-    private double dischargeSatTemperature;
-
     /// <summary>
     /// Called when the discharge sat temperature is changed; triggers display updates.
     /// </summary>
@@ -184,9 +160,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateRuntimePointFromProperty(nameof(DischargeSatTemperature), value, RuntimePointSource.DerivedValueCalculation);
         OnPropertyChanged(nameof(DischargeSatTemperatureDisplay));
     }
-
-    [ObservableProperty]
-    private double dischargeSuperheat;
 
     /// <summary>
     /// Called when the discharge superheat is changed; auto-computes discharge temperature.
@@ -204,16 +177,10 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(DischargeSuperheat));
     }
 
-    [ObservableProperty]
-    private double mainsVoltage;
-
     partial void OnMainsVoltageChanged(double value)
     {
         UpdateRuntimePointFromProperty(nameof(MainsVoltage), value);
     }
-
-    [ObservableProperty]
-    private double inverterTemperature;
 
     /// <summary>
     /// Called when the inverter temperature is changed; syncs motor temp if in VT mode.
@@ -236,17 +203,10 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(MotorTemperature));
     }
 
-    [ObservableProperty]
-    private double scrTemperature;
-
     partial void OnScrTemperatureChanged(double value)
     {
         UpdateRuntimePointFromProperty(nameof(ScrTemperature), value);
     }
-
-    [ObservableProperty]
-
-    private double actualPower;
 
     /// <summary>
     /// Called when the actual power is changed; syncs demand feedback.
@@ -279,9 +239,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(ActualPower));
     }
 
-    [ObservableProperty]
-    private double actualCurrent;
-
     partial void OnActualCurrentChanged(double value)
     {
         // This follows the same operating rule as ActualPower, under the same compressor key.
@@ -301,9 +258,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateRuntimePointFromProperty(nameof(ActualCurrent), value);
     }
 
-    [ObservableProperty]
-    private double requestedPower;
-
     /// <summary>
     /// Called when the requested power is changed; syncs demand feedback.
     /// </summary>
@@ -314,9 +268,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         // Notify dependent DemandFeedback property
         OnPropertyChanged(nameof(DemandFeedback));
     }
-
-    [ObservableProperty]
-    private double cavityTemperature;
 
     /// <summary>
     /// Called when the cavity temperature is changed; syncs bearing temp.
@@ -336,16 +287,10 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(CavityTemperature));
     }
 
-    [ObservableProperty]
-    private int coolingSolenoids;
-
     partial void OnCoolingSolenoidsChanged(int value)
     {
         UpdateRuntimePointFromProperty(nameof(CoolingSolenoids), value);
     }
-
-    [ObservableProperty]
-    private double windingTemperature1;
 
     /// <summary>
     /// Called when winding temp 1 is changed; triggers display & slider refreshes.
@@ -359,9 +304,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RaiseSystemPointSliderRangePropertyChanges(nameof(MotorTemperature));
     }
 
-    [ObservableProperty]
-    private double windingTemperature2;
-
     /// <summary>
     /// Called when winding temp 2 is changed; triggers display & slider refreshes.
     /// </summary>
@@ -371,9 +313,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(WindingTemperature2Display));
         RaiseSystemPointSliderRangePropertyChanges(nameof(MotorTemperature));
     }
-
-    [ObservableProperty]
-    private bool isMetricUnit;
 
     /// <summary>
     /// Called when the metric unit changes; trigger updates on display strings, properties and labels.
@@ -431,9 +370,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RefreshFaultWarningLimitItems();
     }
 
-    [ObservableProperty]
-    private bool isModbusMetricUnit;
-
     /// <summary>
     /// Called when Modbus metric unit changes; syncs the unit toggle register.
     /// </summary>
@@ -457,9 +393,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(ModbusUnitLabel));
     }
 
-    [ObservableProperty]
-    private int vtWritePrivilege;
-
     /// <summary>
     /// Called when VT write privilege changes; normalizes and saves to register cache.
     /// </summary>
@@ -481,9 +414,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(VtWritePrivilegeRegisterValue));
     }
 
-    [ObservableProperty]
-    private int vtConnectedTo;
-
     /// <summary>
     /// Called when VT connection source changes; normalizes and saves to register cache.
     /// </summary>
@@ -503,17 +433,11 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
 
     // ===== VT (conventional VSD) Analog Outputs =====
 
-    [ObservableProperty]
-    private double liqTemperature;
-
     partial void OnLiqTemperatureChanged(double value)
     {
         UpdateRuntimePointFromProperty(nameof(LiqTemperature), value);
         OnPropertyChanged(nameof(LiqTemperatureDisplay));
     }
-
-    [ObservableProperty]
-    private double sparePressure;
 
     partial void OnSparePressureChanged(double value)
     {
@@ -521,26 +445,17 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(SparePressureDisplay));
     }
 
-    [ObservableProperty]
-    private double spareTemperature;
-
     partial void OnSpareTemperatureChanged(double value)
     {
         UpdateRuntimePointFromProperty(nameof(SpareTemperature), value);
         OnPropertyChanged(nameof(SpareTemperatureDisplay));
     }
 
-    [ObservableProperty]
-    private double entryTemperature;
-
     partial void OnEntryTemperatureChanged(double value)
     {
         UpdateRuntimePointFromProperty(nameof(EntryTemperature), value);
         OnPropertyChanged(nameof(EntryTemperatureDisplay));
     }
-
-    [ObservableProperty]
-    private double leaveTemperature;
 
     /// <summary>
     /// Called when leave temperature changes; triggers UI refresh.
@@ -550,9 +465,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateRuntimePointFromProperty(nameof(LeaveTemperature), value);
         OnPropertyChanged(nameof(LeaveTemperatureDisplay));
     }
-
-    [ObservableProperty]
-    private ushort faultWord1;
 
     /// <summary>
     /// Called when fault word 1 changes. Recalculates alarm status and individual diagnostic indicators.
@@ -564,9 +476,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateFaultWord1Bits();
     }
 
-    [ObservableProperty]
-    private ushort bearingFaults;
-
     /// <summary>
     /// Called when bearing faults change. Recalculates activity status and diagnostic indicators.
     /// </summary>
@@ -576,9 +485,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateBearingFaultsBits();
     }
-
-    [ObservableProperty]
-    private ushort motorFaults;
 
     /// <summary>
     /// Called when motor faults changed; updates the bearing motor controller state point and fault bits.
@@ -594,9 +500,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateMotorFaultsBits();
     }
 
-    [ObservableProperty]
-    private ushort sensorFaults;
-
     /// <summary>
     /// Called when sensor faults change. Recalculates alarm status and sensor diagnosis registers.
     /// </summary>
@@ -606,9 +509,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateSensorFaultsBits();
     }
-
-    [ObservableProperty]
-    private ushort ccAlarms;
 
     /// <summary>
     /// Called when CC alarms changed; triggers alarm and diagnosis state updates.
@@ -620,9 +520,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateCcAlarmsBits();
     }
 
-    [ObservableProperty]
-    private ushort sensorAlarms;
-
     /// <summary>
     /// Called when sensor alarms changed; triggers alarm summary updates.
     /// </summary>
@@ -632,9 +529,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateSensorAlarmsBits();
     }
-
-    [ObservableProperty]
-    private ushort compressorStatus;
 
     /// <summary>
     /// Called when the compressor state changes; refreshes type-specific UI and status bits.
@@ -648,9 +542,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         RefreshTypeSpecificUiProperties();
     }
 
-    [ObservableProperty]
-    private ushort vtCapacityStatus;
-
     /// <summary>
     /// Called when VT capacity state changes; refreshes type-specific UI text.
     /// </summary>
@@ -660,9 +551,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     }
 
     // --- VT T-Fault Observables ---
-
-    [ObservableProperty]
-    private ushort vtTFault1;
 
     /// <summary>
     /// Called when VT T-fault 1 changes; triggers alarm and UI state recalculations.
@@ -674,9 +562,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateVtTFault1Bits();
     }
 
-    [ObservableProperty]
-    private ushort vtTFault2;
-
     /// <summary>
     /// Called when VT T-fault 2 changes; triggers UI state recalculations.
     /// </summary>
@@ -686,9 +571,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateVtTFault2Bits();
     }
-
-    [ObservableProperty]
-    private ushort vtTFault3;
 
     /// <summary>
     /// Called when VT T-fault 3 changes; triggers UI state recalculations.
@@ -702,9 +584,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
 
     // --- VT T-Warning Observables ---
 
-    [ObservableProperty]
-    private ushort vtTWarning1;
-
     /// <summary>
     /// Called when VT T-warning 1 changes; triggers UI state recalculations.
     /// </summary>
@@ -714,9 +593,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateVtTWarning1Bits();
     }
-
-    [ObservableProperty]
-    private ushort vtTWarning2;
 
     /// <summary>
     /// Called when VT T-warning 2 changes; triggers UI state recalculations.
@@ -728,9 +604,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateVtTWarning2Bits();
     }
 
-    [ObservableProperty]
-    private ushort vtTWarning3;
-
     /// <summary>
     /// Called when VT T-warning 3 changes; triggers UI state recalculations.
     /// </summary>
@@ -741,9 +614,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateVtTWarning3Bits();
     }
 
-    [ObservableProperty]
-    private ushort vtVfdFault1Low;
-
     /// <summary>
     /// Called when VT VFD Fault 1 Low changes; triggers UI state recalculations.
     /// </summary>
@@ -752,9 +622,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(IsVtVfdFault1LowActive));
         UpdateAlarmStatus();
     }
-
-    [ObservableProperty]
-    private ushort vtVfdFault1High;
 
     /// <summary>
     /// Called when VT VFD Fault 1 High changes; triggers UI state recalculations.
@@ -765,9 +632,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
     }
 
-    [ObservableProperty]
-    private ushort vtVfdFault2Low;
-
     /// <summary>
     /// Called when VT VFD Fault 2 Low changes; triggers UI state recalculations.
     /// </summary>
@@ -777,9 +641,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
     }
 
-    [ObservableProperty]
-    private ushort vtVfdFault2High;
-
     /// <summary>
     /// Called when VT VFD Fault 2 High changes; triggers UI state recalculations.
     /// </summary>
@@ -788,9 +649,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(IsVtVfdFault2HighActive));
         UpdateAlarmStatus();
     }
-
-    [ObservableProperty]
-    private ushort vtVfdWarning1Low;
 
     /// <summary>
     /// Called when VT VFD Warning 1 Low changes; triggers UI state recalculations.
@@ -802,9 +660,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateVtVfdWarning1LowBits();
     }
 
-    [ObservableProperty]
-    private ushort vtVfdWarning1High;
-
     /// <summary>
     /// Called when VT VFD Warning 1 High changes; triggers UI state recalculations.
     /// </summary>
@@ -814,9 +669,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateVtVfdWarning1HighBits();
     }
-
-    [ObservableProperty]
-    private ushort vtVfdWarning2Low;
 
     /// <summary>
     /// Called when VT VFD Warning 2 Low changes; triggers UI state recalculations.
@@ -828,9 +680,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateVtVfdWarning2LowBits();
     }
 
-    [ObservableProperty]
-    private ushort vtVfdWarning2High;
-
     /// <summary>
     /// Called when VT VFD Warning 2 High changes; triggers UI state recalculations.
     /// </summary>
@@ -841,9 +690,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateVtVfdWarning2HighBits();
     }
 
-    [ObservableProperty]
-    private ushort vtBearingFault;
-
     /// <summary>
     /// Called when VT Bearing Fault changes; triggers UI state recalculations.
     /// </summary>
@@ -853,9 +699,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateAlarmStatus();
         UpdateVtBearingFaultBits();
     }
-
-    [ObservableProperty]
-    private bool isSystemCardOverride;
 
     /// <summary>
     /// Called when global override is changed; applies to all point overrides.
@@ -890,9 +733,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         Console.WriteLine($"[Compressor {CompressorNumber}] Global override toggle: {(value ? "ON (All points locked)" : "OFF (All points unlocked)")}");
     }
 
-    [ObservableProperty]
-    private bool isSuctionPressureOverride;
-
     partial void OnIsSuctionPressureOverrideChanged(bool value)
     {
         // Re-enabling override (toggle ON) cancels any pending auto-restore animation so the sim
@@ -916,9 +756,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
                 fallbackPercentThreshold: EnabledCardPercentThreshold);
         }
     }
-
-    [ObservableProperty]
-    private bool isDischargePressureOverride;
 
     partial void OnIsDischargePressureOverrideChanged(bool value)
     {

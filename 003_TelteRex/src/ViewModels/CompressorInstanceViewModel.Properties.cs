@@ -13,9 +13,6 @@ public partial class CompressorInstanceViewModel
     // ========================================
 
     // Central coordinator: when the radio buttons change, refresh every type-dependent UI property
-    [ObservableProperty]
-    private bool _isTtMode;
-
     partial void OnIsTtModeChanged(bool value)
     {
         // Setting CompressorType triggers OnCompressorTypeChanged, which rebuilds the fault
@@ -157,9 +154,6 @@ public partial class CompressorInstanceViewModel
         RefreshStartupThresholdRegisters(changedPropertyName: null);
     }
 
-    [ObservableProperty]
-    private Services.RefrigerantProperties.RefrigerantType _selectedRefrigerant;
-
     partial void OnSelectedRefrigerantChanged(Services.RefrigerantProperties.RefrigerantType value)
     {
         ReleaseInjection(clearStagingPosition: true);
@@ -189,10 +183,6 @@ public partial class CompressorInstanceViewModel
         UpdateRegistersFromProperties();
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BehaviorSelectionDisplay))]
-    private CompressorBehaviorIdentity _behaviorIdentity = default!;
-
     partial void OnBehaviorIdentityChanged(CompressorBehaviorIdentity value)
     {
         // In assembly presentation this instance skips profile and behavior-table work entirely.
@@ -221,16 +211,6 @@ public partial class CompressorInstanceViewModel
         ResolveBehaviorTable(value, requestUiRefresh: true);
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(
-        nameof(ActiveModelProfile),
-        nameof(ModelProfileStatus),
-        nameof(ModelProfilePath),
-        nameof(IsModelProfileFallback),
-        nameof(ModelProfileWarnings))]
-    private CompressorModelProfileResolution _modelProfileResolution =
-        CompressorModelProfileResolution.None(CompressorModelProfileStatus.NoneNotConfigured, "No selected model profile has been resolved yet.");
-
     partial void OnModelProfileResolutionChanged(CompressorModelProfileResolution value)
     {
         OnPropertyChanged(nameof(ActiveModelProfile));
@@ -248,19 +228,6 @@ public partial class CompressorInstanceViewModel
         }
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(
-        nameof(BehaviorTableStatus),
-        nameof(BehaviorTablePath),
-        nameof(IsBehaviorTableFallback),
-        nameof(BehaviorTableWarnings),
-        nameof(BehaviorTableSummary),
-        nameof(BehaviorRuntimeStatusLevel))]
-    private CompressorBehaviorTableResolution _behaviorTableResolution =
-        CompressorBehaviorTableResolution.Unavailable(
-            CompressorBehaviorTableStatus.ExactUnavailable,
-            "No behavior-table resolution has run yet.");
-
     partial void OnBehaviorTableResolutionChanged(CompressorBehaviorTableResolution value)
     {
         // Trained ranges are rebuilt before the slider range notifications, so the bound sliders
@@ -275,10 +242,6 @@ public partial class CompressorInstanceViewModel
         RaiseSystemPointSliderRangePropertyChanges();
         RefreshFaultWarningLimitItems();
     }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BehaviorRuntimeStatusLevel))]
-    private CompressorBehaviorTableSourceMode _behaviorTableSourceMode = CompressorBehaviorTableSourceMode.Auto;
 
     partial void OnBehaviorTableSourceModeChanged(CompressorBehaviorTableSourceMode value)
     {
@@ -300,9 +263,6 @@ public partial class CompressorInstanceViewModel
     // Operating State Properties
     // ========================================
 
-    [ObservableProperty]
-    private bool _isRunning;
-
     partial void OnIsRunningChanged(bool value)
     {
         // Stopping releases any active injection. Starting leaves injection untouched.
@@ -313,9 +273,6 @@ public partial class CompressorInstanceViewModel
 
         UpdateHeaderText();
     }
-
-    [ObservableProperty]
-    private bool _hasAlarm;
 
     partial void OnHasAlarmChanged(bool value)
     {
@@ -352,9 +309,6 @@ public partial class CompressorInstanceViewModel
     // Control And Generic Plant Properties
     // ========================================
 
-    [ObservableProperty]
-    private double _shutdownSpeed;
-
     partial void OnShutdownSpeedChanged(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -364,9 +318,6 @@ public partial class CompressorInstanceViewModel
 
         RefreshTypeSpecificUiProperties();
     }
-
-    [ObservableProperty]
-    private int _shutdownTimerSetting;
 
     partial void OnShutdownTimerSettingChanged(int value)
     {
@@ -378,9 +329,6 @@ public partial class CompressorInstanceViewModel
         RefreshTypeSpecificUiProperties();
     }
 
-    [ObservableProperty]
-    private int _shutdownTimeRemaining;
-
     partial void OnShutdownTimeRemainingChanged(int value)
     {
         UpdateRuntimePointFromProperty(
@@ -391,9 +339,6 @@ public partial class CompressorInstanceViewModel
         RefreshTypeSpecificUiProperties();
     }
 
-    [ObservableProperty]
-    private bool _controlledAssistShutdownOnInterlockOpen;
-
     partial void OnControlledAssistShutdownOnInterlockOpenChanged(bool value)
     {
         UpdateRuntimePointFromProperty(
@@ -403,9 +348,6 @@ public partial class CompressorInstanceViewModel
 
         RefreshTypeSpecificUiProperties();
     }
-
-    [ObservableProperty]
-    private double _demand;
 
     partial void OnDemandChanged(double value)
     {
@@ -440,9 +382,6 @@ public partial class CompressorInstanceViewModel
         OnPropertyChanged(nameof(IsLiveCardEnabled));
     }
 
-    [ObservableProperty]
-    private double _speedFromDemand;
-
     partial void OnSpeedFromDemandChanged(double value)
     {
         // A negative speed is replaced by 0 and the method returns, so runtime points are written
@@ -468,9 +407,6 @@ public partial class CompressorInstanceViewModel
             SyncSpeedPercentFromSpeed();
         }
     }
-
-    [ObservableProperty]
-    private double _speedPercent = TT_BYPASS_SPEED_PERCENT;
 
     partial void OnSpeedPercentChanged(double value)
     {
@@ -498,17 +434,11 @@ public partial class CompressorInstanceViewModel
         }
     }
 
-    [ObservableProperty]
-    private bool _isSpeedOverride;
-
     partial void OnIsSpeedOverrideChanged(bool value)
     {
         // Override-mode toggle changes which speed source the displayed percentage should reflect.
         SyncSpeedPercentFromSpeed();
     }
-
-    [ObservableProperty]
-    private bool _interlock;
 
     partial void OnInterlockChanged(bool value)
     {
@@ -532,9 +462,6 @@ public partial class CompressorInstanceViewModel
     // ========================================
 
     // `IsVanePositionOverride` is shared across both IGV and IFV: a single switch flips both vanes at once.
-    [ObservableProperty]
-    private bool _isVanePositionOverride;
-
     partial void OnIsVanePositionOverrideChanged(bool value)
     {
         RefreshTypeSpecificUiProperties();
@@ -566,9 +493,6 @@ public partial class CompressorInstanceViewModel
     //
     // Control Data -> Internal Staging Valves (Stepper1, Stepper2).
 
-    [ObservableProperty]
-    private bool _isStepper1Override;
-
     partial void OnIsStepper1OverrideChanged(bool value)
     {
         OnPropertyChanged(nameof(Stepper1ControlValue));
@@ -598,9 +522,6 @@ public partial class CompressorInstanceViewModel
             ApplyAutoStepper1Target(staging1Value);
     }
 
-    [ObservableProperty]
-    private bool _isStepper2Override;
-
     partial void OnIsStepper2OverrideChanged(bool value)
     {
         OnPropertyChanged(nameof(Stepper2ControlValue));
@@ -621,16 +542,10 @@ public partial class CompressorInstanceViewModel
             ApplyAutoStepper2Target(staging2Value);
     }
 
-    [ObservableProperty]
-    private bool _hasExplicitStepper1EnableTarget;
-
     partial void OnHasExplicitStepper1EnableTargetChanged(bool value)
     {
         OnPropertyChanged(nameof(IsLiveCardEnabled));
     }
-
-    [ObservableProperty]
-    private double _stepper1;
 
     partial void OnStepper1Changed(double value)
     {
@@ -643,9 +558,6 @@ public partial class CompressorInstanceViewModel
         OnPropertyChanged(nameof(Stepper1ControlValue));
     }
 
-    [ObservableProperty]
-    private double _stepper2;
-
     partial void OnStepper2Changed(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -656,9 +568,6 @@ public partial class CompressorInstanceViewModel
         OnPropertyChanged(nameof(Stepper2PositionValue));
         OnPropertyChanged(nameof(Stepper2ControlValue));
     }
-
-    [ObservableProperty]
-    private double _stagingTarget;
 
     partial void OnStagingTargetChanged(double value)
     {
@@ -671,9 +580,6 @@ public partial class CompressorInstanceViewModel
         OnPropertyChanged(nameof(Stepper1ControlValue));
     }
 
-    [ObservableProperty]
-    private double _stagingPosition;
-
     partial void OnStagingPositionChanged(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -685,9 +591,6 @@ public partial class CompressorInstanceViewModel
         OnPropertyChanged(nameof(Stepper1ControlValue));
     }
 
-    [ObservableProperty]
-    private double _stagingMaxSteps;
-
     partial void OnStagingMaxStepsChanged(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -695,9 +598,6 @@ public partial class CompressorInstanceViewModel
             value,
             RuntimePointSource.ActiveSimulationModeOutput);
     }
-
-    [ObservableProperty]
-    private double _stagingOpenSpeed;
 
     partial void OnStagingOpenSpeedChanged(double value)
     {
@@ -707,9 +607,6 @@ public partial class CompressorInstanceViewModel
             RuntimePointSource.ActiveSimulationModeOutput);
     }
 
-    [ObservableProperty]
-    private double _stagingCloseSpeed;
-
     partial void OnStagingCloseSpeedChanged(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -717,9 +614,6 @@ public partial class CompressorInstanceViewModel
             value,
             RuntimePointSource.ActiveSimulationModeOutput);
     }
-
-    [ObservableProperty]
-    private ControlModeType _controlMode = ControlModeType.AntiSurge;
 
     partial void OnControlModeChanged(ControlModeType value)
     {
@@ -729,9 +623,6 @@ public partial class CompressorInstanceViewModel
             RuntimePointSource.ActiveSimulationModeOutput);
     }
 
-    [ObservableProperty]
-    private SystemStateType _systemState = SystemStateType.Online;
-
     partial void OnSystemStateChanged(SystemStateType value)
     {
         UpdateRuntimePointFromProperty(
@@ -739,9 +630,6 @@ public partial class CompressorInstanceViewModel
             (double)(int)value,
             RuntimePointSource.ActiveSimulationModeOutput);
     }
-
-    [ObservableProperty]
-    private double _chokeSpeed;
 
     partial void OnChokeSpeedChanged(double value)
     {
@@ -760,9 +648,6 @@ public partial class CompressorInstanceViewModel
         SyncSpeedPercentFromSpeed();
     }
 
-    [ObservableProperty]
-    private double _surgeSpeed;
-
     partial void OnSurgeSpeedChanged(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -779,9 +664,6 @@ public partial class CompressorInstanceViewModel
         SyncSpeedPercentFromSpeed();
     }
 
-    [ObservableProperty]
-    private double _igvPosition = TT_BYPASS_IGV_DEGREES;
-
     partial void OnIgvPositionChanged(double value)
     {
         UpdateRuntimePointFromProperty(
@@ -789,32 +671,4 @@ public partial class CompressorInstanceViewModel
             value,
             RuntimePointSource.ActiveSimulationModeOutput);
     }
-
-    // ========================================
-    // Temperature, Cooling, And Version Selections
-    // ========================================
-
-    [ObservableProperty]
-    private bool _isCavityTemperatureOverride;
-
-    [ObservableProperty]
-    private bool _isLiqTemperatureOverride;
-
-    [ObservableProperty]
-    private bool _isSpareTemperatureOverride;
-
-    [ObservableProperty]
-    private bool _isEntryTemperatureOverride;
-
-    [ObservableProperty]
-    private bool _isLeaveTemperatureOverride;
-
-    [ObservableProperty]
-    private bool _isCoolingSolenoidsOverride;
-
-    [ObservableProperty]
-    private string _selectedCcVersion = default!;
-
-    [ObservableProperty]
-    private string _selectedVtFwVersion = default!;
 }

@@ -286,9 +286,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     private string _compressorType; // "TT", "VT", or ""
 
     [ObservableProperty]
-    private string _selectedModel;
-
-    [ObservableProperty]
     private RefrigerantProperties.RefrigerantType _selectedRefrigerant;
 
     [ObservableProperty]
@@ -322,9 +319,6 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     private string _headerText;
 
     // Access Control
-    [ObservableProperty]
-    private CompressorAccessLevel _accessLevel = CompressorAccessLevel.Operator;
-
     [ObservableProperty]
     private bool _isAccessPopupOpen;
 
