@@ -88,7 +88,7 @@ public sealed class FastSerialPort : IByteChannel
         // Flags is overwritten as a whole, so any flow control set earlier by the driver is
         // cleared; binary mode is always on.
         dcb.Flags = Kernel32.DCB_BINARY
-                    | (s.Parity != Parity.None ? Kernel32.DCB_PARITY : 0u)
+                    | (s.Parity != SerialParity.None ? Kernel32.DCB_PARITY : 0u)
                     | (s.DtrEnable ? Kernel32.DCB_DTR_CONTROL_ENABLE : 0u)
                     | (s.RtsEnable ? Kernel32.DCB_RTS_CONTROL_ENABLE : 0u);
         Check(Kernel32.SetCommState(handle, ref dcb), s, "SetCommState");

@@ -29,3 +29,21 @@ public sealed record SerialSettings(string PortName)
     /// </summary>
     public override string ToString() => $"{PortName} {BaudRate}/{DataBits}/{Parity}/{StopBits}";
 }
+
+/// <summary>Parity as the Win32 DCB stores it, so a value is passed to the driver unchanged.</summary>
+public enum SerialParity : byte
+{
+    None = 0,
+    Odd = 1,
+    Even = 2,
+    Mark = 3,
+    Space = 4,
+}
+
+/// <summary>Stop bits as the Win32 DCB stores them (ONESTOPBIT, ONE5STOPBITS, TWOSTOPBITS).</summary>
+public enum SerialStopBits : byte
+{
+    One = 0,
+    OnePointFive = 1,
+    Two = 2,
+}

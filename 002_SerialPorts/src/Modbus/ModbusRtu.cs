@@ -60,7 +60,7 @@ public sealed class RtuFrameReader
 
     public long Resyncs { get; private set; }
 
-    public RtuFrameReader(IByteChannel channel, bool responses) => (_channel, _responses) = (channel, responses);
+    public RtuFrameReader(IByteChannel channel, bool master) => (_channel, _responses) = (channel, master);
 
     public void Reset() => _count = 0;
 

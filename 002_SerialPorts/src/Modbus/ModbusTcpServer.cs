@@ -92,7 +92,7 @@ public sealed class ModbusTcpServer : IAsyncDisposable
                 Span<byte> function = request.AsSpan(7, length - 1);
                 int body = _units.TryGetValue(request[6], out RegisterBank? bank)
                     ? ModbusResponder.Process(bank, function, response.AsSpan(7))
-                    : ModbusResponder.Exception(response.AsSpan(7), function[0], ExceptionCode.GatewayTargetFailedToRespond);
+                    : ModbusResponder.Exception(response.AsSpan(7), function[0], ModbusResponder.GatewayTargetFailed);
                 // The length again counts the unit byte, so a 5-byte body is sent as a length of
                 // 6.
                 BinaryPrimitives.WriteUInt16BigEndian(response.AsSpan(4), (ushort)(body + 1));

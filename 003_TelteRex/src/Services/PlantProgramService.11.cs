@@ -25,7 +25,7 @@ using Microsoft.Win32;
 using TelteRex.Models;
 using NCalc;
 using PidLab.Core;
-using SerialPorts.Core;
+using SerialPorts;
 
 namespace TelteRex.Services;
 

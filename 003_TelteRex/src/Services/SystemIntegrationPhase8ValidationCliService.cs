@@ -6,7 +6,7 @@ using TelteRex.ViewModels;
 using CommunityToolkit.Mvvm.Messaging;
 using FluentModbus;
 using PidLab.Core;
-using SerialPorts.Core;
+using SerialPorts;
 using System;
 using System.Collections;
 using System.Collections.Generic;

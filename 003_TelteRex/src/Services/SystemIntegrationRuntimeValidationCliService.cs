@@ -10,7 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using FluentModbus;
 using TelteRex.Models;
-using SerialPorts.Core;
+using SerialPorts;
 
 namespace TelteRex.Services;
 

@@ -19,7 +19,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentModbus;
 using Microsoft.Win32;
-using SerialPorts.Core.Bridge;
+using SerialPorts;
 using PidLab.Core;
 using PidLab.Core.Simulation;
 using TelteRex.Services.CompressorInstance;

@@ -16,7 +16,7 @@ using TelteRex.Services;
 using Microsoft.Win32;
 using PidLab.Core;
 using TelteRex.DataSimulation;
-using SerialPorts.Core;
+using SerialPorts;
 using FluentModbus;
 
 namespace TelteRex.ViewModels;
