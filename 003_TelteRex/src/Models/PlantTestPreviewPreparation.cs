@@ -7,7 +7,7 @@ namespace TelteRex.Models;
 /// </summary>
 public sealed record PlantTestPreviewPreparation
 {
-    public string SchemaVersion { get; init; } = PreviewIdentity.CurrentSchemaVersion;
+    public string SchemaVersion { get; init; } = PreviewContract.Version;
     public PreviewIdentity? Source { get; init; }
     public PreviewPreparation Settings { get; init; } = new();
     public string ScheduleFingerprint { get; init; } = "";
