@@ -194,6 +194,12 @@ public sealed class ProjectPreparedSnapshot
 /// </summary>
 public sealed class ProjectEquipmentEnvironment
 {
+    /// <summary>
+    /// Package validation accepts only version "1.0".
+    /// </summary>
+    [JsonPropertyName("schemaVersion")]
+    public string SchemaVersion { get; set; } = "1.0";
+
     [JsonPropertyName("simulationMode")]
     public string SimulationMode { get; set; } = string.Empty;
 

@@ -244,24 +244,24 @@ public sealed partial class PlantIntegrationTopologyService
         {
             if (!string.IsNullOrWhiteSpace(tower.EnableCommandPointId))
             {
-                AddBinding(PlantIoRoles.CoolingTower(tower.TowerNumber, "EnableCommand"), "Input", tower.EnableCommandPointId,
+                AddBinding(PlantIoRoles.CoolingTower(tower.Number, "EnableCommand"), "Input", tower.EnableCommandPointId,
                     SystemPointDataType.Boolean, "Boolean");
             }
-            AddBinding(PlantIoRoles.CoolingTower(tower.TowerNumber, "CapacityCommand"), "Input", tower.CapacityCommandPointId,
+            AddBinding(PlantIoRoles.CoolingTower(tower.Number, "CapacityCommand"), "Input", tower.CapacityCommandPointId,
                 SystemPointDataType.FloatingPoint, "Ratio");
             if (!string.IsNullOrWhiteSpace(tower.WetBulbTemperaturePointId))
             {
-                AddBinding(PlantIoRoles.CoolingTower(tower.TowerNumber, "WetBulbTemperature"), "Input",
+                AddBinding(PlantIoRoles.CoolingTower(tower.Number, "WetBulbTemperature"), "Input",
                     tower.WetBulbTemperaturePointId, SystemPointDataType.FloatingPoint, "Temperature");
             }
             // Feedback is bound only inside an enabled bypass.
             if (tower.BypassValve?.Enabled == true)
             {
-                AddBinding(PlantIoRoles.CoolingTower(tower.TowerNumber, "BypassCommand"),
+                AddBinding(PlantIoRoles.CoolingTower(tower.Number, "BypassCommand"),
                     "Input", tower.BypassValve.CommandPointId, SystemPointDataType.FloatingPoint, "Ratio");
                 if (!string.IsNullOrWhiteSpace(tower.BypassValve.PositionFeedbackPointId))
                 {
-                    AddBinding(PlantIoRoles.CoolingTower(tower.TowerNumber, "BypassPositionFeedback"), "Input",
+                    AddBinding(PlantIoRoles.CoolingTower(tower.Number, "BypassPositionFeedback"), "Input",
                         tower.BypassValve.PositionFeedbackPointId!, SystemPointDataType.FloatingPoint, "Ratio");
                 }
             }

@@ -299,28 +299,28 @@ public sealed partial class PlantIntegrationTopologyService
 
         foreach (var tower in topology.CoolingTowers ?? new List<ProjectCoolingTowerDefinition>())
         {
-            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Id, "EnableCommand"), out var enableCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Number, "EnableCommand"), out var enableCommand))
             {
                 tower.EnableCommandPointId = enableCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Id, "CapacityCommand"), out var capacityCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Number, "CapacityCommand"), out var capacityCommand))
             {
                 tower.CapacityCommandPointId = capacityCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Id, "WetBulbTemperature"), out var wetBulbTemperature))
+            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Number, "WetBulbTemperature"), out var wetBulbTemperature))
             {
                 tower.WetBulbTemperaturePointId = wetBulbTemperature;
             }
 
             var bypass = tower.BypassValve ??= new ProjectTowerBypassValveDefinition();
-            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Id, "BypassCommand"), out var bypassCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Number, "BypassCommand"), out var bypassCommand))
             {
                 bypass.CommandPointId = bypassCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Id, "BypassPositionFeedback"), out var bypassFeedback))
+            if (namedBindings.TryGetValue(PlantIoRoles.CoolingTower(tower.Number, "BypassPositionFeedback"), out var bypassFeedback))
             {
                 bypass.PositionFeedbackPointId = bypassFeedback;
             }
