@@ -131,5 +131,6 @@ public enum CompressorBehaviorTableResolutionLevel
     Series,
     CompressorType,
     LegacyType,
-    ConfiguredFallback
+    ConfiguredFallback,
+    EmbeddedProject
 }

@@ -6,8 +6,8 @@ public sealed record CompressorBehaviorIdentity(
     string Model,
     string Refrigerant,
     CompressorLiftMode LiftMode,
-    double? ConfiguredVoltage,
-    int? FrequencyHz)
+    double? ConfiguredVoltage = null,
+    int? FrequencyHz = null)
 {
 
     /// <summary>

@@ -21,7 +21,23 @@ public sealed record CompressorPointDefinition(
     int LoggingPriority = 0,
     string? Description = null,
     string? ChartVariableName = null,
-    IReadOnlyList<CompressorPointThresholdDefinition>? Thresholds = null);
+    IReadOnlyList<CompressorPointThresholdDefinition>? Thresholds = null)
+{
+    /// <summary>
+    /// The TT catalog's form: a point editable while a client is connected is one the external
+    /// Modbus side writes, the server binding is its chart-era name, and the notes are its
+    /// description. The alarm and fault percentages are accepted and not kept.
+    /// </summary>
+    public CompressorPointDefinition(string runtimeId, string displayName, string compressorType, string engineeringUnit,
+        CompressorPointKind kind, int? modbusAddress = null, CompressorPointValueEncoding registerEncoding = CompressorPointValueEncoding.Raw,
+        bool isWritable = false, bool isEditableWhenConnected = false, bool isDerived = false, double alarmPercent = 0,
+        double faultPercent = 0, string? serverBinding = null, string? notes = null,
+        IReadOnlyList<CompressorPointThresholdDefinition>? thresholds = null)
+        : this(runtimeId, displayName, compressorType, engineeringUnit, kind, modbusAddress, registerEncoding, isWritable,
+            isEditableWhenConnected, isDerived, Description: notes, ChartVariableName: serverBinding, Thresholds: thresholds)
+    {
+    }
+}
 
 /// <summary>
 /// A default limit given in imperial units. FaultManagerUsesCelsius marks limits that are compared
@@ -32,4 +48,5 @@ public sealed record CompressorPointThresholdDefinition(
     CompressorPointThresholdKind Kind,
     ThresholdDirection Direction,
     string? AlertId = null,
-    bool FaultManagerUsesCelsius = false);
+    bool FaultManagerUsesCelsius = false,
+    bool IsPowerDependent = false);

@@ -16,7 +16,7 @@ public static class BehaviorDshAutoTuner
             if((table?.DataPoints.Count??0)==0)throw new InvalidOperationException($"{state}: discharge pressure and temperature data are required.");
             // Refuse to lift only the primary regime of a multi-regime curve.
             if(table.Regimes?.Count>0)throw new InvalidOperationException($"{state}: multiple running regimes require separate DSH review; no curves changed.");
-            var expected=state==CompressorState.STARTING?LookupMode.TimeBased:LookupMode.DemandBased;
+            var expected=state==CompressorState.STARTING?LookupMode.TimeBasedInterpolation:LookupMode.DemandBasedInterpolation;
             if(table.LookupMode!=expected)throw new InvalidOperationException($"{state}: unsupported lookup mode for DSH tuning.");
             foreach(var p in table.DataPoints)
             {
@@ -91,5 +91,5 @@ public static class BehaviorDshAutoTuner
     /// <summary>
     /// Starting curves are keyed by time in state, Running curves by demand.
     /// </summary>
-    static double Axis(StateSimulationTable table,StateDataPoint p)=>table.LookupMode!=LookupMode.TimeBased?p.Demand:p.TimeInState;
+    static double Axis(StateSimulationTable table,StateDataPoint p)=>table.LookupMode!=LookupMode.TimeBasedInterpolation?p.Demand:p.TimeInState;
 }

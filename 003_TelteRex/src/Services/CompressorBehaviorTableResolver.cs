@@ -1,5 +1,6 @@
 namespace TelteRex.Services;
 
+using System.IO;
 using TelteRex.Models;
 
 /// <summary>

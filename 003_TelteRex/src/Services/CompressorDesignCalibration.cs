@@ -115,11 +115,11 @@ public static class CompressorDesignCalibration
         behavior.TableJson = JsonSerializer.Serialize(tables, options: null);
         behavior.TableSha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(behavior.TableJson)));
         var v = reference.GetValues(100, 0);
-        var point=new CompressorDesignPoint(number,model,refrigerant,te,tc,v["SuctionPressure"]*PsiToKpa,
+        var designPoint=new CompressorDesignPoint(number,model,refrigerant,te,tc,v["SuctionPressure"]*PsiToKpa,
             v["DischargePressure"]*PsiToKpa,v["SuctionTemperature"],v["DischargeTemperature"],
             v["SuctionTemperature"]-te,v["DischargeTemperature"]-tc,(v["DischargePressure"]*PsiToKpa+101.325d)/(v["SuctionPressure"]*PsiToKpa+101.325d),
             "CoolProp 7.2 dew tables; effective polytropic exponent from original RUNNING curve; electrical/capacity data retained");
-        return (behavior, point);
+        return (behavior, designPoint);
     }
     private static double Value(Dictionary<string,double> values,string key)=>
         values.TryGetValue(key, out var value) && double.IsFinite(value)

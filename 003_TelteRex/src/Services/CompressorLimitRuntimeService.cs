@@ -370,8 +370,7 @@ namespace TelteRex.Services
                 value,
                 sourceKind,
                 sourcePath,
-                CommissioningRecordReference: null,
-                LastAppliedAtUtc: DateTime.UtcNow);
+                UpdatedAtUtc: DateTime.UtcNow);
             // Revision bumps only when the key is new or the stored value differs. Re-applying the
             // same value refreshes the timestamp and source kind but does not mark the prepared
             // system as changed. Comparison is exact double equality.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using TelteRex.Models;
-using RefrigerantProperties;
+using static TelteRex.Services.RefrigerantProperties;
 
 namespace TelteRex.Services;
 

@@ -1,6 +1,6 @@
 using TelteRex.Models;
 using TelteRex.Services;
-using RefrigerantProperties;
+using static TelteRex.Services.RefrigerantProperties;
 
 namespace TelteRex.Services;
 

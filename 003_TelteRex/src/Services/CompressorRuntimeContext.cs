@@ -31,7 +31,7 @@ public sealed class CompressorRuntimeContext
         {
             _runtimePointValues[definition.RuntimeId] = new RuntimePointValue(
                 definition.RuntimeId,
-                initialValue: null,
+                value: null,
                 source: RuntimePointSource.DefaultIdleSeed);
         }
     }

@@ -119,7 +119,7 @@ public sealed class CompressorSimulationCycleService
                 context.FaultManager,
                 systemData,
                 "Clear Faults register",
-                computeRuntimeMetrics: true,
+                resetRegisterAfterCommand: true,
                 isTtMode: context.IsTtMode,
                 context.RegisterRuntime,
                 context.SetRegisterCacheValue,
@@ -135,7 +135,7 @@ public sealed class CompressorSimulationCycleService
                 context.FaultManager,
                 systemData,
                 "TT legacy demand-toggle reset",
-                computeRuntimeMetrics: false,
+                resetRegisterAfterCommand: false,
                 isTtMode: context.IsTtMode,
                 context.RegisterRuntime,
                 context.SetRegisterCacheValue,
@@ -182,7 +182,7 @@ public sealed class CompressorSimulationCycleService
             return;
         }
 
-        if (context.ActiveSimulationMode != SimulationModeType.None && context.HasFormulaSimulation)
+        if (context.ActiveSimulationMode != SimulationModeType.Off && context.HasFormulaSimulation)
         {
             context.RunFormulaSimulationCycle(effectiveDemand);
         }

@@ -15,13 +15,13 @@ public static class CompressorStartupThresholdService
 {
     private static readonly CompressorStartupThreshold[] Tt =
     [
-        new(42037, nameof(Models.SimulatedMachine.ActualSpeedRPM), "Minimum speed", "RPM", 18000)
+        new(42037, "ActualSpeedRPM", "Minimum speed", "RPM", 18000)
     ];
 
     private static readonly CompressorStartupThreshold[] Vt =
     [
-        new(43976, nameof(Models.SimulatedMachine.ActualSpeedRPM), "Start speed", "RPM", 7800),
-        new(43977, nameof(Models.SimulatedMachine.ActualPowerKW), "Minimum startup power", "kW", 40)
+        new(43976, "ActualSpeedRPM", "Start speed", "RPM", 7800),
+        new(43977, "ActualPowerKW", "Minimum startup power", "kW", 40)
     ];
 
     /// <summary>

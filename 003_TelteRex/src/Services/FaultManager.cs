@@ -921,7 +921,7 @@ namespace TelteRex.Services
                         : item.Metadata.TriggerKind == LockoutTriggerKind.Accumulated
                             ? "accumulated trigger"
                             : "instant trigger";
-                    return $"{item.Register} bit {item.Bit}: {behavior}. {item.Metadata.ConditionDescription}";
+                    return $"{item.RegisterName} bit {item.BitNumber}: {behavior}. {item.Metadata.ConditionDescription}";
                 });
 
             return string.Join(Environment.NewLine, rows);

@@ -97,8 +97,8 @@ namespace TelteRex.Services
                     value,
                     string.Equals(key, "Demand", StringComparison.OrdinalIgnoreCase)
                         ? ValueSource.ManualOverride
-                        : ValueSource.Formula,
-                    Source: string.Equals(key, "Demand", StringComparison.OrdinalIgnoreCase)
+                        : ValueSource.FormulaCalculation,
+                    lookupParameter: string.Equals(key, "Demand", StringComparison.OrdinalIgnoreCase)
                         ? "External Controller"
                         : "Formula");
             }
@@ -143,6 +143,27 @@ namespace TelteRex.Services
         /// Writes outputKey only on success. A disabled or blank equation, or one that throws,
         /// leaves any earlier value for that key untouched.
         /// </summary>
+        /// <summary>
+        /// A plain formula names the signals themselves, so each value of this frame and each
+        /// current reading is bound under its own key.
+        /// </summary>
+        private void TryEvaluateFormula(
+            string formula,
+            string outputKey,
+            IReadOnlyDictionary<string, object?> currentValues,
+            IDictionary<string, double> values) =>
+            TryEvaluateFormula(
+                new EquationDefinition
+                {
+                    Equation = formula,
+                    Variables = currentValues.Keys.Concat(values.Keys)
+                        .Distinct(StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(key => key, key => key, StringComparer.OrdinalIgnoreCase)
+                },
+                outputKey,
+                currentValues,
+                values);
+
         private void TryEvaluateFormula(
             EquationDefinition? definition,
             string outputKey,

@@ -100,7 +100,7 @@ public sealed class ModbusWriteTimingService
         }
     }
 
-    public IReadOnlyList<ModbusWriteTimingSnapshot> Capture(double expectedMs)
+    public IReadOnlyList<ModbusWriteTimingSnapshot> Capture(double refreshTargetMs = 1000)
     {
         long now;
         CapturedState[] captured;
@@ -138,7 +138,7 @@ public sealed class ModbusWriteTimingService
                 state.LastTimestamp is long last ? _clock.GetElapsedTime(last, now).TotalMilliseconds : null,
                 state.LastUtc,
                 state.LastValues is null ? "" : string.Join(" / ", state.LastValues),
-                intervals.Count(v => v > expectedMs),
+                intervals.Count(v => v > refreshTargetMs),
                 state.LastDroppedTimestamp is long dropped && _clock.GetElapsedTime(dropped, now).TotalSeconds <= WindowSeconds);
         }).ToArray();
     }

@@ -79,6 +79,6 @@ public static class RawModbusCodec
     /// <summary>
     /// Little-endian bytes swap the two halves of the word, e.g. 0x1234 becomes 0x3412.
     /// </summary>
-    private static ushort NormalizeByteOrder(ushort value, RawByteOrder order) => order == RawByteOrder.BigEndianBytes ? value : (ushort)((value >> 8) | (value << 8));
+    private static ushort NormalizeByteOrder(ushort value, RawByteOrder order) => order == RawByteOrder.BigEndian ? value : (ushort)((value >> 8) | (value << 8));
     private static ArgumentOutOfRangeException Range(RawRegisterValueType type, double value) => new(nameof(value), value, $"Value is outside the {type} range.");
 }

@@ -1,4 +1,3 @@
-using Kiltech.Runtime;
 using TelteRex.Models;
 using System;
 

@@ -122,7 +122,7 @@ public class SimulationTableTrainer
         FinalizeTableSet(tableSet);
         BehaviorTableMetadataService.EnsureMetadata(
             tableSet,
-            outputPath: null,
+            tablePath: null,
             identity: BehaviorTableMetadataService.CreateGenericIdentity(compressorType));
         progressCallback?.Invoke($"Training complete! Processed {fileIndex} files");
 
@@ -253,7 +253,7 @@ public class SimulationTableTrainer
         // shutdown segments. They remain useful as running-data evidence when
         // the representative long RUNNING segments are extracted.
         // Refine for training (allow slightly larger gaps for full state transitions)
-        var refinedSegments = _stateDetection.RefineDetection(detectedSegments, minDataPointsPerState: 2);
+        var refinedSegments = _stateDetection.RefineDetection(detectedSegments, minDurationSeconds: 2);
 
         // Keep only the state requested by the log's role. This lets one file
         // contribute RUNNING data to many tables while still preventing a RUNNING
@@ -582,7 +582,7 @@ public class SimulationTableTrainer
         targetTable.Metadata = BuildSeedMetadata(sourceTable, targetState);
         // An unspecified source origin is recorded as CsvTrained, since the data did come from CSV
         // training.
-        targetTable.Origin = sourceTable.Origin == TableOrigin.Unspecified
+        targetTable.Origin = sourceTable.Origin == TableOrigin.Unknown
             ? TableOrigin.CsvTrained
             : sourceTable.Origin;
         // Regimes and anchor sets index into the source's own point list, so they are cleared and

@@ -178,7 +178,7 @@ namespace TelteRex.Services
             // if coupling is later turned off, smoothing of DischargeTemperature resumes from this
             // value instead of jumping.
             displayTemperature.Reset();
-            displayTemperature.Update(dynamicValues["DischargeTemperature"]);
+            displayTemperature.Update(dynamicValues["DischargeTemperature"], 0, null, null, null);
 
             return dynamicValues;
         }

@@ -488,7 +488,7 @@ public class StateBasedSimulationEngine
         var table = _tableSet.GetTable(state);
         // A trained duration exists only for TimeVarying tables that have points. It is their
         // largest TimeInState.
-        if (table == null || table.DataPoints.Count == 0 || table.LookupMode != LookupMode.TimeVarying)
+        if (table == null || table.DataPoints.Count == 0 || table.LookupMode != LookupMode.TimeBasedInterpolation)
             return null;
 
         return table.DataPoints.Max(p => p.TimeInState);
@@ -567,7 +567,7 @@ public class StateBasedSimulationEngine
             _discreteKeys);
         // When the blend service reports no blend applied, the from/to labels are cleared so that
         // diagnostics and metadata stop naming a finished transition.
-        if (!blend.Applied)
+        if (!blend.Blended)
         {
             _blendFromState = null;
             _blendToState = null;

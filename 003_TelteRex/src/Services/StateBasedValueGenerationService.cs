@@ -42,7 +42,7 @@ public sealed class StateBasedValueGenerationService
 
         // Time-based IDLE tables are read at their last sample so defaults reflect the settled
         // state.
-        double lookupTiS = idleTable.LookupMode == LookupMode.TimeBased
+        double lookupTiS = idleTable.LookupMode == LookupMode.TimeBasedInterpolation
             ? idleTable.DataPoints.Max(p => p.TimeInState)
             : 0.0;
         return idleTable.GetValues(demand, lookupTiS);
@@ -64,7 +64,7 @@ public sealed class StateBasedValueGenerationService
 
         // Demand-based STARTING tables are always used as uploaded; only time-based ones are
         // checked for speed.
-        if (startingTable.LookupMode != LookupMode.TimeBased)
+        if (startingTable.LookupMode != LookupMode.TimeBasedInterpolation)
         {
             return false;
         }
@@ -124,7 +124,7 @@ public sealed class StateBasedValueGenerationService
         {
             // For time-based tables, if we've exceeded the table duration, hold the last sample
             // and overlay the fallback values for speed, power and voltage.
-            if (effectiveTable.LookupMode == LookupMode.TimeBased &&
+            if (effectiveTable.LookupMode == LookupMode.TimeBasedInterpolation &&
                 context.TimeInState > effectiveTable.DataPoints.Max(p => p.TimeInState))
             {
                 double maxTime = effectiveTable.DataPoints.Max(p => p.TimeInState);
@@ -187,12 +187,12 @@ public sealed class StateBasedValueGenerationService
                 {
                     syntheticResult[kvp.Key] = new SimulatedValue(
                         kvp.Value,
-                        ValueSource.ScriptHold,
+                        ValueSource.StateMachineDefault,
                         lookupParameter: $"SyntheticStarting, progress={progress:F2}");
                 }
             }
             syntheticResult["Demand"] = new SimulatedValue(
-                context.ActualDemand, ValueSource.ControllerInput,
+                context.ActualDemand, ValueSource.ModbusInput,
                 lookupParameter: "External Controller");
             return syntheticResult;
         }
@@ -202,7 +202,7 @@ public sealed class StateBasedValueGenerationService
 
         // Check if time-based and exceeded duration
         bool exceededDuration = effectiveTable is not null &&
-                               effectiveTable.LookupMode == LookupMode.TimeBased &&
+                               effectiveTable.LookupMode == LookupMode.TimeBasedInterpolation &&
                                effectiveTable.DataPoints.Count > 0 &&
                                context.TimeInState > effectiveTable.DataPoints.Max(p => p.TimeInState);
 
@@ -215,12 +215,12 @@ public sealed class StateBasedValueGenerationService
             result = new Dictionary<string, SimulatedValue>(StringComparer.OrdinalIgnoreCase);
             foreach (var kvp in fallbackValues)
             {
-                // FAULT and POWER_INTERRUPTING fallbacks are labelled ScriptHold with the elapsed
+                // FAULT and POWER_INTERRUPTING fallbacks are labelled StateMachineDefault with the elapsed
                 // time; every other state is labelled as a table lookup by state.
                 result[kvp.Key] = new SimulatedValue(
                     kvp.Value,
                     context.State == CompressorState.FAULT || context.State == CompressorState.POWER_INTERRUPTING
-                        ? ValueSource.ScriptHold
+                        ? ValueSource.StateMachineDefault
                         : ValueSource.StateTableLookup,
                     lookupParameter: context.State == CompressorState.FAULT || context.State == CompressorState.POWER_INTERRUPTING
                         ? $"Script={context.State}, t={context.TimeInState:F1}s"
@@ -272,7 +272,7 @@ public sealed class StateBasedValueGenerationService
         // Always add Demand metadata (this is external controller input)
         result["Demand"] = new SimulatedValue(
             context.ActualDemand,
-            ValueSource.ControllerInput,
+            ValueSource.ModbusInput,
             lookupParameter: "External Controller");
 
         return result;
@@ -423,7 +423,7 @@ public sealed class StateBasedValueGenerationService
         if (table is not null && table.StatusEvents is not null && table.StatusEvents.Count > 0)
         {
             IEnumerable<StatusEventDefinition> applicable;
-            if (table.LookupMode == LookupMode.TimeBased)
+            if (table.LookupMode == LookupMode.TimeBasedInterpolation)
             {
                 // Time-based tables apply events whose time has passed; others apply events at or
                 // below the current demand.
@@ -484,7 +484,7 @@ public sealed class StateBasedValueGenerationService
         if (table is not null && table.VtCapacityStatusEvents is not null && table.VtCapacityStatusEvents.Count > 0)
         {
             IEnumerable<VtCapacityStatusEvent> applicable;
-            if (table.LookupMode == LookupMode.TimeBased)
+            if (table.LookupMode == LookupMode.TimeBasedInterpolation)
             {
                 applicable = table.VtCapacityStatusEvents
                     .Where(e => e.TimeInState <= timeInState)

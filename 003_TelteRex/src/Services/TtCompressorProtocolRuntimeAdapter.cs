@@ -16,9 +16,6 @@ using CompressorProtocolReadResult = global::TelteRex.Services.CompressorProtoco
 using CompressorProtocolReadServices = global::TelteRex.Services.CompressorProtocolReadServices;
 using CompressorProtocolReadSnapshot = global::TelteRex.Services.CompressorProtocolReadSnapshot;
 using CompressorProtocolReadState = global::TelteRex.Services.CompressorProtocolReadState;
-using TtTargetValueTransitionPointMap = global::TelteRex.Services.TtTargetValueTransitionPointMap;
-using TvTargetValueTransitionPointMap = global::TelteRex.Services.TvTargetValueTransitionPointMap;
-using TtCcCurveTransitionPointMap = global::TelteRex.Services.TtCcCurveTransitionPointMap;
 
 namespace TelteRex.Services
 {
@@ -61,12 +58,12 @@ namespace TelteRex.Services
         private readonly RegisterBindingRegistry _registerBindingRegistry = new();
         private readonly TtRegisterDefaultsService _defaultsService = new();
         private static readonly TtFaultRegisterMap FaultRegisterMap = new(
-            faultWord1Register: TtRegFaultWord1,
-            bearingFaultsRegister: TtRegBearingFaults,
-            motorFaultsRegister: TtRegMotorFaults,
-            sensorFaultsRegister: TtRegSensorFaults,
-            ccAlarmsRegister: TtRegCcAlarms,
-            sensorAlarmsRegister: TtRegSensorAlarms);
+            FaultWord1Offset: TtRegFaultWord1,
+            BearingFaultsOffset: TtRegBearingFaults,
+            MotorFaultsOffset: TtRegMotorFaults,
+            SensorFaultsOffset: TtRegSensorFaults,
+            CcAlarmsOffset: TtRegCcAlarms,
+            SensorAlarmsOffset: TtRegSensorAlarms);
 
         /// <summary>
         /// Seeds registers with the defaults for the chosen model and refrigerant. Entries whose
@@ -128,7 +125,7 @@ namespace TelteRex.Services
             WritePoint(services, registerRuntime, "AccessLevel", (int)data.AccessLevel, source, writer);
             // The maximum is clamped to 0..65535 before the checked cast, so an out-of-range
             // setting is saturated rather than throwing OverflowException.
-            registerRuntime.SetValue(TtRegShutdownTimerMax, checked((ushort)Math.Clamp(data.ShutdownTimerSettingMaxValue, 0, ushort.MaxValue)), applyApproximationFilter: true, source: source, writer: writer);
+            registerRuntime.SetValue(TtRegShutdownTimerMax, checked((ushort)Math.Clamp(data.ShutdownTimerSettingMaxValue, 0, ushort.MaxValue)), useStructuredTracking: true, source: source, lastWriter: writer);
 
             WritePoint(services, registerRuntime, "SuctionPressure", data.SuctionPressure, source, writer);
             WritePoint(services, registerRuntime, "SuctionTemperature", data.SuctionTemperature, source, writer);
@@ -165,9 +162,9 @@ namespace TelteRex.Services
             registerRuntime.SetValue(
                 TtRegCompressorStatus,
                 data.CompressorStatus,
-                applyApproximationFilter: true,
+                useStructuredTracking: true,
                 source: source,
-                writer: writer);
+                lastWriter: writer);
             // The model and refrigerant word is published only when one is known. Otherwise the
             // register keeps its earlier value.
             if (data.ModelRefrigerantValue.HasValue)
@@ -175,9 +172,9 @@ namespace TelteRex.Services
                 registerRuntime.SetValue(
                     TtRegCompressorTypeRefrigerant,
                     data.ModelRefrigerantValue.Value,
-                    applyApproximationFilter: true,
+                    useStructuredTracking: true,
                     source: source,
-                    writer: writer);
+                    lastWriter: writer);
             }
             // This packs the version into one word: major in bits 12 to 15, minor in bits 8 to 11,
             // and the low byte zero. For example, major 2 and minor 3 give 0x2300. Only the low
@@ -186,23 +183,23 @@ namespace TelteRex.Services
                 TtRegCcVersion1,
                 (ushort)(((data.CcMajor & 0x0F) << 12) |
                          ((data.CcMinor & 0x0F) << 8)),
-                applyApproximationFilter: true,
+                useStructuredTracking: true,
                 source: TelteRex.Models.RuntimePointSource.DefaultIdleSeed,
-                writer: writer);
+                lastWriter: writer);
             // The revision gets its own register, clamped to 0..65535 so the checked cast can
             // never throw.
             registerRuntime.SetValue(
                 TtRegCcVersion2,
                 checked((ushort)Math.Clamp(data.CcRevision, 0, ushort.MaxValue)),
-                applyApproximationFilter: true,
+                useStructuredTracking: true,
                 source: TelteRex.Models.RuntimePointSource.DefaultIdleSeed,
-                writer: writer);
+                lastWriter: writer);
 
             // The result reports the stepper values as published, so the caller can record them as
             // last written. The read side compares against those values.
             return new CompressorProtocolPublishResult(
-                AppliedStepper1: data.Stepper1,
-                AppliedStepper2: data.Stepper2);
+                Stepper1LastWrittenValue: data.Stepper1,
+                Stepper2LastWrittenValue: data.Stepper2);
         }
 
         public CompressorProtocolReadResult ReadExternalRegisters(
@@ -231,9 +228,9 @@ namespace TelteRex.Services
                 snapshot.RegisterRuntime.SetValue(
                     TtRegUnifiedAccessLevel,
                     (ushort)accessLevel,
-                    applyApproximationFilter: true,
+                    useStructuredTracking: true,
                     source: TelteRex.Models.RuntimePointSource.ExternalModbusWrite,
-                    writer: "ApplyTtAccessCode");
+                    lastWriter: "ApplyTtAccessCode");
             }
 
             // Demand is the only point read through the generic path that is gated by access
@@ -309,9 +306,9 @@ namespace TelteRex.Services
                 snapshot.RegisterRuntime.SetValue(
                     TtRegSuctionPressureSensorFactor,
                     suctionFactorRaw,
-                    applyApproximationFilter: true,
+                    useStructuredTracking: true,
                     source: TelteRex.Models.RuntimePointSource.ExternalModbusWrite,
-                    writer: "TT suction pressure factor");
+                    lastWriter: "TT suction pressure factor");
             }
 
             if (regs.TryGetValue(TtRegSuctionPressureSensorDelay, out var suctionDelay) &&
@@ -324,9 +321,9 @@ namespace TelteRex.Services
                 snapshot.RegisterRuntime.SetValue(
                     TtRegSuctionPressureSensorDelay,
                     suctionDelay,
-                    applyApproximationFilter: true,
+                    useStructuredTracking: true,
                     source: TelteRex.Models.RuntimePointSource.ExternalModbusWrite,
-                    writer: "TT suction pressure delay");
+                    lastWriter: "TT suction pressure delay");
             }
 
             TryReadPointUpdate(services, snapshot, result, "AnalogOutputMode", 0.01);
@@ -360,9 +357,9 @@ namespace TelteRex.Services
                 snapshot.RegisterRuntime.SetValue(
                     TtRegMotorFaults,
                     motorFaultsWord,
-                    applyApproximationFilter: true,
+                    useStructuredTracking: true,
                     source: TelteRex.Models.RuntimePointSource.ExternalModbusWrite,
-                    writer: "TT motor faults");
+                    lastWriter: "TT motor faults");
             }
 
             return result;
@@ -382,9 +379,9 @@ namespace TelteRex.Services
                 registerRuntime,
                 runtimeId,
                 pointValue,
-                applyApproximationFilter: true,
+                useStructuredTracking: true,
                 source: source,
-                writer: writer);
+                lastWriter: writer);
         }
 
         /// <summary>
@@ -412,10 +409,10 @@ namespace TelteRex.Services
                     snapshot.RuntimeContext,
                     snapshot.Registers,
                     runtimeId,
-                    applyApproximationFilter: true,
-                    value: out double pointValue,
-                    externalSource: TelteRex.Models.RuntimePointSource.ExternalModbusWrite,
-                    externalWriter: runtimeId))
+                    useStructuredTracking: true,
+                    pointValue: out double pointValue,
+                    source: TelteRex.Models.RuntimePointSource.ExternalModbusWrite,
+                    lastWriter: runtimeId))
             {
                 return;
             }

@@ -1,4 +1,4 @@
-using RefrigerantProperties;
+using static TelteRex.Services.RefrigerantProperties;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -242,7 +242,7 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
         registerRuntime.SetValue(VtRegRefrigerant, services.VtRuntimeService.EncodeRefrigerant(data.SelectedRefrigerant), false, writeSource, writer);
         PublishVtIdentityRegisters(registerRuntime, data, writeSource, writer);
 
-        return new CompressorProtocolPublishResult(StagingDisplayPosition: data.StagingPosition);
+        return new CompressorProtocolPublishResult(Stepper1DisplayValue: data.StagingPosition);
     }
 
     public CompressorProtocolReadResult ReadExternalRegisters(CompressorProtocolReadServices services, CompressorProtocolReadSnapshot snapshot)
@@ -272,7 +272,7 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
             if (access.AccessLevelValue.HasValue)
             {
                 accessLevel = (CompressorAccessLevel)access.AccessLevelValue.Value;
-                result.AddPropertyUpdate(nameof(CompressorViewModel.AccessLevel), accessLevel);
+                result.AddPropertyUpdate("AccessLevel", accessLevel);
             }
 
             // This runs even when resolution yields no level, so the entry registers always get
@@ -295,7 +295,7 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
             var interlock = services.VtRuntimeService.DecodeInterlock(interlockValue);
             if (state.Interlock != interlock)
             {
-                result.AddPropertyUpdate(nameof(CompressorViewModel.Interlock), interlock);
+                result.AddPropertyUpdate("Interlock", interlock);
             }
         }
 
@@ -306,7 +306,7 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
             if (!state.CurrentPointValues.TryGetValue("StagingTarget", out var currentTarget) ||
                 Math.Abs(currentTarget - stagingTarget) > 0.1)
             {
-                result.AddPropertyUpdate(nameof(CompressorViewModel.StagingTarget), stagingTarget);
+                result.AddPropertyUpdate("StagingTarget", stagingTarget);
                 // This starts staging motion only when the target moved by more than 0.1.
                 // Repeating the same target does not restart the motion.
                 result.BeginVtStagingMotion = true;
@@ -316,19 +316,19 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
         if (registers.TryGetValue(VtRegStagingMaxSteps, out var stagingMaxSteps) &&
             services.VtRuntimeService.CanApplyRegisterWrite(VtRegStagingMaxSteps, (int)accessLevel))
         {
-            AddIfChanged(result, state, nameof(CompressorViewModel.StagingMaxSteps), (double)stagingMaxSteps);
+            AddIfChanged(result, state, "StagingMaxSteps", (double)stagingMaxSteps);
         }
 
         if (registers.TryGetValue(VtRegStagingOpenSpeed, out var stagingOpenSpeed) &&
             services.VtRuntimeService.CanApplyRegisterWrite(VtRegStagingOpenSpeed, (int)accessLevel))
         {
-            AddIfChanged(result, state, nameof(CompressorViewModel.StagingOpenSpeed), (int)stagingOpenSpeed);
+            AddIfChanged(result, state, "StagingOpenSpeed", (int)stagingOpenSpeed);
         }
 
         if (registers.TryGetValue(VtRegStagingCloseSpeed, out var stagingCloseSpeed) &&
             services.VtRuntimeService.CanApplyRegisterWrite(VtRegStagingCloseSpeed, (int)accessLevel))
         {
-            AddIfChanged(result, state, nameof(CompressorViewModel.StagingCloseSpeed), (int)stagingCloseSpeed);
+            AddIfChanged(result, state, "StagingCloseSpeed", (int)stagingCloseSpeed);
         }
 
         var canAcceptExternalVaneFeedback = services.VtRuntimeService.CanAcceptExternalVaneFeedback(
@@ -347,7 +347,7 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
             if (!state.CurrentPointValues.TryGetValue("IfvPosition", out var currentIfvPosition) ||
                 Math.Abs(currentIfvPosition - ifvPosition) > 0.1)
             {
-                result.AddPropertyUpdate(nameof(CompressorViewModel.IfvPosition), ifvPosition);
+                result.AddPropertyUpdate("IfvPosition", ifvPosition);
             }
         }
 
@@ -360,7 +360,7 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
             if (!state.CurrentPointValues.TryGetValue("IgvPosition", out var currentIgvPosition) ||
                 Math.Abs(currentIgvPosition - igvPosition) > 0.1)
             {
-                result.AddPropertyUpdate(nameof(CompressorViewModel.IgvPosition), igvPosition);
+                result.AddPropertyUpdate("IgvPosition", igvPosition);
             }
         }
 
@@ -368,12 +368,12 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
         // this adapter published itself is never read back as a change of privilege or connection.
         if (WasExternallyWritten(snapshot, VtRegWritePrivilege) && registers.TryGetValue(VtRegWritePrivilege, out var rawWritePrivilege))
         {
-            result.AddPropertyUpdate(nameof(CompressorViewModel.VtWritePrivilege), NormalizeVtConnectionSource(rawWritePrivilege));
+            result.AddPropertyUpdate("VtWritePrivilege", NormalizeVtConnectionSource(rawWritePrivilege));
         }
 
         if (WasExternallyWritten(snapshot, VtRegConnectedTo) && registers.TryGetValue(VtRegConnectedTo, out var rawConnectedTo))
         {
-            result.AddPropertyUpdate(nameof(CompressorViewModel.VtConnectedTo), NormalizeVtConnectionSource(rawConnectedTo));
+            result.AddPropertyUpdate("VtConnectedTo", NormalizeVtConnectionSource(rawConnectedTo));
         }
 
         TryReadPointUpdate(services, snapshot, result, "SuctionPressure", 0.05);
@@ -399,9 +399,9 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
         var vtDelayUpdates = services.VtRuntimeService.ApplyExternalDelayRegisters(
             registers,
             snapshot.RegisterRuntime,
-            suctionSuperheatPersistenceRegister: 6333,
-            suctionSuperheatStartupIgnoreRegister: 6338,
-            lowDischargeSuperheatFaultDelayRegister: VtRegLowDischargeSuperheatFaultDelay,
+            suctionPressureFaultDelayRegisterOffset: 6333,
+            suctionSuperheatStartupDelayRegisterOffset: 6338,
+            lowDischargeSuperheatFaultDelayRegisterOffset: VtRegLowDischargeSuperheatFaultDelay,
             false);
         if (vtDelayUpdates.SuctionPressureFaultDelaySeconds.HasValue)
         {
@@ -830,9 +830,9 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
             registerRuntime,
             runtimeId,
             pointValue,
-            allowCalculatedPoint: true,
+            useStructuredTracking: false,
             source: source,
-            writer: writer);
+            lastWriter: writer);
     }
 
     private void TryReadPointUpdate(
@@ -858,10 +858,10 @@ internal sealed class VtCompressorProtocolRuntimeAdapter : ICompressorTypeRuntim
                 snapshot.RuntimeContext,
                 snapshot.Registers,
                 runtimeId,
-                allowCalculatedPoint: true,
+                useStructuredTracking: false,
                 out var pointValue,
                 RuntimePointSource.ExternalModbusWrite,
-                consumer: runtimeId))
+                lastWriter: runtimeId))
         {
             return;
         }

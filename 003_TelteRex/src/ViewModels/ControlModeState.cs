@@ -1,4 +1,3 @@
-using Kiltech.Runtime;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Services;
