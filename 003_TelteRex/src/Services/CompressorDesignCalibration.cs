@@ -118,7 +118,7 @@ public static class CompressorDesignCalibration
         var designPoint=new CompressorDesignPoint(number,model,refrigerant,te,tc,v["SuctionPressure"]*PsiToKpa,
             v["DischargePressure"]*PsiToKpa,v["SuctionTemperature"],v["DischargeTemperature"],
             v["SuctionTemperature"]-te,v["DischargeTemperature"]-tc,(v["DischargePressure"]*PsiToKpa+101.325d)/(v["SuctionPressure"]*PsiToKpa+101.325d),
-            "CoolProp 7.2 dew tables; effective polytropic exponent from original RUNNING curve; electrical/capacity data retained");
+            "Engineering dew tables (Ambrose-Walton correlation); effective polytropic exponent from original RUNNING curve; electrical/capacity data retained");
         return (behavior, designPoint);
     }
     private static double Value(Dictionary<string,double> values,string key)=>

@@ -733,7 +733,7 @@ namespace TelteRex.Services
 
         private void ApplyErrorSimulationSideEffects(ModbusErrorSimulationHit hit)
         {
-            if ((hit.Action == ModbusErrorSimulationAction.Timeout ||
+            if ((hit.Action == ModbusErrorSimulationAction.ExceptionResponse ||
                  hit.Action == ModbusErrorSimulationAction.DelayedResponse) &&
                 hit.DelayMilliseconds > 0)
             {

@@ -30,7 +30,7 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
             string.IsNullOrWhiteSpace(scopeId) || string.IsNullOrWhiteSpace(projectId) ||
             string.IsNullOrWhiteSpace(activeSignature) || !double.IsFinite(scanSeconds) ||
             scanSeconds <= 0 || scanSeconds > 60 ||
-            settings.RecoveryMode == KiltechRecoveryMode.Disabled ||
+            settings.RecoveryMode == KiltechRecoveryMode.LabSupervisor ||
             settings.RecoveryTest?.Enabled == true)
         {
             throw new ArgumentException("An explicit active controller identity, Legacy/Enhanced profile and scan period are required.");
@@ -103,8 +103,8 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
         string fault = owner is null ? "" : reading.Fault.Length > 0 ? reading.Fault : (simulationUtc - renewed).TotalSeconds > leaseSeconds ? "Capacity lease heartbeat expired" : input.Manual ? "Operator manual control superseded the test" : "";
         if (fault.Length > 0) Clear(fault);
         var current = pending;
-        var request = current is null ? null : new KiltechScheduledDemand(current.ActionId, current.Mode, current.Percent, current.RemainingSeconds);
-        controller.SelectRecoveryMode((simulationUtc - origin).TotalSeconds, input.MeasurementCelsius, input.TargetCelsius, input.SelectedDemandPercent, input.Startup, input.Manual, input.ManualPercent, input.Stopped, request, trackingFault: true);
+        var request = current is null ? null : new KiltechScheduledDemand(current.ActionId, (KiltechDemandEventMode)current.Mode, current.Percent, current.RemainingSeconds);
+        controller.SelectRecoveryMode((simulationUtc - origin).TotalSeconds, input.MeasurementCelsius, input.TargetCelsius, input.SelectedDemandPercent, input.Startup, input.Manual, input.ManualPercent, input.Stopped, request, useSchedule: true);
         double rollback = controller.Update(input.TargetCelsius, input.MeasurementCelsius, Identity.ScanSeconds);
         // The raw control output goes to the caller's protection logic; the chosen percent is fed
         // back through Track so the algorithm follows what was really applied.
@@ -119,7 +119,7 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
         // request it carries was cleared on this scan.
         reading = new PlantTestCapacityReadback(reading.Scan + 1, simulationUtc, pendingSequence,
             current?.ActionId ?? "", KiltechProfiles.StateName(controller.State.ToString()), controller.RawRequest, applied.SelectedPercent,
-            current?.Mode == PreviewCapacityMode.Fixed ? controller.DemandLimitPercent : null,
+            current?.Mode == PreviewCapacityMode.HoldLast ? controller.DemandLimitPercent : null,
             input.MeasurementCelsius, input.TargetCelsius,
             applied.LimitingReason + " · " + controller.HoldReason, fault, true);
         return reading;
@@ -135,7 +135,7 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
         if (lastInput is { } last)
             controller.SelectRecoveryMode(Math.Max(0, (reading.SimulationUtc - origin).TotalSeconds),
                 last.MeasurementCelsius, last.TargetCelsius, reading.SelectedPercent,
-                last.Startup, last.Manual, last.ManualPercent, last.Stopped, null, trackingFault: true);
+                last.Startup, last.Manual, last.ManualPercent, last.Stopped, null, useSchedule: true);
         reading = reading with { ActionId = "", CapturedPercent = null, State = KiltechProfiles.StateName(controller.State.ToString()),
             LimitingReason = reason, AcknowledgedSequence = pendingSequence
         };
@@ -161,15 +161,15 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
             lock (controller.gate)
             {
                 controller.RequireOwner(this);
-                // Requests must not go back in time or in sequence; fixed mode carries no percent,
+                // Requests must not go back in time or in sequence; hold-last carries no percent,
                 // other modes need a percent from 0 to 100. A null request withdraws the pending
                 // demand.
                 if (simulationUtc < controller.renewed || sequence < controller.pendingSequence ||
                     request is not null && (request.Sequence != sequence || !Enum.IsDefined(request.Mode) ||
                         string.IsNullOrWhiteSpace(request.ActionId) || !double.IsFinite(request.RemainingSeconds) ||
                         request.RemainingSeconds <= 0 ||
-                        request.Mode == PreviewCapacityMode.Fixed && request.Percent is not null ||
-                        request.Mode != PreviewCapacityMode.Fixed && request.Percent is not ( >= 0 and <= 100 )))
+                        request.Mode == PreviewCapacityMode.HoldLast && request.Percent is not null ||
+                        request.Mode != PreviewCapacityMode.HoldLast && request.Percent is not ( >= 0 and <= 100 )))
                     throw new InvalidOperationException("Invalid or stale capacity request.");
                 // Resubmitting the same sequence is allowed only as an identical heartbeat; any
                 // change must use a higher sequence.

@@ -99,8 +99,8 @@ public sealed class ModbusSynchronizationValidationCliService
         using var service = new CompressorsModbusServerService();
         using var client = new FluentModbus.ModbusTcpClient();
         var port = GetFreeTcpPort();
-        // Three TCP clients are allowed on this server. Only one client connects here.
-        service.StartTcp(IPAddress.Loopback, port, maxTcpClients: 3);
+        // Three compressor units are served. Only one client connects here.
+        service.StartTcp(IPAddress.Loopback, port, compressorCount: 3);
         service.SetRequestDiagnosticsEnabled(true);
         client.Connect(
             new IPEndPoint(IPAddress.Loopback, port),
@@ -831,7 +831,7 @@ public sealed class ModbusSynchronizationValidationCliService
         using var service = new IoModbusServerService();
         using var client = new FluentModbus.ModbusTcpClient();
         var port = GetFreeTcpPort();
-        service.StartTcp(IPAddress.Loopback, port, maxTcpClients: 1);
+        service.StartTcp(IPAddress.Loopback, port, unitIdentifier: 1);
         service.SetRequestDiagnosticsEnabled(true);
         client.Connect(new IPEndPoint(IPAddress.Loopback, port), ModbusEndianness.BigEndian);
         client.ReadHoldingRegisters<ushort>(1, 0, 1);
@@ -1047,7 +1047,7 @@ public sealed class ModbusSynchronizationValidationCliService
         using var server = new CompressorsModbusServerService(runtime);
         using var client = new FluentModbus.ModbusTcpClient();
         var port = GetFreeTcpPort();
-        server.StartTcp(IPAddress.Loopback, port, maxTcpClients: 2);
+        server.StartTcp(IPAddress.Loopback, port, compressorCount: 2);
         server.UpdateVtWritePrivilegeState(2, vtWritesAllowed: true, accessLevel: 0);
         client.Connect(new IPEndPoint(IPAddress.Loopback, port), ModbusEndianness.BigEndian);
         var faultManager = new FaultManager("TT", 1);
