@@ -215,8 +215,8 @@ public sealed class StateBasedValueGenerationService
             result = new Dictionary<string, SimulatedValue>(StringComparer.OrdinalIgnoreCase);
             foreach (var kvp in fallbackValues)
             {
-                // FAULT and POWER_INTERRUPTING fallbacks are labelled StateMachineDefault with the elapsed
-                // time; every other state is labelled as a table lookup by state.
+                // FAULT and POWER_INTERRUPTING fallbacks are labelled StateMachineDefault with the
+                // elapsed time; every other state is labelled as a table lookup by state.
                 result[kvp.Key] = new SimulatedValue(
                     kvp.Value,
                     context.State == CompressorState.FAULT || context.State == CompressorState.POWER_INTERRUPTING
