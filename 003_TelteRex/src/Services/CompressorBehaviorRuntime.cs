@@ -63,7 +63,7 @@ internal sealed class CompressorBehaviorRuntime
             var superheat = temperature - RefrigerantProperties.GetSaturatedTemperature(refrigerant, pressure * 6.894757, 101.325);
             // The protection timer only runs while there is demand and the compressor is Starting
             // or Running.
-            DischargeProtection.Step(EngineTime!.Value, demand > 0 && frame.State is CompressorState.Starting or CompressorState.Running, superheat);
+            DischargeProtection.Step(EngineTime!.Value, demand > 0 && frame.State is CompressorState.STARTING or CompressorState.RUNNING, superheat);
             frame.Values["DischargeSuperheat"] = superheat;
             // Active flags are published as 2 and inactive as 0.
             frame.Values["VtTFault3"] = DischargeProtection.Fault ? 2 : 0;
