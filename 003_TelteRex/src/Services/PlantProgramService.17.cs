@@ -6,6 +6,12 @@ namespace TelteRex.Services;
 
 public sealed partial class PlantProgramService
 {
+    private struct ValidationContext { public List<PlantProgramDiagnostic> diagnostics; }
+    private struct ModuleContext { public ProjectPlantModuleDefinition module; }
+    private struct ModuleGraphContext { public ProjectPlantModuleDefinition module; }
+    private struct WaterConnectionContext { public ProjectModuleWaterConnection connection; }
+    private struct GraphContext { public VisualIntegrationGraphDocument graph; }
+
     private static void AddModuleError(string code, string message, ref PlantProgramService.ValidationContext context, ref PlantProgramService.ModuleContext moduleContext)
     {
         context.diagnostics.Add(new PlantProgramDiagnostic(PlantTopologyDiagnosticSeverity.Error, code, message, moduleContext.module.InstanceId));

@@ -63,9 +63,9 @@ public sealed class WaterLoopBlock
         else if (allCompressorsOff)
         {
             status = TelteRex.Models.WaterLoopIntegrationStatus.AllCompressorsOff;
-            target = _configuration.AllCompressorsOffBehavior == TelteRex.Models.WaterLoopAllCompressorsOffBehavior.RelaxTowardEnteringTemperature
+            target = _configuration.AllCompressorsOffBehavior == TelteRex.Models.WaterLoopAllCompressorsOffBehavior.TrackEnteringTemperature
                 ? enteringTemperatureCelsius : _leavingTemperatureCelsius;
-            explanation = _configuration.AllCompressorsOffBehavior == TelteRex.Models.WaterLoopAllCompressorsOffBehavior.RelaxTowardEnteringTemperature
+            explanation = _configuration.AllCompressorsOffBehavior == TelteRex.Models.WaterLoopAllCompressorsOffBehavior.TrackEnteringTemperature
                 ? "All compressors are offline; leaving water returns toward entering-water temperature."
                 : "All compressors are offline; configured behavior holds the last leaving-water value.";
         }
@@ -78,7 +78,7 @@ public sealed class WaterLoopBlock
             // The 1e-7 margin keeps a target that only equals the minimum through rounding from
             // being reported as limited.
             minimumLimited = target > rawEnthalpyTarget + 1e-7;
-            status = minimumLimited ? TelteRex.Models.WaterLoopIntegrationStatus.CoolingPhysicallyLimited : TelteRex.Models.WaterLoopIntegrationStatus.Active;
+            status = minimumLimited ? TelteRex.Models.WaterLoopIntegrationStatus.MinimumLeavingTemperatureLimited : TelteRex.Models.WaterLoopIntegrationStatus.NormalCooling;
             explanation = minimumLimited
                 ? $"Calculated target {rawEnthalpyTarget:0.00} °C is limited to {_configuration.MinimumLeavingTemperatureCelsius:0.00} °C."
                 : $"{enteringTemperatureCelsius:0.00} °C - {totalCoolingKw:0.0} kW / ({waterFlowKgPerSecond:0.0} kg/s × {_configuration.WaterHeatCapacityKjPerKgK:0.###} kJ/kg·K) = {target:0.00} °C.";
