@@ -34,7 +34,9 @@ public enum VisualGraphNodeKind
     Block,
     Output,
     RawRegisterInput,
-    RawRegisterOutput
+    RawRegisterOutput,
+    /// <summary>Explanatory note on the canvas; compilers skip it and it produces no value.</summary>
+    Comment
 }
 
 /// <summary>

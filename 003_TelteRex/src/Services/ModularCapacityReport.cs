@@ -29,7 +29,7 @@ public static class ModularCapacityReport
         // A value prints only when its sample exists, has Good quality and is non-null; a missing
         // signal, any other quality or a null value all become "unavailable". Numbers use the
         // current culture, so the decimal separator follows the machine.
-        string Value(string id)=>frame.Values.FirstOrDefault(v=>v.SignalId==id) is {Quality:ProjectSignalQuality.Good,Value:{} x}
+        string Value(string id)=>frame.Values.FirstOrDefault(v=>v.SignalId==id) is {Quality:SystemPointQuality.Good,Value:{} x}
             ? x.ToString("0.00",CultureInfo.CurrentCulture) : "unavailable";
         string Module(ProjectPlantModuleDefinition m)
         {

@@ -45,7 +45,7 @@ public static class ModularDeliveredCooling
   public static ModularDeliveredCoolingSnapshot Capture(ProjectPlantProgramDefinition program,IReadOnlyList<ModuleWaterPortObservation> water,DateTime now){
     var chillers=new List<ModuleDeliveredCooling>();
     foreach(var module in program.Modules.Where(m=>m.Equipment.Any(e=>e.DeviceKind=="Compressor"))){
-      var chilledWaterInlets=module.WaterPorts.Where(p=>p.Side==WaterPortSide.Evaporator&&p.Direction=="Input"&&p.SeriesOutletPort!=null).ToArray();
+      var chilledWaterInlets=module.WaterPorts.Where(p=>p.Side==ModuleWaterSide.Evaporator&&p.Direction=="Input"&&p.SeriesOutletPort!=null).ToArray();
       // The Inlet/Outlet names stay empty here, so links never match this chiller.
       if(chilledWaterInlets.Length!=1){chillers.Add(new(module.InstanceId,module.DisplayName,"","",Unavailable(SystemPointQuality.ConfigurationError,"Delivered cooling requires one explicit evaporator inlet/outlet pair per chiller module.")));continue;}
       var inlet=chilledWaterInlets[0]; var outlet=module.WaterPorts.SingleOrDefault(p=>p.Name==inlet.SeriesOutletPort&&p.Direction=="Output");

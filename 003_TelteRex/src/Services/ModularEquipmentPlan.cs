@@ -1,3 +1,4 @@
+using System.IO;
 using TelteRex.Models;
 
 namespace TelteRex.Services;

@@ -39,7 +39,7 @@ public sealed record ModularNativeChannelSettings(ProtocolKind Protocol, string 
         string Get(string key) => s.TryGetValue(key, out var v) ? v : throw new ArgumentException($"Missing channel setting: {key}.");
         // Only channels stored by ToSettings as explicitly started native servers are accepted;
         // any other mode or flag value is refused before parsing.
-        if (channel.Mode != ConnectionMode.Server || s.GetValueOrDefault("nativeServer") != "true" || s.GetValueOrDefault("autoStart") != "false") throw new ArgumentException("Configure this channel as an explicitly started native server.");
+        if (channel.Mode != ProtocolChannelMode.Server || s.GetValueOrDefault("nativeServer") != "true" || s.GetValueOrDefault("autoStart") != "false") throw new ArgumentException("Configure this channel as an explicitly started native server.");
         var curve = Enum.Parse<ModularNativeTemperatureCurve>(Get("temperatureCurve"));
         ModularNativeChannelSettings r = channel.Protocol == ProtocolKind.ModbusTcp ? new(channel.Protocol, Get("listenAddress"), int.Parse(Get("port"), System.Globalization.CultureInfo.InvariantCulture), "", 0, Parity.None, StopBits.One, curve) : new(channel.Protocol, "", 0, Get("comPort"), int.Parse(Get("baud"), System.Globalization.CultureInfo.InvariantCulture), Enum.Parse<Parity>(Get("parity")), Enum.Parse<StopBits>(Get("stopBits")), curve);
         r.Validate();
@@ -91,6 +91,48 @@ public sealed class ModularNativeChannelHost : IDisposable
         }
     }
     void SerialLoop(SerialPort serial) => ReadSerialFrames(serial.ReadByte, serial.Write);
+    /// <summary>
+    /// A read timeout (the silent gap between RTU frames) closes the collected frame. Frames with
+    /// a bad CRC are dropped, broadcasts (unit 0) get no reply, and any other read failure, such as
+    /// the port closing on stop, ends the loop.
+    /// </summary>
+    void ReadSerialFrames(Func<int> readByte, Action<byte[], int, int> write)
+    {
+        var frame = new List<byte>(256);
+        while (!_stop.IsCancellationRequested)
+        {
+            int value;
+            try { value = readByte(); }
+            catch (TimeoutException) { value = -1; }
+            catch { break; }
+            if (value >= 0)
+            {
+                // A frame longer than the 256-byte RTU maximum is noise; it is discarded.
+                frame.Add((byte)value);
+                if (frame.Count > 256) frame.Clear();
+                continue;
+            }
+            if (frame.Count >= 4)
+            {
+                var bytes = frame.ToArray();
+                if (Crc(bytes.AsSpan(0, bytes.Length - 2)) == (ushort)(bytes[^2] | bytes[^1] << 8))
+                {
+                    var response = Process(bytes[0], bytes.AsSpan(1, bytes.Length - 3));
+                    if (bytes[0] != 0)
+                    {
+                        var reply = new byte[response.Length + 3];
+                        reply[0] = bytes[0];
+                        Array.Copy(response, 0, reply, 1, response.Length);
+                        ushort crc = Crc(reply.AsSpan(0, reply.Length - 2));
+                        reply[^2] = (byte)(crc & 0xff);
+                        reply[^1] = (byte)(crc >> 8);
+                        try { write(reply, 0, reply.Length); } catch { break; }
+                    }
+                }
+            }
+            frame.Clear();
+        }
+    }
     byte[] Process(byte unit, ReadOnlySpan<byte> pdu)
     {
         // A response whose function code has its high bit set is an exception response and is

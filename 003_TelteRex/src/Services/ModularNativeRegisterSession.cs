@@ -18,7 +18,7 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
         _runtime=runtime; _generation=generation; ChannelId=channelId;_anchor=time;_temperatureProfile=temperatureProfile;
         _program=runtime.CaptureProgram()??throw new InvalidOperationException("Activate a modular project first.");
         if(runtime.ActiveGeneration!=generation)throw new InvalidOperationException("Stale native generation.");
-        if(_program.Communication.Channels.Single(channel=>channel.Id==channelId).Mode!=ProjectProtocolChannelMode.Server)throw new InvalidOperationException("Native emulation requires server mode.");
+        if(_program.Communication.Channels.Single(channel=>channel.Id==channelId).Mode!=ProtocolChannelMode.Server)throw new InvalidOperationException("Native emulation requires server mode.");
         _routes=runtime.CaptureEquipment(generation).Routes.Where(route=>route.ChannelId==channelId).ToDictionary(route=>(byte)route.UnitId); if(_routes.Count==0)throw new InvalidOperationException("Assign devices to this channel first.");
         foreach(var route in _routes.Values)
         {
@@ -41,7 +41,7 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
             foreach(var route in _routes.Values)
             {
                 _written.Add(route.TargetId,[]);
-                if(route.TargetKind==ModularEndpointTargetKind.Compressor)
+                if(route.TargetKind==ModularEndpointTargetKind.Equipment)
                 {
                     var module=_program.Modules.Single(item=>item.Equipment.Any(device=>device.StableId==route.TargetId));
                     _vtx.Add(route.TargetId,new ModularNativeVtxDevice(module.CompressorBehaviors[route.TargetId],module.Equipment.Single(device=>device.StableId==route.TargetId)));
@@ -78,7 +78,7 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
             // Reads allow 1 to 125 words and must not run past address 65535.
             if(pdu.Length!=5||second<1||second>125||offset+second>65536)return Exception(3);var result=new byte[2+second*2];result[0]=3;result[1]=(byte)(second*2);
             var values=route.TargetKind==ModularEndpointTargetKind.Io?_runtime.CaptureControls(_generation).Select(c=>c.Effective).ToDictionary(o=>o.Source.Reference):null;
-            var compressor=route.TargetKind==ModularEndpointTargetKind.Compressor?_runtime.CaptureCompressors(_generation).Single(c=>c.DeviceId==route.TargetId):null;
+            var compressor=route.TargetKind==ModularEndpointTargetKind.Equipment?_runtime.CaptureCompressors(_generation).Single(c=>c.DeviceId==route.TargetId):null;
             for(var i=0;i<second;i++)BinaryPrimitives.WriteUInt16BigEndian(result.AsSpan(2+i*2),Read(route,offset+i,values,compressor,time));
             LastRequest=$"Unit {unit} / FC 3 / offset {offset} / {second} word(s): read";return result;
         }
@@ -93,7 +93,7 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
     ushort Read(ModularEndpointRoute route,int offset,Dictionary<ProjectIoPointReference,ScopedIoPointObservation>? values,ModularCompressorSnapshot? compressor,DateTime time)
     {
         // Compressor offsets are passed as 4xxxx holding-register addresses.
-        if(route.TargetKind==ModularEndpointTargetKind.Compressor)return _vtx[route.TargetId].Read(offset+40001,compressor,time);
+        if(route.TargetKind==ModularEndpointTargetKind.Equipment)return _vtx[route.TargetId].Read(offset+40001,compressor,time);
         if(offset<0||offset>=42)throw new ModularNativeAddressException();AdvanceIoStepper(route.TargetId,time);var points=IoPoints(route.TargetId,offset).ToArray();var raw=_ioRegisters[route.TargetId][offset];
         // Temperature words with no mapped point report a fixed 25 °C encoded with the session's
         // curve.
@@ -113,7 +113,7 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
     }
     void Write(ModularEndpointRoute route,int start,ushort[] values,DateTime time)
     {
-        if(route.TargetKind==ModularEndpointTargetKind.Compressor)
+        if(route.TargetKind==ModularEndpointTargetKind.Equipment)
         {
             var before=_runtime.CaptureCompressors(_generation).Single(c=>c.DeviceId==route.TargetId);var device=_vtx[route.TargetId];
             device.ProtectionWrite=(address,value)=>_runtime.WriteDshProtection(_generation,route.TargetId,address,value);
@@ -147,7 +147,7 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
                     foreach(var (point,codec,bit) in ids)
                     {
                         var definition=_program.IoInstances.Single(io=>io.Id==route.TargetId).Points.Single(p=>p.Type==point.Type&&p.Index==point.Index);
-                        if(definition.Role!=ProjectIoPointRole.Input||definition.ObservationWriterId!=WriterPrefix+route.TargetId)throw new ModularNativeAddressException();
+                        if(definition.Role!=ProjectIoPointRole.ExternalObservation||definition.ObservationWriterId!=WriterPrefix+route.TargetId)throw new ModularNativeAddressException();
                         var value=NamedPointRegisterCodec.Decode(values[i],codec,bit,IoTemperatureProfile.LegacyPolynomial);
                         points.Add(new(point,point.Type=="DO"?(object)(value!=0d):value,SystemPointQuality.Good));
                     }
@@ -180,15 +180,15 @@ public sealed class ModularNativeRegisterSession : INativeRegisterSession, IDisp
             var map=point.Type switch{"AO"=>(offset:point.Index-1,codec:"PercentToRaw920",bit:(int?)null,unit:"percent"),"DO"=>(offset:12+(point.Index-1)/8,codec:"Bit",bit:(int?)((point.Index-1)%8),unit:"boolean"),
             "TI"=>(offset:16+point.Index-1,codec:"CelsiusToRawPolynomial",bit:(int?)null,unit:"degC"),"AI"=>(offset:25+point.Index-1,codec:"EngineeringToRawLinear",bit:(int?)null,unit:"percent"),"DI"=>(offset:33+(point.Index-1)/8,codec:"Bit",bit:(int?)((point.Index-1)%8),unit:"boolean"),_=>(offset:-1,codec:"",bit:(int?)null,unit:"")};
             // A point answers at an offset only when its unit matches the codec's expected unit;
-            // under the compatibility-test curve TI points are never mapped, so temperature words
+            // without a selected curve TI points are never mapped, so temperature words
             // fall back to the fixed value.
-            if(map.offset==offset&&map.unit==point.UnitId&&!(point.Type=="TI"&&_temperatureProfile==ModularNativeTemperatureCurve.CompatibilityTest))yield return (new(id,point.Type,point.Index),map.codec,map.bit);
+            if(map.offset==offset&&map.unit==point.UnitId&&!(point.Type=="TI"&&_temperatureProfile==ModularNativeTemperatureCurve.Unspecified))yield return (new(id,point.Type,point.Index),map.codec,map.bit);
         }
     }
     public void Dispose()
     {
         if(_disposed)return;_disposed=true;var now=_runtime.Snapshot.SimulationTimestampUtc??_anchor;
-        foreach(var route in _routes.Values)if(route.TargetKind==ModularEndpointTargetKind.Compressor)_runtime.InvalidateNativeCompressor(_generation,route.TargetId,_session);
+        foreach(var route in _routes.Values)if(route.TargetKind==ModularEndpointTargetKind.Equipment)_runtime.InvalidateNativeCompressor(_generation,route.TargetId,_session);
         foreach(var handle in _ioHandles.Values)
         {
             var state=_runtime.ActiveGeneration==_generation?_runtime.CaptureAdapters(_generation).Single(a=>a.Handle==handle):null;

@@ -1,3 +1,4 @@
+using System.IO;
 using DriverRefrigerant = TelteRex.Services.RefrigerantProperties.RefrigerantType;
 
 namespace TelteRex.Services;
@@ -209,13 +210,13 @@ internal sealed class ModularNativeVtxDevice
         if (address == 48434) return (ushort)Math.Round(_staging * 10);
         // 48493 is served with the value of 48494.
         if (address == 48493) address = 48494;
-        if (address == 49079) return NamedPointRegisterCodec.Encode(Sample("InverterTemperature", snapshot), "TemperatureCelsiusTimes10");
+        if (address == 49079) return NamedPointRegisterCodec.Encode(Sample("InverterTemperature", snapshot), "TemperatureCelsiusTimes10", null, 0);
         // Catalog points are computed live unless a stored register at the same address takes
         // precedence.
         if (_catalog.TryGetValue(address, out var point) && !_registers.ContainsKey(address))
             return NamedPointRegisterCodec.Encode(
                 Sample(point.ChartVariableName ?? point.RuntimeId, snapshot),
-                point.RegisterEncoding.ToString());
+                point.RegisterEncoding.ToString(), null, 0);
         if (_registers.TryGetValue(address, out var v)) return v;
         throw new ModularNativeAddressException();
     }
@@ -224,7 +225,7 @@ internal sealed class ModularNativeVtxDevice
     {
         // Before the first timestamped snapshot, idle boot defaults stand in for measurements.
         if (snapshot.TimestampUtc is null && _boot.TryGetValue(name, out var initial)) return initial;
-        if (snapshot.Quality == TelteRex.Models.CompressorSampleQuality.Good && snapshot.Values.TryGetValue(name, out var sample)) return sample.Value;
+        if (snapshot.Quality == TelteRex.Models.SystemPointQuality.Good && snapshot.Values.TryGetValue(name, out var sample)) return sample.Value;
         // Converts the sampled pressure to kPa with 6.894757 kPa per psi, so 100 psi gives 689.48
         // kPa.
         double Kpa(string field) => Sample(field, snapshot) * 6.894757;

@@ -31,7 +31,7 @@ public sealed partial class ModularSignalWorkspaceService
             // active input point. Writers that are blank or carry the "native-io:" prefix are
             // skipped, so native channels are never given a test session here. If any session is
             // refused, the activation throws after the runtime has already been activated.
-            foreach (var writer in _draft.Program.IoInstances.SelectMany(io => io.Points.Where(point => point.Role == IoPointRole.Input && active.Contains(new ProjectIoPointReference(io.Id, point.Type, point.Index))).Select(point => point.ObservationWriterId)).Where(writer => !string.IsNullOrWhiteSpace(writer) && !writer.StartsWith("native-io:", StringComparison.Ordinal)).Distinct())
+            foreach (var writer in _draft.Program.IoInstances.SelectMany(io => io.Points.Where(point => point.Role == ProjectIoPointRole.ExternalObservation && active.Contains(new ProjectIoPointReference(io.Id, point.Type, point.Index))).Select(point => point.ObservationWriterId)).Where(writer => !string.IsNullOrWhiteSpace(writer) && !writer.StartsWith("native-io:", StringComparison.Ordinal)).Distinct())
             {
                 var open = _runtime.OpenAdapterSession(generation, writer, SystemPointValueSource.PlantTest, new ScopedIoAdapterClock(TimeSpan.Zero, _nextCycle));
                 if (!open.Accepted) throw new InvalidOperationException(open.Message);

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Text.Json;
 using TelteRex.Models;
-using Kiltech.Runtime;
 namespace TelteRex.Services;
 
 public sealed partial class ModularSignalWorkspaceService
@@ -113,14 +112,14 @@ public sealed partial class ModularSignalWorkspaceService
         foreach (var module in delivered.Modules) AppendDelivered(module.ModuleId, module.Name, module.Result, false, seconds, samples);
         AppendDelivered("plant", "Plant", delivered.Plant, true, seconds, samples);
         // The through-flow value is only meaningful when the plant forms one series path;
-        // otherwise it is recorded with NotAvailable quality.
+        // otherwise it is recorded with Disabled quality.
         AppendNumeric(EvidenceKey("delivered", "plant", "series-flow"), "",
             "plant", "Plant / Common series through-flow", "kg_s", delivered.SingleSeriesPath ? delivered.Plant.MassFlowKgS : null,
-            delivered.SingleSeriesPath ? delivered.Plant.Quality : SystemPointQuality.NotAvailable, delivered.Plant.Detail,
+            delivered.SingleSeriesPath ? delivered.Plant.Quality : SystemPointQuality.Disabled, delivered.Plant.Detail,
             "Water calorimetry", delivered.Plant.SourceTimestampUtc, null, null, null, seconds, samples);
         AppendNumeric(EvidenceKey("delivered", "plant", "series-residual"), "",
             "plant", "Plant / Series cooling reconciliation", "kW", delivered.SeriesBalanceResidualKw,
-            delivered.SingleSeriesPath ? delivered.Plant.Quality : SystemPointQuality.NotAvailable,
+            delivered.SingleSeriesPath ? delivered.Plant.Quality : SystemPointQuality.Disabled,
             "Sum of chiller delivery minus whole-string delivery", "Water calorimetry", delivered.Plant.SourceTimestampUtc,
             null, null, null, seconds, samples);
 
@@ -145,10 +144,10 @@ public sealed partial class ModularSignalWorkspaceService
             AppendWater(EvidenceKey("basin", definition.Id, "residual"), definition.Supply.ModuleId, definition.Id, definition.DisplayPath + " / Balance residual", loop.BalanceResidual, "kW", loop.TimestampUtc, seconds, samples);
         }
 
-        // Comment and business-rule nodes produce no output, so they are excluded. Nodes without a
+        // Comment nodes produce no output, so they are excluded. Nodes without a
         // value in this snapshot are skipped.
         foreach (var module in _evidenceProgram.Modules)
-            foreach (var node in module.Graph.Nodes.Where(node => node.Type is not VisualNodeType.Comment and not VisualNodeType.BusinessRule))
+            foreach (var node in module.Graph.Nodes.Where(node => node.Kind is not VisualGraphNodeKind.Comment))
                 if (snapshot.NodeValues.TryGetValue(node.Id, out var output))
                     AppendWater(EvidenceKey("model", node.Id), module.InstanceId, node.Id, module.DisplayName + " / " + node.DisplayName + " / Primary output", output, output.UnitId, snapshot.SimulationTimestampUtc, seconds, samples);
 
@@ -164,6 +163,26 @@ public sealed partial class ModularSignalWorkspaceService
         }
         _runEvidence.Append(snapshot.ExecutedCycles, seconds, samples);
     }
+
+    // The evidence helpers below write through the shared signal scope of the current recorder.
+    private static string EvidenceKey(params string[] parts) => SignalPath(parts);
+    private void AppendNumeric(string id, string module, string component, string name, string unit, double? value, SystemPointQuality quality, string source, string writer, DateTime? timestamp, string? owner, double? underlying, SystemPointQuality? underlyingQuality, double seconds, List<ModularRunValue> samples)
+    {
+        var scope = EvidenceScope(seconds, samples);
+        XWrite(ref scope, id, module, component, name, unit, value, quality, source, writer, timestamp, owner, underlying, underlyingQuality);
+    }
+    private void AppendWater(string id, string module, string component, string name, ReusableSignalValue? value, string unit, DateTime? timestamp, double seconds, List<ModularRunValue> samples)
+    {
+        var scope = EvidenceScope(seconds, samples);
+        XSignal(ref scope, id, module, component, name, value, unit, timestamp);
+    }
+    private void AppendDelivered(string module, string name, WaterCoolingResult result, bool plant, double seconds, List<ModularRunValue> samples)
+    {
+        var scope = EvidenceScope(seconds, samples);
+        XWater(ref scope, module, name, result, plant);
+    }
+    private RunSignalScope EvidenceScope(double seconds, List<ModularRunValue> samples) =>
+        new() { recorder = _runEvidence!, samples = samples, seconds = seconds };
 
     /// <summary>
     /// Converts values to doubles for evidence. NaN, infinities and unsupported types become null,
@@ -190,7 +209,7 @@ public sealed partial class ModularSignalWorkspaceService
     public void ApplyNativeModuleChannels() => Edit(program =>
     {
         var previous = program.Communication.Assignments.ToArray();
-        var modules = program.Modules.Where(m => !m.IsLegacyDefaultModule).ToArray();
+        var modules = program.Modules.Where(m => m.ModuleType != "Legacy").ToArray();
         var devices = program.Modules.SelectMany(m => m.Equipment).ToArray();
         var usedPorts = new HashSet<int>();
         // Channels and assignments are rebuilt from scratch. The earlier assignments are copied
@@ -200,70 +219,12 @@ public sealed partial class ModularSignalWorkspaceService
         for (int m = 0; m < modules.Length; m++)
         {
             var module = modules[m];
-            var ios = program.IoInstances.Where(io => io.ModuleId == module.InstanceId).ToArray();
+            var ios = program.IoInstances.Where(io => io.OwnerModuleId == module.InstanceId).ToArray();
             foreach (var io in ios) PrepareIo(io);
-            // Preferred ports are 1510 + m for I/O and 1520 + m for compressors. From the eleventh
-            // module on, the I/O ports overlap the compressor range, and the collision walk above
-            // moves them apart.
-            AddChannel(ModularEndpointTargetKind.Io, ios.Select(io => io.Id).ToArray(), "native-io", "I/O", 1510 + m);
-            // Compressor signals use fixed register offsets: speed at 1 (16-bit), power at 3
-            // (32-bit) and state at 9.
-            AddChannel(ModularEndpointTargetKind.Equipment, module.Equipment.Select(d => d.StableId).ToArray(), "native-vtx", "compressors", 1520 + m);
-
-            void AddChannel(ModularEndpointTargetKind kind, string[] targets, string idPrefix, string label, int preferredPort)
-            {
-                // This check runs before the empty check, so any module with more than 64 targets
-                // is rejected, including I/O targets, and no batch ever passes 64.
-                if (targets.Length > 64) throw new ArgumentException("A #0005 VTX Runtime host may route at most 64 compressors; split this module across native Runtime hosts.");
-                if (targets.Length == 0) return;
-                int port = preferredPort;
-                while (!usedPorts.Add(port))
-                {
-                    // Steps the port upward, wrapping 65535 to 1; ports below 1024 are skipped
-                    // unless the walk returns to the preferred port. For example, 65535 wraps to
-                    // 1, then 1 through 1023 are skipped, so the next candidate is 1024.
-                    do port = (port % 65_535) + 1; while (port != preferredPort && port < 1024);
-                    // Returning to the preferred port means every port from 1024 to 65535 has been
-                    // tried and is already taken by an earlier channel in this project.
-                    if (port == preferredPort) throw new ArgumentException("Exhausted unique native Modbus/TCP ports for this project.");
-                }
-                // Each batch of at most 247 targets gets its own channel, matching the unit ID
-                // range. All batches of one kind share the one port chosen above. For example, 300
-                // targets give batch 1 with 247 and batch 2 with 53.
-                for (int start = 0; start < targets.Length; start += 247)
-                {
-                    string channelId = idPrefix + "-" + (m + 1) + "-" + ((start / 247) + 1);
-                    string scope = $"{m}-{(int)kind}-{start}";
-                    // Only an I/O assignment found on this channel id is reused, and only when its
-                    // kind and target match. So equipment assignments always receive fresh ids and
-                    // unit IDs.
-                    var channelPrevious = previous.FirstOrDefault(a => a.ChannelId == channelId && a.TargetKind == ModularEndpointTargetKind.Io);
-                    program.Communication.Channels.Add(new() { Id = channelId, DisplayName = modules.Length == 1 ? label : module.DisplayName + " " + label + " " + ((start / 247) + 1),
-                        Protocol = ProtocolKind.ModbusTcp, Mode = ProtocolChannelMode.Server,
-                        TransportSettings = new ModularNativeChannelSettings(ProtocolKind.ModbusTcp, IPAddress.Any.ToString(), port).ToSettings() });
-                    foreach (var target in targets.Skip(start).Take(247))
-                    {
-                        // The scope hash fills the high bits and the target hash the low 32 bits,
-                        // so the same target gets a distinct id on each module, kind and batch.
-                        // string.GetHashCode is randomized per process, so ids and unit IDs
-                        // derived here differ between runs unless a preserved assignment supplies
-                        // them.
-                        long internalId = (long)(uint)scope.GetHashCode() << 31 | (uint)target.GetHashCode();
-                        var preserved = channelPrevious?.TargetKind == kind && channelPrevious.TargetId == target ? channelPrevious : null;
-                        // Modbus unit IDs run from 1 to 247, so the masked id is reduced modulo
-                        // 247 and shifted by one. For example, masked 500 gives 500 % 247 = 6, so
-                        // unit 7. Two targets in one batch can land on the same unit.
-                        program.Communication.Assignments.Add(new() { Id = preserved?.Id ?? "native-" + internalId.ToString("X16", CultureInfo.InvariantCulture), ChannelId = channelId,
-                            TargetKind = kind, TargetId = target, UnitId = preserved?.UnitId ?? checked((int)((internalId & int.MaxValue) % 247) + 1),
-                            Addressing = kind == ModularEndpointTargetKind.Io
-                                ? new ModbusPointAddressing { DisableCoils = ModbusAddressComponents.Internal, DiscreteInputs = ModbusAddressComponents.Internal,
-                                    HoldingRegisters = ModbusAddressComponents.Internal, InputRegisters = ModbusAddressComponents.Internal }
-                                : new ModbusPointAddressing { Signals = ImmutableArray.Create(new ModbusPointSignalAddressing { Key = "ActualSpeedRPM",
-                                    RegisterBaseOffset = 1, RawType = ModularNativeRawValueType.UInt16BigEndian }, new ModbusPointSignalAddressing { Key = "ActualPowerKW", RegisterBaseOffset = 3,
-                                    RawType = ModularNativeRawValueType.UInt32BigEndian }, new ModbusPointSignalAddressing { Key = "State", RegisterBaseOffset = 9, RawType = ModularNativeRawValueType.UInt16BigEndian }) } });
-                    }
-                }
-            }
+            // Preferred ports are 1510 + m for I/O and 1520 + m for compressors; a port already
+            // taken by an earlier channel moves up to the next free one.
+            AddEndpointChannel(program, module, usedPorts, previous, devices, m, ModularEndpointTargetKind.Io, ios.Select(io => io.Id).ToArray(), "native-io", "I/O", 1510 + m);
+            AddEndpointChannel(program, module, usedPorts, previous, devices, m, ModularEndpointTargetKind.Equipment, module.Equipment.Select(d => d.StableId).ToArray(), "native-vtx", "compressors", 1520 + m);
         }
     });
 
@@ -293,11 +254,11 @@ public sealed partial class ModularSignalWorkspaceService
 
     private static void PrepareIo(ProjectIoInstanceDefinition io)
     {
-        foreach (var point in io.Points.Where(point => point.Enabled))
+        foreach (var point in io.Points)
         {
             // An enabled point must be observation-only before the native channel may write it.
             // The throw can leave earlier instances and points already changed in this edit.
-            if (point.Role != ProjectIoPointRole.Observation)
+            if (point.Role != ProjectIoPointRole.ExternalObservation)
                 throw new InvalidOperationException($"Disconnect the model writer for {io.Id}/{point.Type}-{point.Index} before assigning native controller ownership.");
             point.ObservationWriterId = "native-io:" + io.Id;
             // DO points carry on/off values; every other enabled type is treated as a percentage.

@@ -71,7 +71,7 @@ public sealed partial class ModularSignalWorkspaceService
         // The example is built in a separate instance, so the current draft changes only at the
         // final assignment and a failure part way leaves it untouched.
         var plant = new ModularSignalWorkspaceService(null);
-        plant.CreateChillerEquipmentExample(moduleCount, create100Module: false);
+        plant.CreateChillerEquipmentExample(moduleCount);
         plant.ConfigureWaterFixture("boundary/EvaporatorSupplyTemperature", 12);
         plant.AttachBundledVtxBehaviors();
         foreach (var module in plant.CaptureDraft().Program.Modules.SelectMany(module => module.Equipment))
@@ -90,20 +90,28 @@ public sealed partial class ModularSignalWorkspaceService
         plant.BindCoolingTowerInput(tower.NodeId, "Bypass", new("kiltech-1", "AO", 2));
         plant.BindCoolingTowerInput(tower.NodeId, "Enabled", new("kiltech-1", "DO", 12));
         var houseProgram = plant.CaptureDraft().Program;
-        foreach (var module in houseProgram.Modules.Where(module => module.ModuleType == ChillerEquipmentCreator.ModuleType.ToString()))
+        // Each chiller's own DO1 drives its compressor interlocks.
+        foreach (var module in houseProgram.Modules.Where(module => module.ModuleType == "Chiller"))
         {
             foreach (var device in module.Equipment)
-                plant.BindIoToCompressor(new ProjectIoPointReference(houseProgram.IoInstances.Single(io => io.Name == device.TypeId).Id, "DO", 1),
+                plant.BindIoToCompressor(new ProjectIoPointReference(houseProgram.IoInstances.Single(io => io.OwnerModuleId == module.InstanceId).Id, "DO", 1),
                     new(device.StableId, "InterlockClosed"));
         }
-        plant.Edit(static plant => plant.Communication.Network.Enabled = true);
         plant.ApplyNativePilotChannels();
         plant.ApplyNativeModuleChannels();
-        plant.Edit(static program => { program.Communication.Network.Enabled = true; program.Communication.Network.Port = 1502; });
         plant.Rename(moduleCount == 1 ? "One operating water-cooled chiller" : "Two operating water-cooled chillers in series");
         // Channels are cleared after the pilot and module channels are applied, so the saved
-        // example runs only the local scenario.
-        plant.Edit(static program => { ModuleProjectExample.EnableLocalScenario(program); program.LocalScenario.FirstModuleDemandChange = null; program.Communication.Channels.Clear(); });
+        // example runs only the local scenario: every observed DO and AO gets a test stimulus,
+        // and unconnected inputs become visible commissioning fixtures.
+        plant.Edit(program =>
+        {
+            plant.AddCommissioningFixtures(program);
+            DescribeChillerPlant(program, moduleCount);
+            program.LocalIoStimuli = program.IoInstances.SelectMany(io => io.Points
+                .Where(point => point.Type is "DO" or "AO" && point.Role == ProjectIoPointRole.ExternalObservation)
+                .Select(point => CreateLocalStimulus(io, point))).ToList();
+            program.Communication.Channels.Clear();
+        });
         // A new identity with an empty path and saved marker makes the example count as a new,
         // unsaved project.
         _draft = plant.CaptureDraft(); _identity = ModularSignalPackageService.NewIdentity(); ProjectPath = ""; _saved = "";
@@ -152,7 +160,7 @@ public sealed partial class ModularSignalWorkspaceService
             var point = io?.Points.SingleOrDefault(p => p.Type == stimulus.Point.Type && p.Index == stimulus.Point.Index);
             // Only observed points can be driven here: a DO must be 0 or 1, and an AO must use
             // percent units with a value from 0 to 100.
-            if (point is null || point.Role != IoPointRole.Observed || !double.IsFinite(stimulus.Value) ||
+            if (point is null || point.Role != ProjectIoPointRole.ExternalObservation || !double.IsFinite(stimulus.Value) ||
                 !((point.Type == "DO" && stimulus.Value is 0 or 1) ||
                 (point.Type == "AO" && point.UnitId == "percent" && stimulus.Value is >= 0 and <= 100)))
                 throw new InvalidOperationException($"Local scenario target {stimulus.Point.IoInstanceId}/{stimulus.Point.Type}-{stimulus.Point.Index} requires an observed DO contact or percent AO value.");

@@ -17,8 +17,8 @@ public sealed partial class ModularSignalWorkspaceService
         // recirculation, is rejected, so the walk below only starts at an open head of a chain.
         if (module.WaterPorts.Any(port => port.SeriesOutletPort == supply.PortName) ||
             program.WaterRecirculations.Any(recirculation =>
-                recirculation.Pump.ModuleId == supply.ModuleId ||
-                recirculation.OpenCommand.ModuleId == supply.ModuleId))
+                recirculation.Supply.ModuleId == supply.ModuleId ||
+                recirculation.CooledReturn.ModuleId == supply.ModuleId))
             throw new InvalidOperationException("Select an independent open supply. Open its condenser recirculation before changing topology, then close the shared basin again after conversion.");
         var current = supply;
         var inlets = new List<ProjectModuleWaterConnection>();
@@ -73,6 +73,7 @@ public sealed partial class ModularSignalWorkspaceService
         for (var i = 0; i < branches.Count; i++)
         { Link($"branch-{i}", new(id, $"Branch{i + 1}"), branches[i].Inlet); Link($"return-{i}", branches[i].Outlet, new(id, $"Return{i + 1}")); }
         if (tower != null) Link("mixed", new(id, "MixedReturn"), tower);
+        void Link(string suffix, ModuleWaterPortReference from, ModuleWaterPortReference to) => AddWaterConnection(program, id, suffix, from, to);
         // Validation runs on the copied draft with a fresh registry and library; a failure throws
         // with all diagnostics and the draft is left unchanged.
         var builder = new PlantProgramService(new SystemPointRegistry(), new ReusableBlockLibrary());

@@ -146,7 +146,7 @@ public sealed partial class ModularSignalWorkspaceService
             var commandIndex=side==ModuleWaterSide.Evaporator?2:3;
             // An observation-only command with no writer gets a test writer so the simulated pump
             // can still be commanded.
-            var command=program.IoInstances.Single(io=>io.Id==commandIo.Id).Points.Single(point=>point.Type=="DO"&&point.Index==commandIndex);if(command.Role==ProjectIoPointRole.ObservationOnly&&string.IsNullOrEmpty(command.ObservationWriterId))command.ObservationWriterId="test-input";
+            var command=program.IoInstances.Single(io=>io.Id==commandIo.Id).Points.Single(point=>point.Type=="DO"&&point.Index==commandIndex);if(command.Role==ProjectIoPointRole.ExternalObservation&&string.IsNullOrEmpty(command.ObservationWriterId))command.ObservationWriterId="test-input";
             program=_builder.BindInputToIoSource(program,pumpId,"Command",new ProjectIoPointReference(commandIo.Id,"DO",commandIndex));
             foreach(var moduleId in waterModules){
                 var host=program.Modules.Single(module=>module.InstanceId==moduleId);
@@ -237,7 +237,7 @@ public sealed partial class ModularSignalWorkspaceService
                 sessions.Add(new(review._runtime,unified.ActiveGeneration!.Value,channel.Id,DateTime.UnixEpoch,settings.TemperatureCurve));
                 var endpoint=settings.Protocol is ProtocolKind.ModbusTcp? $"{settings.Address}:{settings.Port}" : $"{settings.ComPort} · {settings.Baud}/8/{settings.Parity}/{settings.StopBits}";
                 var routes=review.DraftEquipment().Routes.Where(route=>route.ChannelId==channel.Id);
-                rows.Add(new(channel.DisplayName,"Configured",$"{endpoint}{Environment.NewLine}{string.Join(Environment.NewLine,routes.Select(route=>{var owner=p.Modules.Single(module=>module.InstanceId==route.OwnerModuleId);var target=route.TargetKind==ModularEndpointTargetKind.Compressor?owner.Equipment.Single(component=>component.StableId==route.TargetId).DisplayName:$"{p.IoInstances.Single(io=>io.Id==route.TargetId).DisplayName} [{route.TargetId}]";return $"Unit {route.UnitId} → {owner.DisplayName} / {target}";}))}",17));
+                rows.Add(new(channel.DisplayName,"Configured",$"{endpoint}{Environment.NewLine}{string.Join(Environment.NewLine,routes.Select(route=>{var owner=p.Modules.Single(module=>module.InstanceId==route.OwnerModuleId);var target=route.TargetKind==ModularEndpointTargetKind.Equipment?owner.Equipment.Single(component=>component.StableId==route.TargetId).DisplayName:$"{p.IoInstances.Single(io=>io.Id==route.TargetId).DisplayName} [{route.TargetId}]";return $"Unit {route.UnitId} → {owner.DisplayName} / {target}";}))}",17));
             }
             // Run cannot invent an I/O owner hidden in an unmapped point metadata string.
             var routedIo=p.Communication.Assignments.Where(a=>a.TargetKind==ModularEndpointTargetKind.Io).Select(a=>a.TargetId).ToHashSet();

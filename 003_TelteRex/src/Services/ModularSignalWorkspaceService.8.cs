@@ -108,36 +108,20 @@ public sealed partial class ModularSignalWorkspaceService
         => WaterInventories(_draft.Program);
 
     public static IReadOnlyList<ModularWaterInventoryDefinition> WaterInventories(ProjectPlantProgramDefinition program)
-        => program.Modules.SelectMany(module => from node in module.Graph.Nodes
-                                                where node.Kind == VisualGraphNodeKind.Block
-                                                      && ReusableBlockLibrary.Builtin(node.BlockType)?.SemanticType == VisualGraphNodeSemanticType.WaterInventory
-                                                from port in module.Ports
-                                                where port.NodeId == node.Id && port.NodePort == WaterPortSemantics.Temperature
-                                                      && port.Direction == "Output"
-                                                select new ModularWaterInventoryDefinition(module.InstanceId, node.Id,
-                                                    $"{module.DisplayName} [{module.InstanceId}] / {node.DisplayName}", port.Name,
-                                                    new Dictionary<string, double>(node.Parameters))).ToArray();
+        // Every water segment is listed; only explicit water storage is enabled, and a plain
+        // stream becomes storage when it is configured.
+        => program.Modules.SelectMany(module => module.Graph.Nodes
+            .Where(node => IsWaterSegment(node, node.Id))
+            .Select(node => ToWaterInventory(module, node))).ToArray();
 
     public void ConfigureWaterInventory(string nodeId, double mass, double initial)
-        => Edit(program =>
-        {
-            var node = program.Modules.SelectMany(module => module.Graph.Nodes).SingleOrDefault(node => node.Id == nodeId
-                && ReusableBlockLibrary.Builtin(node.BlockType)?.SemanticType == VisualGraphNodeSemanticType.WaterInventory)
-                ?? throw new ArgumentException("Select an explicit water-storage segment.");
-            // Mass and initial temperature replace the whole parameter set rather than merging
-            // into it.
-            var parameters = new Dictionary<string, double> { ["WaterMassKg"] = mass, ["InitialTemperatureC"] = initial };
-            if (!ModularWaterInventoryParameters.Valid(parameters))
-                throw new ArgumentException("Specify a finite positive water mass and finite initial temperature.");
-            node.Parameters = parameters;
-        });
+        => Edit(program => ConfigureWaterStorage(program, nodeId, mass, initial));
 
     public IReadOnlyList<ModularWaterInventoryObservation> WaterInventoryObservations(Guid generation)
         => _runtime.CaptureWaterInventory(generation);
 
     public IReadOnlyList<ModularWaterLoopDefinition> WaterLoopDefinitions()
-        => _draft.Program.WaterRecirculations.Select(loop => new ModularWaterLoopDefinition(
-            loop.Id, PlantProgramService.TraceWaterLoop(_draft.Program, loop.CooledReturn))).ToArray();
+        => _draft.Program.WaterRecirculations.Select(loop => LegacyLoop(loop)!).ToArray();
 
     public IReadOnlyList<ModularWaterLoopObservation> WaterLoopObservations(Guid generation)
         => _runtime.CaptureWaterLoops(generation);
@@ -280,8 +264,8 @@ public sealed partial class ModularSignalWorkspaceService
             var flow = module.Ports.Single(port => port.Name == inlet.MassFlowPort && port.Direction == "Input");
             // An inlet whose flow port feeds any node other than a water-inventory block is
             // skipped, not rejected.
-            if (module.Graph.Nodes.Any(node => node.Id == flow.NodeId && ReusableBlockLibrary.Builtin(node.BlockType)?.SemanticType != VisualGraphNodeSemanticType.WaterInventory)) continue;
-            var outlet = module.WaterPorts.SingleOrDefault(port => port.Direction == "Output" && port.Medium == inlet.Medium);
+            if (module.Graph.Nodes.Any(node => node.Id == flow.NodeId && node.BlockType != "WaterInventory")) continue;
+            var outlet = module.WaterPorts.SingleOrDefault(port => port.Direction == "Output" && port.Side == inlet.Side);
             // The inlet needs exactly one outlet of the same medium and a companion node whose id
             // is the flow node id plus "-storage"; otherwise the whole action fails.
             if (outlet is null || !module.Graph.Nodes.Any(node => node.Id == flow.NodeId + "-storage"))

@@ -124,7 +124,7 @@ public sealed partial class ModularSignalWorkspaceService
     /// Inputs are required ports and outputs are optional; only the Boolean dimension gets the
     /// Boolean signal type, every other dimension is Number.
     /// </summary>
-    private static void TowerPort(string name, string dimension, bool input, ProjectPlantModuleDefinition template) => template.Ports.Add(new ProjectPlantModulePortDefinition { Name = name, NodeId = "tower", NodePort = name, IsAuthored = true, IsRequired = input, Direction = input ? "Input" : "Output", SignalType = dimension is "Boolean" ? "Boolean" : "Number", Dimension = dimension });
+    private static void TowerPort(string name, string dimension, bool input, ProjectPlantModuleTemplate template) => template.Ports.Add(new ProjectPlantModulePortDefinition { Name = name, NodeId = "tower", NodePort = name, IsAuthored = true, IsRequired = input, Direction = input ? "Input" : "Output", SignalType = dimension is "Boolean" ? "Boolean" : "Number", Dimension = dimension });
 
     /// <summary>
     /// Each part is escaped separately, so a slash inside a module name cannot add a path level:

@@ -229,8 +229,8 @@ public sealed partial class ModularSignalWorkspaceService
         });
         return template;
 
-        void Inp(string name, string type) => template.InputPorts.Add(new() { Name = name, ValueType = type, IsRequired = true });
-        void Out(string name, string type) => template.OutputPorts.Add(new() { Name = name, ValueType = type });
+        void Inp(string name, string type) => TowerPort(name, type, true, template);
+        void Out(string name, string type) => TowerPort(name, type, false, template);
     }
     private static Dictionary<string, double> TowerParameters(double conductance, double maximum, double approach)
     {

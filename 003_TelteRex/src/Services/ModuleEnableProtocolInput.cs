@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;

@@ -16,7 +16,7 @@ public sealed partial class PlantProgramService
             throw new ArgumentException("A point cannot directly drive itself. Use explicit logic with Memory for feedback.");
         if (source.Point.DataType != target.Point.DataType || source.Point.EngineeringUnit != target.Point.EngineeringUnit)
             throw new ArgumentException("Direct I/O connections require identical types and engineering units. Configure explicit conversion logic for other units.");
-        if (inverted && source.Point.DataType != SystemDataType.Boolean)
+        if (inverted && source.Point.DataType != SystemPointDataType.Boolean)
             throw new ArgumentException("Inversion requires a Boolean source and destination.");
         // Every module is searched, not only the host, so a destination never gets a second Output
         // writer anywhere in the program.
@@ -76,8 +76,6 @@ public sealed partial class PlantProgramService
         var sources = GetIoSources(program).ToDictionary(source => source.Reference);
         return program.Modules.SelectMany(module =>
         {
-            // Routes in the environment module, or in a module with an empty ID, get a null scope.
-            var scope = module.InstanceId is "" or ScenarioNamespace.EnvironmentModuleId ? null : module.InstanceId;
             var nodes = module.Graph.Nodes.ToDictionary(node => node.Id);
             List<VisualGraphNode> path = [];
             // This is a depth-first walk up the input links. Every reader on the current path
@@ -97,8 +95,9 @@ public sealed partial class PlantProgramService
                     path.Clear();
                     Walk(writer);
                     return path.Where(node => node.Kind == VisualGraphNodeKind.SystemPoint && node.IoPoint is not null)
-                        .Select(reader => new ScopedIoSignalRoute(module.InstanceId, scope, sources[reader.IoPoint!], sources[writer.IoPoint!],
-                            path.Any(node => node.Kind == VisualGraphNodeKind.Block && node.BlockType == "NOT")));
+                        .Select(reader => new ScopedIoSignalRoute(module.InstanceId, reader.IoPoint!, writer.IoPoint!,
+                            path.Any(node => node.Kind == VisualGraphNodeKind.Block && node.BlockType == "NOT"),
+                            sources[reader.IoPoint!].DisplayPath, sources[writer.IoPoint!].DisplayPath));
                 });
         }).ToArray();
     }
@@ -187,7 +186,7 @@ public sealed partial class PlantProgramService
             throw new InvalidOperationException("A parallel manifold requires matching split/mix counts and exactly one supply, one mixed return and two water ports per branch.");
         var supply = PortFor(split.Id, "Temperature", "Flow", "Input");
         var mainReturn = PortFor(mix.Id, "Temperature", "MassFlow", "Output");
-        if (module.WaterPorts.Any(port => ScenarioUserBindingRoles.ModelMayDriveInput(port.AdministrationRoles)))
+        if (module.WaterPorts.Any(port => port.SeriesOutletPort is not null || port.IsolationValvePort is not null))
             throw new InvalidOperationException("A manifold has one water side and uses branch valves, not series continuation or isolation on its junction ports.");
         // BranchEnables[0] must stay unwritten because availability comes from the branch
         // isolation valves; a link or public port on it would be a second writer.
@@ -195,8 +194,9 @@ public sealed partial class PlantProgramService
             || module.Ports.Any(port => port.NodeId == split.Id && port.NodePort == "BranchEnables[0]"))
             throw new InvalidOperationException("Branch availability is derived from the connected branches' declared isolation valves; it cannot have an additional junction-input writer.");
         var branches = Enumerable.Range(0, branchCount).Select(index => new ModularParallelBranch(index,
-            new ModuleWaterPortReference(module.InstanceId, split.Id, $"Branches[{index}]"),
-            new ModuleWaterPortReference(module.InstanceId, mix.Id, $"Branches[{index}]"))).ToArray();
+            PortReference(PortFor(split.Id, "Temperature" + index, "Flow" + index, "Output")),
+            PortReference(PortFor(mix.Id, "Temperature" + index, "Flow" + index, "Input")),
+            split.Parameters.GetValueOrDefault("Weight" + index), split.Parameters.GetValueOrDefault("Resistance" + index))).ToArray();
         // The allocation parameters are read from the split node only; GetValueOrDefault yields 0
         // for any that are missing.
         return new ModularParallelWaterDefinition(module.InstanceId, $"{module.DisplayName} [{module.InstanceId}] / {supply.Side}", split.Id, mix.Id, supply.Side,

@@ -89,6 +89,18 @@ public sealed partial class PlantProgramService
             // another manifold fails here instead of being overwritten.
             flows.Add(incoming, manifold.SplitNodeId);
             flows.Add(manifold.Supply, manifold.SplitNodeId);
+
+            void AddNode(string id, VisualGraphNode node)
+            {
+                if (graph.Nodes.Any(existing => existing.Id == id))
+                    throw new InvalidOperationException("Branch availability identity is already used.");
+                node.Id = id;
+                node.ModuleId = manifold.ModuleId;
+                node.DisplayName = "Branch availability";
+                graph.Nodes.Add(node);
+            }
+            void ConnectScoped(string id, string sourceNodeId, string sourcePort, string targetNodeId, string targetPort) =>
+                graph.Links.Add(new VisualGraphLink { Id = id, SourceNodeId = sourceNodeId, SourcePort = sourcePort, TargetNodeId = targetNodeId, TargetPort = targetPort });
         }
         return flows;
     }
@@ -151,7 +163,7 @@ public sealed partial class PlantProgramService
         var allocation = group + "/allocation";
         var module = program.Modules.Single(module => module.InstanceId == loop.Supply.ModuleId);
         var split = module.Graph.Nodes.Single(node => node.Id == manifold.SplitNodeId);
-        var mixedReturn = module.Graph.Nodes.Single(node => node.Id == manifold.MergeNodeId);
+        var mixedReturn = module.Graph.Nodes.Single(node => node.Id == manifold.MixNodeId);
         // ToDictionary throws on a duplicate id, so a node that appears twice among segments,
         // basin, tower, split and merge stops lowering here.
         var removed = path.Segments.Append(path.Basin).Append(path.Tower).Append(split).Append(mixedReturn)
@@ -251,5 +263,17 @@ public sealed partial class PlantProgramService
             AddSignal(node.Id, binding.Item1, binding.Item2, node.Id == split.Id ? "kg_s" : "degC", node.ModuleId);
         }
         return new ScopedWaterLoopProbe(WaterLoopDefinition(program, loop), Signal("MassFlow", "kg_s"), Signal("AppliedHeat", "kW"), Signal("RejectedHeat", "kW"), Signal("BasinStorage", "kW"), Signal("TotalStorage", "kW"), Signal("Residual", "kW"));
+
+        (string Node, string Port) InputSource(string nodeId, string port)
+        {
+            var feed = graph.Links.Single(link => link.TargetNodeId == nodeId && link.TargetPort == port);
+            return (feed.SourceNodeId, feed.SourcePort);
+        }
+        (string Node, string Port) ScopedSignal(string nodeId, string port) =>
+            mapping.TryGetValue((nodeId, port), out var mapped) ? mapped : (nodeId, port);
+        void AddSignal(string id, string nodeId, string port, string unit, string? moduleId) =>
+            ObservationNode(graph, id, moduleId, nodeId, port, unit, id);
+        string Signal(string port, string unit) =>
+            ObservationNode(graph, group + "/probe/" + port, loop.Supply.ModuleId, group, port, unit, loop.Id + " / " + port);
     }
 }

@@ -122,7 +122,7 @@ public sealed partial class PlantProgramService
                 var port = template.Ports.FirstOrDefault(port => port.Direction == "Input" && port.Name == input.PortName);
                 var requestedSignal = SignalFromUnit(input.UnitId);
                 if (port is null) Add("UnknownFixtureInput", $"Fixture '{fixture.Id}' refers to missing input '{input.PortName}'.");
-                else if (!SupportedTemplateUnit(input.UnitId) || requestedSignal.SignalType != port.SignalType || requestedSignal.Dimension != port.Dimension || !ValidSignalValue(input.Value, input.UnitId))
+                else if (!SupportedTemplateUnit(input.UnitId) || requestedSignal.Type != port.SignalType || requestedSignal.Dimension != port.Dimension || !ValidSignalValue(input.Value, input.UnitId))
                     Add("FixtureInputContractMismatch", $"Fixture '{fixture.Id}' input '{input.PortName}' requires a finite {port.SignalType}/{port.Dimension} value in a supported canonical unit.");
             }
             // Every required input needs a value in each fixture, so a fixture can drive the
@@ -149,11 +149,11 @@ public sealed partial class PlantProgramService
             service.RegisterIoCatalog(probeDefinition);
             diagnostics.AddRange(service.Validate(probeDefinition, null).Diagnostics);
         }
-        // Only error-severity diagnostics make the result invalid; diagnostics added locally leave
-        // severity unset and keep its default.
+        // Only error-severity diagnostics make the result invalid; every template check added
+        // here is an error.
         return new(!diagnostics.Any(item => item.Severity == PlantTopologyDiagnosticSeverity.Error), diagnostics.AsReadOnly());
 
-        void Add(string code, string message) => diagnostics.Add(new PlantProgramDiagnostic { Code = code, Message = message });
+        void Add(string code, string message) => diagnostics.Add(new PlantProgramDiagnostic(PlantTopologyDiagnosticSeverity.Error, code, message));
     }
 
     /// <summary>Deploys an explicitly versioned module with explicit, namespaced bindings.</summary>

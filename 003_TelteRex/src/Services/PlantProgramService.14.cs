@@ -232,31 +232,7 @@ public sealed partial class PlantProgramService
     /// missing or duplicated.
     /// </summary>
     private static IEnumerable<ProjectPlantModuleConnectionDefinition> ExpandWaterConnections(
-        ProjectPlantProgramDefinition program)
-    {
-        foreach (var connection in program.WaterConnections)
-        {
-            var source = program.Modules.Single(module => module.InstanceId == connection.Source.ModuleId)
-                .Ports.Single(port => port.Direction == PlantModulePortDirections.Output
-                    && port.Name == connection.Source.PortName);
-            var target = program.Modules.Single(module => module.InstanceId == connection.Target.ModuleId)
-                .Ports.Single(port => port.Direction == PlantModulePortDirections.Input
-                    && port.Name == connection.Target.PortName);
-            // Hidden parent links support namespacing, compilation, deterministic
-            // ordering and SCC detection. They are not generic program links: the
-            // whole water pair is the user-editable connection.
-            yield return new ProjectPlantModuleConnectionDefinition(
-                WaterLinkId(connection.Id, "temperature"), connection.Source.ModuleId,
-                source.Name, connection.Target.ModuleId, target.Name);
-            // The flow link addresses its signal by the water port name plus FlowFieldSuffix,
-            // while the temperature link uses the resolved signal's name.
-            yield return new ProjectPlantModuleConnectionDefinition(
-                WaterLinkId(connection.Id, "mass-flow"), connection.Source.ModuleId,
-                connection.Source.PortName + ModuleWaterPortDefinition.FlowFieldSuffix,
-                connection.Target.ModuleId,
-                connection.Target.PortName + ModuleWaterPortDefinition.FlowFieldSuffix);
-        }
-    }
+        ProjectPlantProgramDefinition program) => WaterSignalConnections(program);
 
     /// <summary>
     /// Throws unless each generated link appears exactly once with unchanged endpoints. A

@@ -158,7 +158,15 @@ public sealed partial class PlantProgramService
             // on the coupled block.
             foreach (VisualGraphNode node in removed.Values) { string localPort = node.Id == path.Basin.Id ? "BasinTemperature" : node.Id == path.Tower.Id ? "TowerLeaving" : $"Temperature{path.Segments.ToList().FindIndex(segment => segment.Id == node.Id)}"; DiagnosticProbe(node.Id, localPort, "degC", node.ModuleId); }
             var definition = WaterLoopDefinition(program, loop);
-            probes.Add(new ScopedWaterLoopProbe(definition, DiagnosticProbe("MassFlow", "kg_s"), DiagnosticProbe("AppliedHeat", "kW"), DiagnosticProbe("RejectedHeat", "kW"), DiagnosticProbe("BasinStorage", "kW"), DiagnosticProbe("TotalStorage", "kW"), DiagnosticProbe("Residual", "kW"))); }
+            probes.Add(new ScopedWaterLoopProbe(definition, DiagnosticProbe("MassFlow", "kg_s"), DiagnosticProbe("AppliedHeat", "kW"), DiagnosticProbe("RejectedHeat", "kW"), DiagnosticProbe("BasinStorage", "kW"), DiagnosticProbe("TotalStorage", "kW"), DiagnosticProbe("Residual", "kW")));
+
+            // With a unit and module, the first two arguments are the probe id and the coupled
+            // block's port; without them, they are the block port and its unit, and the probe id
+            // is derived from the loop.
+            string DiagnosticProbe(string first, string second, string? unit = null, string? moduleId = null) => unit is null
+                ? ObservationNode(graph, groupId + "/probe/" + first, loop.Supply.ModuleId, groupId, first, second, loop.Id + " / " + first)
+                : ObservationNode(graph, first, moduleId, groupId, second, unit, first);
+        }
         return probes.AsReadOnly();
     }
 }

@@ -187,6 +187,15 @@ public sealed partial class PlantProgramService
             AddSystemLink(gate + "/available", combined.Source, combined.Gate, gate, "Available");
             // Add throws on a duplicate supply, so each supply may be gated only once.
             published.Add(path.Supply, gate);
+
+            void AddSystemNode(string id, string blockType)
+            {
+                if (graph.Nodes.Any(node => node.Id == id))
+                    throw new InvalidOperationException("Series availability identity is already used.");
+                graph.Nodes.Add(new VisualGraphNode { Id = id, ModuleId = root.InstanceId, Kind = VisualGraphNodeKind.Block, BlockType = blockType, DisplayName = path.Supply.PortName + " availability" });
+            }
+            void AddSystemLink(string id, string sourceNodeId, string sourcePort, string targetNodeId, string targetPort) =>
+                graph.Links.Add(new VisualGraphLink { Id = id, SourceNodeId = sourceNodeId, SourcePort = sourcePort, TargetNodeId = targetNodeId, TargetPort = targetPort });
         }
         return published;
     }
@@ -195,7 +204,9 @@ public sealed partial class PlantProgramService
         ProjectPlantProgramDefinition program, VisualIntegrationGraphDocument graph)
     {
         return ModularSignalWorkspaceService.CoolingTowers(program).Select(tower => new ScopedCoolingTowerProbe(
-            tower, HeatProbe(tower, "DeliveredPower", graph))).ToArray();
+            tower, TowerProbe(tower, "EnteringTemperature", "degC"), TowerProbe(tower, "MassFlow", "kg_s"), TowerProbe(tower, "RejectedHeat", "kW"))).ToArray();
+        string TowerProbe(ModularCoolingTowerDefinition tower, string port, string unit) => ObservationNode(graph,
+            ScopedIdentity(tower.ModuleId, "cooling-tower-probe", tower.NodeId + "/" + port), tower.ModuleId, tower.NodeId, port, unit, tower.DisplayPath + " / " + port);
     }
 
     private static IReadOnlyList<ScopedWaterProbe> CreateWaterProbes(
@@ -214,9 +225,16 @@ public sealed partial class PlantProgramService
                 // rather than the raw module boundary.
                 if (portName == port.MassFlowPort && pathFlows.TryGetValue(
                     new(module.InstanceId, port.Name), out var controlled)) return controlled;
-                var existing = ModularSignalWorkspaceService.Boundaries(program)
-                    .FirstOrDefault(candidate => candidate.ModuleId == module.InstanceId && candidate.PortName == portName);
-                if (existing != null) return existing.NodeId;
+                // An output signal is observed at its node port; an input signal at the one link
+                // that feeds it in the committed graph.
+                var signal = module.Ports.FirstOrDefault(candidate => candidate.Name == portName && candidate.Direction == port.Direction);
+                (string, string)[] feeds = signal is null ? [] : signal.Direction == "Output"
+                    ? [(signal.NodeId, signal.NodePort)]
+                    : graph.Links.Where(link => link.TargetNodeId == signal.NodeId && link.TargetPort == signal.NodePort)
+                        .Select(link => (link.SourceNodeId, link.SourcePort)).ToArray();
+                if (feeds.Length == 1)
+                    return ObservationNode(graph, ScopedIdentity(module.InstanceId, "water-" + kind, port.Name), module.InstanceId,
+                        feeds[0].Item1, feeds[0].Item2, unit, $"{module.DisplayName} [{module.InstanceId}] / {port.Name} / {kind}");
                 throw new InvalidOperationException(
                     $"Authored boundary '{module.InstanceId}/{portName}' is missing from the committed graph.");
             }
@@ -252,32 +270,41 @@ public sealed partial class PlantProgramService
         string unit,
         VisualIntegrationGraphDocument graph)
     {
-        var id = InventoryProbeId(definition, port);
+        return ObservationNode(graph, InventoryProbeId(definition, port), definition.ModuleId, definition.NodeId, port, unit, definition.DisplayPath + " / " + port);
+    }
+
+    /// <summary>
+    /// Adds a signal boundary that republishes one output port as its own node value, so the
+    /// runtime snapshot can be read by the returned id.
+    /// </summary>
+    private static string ObservationNode(VisualIntegrationGraphDocument graph, string id, string? moduleId,
+        string sourceNodeId, string sourcePort, string unit, string displayName)
+    {
         // The probe node and its link share one id, so a clash with either would make the
         // observation ambiguous.
         if (graph.Nodes.Any(node => node.Id == id) || graph.Links.Any(link => link.Id == id))
-            throw new InvalidOperationException("Water storage observation identity is already used.");
+            throw new InvalidOperationException($"Observation identity '{id}' is already used.");
         graph.Nodes.Add(new()
         {
             Id = id,
-            ModuleId = definition.ModuleId,
+            ModuleId = moduleId,
             Kind = VisualGraphNodeKind.Block,
             BlockType = "SignalBoundary",
             UnitId = unit,
-            DisplayName = definition.DisplayPath + " / " + port
+            DisplayName = displayName
         });
         graph.Links.Add(new()
         {
             Id = id,
-            SourceNodeId = definition.NodeId,
-            SourcePort = port,
+            SourceNodeId = sourceNodeId,
+            SourcePort = sourcePort,
             TargetNodeId = id,
             TargetPort = "Input"
         });
         return id;
     }
 
-    private static readonly (string Key, string PortName)[] EnergyInputs =
+    private static readonly (string Input, string CompressorPointId)[] EnergyInputs =
     [
         ("Demand", "EffectiveDemandPercent"), ("Running", "Running"), ("ElectricalPower", "ElectricalPowerKW")
     ];

@@ -21,4 +21,10 @@ public sealed partial class PlantProgramService
             yield return WaterSignalConnection(connection, "mass-flow", source.MassFlowPort, target.MassFlowPort);
         }
     }
+
+    private static ProjectPlantModuleConnectionDefinition WaterSignalConnection(ProjectModuleWaterConnection connection, string field, string? from, string? to)
+    {
+        var context = new WaterConnectionContext { connection = connection };
+        return CreateWaterPathConnection(field, from ?? string.Empty, to ?? string.Empty, ref context);
+    }
 }

@@ -30,7 +30,7 @@ public sealed partial class PlantProgramService
             .ToArray();
         var compressorIds = module.Equipment
             .Where(candidate => string.Equals(
-                candidate.KindId,
+                candidate.DeviceKind,
                 ModularCompressorEnergyPhysics.CompressorKindId,
                 StringComparison.Ordinal))
             .Select(candidate => candidate.StableId)
@@ -39,7 +39,7 @@ public sealed partial class PlantProgramService
         // point at a compressor the module lacks. Otherwise the summed heat would leave some units
         // out or count unknown ones.
         if (energy.Length == 0 || !compressorIds.SetEquals(
-            energy.Select(candidate => candidate.CompressorDeviceId)))
+            energy.Select(candidate => candidate.DeviceId)))
         {
             throw new InvalidOperationException(
                 "Configure one energy model for every compressor owned by this module before connecting water heat.");
@@ -58,7 +58,7 @@ public sealed partial class PlantProgramService
             var heatPortId = side + "HeatToWater";
             var target = module.Ports.SingleOrDefault(candidate =>
                 string.Equals(
-                    candidate.PortId,
+                    candidate.Name,
                     heatPortId,
                     StringComparison.Ordinal))
                 ?? throw new InvalidOperationException(
@@ -80,18 +80,11 @@ public sealed partial class PlantProgramService
                     "This heat input already has internal logic. Disconnect its provider explicitly.");
             }
 
-            // The module's external water connections arrive at current-substep output ports on
-            // this side. A connection aimed at one of those ports carries heat from outside, and
-            // the generated chain replaces it.
-            var aliases = module.Ports
-                .Where(candidate => ModuleTerminalSide(candidate.PortId) == side &&
-                    candidate.ExternalSlot == ModuleExternalWaterSlot.CurrentSubstep &&
-                    candidate.Direction == "Output")
-                .Select(candidate => candidate.PortId)
-                .ToHashSet(StringComparer.Ordinal);
+            // A connection aimed at the heat input carries heat from outside, and the generated
+            // chain replaces it.
             var incomingHeat = reconstructed.Connections.Where(connection =>
                 string.Equals(connection.TargetModuleId, moduleId, StringComparison.Ordinal) &&
-                aliases.Contains(connection.TargetPortId))
+                string.Equals(connection.TargetPort, target.Name, StringComparison.Ordinal))
                 .ToArray();
             foreach (var connection in incomingHeat)
             {
@@ -102,8 +95,8 @@ public sealed partial class PlantProgramService
                         StringComparison.Ordinal));
                 var sourcePort = sourceModule.Ports.Single(candidate =>
                     string.Equals(
-                        candidate.PortId,
-                        connection.SourcePortId,
+                        candidate.Name,
+                        connection.SourcePort,
                         StringComparison.Ordinal));
                 var sourceNode = sourceModule.Graph.Nodes.Single(candidate =>
                     string.Equals(
@@ -137,8 +130,8 @@ public sealed partial class PlantProgramService
                             sourceModule.InstanceId,
                             StringComparison.Ordinal) &&
                         string.Equals(
-                            remaining.SourcePortId,
-                            sourcePort.PortId,
+                            remaining.SourcePort,
+                            sourcePort.Name,
                             StringComparison.Ordinal)))
                 {
                     sourceModule.Ports.Remove(sourcePort);
@@ -224,16 +217,34 @@ public sealed partial class PlantProgramService
         return GetCompressorEnergy(program)
             .Select(energy => new ScopedCompressorEnergyProbe(
                 energy,
-                graph.Nodes.Single(node => string.Equals(
-                    node.Id,
-                    energy.NodeId,
-                    StringComparison.Ordinal)),
-                new Dictionary<ModularCompressorEnergyEvaluator.BeliefSide, GraphProbeState>(),
-                new Dictionary<ModularCompressorEnergyEvaluator.BeliefSide, TagQuality>
-                {
-                    [ModularCompressorEnergyEvaluator.BeliefSide.Interior] = TagQuality.Invalid,
-                    [ModularCompressorEnergyEvaluator.BeliefSide.Surface] = TagQuality.Invalid
-                })).ToArray();
+                Probe(energy, "Cooling"),
+                Probe(energy, "ElectricalPower"),
+                Probe(energy, "EvaporatorHeat"),
+                Probe(energy, "CondenserHeat"))).ToArray();
+
+        string Probe(ModularCompressorEnergyDefinition energy, string port)
+        {
+            // Single throws when a model's NodeId is absent from the graph, or appears twice.
+            graph.Nodes.Single(node => string.Equals(node.Id, energy.NodeId, StringComparison.Ordinal));
+            return ObservationNode(graph, ScopedIdentity(energy.ModuleId, "compressor-energy-probe", energy.DeviceId + "/" + port),
+                energy.ModuleId, energy.NodeId, port, "kW", energy.DisplayPath + " / " + port);
+        }
+    }
+
+    /// <summary>
+    /// Removes the generated heat chain of both water sides, leaving the heat inputs without a
+    /// provider. Returns a changed copy; the program passed in is never modified.
+    /// </summary>
+    public ProjectPlantProgramDefinition DisconnectCompressorEnergyFromWater(
+        ProjectPlantProgramDefinition program,
+        string moduleId)
+    {
+        var updated = Clone(program);
+        var module = updated.Modules.Single(candidate => string.Equals(candidate.InstanceId, moduleId, StringComparison.Ordinal));
+        var identityPrefix = ScopedIdentity(moduleId, "energy-water", "");
+        module.Graph.Links.RemoveAll(link => link.Id.StartsWith(identityPrefix, StringComparison.Ordinal));
+        module.Graph.Nodes.RemoveAll(node => node.Id.StartsWith(identityPrefix, StringComparison.Ordinal));
+        return updated;
     }
 
     /// <summary>
@@ -305,10 +316,10 @@ public sealed partial class PlantProgramService
                             displayPath,
                             role.Writable
                                 ? SystemPointCategory.Command
-                                : SystemPointCategory.Measurement,
+                                : SystemPointCategory.Analog,
                             role.Unit == EngineeringUnits.Boolean
                                 ? SystemPointDataType.Boolean
-                                : SystemPointDataType.Double,
+                                : SystemPointDataType.FloatingPoint,
                             role.Unit,
                             role.Writable
                                 ? SystemPointAccess.IntegrationOutput
@@ -381,7 +392,7 @@ public sealed partial class PlantProgramService
             if (points.TryGetValue(node.CompressorPoint, out var point) &&
                 node.SystemPointId == point.Point.Id.Value &&
                 node.Kind == (point.Point.Access == SystemPointAccess.ReadOnly
-                    ? VisualGraphNodeKind.Input
+                    ? VisualGraphNodeKind.SystemPoint
                     : VisualGraphNodeKind.Output) &&
                 node.IoPoint is null &&
                 node.RawBinding is null &&

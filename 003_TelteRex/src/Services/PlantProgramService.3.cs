@@ -1,7 +1,5 @@
 using System.Text.Json;
-using PidLab.Core.Control;
 using TelteRex.Models;
-using TelteRex.Presets;
 
 namespace TelteRex.Services;
 

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TelteRex.Models;
-using TelteRex.Services.NodeLibrary;
-using TelteRex.Services.NodeLibrary.Core;
 
 namespace TelteRex.Services;
 
@@ -18,6 +16,8 @@ public sealed partial class PlantProgramService
         // WaterPorts is null.
         foreach (ProjectPlantModuleDefinition module in program.Modules) _library.RegisterWaterJunctions(module.Graph.Nodes, module.WaterPorts?.Count ?? 0);
         var diagnostics = new List<PlantProgramDiagnostic>();
+        void Add(string code, string message, string? moduleId = null) => diagnostics.Add(new PlantProgramDiagnostic(PlantTopologyDiagnosticSeverity.Error, code, message, moduleId));
+        void Warn(string code, string message) => diagnostics.Add(new PlantProgramDiagnostic(PlantTopologyDiagnosticSeverity.Warning, code, message));
         // Only major version 1 is accepted, so "1.0" and "1.7" pass while "2.0" fails. A null or
         // unparsable string also fails.
         if (!Version.TryParse(program.SchemaVersion, out Version? parsedSchema) || parsedSchema.Major != 1)
@@ -28,7 +28,7 @@ public sealed partial class PlantProgramService
         diagnostics.AddRange(ValidateIoSources(program).Diagnostics);
         diagnostics.AddRange(ValidateCompressorSignals(program).Diagnostics);
         diagnostics.AddRange(ModularEquipmentPlan.Validate(program).Diagnostics);
-        var waterValidation = ValidateWater(program, expandAccessories: true);
+        var waterValidation = ValidateWater(program);
         diagnostics.AddRange(waterValidation.Diagnostics);
         // Recirculation checks assume the water topology is well formed, so they run only after
         // water validation succeeded.
@@ -192,7 +192,7 @@ public sealed partial class PlantProgramService
 
         // Point IDs are grouped across all modules. Two bindings to the same point conflict even
         // when they sit in different modules.
-        foreach (var duplicate in program.Modules.SelectMany(module => module.Bindings.Select(binding => (module.InstanceId, binding)))
+        foreach (var duplicate in program.Modules.SelectMany(module => module.RoleBindings.Select(binding => (module.InstanceId, binding)))
                      .GroupBy(item => item.binding.PointId, StringComparer.Ordinal)
                      .Where(group => group.Count() > 1))
         {
@@ -201,7 +201,7 @@ public sealed partial class PlantProgramService
 
         // The flatten comparison runs only when no Error diagnostic exists so far, because an
         // invalid program would produce a misleading mismatch. Warnings do not block it.
-        if (compatibilityGraph is not null && diagnostics.All(item => !string.Equals(item.Severity, PlantProgramDiagnosticSeverity.Error, StringComparison.Ordinal)))
+        if (compatibilityGraph is not null && diagnostics.All(item => item.Severity != PlantTopologyDiagnosticSeverity.Error))
         {
             try
             {
@@ -209,8 +209,8 @@ public sealed partial class PlantProgramService
                 // Nodes and links are compared as sorted identity lists, so ordering differences
                 // between the two graphs do not count as a mismatch. Duplicates still have to
                 // match in number.
-                IOrderedEnumerable<string> packageNodes = compatibilityGraph.Nodes.Select(node => IdentitySignature(node.Id)).Order(StringComparer.Ordinal);
-                IOrderedEnumerable<string> flattenNodes = flattened.Nodes.Select(node => IdentitySignature(node.Id)).Order(StringComparer.Ordinal);
+                IOrderedEnumerable<string> packageNodes = compatibilityGraph.Nodes.Select(node => node.Id).Order(StringComparer.Ordinal);
+                IOrderedEnumerable<string> flattenNodes = flattened.Nodes.Select(node => node.Id).Order(StringComparer.Ordinal);
                 IOrderedEnumerable<string> packageLinks = compatibilityGraph.Links.Select(LinkIdentity).Order(StringComparer.Ordinal);
                 IOrderedEnumerable<string> flattenLinks = flattened.Links.Select(LinkIdentity).Order(StringComparer.Ordinal);
                 if (!packageNodes.SequenceEqual(flattenNodes) || !packageLinks.SequenceEqual(flattenLinks))
@@ -232,6 +232,6 @@ public sealed partial class PlantProgramService
                 "The project uses a legacy-main wrapper. Detach and module-level regeneration are unavailable until it is reconfigured.");
         }
         // Success means no diagnostic has Error severity. Warnings alone still succeed.
-        return new PlantProgramValidationResult(diagnostics.All(item => !string.Equals(item.Severity, PlantProgramDiagnosticSeverity.Error, StringComparison.Ordinal)), diagnostics.AsReadOnly());
+        return new PlantProgramValidationResult(diagnostics.All(item => item.Severity != PlantTopologyDiagnosticSeverity.Error), diagnostics.AsReadOnly());
     }
 }

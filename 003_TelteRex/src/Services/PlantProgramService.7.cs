@@ -238,7 +238,7 @@ public sealed partial class PlantProgramService
                     },
                     BitIndex = bit,
                     NodeId = node.Id,
-                    DataType = bit.HasValue ? SystemPointDataType.Boolean : SystemPointDataType.Number,
+                    DataType = bit.HasValue ? SystemPointDataType.Boolean : SystemPointDataType.FloatingPoint,
                     Dimension = bit.HasValue ? "Boolean" : signal.Dimension
                 });
                 continue;

@@ -148,9 +148,9 @@ public sealed partial class PlantProgramService
         // ConfigurationError; a definition with no state reports Disabled.
         if (!_registry.TryGetDefinition(source.Point.Id, out var live) || !SameIoContract(source.Point, live)) return new(source, null, SystemPointQuality.ConfigurationError, null, null, string.Empty);
         if (!_registry.TryGetState(source.Point.Id, out var state)) return new(source, null, SystemPointQuality.Disabled, null, null, string.Empty);
-        // A point counts as observed if it holds a value or its source is neither Unavailable nor
+        // A point counts as observed if it holds a value or its source is neither Default nor
         // Configuration; otherwise timestamp and source are returned as null.
-        var observed = state.Value is not null || state.Source is not (SystemPointValueSource.Unavailable or SystemPointValueSource.Configuration);
+        var observed = state.Value is not null || state.Source is not (SystemPointValueSource.Default or SystemPointValueSource.Configuration);
         return new(source, state.Value, state.Quality, observed ? state.TimestampUtc : null, observed ? state.Source : null, state.LastWriter);
     }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using TelteRex.Models;
@@ -121,7 +122,7 @@ public sealed partial class PlantProgramService
                 if (!Enum.IsDefined(point.Role)) Error("InvalidIoPointRole", $"I/O point '{io.Id}/{point.Type}/{point.Index}' has an unsupported role.");
                 // An observation age is only meaningful for observed inputs and must be finite and
                 // greater than zero; for example, 0 or NaN is rejected.
-                if (point.MaxObservationAgeSeconds is { } age && (!double.IsFinite(age) || age <= 0d || point.Role != ProjectIoPointRole.ObservedInput)) Error("InvalidIoFreshness", $"I/O point '{io.Id}/{point.Type}/{point.Index}' requires a finite positive observation age, only for observed inputs.");
+                if (point.MaxObservationAgeSeconds is { } age && (!double.IsFinite(age) || age <= 0d || point.Role != ProjectIoPointRole.ExternalObservation)) Error("InvalidIoFreshness", $"I/O point '{io.Id}/{point.Type}/{point.Index}' requires a finite positive observation age, only for observed inputs.");
                 if (point.Role == ProjectIoPointRole.ModelFeedback && !string.IsNullOrEmpty(point.ObservationWriterId)) Error("ConflictingIoPointRole", $"Model feedback point '{io.Id}/{point.Type}/{point.Index}' cannot also have an external observation writer.");
                 if (point.Role == ProjectIoPointRole.ModelFeedback && IoUnit(point.UnitId) is null) Error("UnresolvedIoFeedbackUnit", $"Model feedback point '{io.Id}/{point.Type}/{point.Index}' requires an explicit engineering unit.");
                 if (!IsIoType(point.Type) || point.Index < 1) Error("InvalidIoPoint", $"I/O instance '{io.Id}' has invalid point '{point.Type}/{point.Index}'.");
@@ -170,7 +171,7 @@ public sealed partial class PlantProgramService
                 // DI and DO become discrete Boolean points and every other type becomes a Float64
                 // value. Only ModelFeedback points are writable by the model; all other roles
                 // become integration inputs.
-                var definition = new SystemPointDefinition(IoPointId(reference), IoDeviceId(io.Id), $"{point.Type}{point.Index}", display, point.Type is "DI" or "DO" ? SystemPointCategory.Discrete : SystemPointCategory.Value, point.Type is "DI" or "DO" ? SystemPointDataType.Boolean : SystemPointDataType.Float64, unit, point.Role == ProjectIoPointRole.ModelFeedback ? SystemPointAccess.IntegrationOutput : SystemPointAccess.IntegrationInput, metadataEntry?.RawName);
+                var definition = new SystemPointDefinition(IoPointId(reference), IoDeviceId(io.Id), $"{point.Type}{point.Index}", display, point.Type is "DI" or "DO" ? SystemPointCategory.Digital : SystemPointCategory.Analog, point.Type is "DI" or "DO" ? SystemPointDataType.Boolean : SystemPointDataType.FloatingPoint, unit, point.Role == ProjectIoPointRole.ModelFeedback ? SystemPointAccess.IntegrationOutput : SystemPointAccess.ReadOnly, metadataEntry?.RawName);
                 sources.Add(new ScopedIoPointSource(reference, io.OwnerModuleId, display, metadataEntry?.RawFunction ?? string.Empty, metadataEntry?.RawName, documentHash, definition));
             }
         }

@@ -107,6 +107,30 @@ public sealed partial class PlantProgramService
                         PlantTopologyDiagnosticSeverity.Error, "IncompleteModuleEnergy",
                         $"Module '{module.InstanceId}' {side} heat must include each owned compressor exactly once. Disconnect water heat before editing equipment, then reconnect.",
                         module.InstanceId));
+
+                // Follows the generated chain upstream: Sum nodes fold their A and B inputs, and
+                // each energy node's side heat names one compressor; any other provider, a
+                // missing or doubled input, or a Sum node reached twice makes the chain invalid.
+                void Walk(string nodeId, string port)
+                {
+                    var node = module.Graph.Nodes.SingleOrDefault(candidate => candidate.Id == nodeId);
+                    if (node?.BlockType == "CompressorHeatBalance" && node.CompressorEnergyDeviceId is { } device && port == side + "Heat")
+                    {
+                        included.Add(device);
+                        return;
+                    }
+                    if (node?.BlockType != "Sum" || port != "Value" || !visited.Add(nodeId))
+                    {
+                        valid = false;
+                        return;
+                    }
+                    foreach (var input in new[] { "A", "B" })
+                    {
+                        var links = module.Graph.Links.Where(link => link.TargetNodeId == nodeId && link.TargetPort == input).ToArray();
+                        if (links.Length != 1) { valid = false; return; }
+                        Walk(links[0].SourceNodeId, links[0].SourcePort);
+                    }
+                }
             }
         }
         return diagnostics;

@@ -243,10 +243,10 @@ public sealed class RawIntegrationGraphCompiler
                 }
 
                 var owner = _runtime.Ownership.Resolve(target);
-                // Only owners at InputScenario level or higher block the claim. The id
+                // Only owners at plant-test level or higher block the claim. The id
                 // "phase7-raw" is exempt because compiled outputs take that id as owner, so a plan
                 // does not conflict with its own earlier claim.
-                if (owner is not null && owner.Kind >= OutputOwnerKind.InputScenario && !string.Equals(owner.Id, "phase7-raw", StringComparison.Ordinal))
+                if (owner is not null && owner.Kind >= OutputOwnerKind.PlantTest && !string.Equals(owner.Id, "phase7-raw", StringComparison.Ordinal))
                 {
                     diagnostics.Add(Error("RawOwnershipConflict", $"'{output.DisplayName}' cannot claim {target}; active owner is '{owner.Id}' ({owner.Kind}).", output.Id));
                 }
@@ -269,7 +269,7 @@ public sealed class RawIntegrationGraphCompiler
     {
         // Annotation nodes take no part in ordering. Links into or out of them are dropped below
         // and do not affect indegree.
-        var ids = nodes.Values.Where(node => node.Kind != VisualGraphNodeKind.Annotation).Select(node => node.Id).ToHashSet(StringComparer.Ordinal);
+        var ids = nodes.Values.Where(node => node.Kind != VisualGraphNodeKind.Comment).Select(node => node.Id).ToHashSet(StringComparer.Ordinal);
         var indegree = ids.ToDictionary(id => id, _ => 0, StringComparer.Ordinal);
         var edges = ids.ToDictionary(id => id, _ => new List<string>(), StringComparer.Ordinal);
         foreach (var link in document.Links.Where(link => ids.Contains(link.SourceNodeId) && ids.Contains(link.TargetNodeId)))
@@ -307,7 +307,7 @@ public sealed class RawIntegrationGraphCompiler
         var next = 0;
         // Slots follow document order, not execution order, and every non-annotation node gets
         // one, including nodes that produce no value. The final count is the plan's slot total.
-        foreach (var node in document.Nodes.Where(node => node.Kind != VisualGraphNodeKind.Annotation))
+        foreach (var node in document.Nodes.Where(node => node.Kind != VisualGraphNodeKind.Comment))
         {
             slots[node.Id] = next++;
         }

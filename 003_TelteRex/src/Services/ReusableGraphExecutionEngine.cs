@@ -15,14 +15,14 @@ internal sealed class ReusableGraphExecutionEngine
     public void RestoreState(IReadOnlyDictionary<string,ReusableNodeStateSnapshot> state)
     {
         if (_plan is null) throw new InvalidOperationException("A reusable plan must be activated before replay state can be restored.");
-        // Only nodes whose policy is not AlwaysReset keep state. A replay entry for any other node
+        // Only nodes whose policy is not Stateless keep state. A replay entry for any other node
         // id fails the whole restore before _state is touched.
-        var statefulNodeIds = _plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.AlwaysReset).Select(node=>node.Id).ToHashSet(StringComparer.Ordinal);
+        var statefulNodeIds = _plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.Stateless).Select(node=>node.Id).ToHashSet(StringComparer.Ordinal);
         if (state.Keys.Any(nodeId=>!statefulNodeIds.Contains(nodeId))) throw new InvalidOperationException("Replay state contains a node that is not stateful in the active compiled plan.");
         _state.Clear();
         // Stateful nodes missing from the replay state start fresh from ResetValue instead of
         // keeping their current values.
-        foreach (var node in _plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.AlwaysReset))
+        foreach (var node in _plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.Stateless))
         {
             if (state.TryGetValue(node.Id, out var snapshot))
                 _state[node.Id]=new ReusableNodeState{Initialized=snapshot.Initialized,Value=snapshot.Value,Auxiliary=snapshot.Auxiliary,Boolean=snapshot.Boolean,TimestampUtc=snapshot.TimestampUtc,MemoryValue=snapshot.MemoryValue,ThermalValues=snapshot.ThermalValues?.ToArray()};
@@ -35,7 +35,7 @@ internal sealed class ReusableGraphExecutionEngine
     {
         // The old state is copied before clearing, because _state is refilled in place below.
         var previous=preserveCompatibleState?new Dictionary<string,ReusableNodeState>(_state,StringComparer.Ordinal):null; _state.Clear();
-        foreach (var node in plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.AlwaysReset))
+        foreach (var node in plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.Stateless))
         {
             // State carries over only for PreserveOnReload nodes whose id matches in the old plan,
             // and only when preservation was requested. All other stateful nodes restart from
@@ -81,7 +81,7 @@ internal sealed class ReusableGraphExecutionEngine
         // AlwaysReset nodes get a fresh state on every cycle and it is never stored back. For
         // delay blocks, elapsed time is clamped to the Delay input, so with Auxiliary 7.2 and
         // Delay 5 the trace reads "5.0/5.0 s".
-        foreach(var node in _plan.Nodes.Where(node=>node.Definition.Type is not "Memory" and not "DelayMemory")){var inputs=node.Inputs.ToDictionary(input=>input.PortName,input=>slots[input.SourceSlot],StringComparer.OrdinalIgnoreCase);var state=_state.TryGetValue(node.Id,out var s)?s:new ReusableNodeState();var results=ReusableBlockEvaluator.EvaluateOutputs(node,inputs,state,timestampUtc).ToDictionary(p=>p.Key,p=>Alter(node.Id,p.Value));if(node.Definition.Type=="SignalBoundary"&&resolveBoundary!=null)results["Value"]=resolveBoundary(node.Id,results["Value"]);var primary=node.Definition.Outputs[0].Name;var output=results[primary];if(node.StatePolicy!=ReusableBlockStatePolicy.AlwaysReset)_state[node.Id]=state;foreach(var port in node.OutputSlots)slots[port.Value]=results[port.Key];nodeOutputs[node.Id]=output;if(IsActive(output))active.Add(node.Id);var detail=results.Count==1?Format(output):string.Join(" · ",node.Definition.Outputs.Select(output=>output.Name+" "+Format(results[output.Name])));if(node.Definition.Type is "OnDelay" or "OffDelay" or "Debounce" && inputs.TryGetValue("Delay",out var delay))detail+=$" · {Math.Min(state.Auxiliary,delay.Value):0.0}/{delay.Value:0.0} s";trace.Add(new(trace.Count+1,node.Id,node.DisplayName,detail,output.Quality,output.Explanation));}
+        foreach(var node in _plan.Nodes.Where(node=>node.Definition.Type is not "Memory" and not "DelayMemory")){var inputs=node.Inputs.ToDictionary(input=>input.PortName,input=>slots[input.SourceSlot],StringComparer.OrdinalIgnoreCase);var state=_state.TryGetValue(node.Id,out var s)?s:new ReusableNodeState();var results=ReusableBlockEvaluator.EvaluateOutputs(node,inputs,state,timestampUtc).ToDictionary(p=>p.Key,p=>Alter(node.Id,p.Value));if(node.Definition.Type=="SignalBoundary"&&resolveBoundary!=null)results["Value"]=resolveBoundary(node.Id,results["Value"]);var primary=node.Definition.Outputs[0].Name;var output=results[primary];if(node.StatePolicy!=ReusableBlockStatePolicy.Stateless)_state[node.Id]=state;foreach(var port in node.OutputSlots)slots[port.Value]=results[port.Key];nodeOutputs[node.Id]=output;if(IsActive(output))active.Add(node.Id);var detail=results.Count==1?Format(output):string.Join(" · ",node.Definition.Outputs.Select(output=>output.Name+" "+Format(results[output.Name])));if(node.Definition.Type is "OnDelay" or "OffDelay" or "Debounce" && inputs.TryGetValue("Delay",out var delay))detail+=$" · {Math.Min(state.Auxiliary,delay.Value):0.0}/{delay.Value:0.0} s";trace.Add(new(trace.Count+1,node.Id,node.DisplayName,detail,output.Quality,output.Explanation));}
         // Memory blocks latch their "Input" only after every other block has run, so the next
         // cycle reads this cycle's value and feedback loops through Memory never see a same-cycle
         // value. Single() throws unless exactly one input port is named "Input", ignoring case.
@@ -110,7 +110,7 @@ internal sealed class ReusableGraphExecutionEngine
     /// Unlike Activate, this ignores PreserveOnReload and resets every stateful node. It does not
     /// touch the snapshot, pause state or queued steps.
     /// </summary>
-    public void ResetState(){if(_plan is null)return;_state.Clear();foreach(var node in _plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.AlwaysReset))_state[node.Id]=new ReusableNodeState{Value=node.ResetValue};}
+    public void ResetState(){if(_plan is null)return;_state.Clear();foreach(var node in _plan.Nodes.Where(node=>node.StatePolicy != ReusableBlockStatePolicy.Stateless))_state[node.Id]=new ReusableNodeState{Value=node.ResetValue};}
     /// <summary>
     /// Booleans are shown as contact state. Numbers get up to three decimals, and the trailing
     /// space is trimmed when the unit symbol is empty.

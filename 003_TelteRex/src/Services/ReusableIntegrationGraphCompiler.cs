@@ -232,7 +232,7 @@ public sealed class ReusableIntegrationGraphCompiler
         var binding = node.RawBinding;
         // Without a binding nothing else can be checked, so this returns early.
         if (binding is null || string.IsNullOrWhiteSpace(binding.StableDeviceId)) { diagnostics.Add(Error("MissingRawBinding", $"Protocol adapter '{node.DisplayName}' requires a stable device binding.", node.Id)); return; }
-        if (binding.Table != RawRegisterTable.Holding) diagnostics.Add(Error("UnsupportedRawTable", $"Protocol adapter '{node.DisplayName}' currently supports Holding Registers only.", node.Id));
+        if (binding.Table != RawModbusTable.HoldingRegister) diagnostics.Add(Error("UnsupportedRawTable", $"Protocol adapter '{node.DisplayName}' currently supports Holding Registers only.", node.Id));
         if (binding.Address < 40001) diagnostics.Add(Error("InvalidRawAddress", $"Protocol adapter '{node.DisplayName}' requires a 4xxxx holding-register address.", node.Id));
         if (binding.AllowWrite) diagnostics.Add(Error("UnsafeRawOutput", $"Protocol adapter '{node.DisplayName}' must be read-only.", node.Id));
         if (node.RawCodec is null) diagnostics.Add(Error("MissingRawCodec", $"Protocol adapter '{node.DisplayName}' requires an engineering codec.", node.Id));

@@ -1,6 +1,5 @@
 using System.Globalization;
 using TelteRex.Models;
-using MS = System.Math;
 
 namespace TelteRex.Services;
 
@@ -202,7 +201,7 @@ internal sealed class ReusableIntegrationRuntimeNode : ISystemIntegrationNode, I
         {
             // Negative raw values are clamped to 0 before the shift, so a bit read from a negative
             // value always yields 0; for example raw 6 with BitIndex 1 gives (6 >> 1) & 1 = 1.
-            decoded = (Convert.ToUInt64(MS.Max(0, raw)) >> input.BitIndex.Value) & 1UL;
+            decoded = (Convert.ToUInt64(Math.Max(0, raw)) >> input.BitIndex.Value) & 1UL;
         }
         else
         {
@@ -349,7 +348,7 @@ internal sealed class ReusableIntegrationRuntimeNode : ISystemIntegrationNode, I
             SystemPointDataType.Boolean => value.BooleanValue,
             SystemPointDataType.SignedInteger => Convert.ToInt32(value.Value),
             SystemPointDataType.UnsignedInteger or SystemPointDataType.Bitfield
-                => Convert.ToUInt32(MS.Max(0, value.Value)),
+                => Convert.ToUInt32(Math.Max(0, value.Value)),
             SystemPointDataType.Enumeration => Convert.ToInt32(value.Value),
             _ => value.Value
         };
@@ -432,7 +431,7 @@ internal sealed class ReusableIntegrationRuntimeNode : ISystemIntegrationNode, I
                 SystemPointValueSource.SystemIntegration,
                 _owner.Id,
                 timestampUtc,
-                exclusive: true,
+                requireProducerClaim: true,
                 out var rejection))
         {
             throw new InvalidOperationException(
@@ -448,7 +447,7 @@ internal sealed class ReusableIntegrationRuntimeNode : ISystemIntegrationNode, I
             SystemPointDataType.Boolean => value.BooleanValue,
             SystemPointDataType.SignedInteger => Convert.ToInt32(value.Value),
             SystemPointDataType.UnsignedInteger or SystemPointDataType.Bitfield
-                => Convert.ToUInt32(MS.Max(0, value.Value)),
+                => Convert.ToUInt32(Math.Max(0, value.Value)),
             SystemPointDataType.Enumeration => Convert.ToInt32(value.Value),
             _ => value.Value
         };

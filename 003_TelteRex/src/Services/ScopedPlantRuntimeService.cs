@@ -485,7 +485,7 @@ public sealed class ScopedPlantRuntimeService
         };
         return new(new ReusableSignalValue(
             number,
-            point.Point.DataType == SystemPointDataType.Boolean ? ReusableSignalType.Bit : ReusableSignalType.Number,
+            point.Point.DataType == SystemPointDataType.Boolean ? ReusableSignalType.Boolean : ReusableSignalType.Number,
             point.Point.EngineeringUnit.Id,
             point.Point.EngineeringUnit.Dimension,
             compressor.Quality,
@@ -605,7 +605,7 @@ public sealed class ScopedPlantRuntimeService
                     if (!signals.TryClaimProducer(projection.SignalId, staged.ProducerId, out string reason))
                         throw new InvalidOperationException(reason);
                 }
-                staged.Engine.Activate(compiled.Plan);
+                staged.Engine.Activate(compiled.Plan, preserveCompatibleState: false);
                 // The new program is installed before the old claims are released, so the old
                 // generation is no longer active when its claims go.
                 ActiveProgram? previous = _active;
@@ -677,13 +677,13 @@ public sealed class ScopedPlantRuntimeService
                         if (command is not null)
                         {
                             if (value.UnitId != command.Target.Point.EngineeringUnit.Id || value.Dimension != command.Target.Point.EngineeringUnit.Dimension
-                                || value.Type != (command.Target.Point.DataType == SystemPointDataType.Boolean ? ReusableSignalType.Bit : ReusableSignalType.Number))
+                                || value.Type != (command.Target.Point.DataType == SystemPointDataType.Boolean ? ReusableSignalType.Boolean : ReusableSignalType.Number))
                                 throw new InvalidOperationException($"Compressor command '{output.DisplayName}' requires its exact signal type and engineering unit.");
                         }
                         if (!double.IsFinite(value.Value)) throw new InvalidOperationException($"Feedback '{output.DisplayName}' produced a non-finite value.");
                         // Bit outputs are staged as bool, so signal consumers see the declared
                         // type.
-                        object scalar = output.Definition.DataType == ProjectIoPointDataType.Bit ? value.BooleanValue : value.Value;
+                        object scalar = output.Definition.DataType == SystemPointDataType.Boolean ? value.BooleanValue : value.Value;
                         staged.Add(output.SignalId, (scalar, value.Quality));
                         return "scoped logical feedback";
                     },
@@ -1068,7 +1068,7 @@ public sealed class ScopedPlantRuntimeService
         // The override value is converted to double. Bit points therefore carry 0 or 1, with the
         // point's own unit and dimension.
         if (active.Manual.TryGetValue(reference, out ScopedIoManualOverride? manual))
-            result = underlying with { Value = Convert.ToDouble(manual.Value, CultureInfo.InvariantCulture), Type = active.Sources[reference].Point.DataType == SystemPointDataType.Boolean ? ReusableSignalType.Bit : ReusableSignalType.Number, UnitId = active.Sources[reference].Point.EngineeringUnit.Id, Dimension = active.Sources[reference].Point.EngineeringUnit.Dimension, Quality = SystemPointQuality.Good, Explanation = $"Logical manual I/O owned by {manual.OwnerId}; underlying value is retained." };
+            result = underlying with { Value = Convert.ToDouble(manual.Value, CultureInfo.InvariantCulture), Type = active.Sources[reference].Point.DataType == SystemPointDataType.Boolean ? ReusableSignalType.Boolean : ReusableSignalType.Number, UnitId = active.Sources[reference].Point.EngineeringUnit.Id, Dimension = active.Sources[reference].Point.EngineeringUnit.Dimension, Quality = SystemPointQuality.Good, Explanation = $"Logical manual I/O owned by {manual.OwnerId}; underlying value is retained." };
         // A quality break turns even a manual Good value into Invalid for one cycle.
         return result.Quality == SystemPointQuality.Good && active.QualityBreaks.Contains(reference)
             ? result with { Quality = SystemPointQuality.Invalid, Explanation = "Manual I/O changed since the previous cycle; timing resumes after this cycle." } : result;

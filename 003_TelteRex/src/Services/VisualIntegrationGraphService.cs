@@ -239,7 +239,7 @@ public sealed class VisualIntegrationGraphService
                 // State transfer carries node state over from the plan that was running. The
                 // runtime's own exception means it did not switch, so the flags, the file and the
                 // raw runtime are left untouched.
-                try { _reusableRuntime.Activate(_lastCompiledReusablePlan, transferStateFromActivePlan: true); }
+                try { _reusableRuntime.Activate(_lastCompiledReusablePlan, preserveCompatibleState: true); }
                 catch (Exception ex) { message = "Reusable plan activation failed; the previous runtime remains active: " + ex.Message; LastAction = message; return false; }
                 // The raw runtime is stopped only after the reusable plan is running, so there is
                 // never a moment when neither one is active. When this host has no raw services
