@@ -243,10 +243,10 @@ public sealed class RawIntegrationGraphCompiler
                 }
 
                 var owner = _runtime.Ownership.Resolve(target);
-                // Only owners at plant-test level or higher block the claim. The id
+                // Only owners at system-integration level or higher block the claim. The id
                 // "phase7-raw" is exempt because compiled outputs take that id as owner, so a plan
                 // does not conflict with its own earlier claim.
-                if (owner is not null && owner.Kind >= OutputOwnerKind.PlantTest && !string.Equals(owner.Id, "phase7-raw", StringComparison.Ordinal))
+                if (owner is not null && owner.Kind >= OutputOwnerKind.SystemIntegration && !string.Equals(owner.Id, "phase7-raw", StringComparison.Ordinal))
                 {
                     diagnostics.Add(Error("RawOwnershipConflict", $"'{output.DisplayName}' cannot claim {target}; active owner is '{owner.Id}' ({owner.Kind}).", output.Id));
                 }
