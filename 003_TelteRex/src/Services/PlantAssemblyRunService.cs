@@ -2,7 +2,6 @@ using System.IO;
 using System.Threading.Channels;
 using FluentModbus;
 using TelteRex.Models;
-using PidLab.Core.Models;
 
 namespace TelteRex.Services;
 
