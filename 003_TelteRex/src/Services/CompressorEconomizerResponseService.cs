@@ -55,7 +55,7 @@ public sealed class CompressorEconomizerResponseService
             // While stopped there is no injection; the modeled physical flow response below
             // relaxes toward 0%.
             if (running && _signals.TryGetState(feedbackId, out var feedback) &&
-                feedback.Quality == SystemSignalQuality.Valid && feedback.Value is not null)
+                feedback.Quality == SystemPointQuality.Good && feedback.Value is not null)
             {
                 // Stepper position is a percentage; interstage flow is normalized by design mass
                 // flow. Zero design flow yields a non-finite fraction, later treated as 0.

@@ -26,7 +26,7 @@ public static class PlantApplicationContextService
             var channels = package.Connections.Select(connection => new PlantChannelContext(connection.StableId, connection.DisplayName,
                 connection.ConnectionType.Contains("Tcp", StringComparison.OrdinalIgnoreCase) ? $"{connection.IpAddress}:{connection.TcpPort}" : $"{connection.SerialPortName} · {connection.BaudRate}/{connection.DataBits}/{connection.Parity}/{connection.StopBits}",
                 Array.AsReadOnly(package.Devices.Where(d => d.ConnectionId == connection.StableId).Select(d => new PlantDeviceContext(d.StableId, d.DisplayName,
-                    d.DeviceKind == "Compressor" ? PlantEquipmentKind.Compressor : d.EquipmentProfileId == "quavodor.io-bridge.generic" ? PlantEquipmentKind.Input : PlantEquipmentKind.Output, d.UnitId, d.EquipmentProfileId, d.Model)).ToArray()))).ToArray();
+                    d.DeviceKind == "Compressor" ? PlantEquipmentKind.Compressor : d.EquipmentProfileId == "quavodor.io-bridge.generic" ? PlantEquipmentKind.Io : PlantEquipmentKind.Other, d.UnitId, d.EquipmentProfileId, d.Model)).ToArray()))).ToArray();
             // Each module keeps its revision and content hash alongside its channels.
             modules.Add(new PlantModuleContext(ordinaryModule.InstanceId, ordinaryModule.Name, ordinaryModule.Revision, ordinaryModule.ContentSha256, Array.AsReadOnly(channels)));
         }

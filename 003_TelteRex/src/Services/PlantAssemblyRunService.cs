@@ -294,7 +294,7 @@ public sealed class PlantAssemblyRunService : IDisposable
                     // logic tick, so a frame records exactly the inputs that tick consumed.
                     foreach (var machine in Machines) machine.ApplyProtocolEnable(SimulationTime);
                     CaptureReplayBeforeTick();
-                    _logic.Advance(draft, 1, PublishWater, CalculateWater, useLocalProgramSchedules: true);
+                    _logic.Advance(draft, 1, PublishWater, CalculateWater, verifyDraft: true);
                     CaptureReplayAfterTick();
                     AfterTick?.Invoke();
                 }
@@ -623,12 +623,12 @@ public sealed class PlantAssemblyRunService : IDisposable
             // Any RUNNING member makes the module running. Otherwise any unknown state makes it
             // unknown, and only then is it not running.
             bool? running = availability.Any(m => m.State == "RUNNING") ? true : availability.Any(m => m.State is null) ? null : false;
-            samples.Add(new(machine.InstanceId, id, binding?.EnableAuthority, enabled, running, result.AvailableCompressors, result.RunningCompressors, result.Enabled, result.Quality, result.Reason, SimulationTime, availability));
+            samples.Add(new(machine.InstanceId, id, binding?.EnableAuthority, enabled, running, result.EligibleCount, result.RunningReadyCount, result.Satisfied, result.Quality, result.Reason, SimulationTime, availability));
             machine.SetModuleSignals(AssemblyControlSignals.Definitions.Where(d => d.Scope == AssemblyControlSignalScope.Module).Select(d =>
             {
                 // Maximum capacity is 1 when the module is enabled with Good quality, 0 when Good
                 // but not enabled, and null otherwise.
-                int? value = d.Role is "enable-request" or "enable-active" ? enabled is null ? null : enabled.Value ? 1 : 0 : d.Role == "running" ? running is null ? null : running.Value ? 1 : 0 : d.Role == "available-compressor-count" ? result.AvailableCompressors : d.Role == "running-compressor-count" ? result.RunningCompressors : d.Role == "maximum-capacity" ? result.Quality == SystemPointQuality.Good ? result.Enabled ? 1 : 0 : null : null;
+                int? value = d.Role is "enable-request" or "enable-active" ? enabled is null ? null : enabled.Value ? 1 : 0 : d.Role == "running" ? running is null ? null : running.Value ? 1 : 0 : d.Role == "available-compressor-count" ? result.EligibleCount : d.Role == "running-compressor-count" ? result.RunningReadyCount : d.Role == "maximum-capacity" ? result.Quality == SystemPointQuality.Good ? result.Satisfied ? 1 : 0 : null : null;
                 double? numeric = value is null ? null : value.Value;
                 bool enableRole = d.Role is "enable-request" or "enable-active";
                 var raw = enableRole ? protocol : null;
@@ -676,9 +676,9 @@ public sealed class PlantAssemblyRunService : IDisposable
     internal void AdvanceIsolatedReplay(PlantCompositionProject privateDraft)
     {
         // Offline replay must not record and must not run alongside external controllers, and it
-        // skips local program schedules.
+        // skips the draft check, because it advances the private draft it was activated with.
         if (RecordReplay || UsesExternalControllers) throw new InvalidOperationException("Only a private offline replay can use the prepared replay clock.");
-        _logic.Advance(privateDraft, 1, PublishWater, CalculateWater, useLocalProgramSchedules: false);
+        _logic.Advance(privateDraft, 1, PublishWater, CalculateWater, verifyDraft: false);
     }
     private void ResetReplay()
     { _replayFrames.Clear(); _replayInputs.Clear(); _replayChanges.Clear(); _replayUnavailable = ""; _replayInputCount = 0; _replayLoad = null; _loadGeneration = 0; }
@@ -824,7 +824,7 @@ public sealed class PlantAssemblyRunService : IDisposable
         if (unit is not null && d.EngineeringUnit?.Id != unit) throw new InvalidDataException(point + ": incompatible engineering unit.");
         return d;
     }
-    private void RequireCommand(string machine, string point) { var d = RequirePoint(machine, point); if (d.DataType != PointDataType.Digital && d.EngineeringUnit?.Id != "percent") throw new InvalidDataException(point + ": select a digital command or a 0–100% analog command."); }
+    private void RequireCommand(string machine, string point) { var d = RequirePoint(machine, point); if (d.DataType != SystemPointDataType.Boolean && d.EngineeringUnit?.Id != "percent") throw new InvalidDataException(point + ": select a digital command or a 0–100% analog command."); }
     private double Reading(string machine, string point, ref SystemPointQuality quality)
     { var s = Machines.Single(m => m.InstanceId == machine).CapturePoints().Points.Single(p => p.Definition.Id.Value == point).State; if (s.Quality != SystemPointQuality.Good || s.Value is null || !double.IsFinite(Convert.ToDouble(s.Value))) { quality = SystemPointQuality.Invalid; return 0; } return Convert.ToDouble(s.Value); }
     /// <summary>
@@ -832,7 +832,7 @@ public sealed class PlantAssemblyRunService : IDisposable
     /// marks the quality Invalid and returns 0.
     /// </summary>
     private double Command(string machine, string point, ref SystemPointQuality quality)
-    { var d = RequirePoint(machine, point); double value = Reading(machine, point, ref quality); int full = d.DataType == PointDataType.Digital ? 1 : 100; if (value < 0 || value > full) { quality = SystemPointQuality.Invalid; return 0; } return value / full; }
+    { var d = RequirePoint(machine, point); double value = Reading(machine, point, ref quality); int full = d.DataType == SystemPointDataType.Boolean ? 1 : 100; if (value < 0 || value > full) { quality = SystemPointQuality.Invalid; return 0; } return value / full; }
     /// <summary>
     /// This is a first-order lag. For example, with seconds 10 and dt 1 the value moves 1 - e^-0.1
     /// ≈ 9.5 % toward the target; zero seconds steps straight to the target.

@@ -63,7 +63,7 @@ public sealed partial class PlantIntegrationGraphComposer
                 Constant($"constant-{prefix}-maximum", "Maximum Position · 100%", 100, "percent", 300, y + 205, moduleId),
                 BlockForModule($"block-{prefix}-command-limit", "LIMIT · Staging Command", "Clamp", 550, y + 90, moduleId),
                 Constant($"constant-{prefix}-response", $"Valve Response · {settings.ResponseSeconds:0.###} s", settings.ResponseSeconds, "s", 550, y + 190, moduleId),
-                BlockForModule($"block-{prefix}-position", "DYNAMIC · Staging-valve Position", "SensorResponse", 800, y + 90, moduleId, resetPolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
+                BlockForModule($"block-{prefix}-position", "DYNAMIC · Staging-valve Position", "SensorResponse", 800, y + 90, moduleId, statePolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
                 BlockForModule($"block-{prefix}-ratio-after", "CALCULATE · Compressor Staging Bypass", "PressureRatioRelief", 1050, y, moduleId, parameters: new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["MaximumReliefPercent"] = settings.MaximumReliefPercent,
@@ -190,12 +190,12 @@ public sealed partial class PlantIntegrationGraphComposer
                 {
                     ["Operator"] = 3
                 }),
-                BlockForModule($"block-{prefix}-hysteresis", "LATCH · Pressure-ratio Relief Hysteresis", "Latch", 800, y + 180, moduleId, resetPolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
+                BlockForModule($"block-{prefix}-hysteresis", "LATCH · Pressure-ratio Relief Hysteresis", "Latch", 800, y + 180, moduleId, statePolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
                 Constant($"constant-{prefix}-automatic-open", "Automatic Open Command · 100%", 100, "percent", 800, y + 260, moduleId),
                 Constant($"constant-{prefix}-automatic-closed", "Automatic Closed Command · 0%", 0, "percent", 800, y + 320, moduleId),
                 BlockForModule($"block-{prefix}-automatic-command", "SELECT · Automatic Relief Command", "Select", 1050, y + 190, moduleId),
                 Constant($"constant-{prefix}-response", $"Valve Response · {settings.ResponseSeconds:0.###} s", settings.ResponseSeconds, "s", 1300, y + 300, moduleId),
-                BlockForModule($"block-{prefix}-position-response", "DYNAMIC · Pressure-relief Position", "SensorResponse", 1550, y + 180, moduleId, resetPolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
+                BlockForModule($"block-{prefix}-position-response", "DYNAMIC · Pressure-relief Position", "SensorResponse", 1550, y + 180, moduleId, statePolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
                 BlockForModule($"block-{prefix}-ratio-after", $"CALCULATE · {PlantPressureReliefTypes.DisplayName(settings.Type)}", "PressureRatioRelief", 1800, y, moduleId, parameters: new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["MaximumReliefPercent"] = settings.MaximumReliefPercent,

@@ -185,7 +185,7 @@ static IReadOnlyList<CircuitSignal> AddCircuitModules(VisualIntegrationGraphDocu
         if (circuit.Evaporator?.Enabled ?? false)
         {
             var evaporatorY = circuitY + 420 + (evaporatorBranchIndex++ * 390);
-            AddEvaporatorLevelModel(graph, topology, circuit.Number, circuit.Evaporator, airSideEvaporatorOutflow, constantX, evaporatorY, null, null, publishLevelOutput: true);
+            AddEvaporatorLevelModel(graph, topology, circuit.Number, circuit.Evaporator, airSideEvaporatorOutflow, constantX, evaporatorY, null, null, publishPhysicalLevel: true);
         }
 
         var economizerFanFlow = new Dictionary<(string Slot, string Side), SignalSource>();
@@ -276,9 +276,9 @@ static IReadOnlyList<CircuitSignal> AddCircuitModules(VisualIntegrationGraphDocu
                     airSideEvaporatorOutflow,
                     constantX,
                     levelY,
-                    publishLevelOutput: condenserLevel.PublishLevelOutput,
-                    downstreamValveRouteGroup: SelectValveRouteGroup(condenserLevel.DownstreamValveGroup, "DirectEvaporator"),
-                    circuitSide: condenserLevel.Side);
+                    publishPhysicalLevel: condenserLevel.PublishLevelOutput,
+                    circuitValveGroup: SelectValveRouteGroup(condenserLevel.DownstreamValveGroup, "DirectEvaporator"),
+                    side: condenserLevel.Side);
                 // This level is fully handled by the evaporator model, so no condenser level model
                 // is added for it.
                 continue;

@@ -23,7 +23,7 @@ public sealed partial class PlantIntegrationGraphComposer
         var suctionFlow = new SignalSource($"block-{source}-suction-flow", "MassFlow");
         // The specific refrigeration effect is resolved from the compressor's refrigerant and
         // stored as a block parameter, not as a live input.
-        var specificRefrigerationEffect = ResolveSpecificRefrigerationEffect(compressor.Refrigerant);
+        var specificRefrigerationEffect = ResolveSpecificRefrigerationEffect([compressor.Refrigerant]);
         graph.Nodes.AddRange([
             Constant(
                 $"constant-{source}-path-configured",

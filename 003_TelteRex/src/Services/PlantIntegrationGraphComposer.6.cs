@@ -90,7 +90,7 @@ public sealed partial class PlantIntegrationGraphComposer
 		var levelPort = dynamicVessel ? "LevelPercent" : "LevelTarget";
 		graph.Nodes.Add(EconomizerBlock("block-" + routeSlug + "-inlet-flow", $"Circuit {circuitNumber}{sideLabel} Evaporator Inlet Mass Flow", "ValveMassFlow", x + 500, y + 220, circuitNodePrefix,
 			parameters: new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase) { ["DesignMassFlowKgPerSecond"] = settings.DesignMassFlowKgPerSecond },
-			rationale: "Capacity-weighted liquid feed through the circuit evaporator EXVs."));
+			comment: "Capacity-weighted liquid feed through the circuit evaporator EXVs."));
 		graph.Links.Add(Link("link-" + routeSlug + "-inlet-valve-flow", valveSource.NodeId, valveSource.Port,
 			"block-" + routeSlug + "-inlet-flow", "ValvePosition"));
 		var levelInput = new SignalSource("block-" + routeSlug + "-inlet-flow", "MassFlow");
@@ -122,18 +122,18 @@ public sealed partial class PlantIntegrationGraphComposer
 		{
 			EconomizerBlock("block-" + routeSlug + "-level-target", $"Circuit {circuitNumber} Evaporator Level Target", dynamicVessel ? "RefrigerantVesselInventory" : "EvaporatorLevelTarget", x + 750, y, circuitNodePrefix,
 				parameters: levelTargetParameters,
-				rationale: dynamicVessel
+				comment: dynamicVessel
 					? $"Stateful evaporator inventory integrates liquid feed minus compressor suction flow across {settings.EffectiveLiquidMassSpanKg:0.###} kg."
 					: "Legacy equilibrium target: opening the circuit EXVs raises evaporator level; compressor refrigerant mass flow lowers it.",
-				initialStatePolicy: dynamicVessel ? ReusableBlockStatePolicy.PreserveOnReload.ToString() : null),
+				statePolicy: dynamicVessel ? ReusableBlockStatePolicy.PreserveOnReload.ToString() : null),
 			Constant("constant-" + routeSlug + "-level-min", $"Minimum Level · {settings.MinimumLevelPercent:0.###}%", settings.MinimumLevelPercent, "percent", x + 750, y + 78, circuitNodePrefix, null),
 			Constant("constant-" + routeSlug + "-level-max", $"Maximum Level · {settings.MaximumLevelPercent:0.###}%", settings.MaximumLevelPercent, "percent", x + 750, y + 145, circuitNodePrefix, null),
 			EconomizerBlock("block-" + routeSlug + "-level-limit", $"Circuit {circuitNumber} Evaporator Level Limits", "Clamp", x + 1000, y, circuitNodePrefix,
-				rationale: $"Configured operating window {settings.MinimumLevelPercent:0.###}-{settings.MaximumLevelPercent:0.###}%."),
+				comment: $"Configured operating window {settings.MinimumLevelPercent:0.###}-{settings.MaximumLevelPercent:0.###}%."),
 			Constant("constant-" + routeSlug + "-level-response", $"Level Response · {settings.LevelResponseSeconds:0.###} s", settings.LevelResponseSeconds, "s", x + 1000, y + 78, circuitNodePrefix, null),
 			EconomizerBlock("block-" + routeSlug + "-level-response", $"Circuit {circuitNumber} Evaporator Level Response", "SensorResponse", x + 1250, y, circuitNodePrefix,
-				rationale: "Deterministic first-order evaporator level response driven by the circuit EXVs and refrigerant mass flow.",
-				initialStatePolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
+				comment: "Deterministic first-order evaporator level response driven by the circuit EXVs and refrigerant mass flow.",
+				statePolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString()),
 			CanonicalEconomizerOutput("output-system-" + routeSlug + "-level", $"System · Circuit {circuitNumber} Refrigerant Level",
 				PlantSystemSignalIds.CircuitRefrigerantLevel(circuitNumber), x + 1510, y + 92, circuitNodePrefix),
 			CanonicalEconomizerOutput("output-system-" + routeSlug + "-vessel-level", $"System · Circuit {circuitNumber}{sideLabel} Evaporator Level",

@@ -85,13 +85,13 @@ public sealed partial class PlantIntegrationGraphComposer
             EconomizerBlock(
                 $"block-{edgePrefix}-level-limits",
                 $"{name} Level Limits", "Clamp", 750, y, prefix,
-                summary: $"Configured operating window {flashTank.MinimumLevelPercent:0.###}–{flashTank.MaximumLevelPercent:0.###}%."),
+                comment: $"Configured operating window {flashTank.MinimumLevelPercent:0.###}–{flashTank.MaximumLevelPercent:0.###}%."),
             Constant($"constant-{edgePrefix}-level-response", $"Level Response · {flashTank.LevelResponseSeconds:0.###} s",
                 flashTank.LevelResponseSeconds, "s", 750, y + 78, prefix),
             EconomizerBlock(
                 $"block-{edgePrefix}-level-response", $"{name} Level Response", "SensorResponse",
                 1000, y, prefix,
-                summary: "Deterministic first-order flash-tank level response; runtime quality follows the assigned flow and valve command.",
+                comment: "Deterministic first-order flash-tank level response; runtime quality follows the assigned flow and valve command.",
                 statePolicy: ReusableBlockStatePolicy.ResetOnActivation.ToString())
         ]);
 
@@ -106,8 +106,8 @@ public sealed partial class PlantIntegrationGraphComposer
             prefix,
             x: 10,
             y: y + 70,
-            commandRole: index => PlantIoRoles.Economizer(circuitNumber, economizer.Slot, $"EvaporatorFeedValveCommand{index}"),
-            feedbackRole: index => PlantIoRoles.Economizer(
+            commandRoleId: index => PlantIoRoles.Economizer(circuitNumber, economizer.Slot, $"EvaporatorFeedValveCommand{index}"),
+            feedbackRoleId: index => PlantIoRoles.Economizer(
                 circuitNumber, economizer.Slot, $"EvaporatorFeedValvePositionFeedback{index}"));
         var hasFeedValveGroup = feedValve is not null;
         // A solenoid permissive is added only when the economizer has a solenoid valve and a
@@ -139,7 +139,7 @@ public sealed partial class PlantIntegrationGraphComposer
                 EconomizerBlock(
                     $"block-{edgePrefix}-solenoid-position", $"{name} Solenoid Valve Position",
                     "Select", 500, y + 70, prefix,
-                    summary: "VT flash tanks convert the discrete solenoid command to a 0% or 100% valve position.")
+                    comment: "VT flash tanks convert the discrete solenoid command to a 0% or 100% valve position.")
             ]);
             graph.Links.AddRange(
             [
@@ -173,7 +173,7 @@ public sealed partial class PlantIntegrationGraphComposer
             graph.Nodes.Add(EconomizerBlock(
                 $"block-{edgePrefix}-solenoid-permissive", $"{name} Solenoid Flow Permissive",
                 "QualityGate", 500, y + 225, prefix,
-                summary: "The solenoid must be commanded open before assigned refrigerant flow reaches the flash-tank process."));
+                comment: "The solenoid must be commanded open before assigned refrigerant flow reaches the flash-tank process."));
             graph.Links.AddRange(
             [
                 Link($"link-{edgePrefix}-solenoid-flow", assignedFlow.NodeId, assignedFlow.Port,
@@ -205,12 +205,12 @@ public sealed partial class PlantIntegrationGraphComposer
                 prefix,
                 x: 10,
                 y: y + 420 + groupIndex * 360,
-                commandRole: index => routeGroup.MonitoringLocation == "Evaporator"
+                commandRoleId: index => routeGroup.MonitoringLocation == "Evaporator"
                     ? PlantIoRoles.CircuitRefrigerantLevel(
                         circuitNumber, routeGroup.Side, $"DownstreamValveCommand{index}")
                     : PlantIoRoles.CondenserLevel(
                         circuitNumber, routeGroup.Side, $"DownstreamValveCommand{index}"),
-                feedbackRole: index => routeGroup.MonitoringLocation == "Evaporator"
+                feedbackRoleId: index => routeGroup.MonitoringLocation == "Evaporator"
                     ? PlantIoRoles.CircuitRefrigerantLevel(
                         circuitNumber, routeGroup.Side, $"DownstreamValvePositionFeedback{index}")
                     : PlantIoRoles.CondenserLevel(
@@ -230,7 +230,7 @@ public sealed partial class PlantIntegrationGraphComposer
                 {
                     ["DesignMassFlowKgPerSecond"] = flashTank.DesignMassFlowKgPerSecond
                 },
-                summary: "Capacity-weighted flow from the circuit-owned condenser-outlet EXVs routed through this flash tank."));
+                comment: "Capacity-weighted flow from the circuit-owned condenser-outlet EXVs routed through this flash tank."));
             graph.Links.Add(Link(
                 $"link-{edgePrefix}-inlet-{side}-valve-flow",
                 sourceValve.NodeId,
@@ -271,7 +271,7 @@ public sealed partial class PlantIntegrationGraphComposer
             {
                 ["DesignMassFlowKgPerSecond"] = flashTank.DesignMassFlowKgPerSecond
             },
-            summary: "Capacity-weighted FTE-to-evaporator flow; repeated EXVs contribute by configured valve capacity."));
+            comment: "Capacity-weighted FTE-to-evaporator flow; repeated EXVs contribute by configured valve capacity."));
         graph.Links.Add(Link(
             $"link-{edgePrefix}-outlet-valve-flow",
             valvePosition.NodeId,

@@ -26,7 +26,7 @@ public sealed partial class PlantIntegrationTopologyService
         // Like Add, but it also attaches field paths so the editor can highlight the exact inputs
         // involved.
         void AddEndpoint(string code, string message, params string[] fields) => diagnostics.Add(
-            new(PlantTopologyDiagnosticSeverity.Error, code, message, section, fields));
+            new(PlantTopologyDiagnosticSeverity.Error, code, message, section) { TargetIds = fields });
         // A null profile list is validated as an empty list. The call returns an empty string when
         // there is no problem; the check that reports it comes further down.
         string profileError = PlantInjectionSchedule.ValidateProfiles(
@@ -915,7 +915,7 @@ public sealed partial class PlantIntegrationTopologyService
             RawCodecConfiguration codec = adapter.Codec ?? new();
             if (string.IsNullOrWhiteSpace(endpoint.StableDeviceId))
                 Add("MissingProtocolDevice", $"Protocol adapter '{label}' requires a stable device ID.");
-            if (endpoint.Table != RegisterTable.Holding)
+            if (endpoint.Table != RawModbusTable.HoldingRegister)
                 Add("UnsupportedProtocolTable", $"Protocol adapter '{label}' requests {endpoint.Table}; the versioned runtime currently exposes Holding Register images.");
             // Addresses use the 4xxxx convention, so 40001 is the lowest one accepted.
             if (endpoint.Address < 40_001)
@@ -927,9 +927,9 @@ public sealed partial class PlantIntegrationTopologyService
             int maximumBitIndex = RawModbusCodec.WordCount(endpoint.ValueType) * 16 - 1;
             if (adapter.BitIndex < 0 || adapter.BitIndex > maximumBitIndex)
                 Add("InvalidProtocolBit", $"Protocol adapter '{label}' bit index must be between 0 and {maximumBitIndex} for {endpoint.ValueType}.");
-            if (adapter.DataType == NamedPointDataType.Boolean && adapter.BitIndex is null)
+            if (adapter.DataType == SystemPointDataType.Boolean && adapter.BitIndex is null)
                 Add("MissingProtocolBit", $"Boolean protocol adapter '{label}' requires a bit index.");
-            if (adapter.DataType != NamedPointDataType.Boolean && adapter.BitIndex is not null)
+            if (adapter.DataType != SystemPointDataType.Boolean && adapter.BitIndex is not null)
                 Add("UnexpectedProtocolBit", $"Numeric protocol adapter '{label}' cannot configure a bit index.");
             // Scales closer to zero than 1e-12 count as zero.
             if (codec.Kind == RawCodecKind.Linear && (!double.IsFinite(codec.Scale) || Math.Abs(codec.Scale) < 1e-12))

@@ -34,6 +34,26 @@ public sealed partial class PlantIntegrationTopologyService
             .GroupBy(item => item.RoleId!, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         var bindings = new List<ProjectIoRoleBindingDefinition>();
+        // An input role that a protocol adapter supplies binds to that adapter. Every other role
+        // binds to its point: a canonical System Signal when the id has the "system/" prefix,
+        // otherwise a named point. A missing point id is kept as an empty one.
+        void AddBinding(string roleId, string direction, string? pointId, SystemPointDataType dataType, string dimension)
+        {
+            var adapter = direction == "Input" ? adapters.GetValueOrDefault(roleId) : null;
+            var point = adapter is null ? pointId ?? string.Empty : string.Empty;
+            bindings.Add(new ProjectIoRoleBindingDefinition
+            {
+                RoleId = roleId,
+                Direction = direction,
+                SourceKind = adapter is not null ? PlantIoRoleSourceKinds.ProtocolAdapter
+                    : point.StartsWith("system/", StringComparison.Ordinal) ? PlantIoRoleSourceKinds.SystemSignal
+                    : PlantIoRoleSourceKinds.NamedPoint,
+                PointId = point,
+                ProtocolAdapterId = adapter?.Id ?? string.Empty,
+                DataType = dataType,
+                Dimension = dimension
+            });
+        }
         // An empty or null water-system list falls back to systems derived from the topology and
         // its condenser type.
         foreach (var waterSystem in topology.WaterSystems is { Count: > 0 } ? topology.WaterSystems : NormalizeWaterSystems(topology, topology.CondenserType))
@@ -50,27 +70,27 @@ public sealed partial class PlantIntegrationTopologyService
             if (confirmation.UseEnableRequest)
             {
                 var enableEndpoint = ModuleEnableTcpEndpoint.WaterEnableInput(topology, waterSystem);
-                AddBinding(PlantIoRoles.For(waterSystem.Id, "EnableRequest"), "Input", enableEndpoint,
+                AddBinding(PlantIoRoles.WaterSystem(waterSystem.Id, "EnableRequest"), "Input", enableEndpoint,
                     SystemPointDataType.Boolean, "Boolean");
             }
             if (confirmation.UsePumpEnable)
             {
-                AddBinding(PlantIoRoles.For(waterSystem.Id, "PumpEnableRequest"), "Input", confirmation.PumpEnablePointId,
+                AddBinding(PlantIoRoles.WaterSystem(waterSystem.Id, "PumpEnableRequest"), "Input", confirmation.PumpEnablePointId,
                     SystemPointDataType.Boolean, "Boolean");
             }
             if (PlantWaterConfirmationModes.HasDigitalProof(confirmation.Mode))
             {
-                AddBinding(PlantIoRoles.For(waterSystem.Id, "FlowSwitch"), "Output", confirmation.DigitalProofOutputPointId,
+                AddBinding(PlantIoRoles.WaterSystem(waterSystem.Id, "FlowSwitch"), "Output", confirmation.DigitalProofOutputPointId,
                     SystemPointDataType.Boolean, "Boolean");
             }
             if (PlantWaterConfirmationModes.HasAnalogFlow(confirmation.Mode))
             {
-                AddBinding(PlantIoRoles.For(waterSystem.Id, "FlowSensor"), "Output", confirmation.AnalogFlowOutputPointId,
+                AddBinding(PlantIoRoles.WaterSystem(waterSystem.Id, "FlowSensor"), "Output", confirmation.AnalogFlowOutputPointId,
                     SystemPointDataType.FloatingPoint, "Ratio");
             }
             if (confirmation.WriteReadyOutput)
             {
-                AddBinding(PlantIoRoles.For(waterSystem.Id, "Proven"), "Output", confirmation.ReadyOutputPointId,
+                AddBinding(PlantIoRoles.WaterSystem(waterSystem.Id, "Proven"), "Output", confirmation.ReadyOutputPointId,
                     SystemPointDataType.Boolean, "Boolean");
             }
         }
@@ -189,11 +209,11 @@ public sealed partial class PlantIntegrationTopologyService
                 : [];
             for (var valveIndex = 0; valveIndex < directValves.Length; valveIndex++)
             {
-                AddBinding(PlantIoRoles.Compressor(compressor.Number, $"DirectValveCommand{valveIndex + 1}"),
+                AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"DirectValveCommand{valveIndex + 1}"),
                     "Input", directValves[valveIndex].CommandPointId, SystemPointDataType.FloatingPoint, "Ratio");
                 if (!string.IsNullOrWhiteSpace(directValves[valveIndex].PositionFeedbackPointId))
                 {
-                    AddBinding(PlantIoRoles.Compressor(compressor.Number, $"DirectValvePositionFeedback{valveIndex + 1}"),
+                    AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"DirectValvePositionFeedback{valveIndex + 1}"),
                         "Input", directValves[valveIndex].PositionFeedbackPointId!, SystemPointDataType.FloatingPoint, "Ratio");
                 }
             }
@@ -205,11 +225,11 @@ public sealed partial class PlantIntegrationTopologyService
                 : [];
             for (var valveIndex = 0; valveIndex < valveRows.Length; valveIndex++)
             {
-                AddBinding(PlantIoRoles.Compressor(compressor.Number, $"InterstageValveCommand{valveIndex + 1}"),
+                AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"InterstageValveCommand{valveIndex + 1}"),
                     "Input", valveRows[valveIndex].CommandPointId, SystemPointDataType.FloatingPoint, "Ratio");
                 if (!string.IsNullOrWhiteSpace(valveRows[valveIndex].PositionFeedbackPointId))
                 {
-                    AddBinding(PlantIoRoles.Compressor(compressor.Number, $"InterstageValvePositionFeedback{valveIndex + 1}"),
+                    AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"InterstageValvePositionFeedback{valveIndex + 1}"),
                         "Input", valveRows[valveIndex].PositionFeedbackPointId!, SystemPointDataType.FloatingPoint, "Ratio");
                 }
             }
@@ -217,17 +237,17 @@ public sealed partial class PlantIntegrationTopologyService
             {
                 if (interstage.HasSolenoidValve)
                 {
-                    AddBinding(PlantIoRoles.Compressor(compressor.Number, "InterstageSolenoidCommand"),
+                    AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, "InterstageSolenoidCommand"),
                         "Input", interstage.SolenoidCommandPointId, SystemPointDataType.Boolean, "Boolean");
                 }
                 if (!string.IsNullOrWhiteSpace(interstage.TemperatureSourcePointId))
                 {
-                    AddBinding(PlantIoRoles.Compressor(compressor.Number, "InterstageTemperatureSource"),
+                    AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, "InterstageTemperatureSource"),
                         "Input", interstage.TemperatureSourcePointId, SystemPointDataType.FloatingPoint, "Temperature");
                 }
                 if (!string.IsNullOrWhiteSpace(interstage.PressureSourcePointId))
                 {
-                    AddBinding(PlantIoRoles.Compressor(compressor.Number, "InterstagePressureSource"),
+                    AddBinding(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, "InterstagePressureSource"),
                         "Input", interstage.PressureSourcePointId, SystemPointDataType.FloatingPoint, "Pressure");
                 }
             }
@@ -278,17 +298,17 @@ public sealed partial class PlantIntegrationTopologyService
             // and feedback depend only on their point ids being set.
             if (PlantPressureReliefCommandModes.UsesExternal(relief.CommandMode))
             {
-                AddBinding(PlantIoRoles.CircuitPressureRelief(circuit.Number, "ExternalCommand"), "Input",
+                AddBinding(PlantIoRoles.PressureRelief(circuit.Number, "ExternalCommand"), "Input",
                     relief.ExternalCommandPointId, SystemPointDataType.FloatingPoint, "Ratio");
             }
             if (!string.IsNullOrWhiteSpace(relief.CommandOutputPointId))
             {
-                AddBinding(PlantIoRoles.CircuitPressureRelief(circuit.Number, "CommandPublication"), "Output",
+                AddBinding(PlantIoRoles.PressureRelief(circuit.Number, "CommandPublication"), "Output",
                     relief.CommandOutputPointId, SystemPointDataType.FloatingPoint, "Ratio");
             }
             if (!string.IsNullOrWhiteSpace(relief.PositionFeedbackPointId))
             {
-                AddBinding(PlantIoRoles.CircuitPressureRelief(circuit.Number, "PositionFeedback"), "Input",
+                AddBinding(PlantIoRoles.PressureRelief(circuit.Number, "PositionFeedback"), "Input",
                     relief.PositionFeedbackPointId, SystemPointDataType.FloatingPoint, "Ratio");
             }
         }
@@ -305,32 +325,32 @@ public sealed partial class PlantIntegrationTopologyService
             var settings = attachment.Settings ?? new ProjectHeatExchangerEconomizerSettings();
             if (!string.IsNullOrWhiteSpace(settings.StepperCommandPointId))
             {
-                AddBinding(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "StepperCommand"), "Input",
+                AddBinding(PlantIoRoles.CompressorEconomizer(compressor.Number, "StepperCommand"), "Input",
                     settings.StepperCommandPointId, SystemPointDataType.FloatingPoint, "Ratio");
             }
             if (attachment.HasSolenoidValve)
             {
-                AddBinding(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "SolenoidCommand"), "Input",
+                AddBinding(PlantIoRoles.CompressorEconomizer(compressor.Number, "SolenoidCommand"), "Input",
                     settings.SolenoidCommandPointId, SystemPointDataType.Boolean, "Boolean");
             }
             // Either publish flag pulls in both discharge sources from the compressor's own
             // points, built from its stable device id.
             if (settings.PublishPressureOutput || settings.PublishTemperatureOutput)
             {
-                AddBinding(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "DischargePressureSource"), "Input",
+                AddBinding(PlantIoRoles.CompressorEconomizer(compressor.Number, "DischargePressureSource"), "Input",
                     compressor.StableDeviceId + "/points/DischargePressure", SystemPointDataType.FloatingPoint, "Pressure");
-                AddBinding(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "DischargeTemperatureSource"), "Input",
+                AddBinding(PlantIoRoles.CompressorEconomizer(compressor.Number, "DischargeTemperatureSource"), "Input",
                     compressor.StableDeviceId + "/points/DischargeTemperature", SystemPointDataType.FloatingPoint, "Temperature");
             }
             // This decision takes the device id as well as the settings.
             if (settings.WritesPressureOutput(compressor.StableDeviceId))
             {
-                AddBinding(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "InterstagePressure"), "Output",
+                AddBinding(PlantIoRoles.CompressorEconomizer(compressor.Number, "InterstagePressure"), "Output",
                     settings.PressureOutputPointId, SystemPointDataType.FloatingPoint, PressureOutputDimension(settings.PressureOutputPointId));
             }
             if (settings.WritesTemperatureOutput(compressor.StableDeviceId))
             {
-                AddBinding(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "InterstageTemperature"), "Output",
+                AddBinding(PlantIoRoles.CompressorEconomizer(compressor.Number, "InterstageTemperature"), "Output",
                     settings.TemperatureOutputPointId, SystemPointDataType.FloatingPoint, "Temperature");
             }
         }

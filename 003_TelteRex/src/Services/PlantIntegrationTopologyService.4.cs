@@ -34,28 +34,28 @@ public sealed partial class PlantIntegrationTopologyService
             var confirmation = waterSystem.Confirmation ??= new ProjectWaterConfirmationDefinition();
             // An EnableRequest binding whose point equals ModuleEnableTcpEndpoint.Signal.Value is
             // ignored, and the existing EnableRequestPointId is kept.
-            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystemConfirmation(waterSystem.Id, "EnableRequest"), out var enableRequestPointId) &&
+            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystem(waterSystem.Id, "EnableRequest"), out var enableRequestPointId) &&
                 enableRequestPointId != ModuleEnableTcpEndpoint.Signal.Value)
             {
                 confirmation.EnableRequestPointId = enableRequestPointId;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystemConfirmation(waterSystem.Id, "PumpEnableRequest"), out var pumpEnablePointId))
+            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystem(waterSystem.Id, "PumpEnableRequest"), out var pumpEnablePointId))
             {
                 confirmation.PumpEnablePointId = pumpEnablePointId;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystemConfirmation(waterSystem.Id, "FlowSwitch"), out var flowSwitchPointId))
+            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystem(waterSystem.Id, "FlowSwitch"), out var flowSwitchPointId))
             {
                 confirmation.DigitalProofOutputPointId = flowSwitchPointId;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystemConfirmation(waterSystem.Id, "FlowSensor"), out var flowSensorPointId))
+            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystem(waterSystem.Id, "FlowSensor"), out var flowSensorPointId))
             {
                 confirmation.AnalogFlowOutputPointId = flowSensorPointId;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystemConfirmation(waterSystem.Id, "Proven"), out var provenPointId))
+            if (namedBindings.TryGetValue(PlantIoRoles.WaterSystem(waterSystem.Id, "Proven"), out var provenPointId))
             {
                 confirmation.ReadyOutputPointId = provenPointId;
             }
@@ -240,12 +240,12 @@ public sealed partial class PlantIntegrationTopologyService
             var direct = EnabledValves(compressor.DirectLiquidValveGroup).ToArray();
             for (var valveIndex = 0; valveIndex < direct.Length; valveIndex++)
             {
-                if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, $"DirectValveCommand{valveIndex + 1}"), out var command))
+                if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"DirectValveCommand{valveIndex + 1}"), out var command))
                 {
                     direct[valveIndex].CommandPointId = command;
                 }
 
-                if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, $"DirectValvePositionFeedback{valveIndex + 1}"), out var feedback))
+                if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"DirectValvePositionFeedback{valveIndex + 1}"), out var feedback))
                 {
                     direct[valveIndex].PositionFeedbackPointId = feedback;
                 }
@@ -258,23 +258,23 @@ public sealed partial class PlantIntegrationTopologyService
             var modulating = EnabledValves(interstage.ModulatingValveGroup).ToArray();
             for (var valveIndex = 0; valveIndex < modulating.Length; valveIndex++)
             {
-                if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, $"InterstageValveCommand{valveIndex + 1}"), out var command))
+                if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"InterstageValveCommand{valveIndex + 1}"), out var command))
                 {
                     modulating[valveIndex].CommandPointId = command;
                 }
 
-                if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, $"InterstageValvePositionFeedback{valveIndex + 1}"), out var feedback))
+                if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, $"InterstageValvePositionFeedback{valveIndex + 1}"), out var feedback))
                 {
                     modulating[valveIndex].PositionFeedbackPointId = feedback;
                 }
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, "InterstageSolenoidCommand"), out var solenoidCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, "InterstageSolenoidCommand"), out var solenoidCommand))
             {
                 interstage.SolenoidCommandPointId = solenoidCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, "InterstageTemperatureSource"), out var temperatureSource))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, "InterstageTemperatureSource"), out var temperatureSource))
             {
                 interstage.TemperatureSourcePointId = temperatureSource;
                 // Bound values are never blank after the filtering at the top, so binding this
@@ -283,7 +283,7 @@ public sealed partial class PlantIntegrationTopologyService
                 interstage.UseTemperatureSource = !string.IsNullOrWhiteSpace(temperatureSource);
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.Compressor(compressor.Number, "InterstagePressureSource"), out var pressureSource))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorRefrigerantPath(compressor.Number, "InterstagePressureSource"), out var pressureSource))
             {
                 interstage.PressureSourcePointId = pressureSource;
                 // The same rule applies to the pressure source: binding the role always enables
@@ -329,17 +329,17 @@ public sealed partial class PlantIntegrationTopologyService
         foreach (var circuit in topology.Circuits)
         {
             var relief = circuit.PressureRatioRelief ??= new ProjectPressureRatioReliefDefinition();
-            if (namedBindings.TryGetValue(PlantIoRoles.CircuitPressureRatioRelief(circuit.Number, "ExternalCommand"), out var externalCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.PressureRelief(circuit.Number, "ExternalCommand"), out var externalCommand))
             {
                 relief.ExternalCommandPointId = externalCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CircuitPressureRatioRelief(circuit.Number, "CommandPublication"), out var commandPublication))
+            if (namedBindings.TryGetValue(PlantIoRoles.PressureRelief(circuit.Number, "CommandPublication"), out var commandPublication))
             {
                 relief.CommandOutputPointId = commandPublication;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CircuitPressureRatioRelief(circuit.Number, "PositionFeedback"), out var positionFeedback))
+            if (namedBindings.TryGetValue(PlantIoRoles.PressureRelief(circuit.Number, "PositionFeedback"), out var positionFeedback))
             {
                 relief.PositionFeedbackPointId = positionFeedback;
             }
@@ -356,22 +356,22 @@ public sealed partial class PlantIntegrationTopologyService
             }
 
             var settings = heatExchangerEconomizer.Settings ??= new ProjectHeatExchangerEconomizerSettings();
-            if (namedBindings.TryGetValue(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "StepperCommand"), out var stepperCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorEconomizer(compressor.Number, "StepperCommand"), out var stepperCommand))
             {
                 settings.StepperCommandPointId = stepperCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "SolenoidCommand"), out var solenoidCommand))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorEconomizer(compressor.Number, "SolenoidCommand"), out var solenoidCommand))
             {
                 settings.SolenoidCommandPointId = solenoidCommand;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "InterstagePressure"), out var pressureOutput))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorEconomizer(compressor.Number, "InterstagePressure"), out var pressureOutput))
             {
                 settings.PressureOutputPointId = pressureOutput;
             }
 
-            if (namedBindings.TryGetValue(PlantIoRoles.CompressorHeatExchangerEconomizer(compressor.Number, "InterstageTemperature"), out var temperatureOutput))
+            if (namedBindings.TryGetValue(PlantIoRoles.CompressorEconomizer(compressor.Number, "InterstageTemperature"), out var temperatureOutput))
             {
                 settings.TemperatureOutputPointId = temperatureOutput;
             }
@@ -426,7 +426,7 @@ public sealed partial class PlantIntegrationTopologyService
         string? instanceName = null)
     {
         var diagnostics = new List<PlantTopologyDiagnostic>();
-        void Add(string code, string message) => diagnostics.Add(new PlantTopologyDiagnostic(code, message));
+        void Add(string code, string message) => diagnostics.Add(new PlantTopologyDiagnostic(PlantTopologyDiagnosticSeverity.Error, code, message));
         // Bounds are inclusive, and NaN or infinity always fails. A minimum of 0.001 is how
         // "greater than zero" is expressed, so for example 0.0005 fails.
         bool InRange(double value, double minimum, double maximum) =>

@@ -10,13 +10,13 @@ public sealed partial class PlantIntegrationTopologyService
     /// surfaces in one pass.
     /// </summary>
     private static void ValidateValveGroup(ProjectValveActuatorGroupDefinition group, string groupLabel,
-        bool required, Action<string, string> error,
+        bool requireAtLeastOne, Action<string, string> error,
         Action<string, string, string[]>? fieldError = null)
     {
         // Only enabled valves are checked; disabled entries are ignored even if their settings are
         // out of range.
         var members = EnabledValves(group).ToArray();
-        if (required && members.Length == 0)
+        if (requireAtLeastOne && members.Length == 0)
             error("MissingValveGroupActuator", $"{groupLabel} requires at least one enabled physical EXV.");
         // Exceeding the limit is reported but validation continues, so per-valve faults are still
         // listed alongside it.

@@ -73,7 +73,7 @@ public sealed partial class PlantIntegrationTopologyService
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         // The draft is seeded from the live system. The parameterless constructor starts empty
         // instead.
-        _current = CreateFromLiveSystem(null, preserveAssignments: false, raiseEvent: false);
+        _current = CreateFromLiveSystem(null, preserveAssignments: false, inferWaterCooledFromVtx: false);
         _active = Clone(_current);
     }
 
@@ -148,7 +148,7 @@ public sealed partial class PlantIntegrationTopologyService
         {
             // Runs inside the lock, so the rebuild and the new draft cannot interleave with Apply
             // or Load.
-            _current = CreateFromLiveSystem(_current, preserveAssignments, raiseEvent: true);
+            _current = CreateFromLiveSystem(_current, preserveAssignments, inferWaterCooledFromVtx: true);
             current = Clone(_current);
         }
 
@@ -166,7 +166,7 @@ public sealed partial class PlantIntegrationTopologyService
         {
             // The result is returned without being stored in _current, so the draft is left
             // unchanged. It is built under the lock because _current is read as the base.
-            return CreateFromLiveSystem(_current, preserveAssignments, raiseEvent: true);
+            return CreateFromLiveSystem(_current, preserveAssignments, inferWaterCooledFromVtx: true);
         }
     }
 
@@ -176,7 +176,7 @@ public sealed partial class PlantIntegrationTopologyService
         ArgumentNullException.ThrowIfNull(editorDraft);
         lock (_syncRoot)
         {
-            return CreateFromLiveSystem(editorDraft, preserveAssignments, raiseEvent: true);
+            return CreateFromLiveSystem(editorDraft, preserveAssignments, inferWaterCooledFromVtx: true);
         }
     }
 
@@ -214,7 +214,7 @@ public sealed partial class PlantIntegrationTopologyService
         var rescueLegacyFlashTank = topology is { Compressors.Count: > 0 } && IsLegacyTopologyWithoutCondenserType(topology.SchemaVersion) && topology.CondenserType == PlantCondenserType.AirCooled && HasConfiguredFlashTank(topology);
         // A topology with no compressors, or a null one, is rebuilt from the live system.
         // Compressors.Count is then never read on a null reference.
-        normalized = topology is { Compressors.Count: > 0 } ? Normalize(topology) : CreateFromLiveSystem(null, preserveAssignments: false, raiseEvent: false);
+        normalized = topology is { Compressors.Count: > 0 } ? Normalize(topology) : CreateFromLiveSystem(null, preserveAssignments: false, inferWaterCooledFromVtx: false);
         result = Validate(normalized);
         if (rescueLegacyFlashTank)
         {

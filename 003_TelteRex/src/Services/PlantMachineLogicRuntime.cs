@@ -84,9 +84,9 @@ public sealed class PlantMachineLogicRuntime : IDisposable
         BuildSignals(package.SystemModel);
         _clock = new SystemIntegrationRuntimeService(
             TimeSpan.FromMilliseconds(package.TimingPolicy.CycleMilliseconds),
-            maximumHistoricalRecords: 4096);
+            externalWriteCapacity: 4096);
         _graph = new ReusableIntegrationRuntimeService(_points, _clock, _signals);
-        _bindings = new EquipmentBindingRuntimeService(_clock, _points, _signals, initialize: false);
+        _bindings = new EquipmentBindingRuntimeService(_clock, _points, _signals, trackPreparationChanges: false);
         try
         {
             // Machine logic tests execute graph and equipment-point behavior directly.
@@ -541,7 +541,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
                 // demand, interlock and fault at 0.
                 var value = role switch
                 {
-                    nameof(ModularCompressorTestInput.PowerAvailable) => 1,
+                    "PowerAvailable" => 1,
                     nameof(ModularCompressorTestInput.SupplyVoltage) => voltage,
                     _ => 0
                 };
@@ -575,7 +575,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
                     : runtime.Frame?.State is CompressorState.RUNNING ? 1 : 0;
                 startupCapacities[role] = new(
                     runtime.Quality == SystemPointQuality.Good ? fraction : null, runtime.Quality,
-                    SystemPointValueSource.Computed, "Embedded compressor startup capacity",
+                    SystemPointValueSource.Derived, "Embedded compressor startup capacity",
                     runtime.SampleTime ?? DateTime.UnixEpoch);
             }
             var catalog = ModularCompressorBehaviorService.Catalog(
@@ -615,7 +615,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
                 observations[name] = new(
                     quality == SystemPointQuality.Good
                         ? name == "SystemState" ? (int)value!.Value : value
-                        : null, quality, SystemPointValueSource.Computed,
+                        : null, quality, SystemPointValueSource.Derived,
                     "Embedded behavior: " + runtime.Hash, runtime.SampleTime ?? DateTime.UnixEpoch);
             }
             _points.PublishDeviceObservations(new(runtime.DeviceId), observations);
@@ -826,7 +826,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
                     ? (double?)runtime.Frame?.Values[name]
                     : null;
                 return new SystemPointValueObservation(value, runtime.Quality,
-                    SystemPointValueSource.Computed,
+                    SystemPointValueSource.Derived,
                     "Previous completed compressor sample: " + runtime.Hash,
                     runtime.SampleTime ?? DateTime.UnixEpoch);
             }
@@ -913,7 +913,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
             var command = allGood ? new ModularCompressorTestInput(
                 V(nameof(ModularCompressorTestInput.DemandPercent)),
                 V(nameof(ModularCompressorTestInput.InterlockClosed)) == 1,
-                V(nameof(ModularCompressorTestInput.PowerAvailable)) == 1,
+                V("PowerAvailable") == 1,
                 V(nameof(ModularCompressorTestInput.SupplyVoltage)),
                 V(nameof(ModularCompressorTestInput.FaultActive)) == 1) :
                 adapter.Runtime.Command;
@@ -944,7 +944,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
             {
                 [nameof(ModularCompressorTestInput.DemandPercent)] = EngineeringUnits.Percent,
                 [nameof(ModularCompressorTestInput.InterlockClosed)] = EngineeringUnits.Boolean,
-                [nameof(ModularCompressorTestInput.PowerAvailable)] = EngineeringUnits.Boolean,
+                ["PowerAvailable"] = EngineeringUnits.Boolean,
                 [nameof(ModularCompressorTestInput.SupplyVoltage)] = EngineeringUnits.Volt,
                 [nameof(ModularCompressorTestInput.FaultActive)] = EngineeringUnits.Boolean
             });
@@ -1202,7 +1202,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
             // Availability uses the samples accepted during the last AdvanceCompressors; before
             // the first step, that list is empty.
             var power = c.Commands.FirstOrDefault(p =>
-                p.Role == nameof(ModularCompressorTestInput.PowerAvailable));
+                p.Role == "PowerAvailable");
             var fault = c.Commands.FirstOrDefault(p =>
                 p.Role == nameof(ModularCompressorTestInput.FaultActive));
             // An availability sample counts as Good only when it is no older than two periods and
@@ -1279,7 +1279,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
             _ => EngineeringUnits.Unitless
         };
         return new(signal.Value ?? 0,
-            boolean ? ReusableSignalType.Boolean : ReusableSignalType.Integer,
+            boolean ? ReusableSignalType.Boolean : ReusableSignalType.Number,
             signal.UnitId, unit.Dimension, signal.Quality, signal.Reason);
     }
 
@@ -1405,7 +1405,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
     internal bool IsExternalModuleEnable(SystemPointId id) => _moduleEnableInput == id &&
         _moduleEnableAuthority == AssemblyEnableAuthority.ExternalSupervisor;
     private bool IsOwnedModuleEnable(SystemPointId id) => _moduleEnableInput == id &&
-        _moduleEnableAuthority is AssemblyEnableAuthority.Local or AssemblyEnableAuthority.PlantTest;
+        _moduleEnableAuthority is AssemblyEnableAuthority.Manual or AssemblyEnableAuthority.PlantTest;
 
     internal void ConfigureModuleEnable(AssemblyModuleControlBinding binding)
     {
@@ -1446,7 +1446,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
         _moduleEnableInput = id;
         _moduleEnableAuthority = binding.EnableAuthority;
         // Locally owned enables start at 0, so the module is disabled until a write arrives.
-        if (binding.EnableAuthority is AssemblyEnableAuthority.Local
+        if (binding.EnableAuthority is AssemblyEnableAuthority.Manual
             or AssemblyEnableAuthority.PlantTest)
         {
             PublishInput(id, 0d, SystemPointValueSource.Configuration,
@@ -1456,10 +1456,10 @@ public sealed class PlantMachineLogicRuntime : IDisposable
 
     internal void WriteModuleEnable(bool enabled, AssemblyEnableAuthority authority, DateTime time)
     {
-        // Only the active runtime and the configured Local or PlantTest authority may write the
+        // Only the active runtime and the configured Manual or PlantTest authority may write the
         // enable point.
         if (!(_active && authority == _moduleEnableAuthority &&
-            authority is AssemblyEnableAuthority.Local or AssemblyEnableAuthority.PlantTest &&
+            authority is AssemblyEnableAuthority.Manual or AssemblyEnableAuthority.PlantTest &&
             _moduleEnableInput is { } id))
         {
             throw new InvalidOperationException(Name + ": this source does not own Module Enable.");
@@ -1492,7 +1492,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
             sample.UnitId == (point.EngineeringUnit?.Id ?? "unitless") &&
             sample.Dimension == (point.EngineeringUnit?.Dimension ?? "None") &&
             sample.Type == (point.DataType == SystemPointDataType.Boolean
-                ? ReusableSignalType.Boolean : ReusableSignalType.Integer) &&
+                ? ReusableSignalType.Boolean : ReusableSignalType.Number) &&
             (point.DataType != SystemPointDataType.Boolean || sample.Value is 0 or 1))
         {
             // A conversion failure, such as a fractional or out-of-range integer, marks the sample
@@ -1587,7 +1587,7 @@ public sealed class PlantMachineLogicRuntime : IDisposable
             {
                 [point.LocalPointId] = new(quality == SystemPointQuality.Good
                         ? ConvertInput(point, value!.Value) : null, quality,
-                    SystemPointValueSource.Computed, writer, time ?? DateTime.UnixEpoch)
+                    SystemPointValueSource.Derived, writer, time ?? DateTime.UnixEpoch)
             });
     }
 

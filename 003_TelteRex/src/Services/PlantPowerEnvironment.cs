@@ -28,7 +28,7 @@ internal sealed class PlantPowerEnvironment
             // Backup drains while off grid and recharges linearly on grid; for example, HoldUp 60
             // and Recharge 120 gain 0.5 s per second, and a recharge time of zero refills at once.
             if(!state.Grid)state.Remaining=Math.Max(0,state.Remaining-elapsed);
-            else if(p.Backup!=InjectionBackupPowerKind.None)state.Remaining=Math.Min(p.HoldUpSeconds,state.Remaining+(p.RechargeSeconds==0?p.HoldUpSeconds:elapsed*p.HoldUpSeconds/p.RechargeSeconds));
+            else if(p.Backup!=BackupSupplyKind.None)state.Remaining=Math.Min(p.HoldUpSeconds,state.Remaining+(p.RechargeSeconds==0?p.HoldUpSeconds:elapsed*p.HoldUpSeconds/p.RechargeSeconds));
             // "backup" uses the previous tick's grid flag, so a transfer from grid to battery does
             // not restart the boot timer.
             bool grid=!outages.Contains(id);bool backup=state.Grid||state.Remaining>0;bool powered=grid||state.Remaining>0;
@@ -53,7 +53,7 @@ internal sealed class PlantPowerEnvironment
     }
 
     private sealed class State(EquipmentPowerProfile profile){
-        public EquipmentPowerProfile Profile=profile;public double Remaining=profile.Backup==InjectionBackupPowerKind.None?0:profile.HoldUpSeconds;
+        public EquipmentPowerProfile Profile=profile;public double Remaining=profile.Backup==BackupSupplyKind.None?0:profile.HoldUpSeconds;
         public bool Grid=true,Powered=true,Restart;public double BootUntil;
     }
 }

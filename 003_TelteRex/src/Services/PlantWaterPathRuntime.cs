@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using TelteRex.Models;
 
@@ -128,7 +129,7 @@ internal sealed class PlantWaterPathRuntime
         // cooling only kW, and booleans only the boolean unit; the data type must also be Boolean
         // or Float to match.
         var ok = unit is not null && role switch { "Temperature" => unit.Id is "degC" or "degF" && unit.Dimension == "Temperature", "Flow" => (unit.Id == "kg_s" && unit.Dimension == "MassFlow") || (unit.Id is "m3_s" or "m3_h" or "L_s" or "US_gpm" && unit.Dimension == "VolumeFlow"), "Cooling" => unit.Id == "kW" && unit.Dimension == "Power", "Boolean" => unit.Id == "boolean" && unit.Dimension == "Boolean", _ => false };
-        if (!ok || type != (role == "Boolean" ? SystemPointDataType.Boolean : SystemPointDataType.Float)) throw new InvalidDataException($"Water {role} needs an explicit compatible engineering unit and data type.");
+        if (!ok || type != (role == "Boolean" ? SystemPointDataType.Boolean : SystemPointDataType.FloatingPoint)) throw new InvalidDataException($"Water {role} needs an explicit compatible engineering unit and data type.");
     }
 
     private MachineWaterSourceSample Read(Source source, DateTime now)
