@@ -25,11 +25,11 @@ public sealed record PlantTestCapacityControllerIdentity(
     /// with the same Id would share addresses.
     /// </summary>
     public PreviewCapacityBinding Binding => new(
-        PreviewCapacityExecution.ReleaseOnly,
-        CommandIntentAddress: "capacity-controller/" + this.Id + "/request",
-        CommandReadbackAddress: "capacity-controller/" + this.Id + "/readback",
-        OwnerCode: "PlantTest",
-        LeaseSeconds: Math.Max(2.0, this.ScanSeconds * 2.0),
-        ReleaseActionAdapterVersion: "ReleaseCapacityAction/v1",
-        PlantStateOnLoss: "ReleaseAndAbort");
+        PreviewCapacityExecution.InternalController,
+        RequestPointId: "capacity-controller/" + this.Id + "/request",
+        AcceptedPointId: "capacity-controller/" + this.Id + "/readback",
+        OwnerId: "PlantTest",
+        AcknowledgementTimeoutSeconds: Math.Max(2.0, this.ScanSeconds * 2.0),
+        ReleaseCommand: "ReleaseCapacityAction/v1",
+        LossBehavior: "ReleaseAndAbort");
 }

@@ -124,11 +124,10 @@ public void Begin(AlarmFaultInjectionDraft definition,string pointName,IReadOnly
  }
 // Snapshot mutable evaluation collections so later UI edits cannot rewrite
 // the persisted criteria for this recorded test.
- var snapshot=definition with{};
  // AllowedAlarmPointIds is copied because a record copy shares the original array with the editor.
- snapshot.Acceptance=definition.Acceptance is {}acceptance
+ var snapshot=definition with{Acceptance=definition.Acceptance is {}acceptance
     ? acceptance with{AllowedAlarmPointIds=acceptance.AllowedAlarmPointIds.ToArray()}
-    : null;
+    : null!};
  definition=snapshot;
  // With no folder, the run is kept in memory only.
  var run=new InjectionHistoryRun(new(id,DateTime.UtcNow,definition,pointName,0,0,"", observedBitIds is null?null:[..observedBitIds], detectionPointName),folder);

@@ -71,7 +71,7 @@ public static partial class AssemblyDesignReviewService
             // Severity is Ok when air-cooled modules have no condenser assignments, and
             // ConfigurationInvalid when leftover assignments exist.
             if (members.Length == 0)
-            { if (condenser) Add("CondenserNotApplicable", "No water-cooled members", "Not applicable", "", "Air-cooled modules reject heat to air.", "Keep condenser water and tower assignments empty.", loop.MachineOrder.Count > 0 || loop.Service is not null || loop.SharedTower is not null || loop.Design is not null ? AssemblyDesignSeverity.ConfigurationInvalid : AssemblyDesignSeverity.Ok, loopId, null, "WaterConnections.Condenser"); }
+            { if (condenser) Add("CondenserNotApplicable", "No water-cooled members", "Not applicable", "", "Air-cooled modules reject heat to air.", "Keep condenser water and tower assignments empty.", loop.MachineOrder.Count > 0 || loop.Service is not null || loop.SharedTower is not null || loop.Design is not null ? AssemblyDesignSeverity.ConfigurationInvalid : AssemblyDesignSeverity.Information, loopId, null, "WaterConnections.Condenser"); }
             else
             {
                 var connected = loop.Arrangement != "Independent"; var requestedIds = members.Select(m => m.InstanceId).ToHashSet();

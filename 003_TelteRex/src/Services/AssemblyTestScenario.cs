@@ -214,7 +214,7 @@ internal sealed class AssemblyTestScenario
                 Id = d.Id, Name = d.Name, Kind = PlantTestCriterionKind.ScheduledModuleFault,
                 Severity = PlantTestCriterionSeverity.Fail,
                 SignalIds = new[] { d.SignalId, d.ResponseSignalId }.Where(s => s.Length > 0).ToList(),
-                Outcome = !evaluated ? PlantTestOutcome.NotEvaluated : passed ? PlantTestOutcome.Pass : PlantTestOutcome.Fail,
+                Outcome = !evaluated ? PlantTestOutcome.NotRun : passed ? PlantTestOutcome.Pass : PlantTestOutcome.Fail,
                 EvaluatedSamples = evaluated ? 1 : 0, PassedSamples = evaluated && passed ? 1 : 0,
                 PassPercent = evaluated && passed ? 100 : 0,
                 FirstFailureElapsedSeconds = evaluated && !passed ? d.StartSeconds : null,
@@ -250,9 +250,9 @@ internal sealed class AssemblyTestScenario
             {
                 Id = d.Id, Name = d.Name, Kind = PlantTestCriterionKind.ModuleStartSequence,
                 Severity = d.Severity, ModuleIds = d.ModuleIds.ToList(),
-                Outcome = !evaluated ? PlantTestOutcome.NotEvaluated :
+                Outcome = !evaluated ? PlantTestOutcome.NotRun :
                     passed ? PlantTestOutcome.Pass : d.Severity == PlantTestCriterionSeverity.Fail
-                        ? PlantTestOutcome.Fail : PlantTestOutcome.Warning,
+                        ? PlantTestOutcome.Fail : PlantTestOutcome.Watch,
                 EvaluatedSamples = evaluated ? 1 : 0, PassedSamples = evaluated && passed ? 1 : 0,
                 PassPercent = evaluated && passed ? 100 : 0,
                 FirstFailureElapsedSeconds = evaluated && !passed ? d.EndSeconds : null,

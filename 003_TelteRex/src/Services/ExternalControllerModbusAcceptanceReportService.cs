@@ -33,7 +33,7 @@ public sealed class ExternalControllerModbusAcceptanceReportService
             throw new DirectoryNotFoundException("Plant Test evidence folder was not found: " + evidence);
         // A NotApplicable state means no controller log was attached, so there is nothing to
         // accept and no report is written.
-        if (summary.ExternalControllerAcceptance.State == PlantTestModbusAcceptanceState.NotApplicable)
+        if (summary.ExternalControllerAcceptance.State == PlantTestModbusAcceptanceState.NotAvailable)
             throw new InvalidOperationException("Attach an external controller log before generating the Modbus acceptance report.");
 
         // Output goes to a subfolder rather than the evidence root, which keeps the derived report

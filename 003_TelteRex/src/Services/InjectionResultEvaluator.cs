@@ -66,7 +66,7 @@ internal static class InjectionResultEvaluator
                 if (!double.IsFinite(sample.Seconds) || sample.Seconds < 0 ||
                     !Enum.IsDefined(sample.Phase) || sample.Event is null || sample.State is null ||
                     sample.Effective is null ||
-                    (def.Kind == AlarmFaultInjectionKind.AnalogueValue && sample.Model is null) ||
+                    (def.Kind == AlarmFaultInjectionKind.PointOverride && sample.Model is null) ||
                     sample.AssertedBits?.Any(id => id is null) == true ||
                     !double.IsFinite(sample.Effective.Value) ||
                     (sample.Model is not null && !double.IsFinite(sample.Model.Value)) ||
@@ -137,7 +137,7 @@ internal static class InjectionResultEvaluator
                         // Analogue points recover when the effective value is back within
                         // tolerance of the model; other kinds must equal the baseline value
                         // exactly.
-                        bool valueRecovered = def.Kind != AlarmFaultInjectionKind.AnalogueValue
+                        bool valueRecovered = def.Kind != AlarmFaultInjectionKind.PointOverride
                             ? sample.Effective == baseline.Effective
                             : Math.Abs(sample.Effective!.Value - sample.Model!.Value) <=
                                 acceptance.ValueTolerance;

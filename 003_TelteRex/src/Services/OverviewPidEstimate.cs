@@ -9,7 +9,7 @@ public sealed record OverviewPidSettings(
     double LoopSeconds,
     double InitialIntegral = 0.0,
     bool UseControllerMeasurement = false,
-    IoTemperatureProfile ControllerCurve = IoTemperatureProfile.TelrirelCurve0,
+    IoTemperatureProfile ControllerCurve = IoTemperatureProfile.KiltechCurve0,
     double TemperatureOffsetCelsius = 0.0,
     double SetpointOffsetCelsius = 0.0,
     double? ActiveSetpointCelsius = null,
@@ -26,7 +26,7 @@ public sealed record OverviewPidSettings(
         double.IsFinite(InputMultiplier) && InputMultiplier > 0.0 &&
         double.IsFinite(LoopSeconds) && LoopSeconds > 0.0 &&
         double.IsFinite(InitialIntegral) &&
-        Enum.IsDefined(ControllerCurve) && ControllerCurve != IoTemperatureProfile.Disabled &&
+        Enum.IsDefined(ControllerCurve) &&
         double.IsFinite(TemperatureOffsetCelsius) &&
         double.IsFinite(SetpointOffsetCelsius) &&
         (ActiveSetpointCelsius is null || double.IsFinite(ActiveSetpointCelsius.Value)) &&
@@ -45,7 +45,7 @@ public sealed record OverviewPidTerms(
 public static class OverviewPidEstimate
 {
     public static OverviewPidSettings Defaults(
-        IoTemperatureProfile profile = IoTemperatureProfile.TelrirelCurve0) =>
+        IoTemperatureProfile profile = IoTemperatureProfile.KiltechCurve0) =>
         new(
             PBand: 12.5,
             IntegralBand: 4166.67,
@@ -53,9 +53,7 @@ public static class OverviewPidEstimate
             InputMultiplier: 1.0,
             LoopSeconds: 1.0,
             UseControllerMeasurement: true,
-            ControllerCurve: profile == IoTemperatureProfile.Disabled
-                ? IoTemperatureProfile.TelrirelCurve0
-                : profile);
+            ControllerCurve: profile);
 
     /// <summary>Non-mutating one-way import of an inspected controller preview.</summary>
     public static OverviewPidSettings? FromPreview(
@@ -67,7 +65,7 @@ public static class OverviewPidEstimate
         // them the caller keeps its basis.
         if (native is null
             || !preparation!.Settings.Assumptions.TryGetValue(
-                PidLab.Core.Preview.PreviewParameter.LoopPeriodSeconds,
+                PidLab.Core.Preview.PreviewParameter.ScanSeconds,
                 out var assumption)
             || assumption.Value is not { } loopSeconds)
             return null;

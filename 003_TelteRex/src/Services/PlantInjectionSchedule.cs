@@ -7,11 +7,11 @@ namespace TelteRex.Services;
 internal static class PlantInjectionSchedule
 {
     /// <summary>
-    /// BadValue and AlarmBit count recovery time only when the acceptance criteria require
+    /// PointOverride and AlarmBit count recovery time only when the acceptance criteria require
     /// recovery; the other kinds always count RecoveryObservationSeconds.
     /// </summary>
     internal static double Window(AlarmFaultInjectionDraft d) => d.TransitionInSeconds + d.HoldSeconds + d.ReturnSeconds +
-        ((d.Kind is AlarmFaultInjectionKind.BadValue or AlarmFaultInjectionKind.AlarmBit) ? (d.Acceptance?.RequireRecovery == true ? d.Acceptance.RecoverySeconds : 0) : d.RecoveryObservationSeconds);
+        ((d.Kind is AlarmFaultInjectionKind.PointOverride or AlarmFaultInjectionKind.AlarmBit) ? (d.Acceptance?.RequireRecovery == true ? d.Acceptance.RecoverySeconds : 0) : d.RecoveryObservationSeconds);
 
     internal static IReadOnlyList<ScheduledInjectionEvent> Expand(IEnumerable<AlarmFaultInjectionDraft> definitions, double duration)
     {

@@ -56,7 +56,7 @@ internal static class PlantTestCandidatePhysicalGateService
                 result.MissingOutputSampleCount++;
                 continue;
             }
-            if (output.Quality != Models.PlantTestReplayQuality.Good)
+            if (output.Quality != Models.SystemPointQuality.Good)
             {
                 result.UnacceptableQualitySampleCount++;
                 continue;
@@ -186,8 +186,8 @@ internal static class PlantTestCandidatePhysicalGateService
                 // A level sample is usable only when a residual exists at the same time and both
                 // values are Good and finite. Otherwise it counts against coverage.
                 if (!residualByElapsed.TryGetValue(level.ElapsedSeconds, out var residual)
-                    || level.Quality != Models.PlantTestReplayQuality.Good
-                    || residual.Quality != Models.PlantTestReplayQuality.Good
+                    || level.Quality != Models.SystemPointQuality.Good
+                    || residual.Quality != Models.SystemPointQuality.Good
                     || !double.IsFinite(level.Value) || !double.IsFinite(residual.Value))
                 {
                     unacceptableCount++;

@@ -152,8 +152,8 @@ public sealed class PlantTestCapacityExecution : IDisposable
                     if (port.Applied is not null) Emit(port, "Acknowledged", r, port.Applied, "Controller acknowledged the action on this scan.");
                 }
                 // Each action id is counted as exercised once, and only after acknowledgement;
-                // HoldOutput needs HAND, while the other modes accept HAND, AUTO or RAMP.
-                if (!port.Awaiting && port.Applied is { } w && (w.Action.Mode is PreviewCapacityMode.HoldOutput ? r.State is "HAND" : r.State is "HAND" or "AUTO" or "RAMP") && exercised.Add(w.Action.Id)) Emit(port, "Applied", r, w, "Action exercised in a running controller state; output protections remain active.");
+                // HoldFixed needs HAND, while the other modes accept HAND, AUTO or RAMP.
+                if (!port.Awaiting && port.Applied is { } w && (w.Action.Mode is PreviewCapacityMode.HoldFixed ? r.State is "HAND" : r.State is "HAND" or "AUTO" or "RAMP") && exercised.Add(w.Action.Id)) Emit(port, "Applied", r, w, "Action exercised in a running controller state; output protections remain active.");
                 if (port.Awaiting && (simulationUtc - port.RequestUtc).TotalSeconds >= port.Controller.Identity.Binding.AcknowledgementTimeoutSeconds) throw new InvalidOperationException("Capacity action acknowledgement timed out: " + port.Controller.Identity.Id);
                 // Once acknowledged, every later readback must keep echoing the owned sequence and
                 // action, so a controller that drops or changes the action on its own fails the

@@ -60,7 +60,7 @@ public sealed class PlantTestEvaluator
             PlantTestCriterionDefinition definition = accumulator.Definition;
             // Startup is judged only from the latched ready time in CreateResults, so it never
             // counts samples here.
-            if (definition.Kind == PlantTestCriterionKind.MachineStartupWithinLimit)
+            if (definition.Kind == PlantTestCriterionKind.StartupReadyWithinSeconds)
                 continue;
             // An empty phase list means the criterion applies in every phase.
             if (definition.PhaseIds.Count > 0 && !definition.PhaseIds.Contains(sample.PhaseId, StringComparer.Ordinal))
@@ -101,7 +101,7 @@ public sealed class PlantTestEvaluator
         foreach (CriterionAccumulator accumulator in _criteria.Values)
         {
             PlantTestCriterionDefinition definition = accumulator.Definition;
-            if (definition.Kind == PlantTestCriterionKind.MachineStartupWithinLimit)
+            if (definition.Kind == PlantTestCriterionKind.StartupReadyWithinSeconds)
             {
                 // With no Maximum the limit is 0 s, so the startup criterion passes only if the
                 // chiller was ready at time 0.
@@ -300,7 +300,7 @@ public sealed class PlantTestEvaluator
         // it always becomes the reported worst case.
         if (keyedSignals is null || !keyedSignals.TryGetValue(definition.SignalId, out PlantTestKeyedSignalValue? value))
             return new Evaluation(true, false, double.MaxValue, $"Signal '{definition.SignalId}' was missing at {elapsedSeconds:0.#} s");
-        if (definition.RequireGoodQuality && value.Quality != PlantTestSignalQuality.Good)
+        if (definition.RequireGoodQuality && value.Quality != SystemPointQuality.Good)
             return new Evaluation(true, false, double.MaxValue, $"{value.DisplayName} quality was {value.Quality} at {elapsedSeconds:0.#} s; writer {value.Writer}");
         if (!TryConvertFiniteDouble(value.Value, out double numeric))
             return new Evaluation(true, false, double.MaxValue, $"{value.DisplayName} was not a finite numeric value at {elapsedSeconds:0.#} s; quality {value.Quality}");

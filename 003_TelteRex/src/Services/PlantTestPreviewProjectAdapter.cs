@@ -437,7 +437,7 @@ public static class PlantTestPreviewProjectAdapter
         // filled in at the return.
         var previewIdentity = new PreviewIdentity(projectId, project.System?.Name ?? "", projectId, project.SystemDesign?.Revision ?? 0,
             projectFingerprint, plan.Id, planFingerprint,
-            "", "kiltech-plant-preview-v2", preparation.NativePid?.Implementation ?? "CPID-workspace-v1");
+            "", PreviewContract.ModelVersion, preparation.NativePid?.Implementation ?? "CPID-workspace-v1");
         var fluid = new PreviewFluid(design?.Fluid?.Name ?? "", design?.Fluid?.GlycolPercent);
         if (string.IsNullOrWhiteSpace(fluid.Name))
             Missing("Fluid.Name", "The project fluid identity is required.");

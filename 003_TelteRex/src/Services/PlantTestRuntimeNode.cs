@@ -299,7 +299,7 @@ internal sealed class PlantTestRuntimeNode : ISystemIntegrationNode, IResettable
             // or NaN when no reader exists. The target is entering plus kW / (kg/s × kJ/kgK), for
             // example 30 °C + 500 / (25 × 4.18) ≈ 34.8 °C.
             if (buildingSample is not null &&
-                _plan.CondenserType == WaterCondenserType.AirCooled)
+                _plan.CondenserType == PlantTestCondenserType.AirCooled)
             {
                 var externalWaterLoadKw = PlantThermalModel.MachineHeatRejectionKw(
                     _plan,
@@ -375,7 +375,7 @@ internal sealed class PlantTestRuntimeNode : ISystemIntegrationNode, IResettable
         Write(context, _compiled.EnableRequest, stimulus.EnableRequested == false ? 0 : 1);
         // Condenser temperatures are written only for air-cooled plants without a virtual full
         // flow.
-        if (_plan.CondenserType == WaterCondenserType.AirCooled)
+        if (_plan.CondenserType == PlantTestCondenserType.AirCooled)
         {
             if (_compiled.VirtualCondenserFullFlow is null)
             {
@@ -437,7 +437,7 @@ internal sealed class PlantTestRuntimeNode : ISystemIntegrationNode, IResettable
                     ? 1.0
                     : Math.Clamp(phaseElapsed / candidate.DurationSeconds, 0.0, 1.0);
                 // Step phases jump straight to their end values for the whole phase.
-                if (candidate.Interpolation == PlantTestPhaseInterpolation.Step)
+                if (candidate.Interpolation == PlantTestInterpolation.Step)
                 {
                     innerFraction = 1.0;
                 }
@@ -476,7 +476,7 @@ internal sealed class PlantTestRuntimeNode : ISystemIntegrationNode, IResettable
     /// </summary>
     private static double ResolveOtherOutput(ResolvedPhase phase)
     {
-        var fraction = phase.Phase.Interpolation == PlantTestPhaseInterpolation.Step ||
+        var fraction = phase.Phase.Interpolation == PlantTestInterpolation.Step ||
             phase.Phase.DurationSeconds <= 0.0
             ? 1.0
             : Math.Clamp(phase.PhaseElapsedSeconds / phase.Phase.DurationSeconds, 0.0, 1.0);

@@ -58,9 +58,9 @@ internal static class PlantTestTuningRunSetPolicy
     private static PlantTestTuningRunCompatibility EvaluateExternalControllerAcceptance(PlantTestEvidenceRunSummary candidate)
     {
         PlantTestModbusAcceptanceState state = candidate.ExternalControllerAcceptance.State;
-        // NotEvaluated is accepted so runs without controller evidence still rely on the other
-        // gates; every state other than NotEvaluated or Pass rejects.
-        if (state == PlantTestModbusAcceptanceState.NotEvaluated)
+        // NotAvailable is accepted so runs without controller evidence still rely on the other
+        // gates; every state other than NotAvailable or Pass rejects.
+        if (state == PlantTestModbusAcceptanceState.NotAvailable)
             return new(true, "External controller communication was not evaluated; existing evidence gates apply.");
         if (state == PlantTestModbusAcceptanceState.Pass)
             return new(true, "External controller communication evidence passed.");

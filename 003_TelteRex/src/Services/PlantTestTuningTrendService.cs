@@ -40,7 +40,7 @@ public sealed class PlantTestTuningTrendService
             // Replay output is joined to the CSV rows by exact elapsed seconds. When several valid
             // outputs share a timestamp, the last one wins. Rows with no exact match are dropped
             // later.
-            var candidateLeavingByElapsed = output.Where(static item => item.Quality == PlantTestReplayQuality.Valid && double.IsFinite(item.Value)).GroupBy(static item => item.ElapsedSeconds).ToDictionary(static group => group.Key, static group => group.Last().Value);
+            var candidateLeavingByElapsed = output.Where(static item => item.Quality == SystemPointQuality.Good && double.IsFinite(item.Value)).GroupBy(static item => item.ElapsedSeconds).ToDictionary(static group => group.Key, static group => group.Last().Value);
             var samples = ReadSamples(Path.Combine(root, "samples.csv"), plan.Fluid.HeatCapacityKjPerKgK, candidateLeavingByElapsed);
             result.SourceSampleCount = samples.Count;
             // Fewer than eight aligned samples is treated as a failure rather than drawn as a
@@ -106,7 +106,7 @@ public sealed class PlantTestTuningTrendService
         return selected.Values.Take(MaximumTrendPoints).ToList();
     }
 
-    private static void VerifyArtifact(string root, PlantTestEvidenceManifest manifest, string name)
+    internal static void VerifyArtifact(string root, PlantTestEvidenceManifest manifest, string name)
     {
         // SingleOrDefault throws if the manifest lists the same name more than once.
         var artifact = manifest.Artifacts.SingleOrDefault(item => string.Equals(item.RelativePath, name, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidDataException("Evidence manifest does not contain a hashed '" + name + "' artifact.");
@@ -121,7 +121,7 @@ public sealed class PlantTestTuningTrendService
     /// A doubled quote inside a quoted field becomes one literal quote. Quoted fields cannot span
     /// lines because input arrives one line at a time.
     /// </summary>
-    private static List<string> ParseCsv(string line) { var output = new List<string>(); var value = new StringBuilder(); var quoted = false; for (var i = 0; i < line.Length; i++) { var c = line[i]; if (c == '"') { if (quoted && i + 1 < line.Length && line[i + 1] == '"') { value.Append('"'); i++; } else quoted = !quoted; } else if (c == ',' && !quoted) { output.Add(value.ToString()); value.Clear(); } else value.Append(c); } output.Add(value.ToString()); return output; }
+    internal static List<string> ParseCsv(string line) { var output = new List<string>(); var value = new StringBuilder(); var quoted = false; for (var i = 0; i < line.Length; i++) { var c = line[i]; if (c == '"') { if (quoted && i + 1 < line.Length && line[i + 1] == '"') { value.Append('"'); i++; } else quoted = !quoted; } else if (c == ',' && !quoted) { output.Add(value.ToString()); value.Clear(); } else value.Append(c); } output.Add(value.ToString()); return output; }
     private static T Read<T>(string root, string name) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(root, name)), JsonOptions) ?? throw new InvalidDataException("Evidence artifact '" + name + "' is empty or invalid.");
     private static PlantTestTuningTrendResult Failed(PlantTestTuningTrendResult result, string message) { result.Succeeded = false; result.Status = message; return result; }
 }

@@ -1,0 +1,227 @@
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+using TelteRex.Models;
+
+namespace TelteRex.Services;
+
+/// <summary>
+/// Reads one finished Plant Test evidence bundle and summarises it for review and tuning: run
+/// identity, run metrics, findings, the parameter catalog and, when a controller log is attached,
+/// the external controller's Modbus field acceptance. The bundle is only read, never changed.
+/// </summary>
+public sealed class PlantTestAnalysisService
+{
+    /// <summary>A controller error and a simulator request this close in time are taken as one event.</summary>
+    private const double CorrelationWindowSeconds = 1.5;
+    private readonly ExternalControllerModbusLogService? _externalControllerLogs;
+
+    public PlantTestAnalysisService(ExternalControllerModbusLogService? externalControllerLogs = null)
+    {
+        _externalControllerLogs = externalControllerLogs;
+    }
+
+    /// <summary>
+    /// The identity a run-set decision needs: manifest, result and any injection events. Files
+    /// that are absent leave their fields at their defaults; a missing manifest throws.
+    /// </summary>
+    internal static PlantTestEvidenceRunSummary ReadRunIdentity(string evidenceDirectory)
+    {
+        var root = Path.GetFullPath(evidenceDirectory);
+        var manifest = PlantTestTuningJobFileStore.Read<PlantTestEvidenceManifest>(Path.Combine(root, "evidence-manifest.json"));
+        var summary = new PlantTestEvidenceRunSummary
+        {
+            EvidenceDirectory = root,
+            RunId = manifest.RunId,
+            PlanName = manifest.PlanName,
+            IntegrationPlanSignature = manifest.IntegrationPlanSignature,
+            Compatibility = manifest.Compatibility,
+            StartedUtc = manifest.CreatedUtc
+        };
+        var resultPath = Path.Combine(root, "result.json");
+        if (File.Exists(resultPath))
+        {
+            var result = PlantTestTuningJobFileStore.Read<PlantTestRunResult>(resultPath);
+            summary.StartedUtc = result.StartedUtc;
+            summary.DurationSeconds = result.DurationSeconds;
+            summary.Outcome = result.Outcome;
+            summary.SampleCount = result.SampleCount;
+            summary.InjectionEvents = result.InjectionResults;
+        }
+        var injectionPath = Path.Combine(root, "injections", "results.json");
+        if (summary.InjectionEvents.Count == 0 && File.Exists(injectionPath))
+            summary.InjectionEvents = PlantTestTuningJobFileStore.Read<List<CoordinatedInjectionEventState>>(injectionPath);
+        return summary;
+    }
+
+    public PlantTestEvidenceRunSummary Analyze(string evidenceDirectory)
+    {
+        var summary = ReadRunIdentity(evidenceDirectory);
+        var root = summary.EvidenceDirectory;
+        var catalogPath = Path.Combine(root, "parameter-catalog.json");
+        if (File.Exists(catalogPath))
+            summary.Parameters = PlantTestTuningJobFileStore.Read<List<PlantTestTuningParameterDescriptor>>(catalogPath);
+        summary.KeyedSignalSampleCount = CountLines(Path.Combine(root, "keyed-signals.jsonl"));
+
+        void Metric(string id, string name, double value, string unit, string interpretation)
+            => summary.Metrics.Add(new PlantTestAnalysisMetric { Id = id, DisplayName = name, Value = value, UnitId = unit, Interpretation = interpretation });
+        void Finding(PlantTestAnalysisSeverity severity, string title)
+            => summary.Findings.Add(new PlantTestAnalysisFinding { Severity = severity, Title = title });
+
+        AnalyzeSamples(root, summary, Metric, Finding);
+        Metric("keyed-signal-samples", "Keyed signal samples", summary.KeyedSignalSampleCount, "count", "Samples of the keyed system signal catalog.");
+        Metric("replay-input-frames", "Replay input frames", CountLines(Path.Combine(root, "replay-inputs.jsonl")), "count", "Frames available for isolated replay.");
+        if (summary.Compatibility != PlantTestEvidenceCompatibility.ReplayCompatible)
+            Finding(PlantTestAnalysisSeverity.Warning, "Observation-only evidence: replay and tuning are unavailable for this run.");
+        if (summary.Outcome == PlantTestOutcome.Fail)
+            Finding(PlantTestAnalysisSeverity.Error, "The run failed at least one acceptance criterion.");
+        if (summary.InjectionEvents.Count > 0)
+            Finding(PlantTestAnalysisSeverity.Information, $"{summary.InjectionEvents.Count} intentional fault/recovery event(s): diagnostic evidence, not a tuning source.");
+
+        var requests = ReadRequests(Path.Combine(root, "modbus-requests.jsonl"), out var droppedRecords);
+        Metric("modbus-request-trace-records", "Modbus request trace records", requests.Count + (droppedRecords > 0 ? 1 : 0), "count",
+            "Server request-validator records, one gap line per overflowed drain.");
+        if (droppedRecords > 0)
+            Finding(PlantTestAnalysisSeverity.Warning, $"The Modbus request journal overflowed; {droppedRecords} request record(s) are missing from the evidence.");
+        var rejected = requests.Where(item => !item.Accepted && item.Endpoint.Contains("compressor", StringComparison.OrdinalIgnoreCase)).ToList();
+        if (rejected.Count > 0)
+            Finding(PlantTestAnalysisSeverity.Warning, $"The compressor Modbus server rejected {rejected.Count} request(s).");
+
+        if (_externalControllerLogs is not null)
+            AnalyzeExternalController(_externalControllerLogs.AnalyzeEvidenceDirectory(root), requests, summary, Metric, Finding);
+        return summary;
+    }
+
+    private static void AnalyzeSamples(string root, PlantTestEvidenceRunSummary summary,
+        Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string> finding)
+    {
+        var path = Path.Combine(root, "samples.csv");
+        if (!File.Exists(path)) return;
+        var planPath = Path.Combine(root, "plan.modbustest");
+        var heatCapacity = File.Exists(planPath) ? PlantTestTuningJobFileStore.Read<PlantTestPlan>(planPath).Fluid.HeatCapacityKjPerKgK : 4.186;
+        var lines = File.ReadAllLines(path);
+        if (lines.Length < 2) return;
+        var header = PlantTestTuningTrendService.ParseCsv(lines[0]).Select((name, index) => (name, index))
+            .ToDictionary(item => item.name, item => item.index, StringComparer.OrdinalIgnoreCase);
+        double squared = 0, maximumStale = 0, maximumConflicts = 0, lastElapsed = 0;
+        long compared = 0, rows = 0;
+        foreach (var line in lines.Skip(1).Where(item => !string.IsNullOrWhiteSpace(item)))
+        {
+            var fields = PlantTestTuningTrendService.ParseCsv(line);
+            double Number(string name) => header.TryGetValue(name, out var index) && index < fields.Count
+                && double.TryParse(fields[index], NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : double.NaN;
+            rows++;
+            if (double.IsFinite(Number("ElapsedSeconds"))) lastElapsed = Number("ElapsedSeconds");
+            maximumStale = Math.Max(maximumStale, double.IsFinite(Number("StalePointCount")) ? Number("StalePointCount") : 0);
+            maximumConflicts = Math.Max(maximumConflicts, double.IsFinite(Number("ConflictCount")) ? Number("ConflictCount") : 0);
+            var error = Number("EvaporatorFlowKgPerSecond") * heatCapacity * (Number("EvaporatorEnteringCelsius") - Number("EvaporatorLeavingCelsius")) - Number("LoadKw");
+            if (!double.IsFinite(error)) continue;
+            squared += error * error;
+            compared++;
+        }
+        if (summary.SampleCount == 0) summary.SampleCount = rows;
+        if (summary.DurationSeconds == 0) summary.DurationSeconds = lastElapsed;
+        metric("samples", "Recorded samples", rows, "count", "Rows of samples.csv.");
+        metric("duration", "Run duration", summary.DurationSeconds, "s", "Elapsed test time.");
+        if (compared > 0)
+            metric("capacity-tracking-rmse", "Capacity tracking RMSE", Math.Sqrt(squared / compared), "kW",
+                "Recorded cooling capacity (flow × cp × ΔT) against the scheduled load.");
+        if (maximumStale > 0) finding(PlantTestAnalysisSeverity.Warning, $"Up to {maximumStale:0} stale point(s) were recorded during the run.");
+        if (maximumConflicts > 0) finding(PlantTestAnalysisSeverity.Warning, $"Up to {maximumConflicts:0} output ownership conflict(s) were recorded during the run.");
+    }
+
+    /// <summary>
+    /// Each controller error change is matched to the nearest simulator request of the same unit
+    /// within the correlation window: a rejected request explains it, an accepted one does not.
+    /// </summary>
+    private static void AnalyzeExternalController(ExternalControllerModbusLogAnalysis log, IReadOnlyList<RequestRecord> requests,
+        PlantTestEvidenceRunSummary summary, Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string> finding)
+    {
+        if (!log.Exists) return;
+        var acceptance = summary.ExternalControllerAcceptance;
+        acceptance.IntegrityValid = log.IntegrityValid;
+        acceptance.RequestTraceAvailable = requests.Count > 0;
+        acceptance.DetectedUnitCount = log.DetectedUnitIds.Count;
+        acceptance.ThreeUnitCoverage = log.DetectedUnitIds.Count >= 3;
+        acceptance.ErrorEventCount = log.ErrorEvents.Count;
+        metric("external-controller-log-rows", "External controller log rows", log.DataRowCount, "count", log.IntegrityMessage);
+        metric("external-controller-error-events", "External controller error changes", log.ErrorEvents.Count, "count", "Increments of the controller's Modbus error counters.");
+        foreach (var error in log.ErrorEvents.OrderBy(item => item.TimestampUtc).ThenBy(item => item.UnitId))
+        {
+            var match = requests.Where(item => item.UnitId == error.UnitId
+                    && Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds) <= CorrelationWindowSeconds)
+                .OrderBy(item => Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds)).FirstOrDefault();
+            var item = new PlantTestExternalControllerCorrelationItem
+            {
+                TimestampUtc = error.TimestampUtc,
+                UnitId = error.UnitId,
+                Channel = error.Channel,
+                ErrorChange = $"{error.PreviousValue:G} → {error.CurrentValue:G}",
+                Classification = match is null ? "No matching request" : match.Accepted ? "Accepted by simulator" : "Simulator rejection",
+                FunctionCode = match?.FunctionCode ?? string.Empty,
+                SimulatorResult = match?.ResultCode ?? string.Empty,
+                RequestTimestampUtc = match?.TimestampUtc,
+                RequestOffsetMilliseconds = match is null ? null : (match.TimestampUtc - error.TimestampUtc).TotalMilliseconds,
+                StartingAddress = match?.StartingAddress,
+                Quantity = match?.Quantity,
+                Explanation = match is null
+                    ? "No simulator request of this unit was traced near the controller error."
+                    : match.Accepted
+                        ? "The simulator accepted the nearest request; look for the cause outside the simulator."
+                        : "The simulator rejected the nearest request of this unit."
+            };
+            summary.ExternalControllerCorrelations.Add(item);
+        }
+        acceptance.SimulatorRejectionCount = summary.ExternalControllerCorrelations.Count(item => item.Classification == "Simulator rejection");
+        acceptance.SimulatorAcceptedCount = summary.ExternalControllerCorrelations.Count(item => item.Classification == "Accepted by simulator");
+        acceptance.MissingRequestCount = summary.ExternalControllerCorrelations.Count(item => item.Classification == "No matching request");
+        var windows = log.ErrorEvents.GroupBy(item => item.TimestampUtc).ToList();
+        metric("external-controller-synchronized-error-windows", "Synchronized controller error windows",
+            windows.Count(group => group.Select(item => item.UnitId).Distinct().Count() > 1), "count", "Timestamps where several units' error counters rose together.");
+        metric("external-controller-matched-rejection-windows", "Errors matched to simulator rejections", acceptance.SimulatorRejectionCount, "count", "Controller errors explained by a rejected simulator request.");
+        metric("external-controller-matched-request-windows", "Errors after simulator acceptance", acceptance.SimulatorAcceptedCount, "count", "Controller errors although the simulator accepted the request.");
+
+        (acceptance.State, acceptance.Summary, acceptance.RecommendedAction) =
+            !log.IntegrityValid ? (PlantTestModbusAcceptanceState.Incomplete, log.IntegrityMessage, "Re-import the controller log so its hash is recorded.")
+            : !acceptance.RequestTraceAvailable ? (PlantTestModbusAcceptanceState.Incomplete, "The run holds no Modbus request trace to correlate with.", "Repeat the run with request evidence capture enabled.")
+            : acceptance.SimulatorRejectionCount > 0 ? (PlantTestModbusAcceptanceState.Fail, $"{acceptance.SimulatorRejectionCount} controller error(s) coincide with simulator rejections.", "Correct the rejected requests before using this run for tuning.")
+            : acceptance.ErrorEventCount > 0 ? (PlantTestModbusAcceptanceState.Watch, $"{acceptance.ErrorEventCount} controller error(s) without a simulator rejection.", "Check the controller's network and timing outside the simulator.")
+            : !acceptance.ThreeUnitCoverage ? (PlantTestModbusAcceptanceState.Incomplete, $"The log covers {acceptance.DetectedUnitCount} unit(s); three are required.", "Log every compressor unit of the controller.")
+            : (PlantTestModbusAcceptanceState.Pass, "No controller Modbus error across all three units.", "None.");
+        if (windows.Any(group => group.Select(item => item.UnitId).Distinct().Count() > 1))
+            finding(PlantTestAnalysisSeverity.Warning, "External controller Modbus errors rose on several units at the same time.");
+        if (acceptance.SimulatorRejectionCount > 0)
+            finding(PlantTestAnalysisSeverity.Error, "External controller errors match simulator rejections.");
+        if (acceptance.SimulatorAcceptedCount > 0)
+            finding(PlantTestAnalysisSeverity.Warning, "External controller errors occurred after the simulator accepted the request.");
+    }
+
+    private sealed record RequestRecord(DateTime TimestampUtc, string Endpoint, int UnitId, string FunctionCode, string ResultCode,
+        int? StartingAddress, int? Quantity, bool Accepted);
+
+    /// <summary>Reads the request lines of modbus-requests.jsonl and sums the dropped records of its gap lines.</summary>
+    private static List<RequestRecord> ReadRequests(string path, out long droppedRecords)
+    {
+        droppedRecords = 0;
+        var output = new List<RequestRecord>();
+        if (!File.Exists(path)) return output;
+        foreach (var line in File.ReadLines(path).Where(item => !string.IsNullOrWhiteSpace(item)))
+        {
+            using var document = JsonDocument.Parse(line);
+            var root = document.RootElement;
+            string Text(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+            int? Integer(string name) => root.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : null;
+            if (Text("Kind") == "CaptureGap")
+            {
+                droppedRecords += root.TryGetProperty("DroppedRecordCount", out var dropped) && dropped.TryGetInt64(out var count) ? count : 0;
+                continue;
+            }
+            output.Add(new RequestRecord(root.TryGetProperty("TimestampUtc", out var time) && time.TryGetDateTime(out var utc) ? utc.ToUniversalTime() : default,
+                Text("Endpoint"), Integer("UnitIdentifier") ?? 0, Text("FunctionCode"), Text("ResultCode"), Integer("StartingAddress"), Integer("Quantity"),
+                root.TryGetProperty("Accepted", out var accepted) && accepted.ValueKind == JsonValueKind.True));
+        }
+        return output;
+    }
+
+    private static long CountLines(string path) => File.Exists(path) ? File.ReadLines(path).LongCount(line => !string.IsNullOrWhiteSpace(line)) : 0;
+}
