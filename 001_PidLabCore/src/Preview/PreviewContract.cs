@@ -105,7 +105,26 @@ public enum PreviewParameter
     EvaporatorReturnResponseSeconds,
     CondenserLeavingResponseSeconds,
     MinimumEvaporatorFlowPercent,
-    EvaporatorFlowResponseSeconds
+    EvaporatorFlowResponseSeconds,
+    /// <summary>
+    /// Kiltech staging inputs the TelteRex project adapter captures and checks; the engine above
+    /// does not read them.
+    /// </summary>
+    PlannedCapacityIncreaseFeedforwardKw,
+    EvaporatorFlowSharingExponent,
+    PartLoadFluidTargetCelsius,
+    CoolingEnableCelsius,
+    CoolingDisableCelsius,
+    StagingTargetTemperatureCelsius,
+    StagingPollSeconds,
+    StagingActivationTimeSeconds,
+    StagingMinOnHoldSeconds,
+    StagingMinOffHoldSeconds,
+    StageUpRemainingPercent,
+    StageUpDesiredOverPercent,
+    StageDownDesiredUnderPercent,
+    StagingForceCapacityOverrideSeconds,
+    TransferOverlapSeconds
 }
 
 public enum PreviewValueOrigin

@@ -166,6 +166,12 @@ public sealed partial class PlantCompositionService
     /// One-shot: the saved copy is cleared after use, so a second revert is rejected.
     /// </summary>
     public void RevertAssemblyDesign(){if(!CanRevertDesign)throw new InvalidOperationException("Revert is available immediately after apply, before another draft edit. It cannot overwrite later edits.");_draft=Copy(_designBeforeApply!);_designBeforeApply=null;_designAppliedFingerprint=null;}
+    /// <summary>
+    /// After the machine list changes, both water loops drop machines that are gone, with their
+    /// hydraulic branches and a shared tower they owned; a loop design that no longer matches the
+    /// arrangement or machine set is dropped as in SetWaterAssembly.
+    /// </summary>
+    private void SynchronizeWaterAssemblyMachines(){if(_draft.WaterAssembly is null)return;var ids=_draft.Machines.Select(m=>m.InstanceId).ToHashSet(StringComparer.Ordinal);foreach(var loop in new[]{_draft.WaterAssembly.Evaporator,_draft.WaterAssembly.Condenser}){if(loop is null)continue;loop.MachineOrder.RemoveAll(id=>!ids.Contains(id));loop.Hydraulics?.Branches.RemoveAll(b=>!ids.Contains(b.MachineId));if(loop.SharedTower is{} tower&&!ids.Contains(tower.OwnerMachineId))loop.SharedTower=null!;if(loop.Design is{} d&&(loop.Arrangement!=d.Arrangement||!loop.MachineOrder.ToHashSet().SetEquals(d.Modules.Select(m=>m.MachineId))))loop.Design=null;}}
     public void SetWaterAssembly(PlantAssemblyWaterPlan plan){var candidate=Capture();candidate.WaterAssembly=Copy(plan);
         // A stored loop design is dropped when the arrangement or set of machines no longer
         // matches it, so an outdated design is not validated against the new plan.

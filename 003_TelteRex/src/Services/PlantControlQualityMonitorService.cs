@@ -463,7 +463,7 @@ public sealed class PlantControlQualityMonitorService : IDisposable
             });
         Reference("test-design-capacity", "Design cooling capacity", plan.Design.FullLoadCapacityKw, "kW");
         Reference("test-design-evap-flow", "Design evaporator water flow", plan.Design.EvaporatorFlowKgPerSecond, "kg_s");
-        if (plan.CondenserType == CondenserType.WaterCooled)
+        if (plan.CondenserType == PlantTestCondenserType.WaterCooled)
             Reference("test-design-cond-flow", "Design condenser water flow", plan.Design.CondenserFlowKgPerSecond, "kg_s");
         // The temperature lanes share a scale of 5 K beyond the design entering and leaving
         // values. For example, 7 °C and 12 °C give a scale of 2 to 17 °C.
@@ -495,7 +495,7 @@ public sealed class PlantControlQualityMonitorService : IDisposable
         var level = Add("test-level", "Test refrigerant level",
             plan.PointMappings.RefrigerantLevelPercent, "percent", 0, 100);
         ProjectMonitorPointDefinition? condenserDelta = null;
-        if (plan.CondenserType == CondenserType.WaterCooled)
+        if (plan.CondenserType == PlantTestCondenserType.WaterCooled)
         {
             var condenserMinimum = Math.Min(plan.Design.CondenserEnteringCelsius, plan.Design.CondenserLeavingCelsius) - 5;
             var condenserMaximum = Math.Max(plan.Design.CondenserEnteringCelsius, plan.Design.CondenserLeavingCelsius) + 5;

@@ -125,6 +125,6 @@ public sealed class PlantFaultInjectionBus
     /// <summary>
     /// Only Good-quality values for watched events are recorded.
     /// </summary>
-    internal void RecordGraph(string nodeId,ReusableSignalValue actual){var image=_image;if(image.GraphTargets.TryGetValue(nodeId,out var eventId)&&image.Watched.ContainsKey(eventId)&&actual.Quality==ReusableSignalQuality.Good)GraphEvidence.Enqueue(new(DateTime.UtcNow,nodeId,eventId,actual.Value));}
+    internal void RecordGraph(string nodeId,ReusableSignalValue actual){var image=_image;if(image.GraphTargets.TryGetValue(nodeId,out var eventId)&&image.Watched.ContainsKey(eventId)&&actual.Quality==SystemPointQuality.Good)GraphEvidence.Enqueue(new(DateTime.UtcNow,nodeId,eventId,actual.Value));}
     public static PlantFaultInjectionBus Shared{get;}=new();
 }

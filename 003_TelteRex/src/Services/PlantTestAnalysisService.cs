@@ -108,8 +108,8 @@ public sealed class PlantTestAnalysisService
         foreach (var line in lines.Skip(1).Where(item => !string.IsNullOrWhiteSpace(item)))
         {
             var fields = PlantTestTuningTrendService.ParseCsv(line);
-            double Number(string name) => header.TryGetValue(name, out var index) && index < fields.Count
-                && double.TryParse(fields[index], NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : double.NaN;
+            string Text(string name) => header.TryGetValue(name, out var index) && index < fields.Count ? fields[index] : string.Empty;
+            double Number(string name) => double.TryParse(Text(name), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : double.NaN;
             rows++;
             if (double.IsFinite(Number("ElapsedSeconds"))) lastElapsed = Number("ElapsedSeconds");
             maximumStale = Math.Max(maximumStale, double.IsFinite(Number("StalePointCount")) ? Number("StalePointCount") : 0);

@@ -91,7 +91,7 @@ internal static class PlantTestDesignCalculator
             }
             else
             {
-                foreach (var c in compressors) c.MainLiquidDesignMassFlowKgPerSecond = PlantIntegrationGraphComposer.ResolveDesignBaseCapacityKw(c, draft.CondenserType == PlantCondenserType.WaterCooled, capacityScale) / PlantIntegrationGraphComposer.ResolveSpecificRefrigerationEffect(new(c.Refrigerant));
+                foreach (var c in compressors) c.MainLiquidDesignMassFlowKgPerSecond = PlantIntegrationGraphComposer.ResolveDesignBaseCapacityKw(c, draft.CondenserType == PlantCondenserType.WaterCooled, capacityScale) / PlantIntegrationGraphComposer.ResolveSpecificRefrigerationEffect([c.Refrigerant]);
             }
             double totalCircuit = compressors.Sum(c => c.MainLiquidDesignMassFlowKgPerSecond);
             row.DesignFlowKgPerSecond = totalCircuit;

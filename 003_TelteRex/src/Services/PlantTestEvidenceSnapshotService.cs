@@ -90,7 +90,7 @@ public sealed class PlantTestEvidenceSnapshotService
                 ApplicationVersion = PlantTestReportService.CurrentApplicationVersion(),
                 IntegrationPlanSignature = activeSignature,
                 IntegrationSourceRevision = compiled?.SourceRevision ?? _graph.ActiveRevision,
-                Compatibility = compatible ? PlantTestEvidenceCompatibility.Compatible : PlantTestEvidenceCompatibility.ObservationOnly,
+                Compatibility = compatible ? PlantTestEvidenceCompatibility.ReplayCompatible : PlantTestEvidenceCompatibility.ObservationOnly,
                 ReplayCaptureMode = compatible ? "cycle" : "none",
                 CompatibilityNotes = notes
             }

@@ -42,7 +42,7 @@ public static class PlantTestPreviewProjectAdapter
         void Add(PreviewDiagnosticSeverity severity, string code, string field, string message)
             => findings.Add(new PreviewDiagnostic(severity, code, field, message));
         void Error(string code, string field, string message) => Add(PreviewDiagnosticSeverity.Error, code, field, message);
-        void Missing(string field, string message) => Add(PreviewDiagnosticSeverity.Missing, "MissingInput", field, message);
+        void Missing(string field, string message) => Add(PreviewDiagnosticSeverity.MissingInput, "MissingInput", field, message);
 
         string projectFingerprint = PreviewFingerprint.Compute(project);
         string planFingerprint = PreviewFingerprint.Compute(plan);
@@ -59,10 +59,10 @@ public static class PlantTestPreviewProjectAdapter
         bool chillerSchemaMatches = string.IsNullOrEmpty(project.ProjectKind)
             && System.Version.TryParse(project.SchemaVersion, out Version? projectVersion)
             && projectVersion.Major is >= 8 and <= 10;
-        // A schema outside 8 through 10, or any non-empty ProjectKind, is only a warning. Capture
+        // A schema outside 8 through 10, or any non-empty ProjectKind, is reported as unsupported. Capture
         // continues so the remaining diagnostics are still reported.
         if (!chillerSchemaMatches)
-            Add(PreviewDiagnosticSeverity.Warning, "ProjectProfile", "ProjectKind",
+            Add(PreviewDiagnosticSeverity.Unsupported, "ProjectProfile", "ProjectKind",
                 "Select a prepared .quavodor chiller project; modular-signals and plant assemblies require a separate adapter.");
         if (string.IsNullOrWhiteSpace(plan.Id))
             Error("PlanIdentity", "Plan.Id", "A stable test-plan identity is required.");
@@ -70,7 +70,7 @@ public static class PlantTestPreviewProjectAdapter
         // both warn, while 10.0 does not. An unparsable version also warns.
         if (!Version.TryParse(plan.SchemaVersion, out Version? planVersion)
             || planVersion.Major != 10 || planVersion.Minor > 6)
-            Add(PreviewDiagnosticSeverity.Warning, "PlanSchema", "Plan.SchemaVersion",
+            Add(PreviewDiagnosticSeverity.Unsupported, "PlanSchema", "Plan.SchemaVersion",
                 "This capture adapter supports Plant Test schemas 10.0 through 10.6.");
         // The plan may name either the integration project ID or the system ID. A blank required
         // ID is always a mismatch.
@@ -97,11 +97,11 @@ public static class PlantTestPreviewProjectAdapter
         if (design is not null)
         {
             Project(PreviewParameter.DesignLoadKw, design.CoolingCapacityKw, "SystemDesign.Basis.CoolingCapacityKw (thermal load percentage basis)");
-            Project(PreviewParameter.EvaporatorLeavingCelsius, design.EvaporatorLeavingCelsius, "SystemDesign.Basis.EvaporatorLeavingCelsius (design target; controller target unverified)");
+            Project(PreviewParameter.TargetCelsius, design.EvaporatorLeavingCelsius, "SystemDesign.Basis.EvaporatorLeavingCelsius (design target; controller target unverified)");
             Project(PreviewParameter.EvaporatorFlowKgPerSecond, design.EvaporatorFlowKgPerSecond, "SystemDesign.Basis.EvaporatorFlowKgPerSecond");
             Project(PreviewParameter.CondenserFlowKgPerSecond, design.CondenserFlowKgPerSecond, "SystemDesign.Basis.CondenserFlowKgPerSecond");
             Project(PreviewParameter.CondenserEnteringCelsius, design.CondenserEnteringCelsius, "SystemDesign.Basis.CondenserEnteringCelsius");
-            Project(PreviewParameter.FluidSpecificHeatKjPerKgK, design.Fluid?.HeatCapacityKjPerKgK, "SystemDesign.Basis.Fluid.HeatCapacityKjPerKgK");
+            Project(PreviewParameter.FluidHeatCapacityKjPerKgK, design.Fluid?.HeatCapacityKjPerKgK, "SystemDesign.Basis.Fluid.HeatCapacityKjPerKgK");
             Project(PreviewParameter.FluidDensityKgPerM3, design.FluidDensityKgPerM3, "SystemDesign.Basis.FluidDensityKgPerM3");
             // A total electrical power of zero or less counts as not configured and stays Missing.
             // It is not captured as a project value.
@@ -135,22 +135,22 @@ public static class PlantTestPreviewProjectAdapter
         if (cooling == PreviewCoolingType.Unknown)
             Missing("CondenserType", "Select the project's cooling type.");
         Project(PreviewParameter.AmbientCelsius, plan.Design.AmbientCelsius, "PlantTest.Design.AmbientCelsius");
-        Project(PreviewParameter.EvaporatorReturnTimeConstantSeconds, plan.ThermalResponse.EvaporatorReturnTimeConstantSeconds, "PlantTest.ThermalResponse.EvaporatorReturnTimeConstantSeconds");
-        Project(PreviewParameter.CondenserLeavingTimeConstantSeconds, plan.ThermalResponse.CondenserLeavingTimeConstantSeconds, "PlantTest.ThermalResponse.CondenserLeavingTimeConstantSeconds");
+        Project(PreviewParameter.EvaporatorReturnResponseSeconds, plan.ThermalResponse.EvaporatorReturnTimeConstantSeconds, "PlantTest.ThermalResponse.EvaporatorReturnTimeConstantSeconds");
+        Project(PreviewParameter.CondenserLeavingResponseSeconds, plan.ThermalResponse.CondenserLeavingTimeConstantSeconds, "PlantTest.ThermalResponse.CondenserLeavingTimeConstantSeconds");
         if (plan.ThermalResponse.UseVariableEvaporatorFlow)
         {
             Project(PreviewParameter.MinimumEvaporatorFlowPercent, plan.ThermalResponse.MinimumEvaporatorFlowPercent, "PlantTest.ThermalResponse.MinimumEvaporatorFlowPercent");
-            Project(PreviewParameter.EvaporatorFlowTimeConstantSeconds, plan.ThermalResponse.EvaporatorFlowTimeConstantSeconds, "PlantTest.ThermalResponse.EvaporatorFlowTimeConstantSeconds");
-            // The flow values are still captured when variable flow is enabled. The warning only
+            Project(PreviewParameter.EvaporatorFlowResponseSeconds, plan.ThermalResponse.EvaporatorFlowTimeConstantSeconds, "PlantTest.ThermalResponse.EvaporatorFlowTimeConstantSeconds");
+            // The flow values are still captured when variable flow is enabled. The unsupported note only
             // flags that the model does not use them yet.
-            Add(PreviewDiagnosticSeverity.Warning, "VariableFlow", "ThermalResponse", "Variable flow is retained in the source fingerprint; its model adapter is not implemented in Phase 1.");
+            Add(PreviewDiagnosticSeverity.Unsupported, "VariableFlow", "ThermalResponse", "Variable flow is retained in the source fingerprint; its model adapter is not implemented in Phase 1.");
         }
         if (plan.BuildingEnvironment?.Enabled == true)
-            Add(PreviewDiagnosticSeverity.Warning, "BuildingEnvironment", "BuildingEnvironment", "The enabled building/other-chiller model needs an explicit model adapter; do not replace its thermal inventory with the Lab water volume.");
+            Add(PreviewDiagnosticSeverity.Unsupported, "BuildingEnvironment", "BuildingEnvironment", "The enabled building/other-chiller model needs an explicit model adapter; do not replace its thermal inventory with the Lab water volume.");
         if (plan.InjectionDrafts is { Count: > 0 })
-            Add(PreviewDiagnosticSeverity.Warning, "InjectionSchedule", "InjectionDrafts", "Injection definitions are retained in the plan fingerprint but are not yet modeled by Preview.");
+            Add(PreviewDiagnosticSeverity.Unsupported, "InjectionSchedule", "InjectionDrafts", "Injection definitions are retained in the plan fingerprint but are not yet modeled by Preview.");
         if (plan.AssemblyTest is not null)
-            Add(PreviewDiagnosticSeverity.Warning, "AssemblyScenario", "AssemblyTest", "Assembly controls, faults and sequence checks require an assembly adapter.");
+            Add(PreviewDiagnosticSeverity.Unsupported, "AssemblyScenario", "AssemblyTest", "Assembly controls, faults and sequence checks require an assembly adapter.");
 
         // Preparation assumptions fill only parameters not supplied by the project.
         foreach (var value in preparation.Assumptions)
@@ -159,7 +159,7 @@ public static class PlantTestPreviewProjectAdapter
             // this check, the parameters indexer below would throw on it.
             if (!Enum.IsDefined(value.Key))
                 Error("ParameterIdentity", value.Key.ToString(), "Unknown preview parameter.");
-            else if (parameters[value.Key].Origin == PreviewValueOrigin.Project || value.Key == PreviewParameter.EvaporatorLeavingCelsius)
+            else if (parameters[value.Key].Origin == PreviewValueOrigin.Project || value.Key == PreviewParameter.TargetCelsius)
                 Error("ProjectOverride", value.Key.ToString(), "A preview assumption cannot replace a project-owned value or supply a manual water target.");
             else parameters[value.Key] = ExactAssumption(value.Value, value.Key.ToString());
         }
@@ -183,7 +183,7 @@ public static class PlantTestPreviewProjectAdapter
             catch (ArgumentException ex) { Error("NativePid", "NativePid", ex.Message); }
             if (string.IsNullOrWhiteSpace(preparation.PidAssumptionReason))
                 Error("PidProvenance", "NativePid", "Describe the preview PID assumption; it is not deployed-controller telemetry.");
-            if (preparation.NativePid.RecoveryMode == KiltechRecoveryMode.Unspecified)
+            if (preparation.NativePid.RecoveryMode == KiltechRecoveryMode.LabSupervisor)
                 Error("PidProfile", "NativePid", "Choose Legacy or Enhanced recovery for the integrated Kiltech preview.");
             if (preparation.NativePid.RecoveryTest?.Enabled == true)
                 Error("EmbeddedDemandEvent", "NativePid", "Declare demand holds/caps in CapacityActions so they cannot be lost on phase transfer.");
@@ -220,8 +220,8 @@ public static class PlantTestPreviewProjectAdapter
             string? normalizedType = type?.ToUpperInvariant();
             var family = normalizedType switch
             {
-                "TT" => PreviewCompressorFamily.TurboTop,
-                "VT" => PreviewCompressorFamily.VariableTop,
+                "TT" => PreviewCompressorFamily.TT,
+                "VT" => PreviewCompressorFamily.VT,
                 _ => PreviewCompressorFamily.Unknown
             };
             // A conflict is reported only when both sources exist. The comparison ignores case,
@@ -231,17 +231,17 @@ public static class PlantTestPreviewProjectAdapter
                 && !string.Equals(equipment.CompressorType, duplicateType, StringComparison.OrdinalIgnoreCase))
                 Error("EquipmentFamilyConflict", id, "Selected equipment and device compressor families disagree.");
             if (family == PreviewCompressorFamily.Unknown)
-                Add(PreviewDiagnosticSeverity.Warning, "CompressorFamily", id, "Explicit TT/VT family identity is required; filenames and model capacity numbers are not used.");
+                Add(PreviewDiagnosticSeverity.Unsupported, "CompressorFamily", id, "Explicit TT/VT family identity is required; filenames and model capacity numbers are not used.");
             if ((definition is not null
                     && !string.Equals(definition.Model, compressor.Model, StringComparison.OrdinalIgnoreCase))
                 || (equipment is not null
                     && (!string.Equals(equipment.SelectedModel, compressor.Model, StringComparison.OrdinalIgnoreCase)
                         || !string.Equals(equipment.SelectedRefrigerant, compressor.Refrigerant, StringComparison.OrdinalIgnoreCase))))
                 Error("EquipmentConflict", id, "Topology and selected equipment model/refrigerant identities disagree.");
-            // An absent or unparsable lift mode falls back to High for the identity. Behavior
-            // matching below then uses that High identity.
+            // An absent or unparsable lift mode falls back to Standard for the identity. Behavior
+            // matching below then uses that Standard identity.
             var identity = CompressorBehaviorIdentity.Create(type, compressor.Model, compressor.Refrigerant,
-                Enum.TryParse<CompressorLiftMode>(equipment?.LiftMode, true, out var lift) ? lift : CompressorLiftMode.High,
+                Enum.TryParse<CompressorLiftMode>(equipment?.LiftMode, true, out var lift) ? lift : CompressorLiftMode.Standard,
                 equipment?.ConfiguredVoltage, equipment?.FrequencyHz);
             if (family != PreviewCompressorFamily.Unknown
                 && !string.Equals(type, identity.CompressorType, StringComparison.OrdinalIgnoreCase))
@@ -354,7 +354,7 @@ public static class PlantTestPreviewProjectAdapter
             if (limits.Any(l => !double.IsFinite(l.Value)))
                 Error("RuntimeLimit", id, "A captured native limit is not finite.");
             if (!limits.IsEmpty)
-                Add(PreviewDiagnosticSeverity.Verified, "NativeLimitsCaptured", id, "Native limits are retained exactly; interpretation belongs to the engine adapter.");
+                Add(PreviewDiagnosticSeverity.Information, "NativeLimitsCaptured", id, "Native limits are retained exactly; interpretation belongs to the engine adapter.");
             compressors.Add(new PreviewCompressor(id, compressor.Number, compressor.CircuitNumber, family, compressor.Model, compressor.Refrigerant, identity.BehaviorKey, capacity, electrical, start, stop, asset, limits));
         }
         if (compressors.Count == 0) Error("NoCompressors", "Compressors", "The selected draft contains no supported chiller compressor definitions.");
@@ -396,18 +396,18 @@ public static class PlantTestPreviewProjectAdapter
             // times of 0 and 60.
             phases.Add(new PreviewPhase(def.Id, def.Name, time, def.DurationSeconds,
                 def.LoadStartPercent, def.LoadEndPercent, designLoad * def.LoadStartPercent / 100,
-                designLoad * def.LoadEndPercent / 100, def.Interpolation, def.EnableRequest,
+                designLoad * def.LoadEndPercent / 100, def.Interpolation == PlantTestInterpolation.Step ? PreviewInterpolation.Step : PreviewInterpolation.Ramp, def.EnableRequest,
                 def.OtherChillersStartPercent, def.OtherChillersEndPercent,
                 def.AmbientStartCelsius, def.AmbientEndCelsius,
                 def.CondenserEnteringStartCelsius, def.CondenserEnteringEndCelsius, def.Notes));
             time += def.DurationSeconds;
             if (def.OtherChillersStartPercent != 0 || def.OtherChillersEndPercent != 0)
-                Add(PreviewDiagnosticSeverity.Warning, "OtherChillers", def.Id, "Other-chiller percentages are retained, but need an explicit load-allocation model.");
+                Add(PreviewDiagnosticSeverity.Unsupported, "OtherChillers", def.Id, "Other-chiller percentages are retained, but need an explicit load-allocation model.");
         }
 
-        // Schedule checks run on the finished phases and can see the feedforward parameter even if
-        // it is still Missing.
-        findings.AddRange(PreviewScheduleValidation.Validate(phases.ToImmutable(), preparation.CapacityActions, projectId, parameters[PreviewParameter.PlannedCapacityIncreaseFeedforwardKw].Value));
+        // Schedule checks run on the finished phases and can see the scan period even if it is
+        // still Missing.
+        findings.AddRange(PreviewScheduleValidation.Validate(phases.ToImmutable(), preparation.CapacityActions, projectId, parameters[PreviewParameter.ScanSeconds].Value));
         foreach (PreviewParameter required in RequiredParameters)
             if (parameters[required].Value is null) Missing(required.ToString(), parameters[required].Source);
         // An equal stage-down and stage-up threshold is also out of order. A null on either side
@@ -417,9 +417,9 @@ public static class PlantTestPreviewProjectAdapter
             parameters[PreviewParameter.StageDownRemainingPercent].Value))
             Error("StageThresholdOrder", "StageDownRemainingPercent",
                 "Remaining demand for stage-down must be below the stage-up threshold.");
-        if (compressors.Any(c => c.Family == PreviewCompressorFamily.TurboTop) && parameters[PreviewParameter.TtStartupPercent].Value is null)
+        if (compressors.Any(c => c.Family == PreviewCompressorFamily.TT) && parameters[PreviewParameter.TtStartupPercent].Value is null)
             Missing("TtStartupPercent", "TT startup demand is not configured.");
-        if (compressors.Any(c => c.Family == PreviewCompressorFamily.VariableTop) && parameters[PreviewParameter.VtStartupPercent].Value is null)
+        if (compressors.Any(c => c.Family == PreviewCompressorFamily.VT) && parameters[PreviewParameter.VtStartupPercent].Value is null)
             Missing("VtStartupPercent", "VT startup demand is not configured.");
         // Zero is allowed here. ValidParameter already rejects zero or below for
         // InitialCompressors.
@@ -427,11 +427,11 @@ public static class PlantTestPreviewProjectAdapter
             && (initial > compressors.Count || initial != Math.Truncate(initial)))
             Error("InitialCompressors", "InitialCompressors", "Initial count must be a whole number within the selected chiller.");
         // The tolerance absorbs rounding in the sum. A real difference is recorded only as
-        // Verified, not as an error.
+        // Information, not as an error.
         if (compressors.Count > 0 && compressors.All(c => c.BaseCoolingCapacityKw.Value is not null)
             && designLoad is { } load && Math.Abs(compressors.Sum(c => c.BaseCoolingCapacityKw.Value!.Value) - load) > 1e-6)
-            Add(PreviewDiagnosticSeverity.Verified, "DesignVersusBaseCapacity", "DesignLoadKw", "Design thermal load and sum of graph base ratings differ. Both are retained; economizer/derating assumptions must be explicit in the engine adapter.");
-        Add(PreviewDiagnosticSeverity.Verified, "ModelEstimate", "Preview", "Captured project inputs describe an offline estimate, not a run of the complete deployed controller.");
+            Add(PreviewDiagnosticSeverity.Information, "DesignVersusBaseCapacity", "DesignLoadKw", "Design thermal load and sum of graph base ratings differ. Both are retained; economizer/derating assumptions must be explicit in the engine adapter.");
+        Add(PreviewDiagnosticSeverity.Information, "ModelEstimate", "Preview", "Captured project inputs describe an offline estimate, not a run of the complete deployed controller.");
 
         // The project ID fills both identity slots. The input fingerprint starts empty and is
         // filled in at the return.
@@ -504,17 +504,17 @@ public static class PlantTestPreviewProjectAdapter
     /// </summary>
     private static readonly PreviewParameter[] RequiredParameters =
     {
-        PreviewParameter.DesignLoadKw, PreviewParameter.EvaporatorLeavingCelsius, PreviewParameter.EvaporatorFlowKgPerSecond,
+        PreviewParameter.DesignLoadKw, PreviewParameter.TargetCelsius, PreviewParameter.EvaporatorFlowKgPerSecond,
         PreviewParameter.PlannedCapacityIncreaseFeedforwardKw,
         PreviewParameter.EvaporatorFlowSharingExponent, PreviewParameter.FluidDensityKgPerM3,
-        PreviewParameter.FluidSpecificHeatKjPerKgK, PreviewParameter.PartLoadFluidTargetCelsius, PreviewParameter.CoolingEnableCelsius,
+        PreviewParameter.FluidHeatCapacityKjPerKgK, PreviewParameter.PartLoadFluidTargetCelsius, PreviewParameter.CoolingEnableCelsius,
         PreviewParameter.CoolingDisableCelsius, PreviewParameter.StagingTargetTemperatureCelsius, PreviewParameter.StagingPollSeconds,
         PreviewParameter.StagingActivationTimeSeconds, PreviewParameter.StagingMinOnHoldSeconds, PreviewParameter.StagingMinOffHoldSeconds,
         PreviewParameter.StageUpRemainingPercent, PreviewParameter.StageDownRemainingPercent,
         PreviewParameter.StageUpDesiredOverPercent, PreviewParameter.StageDownDesiredUnderPercent,
         PreviewParameter.InitialCompressors, PreviewParameter.StagingForceCapacityOverrideSeconds,
-        PreviewParameter.TransferOverlapSeconds, PreviewParameter.MinimumRunSeconds,
-        PreviewParameter.MinimumStopSeconds
+        PreviewParameter.TransferOverlapSeconds, PreviewParameter.MinimumOnSeconds,
+        PreviewParameter.MinimumOffSeconds
     };
 
     /// <summary>
@@ -523,7 +523,7 @@ public static class PlantTestPreviewProjectAdapter
     /// non-negative.
     /// </summary>
     private static bool ValidParameter(PreviewParameter key, double value)
-        => key is PreviewParameter.EvaporatorLeavingCelsius or PreviewParameter.CondenserEnteringCelsius
+        => key is PreviewParameter.TargetCelsius or PreviewParameter.CondenserEnteringCelsius
             or PreviewParameter.AmbientCelsius or PreviewParameter.PartLoadFluidTargetCelsius
                 or PreviewParameter.CoolingDisableCelsius
             ? true : key is PreviewParameter.MinimumEvaporatorFlowPercent or PreviewParameter.TtStartupPercent
@@ -532,7 +532,7 @@ public static class PlantTestPreviewProjectAdapter
                 or PreviewParameter.StageUpDesiredOverPercent
                 ? value >= 0 && value <= 100
                 : key is PreviewParameter.DesignLoadKw or PreviewParameter.FluidDensityKgPerM3
-                    or PreviewParameter.FluidSpecificHeatKjPerKgK or PreviewParameter.StagingTargetTemperatureCelsius
+                    or PreviewParameter.FluidHeatCapacityKjPerKgK or PreviewParameter.StagingTargetTemperatureCelsius
                     or PreviewParameter.StagingPollSeconds or PreviewParameter.InitialCompressors
                     or PreviewParameter.PlannedCapacityIncreaseFeedforwardKw
                     ? value > 0 : value >= 0;

@@ -28,7 +28,7 @@ public sealed class PlantTestPreviewTransferService(ILicenseService license)
         // Re-capturing from the copied plan proves the reviewed phases and settings produce the
         // same input fingerprint as the estimate.
         if (PlantTestPreviewProjectAdapter.Capture(project, next, input.Preparation).Identity.InputFingerprint != input.Identity.InputFingerprint) throw new InvalidOperationException("The reviewed phase schedule or settings changed. Recalculate Preview.");
-        var scheduleDiagnostics = PreviewScheduleValidation.Validate(input.Phases, input.Preparation.CapacityActions, input.Identity.ControlGroupId, input.Parameters[PreviewParameter.PreviewCapacityPercentBasis].Value);
+        var scheduleDiagnostics = PreviewScheduleValidation.Validate(input.Phases, input.Preparation.CapacityActions, input.Identity.ControlGroupId, input.Parameters[PreviewParameter.ScanSeconds].Value);
         // Only errors block; warnings are dropped here and all messages are joined one per line.
         if (scheduleDiagnostics.Any(d => d.Severity == PreviewDiagnosticSeverity.Error)) throw new InvalidDataException(string.Join("\n", scheduleDiagnostics.Select(d => d.Message)));
         // Capacity actions move onto the Plan itself, and the preparation below keeps its settings
@@ -80,10 +80,10 @@ public static class PlantTestPreviewContract
             else result.AddRange(capacityDiagnostics);
             // Phase start times accumulate from zero; durations 30 and 60 give starts 0 and 30.
             double time = 0;
-            var phases = ImmutableArray.ToImmutableArray(plan.Phases.Select(p => { double start = time; time += p.DurationSeconds; return new PreviewPhase(p.Id, p.Name, start, p.DurationSeconds, p.LoadStartPercent, p.LoadEndPercent, null, null, p.Interpolation, p.EnableRequest, p.OtherChillersStartPercent, p.OtherChillersEndPercent, p.AmbientStartCelsius, p.AmbientEndCelsius, p.CondenserEnteringStartCelsius, p.CondenserEnteringEndCelsius, p.Notes); }));
+            var phases = ImmutableArray.ToImmutableArray(plan.Phases.Select(p => { double start = time; time += p.DurationSeconds; return new PreviewPhase(p.Id, p.Name, start, p.DurationSeconds, p.LoadStartPercent, p.LoadEndPercent, null, null, p.Interpolation == PlantTestInterpolation.Step ? PreviewInterpolation.Step : PreviewInterpolation.Ramp, p.EnableRequest, p.OtherChillersStartPercent, p.OtherChillersEndPercent, p.AmbientStartCelsius, p.AmbientEndCelsius, p.CondenserEnteringStartCelsius, p.CondenserEnteringEndCelsius, p.Notes); }));
             // Actions are validated per scope against the full schedule; every finding is raised
             // as an error regardless of its own severity.
-            foreach (var group in plan.CapacityActions.GroupBy(a => a.ScopeId)) foreach (var diagnostic in PreviewScheduleValidation.Validate(phases, ImmutableArray.ToImmutableArray(group), group.Key, plan.PreviewPreparation is null ? null : ImmutableDictionary.GetValueOrDefault(plan.PreviewPreparation.Settings.Assumptions, PreviewParameter.PreviewCapacityPercentBasis)?.Value)) add(PlantTestDiagnosticSeverity.Error, diagnostic.Code, diagnostic.Message + " (" + diagnostic.Field + ")");
+            foreach (var group in plan.CapacityActions.GroupBy(a => a.ScopeId)) foreach (var diagnostic in PreviewScheduleValidation.Validate(phases, ImmutableArray.ToImmutableArray(group), group.Key, plan.PreviewPreparation is null ? null : ImmutableDictionary.GetValueOrDefault(plan.PreviewPreparation.Settings.Assumptions, PreviewParameter.ScanSeconds)?.Value)) add(PlantTestDiagnosticSeverity.Error, diagnostic.Code, diagnostic.Message + " (" + diagnostic.Field + ")");
         }
         var p2 = plan.PreviewPreparation;
         if (p2 is not null)
