@@ -36,19 +36,17 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
         services.AddSingleton<PlantTestReplayService>();
         services.AddSingleton<PlantTestTuningStudyService>();
         services.AddSingleton<PlantTestTuningWorkerCliService>();
-        var provider = services.BuildServiceProvider();
-        // The foundation registers the I/O module points the graph reads and writes.
-        provider.GetRequiredService<SystemPointFoundationService>();
-        return provider;
+        return services.BuildServiceProvider();
     }
 
     [Fact]
     public void A_job_on_replayable_evidence_completes_with_a_ranked_study_and_a_draft_proposal()
     {
         using var provider = Services();
-        var evidence = WriteEvidence(provider);
-        var job = WriteJob(evidence);
+        // Resolved first, as App.OnStartup does; the evidence graph then compiles against the
+        // points its services registered.
         var tool = provider.GetRequiredService<PlantTestTuningWorkerCliService>();
+        var job = WriteJob(WriteEvidence(provider));
         string[] args = ["--analyze-plant-test-tuning", "--job", job];
 
         Assert.True(tool.CanHandle(args));

@@ -24,9 +24,14 @@ public sealed class PlantTestTuningStudyService
     private const double Tolerance = 1e-12;
     private readonly PlantTestReplayService _replay;
 
-    public PlantTestTuningStudyService(PlantTestReplayService replay)
+    /// <summary>
+    /// The point foundation is taken so the I/O module points a captured graph names are
+    /// registered before any replay compiles it, also in a worker process that builds no workspace.
+    /// </summary>
+    public PlantTestTuningStudyService(PlantTestReplayService replay, SystemPointFoundationService foundation)
     {
         _replay = replay ?? throw new ArgumentNullException(nameof(replay));
+        ArgumentNullException.ThrowIfNull(foundation);
     }
 
     /// <summary>
