@@ -43,7 +43,7 @@ internal sealed class AssemblyTtCompressorRuntime
  /// Register offsets are zero-based from holding register 40001.
  /// </summary>
  private void Default(int address,ushort value){if(!_registers.TryGetValue(address-40001,out _))Set(address,value);}
- private void Set(int address,ushort value)=>_registers.SetValue(address-40001,value,major:false,source:RuntimePointSource.ActiveSimulationModeOutput);
+ private void Set(int address,ushort value)=>_registers.SetValue(address-40001,value,useStructuredTracking:false,source:RuntimePointSource.ActiveSimulationModeOutput);
  private ushort Get(int address)=>_registers.GetValueOrDefault(address-40001);
  private void SyncLimits()=>_limits.SyncLimitsToRegisters(Faults,_bindings,_registers,false,true,57,58,RuntimePointSource.ActiveSimulationModeOutput);
  /// <summary>
@@ -59,11 +59,11 @@ internal sealed class AssemblyTtCompressorRuntime
  public void BeforeStep(ModularCompressorTestInput command,IReadOnlyDictionary<string,double> previous,DateTime time)
  {var data=Data(previous,command);
   // Register offset 1894 corresponds to address 41895, the clear-fault command.
-  if(_reset.TryObserveClearFaultCommand(_registers,1894,_number)){_reset.ProcessFaultClearCommand(Faults,data,"Assembly TT controller",true,true,_registers,(offset,value,source,writer)=>_registers.SetValue(offset,value,major:false,source:source,writer:writer),_number);ResetCommandsProcessed++;}
+  if(_reset.TryObserveClearFaultCommand(_registers,1894,_number)){_reset.ProcessFaultClearCommand(Faults,data,"Assembly TT controller",true,true,_registers,(offset,value,source,writer)=>_registers.SetValue(offset,value,useStructuredTracking:false,source:source,lastWriter:writer),_number);ResetCommandsProcessed++;}
   if(_legacyReset.TryConsumePendingResetRequest()){Faults.ProcessClearFaultsCommand(data);ResetCommandsProcessed++;}
   // Condition timers are reset while the unit is not started, so delays do not build up while it
   // is idle.
-  if(_runtime.Frame?.State is null or CompressorState.NOT_STARTED)Faults.ResetConditionTimers();else Faults.UpdateFaults(data,time);
+  if(_runtime.Frame?.State is null or CompressorState.IDLE)Faults.ResetConditionTimers();else Faults.UpdateFaults(data,time);
  }
  public SimulationFrame AfterStep(SimulationFrame frame,ModularCompressorTestInput command,DateTime time)
  {MoveSteppers(time);var v=frame.Values;bool running=v["ActualSpeedRPM"]>100 || frame.State is CompressorState.STARTING or CompressorState.RUNNING;
@@ -100,6 +100,35 @@ internal sealed class AssemblyTtCompressorRuntime
  /// call no time has passed, so nothing moves; a 2 second gap allows a move of up to 10 units.
  /// </summary>
  private void MoveSteppers(DateTime time){double max=(_motionTime is{} last?Math.Max(0,(time-last).TotalSeconds):0)*5;for(int i=0;i<2;i++)_stepper[i]+=Math.Clamp(_stepperTarget[i]-_stepper[i],-max,max);_motionTime=time;}
+ /// <summary>
+ /// Reads holding register 40001 + offset. Stepper positions are the steppers moved up to the read
+ /// time; a stored register comes next; any other catalog point is encoded live from the plant
+ /// graph's feedback when the graph produces that sensor, else from the compressor sample (idle
+ /// boot values before the first sample). An address outside the map is an address error.
+ /// </summary>
+ public ushort Read(int address,ModularCompressorSnapshot snapshot,DateTime time,Func<CompressorPointDefinition,double?> feedback)
+ {MoveSteppers(time);
+  if(address is 40063 or 40072)return NamedPointRegisterCodec.Encode(_stepper[address==40063?0:1],nameof(CompressorPointValueEncoding.ScaledBy10),null,0);
+  if(_registers.TryGetValue(address-40001,out var stored))return stored;
+  if(!_catalog.TryGetValue(address,out var point))throw new ModularNativeAddressException();
+  return NamedPointRegisterCodec.Encode(feedback(point)??Sample(point.ChartVariableName??point.RuntimeId,snapshot),point.RegisterEncoding.ToString(),null,0);}
+ private double Sample(string name,ModularCompressorSnapshot snapshot)
+ {if(snapshot.TimestampUtc is null&&_boot.TryGetValue(name,out var initial))return initial;
+  var values=snapshot.Values.ToDictionary(pair=>pair.Key,pair=>pair.Value.Value);
+  if(snapshot.Quality==SystemPointQuality.Good&&values.TryGetValue(name,out var sample))return sample;
+  if(snapshot.Quality==SystemPointQuality.Good&&name is "SuctionSatTemperature" or "DischargeSatTemperature" or "SuctionSuperheat" or "DischargeSuperheat" or "PressureRatio")return Derived(name,values);
+  throw new InvalidOperationException("TT behavior measurement unavailable.");}
+ /// <summary>
+ /// Stores a validated write. Stepper commands (tenths of a percent) become stepper targets, a
+ /// demand write feeds the legacy fault-reset motion, and a limit register is carried into the
+ /// fault manager.
+ /// </summary>
+ public void CommitWrite(int address,ushort value,DateTime time)
+ {MoveSteppers(time);
+  if(address is 40063 or 40072){_stepperTarget[address==40063?0:1]=value/10d;return;}
+  Set(address,value);
+  if(address==40028)_legacyReset.ObserveDemandWrite(value/10d,Faults.HasAnyActiveFault(),_number,time);
+  if(_limitAddresses.Contains(address))_limits.ApplyExternalLimitUpdates(Faults,_bindings,_registers,new Dictionary<int,ushort>{[address-40001]=value},false,externalWriteOffsets:new HashSet<int>{address-40001});}
  public void ValidateWrite(int address,ushort value,bool graphInterlock)
  {if(address==40080)
   {

@@ -1,3 +1,4 @@
+using System.IO;
 using TelteRex.Models;
 
 namespace TelteRex.Services;
@@ -59,7 +60,7 @@ internal sealed class AssemblyWaterServiceRuntime
         foreach (var id in settings.MachineOrder)
         {
             var branch = _plan.Branches.Single(b => b.MachineId == id);
-            Require(branch.PathKind is not AssemblyWaterPathKind.None, id + ": select isolation valves or an explicit permanently open path.");
+            Require(branch.PathKind is not AssemblyWaterPathKind.Unspecified, id + ": select isolation valves or an explicit permanently open path.");
             Require(branch.PathKind != AssemblyWaterPathKind.IsolationValves || branch.Valves.Count > 0, id + ": map the required isolation valves.");
             if (_plan.FlowMode == AssemblyFlowMode.Prescribed)
             {

@@ -1,3 +1,4 @@
+using System.IO;
 using TelteRex.Models;
 using System.Text;
 using System.Security.Cryptography;
