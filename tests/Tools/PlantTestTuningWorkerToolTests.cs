@@ -1,8 +1,5 @@
-using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using TelteRex.Models;
 using TelteRex.Services;
@@ -15,38 +12,18 @@ namespace Tests.Tools;
 /// </summary>
 public sealed class PlantTestTuningWorkerToolTests : IDisposable
 {
-    private const string Leaving = "water-loop-io/points/LeavingWaterTemperature";
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
     private readonly string _root = Directory.CreateTempSubdirectory("plant-test-tuning-").FullName;
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    /// <summary>The services the tool needs, registered as App.ConfigureServices registers them.</summary>
-    private static ServiceProvider Services()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton<SystemPointRegistry>();
-        services.AddSingleton<SystemSignalRegistry>();
-        services.AddSingleton<SystemIntegrationRuntimeService>();
-        services.AddSingleton<SystemPointFoundationService>();
-        services.AddSingleton<ReusableBlockLibrary>();
-        services.AddSingleton<ReusableFormulaCompiler>();
-        services.AddSingleton<ReusableIntegrationGraphCompiler>();
-        services.AddSingleton<PlantTestParameterCatalogService>();
-        services.AddSingleton<PlantTestReplayService>();
-        services.AddSingleton<PlantTestTuningStudyService>();
-        services.AddSingleton<PlantTestTuningWorkerCliService>();
-        return services.BuildServiceProvider();
-    }
-
     [Fact]
     public void A_job_on_replayable_evidence_completes_with_a_ranked_study_and_a_draft_proposal()
     {
-        using var provider = Services();
+        using var provider = PlantTestTuningEvidence.Services();
         // Resolved first, as App.OnStartup does; the evidence graph then compiles against the
         // points its services registered.
         var tool = provider.GetRequiredService<PlantTestTuningWorkerCliService>();
-        var job = WriteJob(WriteEvidence(provider));
+        var job = WriteJob(PlantTestTuningEvidence.Write(provider, Path.Combine(_root, "evidence", "run-1"), "run-1"));
         string[] args = ["--analyze-plant-test-tuning", "--job", job];
 
         Assert.True(tool.CanHandle(args));
@@ -55,12 +32,12 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
         var folder = Path.GetDirectoryName(job)!;
         using var progress = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "progress.json")));
         Assert.Equal("Completed", progress.RootElement.GetProperty("State").GetString());
-        var study = JsonSerializer.Deserialize<PlantTestTuningStudyResult>(File.ReadAllText(Path.Combine(folder, "final-result.json")), Json)!;
+        var study = JsonSerializer.Deserialize<PlantTestTuningStudyResult>(File.ReadAllText(Path.Combine(folder, "final-result.json")), PlantTestTuningEvidence.Json)!;
         Assert.Contains(study.Candidates, candidate => candidate.IsBaseline);
         // The recorded sensor lag makes the replayed capacity trail the load; a shorter response
         // tracks it better, so the proposal lowers the response time.
         var proposal = Assert.Single(Directory.GetFiles(Path.Combine(folder, "proposals"), "*.modbustune"));
-        var parameter = Assert.Single(JsonSerializer.Deserialize<PlantTestTuningProposal>(File.ReadAllText(proposal), Json)!.Parameters);
+        var parameter = Assert.Single(JsonSerializer.Deserialize<PlantTestTuningProposal>(File.ReadAllText(proposal), PlantTestTuningEvidence.Json)!.Parameters);
         Assert.True(parameter.ProposedValue < parameter.OriginalValue);
         Assert.Equal(study.EvaluatedCandidateCount + 1, File.ReadAllLines(Path.Combine(folder, "comparison.csv")).Length);
         Assert.Equal(study.EvaluatedCandidateCount, File.ReadAllLines(Path.Combine(folder, "candidates.jsonl")).Length);
@@ -69,74 +46,14 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
     [Fact]
     public void A_missing_job_file_gives_the_error_exit()
     {
-        using var provider = Services();
+        using var provider = PlantTestTuningEvidence.Services();
         var tool = provider.GetRequiredService<PlantTestTuningWorkerCliService>();
         Assert.Equal(2, tool.Run(["--analyze-plant-test-tuning", "--job", Path.Combine(_root, "absent", "job.json")]));
     }
 
-    /// <summary>
-    /// A 70 s replay-compatible bundle: demand steps from 20 to 80% at 11 s, the entering water
-    /// stays at 15 °C, and the leaving water recorded by the plant follows the cooling through a
-    /// 20 s sensor response.
-    /// </summary>
-    private string WriteEvidence(IServiceProvider provider)
-    {
-        var graph = Graph();
-        var compiled = provider.GetRequiredService<ReusableIntegrationGraphCompiler>().Compile(graph);
-        Assert.True(compiled.Succeeded, string.Join("; ", compiled.Diagnostics.Select(item => item.Message)));
-        var directory = Directory.CreateDirectory(Path.Combine(_root, "evidence", "run-1")).FullName;
-        var plan = new PlantTestPlan
-        {
-            Id = "tuning-tool-test",
-            Design = new PlantTestDesignDefinition { FullLoadCapacityKw = 1000, EvaporatorEnteringCelsius = 15, EvaporatorLeavingCelsius = 11.018, EvaporatorFlowKgPerSecond = 60 },
-            Fluid = new PlantTestFluidDefinition { HeatCapacityKjPerKgK = 4.186 },
-            PointMappings = new PlantTestPointMappings { EvaporatorLeavingTemperature = Leaving }
-        };
-        var samples = new StringBuilder("ElapsedSeconds,PhaseId,LoadPercent,LoadKw,ChillerReady,EvaporatorFlowKgPerSecond,EvaporatorEnteringCelsius,EvaporatorLeavingCelsius\n");
-        var frames = new StringBuilder();
-        var leaving = 15.0;
-        for (var second = 1; second <= 70; second++)
-        {
-            var demand = second <= 10 ? 20.0 : 80.0;
-            leaving += (15 - demand * 10 / (60 * 4.186) - leaving) / 20;
-            samples.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{second},\"{(second <= 10 ? "low" : "step")}\",{demand},{demand * 10},True,60,15,{leaving:0.###}"));
-            frames.AppendLine(JsonSerializer.Serialize(new PlantTestReplayFrame
-            {
-                TimestampUtc = DateTime.UnixEpoch.AddSeconds(second),
-                ElapsedSeconds = second,
-                Inputs =
-                {
-                    ["point-demand"] = Value(demand, "percent", "Ratio"),
-                    ["point-entering"] = Value(15, "degC", "Temperature")
-                },
-                ExpectedOutputs = { [Leaving] = Value(leaving, "degC", "Temperature") }
-            }, new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } }));
-        }
-        File.WriteAllText(Path.Combine(directory, "samples.csv"), samples.ToString());
-        File.WriteAllText(Path.Combine(directory, "replay-inputs.jsonl"), frames.ToString());
-        File.WriteAllText(Path.Combine(directory, "plan.modbustest"), JsonSerializer.Serialize(plan, Json));
-        File.WriteAllText(Path.Combine(directory, "active-graph.json"), JsonSerializer.Serialize(graph, Json));
-        File.WriteAllText(Path.Combine(directory, "parameter-catalog.json"),
-            JsonSerializer.Serialize(provider.GetRequiredService<PlantTestParameterCatalogService>().Build(graph, compiled.Plan), Json));
-        File.WriteAllText(Path.Combine(directory, "initial-replay-state.json"), "{}");
-        var manifest = new PlantTestEvidenceManifest
-        {
-            RunId = "run-1",
-            PlanId = plan.Id,
-            IntegrationPlanSignature = compiled.Plan.Signature,
-            Compatibility = PlantTestEvidenceCompatibility.ReplayCompatible,
-            Artifacts = Directory.GetFiles(directory).Order(StringComparer.Ordinal).Select(path => new PlantTestEvidenceArtifact
-            {
-                RelativePath = Path.GetFileName(path),
-                Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)))
-            }).ToList()
-        };
-        File.WriteAllText(Path.Combine(directory, "evidence-manifest.json"), JsonSerializer.Serialize(manifest, Json));
-        return directory;
-    }
-
     private string WriteJob(string evidence)
     {
+        var manifest = Path.Combine(evidence, "evidence-manifest.json");
         var quick = PlantTestTuningSearchProfiles.Resolve(PlantTestTuningSearchProfile.Quick);
         var request = new PlantTestTuningJobRequest
         {
@@ -151,8 +68,8 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
                 {
                     EvidenceDirectory = evidence,
                     RunId = "run-1",
-                    IntegrationPlanSignature = JsonDocument.Parse(File.ReadAllText(Path.Combine(evidence, "evidence-manifest.json"))).RootElement.GetProperty("IntegrationPlanSignature").GetString()!,
-                    ManifestSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(evidence, "evidence-manifest.json")))).ToLowerInvariant(),
+                    IntegrationPlanSignature = JsonDocument.Parse(File.ReadAllText(manifest)).RootElement.GetProperty("IntegrationPlanSignature").GetString()!,
+                    ManifestSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(manifest))).ToLowerInvariant(),
                     IsCalibration = true
                 }
             ],
@@ -164,42 +81,7 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
         };
         request.RequestSha256 = PlantTestTuningJobService.ComputeRequestHash(request);
         var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "jobs", "job-1")).FullName, "job.json");
-        File.WriteAllText(path, JsonSerializer.Serialize(request, Json));
+        File.WriteAllText(path, JsonSerializer.Serialize(request, PlantTestTuningEvidence.Json));
         return path;
     }
-
-    private static PlantTestReplaySignalValue Value(double value, string unit, string dimension)
-        => new() { Value = value, Type = ReusableSignalType.Number, UnitId = unit, Dimension = dimension, Quality = SystemPointQuality.Good };
-
-    /// <summary>Demand → cooling (×10 kW) → evaporator water balance → 20 s leaving-water sensor → leaving point.</summary>
-    private static VisualIntegrationGraphDocument Graph() => new()
-    {
-        Name = "Tuning tool test",
-        Nodes =
-        [
-            new() { Id = "point-demand", Kind = VisualGraphNodeKind.SystemPoint, DisplayName = "Demand", SystemPointId = "water-loop-io/points/AnalogOutput1", UnitId = "percent" },
-            new() { Id = "point-entering", Kind = VisualGraphNodeKind.SystemPoint, DisplayName = "Entering water", SystemPointId = "water-loop-io/points/EnteringWaterTemperature", UnitId = "degC" },
-            new() { Id = "constant-scale", Kind = VisualGraphNodeKind.Constant, DisplayName = "Capacity scale", Value = 10, UnitId = "unitless" },
-            new() { Id = "block-cooling", Kind = VisualGraphNodeKind.Block, DisplayName = "Cooling", BlockType = "Formula", Expression = "A * B", UnitId = "kW" },
-            new() { Id = "constant-flow", Kind = VisualGraphNodeKind.Constant, DisplayName = "Water flow", Value = 60, UnitId = "kg_s" },
-            new() { Id = "block-water", Kind = VisualGraphNodeKind.Block, DisplayName = "Water balance", BlockType = "WaterLoop", Parameters = { ["HeatCapacity"] = 4.186 } },
-            new() { Id = "constant-response", Kind = VisualGraphNodeKind.Constant, DisplayName = "Sensor response", Value = 20, UnitId = "s" },
-            new() { Id = "block-response", Kind = VisualGraphNodeKind.Block, DisplayName = "Leaving-water sensor", BlockType = "SensorResponse", StatePolicy = nameof(ReusableBlockStatePolicy.ResetOnActivation), ResetValue = 15 },
-            new() { Id = "output-leaving", Kind = VisualGraphNodeKind.Output, DisplayName = "Leaving water", SystemPointId = Leaving }
-        ],
-        Links =
-        [
-            Link("point-demand", "Value", "block-cooling", "A"),
-            Link("constant-scale", "Value", "block-cooling", "B"),
-            Link("point-entering", "Value", "block-water", "EnteringTemperature"),
-            Link("block-cooling", "Value", "block-water", "Cooling"),
-            Link("constant-flow", "Value", "block-water", "Flow"),
-            Link("block-water", "LeavingTemperature", "block-response", "Input"),
-            Link("constant-response", "Value", "block-response", "TimeConstant"),
-            Link("block-response", "Value", "output-leaving", "Value")
-        ]
-    };
-
-    private static VisualGraphLink Link(string source, string sourcePort, string target, string targetPort)
-        => new() { Id = $"{source}-{target}-{targetPort}", SourceNodeId = source, SourcePort = sourcePort, TargetNodeId = target, TargetPort = targetPort };
 }
