@@ -18,7 +18,7 @@ internal static class PlantTestTuningEvidence
     public const string Leaving = "water-loop-io/points/LeavingWaterTemperature";
     public static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
 
-    public static ServiceProvider Services()
+    public static ServiceProvider Services(Action<ServiceCollection>? more = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton<SystemPointRegistry>();
@@ -31,7 +31,7 @@ internal static class PlantTestTuningEvidence
         services.AddSingleton<PlantTestParameterCatalogService>();
         services.AddSingleton<PlantTestReplayService>();
         services.AddSingleton<PlantTestTuningStudyService>();
-        services.AddSingleton<PlantTestTuningWorkerCliService>();
+        more?.Invoke(services);
         return services.BuildServiceProvider();
     }
 

@@ -19,7 +19,7 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
     [Fact]
     public void A_job_on_replayable_evidence_completes_with_a_ranked_study_and_a_draft_proposal()
     {
-        using var provider = PlantTestTuningEvidence.Services();
+        using var provider = PlantTestTuningEvidence.Services(services => services.AddSingleton<PlantTestTuningWorkerCliService>());
         // Resolved first, as App.OnStartup does; the evidence graph then compiles against the
         // points its services registered.
         var tool = provider.GetRequiredService<PlantTestTuningWorkerCliService>();
@@ -46,7 +46,7 @@ public sealed class PlantTestTuningWorkerToolTests : IDisposable
     [Fact]
     public void A_missing_job_file_gives_the_error_exit()
     {
-        using var provider = PlantTestTuningEvidence.Services();
+        using var provider = PlantTestTuningEvidence.Services(services => services.AddSingleton<PlantTestTuningWorkerCliService>());
         var tool = provider.GetRequiredService<PlantTestTuningWorkerCliService>();
         Assert.Equal(2, tool.Run(["--analyze-plant-test-tuning", "--job", Path.Combine(_root, "absent", "job.json")]));
     }
