@@ -147,7 +147,7 @@ public sealed class AssemblyPlantTestRunner : IPlantTestRunner, IDisposable
             if (draft.WaterAssembly?.Evaporator.Arrangement != "Independent")
                 continue;
             var basis = PlantCompositionService.ReadMachine(machine.ProjectJson).SystemDesign.Basis;
-            plan.AssemblyTest.Controls.IndependentLoads.Add(new()
+            plan.AssemblyTest.Controls.IndependentLoops.Add(new()
             {
                 MachineId = machine.InstanceId,
                 ReturnWaterMassKg = (basis.EvaporatorFlowKgPerSecond ?? 1) * plan.ThermalResponse.EvaporatorReturnTimeConstantSeconds,
@@ -355,7 +355,7 @@ public sealed class AssemblyPlantTestRunner : IPlantTestRunner, IDisposable
             Error("EnableMapping", "Choose the module's writable digital enable input, or configure explicit module schedules matching PlantTest authority.");
         foreach (var criterion in plan.AcceptanceCriteria.Where(c => c.Enabled))
         {
-            if (criterion.Kind == PlantTestCriterionKind.AllChillersReady && !TryPoint(plan.PointMappings.ChillerReady, out _, out _, false))
+            if (criterion.Kind == PlantTestCriterionKind.StartupReadyWithinSeconds && !TryPoint(plan.PointMappings.ChillerReady, out _, out _, false))
                 Error("ReadyMapping", "Select a scoped chiller-ready input for the startup criterion.");
             else if (criterion.Kind is PlantTestCriterionKind.RefrigerantLevelWithinBand
                 or PlantTestCriterionKind.CondenserDeltaWithinBand or PlantTestCriterionKind.NoActiveAlarmsOrFaults

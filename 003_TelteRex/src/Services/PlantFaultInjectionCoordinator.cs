@@ -120,7 +120,7 @@ public sealed class PlantFaultInjectionCoordinator : IDisposable
             .Where(t => t.Kind is not AlarmFaultTargetKind.Plant and not AlarmFaultTargetKind.SupplyGroup && t.Id is not "water:all")
             .Select(t => configured.GetValueOrDefault(t.Id) ?? new EquipmentPowerProfile
             {
-                TargetId = t.Id, Backup = t.Kind == AlarmFaultTargetKind.Compressor ? BackupSupplyKind.Local : BackupSupplyKind.None,
+                TargetId = t.Id, Backup = t.Kind == AlarmFaultTargetKind.Compressor ? BackupSupplyKind.Capacitor : BackupSupplyKind.None,
                 RequireRestartAcknowledgement = t.Kind == AlarmFaultTargetKind.Compressor
             })];
     }
@@ -401,13 +401,12 @@ public sealed class PlantFaultInjectionCoordinator : IDisposable
         // unexercised counts as Incomplete, an optional one as not indicative.
         if (!e.Schedule.Occurs)
         {
-            e.State = "Skipped"; e.Verdict = draft.RequiredEvent ? InjectionVerdict.Incomplete : InjectionVerdict.BenignNotIndicative;
+            e.State = "Skipped"; e.Verdict = draft.RequiredEvent ? InjectionVerdict.Incomplete : InjectionVerdict.NotExercised;
             Write("Skipped", e.Schedule); return;
         }
         e.Started = e.LastSample = now; e.HasStarted = true; e.State = "Active";
         switch (draft.Kind)
         {
-            case AlarmFaultInjectionKind.AlarmForce:
             case AlarmFaultInjectionKind.AlarmBit:
                 var runtime = new AlarmFaultInjectionRuntimeService(_license, CaptureContext, id => CompressorInstances.FirstOrDefault(c => "compressor-" + c.CompressorNumber == id), action => action(), new(), _now,
                     new AlarmFaultInjectionHistoryStore(EvidenceDirectory));
@@ -483,7 +482,7 @@ public sealed class PlantFaultInjectionCoordinator : IDisposable
                 // stimulus, a valid baseline, and either detection or an expired response
                 // deadline; any gap gives Incomplete rather than a failure.
                 e.Verdict = e.Coverage && e.StimulusObserved && e.BaselineValid && (e.Detected || now - e.Started >= draft.ResponseDeadlineSeconds)
-                    ? e.Detected && e.Recovered ? InjectionVerdict.Passed : InjectionVerdict.ConfirmedFailure : InjectionVerdict.Incomplete;
+                    ? e.Detected && e.Recovered ? InjectionVerdict.Passed : InjectionVerdict.Failed : InjectionVerdict.Incomplete;
                 e.State = "Completed";
                 e.Detail = $"Stimulus observed: {e.StimulusObserved}; response by deadline: {e.Detected}; stable response recovery: {e.Recovered}; coverage: {e.Coverage}.";
                 Write("Completed", new { e.Schedule.Id, e.Verdict, e.Detail });

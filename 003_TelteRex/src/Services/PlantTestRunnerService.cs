@@ -89,7 +89,7 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
             sample.LoadKw) with
         {
             ModeledEnteringCelsius = FiniteOverview(modeledEntering),
-            ModeledLeavingCelsius = modeledLeaving is { Quality: ReusableQuality.Good, Type: ReusableValueType.Number }
+            ModeledLeavingCelsius = modeledLeaving is { Quality: SystemPointQuality.Good, Type: ReusableSignalType.Number }
                 ? FiniteOverview(modeledLeaving.Value) : null
         };
         if (_overviewHeader.IsCampusTest == true && sample.Building is { } building)
@@ -103,7 +103,7 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
         // Read advances _overviewWritePosition, so each journal write is attached to exactly one
         // frame.
         var writes = _compressorServer.WriteJournal.Read(ref _overviewWritePosition);
-        frame = frame with { Writes = writes.Writes, OmittedWrites = writes.Omitted };
+        frame = frame with { Writes = writes.writes, OmittedWrites = writes.lost };
         _overviewSamples.Add(frame);
         _writer.WriteOverviewSample(frame);
     }
@@ -123,7 +123,7 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
                 _lastLiveWriteCapture = null;
             }
             var values = _graph.GetReusableRuntimeSnapshot().NodeValues;
-            double? Value(string id) => values.TryGetValue(id, out var v) && v.Quality == ReusableQuality.Good ? FiniteOverview(v.Value) : null;
+            double? Value(string id) => values.TryGetValue(id, out var v) && v.Quality == SystemPointQuality.Good ? FiniteOverview(v.Value) : null;
             var time = _runtime.SimulationTimestampUtc;
             // Writes are drained only once per simulation tick. Repeated calls within the same
             // tick return an empty write list with no omissions.
@@ -134,7 +134,7 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
             return (_overviewLiveHeader, CaptureOverviewFrame(_overviewLiveHeader, 0, time, "",
                 Value("point-entering-water"), Value("block-ti2-response"), Value("block-ti2-limit"), null) with
             {
-                Writes = writes.Writes, OmittedWrites = writes.Omitted
+                Writes = writes.writes, OmittedWrites = writes.lost
             });
         }
     }
@@ -969,7 +969,7 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
             {
                 foreach (var id in ids)
                     if (modeled.TryGetValue(id, out var flowValue) &&
-                        flowValue.Quality == ReusableQuality.Good && double.IsFinite(flowValue.Value))
+                        flowValue.Quality == SystemPointQuality.Good && double.IsFinite(flowValue.Value))
                         return flowValue.Value;
                 return fallback;
             }
