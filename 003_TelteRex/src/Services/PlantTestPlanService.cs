@@ -116,14 +116,18 @@ public sealed class PlantTestPlanService
     public PlantTestPlan Clone(PlantTestPlan plan)
         => Normalize(JsonSerializer.Deserialize<PlantTestPlan>(JsonSerializer.Serialize(plan, JsonOptions), JsonOptions)!);
 
-    /// <summary>Plans with injection drafts need schema 10.1; the others keep what they have.</summary>
+    /// <summary>
+    /// Plans with injection drafts need at least schema 10.1 (a later one, such as the preview
+    /// schema 10.6, stays); the others keep what they have.
+    /// </summary>
     private static PlantTestPlan Normalize(PlantTestPlan plan)
     {
         plan.Phases ??= [];
         plan.AcceptanceCriteria ??= [];
         plan.InjectionDrafts ??= [];
-        if (plan.InjectionDrafts.Count > 0) plan.SchemaVersion = InjectionSchemaVersion;
-        else if (string.IsNullOrWhiteSpace(plan.SchemaVersion)) plan.SchemaVersion = BaseSchemaVersion;
+        if (string.IsNullOrWhiteSpace(plan.SchemaVersion)) plan.SchemaVersion = BaseSchemaVersion;
+        if (plan.InjectionDrafts.Count > 0 && (!Version.TryParse(plan.SchemaVersion, out var version) || version < Version.Parse(InjectionSchemaVersion)))
+            plan.SchemaVersion = InjectionSchemaVersion;
         return plan;
     }
 
