@@ -65,27 +65,33 @@ public sealed class PlantTestAnalysisService
 
         void Metric(string id, string name, double value, string unit, string interpretation)
             => summary.Metrics.Add(new PlantTestAnalysisMetric { Id = id, DisplayName = name, Value = value, UnitId = unit, Interpretation = interpretation });
-        void Finding(PlantTestAnalysisSeverity severity, string title)
-            => summary.Findings.Add(new PlantTestAnalysisFinding { Severity = severity, Title = title });
+        void Finding(PlantTestAnalysisSeverity severity, string code, string title, double? observed = null)
+            => summary.Findings.Add(new PlantTestAnalysisFinding { Severity = severity, Code = code, Title = title, ObservedValue = observed });
 
         AnalyzeSamples(root, summary, Metric, Finding);
         Metric("keyed-signal-samples", "Keyed signal samples", summary.KeyedSignalSampleCount, "count", "Samples of the keyed system signal catalog.");
         Metric("replay-input-frames", "Replay input frames", CountLines(Path.Combine(root, "replay-inputs.jsonl")), "count", "Frames available for isolated replay.");
         if (summary.Compatibility != PlantTestEvidenceCompatibility.ReplayCompatible)
-            Finding(PlantTestAnalysisSeverity.Warning, "Observation-only evidence: replay and tuning are unavailable for this run.");
+            Finding(PlantTestAnalysisSeverity.Warning, "ObservationOnlyEvidence", "Observation-only evidence: replay and tuning are unavailable for this run.");
         if (summary.Outcome == PlantTestOutcome.Fail)
-            Finding(PlantTestAnalysisSeverity.Error, "The run failed at least one acceptance criterion.");
+            Finding(PlantTestAnalysisSeverity.Error, "RunFailed", "The run failed at least one acceptance criterion.");
         if (summary.InjectionEvents.Count > 0)
-            Finding(PlantTestAnalysisSeverity.Information, $"{summary.InjectionEvents.Count} intentional fault/recovery event(s): diagnostic evidence, not a tuning source.");
+            Finding(PlantTestAnalysisSeverity.Information, "FaultInjectionEvidence", $"{summary.InjectionEvents.Count} intentional fault/recovery event(s): diagnostic evidence, not a tuning source.", summary.InjectionEvents.Count);
 
         var requests = ReadRequests(Path.Combine(root, "modbus-requests.jsonl"), out var droppedRecords);
-        Metric("modbus-request-trace-records", "Modbus request trace records", requests.Count + (droppedRecords > 0 ? 1 : 0), "count",
-            "Server request-validator records, one gap line per overflowed drain.");
+        Metric("modbus-request-trace-records", "Modbus request trace records", requests.Count, "count",
+            "Server request-validator records; overflowed drains are reported as a gap finding.");
         if (droppedRecords > 0)
-            Finding(PlantTestAnalysisSeverity.Warning, $"The Modbus request journal overflowed; {droppedRecords} request record(s) are missing from the evidence.");
+            Finding(PlantTestAnalysisSeverity.Warning, "ModbusRequestEvidenceGap", $"The Modbus request journal overflowed; {droppedRecords} request record(s) are missing from the evidence.", droppedRecords);
         var rejected = requests.Where(item => !item.Accepted && item.Endpoint.Contains("compressor", StringComparison.OrdinalIgnoreCase)).ToList();
-        if (rejected.Count > 0)
-            Finding(PlantTestAnalysisSeverity.Warning, $"The compressor Modbus server rejected {rejected.Count} request(s).");
+        // Rejections of several units within one second point at a shared cause, such as one
+        // synchronized controller write.
+        var synchronizedUnits = rejected.GroupBy(item => item.TimestampUtc.Ticks / TimeSpan.TicksPerSecond)
+            .Select(group => group.Select(item => item.UnitId).Distinct().Count()).DefaultIfEmpty().Max();
+        if (synchronizedUnits > 1)
+            Finding(PlantTestAnalysisSeverity.Warning, "CompressorModbusSynchronizedRejections", $"The compressor Modbus server rejected requests of {synchronizedUnits} units within one second.", synchronizedUnits);
+        else if (rejected.Count > 0)
+            Finding(PlantTestAnalysisSeverity.Warning, "CompressorModbusRejections", $"The compressor Modbus server rejected {rejected.Count} request(s).", rejected.Count);
 
         if (_externalControllerLogs is not null)
             AnalyzeExternalController(_externalControllerLogs.AnalyzeEvidenceDirectory(root), requests, summary, Metric, Finding);
@@ -93,7 +99,7 @@ public sealed class PlantTestAnalysisService
     }
 
     private static void AnalyzeSamples(string root, PlantTestEvidenceRunSummary summary,
-        Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string> finding)
+        Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string, string, double?> finding)
     {
         var path = Path.Combine(root, "samples.csv");
         if (!File.Exists(path)) return;
@@ -126,8 +132,8 @@ public sealed class PlantTestAnalysisService
         if (compared > 0)
             metric("capacity-tracking-rmse", "Capacity tracking RMSE", Math.Sqrt(squared / compared), "kW",
                 "Recorded cooling capacity (flow × cp × ΔT) against the scheduled load.");
-        if (maximumStale > 0) finding(PlantTestAnalysisSeverity.Warning, $"Up to {maximumStale:0} stale point(s) were recorded during the run.");
-        if (maximumConflicts > 0) finding(PlantTestAnalysisSeverity.Warning, $"Up to {maximumConflicts:0} output ownership conflict(s) were recorded during the run.");
+        if (maximumStale > 0) finding(PlantTestAnalysisSeverity.Warning, "StalePoints", $"Up to {maximumStale:0} stale point(s) were recorded during the run.", maximumStale);
+        if (maximumConflicts > 0) finding(PlantTestAnalysisSeverity.Warning, "OwnershipConflicts", $"Up to {maximumConflicts:0} output ownership conflict(s) were recorded during the run.", maximumConflicts);
     }
 
     /// <summary>
@@ -135,7 +141,7 @@ public sealed class PlantTestAnalysisService
     /// within the correlation window: a rejected request explains it, an accepted one does not.
     /// </summary>
     private static void AnalyzeExternalController(ExternalControllerModbusLogAnalysis log, IReadOnlyList<RequestRecord> requests,
-        PlantTestEvidenceRunSummary summary, Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string> finding)
+        PlantTestEvidenceRunSummary summary, Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string, string, double?> finding)
     {
         if (!log.Exists) return;
         var acceptance = summary.ExternalControllerAcceptance;
@@ -188,12 +194,13 @@ public sealed class PlantTestAnalysisService
             : acceptance.ErrorEventCount > 0 ? (PlantTestModbusAcceptanceState.Watch, $"{acceptance.ErrorEventCount} controller error(s) without a simulator rejection.", "Check the controller's network and timing outside the simulator.")
             : !acceptance.ThreeUnitCoverage ? (PlantTestModbusAcceptanceState.Incomplete, $"The log covers {acceptance.DetectedUnitCount} unit(s); three are required.", "Log every compressor unit of the controller.")
             : (PlantTestModbusAcceptanceState.Pass, "No controller Modbus error across all three units.", "None.");
-        if (windows.Any(group => group.Select(item => item.UnitId).Distinct().Count() > 1))
-            finding(PlantTestAnalysisSeverity.Warning, "External controller Modbus errors rose on several units at the same time.");
+        var synchronizedUnits = windows.Select(group => group.Select(item => item.UnitId).Distinct().Count()).DefaultIfEmpty().Max();
+        if (synchronizedUnits > 1)
+            finding(PlantTestAnalysisSeverity.Warning, "ExternalControllerSynchronizedModbusErrors", "External controller Modbus errors rose on several units at the same time.", synchronizedUnits);
         if (acceptance.SimulatorRejectionCount > 0)
-            finding(PlantTestAnalysisSeverity.Error, "External controller errors match simulator rejections.");
+            finding(PlantTestAnalysisSeverity.Error, "ExternalControllerErrorsMatchSimulatorRejections", "External controller errors match simulator rejections.", acceptance.SimulatorRejectionCount);
         if (acceptance.SimulatorAcceptedCount > 0)
-            finding(PlantTestAnalysisSeverity.Warning, "External controller errors occurred after the simulator accepted the request.");
+            finding(PlantTestAnalysisSeverity.Warning, "ExternalControllerErrorsAfterSimulatorAcceptance", "External controller errors occurred after the simulator accepted the request.", acceptance.SimulatorAcceptedCount);
     }
 
     private sealed record RequestRecord(DateTime TimestampUtc, string Endpoint, int UnitId, string FunctionCode, string ResultCode,
@@ -211,14 +218,14 @@ public sealed class PlantTestAnalysisService
             var root = document.RootElement;
             string Text(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
             int? Integer(string name) => root.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : null;
-            if (Text("Kind") == "CaptureGap")
+            if (Text("recordType") == "CaptureGap")
             {
-                droppedRecords += root.TryGetProperty("DroppedRecordCount", out var dropped) && dropped.TryGetInt64(out var count) ? count : 0;
+                droppedRecords += root.TryGetProperty("droppedRecordCount", out var dropped) && dropped.TryGetInt64(out var count) ? count : 0;
                 continue;
             }
-            output.Add(new RequestRecord(root.TryGetProperty("TimestampUtc", out var time) && time.TryGetDateTime(out var utc) ? utc.ToUniversalTime() : default,
-                Text("Endpoint"), Integer("UnitIdentifier") ?? 0, Text("FunctionCode"), Text("ResultCode"), Integer("StartingAddress"), Integer("Quantity"),
-                root.TryGetProperty("Accepted", out var accepted) && accepted.ValueKind == JsonValueKind.True));
+            output.Add(new RequestRecord(root.TryGetProperty("timestampUtc", out var time) && time.TryGetDateTime(out var utc) ? utc.ToUniversalTime() : default,
+                Text("endpoint"), Integer("unitId") ?? 0, Text("functionCode"), Text("resultCode"), Integer("startingAddressZeroBased"), Integer("quantity"),
+                root.TryGetProperty("accepted", out var accepted) && accepted.ValueKind == JsonValueKind.True));
         }
         return output;
     }

@@ -509,11 +509,11 @@ internal sealed class PlantTestEvidenceWriter : IDisposable
         {
             _modbusRequests.WriteLine(JsonSerializer.Serialize(new
             {
-                Kind = "CaptureGap",
-                request.ElapsedSeconds,
-                DroppedRecordCount = request.Batch.DroppedRecordCount,
-                request.Batch.LastSequence,
-                Description = "The bounded Modbus request journal overflowed before this evidence drain."
+                recordType = "CaptureGap",
+                elapsedSeconds = request.ElapsedSeconds,
+                droppedRecordCount = request.Batch.DroppedRecordCount,
+                lastSequence = request.Batch.LastSequence,
+                description = "The bounded Modbus request journal overflowed before this evidence drain."
             }, JsonLineOptions));
         }
 
@@ -521,24 +521,24 @@ internal sealed class PlantTestEvidenceWriter : IDisposable
         {
             _modbusRequests.WriteLine(JsonSerializer.Serialize(new
             {
-                Kind = "Request",
-                record.Sequence,
-                record.TimestampUtc,
-                request.ElapsedSeconds,
-                record.Endpoint,
-                ConnectionType = record.ConnectionType?.ToString() ?? "Unknown",
-                record.UnitIdentifier,
-                FunctionCode = record.FunctionCode.ToString(),
-                FunctionCodeValue = (int)record.FunctionCode,
-                record.StartingAddress,
-                DisplayRegister = DisplayRegister(record.FunctionCode, record.StartingAddress),
-                record.Quantity,
-                ResultCode = record.ResultCode.ToString(),
-                ResultCodeValue = (int)record.ResultCode,
-                Accepted = record.ResultCode == FluentModbus.ModbusExceptionCode.OK,
-                record.ValidatorDurationMicroseconds,
-                record.ManagedThreadId,
-                Semantics = "server request-validator callback; not controller round-trip latency"
+                recordType = "Request",
+                sequence = record.Sequence,
+                timestampUtc = record.TimestampUtc,
+                elapsedSeconds = request.ElapsedSeconds,
+                endpoint = record.Endpoint,
+                connectionType = record.ConnectionType?.ToString() ?? "Unknown",
+                unitId = record.UnitIdentifier,
+                functionCode = record.FunctionCode.ToString(),
+                functionCodeValue = (int)record.FunctionCode,
+                startingAddressZeroBased = record.StartingAddress,
+                displayRegister = DisplayRegister(record.FunctionCode, record.StartingAddress),
+                quantity = record.Quantity,
+                resultCode = record.ResultCode.ToString(),
+                resultCodeValue = (int)record.ResultCode,
+                accepted = record.ResultCode == FluentModbus.ModbusExceptionCode.OK,
+                validatorDurationMicroseconds = record.ValidatorDurationMicroseconds,
+                managedThreadId = record.ManagedThreadId,
+                durationScope = "server request-validator callback; not controller round-trip latency"
             }, JsonLineOptions));
         }
     }
