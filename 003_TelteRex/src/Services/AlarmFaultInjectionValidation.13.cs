@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telrirel.IO;
-using Telrirel.IO.Modbus;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using TelteRex.Models;
 using TelteRex.ViewModels;
 using TelteRex.Services;
 using PidLab.Core;
-using PidLab.Core.Models;
-using PidLab.Core.Services;
 
 namespace TelteRex.Services
 {

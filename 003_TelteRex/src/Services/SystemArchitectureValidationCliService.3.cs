@@ -1,9 +1,4 @@
-using TelteRex.Application.Services;
-using TelteRex.Hosting;
-using TelteRex.Infrastructure;
-using TelteRex.Infrastructure.Persistence;
 using TelteRex.Models;
-using TelteRex.Services.SystemSignalExplorer;
 using TelteRex.ViewModels;
 using PidLab.Core;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using TelteRex.Models;
-using TelteRex.Services.ApplicationValidation;
 using TelteRex.ViewModels;
 using TelteRex.Views.Controls;
 using PidLab.Core;

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.Utilities;
 using TelteRex.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Windows.Controls;
 using TelteRex.Models;
 using TelteRex.ViewModels;
-using PidLab.Core.Models;
 
 namespace TelteRex.Services;
 

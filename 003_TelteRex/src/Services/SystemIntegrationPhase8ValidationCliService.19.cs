@@ -1,5 +1,4 @@
 using TelteRex.Models;
-using Kiltech.Runtime.Protocols;
 
 namespace TelteRex.Services;
 

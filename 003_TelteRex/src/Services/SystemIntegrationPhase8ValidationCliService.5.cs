@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using TelteRex.App.Application;
-using TelteRex.Framework.Runtime;
-using TelteRex.Framework.Runtime.Points;
 using TelteRex.Models;
 
 namespace TelteRex.Services;
@@ -26,6 +23,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         PlantProgramService programService = new(environment.Registry, environment.Library, environment.SystemSignals);
         PlantIntegrationGraphComposer composer = new();
         List<ReferenceExampleResult> results = new();
+        ExampleContext context = new() { environment = environment, composer = composer, referencePackage = referencePackage, programService = programService, planService = planService, outputDirectory = outputDirectory };
 
         ProjectPlantTopologyDefinition modulatingFlashTank = CreateTopology(
             "VTX1600",
@@ -246,7 +244,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         // The last four point arguments are the analog flow, the flash-tank level output and the
         // ready output set above, and they must match the ids in the topology. The 138 value is
         // the same as NormalFlowKgPerSecond in the evaporator confirmation.
-        results.Add(RunReferenceExampleCore(
+        results.Add(BuildReferenceExample(
             "Example 1 · Water-cooled VTX1600 / TTS300 / VTX1600 R134a",
             "WaterCooled_3xVTX1600_R134a_FlashTank1A",
             modulatingFlashTank,
@@ -256,7 +254,8 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "water-loop-io/points/AnalogInput1",
             "water-loop-io/points/AnalogInput6",
             "water-loop-io/points/DigitalInput3",
-            false));
+            false,
+            ref context));
 
         // The air-cooled examples use per-compressor heat exchangers in place of the flash tank
         // and water-cooled condenser.
@@ -299,7 +298,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         };
         // An empty level point is passed because there is no flash tank here; 30 matches
         // NormalFlowKgPerSecond above.
-        results.Add(RunReferenceExampleCore(
+        results.Add(BuildReferenceExample(
             "Example 2 · Air-cooled 3×VTS350 R134a",
             "AirCooled_3xVTS350_R134a_PerCompressorHeatExchangers",
             air350,
@@ -309,7 +308,8 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "water-loop-io/points/AnalogInput7",
             string.Empty,
             "water-loop-io/points/DigitalInput3",
-            false));
+            false,
+            ref context));
 
         // Example 3 uses two air-cooled circuits, each with two TTS350 compressors and two heat exchangers.
         ProjectPlantTopologyDefinition tts350 = CreateTopology(
@@ -349,7 +349,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             MinimumFlowKgPerSecond = 8.0
         };
         // The final argument is true only here, for the two-circuit example.
-        results.Add(RunReferenceExampleCore(
+        results.Add(BuildReferenceExample(
             "Example 3 · Air-cooled 4×TTS350 R515B, two circuits",
             "AirCooled_4xTTS350_R515B_2Circuits_4HeatExchangers",
             tts350,
@@ -359,7 +359,8 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "water-loop-io-2/points/AnalogInput1",
             string.Empty,
             "water-loop-io-2/points/DigitalInput1",
-            true));
+            true,
+            ref context));
 
         // The results list holds the three examples in the order they were run.
         return results;

@@ -7,9 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using TelteRex.Models;
 using TelteRex.ViewModels;
-using PidLab.Core.Adapters;
-using PidLab.Core.Interop;
-using PidLab.Core.Runtime;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace TelteRex.Services;

@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using TelteRex.Models;
 using TelteRex.ViewModels;
-using PidLab.Core.Plc;
 
 namespace TelteRex.Services;
 

@@ -1,0 +1,15 @@
+namespace TelteRex.Services;
+
+public sealed partial class SystemIntegrationPhase8ValidationCliService
+{
+    /// <summary>
+    /// The environment of a Phase 23 scene check and its simulated clock, which AdvanceCycles moves
+    /// on by 100 ms a cycle.
+    /// </summary>
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+    private struct Phase23SceneContext
+    {
+        public Phase8Environment environment;
+        public DateTime timestamp;
+    }
+}
