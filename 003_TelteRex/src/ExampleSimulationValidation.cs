@@ -136,13 +136,13 @@ namespace TelteRex
             {
                 // Perform comparison and generate report
                 Console.WriteLine("Comparing data...\n");
-                // Positional arguments here are the output format "text" and 1.0, the same value
-                // passed with the 1-second sampling in the other examples.
+                // The positional arguments after the paths are compressor 1 and the output format
+                // "text".
                 var result = validationManager.ValidateSimulation(
                     realDataPath,
                     simulatedDataPath,
                     reportPath,
-                    1.0,
+                    1,
                     "text"
                 );
 
@@ -196,7 +196,7 @@ namespace TelteRex
                     realDataPath,
                     simulatedDataPath,
                     reportPath,
-                    1.0
+                    1
                 );
 
                 // Display results by state
@@ -329,7 +329,7 @@ namespace TelteRex
                 csvPaths[0],
                 validationManager.CreatedLogFiles[0],
                 reportPath,
-                1.0,
+                1,
                 "html"
             );
 

@@ -119,10 +119,19 @@ public sealed class ChillerControllerConnectionDefaults
 }
 
 /// <summary>
-/// One compressor entry of a chiller model; no member is read yet.
+/// One compressor entry of a chiller model: its name, its role in staging and the behaviour
+/// identity its model profile and behaviour table resolve from.
 /// </summary>
 public sealed class ChillerCompressorDefinition
 {
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("role")]
+    public string Role { get; set; } = string.Empty;
+
+    [JsonPropertyName("identity")]
+    public CompressorBehaviorIdentity Identity { get; set; } = CompressorBehaviorIdentity.Unknown;
 }
 
 /// <summary>

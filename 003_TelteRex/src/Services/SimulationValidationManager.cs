@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using TelteRex.Models;
 
@@ -47,7 +48,7 @@ public class SimulationValidationManager : IDisposable
         if (loggingSettings is not null && loggingSettings.Enabled)
         {
             _logger = new SimulationDataLogger(
-                outputFolder: loggingSettings.OutputPath,
+                baseOutputPath: loggingSettings.OutputPath,
                 maxRowsPerFile: loggingSettings.MaxRowsPerFile,
                 includeMetadata: loggingSettings.IncludeMetadata,
                 timestampFilenames: loggingSettings.TimestampFilenames);

@@ -131,8 +131,8 @@ namespace TelteRex.Services
                     sb.AppendLine($"  MAPE:                 {metric.MeanAbsolutePercentageError,10:F2}%");
                 sb.AppendLine($"  Correlation (R):      {metric.CorrelationCoefficient,10:F4}");
                 sb.AppendLine($"  R-Squared (R²):       {metric.RSquared,10:F4}");
-                sb.AppendLine($"  Real Range:           [{metric.RealValueRange.Min:F2}, {metric.RealValueRange.Max:F2}]");
-                sb.AppendLine($"  Sim Range:            [{metric.SimulatedValueRange.Min:F2}, {metric.SimulatedValueRange.Max:F2}]");
+                sb.AppendLine($"  Real Range:           [{metric.RealValueRange.min:F2}, {metric.RealValueRange.max:F2}]");
+                sb.AppendLine($"  Sim Range:            [{metric.SimulatedValueRange.min:F2}, {metric.SimulatedValueRange.max:F2}]");
                 
                 var paramGrade = GetGradeLetter(metric.AccuracyScore);
                 sb.AppendLine($"  Accuracy Score:       {metric.AccuracyScore,10:F1}% ({paramGrade})");
