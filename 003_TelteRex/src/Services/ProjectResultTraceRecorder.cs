@@ -46,7 +46,7 @@ internal sealed class ProjectResultTraceRecorder : IDisposable
     /// </summary>
     internal static string[] ChannelIds(PlantTestPlan plan) => Channels
         .Where(c => c.Id != "refrigerantLevel" || !string.IsNullOrWhiteSpace(plan.PointMappings.RefrigerantLevelPercent))
-        .Where(c => plan.CondenserType == default(CondenserType) || (c.Id != "condenserFlow" && c.Id != "condenserEntering" && c.Id != "condenserLeaving"))
+        .Where(c => plan.CondenserType == default(PlantTestCondenserType) || (c.Id != "condenserFlow" && c.Id != "condenserEntering" && c.Id != "condenserLeaving"))
         .Select(c => c.Id).ToArray();
     private readonly MemoryStream _bytes = new();
     private readonly GZipStream _gzip;
