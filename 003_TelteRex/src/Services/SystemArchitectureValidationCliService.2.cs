@@ -422,6 +422,73 @@ public sealed partial class SystemArchitectureValidationCliService
             failures.Add(name + ": " + details);
     }
 
+    /// <summary>
+    /// Builds the canonical system catalog from a plant topology with no equipment registered,
+    /// round-trips it through the project model, compiles the canonical temperature bridge against
+    /// the system signals alone, checks protocol bind failures, then renders the communication
+    /// workspace.
+    /// </summary>
+    private static SystemArchitectureValidationResult Validate(string screenshotPath)
+    {
+        var checks = new List<SystemArchitectureValidationCheck>();
+        var failures = new List<string>();
+        var registry = new SystemPointRegistry();
+        var signals = new SystemSignalRegistry();
+        var one = Topology(1);
+        signals.ReplaceCatalog(PlantSystemSignalCatalogService.BuildObjects(one), PlantSystemSignalCatalogService.BuildSignals(one),
+            PlantSystemSignalCatalogService.BuildCompatibilityAliases(one));
+        var snapshot = signals.CreateSnapshot();
+        bool HasSignal(SystemSignalSnapshot catalog, SystemSignalId id) => catalog.Signals.Any(item => item.Definition.Id == id);
+        Add(checks, failures, "The canonical catalog stands without any equipment",
+            registry.CreateSnapshot().Devices.Count == 0 && snapshot.Objects.Count > 0
+            && HasSignal(snapshot, PlantSystemSignalIds.CircuitEnteringWaterTemperature(1))
+            && HasSignal(snapshot, PlantSystemSignalIds.CircuitLeavingWaterTemperature(1)),
+            $"{snapshot.Objects.Count} objects, {snapshot.Signals.Count} signals, {snapshot.CompatibilityAliases.Count} aliases; no devices.");
+
+        var two = Topology(2);
+        var twoCircuitSignals = PlantSystemSignalCatalogService.BuildSignals(two);
+        Add(checks, failures, "A second circuit adds its own canonical signals",
+            twoCircuitSignals.Any(item => item.Id == PlantSystemSignalIds.CircuitEnteringWaterTemperature(2))
+            && !HasSignal(snapshot, PlantSystemSignalIds.CircuitEnteringWaterTemperature(2)),
+            $"one circuit={snapshot.Signals.Count} signals; two circuits={twoCircuitSignals.Count} signals.");
+
+        var model = ProjectModel(snapshot);
+        var reloaded = JsonSerializer.Deserialize<ProjectSystemModelDefinition>(JsonSerializer.Serialize(model, JsonOptions), JsonOptions)!;
+        Add(checks, failures, "The project system model round-trips the catalog",
+            reloaded.Objects.Select(item => item.Id).SequenceEqual(model.Objects.Select(item => item.Id))
+            && reloaded.Signals.Select(item => item.Id).SequenceEqual(model.Signals.Select(item => item.Id))
+            && reloaded.CompatibilityAliases.Count == model.CompatibilityAliases.Count,
+            $"objects={reloaded.Objects.Count}; signals={reloaded.Signals.Count}; aliases={reloaded.CompatibilityAliases.Count}.");
+
+        var compiled = new ReusableIntegrationGraphCompiler(registry, new ReusableBlockLibrary(), new ReusableFormulaCompiler(), null, signals)
+            .Compile(CanonicalTemperatureGraph());
+        Add(checks, failures, "Signal Logic binds canonical signals without equipment points",
+            compiled.Succeeded,
+            compiled.Succeeded ? "Circuit 1 entering water feeds circuit 1 leaving water through a unit scale."
+                : string.Join("; ", compiled.Diagnostics.Select(item => item.Code + ": " + item.Message)));
+
+        ValidateProtocolBindFailures(checks, failures);
+
+        using var runtime = new SystemIntegrationRuntimeService();
+        var viewModel = new SystemIntegrationViewModel(registry, new ValidationLicenseService(), new ValidationNavigationService(),
+            new WaterLoopIntegrationService(runtime));
+        string screenshot = RenderCommunicationScreenshot(screenshotPath, viewModel);
+        Add(checks, failures, "The communication workspace renders",
+            File.Exists(screenshot) && new FileInfo(screenshot).Length > 10_000,
+            $"{Path.GetFileName(screenshot)} ({new FileInfo(screenshot).Length:N0} bytes).");
+
+        return new SystemArchitectureValidationResult
+        {
+            CapturedUtc = DateTime.UtcNow,
+            Passed = failures.Count == 0,
+            ObjectCount = snapshot.Objects.Count,
+            SignalCount = snapshot.Signals.Count,
+            CommunicationScreenshotPath = screenshot,
+            Checks = checks,
+            Failures = failures
+        };
+    }
+
     private static string Markdown(SystemArchitectureValidationResult result)
     {
         var document = new StringBuilder();

@@ -296,7 +296,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
                     "The Design workspace has no action disclosure.");
             pin.IsChecked = true;
             page.UpdateLayout();
-            var continueButton = DescendantButtons(page)
+            var continueButton = Buttons(page)
                 .FirstOrDefault(button => button.Command == viewModel.ContinueDesignCommand)
                 ?? throw new InvalidOperationException(
                     "The Design workspace has no visible Continue action.");
