@@ -1,3 +1,4 @@
+using TelteRex.Models;
 using System.IO;
 using System.Text.Json;
 
@@ -53,5 +54,55 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             File.WriteAllText(absolutePrefix + ".failure.txt", ex.ToString());
             return 2;
         }
+    }
+
+    /// <summary>
+    /// The default run, with no mode option: a water-cooled three-compressor reference applied,
+    /// composed, compiled and captured as the reference project, then the shared project contract,
+    /// the unified level editor, the equipment environment round trip, logical roles and protocol
+    /// adapters, the water-cooled fixture matrix, the circuit level response and the final-phase
+    /// reference examples, and last the control-quality monitor render.
+    /// </summary>
+    private static Phase8ValidationResult Validate(string prefix, IServiceProvider services)
+    {
+        var checks = new List<Phase8ValidationCheck>();
+        var failures = new List<string>();
+        var work = prefix + "_Work";
+        Directory.CreateDirectory(work);
+        using var environment = CreateEnvironment();
+        var topologyService = new PlantIntegrationTopologyService();
+        var applied = topologyService.Apply(CreateTopology("VTX1600", "R134a", 3, new[] { 1, 1, 1 }, "FlashTank"));
+        if (!applied.Succeeded)
+            throw new InvalidOperationException(string.Join("; ", applied.Diagnostics.Select(item => item.Code + ": " + item.Message)));
+        var reference = topologyService.Current;
+        environment.SynchronizeSystemSignals(reference);
+        var graph = new PlantIntegrationGraphComposer().Compose(reference, null);
+        var compiled = environment.ReusableCompiler.Compile(graph);
+        Add(checks, failures, "Water-cooled reference composes and compiles", compiled.Succeeded,
+            $"nodes={graph.Nodes.Count}; links={graph.Links.Count}; " + string.Join("; ", compiled.Diagnostics.Select(item => item.Code)));
+        var referencePackage = environment.Packages.CaptureCurrent("Phase 8 reference", "Water-cooled reference project", environment.Graph.ProjectId);
+        referencePackage.PlantTopology = reference;
+
+        ValidateSharedProjectContract(checks, failures, work);
+        ValidateUnifiedLevelEditor(work, checks, failures);
+        ValidateEquipmentEnvironmentRoundTrip(work, referencePackage, checks, failures);
+        ValidateLogicalRolesAndProtocolAdapters(environment, referencePackage, prefix, checks, failures);
+        AddWaterCooledFixtureMatrix(checks, failures, environment, reference);
+        ValidateCircuitLevelResponse(graph, reference, checks, failures);
+        var examples = CreateFinalPhaseReferenceExamples(environment, referencePackage, Path.Combine(work, "ReferenceExamples"));
+        Add(checks, failures, "Final-phase reference examples save, reload and carry valid Plant Tests",
+            examples.Count == 3 && examples.All(IsReferenceExampleValid),
+            string.Join(" | ", examples.Select(FormatReferenceExample)));
+
+        return new Phase8ValidationResult
+        {
+            Passed = failures.Count == 0,
+            SchemaVersion = referencePackage.SchemaVersion,
+            SampleProjectPath = examples.FirstOrDefault()?.ProjectPath ?? string.Empty,
+            ControlQualityScreenshotPath = RenderControlQualityMonitor(services, prefix + "_ControlQuality.png"),
+            Checks = checks,
+            Failures = failures,
+            TimestampUtc = DateTime.UtcNow
+        };
     }
 }
