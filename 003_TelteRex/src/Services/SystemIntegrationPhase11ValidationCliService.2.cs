@@ -240,13 +240,34 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             $"frames={replay.FrameCount}; outputs={replay.ComparedOutputCount}; missing={replay.MissingInputCount}; " +
             $"max error={replay.MaximumAbsoluteError:0.############}.");
 
-        // Evaporator capacity rises 7 kW each second, from 50 to 127 kW over 12 samples, with
-        // constant flow.
-        var physicalSamples = Enumerable.Range(0, 12).Select(static i => new PlantTestCandidatePhysicalSample
+        // Evaporator load rises 7 kW each second, from 50 to 127 kW over 12 samples, with a ready
+        // chiller, a constant 10 kg/s and 10 C entering water.
+        var physicalSamples = Enumerable.Range(0, 12).Select(static i => new PlantTestCandidatePhysicalSample(
+            i, i, 50 + 7 * i, true, 10, 10)).ToArray();
+        // The replayed evaporator leaving temperature for a capacity per sample index: 10 -
+        // capacity / (10 * heat capacity), so capacity 42 with heat capacity 4.2 gives 9. Quality
+        // is Good unless a quality function is given.
+        PlantTestReplayResult Snapshot(Func<int, double> capacity, Func<int, SystemPointQuality>? quality = null) => new()
         {
-            TimestampUtc = DateTime.UnixEpoch.AddSeconds(i), ElapsedSeconds = i, PhaseId = "step",
-            ChilledWaterFlowLitersPerSecond = 10, EvaporatorCapacityKw = 50 + 7 * i, CondenserCapacityKw = 70
-        }).ToArray();
+            Succeeded = true,
+            OutputSeries =
+            {
+                [plan.PointMappings.EvaporatorLeavingTemperature] = physicalSamples.Select(sample =>
+                    new PlantTestReplayOutputPoint(sample.ElapsedSeconds, 10 - (capacity(sample.Index) / (10 * plan.Fluid.HeatCapacityKjPerKgK)),
+                        quality?.Invoke(sample.Index) ?? SystemPointQuality.Good)).ToList()
+            }
+        };
+        // Starts from the passing chiller series, so the result still holds the evaporator output,
+        // then adds the vessel level and boundary residual series.
+        PlantTestReplayResult VesselSnapshot(Func<int, double> level, Func<int, double> boundary)
+        {
+            var result = Snapshot(static _ => 1);
+            result.OutputSeries[vesselDefinition.LevelOutputId] = physicalSamples.Select(sample =>
+                new PlantTestReplayOutputPoint(sample.ElapsedSeconds, level(sample.Index), SystemPointQuality.Good)).ToList();
+            result.OutputSeries[vesselDefinition.BoundaryResidualOutputId] = physicalSamples.Select(sample =>
+                new PlantTestReplayOutputPoint(sample.ElapsedSeconds, boundary(sample.Index), SystemPointQuality.Good)).ToList();
+            return result;
+        }
         var physicalPass = PlantTestCandidatePhysicalGateService.Evaluate("canonical-physical",
             Snapshot(static _ => 1), plan, physicalSamples);
         // A hostile replay. Index 6 is NaN, 7 is 1000, 9 and 10 are negative, and index 8 has bad
@@ -258,18 +279,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // A slower ramp of 3 kW each second, from 50 to 107 kW, while the replayed leaving
         // temperature stays flat at design. The gate must still reject it and count one
         // opposite-direction event.
-        var slowRampSamples = Enumerable.Range(0, 20).Select(static i => new PlantTestCandidatePhysicalSample
-        {
-            TimestampUtc = DateTime.UnixEpoch.AddSeconds(i), ElapsedSeconds = i, PhaseId = "step",
-            ChilledWaterFlowLitersPerSecond = 10, EvaporatorCapacityKw = 50 + 3 * i, CondenserCapacityKw = 70
-        }).ToArray();
+        var slowRampSamples = Enumerable.Range(0, 20).Select(static i => new PlantTestCandidatePhysicalSample(
+            i, i, 50 + 3 * i, true, 10, 10)).ToArray();
         var slowRampPlantTest = new TelteRex.Models.PlantTestReplayResult { Succeeded = true };
         slowRampPlantTest.OutputSeries[plan.PointMappings.EvaporatorLeavingTemperature] =
-            slowRampSamples.Select(sample => new PlantTestReplayOutputPoint
-            {
-                TimestampUtc = sample.TimestampUtc, ElapsedSeconds = sample.ElapsedSeconds, PhaseId = sample.PhaseId,
-                Value = plan.Design.EvaporatorLeavingCelsius
-            }).ToList();
+            slowRampSamples.Select(sample => new PlantTestReplayOutputPoint(
+                sample.ElapsedSeconds, plan.Design.EvaporatorLeavingCelsius, SystemPointQuality.Good)).ToList();
         var slowRampResult = PlantTestCandidatePhysicalGateService.Evaluate("slow-ramp-physical",
             slowRampPlantTest, plan, slowRampSamples);
         // Combining must fail when any one input fails.
