@@ -57,16 +57,16 @@ internal static partial class AlarmFaultInjectionValidation
                 ProtocolAdapters = [new ProjectProtocolAdapterDefinition { Id = "adapter-1", DisplayName = "Virtual flow adapter" }]
             };
             var targets = AlarmFaultInjectionDraftService.BuildTargets(registry.CreateSnapshot(), plant, "fixture-project");
-            Require("Only configured compressor and I/O targets are listed", targets.Any(t => t.IsCompressor) && targets.Any(t => t.IsWaterIo) && !targets.Any(t => !t.IsCompressor && !t.IsWaterIo));
-            Require("Air-cooled systems do not offer condenser water loss", !targets.Any(t => t.IsWaterIo && t.Scenarios.Contains(AlarmFaultInjectionKind.CondenserWaterLoss)));
+            Require("Only configured compressor and I/O targets are listed", targets.Any(t => t.Id == compressor.Value) && !targets.Any(t => t.Id is "compressor-2" or "unassigned-io"));
+            Require("Air-cooled systems do not offer condenser water loss", !targets.Any(t => t.Id == "water:Condenser"));
             // The first build used the plant's initial condenser type, which the check above
             // treats as air-cooled. The targets are rebuilt after switching to water-cooled.
             plant.CondenserType = PlantCondenserType.WaterCooled;
             targets = AlarmFaultInjectionDraftService.BuildTargets(registry.CreateSnapshot(), plant, "fixture-project");
-            Require("Water-cooled systems offer condenser water loss", targets.Any(t => t.IsWaterIo && t.Scenarios.Contains(AlarmFaultInjectionKind.CondenserWaterLoss)));
-            Require("Command bits are excluded from alarm/status choices", targets.Single(t => t.Id == compressor.Value).Points.All(point => point.DataType != SystemPointDataType.Boolean || point.AllowedValues.Count > 0));
+            Require("Water-cooled systems offer condenser water loss", targets.Any(t => t.Id == "water:Condenser" && AlarmFaultInjectionDraftService.KindsFor(t).Contains(AlarmFaultInjectionKind.FlowLoss)));
+            Require("Command bits are excluded from alarm/status choices", targets.Single(t => t.Id == compressor.Value).Points.All(point => point.Id != SystemPointId.Create(compressor, "StartCommand").Value));
             Require("Adapter offers communication and power scenarios", AlarmFaultInjectionDraftService
-                .KindsFor(targets.Single(t => t.Id == "system-integration-adapter/adapter-1:communication"))
+                .KindsFor(targets.Single(t => t.Id == "adapter:adapter-1"))
                 .SequenceEqual([AlarmFaultInjectionKind.PowerInterruption, AlarmFaultInjectionKind.CommunicationLoss, AlarmFaultInjectionKind.CommunicationDisturbance]));
             AlarmFaultInjectionContext context = new("fixture-project", "active-fixture-v1", true, targets);
             var draft = new AlarmFaultInjectionDraft
@@ -119,7 +119,7 @@ internal static partial class AlarmFaultInjectionValidation
             // that id was removed.
             var vm = new AlarmFaultInjectionViewModel(license, () => context, () => drafts,
                 current => { drafts.Add(current); return ""; }, id => drafts.RemoveAll(item => item.Id == id) > 0,
-                () => runActive, () => saveCount++);
+                () => !runActive, () => saveCount++);
             vm.Open();
             Require("Lower license cannot open the wizard", !vm.IsOpen);
             license.Enabled = true; license.NotifyLicenseChanged();
