@@ -260,12 +260,12 @@ namespace TelteRex
             // apply the same RPM thresholds.
             var trainer = new SimulationTableTrainer(dataLoader, stateEngine, config);
 
-            // The arguments after the paths are passed positionally: 1.0 and 5000 follow the
-            // 1-second spacing and 5000-row figures used elsewhere in this file, the lambda prints
-            // progress lines indented, and "TT" matches the suffix of the saved tables file.
+            // The arguments after the paths are passed positionally: compressor 1, at most 5000
+            // rows a file as elsewhere in this file, the lambda prints progress lines indented,
+            // and "TT" matches the suffix of the saved tables file.
             var tables = trainer.TrainFromCsvFiles(
                 csvPaths,
-                1.0,
+                1,
                 5000,
                 msg => Console.WriteLine($"  {msg}"),
                 "TT"

@@ -8,7 +8,7 @@ public class Phase9ToolTests
     private static SystemIntegrationPhase9ValidationCliService Tool()
     {
         var registry = new SystemPointRegistry();
-        var runtime = new SystemIntegrationRuntimeService(TimeSpan.FromMilliseconds(100), 256);
+        var runtime = new SystemIntegrationRuntimeService();
         var foundation = new SystemPointFoundationService(registry, runtime);
         var io = new IoModbusServerService(runtime);
         var compressors = new CompressorsModbusServerService(runtime);

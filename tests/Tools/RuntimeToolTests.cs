@@ -13,7 +13,7 @@ public class RuntimeToolTests
     public void The_runtime_validation_needs_the_phase0_baseline_and_passes_against_it()
     {
         var baseline = Path.GetFullPath(Path.Combine("Reports", "SystemIntegration", "Phase0", "SystemIntegrationBaseline_20260715.json"));
-        File.Delete(baseline);
+        if (File.Exists(baseline)) File.Delete(baseline);
         var prefix = Path.Combine(Directory.CreateTempSubdirectory().FullName, "runtime");
         string[] args = ["--validate-system-integration-runtime", "--soak-cycles", "200", "--output-prefix", prefix];
         var tool = new SystemIntegrationRuntimeValidationCliService();

@@ -57,8 +57,8 @@ public static class PortableReplayVerifier
             if (!graph.Succeeded || graph.Plan?.Signature != reference.ActiveGraphSignature)
                 throw new InvalidDataException("The captured graph cannot reproduce its recorded execution signature. " + string.Join("; ", graph.Diagnostics.Select(d => d.Message)));
             var runtime = new ReusableGraphExecutionEngine(null);
-            // Outputs are disabled so the replay drives nothing outside the verification.
-            runtime.Activate(graph.Plan, outputsEnabled: false);
+            // A fresh activation: no state is carried over, the recorded state is restored below.
+            runtime.Activate(graph.Plan, false);
             runtime.RestoreState(header.GraphState);
             var environment = package.EquipmentEnvironment;
             // The header's compressor numbers must equal both the prepared environment's

@@ -118,7 +118,7 @@ public sealed class SystemIntegrationRuntimeValidationCliService
         runtime.RegisterDevice(compressor, 16);
         runtime.RegisterDevice(peer, 16);
         runtime.RegisterDevice(io, 16,
-            commitCallback: ranges => published.AddRange(ranges));
+            publisher: ranges => published.AddRange(ranges));
 
         // The probe runs first in the program, so it records the versions of the input snapshot
         // before the sum node stages any output.
@@ -447,7 +447,7 @@ public sealed class SystemIntegrationRuntimeValidationCliService
         Add(checks, failures,
             "Manual override requires activation and release restores the prior owner",
             normalWriteAllowed && !inactiveOverride
-            && inactiveDiagnostic?.Code == nameof(OutputOwnershipDiagnosticCode.ManualOverrideNotActive)
+            && inactiveDiagnostic?.Code == "ManualOverrideNotActive"
             && activated && simulationBlocked
             && activeOwner == manual
             && released && restoredOwner == simulation,
@@ -461,14 +461,14 @@ public sealed class SystemIntegrationRuntimeValidationCliService
         Add(checks, failures,
             "Conflicting equal-priority writers produce a clear diagnostic",
             firstSystemWriter && !conflictingSystemWriter
-            && conflict?.Code == nameof(OutputOwnershipDiagnosticCode.ConflictingOutputOwners)
+            && conflict?.Code == "ConflictingOutputOwners"
             && ownership.Resolve(peerTarget) == integrationA,
             conflict?.Message ?? "No conflict diagnostic was produced.");
 
         // Multiple engineering signals may intentionally share one Modbus
         // word. Ownership is per signal/tag, not per physical register.
         using var packedRuntime = new SystemIntegrationRuntimeService(
-            TimeSpan.FromMilliseconds(100), capacityLimit: 32);
+            TimeSpan.FromMilliseconds(100), externalWriteCapacity: 32);
         var packedDevice = new SystemDeviceId("packed-water-loop-io");
         var packedTarget = new RegisterTarget(packedDevice, 3);
         var plantTest = new OutputOwner("plant-test-packed-di-1", OutputOwnerKind.PlantTest);
@@ -477,9 +477,9 @@ public sealed class SystemIntegrationRuntimeValidationCliService
         // The masks 0x0001 and 0x0002 do not overlap, so both claims on the same register are
         // expected to succeed.
         bool testOwnsDi1 = packedRuntime.Ownership.Activate(
-            packedTarget, plantTest, fieldMask: 0x0001, out _);
+            packedTarget, plantTest, writeMask: 0x0001, out _);
         bool logicOwnsDi2 = packedRuntime.Ownership.Activate(
-            packedTarget, logicTag, fieldMask: 0x0002, out _);
+            packedTarget, logicTag, writeMask: 0x0002, out _);
 
         var testWriter = new MaskedWriterNode(
             "packed-test-writer", packedTarget, rawValue: 1, writeMask: 0x0001, plantTest);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -124,7 +125,7 @@ public sealed class SystemPointFoundationValidationCliService
             Enum.GetValues<SystemPointDataType>().Length == 6,
             string.Join(", ", Enum.GetNames<SystemPointDataType>()));
         AddCheck(checks, "Point contract defines all required quality states",
-            Enum.GetValues<SystemPointQuality>().Length == 5,
+            Enum.GetValues<SystemPointQuality>().Length == 7,
             string.Join(", ", Enum.GetNames<SystemPointQuality>()));
         AddCheck(checks, "Point contract defines all required access modes",
             Enum.GetValues<SystemPointAccess>().Length == 5,
