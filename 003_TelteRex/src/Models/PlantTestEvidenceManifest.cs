@@ -79,6 +79,8 @@ public sealed class PlantTestAnalysisFinding
 {
     public PlantTestAnalysisSeverity Severity { get; set; }
     public string Title { get; set; } = string.Empty;
+    public string Code { get; set; } = string.Empty;
+    public double? ObservedValue { get; set; }
 }
 
 /// <summary>

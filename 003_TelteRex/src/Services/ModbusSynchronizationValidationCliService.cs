@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
@@ -111,8 +112,7 @@ public sealed class ModbusSynchronizationValidationCliService
             {
                 [10] = 1234,
                 [20] = 5678
-            },
-            allowExternalWriteLogging: false);
+            });
         // The request holds a duplicate (20), a negative address and an address above the range.
         // The expected result has exactly two entries, so duplicates are collapsed and invalid
         // addresses are dropped rather than rejected.
@@ -159,8 +159,7 @@ public sealed class ModbusSynchronizationValidationCliService
             {
                 [10] = 1234,
                 [20] = 5678
-            },
-            allowExternalWriteLogging: false);
+            });
         var afterUnchanged =
             service.CaptureSynchronizationMetrics();
         Add(
@@ -183,8 +182,7 @@ public sealed class ModbusSynchronizationValidationCliService
             {
                 [10] = 4321,
                 [20] = 5678
-            },
-            allowExternalWriteLogging: false);
+            });
         var afterMixed =
             service.CaptureSynchronizationMetrics();
         var changed = service.ReadHoldingRegisters(1, [10])[10];
@@ -207,8 +205,7 @@ public sealed class ModbusSynchronizationValidationCliService
         // applied write, not as a skip based on older history.
         service.WriteHoldingRegisters(
             1,
-            new Dictionary<int, ushort> { [10] = 1234 },
-            allowExternalWriteLogging: false);
+            new Dictionary<int, ushort> { [10] = 1234 });
         var afterBackToOriginal =
             service.CaptureSynchronizationMetrics();
         var restored = service.ReadHoldingRegisters(1, [10])[10];
@@ -243,11 +240,11 @@ public sealed class ModbusSynchronizationValidationCliService
             [VtStagingTargetOffset] = 650,
             [VtStagingPositionOffset] = 100
         };
-        service.WriteHoldingRegisters(1, stagingSnapshot, allowExternalWriteLogging: false);
+        service.WriteHoldingRegisters(1, stagingSnapshot);
         stagingSnapshot[VtStagingPositionOffset] = 200;
-        service.WriteHoldingRegisters(1, stagingSnapshot, allowExternalWriteLogging: false);
+        service.WriteHoldingRegisters(1, stagingSnapshot);
         stagingSnapshot[VtStagingPositionOffset] = 300;
-        service.WriteHoldingRegisters(1, stagingSnapshot, allowExternalWriteLogging: false);
+        service.WriteHoldingRegisters(1, stagingSnapshot);
         // Three words are read starting at the target offset. Index 2 is the position offset,
         // because 8433 - 8431 = 2.
         var stagingRegisters = client.ReadHoldingRegisters<ushort>(1, VtStagingTargetOffset, 3);
@@ -259,12 +256,11 @@ public sealed class ModbusSynchronizationValidationCliService
             $"target={stagingRegisters[0]}; actual={stagingRegisters[2]}.");
 
         service.WriteHoldingRegisters(
-            unitIdentifier: 1,
-            registerValuesByOffset: new Dictionary<int, ushort> { [VtBulkAddressOffset] = 48434 },
-            allowExternalWriteLogging: false);
+            unitId: 1,
+            registers: new Dictionary<int, ushort> { [VtBulkAddressOffset] = 48434 });
         // The bulk mirror copies the register named by the absolute address written at HR4832 into
         // HR4957. It expects the 300 left in the staging position by the previous step.
-        service.PerformVtBulkReading(1, allowExternalWriteLogging: false);
+        service.PerformVtBulkReading(1, enableLogging: false);
         var bulkValue = client.ReadHoldingRegisters<ushort>(1, VtBulkValueOffset, 1)[0];
         Add(
             checks,
@@ -297,13 +293,11 @@ public sealed class ModbusSynchronizationValidationCliService
         // must skip all three words.
         service.WriteHoldingRegisterRanges(
             2,
-            [new RegisterWriteRange(300, [11, 22, 33])],
-            allowExternalWriteLogging: false);
+            [new RegisterWriteRange(300, [11, 22, 33])]);
         var beforeRangeRepeat = service.CaptureSynchronizationMetrics();
         service.WriteHoldingRegisterRanges(
             2,
-            [new RegisterWriteRange(300, [11, 22, 33])],
-            allowExternalWriteLogging: false);
+            [new RegisterWriteRange(300, [11, 22, 33])]);
         var afterRangeRepeat = service.CaptureSynchronizationMetrics();
         var rangeRegisters = service.ReadHoldingRegisters(2, [300, 301, 302]);
         Add(
@@ -442,16 +436,12 @@ public sealed class ModbusSynchronizationValidationCliService
         var baseline = runtime.GetMetrics();
         server.WriteHoldingRegisters(
             1,
-            new Dictionary<int, ushort> { [123] = 456 },
-            allowExternalWriteLogging: false,
-            requestThroughSystemIntegration: true);
+            new Dictionary<int, ushort> { [123] = 456 }, queueIntegrationObservation: true);
         for (var index = 0; index < 50; index++)
         {
             server.WriteHoldingRegisters(
                 1,
-                new Dictionary<int, ushort> { [123] = 456 },
-                allowExternalWriteLogging: false,
-                requestThroughSystemIntegration: true);
+                new Dictionary<int, ushort> { [123] = 456 }, queueIntegrationObservation: true);
         }
         var afterRepeatedValue = runtime.GetMetrics();
         var cycle = runtime.ExecuteCycle(
@@ -863,8 +853,7 @@ public sealed class ModbusSynchronizationValidationCliService
                     offset => (ushort)(offset + unitId));
             service.WriteHoldingRegisters(
                 unitId,
-                values[unitId],
-                allowExternalWriteLogging: false);
+                values[unitId]);
         }
 
         var before = service.CaptureSynchronizationMetrics();
@@ -882,8 +871,7 @@ public sealed class ModbusSynchronizationValidationCliService
                 service.ReadHoldingRegisters(unitId, [3902, 7900]);
                 service.WriteHoldingRegisters(
                     unitId,
-                    values[unitId],
-                    allowExternalWriteLogging: false);
+                    values[unitId]);
             }
         }
         timer.Stop();
@@ -1047,8 +1035,8 @@ public sealed class ModbusSynchronizationValidationCliService
         using var server = new CompressorsModbusServerService(runtime);
         using var client = new FluentModbus.ModbusTcpClient();
         var port = GetFreeTcpPort();
-        server.StartTcp(IPAddress.Loopback, port, maxTcpClients: 2);
-        server.UpdateVtWritePrivilegeState(2, vtWritesAllowed: true, accessLevel: 0);
+        server.StartTcp(IPAddress.Loopback, port, compressorCount: 2);
+        server.UpdateVtWritePrivilegeState(2, isVt: false, writePrivilege: 0);
         client.Connect(new IPEndPoint(IPAddress.Loopback, port), ModbusEndianness.BigEndian);
         var faultManager = new FaultManager("TT", 1);
         var registry = new RegisterBindingRegistry();
@@ -1086,8 +1074,7 @@ public sealed class ModbusSynchronizationValidationCliService
             server.WriteHoldingRegisterRanges(
                 1,
                 cache.GetDirtyWriteRanges(),
-                allowExternalWriteLogging: true,
-                requestThroughSystemIntegration: true);
+                queueIntegrationObservation: true);
             cache.ClearDirtyTracking();
         }
         client.WriteSingleRegister(1, 225, 200);
@@ -1197,7 +1184,7 @@ public sealed class ModbusSynchronizationValidationCliService
             1,
             cache.GetDirtyWriteRanges(),
             true,
-            requestThroughSystemIntegration: true);
+            queueIntegrationObservation: true);
         Check("Local gauge edits publish whole absolute kPa without changing displayed limits",
             SuctionAlarmLimit() == 34 && SuctionFaultLimit() == 31 &&
             ReadWire(225) == 335 && ReadWire(243) == 315,
@@ -1741,7 +1728,7 @@ public sealed class ModbusSynchronizationValidationCliService
                     TelteRex.Models.ProtocolProjectionAccess.Write,
                     0,
                     true,
-                    DisplayName: "Pump speed"),
+                    Description: "Pump speed"),
                 new TelteRex.Models.ProtocolMapEntryDefinition(
                     "enable",
                     TelteRex.Models.PlantSystemSignalIds
@@ -1760,7 +1747,7 @@ public sealed class ModbusSynchronizationValidationCliService
                     TelteRex.Models.ProtocolProjectionAccess.Write,
                     0,
                     true,
-                    DisplayName: "Pump enable"),
+                    Description: "Pump enable"),
                 new TelteRex.Models.ProtocolMapEntryDefinition(
                     "input",
                     TelteRex.Models.PlantSystemSignalIds
@@ -1779,7 +1766,7 @@ public sealed class ModbusSynchronizationValidationCliService
                     TelteRex.Models.ProtocolProjectionAccess.Read,
                     0,
                     true,
-                    DisplayName: "Pump feedback")
+                    Description: "Pump feedback")
             });
         var endpoint = new TelteRex.Models.ProtocolEndpointDefinition(
             new("pump-qa"),
