@@ -58,4 +58,20 @@ public class SimulationValidationToolTests
         var missing = Path.Combine(Directory.CreateTempSubdirectory().FullName, "none.json");
         Assert.Equal(2, new SimulationValidationCliService().Run(["--validation-scenario", missing]));
     }
+
+    [Fact]
+    public void The_engineering_report_is_written_and_an_unknown_chiller_model_fails_it()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var markdown = Path.Combine(directory, "engineering.md");
+        var json = Path.Combine(directory, "engineering.json");
+        string[] args = ["--engineering-validation-report", markdown, "--model-validation-json", json, "--chiller-model", "NoSuchChiller"];
+        var tool = new SimulationValidationCliService();
+
+        Assert.True(tool.CanHandle(args));
+        Assert.Equal(1, tool.Run(args));
+        Assert.Contains("No chiller model named 'NoSuchChiller'", File.ReadAllText(markdown));
+        using var report = JsonDocument.Parse(File.ReadAllText(json));
+        Assert.Contains(report.RootElement.GetProperty("Findings").EnumerateArray(), item => item.GetProperty("Severity").GetString() == "Error");
+    }
 }
