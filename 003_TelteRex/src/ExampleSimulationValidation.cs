@@ -136,13 +136,13 @@ namespace TelteRex
             {
                 // Perform comparison and generate report
                 Console.WriteLine("Comparing data...\n");
-                // Positional arguments here are the output format "text" and 1.0, the same value
-                // passed with the 1-second sampling in the other examples.
+                // The positional arguments after the paths are compressor 1 and the output format
+                // "text".
                 var result = validationManager.ValidateSimulation(
                     realDataPath,
                     simulatedDataPath,
                     reportPath,
-                    1.0,
+                    1,
                     "text"
                 );
 
@@ -196,7 +196,7 @@ namespace TelteRex
                     realDataPath,
                     simulatedDataPath,
                     reportPath,
-                    1.0
+                    1
                 );
 
                 // Display results by state
@@ -260,12 +260,12 @@ namespace TelteRex
             // apply the same RPM thresholds.
             var trainer = new SimulationTableTrainer(dataLoader, stateEngine, config);
 
-            // The arguments after the paths are passed positionally: 1.0 and 5000 follow the
-            // 1-second spacing and 5000-row figures used elsewhere in this file, the lambda prints
-            // progress lines indented, and "TT" matches the suffix of the saved tables file.
+            // The arguments after the paths are passed positionally: compressor 1, at most 5000
+            // rows a file as elsewhere in this file, the lambda prints progress lines indented,
+            // and "TT" matches the suffix of the saved tables file.
             var tables = trainer.TrainFromCsvFiles(
                 csvPaths,
-                1.0,
+                1,
                 5000,
                 msg => Console.WriteLine($"  {msg}"),
                 "TT"
@@ -329,7 +329,7 @@ namespace TelteRex
                 csvPaths[0],
                 validationManager.CreatedLogFiles[0],
                 reportPath,
-                1.0,
+                1,
                 "html"
             );
 
