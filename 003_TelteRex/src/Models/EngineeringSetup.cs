@@ -114,12 +114,13 @@ public sealed record ManufacturerWaterLimits(
 public sealed record EngineeringAnswer(string Question, string Answer, string Origin);
 
 /// <summary>
-/// BlocksApply defaults to true, so a decision blocks unless created with false.
+/// BlocksApply defaults to true, so a decision blocks unless created with false. A decision that
+/// names no section belongs to the design basis.
 /// </summary>
 public sealed record EngineeringDecision(
     string Code,
     string Message,
-    string Section,
+    string Section = "DesignBasisSection",
     bool BlocksApply = true);
 
 public sealed record CompressorDesignPoint(

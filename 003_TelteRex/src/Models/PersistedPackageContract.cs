@@ -16,6 +16,9 @@ public sealed record ProjectPackageOperationResult(
     string Message,
     IReadOnlyList<ProjectPackageDiagnostic> Diagnostics)
 {
+    /// <summary>An outcome that carries no diagnostics.</summary>
+    public ProjectPackageOperationResult(bool succeeded, string message) : this(succeeded, message, []) { }
+
     public ProtocolTransportFailure? TransportFailure { get; init; }
 
     /// <summary>

@@ -71,15 +71,16 @@ public sealed class ProjectReferenceMetric
 
 /// <summary>
 /// Inputs handed to a reference run; InitialState stays settable while Project and
-/// PreparationRevision are fixed at construction.
+/// PreparationRevision are fixed at construction. A context that could not be prepared has no
+/// Project and says why in Limitation.
 /// </summary>
 public sealed class ProjectReferenceRunContext
 {
     /// <summary>Exactly one prepared project snapshot; no live Equipment graph is queried.</summary>
-    public required SystemIntegrationProjectPackage Project { get; init; }
+    public SystemIntegrationProjectPackage? Project { get; init; }
 
     /// <summary>Prepared RHS revision observed before dependent project-local settings are applied.</summary>
-    public required long PreparationRevision { get; init; }
+    public long PreparationRevision { get; init; }
     public JsonObject InitialState { get; set; } = [];
     public string Limitation { get; init; } = string.Empty;
 }

@@ -111,7 +111,7 @@ public sealed class CompatibilityAliasMigrationService
         var suffix = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(seed)))[..12].ToLowerInvariant();
         // Only read-direction measurement bindings get priority 100; all others get 0.
-        var publishing = direction == EquipmentBindingDirection.Read && signal.Kind == SystemSignalKind.Measurement;
+        var publishing = direction == EquipmentBindingDirection.ToSystem && signal.Kind == SystemSignalKind.Measurement;
         return new EquipmentBindingDefinition("compat-alias-" + suffix, alias.SignalId, alias.LegacyPointId,
             direction, new EquipmentSignalTransform(1, 0), publishing ? 100 : 0, true,
             "Reviewed migration of compatibility alias: " + alias.Description);
@@ -119,10 +119,10 @@ public sealed class CompatibilityAliasMigrationService
 
     private static bool TryDirection(SystemSignalAliasDirection direction, out EquipmentBindingDirection result)
     {
-        // Any direction other than ToSystem maps to Write here, but the return value is true only
+        // Any direction other than ToSystem maps to FromSystem here, but the return value is true only
         // for ToSystem and FromSystem, so callers must check it before using the result.
         result = direction == SystemSignalAliasDirection.ToSystem
-            ? EquipmentBindingDirection.Read : EquipmentBindingDirection.Write;
+            ? EquipmentBindingDirection.ToSystem : EquipmentBindingDirection.FromSystem;
         return direction == SystemSignalAliasDirection.ToSystem || direction == SystemSignalAliasDirection.FromSystem;
     }
 }

@@ -174,7 +174,7 @@ public static class EquipmentProtocolMapProfileCatalog
         Id = id, RegisterOffset = offset, Table = RawModbusTable.HoldingRegister, ValueSource = ProtocolMapEntryValueSource.RegisterOnly,
         Flow = writable ? ProtocolProjectionFlow.Ingress : ProtocolProjectionFlow.Egress,
         Access = writable ? ProtocolProjectionAccess.Write : ProtocolProjectionAccess.Read,
-        ValueType = RawRegisterValueType.Unsigned16, CodecKind = percent ? RawCodecKind.Scaled : RawCodecKind.Linear, Scale = percent ? 0.1 : 1.0,
+        ValueType = RawRegisterValueType.Unsigned16, CodecKind = RawCodecKind.Linear, Scale = percent ? 0.1 : 1.0,
         Precision = percent ? 0.1 : 1.0, Priority = writable ? 200 : 0, UnitId = percent ? EngineeringUnits.Percent.Id : EngineeringUnits.Unitless.Id,
         UnitSymbol = percent ? "%" : string.Empty, Dimension = percent ? EngineeringUnits.Percent.Dimension : EngineeringUnits.Unitless.Dimension,
         Description = description

@@ -641,12 +641,12 @@ public sealed class LegacyRouteMigrationService
         EquipmentBindingDirection direction)
     {
         ProtocolProjectionFlow flow = direction == EquipmentBindingDirection.ToSystem
-            ? ProtocolProjectionFlow.EquipmentToRuntime
-            : ProtocolProjectionFlow.RuntimeToEquipment;
+            ? ProtocolProjectionFlow.Ingress
+            : ProtocolProjectionFlow.Egress;
         // Raw addresses are turned into zero-based offsets. For example, 40011 gives 10. Any
         // address below 40001 gives a negative offset and is rejected.
         int offset = raw.Address - 40001;
-        if (bitIndex.HasValue || offset < 0 || (flow == ProtocolProjectionFlow.EquipmentToRuntime && raw.Table != RawModbusTable.HoldingRegister))
+        if (bitIndex.HasValue || offset < 0 || (flow == ProtocolProjectionFlow.Ingress && raw.Table != RawModbusTable.HoldingRegister))
         {
             return null;
         }
@@ -655,17 +655,17 @@ public sealed class LegacyRouteMigrationService
         // endpoint is reused instead of creating a duplicate.
         foreach (ProjectProtocolEndpointDefinition endpoint in package.Protocol.Endpoints.Where(item => item.Enabled))
         {
-            ProjectProtocolMapProfileDefinition? map = package.Protocol.MapProfiles
+            ProjectProtocolMapProfileDefinition? endpointMap = package.Protocol.MapProfiles
                 .FirstOrDefault(item => item.Id == endpoint.MapProfileId);
-            ProjectProtocolMapEntryDefinition? entry = map?.Entries.FirstOrDefault(item =>
+            ProjectProtocolMapEntryDefinition? entry = endpointMap?.Entries.FirstOrDefault(item =>
                 item.Enabled &&
                 item.Flow == flow &&
                 item.Table == raw.Table &&
                 item.RegisterOffset == offset &&
                 string.Equals(item.SignalId, signal.Id, StringComparison.Ordinal));
-            if (map is not null && entry is not null)
+            if (endpointMap is not null && entry is not null)
             {
-                return new ProtocolCandidate(endpoint, map, entry, true);
+                return new ProtocolCandidate(endpoint, endpointMap, entry, true);
             }
         }
 
@@ -721,11 +721,11 @@ public sealed class LegacyRouteMigrationService
             UnitId = signal.UnitId,
             UnitSymbol = signal.UnitSymbol,
             Dimension = signal.Dimension,
-            Access = flow == ProtocolProjectionFlow.EquipmentToRuntime
-                ? ProtocolProjectionAccess.ReadWrite
-                : ProtocolProjectionAccess.ReadOnly,
-            Priority = flow == ProtocolProjectionFlow.EquipmentToRuntime &&
-                signal.Kind == SystemSignalKind.Observation
+            Access = flow == ProtocolProjectionFlow.Ingress
+                ? ProtocolProjectionAccess.Write
+                : ProtocolProjectionAccess.Read,
+            Priority = flow == ProtocolProjectionFlow.Ingress &&
+                signal.Kind == SystemSignalKind.Measurement
                     ? 100
                     : 0,
             Enabled = true,
@@ -846,7 +846,7 @@ public sealed class LegacyRouteMigrationService
         // Non-observation signals may have only one enabled inbound source. Observations may have
         // several, which is why they get priority 100.
         if (direction == EquipmentBindingDirection.ToSystem &&
-            signal.Kind != SystemSignalKind.Observation &&
+            signal.Kind != SystemSignalKind.Measurement &&
             workingBindings.Any(item => item.Enabled && item.SignalId == signal.Id &&
                 item.Direction == EquipmentBindingDirection.ToSystem))
         {
@@ -865,7 +865,7 @@ public sealed class LegacyRouteMigrationService
             Scale = 1d,
             Offset = 0d,
             Priority = direction == EquipmentBindingDirection.ToSystem &&
-                signal.Kind == SystemSignalKind.Observation
+                signal.Kind == SystemSignalKind.Measurement
                     ? 100
                     : 0,
             Enabled = true,
@@ -886,8 +886,8 @@ public sealed class LegacyRouteMigrationService
         EquipmentBindingDirection direction)
     {
         SystemSignalAliasDirection aliasDirection = direction == EquipmentBindingDirection.ToSystem
-            ? SystemSignalAliasDirection.InboundObservation
-            : SystemSignalAliasDirection.OutboundCommand;
+            ? SystemSignalAliasDirection.ToSystem
+            : SystemSignalAliasDirection.FromSystem;
         string[] aliasIds = package.SystemModel.CompatibilityAliases
             .Where(item => string.Equals(item.LegacyPointId, legacyPointId, StringComparison.Ordinal) &&
                 item.Direction == aliasDirection)

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using TelteRex.Models;
-using PidLab.Core.Modbus.Models;
 
 namespace TelteRex.Services;
 
@@ -94,7 +93,7 @@ public static class ProjectPortableEnvironment
         var target = CompressorBehaviorTableResolver.GetPreferredSavePath(identity);
         var checksum = Digest(json);
         foreach (var asset in _assets ?? [])
-            if (asset.SourceMode == CompressorBehaviorTableSourceMode.Model &&
+            if (asset.SourceMode == CompressorBehaviorTableSourceMode.SelectedModel &&
                 string.Equals(CompressorBehaviorTableResolver.GetPreferredSavePath(asset.Identity), target, StringComparison.OrdinalIgnoreCase))
             {
                 asset.TableJson = json;

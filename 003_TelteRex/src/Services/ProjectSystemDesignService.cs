@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -53,7 +54,7 @@ public static class ProjectSystemDesignService
                     design.Origins[field.Key] = new ProjectDesignValueOrigin
                         {
                             Kind = source.StartsWith("Legacy", StringComparison.Ordinal)
-                                ? ProjectDesignValueKind.LegacyUnknown
+                                ? ProjectDesignValueKind.Migrated
                                 : ProjectDesignValueKind.Calculated,
                             Source = source,
                         };

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;

@@ -84,7 +84,7 @@ public sealed class ProtocolMapProfileCompatibilityService
             if (profile.TargetSystemObjectKind.HasValue &&
                 objectDefinition.Kind != profile.TargetSystemObjectKind.Value)
             {
-                return Result(ProtocolEndpointMapCompatibilityState.IncompatibleSystemObjectKind,
+                return Result(ProtocolEndpointMapCompatibilityState.TargetKindMismatch,
                     $"Profile '{profile.Id}' requires {profile.TargetSystemObjectKind.Value}; " +
                     $"'{objectDefinition.Id}' is {objectDefinition.Kind}.");
             }

@@ -67,7 +67,7 @@ internal sealed class ProtocolProjectionIngressNode : ISystemIntegrationNode
                 }
                 else if (projection.Signal?.Kind == SystemSignalKind.Command)
                     _ = _signals.TryWriteCommand(projection.Signal.Id, value, SystemPointQuality.Good, SystemPointValueSource.ExternalProtocol, writer, context.SimulationTimestampUtc, out _);
-                else if (projection.Signal is not null && !_signals.TryPublish(projection.Signal.Id, value, SystemPointQuality.Good, SystemPointValueSource.ExternalProtocol, writer, context.SimulationTimestampUtc, enforceWriterOwnership: true, out var publishError))
+                else if (projection.Signal is not null && !_signals.TryPublish(projection.Signal.Id, value, SystemPointQuality.Good, SystemPointValueSource.ExternalProtocol, writer, context.SimulationTimestampUtc, requireProducerClaim: true, out var publishError))
                     Report(projection, "ProjectionIngressPublishFailed", publishError ?? "The ingress System Signal could not be published.");
             }
             catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or OverflowException) { Report(projection, "ProjectionIngressDecodeFailed", exception.Message); }

@@ -231,7 +231,7 @@ public sealed class ProtocolProjectionRuntimeService : IDisposable
                 AddDiagnostic(new ProtocolProjectionDiagnostic(ProtocolProjectionDiagnosticSeverity.Warning,
                     "ExternalProjectionWriteDenied",
                     $"Endpoint '{endpointId}' does not expose a writable ingress projection at {table} offset {registerOffset} for {words.Count} word(s).",
-                        Endpoint: endpointId.Value));
+                        EndpointId: endpointId.Value));
                 return false;
             }
             // Words are queued one by one at consecutive offsets. If the scheduler refuses a word,

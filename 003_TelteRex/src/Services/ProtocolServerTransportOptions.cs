@@ -19,7 +19,7 @@ internal sealed record ProtocolServerTransportOptions(
     /// <summary>Stable collision key independent of the protocol channel id.</summary>
     public string BindingKey => Protocol switch
     {
-        ProtocolKind.Rtu => "rtu:" + SerialPortName.ToUpperInvariant(),
+        ProtocolKind.ModbusRtu => "rtu:" + SerialPortName.ToUpperInvariant(),
         ProtocolKind.ModbusTcp => $"tcp:{ListenAddress}:{TcpPort}",
         _ => Protocol.ToString(),
     };

@@ -47,7 +47,7 @@ internal static class ProtocolTransportSettingsParser
 
         switch (channel.Protocol)
         {
-            case ProtocolKind.Rtu:
+            case ProtocolKind.ModbusRtu:
                 string serialPort = Value(settings, "serialPort")?.Trim() ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(serialPort))
                 {

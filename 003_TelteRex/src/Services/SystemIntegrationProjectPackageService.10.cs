@@ -15,10 +15,10 @@ public sealed partial class SystemIntegrationProjectPackageService
         ArgumentException.ThrowIfNullOrWhiteSpace(logicPath);
         ArgumentException.ThrowIfNullOrWhiteSpace(templateProjectPath);
         ArgumentException.ThrowIfNullOrWhiteSpace(outputProjectPath);
-        // No backup is requested because the template is only read. Its loaded package is then
+        // The template is read without falling back to its backup. Its loaded package is then
         // changed in memory and written to the output path, so the template file is left as it
         // was.
-        var template = Load(templateProjectPath, createBackupIfNeeded: false);
+        var template = Load(templateProjectPath, allowBackupRecovery: false);
         if (!template.Succeeded || template.Package == null)
             return new ProjectPackageOperationResult(false,
                 "The template .quavodor project is invalid; no output was written.", template.Diagnostics);
@@ -125,6 +125,11 @@ public sealed partial class SystemIntegrationProjectPackageService
         {
             var registry = CreatePackageEquipmentRegistry(package);
             var signalRegistry = CreateSystemSignalRegistry(package.SystemModel ?? new ProjectSystemModelDefinition());
+            void AddDiagnostics(IEnumerable<VisualGraphDiagnostic> graphDiagnostics)
+            {
+                var scope = new DiagnosticScope { diagnostics = diagnostics };
+                Validate(graphDiagnostics, ref scope);
+            }
             // The project id picks the compiler. Unknown ids add an error diagnostic instead of
             // throwing, so validation keeps collecting the other diagnostics.
             switch (projectId)
@@ -138,7 +143,7 @@ public sealed partial class SystemIntegrationProjectPackageService
                     or "aggregate-alarm"
                     or "complete-chiller-plant":
                     AddDiagnostics(new ReusableIntegrationGraphCompiler(registry, new ReusableBlockLibrary(),
-                        new ReusableFormulaCompiler(), systemSignalRegistry: signalRegistry).Compile(Clone(graph)).Diagnostics);
+                        new ReusableFormulaCompiler(), runtime: null, systemSignals: signalRegistry).Compile(Clone(graph)).Diagnostics);
                     break;
                 case "advanced-raw":
                     AddDiagnostics(_rawCompiler.Compile(Clone(graph)).Diagnostics);

@@ -108,7 +108,7 @@ public sealed partial class SystemIntegrationProjectPackageService
                 // Only native registers in the holding table become Modbus bindings; profile roles
                 // in other tables get a point but no binding.
                 if (native is not null
-                    && native.Table == EquipmentNativeRegisterTable.Holding)
+                    && native.Table == RawModbusTable.HoldingRegister)
                     selectedBindings.TryAdd(pointId, new ModbusPointBinding(
                         native.Address, native.Encoding, native.BitIndex));
             }

@@ -36,23 +36,14 @@ public sealed partial class SystemIntegrationProjectPackageService
 
         try
         {
-            // Enum.Parse is case-insensitive here and throws ArgumentException on an unknown name,
-            // which the catch below turns into a single InvalidProtocolProjection diagnostic. A
-            // word length of 32 maps to Bits32; every other value, including 0, maps to Bits16.
+            // Saved channels, map profiles and endpoints are turned into their runtime
+            // definitions; a blank signal or equipment id stays unlinked rather than empty.
+            var conversions = new ckz();
             var authoredDefinition = new ProtocolConfigurationDefinition(
                 (protocol.Channels ?? []).Select(x => new ProtocolChannelDefinition(
-                    Enum.Parse<TelteRex.Communications.ModbusType>(x.Protocol, true), x.Endpoint, x.Id,
-                    Enum.Parse<TelteRex.Models.ConnectionType>(x.RackOrConnectionType, true), x.IsServer)).ToArray(),
-                (protocol.MapProfiles ?? []).Select(x => new ProtocolMapProfileDefinition(
-                    x.ProfileId, x.ProfileName, x.ApplicationProfile, x.Entries.Select(e => new ProtocolMapEntryDefinition(
-                        e.EntryId, e.DeviceId, e.StationId, e.Direction,
-                        Enum.Parse<TelteRex.Models.MemoryType>(e.MemoryArea, true), e.StartAddress, e.BlockLength,
-                        e.RepresentationCount, e.Representation, e.EndianPreset, e.ByteOrder, e.WordOrder,
-                        e.WordLength == 32 ? TelteRex.Models.ProtocolWordLength.Bits32 : TelteRex.Models.ProtocolWordLength.Bits16,
-                        e.SystemSignalId, e.SystemSignalIds?.ToArray() ?? [], e.Scale, e.Offset, e.Invert,
-                        e.NormalQuality, e.Freshness, e.IsHealthy, e.Priority, e.RegisterFormat, e.ByteSwap,
-                        e.AdapterSemantics, e.Description)).ToArray())).ToArray(),
-                (protocol.Endpoints ?? []).Select(CreateProtocolEndpointDefinition).ToArray());
+                    new ProtocolChannelId(x.Id), x.DisplayName, x.Protocol, x.Mode, x.TransportSettings)).ToArray(),
+                (protocol.MapProfiles ?? []).Select(conversions.ToProtocolMapProfile).ToArray(),
+                (protocol.Endpoints ?? []).Select(conversions.ToProtocolEndpoint).ToArray());
             // With no channels, profiles or endpoints and no module enable, compilation is skipped
             // and an empty successful plan is returned. If a module enable exists, the empty
             // definition still goes through the compiler so the enable is carried into the plan.
@@ -76,13 +67,13 @@ public sealed partial class SystemIntegrationProjectPackageService
                 return result;
 
             var diagnostics = result.Diagnostics.ToList();
-            // A configured module enable is exclusive: if the compiled plan has any Modbus TCP
-            // client ingress, or any equipment binding has the ModuleProtocolEnable role, the plan
-            // is rejected as having a second writer.
+            // A configured module enable is exclusive: if the compiled plan has any protocol
+            // ingress of Module Protocol Enable, or any enabled equipment binding reads it into the
+            // system, the plan is rejected as having a second writer.
             if (package.PlantTopology?.ProtocolEnable is not null)
             {
-                bool tcpClientUsesEnable = result.Plan.Ingress.Any(x => x.Endpoint.TransportKind == ProtocolTransportKind.ModbusTcpClient);
-                bool equipmentAlsoDrivesEnable = package.EquipmentBindings.Any(x => x.Role == EquipmentBindingRole.ModuleProtocolEnable);
+                bool tcpClientUsesEnable = result.Plan.Ingress.Any(conversions.IsModuleEnableProjection);
+                bool equipmentAlsoDrivesEnable = package.EquipmentBindings.Any(conversions.IsModuleEnableReadBinding);
                 if (tcpClientUsesEnable || equipmentAlsoDrivesEnable)
                     diagnostics.Add(new(ProtocolProjectionDiagnosticSeverity.Error, "ModuleEnableWriter",
                         "The controller TCP client already supplies Module Protocol Enable. Remove the second writer."));
@@ -90,21 +81,24 @@ public sealed partial class SystemIntegrationProjectPackageService
 
             // An output graph node and a protocol ingress must not produce the same signal;
             // Module Protocol Enable is not reported as such a conflict.
-            var graphOutputs = package.Integration?.Graph?.Nodes
-                .Where(IsOutputNode)
-                .Select(x => x.NodeId)
-                .Where(x => !string.Equals(x, "SYS_ModProtocolEnable", StringComparison.Ordinal))
-                .Select(x => x)
-                .ToHashSet(StringComparer.Ordinal) ?? [];
+            var graphOutputs = new GraphOutputScope
+            {
+                graphOutputs = package.Integration?.Graph?.Nodes
+                    .Where(IsOutputNode)
+                    .Select(conversions.GetSystemPointId)
+                    .Where(conversions.IsNotBlank)
+                    .Where(x => !string.Equals(x, ModuleEnableTcpEndpoint.Signal.Value, StringComparison.Ordinal))
+                    .Select(conversions.Identity)
+                    .ToHashSet(StringComparer.Ordinal) ?? []
+            };
 
             // Any ingress projection whose signal id matches a remaining graph output node id is
             // reported once per projection, so a signal fed by two entries yields two errors with
             // their endpoint and entry ids.
-            foreach (var projection in result.Plan.Ingress
-                .Where(x => graphOutputs.Contains(x.Signal.Id.Value)))
+            foreach (var projection in result.Plan.Ingress.Where(graphOutputs.IsGraphOutput))
             {
                 diagnostics.Add(new(ProtocolProjectionDiagnosticSeverity.Error, "GraphProtocolProducerConflict",
-                    $"System Signal '{projection.Signal.Id}' is produced by both the integration graph and protocol projection '{ProtocolProjectionRuntimeService.ProjectionId(projection)}'.",
+                    $"System Signal '{projection.Signal!.Id}' is produced by both the integration graph and protocol projection '{ProtocolProjectionRuntimeService.ProjectionId(projection)}'.",
                     projection.Endpoint.Id.Value, projection.Entry.Id));
             }
 

@@ -176,7 +176,7 @@ public sealed partial class SystemIntegrationProjectPackageService
         return SaveCore(path, tested, false);
     }
 
-    private static void VerifyProjection(ProtocolEndpointDefinition endpoint, RawModbusTable table, int registerCount, ref PackageValidation a)
+    private static void VerifyProjection(ProtocolEndpointDefinition endpoint, RawModbusTable table, int registerCount, ref DeviceCheckScope a)
     {
         // Tables with no registers contribute no runtime device and cannot collide.
         if (registerCount <= 0) return;
@@ -185,8 +185,8 @@ public sealed partial class SystemIntegrationProjectPackageService
         // equipment; a clash is an error, not a warning.
         if (a.deviceIds.Contains(id.Value)) Verify("ProtocolEquipmentIdentityConflict", $"Protocol endpoint '{endpoint.Id}' {table} image identity '{id}' collides with packaged equipment.", ref a);
     }
-    private static void Verify(string code, string message, ref PackageValidation a) => a.diagnostics.Add(new(ProjectDiagnosticSeverity.Error, code, message));    private static void Warn(string code, string message, ref PackageValidation a) => a.diagnostics.Add(new(ProjectDiagnosticSeverity.Warning, code, message));
-    private static void Validate(IEnumerable<VisualGraphDiagnostic> graphDiagnostics, ref GraphValidation a)
+    private static void Verify(string code, string message, ref DeviceCheckScope a) => a.diagnostics.Add(new(ProjectDiagnosticSeverity.Error, code, message));    private static void Warn(string code, string message, ref DeviceCheckScope a) => a.diagnostics.Add(new(ProjectDiagnosticSeverity.Warning, code, message));
+    private static void Validate(IEnumerable<VisualGraphDiagnostic> graphDiagnostics, ref DiagnosticScope a)
     {
         foreach (var d in graphDiagnostics) a.diagnostics.Add(ToPackageDiagnostic(d));
     }

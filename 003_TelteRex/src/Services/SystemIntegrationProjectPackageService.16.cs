@@ -43,7 +43,7 @@ public sealed partial class SystemIntegrationProjectPackageService
                 // Matches on both slot and persisted type text, so an economizer in the same slot
                 // of another type does not count.
                 return circuit.Economizers.Any(
-                                    economizer => economizer.Slot == compressor.EconomizerSlot && economizer.Type == TelteRex.Models.DomainEconomizerType.HeatExchanger.ToPersistenceString());
+                                    economizer => economizer.Slot == compressor.EconomizerSlot && economizer.Type == "HeatExchanger");
             }
 
             return false;
@@ -77,8 +77,8 @@ public sealed partial class SystemIntegrationProjectPackageService
 
         internal bool IsHeatExchangerEconomizer(TelteRex.Models.ProjectEconomizerDefinition economizer)
         {
-            // Compares against the literal "HeatExchanger", while HasHeatExchangerEconomizer uses
-            // ToPersistenceString(); both must yield the same text for the two checks to agree.
+            // Compares against the literal "HeatExchanger", as HasHeatExchangerEconomizer does, so
+            // the two checks agree.
             return economizer.Slot == compressor.EconomizerSlot && economizer.Type == "HeatExchanger";
         }
     }
@@ -111,12 +111,12 @@ public sealed partial class SystemIntegrationProjectPackageService
         {
             string id = item.Id;
             TelteRex.Models.SystemSignalId signalId = (string.IsNullOrWhiteSpace(item.SignalId) ? default : new TelteRex.Models.SystemSignalId(item.SignalId));
-            byte flow = item.Flow;
-            byte table = item.Table;
+            TelteRex.Models.ProtocolProjectionFlow flow = item.Flow;
+            TelteRex.Models.RawModbusTable table = item.Table;
             int registerOffset = item.RegisterOffset;
-            TelteRex.Models.ModbusValueType valueType = item.ValueType;
-            TelteRex.Models.RegisterByteOrder byteOrder = item.ByteOrder;
-            TelteRex.Models.RegisterWordOrder wordOrder = item.WordOrder;
+            TelteRex.Models.RawRegisterValueType valueType = item.ValueType;
+            TelteRex.Models.RawByteOrder byteOrder = item.ByteOrder;
+            TelteRex.Models.RawWordOrder wordOrder = item.WordOrder;
             // The codec and the engineering unit both take item.UnitId, so the two always carry
             // the same unit id.
             TelteRex.Models.RawCodecConfiguration rawCodec = new TelteRex.Models.RawCodecConfiguration();
@@ -165,7 +165,7 @@ public sealed partial class SystemIntegrationProjectPackageService
         {
             // Only enabled read bindings count; a write binding for the module enable signal is
             // ignored.
-            return b.Enabled && b.Direction == TelteRex.Models.PointMapDirection.Read && b.SignalId == TelteRex.Models.ModuleEnableTcpEndpoint.Signal.Value;
+            return b.Enabled && b.Direction == TelteRex.Models.EquipmentBindingDirection.ToSystem && b.SignalId == TelteRex.Models.ModuleEnableTcpEndpoint.Signal.Value;
         }
 
         internal string GetSystemPointId(TelteRex.Models.VisualGraphNode item)

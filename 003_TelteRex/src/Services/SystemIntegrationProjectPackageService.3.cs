@@ -289,7 +289,7 @@ public sealed partial class SystemIntegrationProjectPackageService
     /// <summary>Validates equipment and connection edits without changing any project or runtime state.</summary>
     public ProjectPackageOperationResult ValidateEquipmentManagementDraft(
         ProjectEquipmentManagementDraft draft)
-        => PrepareEquipmentManagementCandidate(draft, requireImmediateSimulationReady: false);
+        => PrepareEquipmentManagementCandidate(draft, stage: false);
 
     /// <summary>Validates and stages equipment/topology changes without applying them to the active runtime.</summary>
     public ProjectPackageOperationResult StageEquipmentManagementDraft(
@@ -301,6 +301,6 @@ public sealed partial class SystemIntegrationProjectPackageService
         }
 
         // Staging demands simulation readiness, which validation alone does not.
-        return PrepareEquipmentManagementCandidate(draft, requireImmediateSimulationReady: true);
+        return PrepareEquipmentManagementCandidate(draft, stage: true);
     }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using TelteRex.Models;
-using PidLab.Core.ControlLoop;
 
 namespace TelteRex.Services;
 
@@ -54,7 +53,7 @@ public sealed partial class SystemIntegrationProjectPackageService
             TrendPreferences = TrendPreferencesProvider?.Invoke() ?? (pending?.TrendPreferences is { } trendPreferences
                 ? CloneValue(trendPreferences)
                 : null),
-            ProtocolInitialInputs = CaptureProtocolInitialInputs(includeLegacyPoints: true),
+            ProtocolInitialInputs = CaptureProtocolInitialInputs(usePendingDraft: true),
             EquipmentEnvironment = new ProjectEquipmentEnvironment
             {
                 Compressors = Enumerable.Range(1, activeCompressors).Select(number => CloneValue(_settings.GetCompressorSelection(number))).ToList(),

@@ -1,3 +1,4 @@
+using System.IO;
 using TelteRex.DevicePoints;
 using TelteRex.Models;
 
@@ -5,6 +6,8 @@ namespace TelteRex.Services;
 
 public sealed partial class SystemIntegrationProjectPackageService
 {
+    private readonly ProtocolTableLimitService _protocolTableLimitService = new();
+
     /// <summary>
     /// Validates a non-modular project package and reports every problem found, not just the first;
     /// the result is valid only when no diagnostic has Error severity. Warnings and information
@@ -442,7 +445,7 @@ public sealed partial class SystemIntegrationProjectPackageService
             if (definition.Kind != SystemSignalKind.Command && definition.CommandPolicy != SystemCommandArbitrationPolicy.NotApplicable)
                 Add("UnexpectedSystemCommandArbitration", $"Non-command System Signal '{definition.Id}' cannot declare command arbitration.");
             if (definition.Kind == SystemSignalKind.CalculatedResult &&
-                (definition.Access == SystemSignalAccess.Command || definition.ProducerPolicy != SystemSignalProducerPolicy.SingleActiveProducer))
+                (definition.Access == SystemSignalAccess.Consume || definition.ProducerPolicy != SystemSignalProducerPolicy.SingleActiveProducer))
                 Add("InvalidSystemResultOwnership", $"Calculated System Result '{definition.Id}' must publish through one active producer.");
         }
         foreach (var alias in systemModel.CompatibilityAliases)
@@ -758,9 +761,10 @@ public sealed partial class SystemIntegrationProjectPackageService
             List<ProjectPackageDiagnostic> projectDiagnostics)
         {
             // The whole table is evaluated as a read from address 0 of its full capacity, in the
-            // endpoint's mode.
+            // mode of the endpoint's channel.
             var result = _protocolTableLimitService.Evaluate(RawModbusAccess.Read, table,
-                address: 0, count: capacity, capacity, definition.Mode);
+                address: 0, count: capacity, capacity,
+                protocolProjections.Plan!.Channels.FirstOrDefault(channel => channel.Id == definition.ChannelId)?.Mode ?? ProtocolChannelMode.Server);
             // Tables within limits add nothing.
             if (!result.IsRejected && !result.ProducesWarning)
                 return;

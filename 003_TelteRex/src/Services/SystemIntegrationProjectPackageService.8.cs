@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -15,7 +16,7 @@ public sealed partial class SystemIntegrationProjectPackageService
     /// </summary>
     public ProjectPackageOperationResult OpenAsCompiledDraft(string path)
     {
-        var load = Load(path, recover: true);
+        var load = Load(path, allowBackupRecovery: true);
         if (!load.Succeeded || load.Package is null)
             return new ProjectPackageOperationResult(false, "Project load failed; the active runtime was retained.", load.Diagnostics);
         // Modular projects stop here and are handed back through ModularDraft without topology
@@ -75,7 +76,7 @@ public sealed partial class SystemIntegrationProjectPackageService
         bool migratedLegacyPlantTopology = false;
         // Captured before the topology service loads it, because loading seeds per-compressor heat
         // exchangers and the shared-exchanger flag would no longer show that a migration happened.
-        bool requiresMigration = load.Package.PlantTopology.Compressors.Any(compressor => compressor.Heat.UsesSharedExchanger);
+        bool requiresMigration = load.Package.PlantTopology.Compressors.Any(new CompressorSelectionScope { load = load, owner = this }.HasHeatExchangerEconomizer);
         if (load.Package.PlantProgram is null || load.Package.PlantProgram.Modules.Count == 0)
         {
             // A project without a program gets its single integration graph wrapped as a manifest,
@@ -196,25 +197,7 @@ public sealed partial class SystemIntegrationProjectPackageService
             var environmentSnapshot = new ProjectEquipmentEnvironment
             {
                 Compressors = Enumerable.Range(1, _settings.LiveCompressorCount)
-                    .Select(compressor =>
-                    {
-                        var saved = _settings.GetCompressorConnectionSettings(compressor);
-                        return new CompressorSelectionSettings
-                        {
-                            CompressorNumber = compressor,
-                            Protocol = saved.Protocol,
-                            TransportKind = saved.TransportKind,
-                            TcpAddress = saved.TcpAddress,
-                            TcpPort = saved.TcpPort,
-                            SerialPort = saved.SerialPort,
-                            BaudRate = saved.BaudRate,
-                            DataBits = saved.DataBits,
-                            StopBits = saved.StopBits,
-                            Parity = saved.Parity,
-                            FloatWordOrder = saved.FloatWordOrder,
-                            Enabled = saved.Enabled
-                        };
-                    })
+                    .Select(compressor => CloneValue(_settings.GetCompressorSelection(compressor)))
                     .ToList(),
                 SimulationMode = SimulationModeProvider?.Invoke() ?? LoadLegacyMode(),
                 IoInitialInputs = IoInitialInputsProvider?.Invoke(),

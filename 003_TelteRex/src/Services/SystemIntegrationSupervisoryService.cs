@@ -150,13 +150,13 @@ public sealed class SystemIntegrationSupervisoryService
         }
 
         // Only the last 24 runtime diagnostics and 24 ownership conflicts are merged; codes
-        // containing "Failed" in any case become Error, all others Warning.
+        // containing "Failed" in any case become Critical, all others Warning.
         foreach (var diagnostic in _runtime.GetDiagnostics().TakeLast(24))
         {
             diagnostics.Add(new SupervisoryDiagnosticSnapshot(
                 diagnostic.TimestampUtc,
                 diagnostic.Code.Contains("Failed", StringComparison.OrdinalIgnoreCase)
-                    ? SupervisoryDiagnosticSeverity.Error
+                    ? SupervisoryDiagnosticSeverity.Critical
                     : SupervisoryDiagnosticSeverity.Warning,
                 diagnostic.Code,
                 "Deterministic runtime",
@@ -169,7 +169,7 @@ public sealed class SystemIntegrationSupervisoryService
         {
             diagnostics.Add(new SupervisoryDiagnosticSnapshot(
                 conflict.TimestampUtc,
-                SupervisoryDiagnosticSeverity.Error,
+                SupervisoryDiagnosticSeverity.Critical,
                 conflict.Code,
                 conflict.Target.ToString(),
                 conflict.Message));

@@ -227,7 +227,7 @@ public sealed class SystemPointRegistry
                 // shares one lock and one monotonic version.
                 var effectiveQuality = IsCompatibleValue(definition.DataType, update.Value)
                     ? quality
-                    : SystemPointQuality.InvalidValue;
+                    : SystemPointQuality.Invalid;
                 _states[update.PointId] = new SystemPointState(
                     update.PointId, update.Value, effectiveQuality,
                     source, writer, version, timestamp);
@@ -269,10 +269,10 @@ public sealed class SystemPointRegistry
                 var effectiveQuality =
                     observation.Value == null &&
                     observation.Quality is SystemPointQuality.Good or SystemPointQuality.Stale
-                        or SystemPointQuality.Held or SystemPointQuality.Substituted ||
+                        or SystemPointQuality.Uncertain ||
                     IsCompatibleValue(definition.DataType, observation.Value)
                         ? observation.Quality
-                        : SystemPointQuality.InvalidValue;
+                        : SystemPointQuality.Invalid;
                 _states[update.PointId] = new SystemPointState(
                     update.PointId, observation.Value, effectiveQuality,
                     observation.Source, observation.LastWriter, version,

@@ -100,7 +100,7 @@ public sealed class SystemSignalRegistry
                 // Even when the state is kept, a claim that the new definition no longer permits
                 // is dropped, so the claim tables always agree with the current access and
                 // producer policy.
-                if (definition.Access == SystemSignalAccess.Observe
+                if (definition.Access == SystemSignalAccess.Consume
                     || definition.ProducerPolicy != SystemSignalProducerPolicy.SingleActiveProducer)
                 {
                     _activeProducers.Remove(definition.Id);
@@ -234,7 +234,7 @@ public sealed class SystemSignalRegistry
                 return false;
             }
 
-            if (definition.Access == SystemSignalAccess.Observe
+            if (definition.Access == SystemSignalAccess.Consume
                 || definition.ProducerPolicy != SystemSignalProducerPolicy.SingleActiveProducer)
             {
                 diagnostic = $"System Signal '{signalId}' does not accept a result producer.";
@@ -282,7 +282,7 @@ public sealed class SystemSignalRegistry
             }
 
             if (definition.Kind != SystemSignalKind.Command
-                || definition.CommandPolicy == SystemCommandArbitrationPolicy.None)
+                || definition.CommandPolicy == SystemCommandArbitrationPolicy.NotApplicable)
             {
                 diagnostic = $"System Signal '{signalId}' is not an arbitrated command.";
                 return false;
@@ -524,20 +524,20 @@ public sealed class SystemSignalRegistry
             }
 
             if (definition.Kind == SystemSignalKind.Command
-                && definition.CommandPolicy == SystemCommandArbitrationPolicy.None)
+                && definition.CommandPolicy == SystemCommandArbitrationPolicy.NotApplicable)
             {
                 errors.Add($"Command '{definition.Id}' requires an arbitration policy.");
             }
 
             if (definition.Kind != SystemSignalKind.Command
-                && definition.CommandPolicy != SystemCommandArbitrationPolicy.None)
+                && definition.CommandPolicy != SystemCommandArbitrationPolicy.NotApplicable)
             {
                 errors.Add($"Non-command System Signal '{definition.Id}' cannot declare command arbitration.");
             }
 
             if (definition.Kind == SystemSignalKind.CalculatedResult)
             {
-                if (definition.Access == SystemSignalAccess.Observe
+                if (definition.Access == SystemSignalAccess.Consume
                     || definition.ProducerPolicy != SystemSignalProducerPolicy.SingleActiveProducer)
                 {
                     errors.Add($"Calculated System Result '{definition.Id}' must publish through one active producer.");
