@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using TelteRex.Models;
 
 namespace TelteRex.Services;
@@ -14,14 +13,8 @@ public static class ModularSignalPackageService
 {
     public const string Kind = "modular-signals";
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNameCaseInsensitive = true,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
-        Converters = { new JsonStringEnumConverter() }
-    };
+    // Modular packages are read and written with the same rules as every other .quavodor file.
+    private static JsonSerializerOptions JsonOptions => SystemIntegrationProjectPackageService.JsonOptions;
 
     public static bool IsModular(SystemIntegrationProjectPackage package)
         => string.Equals(package.ProjectKind, Kind, StringComparison.Ordinal);

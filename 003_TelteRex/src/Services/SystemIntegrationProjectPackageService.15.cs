@@ -16,7 +16,7 @@ namespace TelteRex.Services;
 /// </summary>
 public sealed partial class SystemIntegrationProjectPackageService
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true, Converters = { new JsonStringEnumConverter() } };
+    internal static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true, Converters = { new JsonStringEnumConverter() } };
     public string? PreparedTestRunBlockReason(PlantTestPlan plan)
     {
         if (CanAuthorPreparation) return null;
