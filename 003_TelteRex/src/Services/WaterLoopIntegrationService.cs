@@ -117,8 +117,17 @@ public sealed class WaterLoopIntegrationService
     private WaterLoopIntegrationNode Install(WaterLoopIntegrationConfiguration configuration)
     {
         var node = new WaterLoopIntegrationNode(configuration);
+        var registered = _runtime.CaptureRegisterSnapshot().Devices;
         foreach (var compressor in configuration.Compressors)
-            _runtime.RegisterDevice(new SystemDeviceId(compressor.StableDeviceId!), CompressorRegisterCount);
+        {
+            var deviceId = new SystemDeviceId(compressor.StableDeviceId!);
+            if (registered.ContainsKey(deviceId)) continue;
+            // A compressor this service registers starts offline (demand and state 0) on the first
+            // cycle, so the loop does not wait for a device that only publishes changed values.
+            _runtime.RegisterDevice(deviceId, CompressorRegisterCount);
+            _runtime.QueueExternalWrite(deviceId, compressor.DemandRegisterOffset, 0, "Water loop initial state");
+            _runtime.QueueExternalWrite(deviceId, compressor.SystemStateRegisterOffset, 0, "Water loop initial state");
+        }
         _runtime.RegisterDevice(new SystemDeviceId(configuration.Io.StableDeviceId), IoRegisterCount);
         _runtime.ConfigureProgram([node]);
         return node;
