@@ -1,14 +1,15 @@
+using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using TelteRex.Models;
+using TelteRex.Services;
 
 namespace Tests.Models;
 
 public class ProjectPackageTests
 {
-    // The settings of SystemIntegrationProjectPackageService.JsonOptions, which saves and opens
-    // packages; that service does not compile yet, so its field cannot be reached from here.
-    private static readonly JsonSerializerOptions PackageOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true, Converters = { new JsonStringEnumConverter() } };
+    // The options SystemIntegrationProjectPackageService saves and opens packages with.
+    private static readonly JsonSerializerOptions PackageOptions = (JsonSerializerOptions)typeof(SystemIntegrationProjectPackageService)
+        .GetField("JsonOptions", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
     private static SystemIntegrationProjectPackage Package()
     {
