@@ -147,7 +147,7 @@ public sealed partial class AssemblyWaterServiceEditor : ObservableObject
         Enabled = loop.Service is not null;
         Definition = loop.Service is not null
             ? ProjectSystemDesignService.Copy(loop.Service)
-            : new AssemblyWaterServicePlan { StartPolicy = loop.Arrangement == "Series" ? AssemblyPumpStartPolicy.DownstreamFirstSettingAndUpstreamProof : AssemblyPumpStartPolicy.SimultaneousWithGeneralSetting };
+            : new AssemblyWaterServicePlan { StartPolicy = loop.Arrangement == "Series" ? AssemblyPumpStartPolicy.CompleteSeriesPath : AssemblyPumpStartPolicy.AllRequestedBranches };
         PumpRequest = new(modules, Definition.PumpEnableRequest);
         PumpCommand = new(modules, Definition.PumpCommandApplied);
         PumpProof = new(modules, Definition.PumpRunningProof);
@@ -160,7 +160,7 @@ public sealed partial class AssemblyWaterServiceEditor : ObservableObject
         // A disabled service captures as null, which removes the service from the loop.
         if (!Enabled) return null;
         var plan = ProjectSystemDesignService.Copy(Definition);
-        plan.FlowMode = pressure ? AssemblyFlowMode.Pressure : AssemblyFlowMode.Normalized;
+        plan.FlowMode = pressure ? AssemblyFlowMode.PressureCalculated : AssemblyFlowMode.Prescribed;
         plan.PumpEnableRequest = PumpRequest.Capture();
         plan.PumpCommandApplied = PumpCommand.Capture();
         plan.PumpRunningProof = PumpProof.Capture();

@@ -201,7 +201,7 @@ public sealed partial class AssemblyWaterLoopEditor : ObservableObject
     {
         // Keeps the service plan's flow mode in step with the pressure toggle; with no service
         // plan there is nothing to update.
-        if (_service is not null) _service.FlowMode = value ? AssemblyFlowMode.DischargePressure : Models.AssemblyFlowMode.PrescribeFlow;
+        if (_service is not null) _service.FlowMode = value ? AssemblyFlowMode.PressureCalculated : AssemblyFlowMode.Prescribed;
         OnPropertyChanged(nameof(CanPrescribeFlow)); NotifyChange();
     }
 

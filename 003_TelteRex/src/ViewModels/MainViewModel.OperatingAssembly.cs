@@ -66,7 +66,7 @@ public sealed class OperatingModuleStatus : ObservableObject
         // non-Normal quality), then Running, Starting, and Idle only when none apply.
         string state = devices.Any(d => d.State == "Fault")
             ? "Fault"
-            : devices.Any(d => d.State == "Unavailable") || sample is null || sample.Quality != NormalizedSampleQuality.Normal
+            : devices.Any(d => d.State == "Unavailable") || sample is null || sample.Quality != SystemPointQuality.Good
                 ? "Unavailable"
                 : devices.Any(d => d.State == "Running")
                     ? "Running"

@@ -81,7 +81,7 @@ public sealed class ModbusWriteTimingRow : ObservableObject
     public string LastUtc => Snapshot.LastUtc is { } t ? t.ToLocalTime().ToString("HH:mm:ss.fff") : "—";
 
     public ModbusWriteTimingRow(ModbusWriteTimingSnapshot snapshot, double expected)
-    { Snapshot = snapshot; _expected = expected; _periodic = snapshot.Point.Kind is ModbusWritePointKind.Discrete or ModbusWritePointKind.Input; }
+    { Snapshot = snapshot; _expected = expected; _periodic = snapshot.Point.Kind is ModbusWritePointKind.Output or ModbusWritePointKind.Input; }
 
     public void Update(ModbusWriteTimingSnapshot snapshot, double expected)
     { Snapshot = snapshot; _expected = expected; OnPropertyChanged(string.Empty); }

@@ -43,7 +43,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             {
                 OperatingInputs.Add(new AssemblyManualInput(machine.InstanceId, point.Id.Value,
                     $"Module {position + 1} · {machine.Name} / {point.Id.Value}",
-                    point.DataType == SystemDataType.Binary ? "0 = off, 1 = on" : point.EngineeringUnit?.Symbol ?? ""));
+                    point.DataType == SystemPointDataType.Boolean ? "0 = off, 1 = on" : point.EngineeringUnit?.Symbol ?? ""));
             }
         }
         SelectedOperatingCompressor = OperatingCompressors.FirstOrDefault();
@@ -93,7 +93,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             {
                 OperatingInputs.Add(new AssemblyManualInput(machine.InstanceId, point.Id.Value,
                     $"Module {position + 1} · {machine.Name} / {point.Id.Value}",
-                    point.DataType == SystemDataType.Binary ? "0 = off, 1 = on" : point.EngineeringUnit?.Symbol ?? ""));
+                    point.DataType == SystemPointDataType.Boolean ? "0 = off, 1 = on" : point.EngineeringUnit?.Symbol ?? ""));
             }
         }
         // Keeps the operator's previous choice when the same machine and point still exist after

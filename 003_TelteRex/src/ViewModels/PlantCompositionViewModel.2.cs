@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PidLab.Core.Plant;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.Resources;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TelteRex.ViewModels;
@@ -150,6 +148,10 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
                 // has circuits {1,2} and M2 has {1}, they become 1, 2 and 3. The counter lives
                 // outside the machine loop, so the numbering keeps going from one machine to the
                 // next.
+                // A signal is read from this machine's own points first, then from its logic
+                // outputs, as collected in signals above.
+                double? Signal(string id) => (signals.GetValueOrDefault($"assembly:{machine.InstanceId}/point:{id}")
+                    ?? signals.GetValueOrDefault($"assembly:{machine.InstanceId}/logic:{id}"))?.Value;
                 var circuitByNumber = package.PlantTopology.Compressors
                     .Select(c => c.CircuitNumber).Distinct().Order()
                     .ToDictionary(c => c, _ => ++circuitNumber);
@@ -192,13 +194,12 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             // blanks the whole reading.
             if (waterSamples.Length > 0 && waterSamples.All(w => w.Quality == SystemPointQuality.Good))
             {
-                // In a series arrangement, water enters module 1 and leaves the module whose index
-                // equals the sample count. This assumes indexes 1..N with no gaps, because First
-                // throws if none matches.
+                // In a series arrangement, water enters the first module of the saved order and
+                // leaves the last one. First throws if either has no sample.
                 if (settings?.Arrangement == "Series")
                 {
-                    inlet = waterSamples.First(w => w.Index == 1).InletCelsius;
-                    outlet = waterSamples.First(w => w.Index == waterSamples.Length).OutletCelsius;
+                    inlet = waterSamples.First(w => w.MachineId == settings.MachineOrder[0]).InletCelsius;
+                    outlet = waterSamples.First(w => w.MachineId == settings.MachineOrder[^1]).OutletCelsius;
                 }
                 else if (waterSamples.Length == 1)
                 {
@@ -221,14 +222,18 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             var capacities = _presentationPackages.Values.Select(p => p.SystemDesign?.Basis.CoolingCapacityKw).ToArray();
             var moduleDefinitions = AssemblyRun.Machines.Select((m, i) => new OverviewModuleDefinition(
                 m.InstanceId, $"M{i + 1}", m.Name, _presentationPackages[m.InstanceId].SystemDesign?.Basis.CoolingCapacityKw)).ToArray();
-            var moduleSamples = moduleDefinitions.Select(m => new OverviewModuleSample(
-                m.Id, SignalResponses
-                    .FirstOrDefault(s => s.MachineId == m.Id && s.SystemSignalId == PlantSystemSignalIds.CoolingDelivered.Value)?.Value,
-                SignalResponses
-                    .FirstOrDefault(s => s.MachineId == m.Id && s.SystemSignalId == PlantSystemSignalIds.LoadRequest.Value)?.Value,
-                SignalResponses
-                    .FirstOrDefault(s => s.MachineId == m.Id && s.SystemSignalId == PlantSystemSignalIds.HeatRejection.Value)?.Value))
-                    .ToArray();
+            // Each module shows its own evaporator water and the sums of its compressors' cooling
+            // and power; a sum is left unset when any of its compressors has no value.
+            var moduleSamples = moduleDefinitions.Select(m =>
+            {
+                var water = waterSamples.FirstOrDefault(w => w.MachineId == m.Id);
+                var own = compressorDefinitions.Where(c => c.ModuleId == m.Id)
+                    .Select(c => compressorSamples.Single(s => s.Number == c.Number)).ToArray();
+                return new OverviewModuleSample(m.Id, water?.InletCelsius, water?.OutletCelsius,
+                    own.All(s => s.CoolingKw.HasValue) ? own.Sum(s => s.CoolingKw!.Value) : null,
+                    own.All(s => s.PowerKw.HasValue) ? own.Sum(s => s.PowerKw!.Value) : null,
+                    water?.FlowKgPerSecond, water?.Quality ?? SystemPointQuality.Invalid);
+            }).ToArray();
             var testSnapshot = TestRunner?.Snapshot;
             var hasTestEvidence = !string.IsNullOrEmpty(testSnapshot?.RunId);
             // A test run takes over the run id. When its RunId changes, the history is cleared, so
@@ -273,15 +278,15 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             // the same timestamp replaces the last frame, and an older one is dropped.
             if (_applicationFrames.Count == 0 || frame.TimestampUtc > _applicationFrames[^1].TimestampUtc) _applicationFrames.Add(frame);
             else if (frame.TimestampUtc == _applicationFrames[^1].TimestampUtc) _applicationFrames[^1] = frame;
-            // History before FirstPlantHistoryUtc is trimmed from the front. FindIndex gives -1
+            // History from before the run started is trimmed from the front. FindIndex gives -1
             // when every frame is older, and then nothing is removed.
-            var first = _applicationFrames.FindIndex(f => f.TimestampUtc >= FirstPlantHistoryUtc);
+            var first = _applicationFrames.FindIndex(f => f.TimestampUtc >= runStartedUtc);
             if (first > 0) _applicationFrames.RemoveRange(0, first);
             ApplicationOverview = new OverviewRun(
                 header,
                 _applicationFrames,
                 _assemblyTimer?.IsEnabled == true ? PlantTestRunState.Running : PlantTestRunState.Completed,
-                PersistedPath: "", FormatAvailable: false);
+                SourcePath: "");
         }
         RefreshOperatingTopology();
         OnPropertyChanged(nameof(ActiveContext));

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using TelteRex.Models;
 using TelteRex.Services;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
@@ -277,7 +278,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             Strategy = SelectedDesignStrategy?.Value ?? AssemblyDesignStrategy.KeepDutiesAndTargets,
             EnteringCelsius = Temperature(DesignEntering, _displayedDesignRequest?.EnteringCelsius),
             FinalLeavingCelsius = Temperature(DesignLeaving, _displayedDesignRequest?.FinalLeavingCelsius),
-            CommonFlowKgPerSecond = Flow(DesignCommonFlow, DesignInputs.FirstOrDefault()?.Density ?? 1000, _displayedDesignRequest?.CommonFlowKgPerSecond),
+            CommonFlowKgPerSecond = ParseDesignFlow(DesignCommonFlow, DesignInputs.FirstOrDefault()?.Density ?? 1000, _displayedDesignRequest?.CommonFlowKgPerSecond),
             DutiesKw = DesignInputs.ToDictionary(r => r.MachineId, row =>
             {
                 // Same round-trip guard for duties. An untouched duty keeps its stored kW value,
@@ -285,7 +286,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
                 if (_displayedDesignRequest?.DutiesKw.TryGetValue(row.MachineId, out var display) is true && row.Duty == Number(ShowDuty(display))) return display;
                 return ParseDesign(row.Duty, "module duty") * (DesignUseUsUnits ? 3.5168528420667 : 1);
             }),
-            BranchFlowsKgPerSecond = DesignInputs.ToDictionary(r => r.MachineId, r => Flow(r.Flow, r.Density, _displayedDesignRequest?.BranchFlowsKgPerSecond.TryGetValue(r.MachineId, out var single) == true ? single : null)),
+            BranchFlowsKgPerSecond = DesignInputs.ToDictionary(r => r.MachineId, r => ParseDesignFlow(r.Flow, r.Density, _displayedDesignRequest?.BranchFlowsKgPerSecond.TryGetValue(r.MachineId, out var single) == true ? single : null)),
             AllowOutsideFlowLimits = DesignAllowOutsideLimits,
             DeviationReason = DesignDeviationReason,
         };
@@ -340,9 +341,9 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         _designReview = review; AssemblyDesignStatus = (_designProposal is null ? "" : "Proposed design · ") + review.Status; DesignFindings.Clear();
         foreach (var f in review.Findings)
         {
-            var m = Machines.FirstOrDefault(m => m.Id == f.ClaimantId);
+            var m = Machines.FirstOrDefault(m => m.Id == f.MachineId);
             // Findings with no matching module fall back to a density of 1000 kg/m³.
-            var density = review.Loops.SelectMany(l => l.Modules).FirstOrDefault(p => p.OwningMachineId == f.ClaimantId)?.DensityKgPerM3 ?? 1000;
+            var density = review.Loops.SelectMany(l => l.Modules).FirstOrDefault(p => p.MachineId == f.MachineId)?.DensityKgPerM3 ?? 1000;
             var unit = DesignUseUsUnits ? f.Units switch { "°C" => "°F", "kg/s" => "US GPM", "kW" => "TR", _ => f.Units } : f.Units;
             // Finding values are stored as invariant-culture text and are converted to match the
             // display units. Flow uses the density of the module that raised the finding, or 1000

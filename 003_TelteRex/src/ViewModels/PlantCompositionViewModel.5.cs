@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Telrirel.PportSamLib.Models;
 using TelteRex.Models;
 using TelteRex.Services;
 
@@ -196,7 +195,7 @@ public bool CanActivateLogic => LogicTest.IsPrepared && !LogicTest.IsActive;
                 .Concat(runtime.Plan.SystemSignalOutputs.Select(o => (o.SignalId.Value, o.DisplayName))).ToDictionary(o => o.Value, o => o.DisplayName);
             foreach (var output in runtime.Snapshot.Outputs)
                 LogicOutputs.Add(new(names.GetValueOrDefault(output.Key, output.Key), $"{output.Value.Value:0.###} {output.Value.UnitId}", output.Value.Quality.ToString()));
-            var nonGood = runtime.Snapshot.Outputs.Count(o => o.Value.Quality != OperatingDataQuality.Good);
+            var nonGood = runtime.Snapshot.Outputs.Count(o => o.Value.Quality != SystemPointQuality.Good);
             LogicMachineStatus = $"{runtime.Name} · {runtime.Plan.Nodes.Count} logic blocks · {runtime.Snapshot.ExecutedCycles} cycles · {nonGood} outputs without Good quality";
         }
         else LogicMachineStatus = "Select a machine after checking its logic.";
@@ -307,7 +306,7 @@ private void RefreshModuleObservations()
             // Maximum capacity is shown only for Good quality samples; other counts show "?" when
             // absent.
             row.Observation = sample is null ? "Validate and activate to observe module signals."
-                : $"Enable {Text(sample.EnableActive)} · Running {Text(sample.Running)} · Available {sample.AvailableCount?.ToString() ?? "?"} · Running count {sample.RunningCount?.ToString() ?? "?"} · Maximum {(sample.Quality == OperatingDataQuality.Good ? Text(sample.MaximumCapacity) : "unavailable")}\n{sample.Authority?.ToString() ?? "Module local"} · {sample.Reason}\n" + string.Join("; ", sample.Compressors.Select(c => $"{c.DeviceId}: {c.Reason} · {c.State ?? "unknown"} · accepted demand {c.AcceptedDemandPercent:0.#}%"));
+                : $"Enable {Text(sample.EnableActive)} · Running {Text(sample.Running)} · Available {sample.AvailableCount?.ToString() ?? "?"} · Running count {sample.RunningCount?.ToString() ?? "?"} · Maximum {(sample.Quality == SystemPointQuality.Good ? Text(sample.MaximumCapacity) : "unavailable")}\n{sample.Authority?.ToString() ?? "Module local"} · {sample.Reason}\n" + string.Join("; ", sample.Compressors.Select(c => $"{c.DeviceId}: {c.Reason} · {c.State ?? "unknown"} · accepted demand {c.AcceptedDemandPercent:0.#}%"));
             if (sample is not null && row.UsesControllerEndpoint) row.Observation += "\n" + AssemblyRun.Machines.First(m => m.InstanceId == row.Id).ProtocolEnableStatus;
         }
     }

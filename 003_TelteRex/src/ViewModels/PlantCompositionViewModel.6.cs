@@ -77,12 +77,11 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             // Every row id comes from context.Modules, so context is non-null whenever there are
             // rows.
             var module = context!.Modules.Single(m => m.Id == row.Id);
-            var machine = ApplicationOverview?.Header.Compressors.Where(c => c.MachineId == module.Id)
-                .Select(c => new OperatingDeviceStatus(c.MachineId, c.DeviceId, c.Label,
-                    c.HasScrewState || c.HasScrewCommand || c.HasEccentricDemand || c.HasEccentricRun)).ToArray()
+            var machine = ApplicationOverview?.Header.Compressors.Where(c => c.ModuleId == module.Id)
+                .Select(c => DeviceStatus(context, module, c, frame?.Compressors.FirstOrDefault(s => s.Number == c.Number))).ToArray()
                 ?? Array.Empty<OperatingDeviceStatus>();
-            row.Update(frame?.Modules.FirstOrDefault(m => m.MachineId == module.Id), machine,
-                ApplicationChannels.Where(AssemblyChannelIndicators.BelongsToMonitoredMachine).ToArray(),
+            row.Update(frame?.Modules.FirstOrDefault(m => m.Id == module.Id), machine,
+                ApplicationChannels.Where(c => c.Target?.ModuleId == module.Id).ToArray(),
                 MonitoringUnits);
         }
         var evaporator = _presentationDraft?.WaterAssembly?.Evaporator;
@@ -98,6 +97,18 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         OnPropertyChanged(nameof(OperatingTopologyWater));
         }
         finally { _refreshingOperatingTopology = false; }
+    }
+    /// <summary>
+    /// A compressor without a sample reads Unavailable; the target names the channel that carries
+    /// the device, or is null when no channel does.
+    /// </summary>
+    private static OperatingDeviceStatus DeviceStatus(PlantApplicationContext context, PlantModuleContext module, OverviewCompressorDefinition compressor, OverviewCompressorSample? sample)
+    {
+        var deviceId = compressor.DeviceId[(module.Id.Length + 1)..];
+        var state = sample?.State switch { null => "Unavailable", "FAULT" => "Fault", "RUNNING" => "Running", "STARTING" => "Starting", _ => "Idle" };
+        var channel = module.Channels.FirstOrDefault(c => c.Devices.Any(d => d.Id == deviceId));
+        return new OperatingDeviceStatus($"{compressor.MachineLabel} · {compressor.Model} · {deviceId}", state, OperatingModuleStatus.StateBrush(state),
+            channel is null ? null : context.Target(module.Id, channel.Id, deviceId));
     }
     public event Action<string>? FocusAssemblyElementRequested;
 
@@ -213,7 +224,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         StopAssemblyOperation();
         LogicTest.Dispose();
         RefreshLogicTest();
-        if (Try(ValidateAssemblyDraft, "Local plant validation completed. Communications remain stopped."))
+        if (Try(PrepareAssembly, "Local plant validation completed. Communications remain stopped."))
             RefreshAssemblyResults();
         else
         {
@@ -270,9 +281,9 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanStartControllers))]
     private void RunControllers()
     {
-        // BeginActiveRun reports failure through Status; throwing turns that into a failed Try so
-        // the failure branch runs.
-        if (Try(() => { if (!BeginActiveRun()) throw new InvalidOperationException(Status); },
+        // RunExternalControllers throws on failure, which Try turns into a failed result so the
+        // failure branch runs.
+        if (Try(RunExternalControllers,
             "Controller operation started."))
             RefreshAssemblyResults();
         else { AssemblyRunStatus = Status; RefreshPlantPresentation(); }

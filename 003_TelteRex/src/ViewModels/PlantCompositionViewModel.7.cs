@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Models;
@@ -109,7 +110,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
                     // Booleans show as "1 · ON" or "0 · OFF", formattable values as at most three
                     // decimals in the current culture (2.5 stays "2.5"), and anything inactive or
                     // of bad quality shows "—".
-                    row.Value = AssemblyRun.IsActive && p.State.Quality == ReusableSignalQuality.Good
+                    row.Value = AssemblyRun.IsActive && p.State.Quality == SystemPointQuality.Good
                         ? p.State.Value is bool on ? (on ? "1 · ON" : "0 · OFF")
                         : p.State.Value as IFormattable is { } f ? f.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture)
                         : Convert.ToString(p.State.Value) ?? "—" : "—";
@@ -121,12 +122,12 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             else { OperatingIoRows.Clear(); SelectedOperatingIoRow = null; }
             OperatingMachineWater = AssemblyRun.IsActive
                 ? string.Join("\n", AssemblyRun.Water.Where(w => w.MachineId == id)
-                    .Select(w => $"{w.Loop}: {FormatReading(w.InletCelsius)} → {FormatReading(w.OutletCelsius)} °C"
+                    .Select(w => $"{w.Loop}: {WaterNumber(w.InletCelsius)} → {WaterNumber(w.OutletCelsius)} °C"
                         + $" · {w.FlowKgPerSecond:0.##} kg/s · {w.HeatToWaterKw:0.##} kW to water · {w.Quality}"))
                 : "Activate to see water conditions.";
             OperatingMachineCompressors = AssemblyRun.IsActive
                 ? string.Join("\n", machine?.CaptureCompressors().Select(c =>
-                    $"{c.DeviceId} · {c.State ?? "unavailable"} · {FormatReading(c.SpeedRpm)} RPM · {FormatReading(c.PowerKw)} kW · {c.Quality}") ?? [])
+                    $"{c.DeviceId} · {c.State ?? "unavailable"} · {WaterNumber(c.SpeedRpm)} RPM · {WaterNumber(c.PowerKw)} kW · {c.Quality}") ?? [])
                 : "Activate to see compressor conditions.";
             var channels = AssemblyRun.CaptureChannels().Where(c => c.MachineId == id).ToArray();
             // Logic outputs are shown only while the run is active, in ordinal key order so the
@@ -141,7 +142,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
             }
             foreach (var (row, p) in OperatingLogicRows.Zip(logic))
             {
-                row.Value = p.Value.Quality == TelteRex.Models.ReusableSignalQuality.Good
+                row.Value = p.Value.Quality == SystemPointQuality.Good
                     ? p.Value.Value.ToString("0.###") : "—";
                 row.Quality = p.Value.Quality.ToString();
             }

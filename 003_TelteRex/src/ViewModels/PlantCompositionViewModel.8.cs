@@ -22,6 +22,11 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         if (draft.SignalLinks.Count == 0 && SignalLinks.Count == 0)
             return;
         SignalLinks.Clear();
+        // Endpoints show their catalog label when one is listed, otherwise the machine and raw id.
+        string Label(string machineId, string id) =>
+            SignalSources.FirstOrDefault(s => s.MachineId == machineId && s.Output.Id == id)?.Label
+            ?? SignalTargets.FirstOrDefault(t => t.MachineId == machineId && t.Input.Id.Value == id)?.Label
+            ?? machineId + " / " + id;
         foreach (PlantMachineSignalLink link in draft.SignalLinks)
         {
             // While an assembly run is prepared, its observations take precedence over the logic
@@ -116,11 +121,11 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         // execution results.
         WaterResults = paths.Count == 0 ? $"{draft.WaterPaths.Count} water path(s) configured. Check and activate to view connected water execution."
             : string.Join("\n\n", paths.Select(w => $"{w.Name} | {w.FluidDescription} | cp {w.HeatCapacityKjPerKgK:0.###} kJ/kg/K; density {w.DensityKgPerM3:0.###} kg/m3\n" +
-                $"Common through-flow (counted once): {drc(w.CommonFlowKgS)} kg/s | {w.FlowQuality} @ {w.FlowSourceTimeUtc:O}\n" +
-                $"Path delivered: {drc(w.DeliveredCoolingKw)} kW / {drc(w.DeliveredCoolingTr)} TR | {w.DeliveredQuality} @ {w.EvaluatedAtUtc:O}\n" +
-                $"Applied: {drc(w.AppliedCoolingKw)} kW | storage: {drc(w.StoragePowerKw)} kW | series residual: {drc(w.SeriesResidualKw)} kW\n" +
+                $"Common through-flow (counted once): {CoolingNumber(w.CommonFlowKgS)} kg/s | {w.FlowQuality} @ {w.FlowSourceTimeUtc:O}\n" +
+                $"Path delivered: {CoolingNumber(w.DeliveredCoolingKw)} kW / {CoolingNumber(w.DeliveredCoolingTr)} TR | {w.DeliveredQuality} @ {w.EvaluatedAtUtc:O}\n" +
+                $"Applied: {CoolingNumber(w.AppliedCoolingKw)} kW | storage: {CoolingNumber(w.StoragePowerKw)} kW | series residual: {CoolingNumber(w.SeriesResidualKw)} kW\n" +
                 string.Join("\n", w.Segments.Select(s => $"{s.MachineName} [{s.MachineId}] | {s.Gate} | {s.TemperatureQuality}\n" +
-                    $"  {drc(s.InletC)} -> {drc(s.OutletC)} degC | requested {drc(s.RequestedCoolingKw)} / applied {drc(s.AppliedCoolingKw)} / delivered {drc(s.Delivered.CoolingKw)} / storage {drc(s.StoragePowerKw)} kW\n" +
+                    $"  {CoolingNumber(s.InletC)} -> {CoolingNumber(s.OutletC)} degC | requested {CoolingNumber(s.RequestedCoolingKw)} / applied {CoolingNumber(s.AppliedCoolingKw)} / delivered {CoolingNumber(s.Delivered.CoolingKw)} / storage {CoolingNumber(s.StoragePowerKw)} kW\n" +
                     $"  {s.CoolingBasis}: {s.CoolingDescription} | model sample {s.TemperatureTimeUtc:O}\n" +
                     string.Join("; ", s.Sources.Select(c => $"  {c.Id}: {c.Quality} @ {c.SourceTimeUtc:O}"))))));
         OnPropertyChanged(nameof(CanConfigureWater));

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using TelteRex.Models;
 using TelteRex.Services;
 using PidLab.Core;
-using PidLab.Core.VirtualOil;
 
 namespace TelteRex.ViewModels;
 

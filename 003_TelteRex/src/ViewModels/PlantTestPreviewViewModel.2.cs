@@ -53,7 +53,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     /// The 100-point span is the effective proportional band passed through Delta, so it shows in
     /// the current difference unit.
     /// </summary>
-    public string? ContributionSettings => ContributionResult?.EffectiveNativePid is { } n ? string.Format(CultureInfo.CurrentCulture, T("Preview_AppliedPidPoints", "Applied {0} · PBand {1:G} (100-point span {2:0.###} {3}) · I divisor {4:G} · D divisor {5:G} · scan {6:G} s"), ContributionSeriesLabel, n.PBand, Delta(PreviewRecommender.EffectiveBandKelvin(n)), DifferenceUnit, n.IntegralGain, n.DerivativeGain, ResultInput?.Parameters[PreviewParameter.ExecutionScan].Value) : "";
+    public string? ContributionSettings => ContributionResult?.EffectiveNativePid is { } n ? string.Format(CultureInfo.CurrentCulture, T("Preview_AppliedPidPoints", "Applied {0} · PBand {1:G} (100-point span {2:0.###} {3}) · I divisor {4:G} · D divisor {5:G} · scan {6:G} s"), ContributionSeriesLabel, n.PBand, Delta(PreviewRecommender.EffectiveBandKelvin(n)), DifferenceUnit, n.IntegralGain, n.DerivativeGain, ResultInput?.Parameters[PreviewParameter.ScanSeconds].Value) : "";
     /// <summary>
     /// "Run" shows as AUTO. Every other controller state shows upper-cased as it stands. A phase id
     /// with no matching phase name is shown raw.

@@ -56,15 +56,14 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
             foreach (var phase in plan.Phases) Phases.Add(new PreviewPhaseEditor(phase));
             foreach (var item in captured.Parameters)
             {
-                // Target capacity, initial compressors and the raw Tt/Vt parameters get no general
-                // editor here. The Tt and Vt setting points appear only when the plant has those
-                // points.
-                if (item.Key is PreviewParameter.TargetCapacityPercent or PreviewParameter.InitialCompressors) continue;
-                if (item.Key == PreviewParameter.TtSettingPoint && !HasTt) continue;
-                if (item.Key == PreviewParameter.VtSettingPoint && !HasVt) continue;
-                if (item.Key is PreviewParameter.Tt or PreviewParameter.Vt) continue;
+                // The design target gets no editor here: it is shown in TargetCaption and can only
+                // come from the project. The Tt and Vt startup points appear only when the plant
+                // has those compressors. Project-owned values are read-only.
+                if (item.Key is PreviewParameter.TargetCelsius) continue;
+                if (item.Key == PreviewParameter.TtStartupPercent && !HasTt) continue;
+                if (item.Key == PreviewParameter.VtStartupPercent && !HasVt) continue;
                 var editor = new PreviewNumberEditor(item.Key.ToString(), Caption(item.Key), Unit(item.Key), Group(item.Key),
-                    item.Value.Value, item.Value.Origin == PreviewValueOrigin.Assumption, item.Value.Source);
+                    item.Value.Value, item.Value.Origin == PreviewValueOrigin.Project, item.Value.Source);
                 editor.PropertyChanged += EditorChanged;
                 Inputs.Add(editor);
             }
@@ -82,7 +81,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
                     ("StartOrder", compressor.StartOrder, "rank"), ("StopOrder", compressor.StopOrder, "rank") })
                 {
                     var editor = new PreviewNumberEditor(compressor.DeviceId + "/" + item.Item1, $"C{compressor.Number} {compressor.Model} · {item.Item1}",
-                        item.Item3, "Equipment", item.Item2.Value, item.Item2.Origin == PreviewValueOrigin.Assumption, item.Item2.Source);
+                        item.Item3, "Equipment", item.Item2.Value, item.Item2.Origin == PreviewValueOrigin.Project, item.Item2.Source);
                     editor.PropertyChanged += EditorChanged;
                     Equipment.Add(editor);
                 }
@@ -119,20 +118,20 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
         if (!HasAccess || captured is null) return;
         var values = new Dictionary<PreviewParameter, double>
         {
-            [PreviewParameter.ProcessSetpoint] = project?.SystemDesign?.Basis.EvaporatorEnteringCelsius ?? 14,
-            [PreviewParameter.Measurement] = 20000, [PreviewParameter.ProportionalGain] = 1,
-            [PreviewParameter.TtSettingPoint] = 35, [PreviewParameter.VtSettingPoint] = 50, [PreviewParameter.MinimumOutput] = 15,
-            [PreviewParameter.DerivativeFilterSeconds] = 1, [PreviewParameter.ControlBand] = 5, [PreviewParameter.MaximumStageChanges] = 1,
+            [PreviewParameter.InitialWaterCelsius] = project?.SystemDesign?.Basis.EvaporatorEnteringCelsius ?? 14,
+            [PreviewParameter.WaterVolumeLitres] = 20000, [PreviewParameter.ScanSeconds] = 1,
+            [PreviewParameter.TtStartupPercent] = 35, [PreviewParameter.VtStartupPercent] = 50, [PreviewParameter.MinimumRunningPercent] = 15,
+            [PreviewParameter.RisePercentPerSecond] = 1, [PreviewParameter.FallPercentPerSecond] = 5, [PreviewParameter.InitialCompressors] = 1,
             [PreviewParameter.MinimumOnSeconds] = 180, [PreviewParameter.MinimumOffSeconds] = 60,
-            [PreviewParameter.StartupDelaySeconds] = 120, [PreviewParameter.StageUpDelaySeconds] = 180,
-            [PreviewParameter.StageDownDelaySeconds] = 180, [PreviewParameter.SettlingHoldSeconds] = 90, [PreviewParameter.StageStartThreshold] = 75,
-            [PreviewParameter.StageStopThreshold] = 25, [PreviewParameter.CapacityChangeSeconds] = 4, [PreviewParameter.SystemInertiaSeconds] = 1, [PreviewParameter.EnvironmentEffectiveness] = .8,
-            [PreviewParameter.CompressorCount] = 1, [PreviewParameter.MaximumRunningCompressors] = 2
+            [PreviewParameter.StartupSeconds] = 120, [PreviewParameter.StageUpSeconds] = 180,
+            [PreviewParameter.StageDownSeconds] = 180, [PreviewParameter.SettlingSeconds] = 90, [PreviewParameter.StageUpPercent] = 75,
+            [PreviewParameter.StageDownRemainingPercent] = 25, [PreviewParameter.ActuatorSeconds] = 4, [PreviewParameter.SensorSeconds] = 1, [PreviewParameter.MaximumPullDownKelvinPerMinute] = .8,
+            [PreviewParameter.TemperatureMarginKelvin] = 1, [PreviewParameter.MinimumTemperatureCelsius] = 2
         };
-        // InitialLoadKw is seeded only when a positive design load exists. Otherwise the editor
+        // The power limit is seeded only when a positive design load exists. Otherwise the editor
         // keeps its current value.
         if (captured.Parameters[PreviewParameter.DesignLoadKw].Value is { } load && load > 0)
-            values[PreviewParameter.InitialLoadKw] = load;
+            values[PreviewParameter.PowerLimitKw] = load;
         foreach (var editor in Inputs)
             if (Enum.TryParse(editor.Key, out PreviewParameter parameter) && values.TryGetValue(parameter, out var value)) editor.Suggest(value);
 
@@ -152,7 +151,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
         // The rated environment follows the cooling type: the air temperature rating for
         // air-cooled plants, otherwise the water rating. Both slopes are set to zero, which means
         // fixed ratings.
-        if (captured.Parameters[captured.CoolingType == PreviewCoolingType.AirCooled ? PreviewParameter.Tea : PreviewParameter.TwrwrRated].Value is { } rating)
+        if (captured.Parameters[captured.CoolingType == PreviewCoolingType.AirCooled ? PreviewParameter.AmbientCelsius : PreviewParameter.CondenserEnteringCelsius].Value is { } rating)
             Inputs.Single(f => f.Key == "RatedEnvironment").Suggest(rating);
         Inputs.Single(f => f.Key == "CoolingSlope").Suggest(0);
         Inputs.Single(f => f.Key == "ElectricalSlope").Suggest(0);
@@ -186,7 +185,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
         // StartTime is a count of controller calls, so it must be a whole number from 0 to 600
         // before it is cast to int.
         if (start != Math.Truncate(start) || start < 0 || start > 600) throw new ArgumentException("StartTime must be a whole number of calls from 0 to 600.");
-        var settings = new KiltechSettings { RecoveryMode = Profile == "Legacy" ? KiltechRecoveryMode.Legacy : KiltechRecoveryMode.Enhanced,
+        var settings = new KiltechSettings { RecoveryMode = Profile == "Legacy" ? KiltechRecoveryMode.LegacyTemperatureGate : KiltechRecoveryMode.EnhancedAutoRelease,
             PBand = Native("PBand"), IntegralGain = Native("IntegralGain"), DerivativeGain = Native("DerivativeGain"), InputMultiplier = Native("InputMultiplier"),
             DeadBand = Native("DeadBand"), MinimumOutput = Native("MinimumOutput"), MaximumOutput = Native("MaximumOutput"), MaxSlewRate = Native("MaxSlewRate"),
             StartPosition = Native("StartPosition"), StartTime = (int)start, DerivativeFilterSeconds = Native("DerivativeFilterSeconds"),
@@ -195,7 +194,9 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
         var equipment = ImmutableDictionary.CreateBuilder<string, PreviewEquipmentAssumption>();
         foreach (var compressor in captured.Compressors)
         {
-            double Eq(string name) => Equipment.Single(f => f.Key == compressor.DeviceId + "/" + name).Required();
+            // Project-owned ratings stay with the project; only editable ones become assumptions.
+            PreviewValue? Eq(string name) => Equipment.Single(f => f.Key == compressor.DeviceId + "/" + name) is { IsReadOnly: false } f
+                ? PreviewValue.Assumption(f.Required(), AssumptionReason) : null;
             equipment[compressor.DeviceId] = new PreviewEquipmentAssumption(Eq("Capacity"), Eq("Electrical"), Eq("StartOrder"), Eq("StopOrder"));
         }
         var preparation = new PreviewPreparation { ThermalPidProjection = true, NativePid = settings, PidAssumptionReason = AssumptionReason,
@@ -237,7 +238,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
             {
                 // The comparison always uses the opposite recovery profile, derived from the same
                 // native settings, so only the tuning profile differs between the two runs.
-                var otherSettings = input.Preparation.NativePid.RecoveryMode == KiltechRecoveryMode.Legacy
+                var otherSettings = input.Preparation.NativePid.RecoveryMode == KiltechRecoveryMode.LegacyTemperatureGate
                     ? KiltechProfiles.Enhanced(input.Preparation.NativePid) : KiltechProfiles.Legacy(input.Preparation.NativePid);
                 var otherInput = input with { Preparation = input.Preparation with { NativePid = otherSettings } };
                 // The input fingerprint is recomputed after the profile swap so the comparison run

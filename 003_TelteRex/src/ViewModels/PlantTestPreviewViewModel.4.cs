@@ -22,12 +22,12 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     /// Suffixes are tested longest first: KelvinPerMinute before Kelvin and PercentPerSecond before
     /// Percent, or the shorter match would win.
     /// </summary>
-    private static string Unit(PreviewParameter p) => p.ToString().Contains("Celsius") ? "°C" : p.ToString().Contains("KelvinPerMinute") ? "K/min" : p.ToString().Contains("Kelvin") ? "K" : p.ToString().Contains("PercentPerSecond") ? "%/s" : p.ToString().Contains("Percent") ? "%" : p.ToString().Contains("Seconds") ? "s" : p.ToString().Contains("Litres") ? "L" : p.ToString().Contains("Kw") ? "kW" : p.ToString().Contains("KgPerSecond") ? "kg/s" : p == PreviewParameter.EvaporatorDensity ? "kg/m³" : p == PreviewParameter.EvaporatorSpecificHeat ? "kJ/(kg·K)" : "count";
+    private static string Unit(PreviewParameter p) => p.ToString().Contains("Celsius") ? "°C" : p.ToString().Contains("KelvinPerMinute") ? "K/min" : p.ToString().Contains("Kelvin") ? "K" : p.ToString().Contains("PercentPerSecond") ? "%/s" : p.ToString().Contains("Percent") ? "%" : p.ToString().Contains("Seconds") ? "s" : p.ToString().Contains("Litres") ? "L" : p.ToString().Contains("Kw") ? "kW" : p.ToString().Contains("KgPerSecond") ? "kg/s" : p == PreviewParameter.FluidDensityKgPerM3 ? "kg/m³" : p == PreviewParameter.FluidHeatCapacityKjPerKgK ? "kJ/(kg·K)" : "count";
     /// <summary>
     /// &amp;&amp; binds tighter than ||, so a name qualifies as a ramp when it contains Startup, or
     /// contains both PerSecond and Percent.
     /// </summary>
-    private static string Group(PreviewParameter p) => p.ToString().Contains("Startup") || p.ToString().Contains("PerSecond") && p.ToString().Contains("Percent") ? "Start and ramp" : p.ToString().Contains("Stage") || p is PreviewParameter.InitialRunningCompressors or PreviewParameter.CompressorStageDelay or PreviewParameter.CompressorMinimumOnTime or PreviewParameter.CompressorMinimumOffTime ? "Staging" : p is PreviewParameter.CompressorCapacityKw or PreviewParameter.CompressorMaximumPowerKw or PreviewParameter.CompressorMinimumEvaporatorFlowRate or PreviewParameter.CompressorMaximumJacketTemperatureCelsius or PreviewParameter.CompressorMaximumEvaporatorExitOilTemperatureCelsius ? "Limits" : "Plant model";
+    private static string Group(PreviewParameter p) => p.ToString().Contains("Startup") || p.ToString().Contains("PerSecond") && p.ToString().Contains("Percent") ? "Start and ramp" : p.ToString().Contains("Stage") || p is PreviewParameter.InitialCompressors or PreviewParameter.MinimumOnSeconds or PreviewParameter.MinimumOffSeconds ? "Staging" : p is PreviewParameter.PowerLimitKw or PreviewParameter.MinimumEvaporatorFlowPercent or PreviewParameter.MinimumTemperatureCelsius or PreviewParameter.TemperatureMarginKelvin or PreviewParameter.MaximumPullDownKelvinPerMinute ? "Limits" : "Plant model";
  public bool HasUnmodeledProtections {
    get {
      PreviewInput input = captured;
@@ -52,7 +52,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
  /// <summary>
  /// Any severity other than Info blocks the estimate, so new severities block by default.
  /// </summary>
- private static bool IsBlocking(PreviewDiagnostic diagnostic) => diagnostic.Severity != DiagnosticSeverity.Info;
+ private static bool IsBlocking(PreviewDiagnostic diagnostic) => diagnostic.Severity != PreviewDiagnosticSeverity.Information;
  public IEnumerable<string> BlockingIssues => Diagnostics.Where(IsBlocking).Select(d => d.Code switch {
    "BuildingEnvironment" => T("Preview_BuildingUnsupported", "Building / campus mode is enabled. Preview currently supports a single chiller."),
    "VariableFlow" => T("Preview_VariableFlowUnsupported", "Variable evaporator flow is enabled. Preview currently requires fixed flow."),
@@ -113,7 +113,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     public IEnumerable<PreviewRecommendationFinding> RecommendationFindings => Recommendation?.Findings ?? [];
     public string RecommendationChangeSummary => Recommendation is null ? "" : string.Format(CultureInfo.CurrentCulture,
       T("Preview_RecChangeSummary", "{0}: initially running {1:0} → {2:0}; {3} proposed setting changes. Compressor start/stop order is retained."),
-      KiltechProfiles.Name(Recommendation.Candidate.EffectiveNativePid), Recommendation.BaselineInput.Parameters[PreviewParameter.InitialRunningCompressors].Value, Recommendation.CandidateInput.Parameters[PreviewParameter.InitialRunningCompressors].Value, Recommendation.Changes.Length);
+      KiltechProfiles.Name(Recommendation.Candidate.EffectiveNativePid), Recommendation.BaselineInput.Parameters[PreviewParameter.InitialCompressors].Value, Recommendation.CandidateInput.Parameters[PreviewParameter.InitialCompressors].Value, Recommendation.Changes.Length);
     public string RecommendationSummary => Recommendation is null ? "" : $"{T("Preview_RecStudy","Bounded model study")} · {Recommendation.Trials} trials · {Recommendation.BaselineInput.DurationSeconds:0.#} s on both runs · " + (Recommendation.CapacityLimited ? T("Preview_RecCapacity","Capacity/protection constraint — no tuning remedy") : Recommendation.Improved ? T("Preview_RecImproved","Lower-scoring candidate available") : T("Preview_RecUnchanged","Baseline retained"));
     public string RecommendationMetrics => Recommendation is null ? "" :
       $"{T("Preview_RecBaselineCandidate","Baseline → candidate")}: " +
@@ -136,14 +136,14 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     private string DifferenceUnit => TemperatureUnit == "°F" ? "°F" : "K";
     private string Points(KiltechSettings p) => $"{KiltechProfiles.Name(p)}: PBand {p.PBand:G}; I divisor {p.IntegralGain:G}; D divisor {p.DerivativeGain:G}; " +
       $"P/I/D {p.ProportionalEnabled}/{p.IntegralEnabled}/{p.DerivativeEnabled}; {T("Preview_RecBand","P band for 100 percentage points")}: {Delta(PreviewRecommender.EffectiveBandKelvin(p)):0.####} {DifferenceUnit} " +
-      $"(input ×{p.InputMultiplier:G}; scan {Recommendation?.BaselineInput.Parameters[PreviewParameter.CompressorScanSeconds].Value:G} s).";
+      $"(input ×{p.InputMultiplier:G}; scan {Recommendation?.BaselineInput.Parameters[PreviewParameter.ScanSeconds].Value:G} s).";
     private void RefreshRecommendation() { RefreshSeriesLabels(); RefreshTransfer(); RefreshGuidance(); foreach (string n in new[] { nameof(HasRecommendation), nameof(CanDismissRecommendation), nameof(CanUseRecommendation), nameof(CanAcceptTuning), nameof(CanAcceptPhases), nameof(RecommendationChanges), nameof(RecommendedPhases), nameof(RecommendationFindings), nameof(RecommendationSummary), nameof(RecommendationMetrics), nameof(RecommendationPoints), nameof(PhaseProposalSummary), nameof(RecommendationChangeSummary), nameof(RecommendationTuningApplied), nameof(RecommendationPhasesApplied), nameof(RecommendationTuningAction), nameof(RecommendationPhaseAction), nameof(RecommendationApplyStatus) }) OnPropertyChanged(n); }
     [RelayCommand]
     private Task Recommend() => RecommendAsync();
 
     public async Task RecommendAsync()
     {
-        CheckSourceState(checkEditors: true);
+        CheckSourceState(true);
         if (!CanCalculate) { Message = HasAccess ? T("Preview_ReloadFirst", "Reload the current System/Plan draft before calculating.") : AccessMessage; return; }
         // Dismiss first so any earlier review restores its own checkpoint before a new one is
         // taken; otherwise the new checkpoint would capture the old recommendation's display.
@@ -171,7 +171,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
             // The recommender is capped at 48 trials; IncludeStaging decides whether staging
             // parameters are part of the search.
             var recommendation = await service.RecommendAsync(input, cts.Token, progress, new PreviewRecommendationOptions(48, IncludeStaging));
-            CheckSourceState(checkEditors: true);
+            CheckSourceState(true);
             // Discard the study if the window closed, it was cancelled, another operation bumped
             // the generation, or the source or access changed while awaiting; the checkpoint is
             // not stored, so nothing is left to restore.
@@ -201,7 +201,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     }
     private bool RecommendationMatches()
     {
-        CheckSourceState(checkEditors: true);
+        CheckSourceState(true);
         if (!CanUseRecommendation) return false;
         // The editors must reproduce exactly the input the recommendation was computed from
         // (baseline, or candidate once tuning is accepted); any capture failure counts as a
@@ -253,7 +253,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
             ProportionalEnabled = p.ProportionalEnabled; IntegralEnabled = p.IntegralEnabled; DerivativeEnabled = p.DerivativeEnabled;
             foreach (PreviewParameter key in PreviewRecommender.TunableTiming)
             {
-                PreviewNumberEditor editor = Inputs.Single(x => x.Key == key);
+                PreviewNumberEditor editor = Inputs.Single(x => x.Key == key.ToString());
                 // Read-only timing editors keep their value even when the candidate differs.
                 if (!editor.IsReadOnly) editor.SetValue(recommendation.CandidateInput.Parameters[key].Value!.Value);
             }
@@ -272,7 +272,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private Task AcceptPhaseProposal() => AcceptPhaseProposalAsync();
+    private Task AcceptPhaseProposal() => CalculateAndReviewInPreviewAsync();
 
     private ResponseCheck? AssessResponse(PreviewResult? value, bool comparison)
     {

@@ -5,7 +5,6 @@ using PidLab.Core;
 using PidLab.Core.Preview;
 using System.Globalization;
 using TelteRex.Models;
-using TelteRex.Simulation;
 
 namespace TelteRex.ViewModels;
 
@@ -43,11 +42,11 @@ public partial class PlantTestPreviewViewModel
             var inventory = PreviewDisplayUnits.For("WaterVolumeLitres", "L", unitSystem);
             return string.Format(CultureInfo.CurrentCulture,
                 T("Preview_ResponseStart", "Starting study: water {0:0.##} {1}, target {2:0.##} {1}, inventory {3:0.##} {8}; initially {4:0} of {5} compressors; stage-up delay {6:0.#} s and settling {7:0.#} s."),
-                Temperature(input.Parameters[PreviewParameter.WaterTemperature].Value!.Value), TemperatureUnit,
-                Temperature(input.Parameters[PreviewParameter.TargetTemperature].Value!.Value),
+                Temperature(input.Parameters[PreviewParameter.InitialWaterCelsius].Value!.Value), TemperatureUnit,
+                Temperature(input.Parameters[PreviewParameter.TargetCelsius].Value!.Value),
                 input.Parameters[PreviewParameter.WaterVolumeLitres].Value is { } volume ? volume * inventory.Item2 : (double?)null,
-                input.Parameters[PreviewParameter.InitialStageCount].Value, input.Compressors.Length,
-                input.Parameters[PreviewParameter.StageUpDelay].Value, input.Parameters[PreviewParameter.StageSettle].Value, inventory.Item1);
+                input.Parameters[PreviewParameter.InitialCompressors].Value, input.Compressors.Length,
+                input.Parameters[PreviewParameter.StageUpSeconds].Value, input.Parameters[PreviewParameter.SettlingSeconds].Value, inventory.Item1);
         }
     }
 
@@ -84,7 +83,7 @@ public partial class PlantTestPreviewViewModel
         input = null;
         // Source state is refreshed first so that CanReviewTransfer reflects any change in the
         // project or plan made since the last check.
-        CheckSourceState(refresh: true);
+        CheckSourceState(true);
         if (!CanReviewTransfer)
         {
             Message = "Calculate the current Preview and finish the tuning review before transferring to an editable, stopped Plan.";
@@ -134,9 +133,9 @@ public partial class PlantTestPreviewViewModel
             foreach (var action in plan.CapacityActions) lines.Add($"Before: {ActionText(action)}");
             foreach (var action in input.Preparation.CapacityActions) lines.Add($"After: {ActionText(action)}");
             var tuning = input.Preparation.NativePid;
-            lines.Add($"Reference tuning: {KiltechProfiles.Name(tuning)} · PBand {tuning.PBand:G}; I divisor {tuning.IntegralGain:G}; D divisor {tuning.DerivativeGain:G}; input ×{tuning.InputMultiplier:G}; scan {input.Parameters[PreviewParameter.ScanTime].Value:G} s.");
+            lines.Add($"Reference tuning: {KiltechProfiles.Name(tuning)} · PBand {tuning.PBand:G}; I divisor {tuning.IntegralGain:G}; D divisor {tuning.DerivativeGain:G}; input ×{tuning.InputMultiplier:G}; scan {input.Parameters[PreviewParameter.ScanSeconds].Value:G} s.");
             lines.Add($"Plant Overview → PID contributions · estimated → Estimate settings: copy these bands, input multiplier, scan time and P/I/D enables ({tuning.ProportionalEnabled}/{tuning.IntegralEnabled}/{tuning.DerivativeEnabled}), forward acting {tuning.ForwardActing}. Sensor calibration, setpoint offsets and initial I remain local estimate settings. No controller settings are written.");
-            lines.Add("Startup / staging: " + string.Join("; ", new[] { PreviewParameter.StageDwell, PreviewParameter.StageUpDelay, PreviewParameter.StageOffHold, PreviewParameter.StageSettle }.Select(key => $"{Caption(key)} {input.Parameters[key].Value:G} s")));
+            lines.Add("Startup / staging: " + string.Join("; ", new[] { PreviewParameter.StartupSeconds, PreviewParameter.StageUpSeconds, PreviewParameter.StageDownSeconds, PreviewParameter.SettlingSeconds }.Select(key => $"{Caption(key)} {input.Parameters[key].Value:G} s")));
             // Changes are made on a copy so the review never alters the live plan. The draft
             // exists only to compute the hash and the diagnostics.
             var draft = ProjectSystemDesignService.Copy(plan);
@@ -153,7 +152,7 @@ public partial class PlantTestPreviewViewModel
             // it would be after transfer.
             foreach (var diagnostic in PlantTestPreviewContract.Diagnostics(draft))
                 lines.Add(diagnostic.Code == "CapacityActionExecutionUnavailable"
-                    && draft.CapacityActions.All(a => a.Binding.Execution != PreviewCapacityActionExecution.Unavailable)
+                    && draft.CapacityActions.All(a => a.Binding.Execution != PreviewCapacityExecution.PreviewOnly)
                     ? "Capacity bindings are declared. Plant Test preflight must verify the active controller, readback and ownership before Start." : diagnostic.Message);
             lines.Add("Transfer stores the displayed Preview tuning and assumptions as reference settings. Save through System or the existing test save command.");
             // This records which input the review text describes, so that TransferToPlan can
@@ -203,9 +202,9 @@ public partial class PlantTestPreviewViewModel
         foreach (var action in plan.CapacityActions) Actions.Add(new PreviewActionEditor(action));
         var settings = plan.PreviewPreparation?.Settings;
         var tuning = settings?.NativePid; if (settings is null || tuning is null) return;
-        // A PidLab recovery mode maps back to the "Legacy" profile; every other mode restores as
-        // "Enhanced".
-        Profile = tuning.RecoveryMode == KiltechRecoveryMode.PidLab ? "Legacy" : "Enhanced";
+        // The legacy temperature-gate recovery mode maps back to the "Legacy" profile; every other
+        // mode restores as "Enhanced".
+        Profile = tuning.RecoveryMode == KiltechRecoveryMode.LegacyTemperatureGate ? "Legacy" : "Enhanced";
         AssumptionReason = settings.PidAssumptionReason;
         // Each native point is read by reflection using its Key as a KiltechSettings property
         // name. A key with no matching property throws.

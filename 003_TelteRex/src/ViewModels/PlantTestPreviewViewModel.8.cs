@@ -44,7 +44,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
             if(!candidate.Completed)throw new InvalidOperationException(string.Join("; ",candidate.Diagnostics.Select(d=>d.Message)));
             // Source state is rechecked after both calculations, since the source may have changed
             // or access been lost while awaiting.
-            CheckSourceState(updateMessage: true);
+            CheckSourceState(true);
             if (disposed || token.IsCancellationRequested || current != generation || SourceChanged || !HasAccess)
                 return;
             // The loading flag is held while durations are copied back so the row updates are not

@@ -185,7 +185,7 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
         SelectedAction = new PreviewActionEditor
         {
             PhaseId = SelectedPhase?.Id ?? Phases[0].Id,
-            Mode = PreviewCapacityMode.ProtectionHold,
+            Mode = PreviewCapacityMode.HoldLast,
             Duration = "20"
         };
         Actions.Add(SelectedAction);
@@ -250,8 +250,8 @@ public partial class PlantTestPreviewViewModel : ObservableObject, IDisposable
     {
         get
         {
-            PreviewNumberEditor? field = InitialCountField;
-            return field is null ? null : PreviewCompressorOrderEditor.Rank(field);
+            PreviewNumberEditor? countField = InitialCountField;
+            return countField is null ? null : PreviewCompressorOrderEditor.Rank(countField);
         }
         set
         {

@@ -24,7 +24,7 @@ public partial class PreviewActionEditor : ObservableObject
     [ObservableProperty] private string _duration = "30";
     [ObservableProperty] private PreviewCapacityMode _mode;
     [ObservableProperty] private string _percent = "45";
-    public bool RequiresPercent => Mode != PreviewCapacityMode.HoldCurrent;
+    public bool RequiresPercent => Mode != PreviewCapacityMode.HoldLast;
     /// <summary>
     /// Numbers are normalised to round-trip invariant text, so the same value typed in different
     /// cultures gives an equal identity.
@@ -65,7 +65,7 @@ public partial class PreviewActionEditor : ObservableObject
     public string BindingDescription => binding.Execution switch
     {
         PreviewCapacityExecution.PreviewOnly => "Preview only · no execution binding",
-        PreviewCapacityExecution.NativeController when binding.RequestPointId.StartsWith("capacity-controller/", System.StringComparison.Ordinal) && binding.RequestPointId.EndsWith("/request", System.StringComparison.Ordinal) =>
+        PreviewCapacityExecution.InternalController when binding.RequestPointId.StartsWith("capacity-controller/", System.StringComparison.Ordinal) && binding.RequestPointId.EndsWith("/request", System.StringComparison.Ordinal) =>
             "Native controller: " + binding.RequestPointId[20..^8] + " · requires Plant Test preflight",
         _ => "Controller binding: " + binding.RequestPointId
     };

@@ -22,5 +22,5 @@ public sealed class AssemblyIoPoint : ObservableObject
     /// Non-Ok quality or a null value stores NaN; the empty property name tells bindings to refresh
     /// every property.
     /// </summary>
-    internal void Update(SystemPointSnapshotEntry point,bool writable,string owner){_value=point.State is {Quality:TelteRex.Runtime.SamplingQuality.Ok,Value:not null}?Convert.ToDouble(point.State.Value):double.NaN;IsReadOnly=!writable;Detail=$"{point.State.Quality} · {owner}";OnPropertyChanged(string.Empty);}
+    internal void Update(SystemPointSnapshotEntry point,bool writable,string owner){_value=point.State is {Quality:SystemPointQuality.Good,Value:not null}?Convert.ToDouble(point.State.Value):double.NaN;IsReadOnly=!writable;Detail=$"{point.State.Quality} · {owner}";OnPropertyChanged(string.Empty);}
 }

@@ -268,7 +268,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
     /// The index is clamped so the getter never throws while the options list is rebuilt. It
     /// returns null only when the list is empty.
     /// </summary>
-    public PlantEquipmentTemplate? SelectedProject => ProjectOptions.Count == 0 ? null : ProjectOptions[Math.Clamp(SelectedProjectIndex, 0, ProjectOptions.Count - 1)];
+    public VisualIntegrationProjectOption? SelectedProject => ProjectOptions.Count == 0 ? null : ProjectOptions[Math.Clamp(SelectedProjectIndex, 0, ProjectOptions.Count - 1)];
 
     public Array DesignSystemClasses { get; } = Enum.GetValues(typeof(PlantSystemClass));
     public Array DesignTestModes { get; } = Enum.GetValues(typeof(PlantTestDemandMode));
