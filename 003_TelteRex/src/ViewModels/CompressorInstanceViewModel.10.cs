@@ -17,15 +17,14 @@ namespace TelteRex.ViewModels
         {
             var prefix = $"compressor-{CompressorNumber}/points/";
             var points = new List<AlarmFaultInjectionPoint>();
-            foreach (var point in ActivePointCatalog.GetAllDefinitions().Where(p => p.Thresholds != null))
+            foreach (var point in ActivePointCatalog.GetAllDefinitions().Where(p => p.Thresholds != null && IsCompressorOutsideRegime(p)))
             {
-                // Alert 38 and thresholds without an alert are not offered; a limit whose register
-                // value cannot be converted is dropped, and a point with no remaining limits is
-                // not listed.
-                var thresholds  = point.Thresholds?.Where(t => t.AlertId != null && t.AlertId != 38)
-                    .Select(t => (Threshold: t, Value: _registerBindingRegistry.TryConvertRegisterRawToPointValue(
-                        point, _lastAutoRegisterValues.GetValueOrDefault(point.RegisterAddress), out var value)
-                            ? value : (double?)null))
+                // Only the points that can leave the operating regime are offered. Thresholds
+                // without an alert are not offered; a limit the fault manager does not hold is
+                // dropped, and a point with no remaining limits is not listed.
+                var thresholds  = point.Thresholds?.Where(t => t.AlertId != null)
+                    .Select(PairThresholdWithLimit)
+                    .Select(t => (t.Threshold, Value: t.Limit))
                     .Where(t => t.Value.HasValue).ToArray();
                 if (thresholds != null && thresholds.Length > 0)
                 {
@@ -60,16 +59,32 @@ namespace TelteRex.ViewModels
         {
             var alert = _faultManager?.GetAllFaultDefinitions()
                 .FirstOrDefault(a => a.AlertId == threshold.AlertId);
-            // Warning limits report the alarm delay, all other kinds the fault delay; an unknown
+            // Alarm limits report the alarm delay, all other kinds the fault delay; an unknown
             // alert or missing fault manager shows 0 s.
-            var delay = threshold.Kind == CompressorPointThresholdKind.Warning
+            var delay = threshold.Kind == CompressorPointThresholdKind.Alarm
                 ? alert?.Parameters?.AlarmDelaySeconds : alert?.Parameters?.FaultDelaySeconds;
             double delaySeconds = delay ?? 0d;
             var kind = LocalizationResourceHelper.GetString(
                 "Injection_" + threshold.Kind + "Limit", threshold.Kind.ToString());
             var delayLabel = LocalizationResourceHelper.GetString("Injection_ProtectionDelay", "delay");
-            return $"{kind} {(threshold.Direction == CompressorPointThresholdDirection.Above ? ">" : "<")} {value:0.##} {unit} ({delayLabel} {delaySeconds:0.##} s)";
+            return $"{kind} {(threshold.Direction == ThresholdDirection.Rising ? ">" : "<")} {value:0.##} {unit} ({delayLabel} {delaySeconds:0.##} s)";
         }
+
+        /// <summary>
+        /// Placeholder positions (Reserved, N/A, Not used) name no condition, and the status
+        /// word's operating-mode bits report normal running; neither is a protection reason.
+        /// </summary>
+        private static bool IsProtectionReasonBit(CompressorBitDefinition bit) =>
+            !(bit.Name is "Reserved" or "N/A" || bit.Name.StartsWith("Not used", StringComparison.Ordinal)
+              || OperatingStatusBitNames.Contains(bit.Name));
+
+        private static readonly HashSet<string> OperatingStatusBitNames = new(StringComparer.Ordinal)
+        {
+            "Levitate Only Mode", "Manual Control Mode", "Analog Input Mode", "Modbus Network Mode",
+            "IGV/EXV Reset Mode", "Ramping Up", "Partial Vane Operation", "Normal Operation",
+            "Maximum Capacity", "Minimum IGV", "Idle Ready for Demand",
+            "No Source Privilege", "Initializing", "Normal", "Manual", "At Max Capacity", "At Min Capacity"
+        };
 
         private IEnumerable<string> InjectionRegisters() => IsTtMode
             ? new[] { "CompressorStatus", "FaultWord1", "BearingFaults", "MotorFaults", "SensorFaults", "CCAlarms", "SensorAlarms" }
@@ -117,7 +132,7 @@ namespace TelteRex.ViewModels
                 // otherwise the forced value could not be seen on the wire as requested.
                 if (!_registerBindingRegistry.TryConvertPointValueToRegisterRaw(def, value, out var raw)
                     || !_registerBindingRegistry.TryConvertRegisterRawToPointValue(def, raw, out var readback)
-                    || Math.Abs(value - readback) > (def.RegisterEncoding == CompressorPointRegisterEncoding.Scaled ? 1.0 : 0.11)
+                    || Math.Abs(value - readback) > (def.RegisterEncoding != CompressorPointValueEncoding.Raw ? 1.0 : 0.11)
                     || IsManualOverrideActiveForProperty(id)
                     || IsAutoReturnTransitionActiveForProperty(id)
                     || (id == "DischargeTemperature" && IsDischargeSuperheatOverride))

@@ -50,7 +50,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateRuntimePointFromProperty(nameof(SuctionSuperheat), SuctionSuperheat, RuntimePointSource.DerivedValueCalculation);
         // Pressure ratio depends on both suction and discharge pressure, so both pressure handlers
         // republish it.
-        UpdateRuntimePointFromProperty(nameof(PressureRatio), CalculatePressureRatioRuntimePoint(), RuntimePointSource.DerivedValueCalculation);
+        UpdateRuntimePointFromProperty("PressureRatio", CalculatePressureRatioRuntimePoint(), RuntimePointSource.DerivedValueCalculation);
 
         OnPropertyChanged(nameof(SuctionPressureDisplay));
         RaiseSystemPointSliderRangePropertyChanges(nameof(SuctionPressure));
@@ -129,7 +129,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         UpdateRuntimePointFromProperty(nameof(DischargePressure), value);
         UpdateRuntimePointFromProperty(nameof(DischargeSatTemperature), DischargeSatTemperature, RuntimePointSource.DerivedValueCalculation);
         UpdateRuntimePointFromProperty(nameof(DischargeSuperheat), DischargeSuperheat, RuntimePointSource.DerivedValueCalculation);
-        UpdateRuntimePointFromProperty(nameof(PressureRatio), CalculatePressureRatioRuntimePoint(), RuntimePointSource.DerivedValueCalculation);
+        UpdateRuntimePointFromProperty("PressureRatio", CalculatePressureRatioRuntimePoint(), RuntimePointSource.DerivedValueCalculation);
 
         OnPropertyChanged(nameof(DischargePressureDisplay));
         RaiseSystemPointSliderRangePropertyChanges(nameof(DischargePressure));
@@ -193,14 +193,14 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         // tagged as derived. In TT mode motor temperature is left alone.
         if (!IsTtMode)
         {
-            UpdateRuntimePointFromProperty(nameof(MotorTemperature), value, RuntimePointSource.DerivedValueCalculation);
+            UpdateRuntimePointFromProperty("MotorTemperature", value, RuntimePointSource.DerivedValueCalculation);
         }
         
         OnPropertyChanged(nameof(InverterTemperatureDisplay));
         RaiseSystemPointSliderRangePropertyChanges(nameof(InverterTemperature));
         // The motor temperature slider range is refreshed in both modes because it may depend on
         // the inverter value.
-        RaiseSystemPointSliderRangePropertyChanges(nameof(MotorTemperature));
+        RaiseSystemPointSliderRangePropertyChanges("MotorTemperature");
     }
 
     partial void OnScrTemperatureChanged(double value)
@@ -280,7 +280,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         // as derived.
         if (!IsTtMode)
         {
-            UpdateRuntimePointFromProperty(nameof(BearingTemperature), value, RuntimePointSource.DerivedValueCalculation);
+            UpdateRuntimePointFromProperty("BearingTemperature", value, RuntimePointSource.DerivedValueCalculation);
         }
         
         OnPropertyChanged(nameof(CavityTemperatureDisplay));
@@ -301,7 +301,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(WindingTemperature1Display));
         // Winding temperatures feed the motor temperature slider range, so that range is refreshed
         // instead of a winding-specific one.
-        RaiseSystemPointSliderRangePropertyChanges(nameof(MotorTemperature));
+        RaiseSystemPointSliderRangePropertyChanges("MotorTemperature");
     }
 
     /// <summary>
@@ -311,7 +311,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     {
         UpdateRuntimePointFromProperty(nameof(WindingTemperature2), value);
         OnPropertyChanged(nameof(WindingTemperature2Display));
-        RaiseSystemPointSliderRangePropertyChanges(nameof(MotorTemperature));
+        RaiseSystemPointSliderRangePropertyChanges("MotorTemperature");
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     {
         // The raw motor fault word is published as the BearingMotorControllerState point, so every
         // change to it also moves that runtime point.
-        UpdateRuntimePointFromProperty(nameof(BearingMotorControllerState), value);
+        UpdateRuntimePointFromProperty("BearingMotorControllerState", value);
 
         OnPropertyChanged(nameof(IsMotorFaultsActive));
         UpdateAlarmStatus();
@@ -751,9 +751,9 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
             // pressure ratio are recomputed on every frame.
             AnimateRestoreAutoPointValue(
                 nameof(SuctionPressure),
-                getCurrent: () => SuctionPressure,
-                setCurrent: restored => SuctionPressure = restored,
-                fallbackPercentThreshold: EnabledCardPercentThreshold);
+                getter: () => SuctionPressure,
+                setter: restored => SuctionPressure = restored,
+                threshold: EnabledCardPercentThreshold);
         }
     }
 
@@ -771,9 +771,9 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
             // pressure-ratio updates.
             AnimateRestoreAutoPointValue(
                 nameof(DischargePressure),
-                getCurrent: () => DischargePressure,
-                setCurrent: restored => DischargePressure = restored,
-                fallbackPercentThreshold: EnabledCardPercentThreshold);
+                getter: () => DischargePressure,
+                setter: restored => DischargePressure = restored,
+                threshold: EnabledCardPercentThreshold);
         }
     }
 }

@@ -208,5 +208,5 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         IEnumerator IEnumerable.GetEnumerator ( ) => GetEnumerator ( );
     }
 
-    private readonly partial record struct AutoReturnTransitionProfile ( double MinimumValue, double MaximumValue, double FullRangeSeconds, double MinimumDurationSeconds, double MaximumDurationSeconds, double SnapThreshold, double MinimumStep );
+    private readonly partial record struct AutoReturnTransitionProfile ( double MinimumValue, double MaximumValue, double FullRangeSeconds, double MinimumDurationSeconds, double MinimumDistanceToAnimate, double SnapThreshold, double MinimumStep );
 }

@@ -14,6 +14,11 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
 {
     private readonly partial record struct AutoReturnTransitionProfile
     {
+        /// <summary>
+        /// The travel share never exceeds the full range, so no transition lasts longer than
+        /// FullRangeSeconds.
+        /// </summary>
+        public double MaximumDurationSeconds => FullRangeSeconds;
     }
 
     /// <summary>

@@ -22,7 +22,6 @@ using TelteRex.Services;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using BrushConverter = System.Windows.Media.BrushConverter;
-using TelteRex.Machine;
 using Application = System.Windows.Application;
 
 namespace TelteRex.ViewModels;
@@ -172,7 +171,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
             foreach (var point in points)
             {
                 var id = point.Definition.Id.Value.Split('/').Last();
-                if (point.State.Quality != SimulationSignalQuality.Valid || point.State.Value is null)
+                if (point.State.Quality != SystemPointQuality.Good || point.State.Value is null)
                 {
                     unsupportedPoints.Add(id);
                     continue;
@@ -231,15 +230,15 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
 
     public IReadOnlyList<CompressorUnitOption> ModbusUnitOptions { get; } =
     [
-        new CompressorUnitOption(0, "Imperial"),
-        new CompressorUnitOption(1, "Metric")
+        new CompressorUnitOption("Imperial", false),
+        new CompressorUnitOption("Metric", true)
     ];
 
     public IReadOnlyList<CompressorSourceOption> VtConnectionSourceOptions { get; } =
     [
-        new CompressorSourceOption(0, "Local"),
-        new CompressorSourceOption(1, "Assembly"),
-        new CompressorSourceOption(2, "Serial")
+        new CompressorSourceOption("Local", 0),
+        new CompressorSourceOption("Assembly", 1),
+        new CompressorSourceOption("Serial", 2)
     ];
 
     public ushort VtWritePrivilegeRegisterValue => (ushort)NormalizeVtConnectionSource(VtWritePrivilege);
@@ -289,8 +288,8 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     public double InverterTemperatureSliderMaximum => GetSystemPointDisplayRange(nameof(InverterTemperature)).Maximum;
     public double CavityTemperatureSliderMinimum => GetSystemPointDisplayRange(nameof(CavityTemperature)).Minimum;
     public double CavityTemperatureSliderMaximum => GetSystemPointDisplayRange(nameof(CavityTemperature)).Maximum;
-    public double WindingTemperatureSliderMinimum => GetSystemPointDisplayRange(nameof(MotorTemperature)).Minimum;
-    public double WindingTemperatureSliderMaximum => GetSystemPointDisplayRange(nameof(MotorTemperature)).Maximum;
+    public double WindingTemperatureSliderMinimum => GetSystemPointDisplayRange("MotorTemperature").Minimum;
+    public double WindingTemperatureSliderMaximum => GetSystemPointDisplayRange("MotorTemperature").Maximum;
     public double SuctionSuperheatSliderMinimum => GetSystemPointDisplayRange(nameof(SuctionSuperheat)).Minimum;
     public double SuctionSuperheatSliderMaximum => GetSystemPointDisplayRange(nameof(SuctionSuperheat)).Maximum;
     public double DischargeSuperheatSliderMinimum => GetSystemPointDisplayRange(nameof(DischargeSuperheat)).Minimum;
@@ -472,7 +471,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     /// </summary>
     private static IReadOnlyDictionary<string, string> BuildRegisterTooltipMap(
         CompressorPointCatalog pointCatalog,
-        IEnumerable<(string runtimeId, int? modbusAddress, string displayName)> registerDefinitions)
+        params (string runtimeId, int? modbusAddress, string displayName)[] registerDefinitions)
     {
         var tips = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var definition in pointCatalog.GetAllDefinitions())

@@ -85,9 +85,9 @@ namespace TelteRex.ViewModels
             // skip them entirely.
             if (IsTtMode)
             {
-                // A parse failure or LiftMode.None leaves the low-lift register untouched. LowLift
+                // A parse failure or an Unknown lift mode leaves the low-lift register untouched. LowLift
                 // writes 1 and every other lift mode writes 0.
-                if (Enum.TryParse<CompressorLiftMode>(settings.LiftMode, true, out var liftMode) && liftMode != CompressorLiftMode.None)
+                if (Enum.TryParse<CompressorLiftMode>(settings.LiftMode, true, out var liftMode) && liftMode != CompressorLiftMode.Unknown)
                 {
                     SetRegisterCacheValue(
                         TT_REG_LOW_LIFT_CONFIGURATION,

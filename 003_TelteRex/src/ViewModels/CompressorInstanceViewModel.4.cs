@@ -405,7 +405,7 @@ namespace TelteRex.ViewModels
 
         private Dictionary<string, object> GetSimulationValueSnapshot()
         {
-            var snapshot = _runtimePointValues.CreateSnapshot(includeUnassigned: true);
+            var snapshot = _runtimePointValues.CreateSnapshot(includeChartAliases: true);
 
             // While a point is easing back, the snapshot reports its automatic target instead of
             // the value in transit. The saturation and superheat values derived from it are

@@ -76,7 +76,7 @@ namespace TelteRex.ViewModels
                             // whether an explicit enable target exists: it does only when the
                             // value is above EnabledCardPercentThreshold.
                             var serialTarget = Convert.ToDouble(update.Value);
-                            RememberAutoPointValue(nameof(Stepper1Target), serialTarget);
+                            RememberAutoPointValue("Stepper1Target", serialTarget);
                             HasExplicitStepper1EnableTarget = serialTarget > EnabledCardPercentThreshold;
                             StagingTarget = serialTarget;
                             break;
@@ -101,9 +101,9 @@ namespace TelteRex.ViewModels
                             SelectedCcVersion = serialCcVersion;
                             break;
                         case "SelectedVtFwVersion":
-                            // A null firmware value falls back to "1.8". An unknown version is
+                            // A null firmware value falls back to DefaultVtFwVersion. An unknown version is
                             // appended so the selection stays valid.
-                            var serialVtFwVersion = Convert.ToString(update.Value) ?? "1.8";
+                            var serialVtFwVersion = Convert.ToString(update.Value) ?? DefaultVtFwVersion;
                             if (!AvailableVtFwVersions.Contains(serialVtFwVersion)) AvailableVtFwVersions.Add(serialVtFwVersion);
                             SelectedVtFwVersion = serialVtFwVersion;
                             break;
@@ -218,7 +218,7 @@ namespace TelteRex.ViewModels
                     _stepper1Target = result.TtStepper1Target.Value;
                     _stepper1StartTime = DateTime.Now;
                     _stepper1StartPosition = Stepper1; // Track starting position for multi-step emulation
-                    RememberAutoPointValue(nameof(Stepper1Target), _stepper1Target);
+                    RememberAutoPointValue("Stepper1Target", _stepper1Target);
                     HasExplicitStepper1EnableTarget = _stepper1Target > EnabledCardPercentThreshold;
                     OnPropertyChanged(nameof(Stepper1TargetValue));
                     OnPropertyChanged(nameof(Stepper1ControlValue));
@@ -233,7 +233,7 @@ namespace TelteRex.ViewModels
                     _stepper2Target = result.TtStepper2Target.Value;
                     _stepper2StartTime = DateTime.Now;
                     _stepper2StartPosition = Stepper2;
-                    RememberAutoPointValue(nameof(Stepper2Target), _stepper2Target);
+                    RememberAutoPointValue("Stepper2Target", _stepper2Target);
                     OnPropertyChanged(nameof(Stepper2TargetValue));
                     OnPropertyChanged(nameof(Stepper2ControlValue));
                 }
@@ -452,7 +452,7 @@ namespace TelteRex.ViewModels
                 IgvPosition,
                 IfvPosition,
                 AccessLevel,
-                _registerValues.GetValueOrDefault(VT_REG_USER_IDENTIFICATION_CODE_ENTRY, (ushort)0),
+                _registerValues.GetValueOrDefault(VT_REG_USER_IDENTIFICATION_CODE_ENTRY),
                 VtWritePrivilege,
                 VtConnectedTo,
                 SuctionPressure,

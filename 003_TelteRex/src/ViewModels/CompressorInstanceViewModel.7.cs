@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using TelteRex.Collections;
 using TelteRex.Models;
 using TelteRex.Services;
 using NCalc;
@@ -21,8 +20,6 @@ using FluentModbus;
 using Microsoft.Win32;
 using SerialPorts;
 using PidLab.Core;
-using PidLab.Core.Simulation;
-using TelteRex.Services.CompressorInstance;
 
 namespace TelteRex.ViewModels;
 
@@ -775,7 +772,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
                 definition,
                 pointBinding,
                 systemData,
-                isAlarm: true,
+                isAlarmLimit: true,
                 definition.Parameters.AlarmLimit.Value);
         }
 
@@ -785,7 +782,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
                 definition,
                 pointBinding,
                 systemData,
-                isAlarm: false,
+                isAlarmLimit: false,
                 definition.Parameters.FaultLimit.Value);
         }
     }

@@ -13,12 +13,9 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentModbus;
-using TelteRex.Communications;
 using TelteRex.Models;
-using TelteRex.Models.Config;
 using TelteRex.Services;
 using NCalc;
-using Kiltech.Runtime;
 
 namespace TelteRex.ViewModels
 {
@@ -336,7 +333,7 @@ namespace TelteRex.ViewModels
                 .Select(entry => CreateBitDefinition("TT", entry.RegisterName, entry.BitNumber, entry.DisplayName))
                 .ToArray();
 
-            _bitPanelService.InitializeCollection(target, definitions, onToggle, clearOverride: bitVm =>
+            _bitPanelService.InitializeCollection(target, definitions, onToggle, onClearOverride: bitVm =>
             {
                 ClearBitOverride(registerName, bitVm);
             });
@@ -353,7 +350,7 @@ namespace TelteRex.ViewModels
                 .Select(def => CreateBitDefinition(CompressorType, panelKey, def.BitNumber, def.Name))
                 .ToArray();
 
-            _bitPanelService.InitializeCollection(target, definitions, onToggle, clearOverride: bitVm =>
+            _bitPanelService.InitializeCollection(target, definitions, onToggle, onClearOverride: bitVm =>
             {
                 ClearBitOverride(panelKey, bitVm);
             });
@@ -371,8 +368,8 @@ namespace TelteRex.ViewModels
             _bitPanelService.InitializeCollection(
                 CompressorStatusBits,
                 definitions,
-                onToggled: OnCompressorStatusBitToggled,
-                clearOverride: bitVm => ClearBitOverride("CompressorStatus", bitVm));
+                onToggle: OnCompressorStatusBitToggled,
+                onClearOverride: bitVm => ClearBitOverride("CompressorStatus", bitVm));
         }
 
         /// <summary>
@@ -382,7 +379,7 @@ namespace TelteRex.ViewModels
         {
             if (!FaultLockoutCatalog.TryGetMetadata(compressorType, registerName, bitNumber, out var metadata))
             {
-                return new CompressorBitDefinition(bitNumber, name, isLockoutRelated: false, isLockoutFault: false, bitTooltip: string.Empty);
+                return new CompressorBitDefinition(bitNumber, name, IsLockoutRelated: false, IsLockoutFault: false, LockoutDescription: string.Empty);
             }
 
             var category = metadata.IsLockoutFault

@@ -303,7 +303,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
             _faultManager,
             systemData,
             isLegacyTtFirmware ? "TT legacy demand-toggle reset (UI)" : "Clear Faults UI command",
-            resetVtClearOneShot: !isLegacyTtFirmware,
+            resetRegisterAfterCommand: !isLegacyTtFirmware,
             isTtMode: IsTtMode,
             _registerValues,
             SetRegisterCacheValue,
@@ -654,7 +654,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     #region Cleanup
     public void Dispose()
     {
-        ReleaseInjection(null, force: true);
+        ReleaseInjection(null, true);
         // The injection lease is released first with force set, so disposal does not depend on
         // which owner holds it.
         foreach (var timer in _autoReturnTimers.Values)
@@ -699,8 +699,8 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     /// </summary>
     private double ConvertTemperatureToCelsius(double value)
     {
-        // Only Fahrenheit is converted; any other unit is returned unchanged.
-        if (TemperatureUnit == TemperatureUnit.Fahrenheit)
+        // Only Imperial (Fahrenheit) is converted; any other unit is returned unchanged.
+        if (TemperatureUnit == TemperatureUnit.Imperial)
             return FahrenheitToCelsius(value);
         return value;
     }

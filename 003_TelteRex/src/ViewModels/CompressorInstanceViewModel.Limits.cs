@@ -97,6 +97,22 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>
+    /// The default ActualPowerKW reference lines for this compressor type. A line the behaviour
+    /// table saved a value for (key "ActualPowerKW|type|index") takes that value and counts as
+    /// saved.
+    /// </summary>
+    private IEnumerable<(LimitLineDef Definition, bool IsSavedReference)> GetActualPowerReferenceLimits()
+    {
+        var defaults = LimitLineRegistry.GetLimits("ActualPowerKW", CompressorType);
+        for (int index = 0; index < defaults.Count; index++)
+        {
+            yield return _behaviorReferenceLimitOverrides.TryGetValue($"ActualPowerKW|{CompressorType}|{index}", out var saved)
+                ? (defaults[index] with { Value = saved }, true)
+                : (defaults[index], false);
+        }
+    }
+
     private bool TryCreateDisplayOnlyEngineeringLimitMarker(string pointKey, LimitLineDef definition, bool isSavedReference, [NotNullWhen(true)] out EngineeringLimitMarker? marker)
     {
         marker = null;

@@ -22,7 +22,7 @@ public partial class CompressorInstanceViewModel
         _ttLegacyFaultResetRuntimeService.Reset();
         _externalModbusRuntimeService.Reset();
         AccessLevel = CompressorAccessLevel.User;
-        CloseAllPopupPanels(clearAlarmSelection: true);
+        CloseAllPopupPanels();
         UpdateModelsList();
         InitializeRefrigerants();
 
@@ -61,7 +61,7 @@ public partial class CompressorInstanceViewModel
 
     partial void OnCompressorTypeChanged(string value)
     {
-        ReleaseInjection(clearStagingPosition: true);
+        ReleaseInjection();
         UpdateHeaderText();
         RefreshBehaviorIdentity();
 
@@ -124,7 +124,7 @@ public partial class CompressorInstanceViewModel
 
     partial void OnSelectedModelChanged(string value)
     {
-        ReleaseInjection(clearStagingPosition: true);
+        ReleaseInjection();
         UpdateHeaderText();
         InitializeRefrigerants();
         // VT model defaults are applied before the register defaults below, which receive the
@@ -149,14 +149,14 @@ public partial class CompressorInstanceViewModel
         }
 
         RefreshBehaviorIdentity();
-        // Passing null here means no single property triggered the refresh, so all
-        // startup-threshold registers are recomputed.
-        RefreshStartupThresholdRegisters(changedPropertyName: null);
+        // Passing null resolves the behavior table afresh, and all startup-threshold registers
+        // are recomputed.
+        RefreshStartupThresholdRegisters(null);
     }
 
     partial void OnSelectedRefrigerantChanged(Services.RefrigerantProperties.RefrigerantType value)
     {
-        ReleaseInjection(clearStagingPosition: true);
+        ReleaseInjection();
         RefreshBehaviorIdentity();
 
         _runtimeOrchestrationService.ApplyRegisterDefaults(
@@ -166,7 +166,7 @@ public partial class CompressorInstanceViewModel
             value,
             (int)AccessLevel,
             SetRegisterCacheValue);
-        RefreshStartupThresholdRegisters(changedPropertyName: null);
+        RefreshStartupThresholdRegisters(null);
 
         // Refresh temperatures with the new refrigerants so all sliders and indicators update
         SuctionSatTemperature = CalculateSaturatedTemperature(SuctionPressure * PSI_TO_KPAG);
@@ -208,7 +208,7 @@ public partial class CompressorInstanceViewModel
             return;
         }
 
-        ResolveBehaviorTable(value, requestUiRefresh: true);
+        ResolveBehaviorTable(value, publish: true);
     }
 
     partial void OnModelProfileResolutionChanged(CompressorModelProfileResolution value)
@@ -245,7 +245,7 @@ public partial class CompressorInstanceViewModel
 
     partial void OnBehaviorTableSourceModeChanged(CompressorBehaviorTableSourceMode value)
     {
-        ReleaseInjection(clearStagingPosition: true);
+        ReleaseInjection();
         OnPropertyChanged(nameof(BehaviorRuntimeStatusLevel));
         // This uses the same state-based test as OnBehaviorIdentityChanged. Keep both conditions
         // in step, or the source-mode switch and the identity switch will pick different engines.
@@ -256,7 +256,7 @@ public partial class CompressorInstanceViewModel
             return;
         }
 
-        ResolveBehaviorTable(BehaviorIdentity, requestUiRefresh: true);
+        ResolveBehaviorTable(BehaviorIdentity, publish: true);
     }
 
     // ========================================
@@ -268,7 +268,7 @@ public partial class CompressorInstanceViewModel
         // Stopping releases any active injection. Starting leaves injection untouched.
         if (!value)
         {
-            ReleaseInjection(clearStagingPosition: true);
+            ReleaseInjection();
         }
 
         UpdateHeaderText();
@@ -518,8 +518,8 @@ public partial class CompressorInstanceViewModel
 
         // Override flipped back to auto — re-apply auto's most recent target so transition runs from
         // manual's current Stepper1 forward to auto's value.
-        if (_lastAutoPointValues.TryGetValue(nameof(Stepper1Target), out double staging1Value))
-            ApplyAutoStepper1Target(staging1Value);
+        if (_lastAutoPointValues.TryGetValue("Stepper1Target", out double staging1Value))
+            ApplyAutoStepper1Target(staging1Value, snapPosition: false);
     }
 
     partial void OnIsStepper2OverrideChanged(bool value)
@@ -538,8 +538,8 @@ public partial class CompressorInstanceViewModel
 
         // The target is re-applied only if an auto value was ever recorded. Otherwise the stepper
         // stays where manual left it.
-        if (_lastAutoPointValues.TryGetValue(nameof(Stepper2Target), out double staging2Value))
-            ApplyAutoStepper2Target(staging2Value);
+        if (_lastAutoPointValues.TryGetValue("Stepper2Target", out double staging2Value))
+            ApplyAutoStepper2Target(staging2Value, snapPosition: false);
     }
 
     partial void OnHasExplicitStepper1EnableTargetChanged(bool value)

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using FluentModbus;
 using TelteRex.Helpers;
 using TelteRex.Models;
-using TelteRex.Models.Export;
 using TelteRex.Services;
 
 namespace TelteRex.ViewModels;
@@ -39,6 +38,115 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     private const double SystemPointSuperheatMinimumSpanK = 10d;
     private const double SystemPointCurrentMinimumSpanA = 10d;
     private const double SystemPointPowerMinimumSpanKw = 20d;
+    /// <summary>
+    /// The simulation timer ticks every 100 ms, the pace at which the compressor values are
+    /// pushed to the Modbus service.
+    /// </summary>
+    private const double SimulationTickMilliseconds = 100d;
+
+    /// <summary>
+    /// A muted instance only presents an assembly compressor (see ConfigureAssemblyPresentation):
+    /// it loads no simulation configuration and takes no compressor type until it is configured.
+    /// Any other instance starts as a VT compressor with its type's default model.
+    /// </summary>
+    public CompressorInstanceViewModel(
+        int compressorNumber,
+        EquationEngine equationEngine,
+        SimulationEngine advancedSimulationEngine,
+        SimulationSettingsLoader simulationSettingsLoader,
+        TableDrivenSimulationEngine tableDrivenSimulationEngine,
+        bool isMuted = false)
+    {
+        _compressorNumber = compressorNumber;
+        IsAssemblyPresentation = isMuted;
+        _equationEngine = equationEngine;
+        _advancedSimulationEngine = advancedSimulationEngine;
+        _simulationSettingsLoader = simulationSettingsLoader;
+        _tableDrivenSimulationEngine = tableDrivenSimulationEngine;
+
+        _registerValues = new CompressorRegisterRuntime();
+        _runtimePointValues = new CompressorRuntimeContext();
+        _registerBindingRegistry = new RegisterBindingRegistry();
+        _pointRegisterSynchronizationService = new CompressorPointRegisterSynchronizationService();
+        _limitRuntimeService = new CompressorLimitRuntimeService();
+        _faultRegisterCompositionService = new CompressorFaultRegisterCompositionService();
+        _runtimeOrchestrationService = new CompressorRuntimeOrchestrationService();
+        _bitPanelService = new CompressorBitPanelService();
+        _bitOverrideRuntimeService = new CompressorBitOverrideRuntimeService();
+        _statusRuntimeService = new CompressorStatusRuntimeService();
+        _simulationCycleService = new CompressorSimulationCycleService();
+        _uiPresentationService = new CompressorUiPresentationService();
+        _configurationUiService = new CompressorConfigurationUiService();
+        _modelProfileService = new CompressorModelProfileService();
+        _behaviorTableResolver = new CompressorBehaviorTableResolver();
+        _popupStateService = new CompressorPopupStateService();
+        _vtRuntimeService = new VTCompressorRuntimeService();
+        _vtStagingRuntimeService = new VtStagingRuntimeService();
+        _csvPlaybackSimulationCoordinator = new CsvPlaybackSimulationCoordinator(tableDrivenSimulationEngine);
+        _formulaSimulationFrameService = new FormulaSimulationFrameService(advancedSimulationEngine, equationEngine);
+        _protocolPublishServices = new CompressorProtocolPublishServices(
+            _registerBindingRegistry, _pointRegisterSynchronizationService, _faultRegisterCompositionService,
+            _vtRuntimeService, _vtStagingRuntimeService);
+        _protocolReadServices = new CompressorProtocolReadServices(
+            _registerBindingRegistry, _pointRegisterSynchronizationService, _vtRuntimeService, _vtStagingRuntimeService);
+        _externalModbusRuntimeService = new CompressorExternalModbusRuntimeService();
+        _ttLegacyFaultResetRuntimeService = new TtLegacyFaultResetRuntimeService();
+
+        Ui = new CompressorUiPresentationViewModel();
+        AvailableModels = new();
+        AvailableRefrigerants = new();
+        AvailableCcVersions = new() { DefaultCcVersion };
+        AvailableVtFwVersions = new() { DefaultVtFwVersion };
+        _selectedCcVersion = DefaultCcVersion;
+        _selectedVtFwVersion = DefaultVtFwVersion;
+        PointGroups = new();
+        FaultWord1Bits = new();
+        BearingFaultsBits = new();
+        MotorFaultsBits = new();
+        SensorFaultsBits = new();
+        CcAlarmsBits = new();
+        SensorAlarmsBits = new();
+        CompressorStatusBits = new();
+        VtTFault1Bits = new();
+        VtTFault2Bits = new();
+        VtTFault3Bits = new();
+        VtTWarning1Bits = new();
+        VtTWarning2Bits = new();
+        VtTWarning3Bits = new();
+        VtVfdFault1LowBits = new();
+        VtVfdFault1HighBits = new();
+        VtVfdFault2LowBits = new();
+        VtVfdFault2HighBits = new();
+        VtVfdWarning1LowBits = new();
+        VtVfdWarning1HighBits = new();
+        VtVfdWarning2LowBits = new();
+        VtVfdWarning2HighBits = new();
+        VtBearingFaultBits = new();
+
+        _simulationTimer = new System.Timers.Timer(SimulationTickMilliseconds) { AutoReset = true };
+        _simulationTimer.Elapsed += OnSimulationTick;
+
+        if (isMuted)
+        {
+            return;
+        }
+
+        // The configuration is read before the type is applied, so the type switch below can
+        // start the state-based engine it names.
+        _globalSimulationConfig = _simulationSettingsLoader.LoadSimulationConfiguration(false);
+        _activeSimulationMode = ParseSimulationMode(_globalSimulationConfig.SimulationMode);
+        var table = _globalSimulationConfig.TableSimulation;
+        if (table != null && table.Enabled && System.IO.File.Exists(table.CsvFilePath))
+            _csvPlaybackSession = _csvPlaybackSimulationCoordinator.CreateSession(
+                table.CsvFilePath!, table.CompressorNumber, table.MaxRows, table.LoopWhenFinished);
+
+        // IsTtMode starts false, so setting it would change nothing; the type switch is run
+        // directly to build the VT type, its models, refrigerants and fault bits.
+        OnIsTtModeChanged(IsTtMode);
+        _simulationSettings = _simulationSettingsLoader.GetDefaultModelSettings(CompressorType, false);
+        InitializeDefaultRegisters();
+        InitializeCalculatedValues();
+    }
 
     // Services
     private readonly EquationEngine _equationEngine;
@@ -289,19 +397,22 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     private RefrigerantProperties.RefrigerantType _selectedRefrigerant;
 
     [ObservableProperty]
-    private CompressorBehaviorIdentity _behaviorIdentity;
+    [NotifyPropertyChangedFor(nameof(BehaviorSelectionDisplay))]
+    private CompressorBehaviorIdentity _behaviorIdentity = CompressorBehaviorIdentity.Unknown;
 
     [ObservableProperty]
-    private CompressorModelProfileResolution _modelProfileResolution;
+    private CompressorModelProfileResolution _modelProfileResolution =
+        new() { IsFallback = true, Warnings = ["No selected model profile has been resolved yet."] };
 
     [ObservableProperty]
-    private CompressorBehaviorTableResolution _behaviorTableResolution;
+    private CompressorBehaviorTableResolution _behaviorTableResolution =
+        new() { Warnings = ["No behavior-table resolution has run yet."] };
 
     [ObservableProperty]
     private CompressorBehaviorTableSourceMode _behaviorTableSourceMode;
 
     [ObservableProperty]
-    private TemperatureUnit _temperatureUnit = TemperatureUnit.Fahrenheit;
+    private TemperatureUnit _temperatureUnit = TemperatureUnit.Imperial;
 
     [ObservableProperty]
     private bool _isExpanded;
@@ -809,6 +920,7 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
 
     // CC version dropdown
     private const string DefaultCcVersion = "4.3.0";
+    private const string DefaultVtFwVersion = "1.8";
 
     [ObservableProperty]
     private string _selectedCcVersion;
@@ -871,9 +983,9 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
     private bool _stateBasedSimulationEnabled;
     private bool _stateBasedDetailedLogging;
     /// <summary>
-    /// Default algorithm is the starting simulation mode until settings choose another.
+    /// Formula is the starting simulation mode until settings choose another.
     /// </summary>
-    private SimulationModeType _activeSimulationMode = SimulationModeType.DefaultAlgorithm;
+    private SimulationModeType _activeSimulationMode = SimulationModeType.Formula;
     /// <summary>
     /// This is null whenever CSV playback is not active.
     /// </summary>

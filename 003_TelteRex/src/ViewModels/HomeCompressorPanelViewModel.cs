@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using TelteRex.Models;
 using TelteRex.Services;
 
 namespace TelteRex.ViewModels;
