@@ -776,4 +776,18 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
                 threshold: EnabledCardPercentThreshold);
         }
     }
+
+    partial void OnIsCoolingSolenoidsOverrideChanged(bool value)
+    {
+        // Same rule as the pressures: locking cancels a pending auto-return, unlocking eases the
+        // solenoid count back to its automatic value in whole steps.
+        if (value)
+        {
+            CancelAutoReturnTransition(nameof(CoolingSolenoids));
+        }
+        else
+        {
+            AnimateRestoreAutoPointValue(nameof(CoolingSolenoids), GetCoolingSolenoidsValue, RestoreCoolingSolenoidsValue);
+        }
+    }
 }
