@@ -154,10 +154,6 @@ public interface ILocalizationService
     void ApplyLanguage(LanguageOption language);
 }
 
-/// <summary>
-/// A second enum with this name exists in the ViewModels namespace; files importing both namespaces
-/// must qualify it.
-/// </summary>
 public enum ModbusConnectionType
 {
   Tcp,

@@ -393,9 +393,9 @@ public partial class CompressorsViewModel : ViewModelBase
         try
         {
             StatusMessage = "Starting server...";
-            if (ConnectionType == ModbusConnectionType.TCP)
+            if (ConnectionType == ModbusConnectionType.Tcp)
             {
-                RefreshAssignedIpAddresses(showWarning: false);
+                RefreshAssignedIpAddresses(selectAssignedDefaultIfNeeded: false);
                 // Assigned addresses are refreshed first so an address added or removed since the
                 // last check is judged correctly.
                 if (!ModbusConnectionOptionsService.TryParseIPv4(IpAddress, out var address))
@@ -428,7 +428,7 @@ public partial class CompressorsViewModel : ViewModelBase
             foreach (var compressor in Compressors)
             {
                 compressor.StartSimulation();
-                ApplyStoredLimitsToCompressor(compressor, persistCurrentValues: false);
+                ApplyStoredLimitsToCompressor(compressor);
                 UpdateVtWritePrivilegeState(compressor);
             }
 
@@ -452,7 +452,7 @@ public partial class CompressorsViewModel : ViewModelBase
 
             _modbusSyncTimer.Start();
             IsServerRunning = true;
-            if (ConnectionType == ModbusConnectionType.TCP)
+            if (ConnectionType == ModbusConnectionType.Tcp)
                 StatusMessage = $"Modbus TCP {IpAddress}:{TcpPort} - {CompressorCount} compressors";
             else
                 StatusMessage = $"Modbus RTU {SerialPortName} - {CompressorCount} compressors";
@@ -469,7 +469,7 @@ public partial class CompressorsViewModel : ViewModelBase
                 _modbusSyncTimer.Stop();
                 _modbusService.Stop();
                 IsServerRunning = false;
-                var endpoint = ConnectionType == ModbusConnectionType.TCP
+                var endpoint = ConnectionType == ModbusConnectionType.Tcp
                     ? $"{IpAddress}:{TcpPort}"
                     : SerialPortName;
                 var notice = CommunicationChannelResources.OpenFailure(
@@ -503,7 +503,7 @@ public partial class CompressorsViewModel : ViewModelBase
             foreach (var compressor in Compressors)
             {
                 compressor.StopSimulation();
-                ApplyStoredLimitsToCompressor(compressor, persistCurrentValues: false);
+                ApplyStoredLimitsToCompressor(compressor);
             }
 
             // The stop runs through _serverStop so it can outlive the 3 s wait below; after the

@@ -49,11 +49,10 @@ namespace TelteRex.ViewModels
 
         partial void OnConnectionTypeChanged(ModbusConnectionType value)
         {
-            if (value == ModbusConnectionType.Ethernet)
+            if (value == ModbusConnectionType.Tcp)
             {
-                // Switching to Ethernet auto-selects the first assigned address so the IP is never
-                // left pointing at an interface from an earlier session.
-                RefreshAssignedIpAddresses(autoSelectFirstAddress: true);
+                // Switching to Ethernet fills a blank IP with the preferred assigned address.
+                RefreshAssignedIpAddresses(selectAssignedDefaultIfNeeded: true);
             }
             else
             {

@@ -19,11 +19,3 @@ public enum LimitLineType
   Alarm
 }
 
-/// <summary>
-/// Duplicates the Services enum of the same name; the two types are not interchangeable.
-/// </summary>
-public enum ModbusConnectionType
-{
-  Tcp,
-  Rtu
-}

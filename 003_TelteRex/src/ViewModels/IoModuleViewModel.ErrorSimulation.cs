@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentModbus;
 using TelteRex.Models;
+using TelteRex.Services;
 
 namespace TelteRex.ViewModels
 {

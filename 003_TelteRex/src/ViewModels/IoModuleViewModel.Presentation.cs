@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Models;
+using TelteRex.Services;
 
 namespace TelteRex.ViewModels;
 

@@ -1,6 +1,7 @@
 using System.IO.Ports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TelteRex.Models;
+using TelteRex.Services;
 
 namespace TelteRex.ViewModels
 {
