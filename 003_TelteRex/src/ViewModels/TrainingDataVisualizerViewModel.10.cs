@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using TelteRex.Helpers;
-using TelteRex.Infrastructure.Parameters;
 using TelteRex.Models;
 using TelteRex.Services;
 

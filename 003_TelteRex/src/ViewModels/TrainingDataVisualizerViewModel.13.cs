@@ -3,8 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.Services.RefrigerantProperties;
-using TelteRex.Windows;
+using static TelteRex.Services.RefrigerantProperties;
 
 namespace TelteRex.ViewModels;
 

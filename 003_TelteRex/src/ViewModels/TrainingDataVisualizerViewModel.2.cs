@@ -222,15 +222,15 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
     // Catalog-driven variable options.
     public ObservableCollection<VariableStatusItem> VariableOptions { get; } = _chartMetadata.CreateVariableStatusItems();
 
-    // Custom limit values — overrides defaults (keyed by model, limit name and limit number).
-    // LimitNumber keeps multiple limits of the same name distinct.
-    private readonly Dictionary<(string Model, string LimitName, int LimitNumber), double> _customLimitValues = new();
+    // Custom limit values — overrides defaults (keyed by variable, compressor type and the limit's
+    // index in the registry list, which keeps multiple limits of one variable distinct).
+    private readonly Dictionary<(string variable, string compressorType, int index), double> _customLimitValues = new();
 
     // Limits edited through the currently loaded scenario's overrides.
-    private readonly HashSet<(string Model, string LimitName, int LimitNumber)> _scenarioLimitOverrideKeys = new();
+    private readonly HashSet<(string variable, string compressorType, int index)> _scenarioLimitOverrideKeys = new();
 
     // Limits edited against the live runtime during the current editing session.
-    private readonly HashSet<(string Model, string LimitName, int LimitNumber)> _liveRuntimeLimitEditKeys = new();
+    private readonly HashSet<(string variable, string compressorType, int index)> _liveRuntimeLimitEditKeys = new();
 
     private List<StateDataPoint> _currentPts = new();
 
@@ -450,7 +450,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
         // apply to the final selection. The reload below then runs exactly once.
         ResetStateDurationDefault();
         YAxisAutoScale = true;
-        RefreshBehaviorData(resetScenario: false);
+        RefreshBehaviorData();
     }
 
     /// <summary>
@@ -497,7 +497,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
         // This writes the backing field and raises the notification by hand. The generated
         // YAxisAutoScale setter and its change hooks are not run here.
         _yAxisAutoScale = true; OnPropertyChanged(nameof(YAxisAutoScale));   // new model/state → let chart auto-fit
-        RefreshBehaviorData(resetScenario: false);
+        RefreshBehaviorData();
     }
 
     /// <summary>

@@ -411,7 +411,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
             SelectedCompressorType,
             SelectedModel,
             SelectedRefrigerant.ToString(),
-            IsTtType ? SelectedLiftMode : CompressorLiftMode.HighLiftOrStandard,
+            IsTtType ? SelectedLiftMode : CompressorLiftMode.Standard,
             _selectedInstanceIdentity?.ConfiguredVoltage,
             _selectedInstanceIdentity?.FrequencyHz);
     }
@@ -626,7 +626,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
     private void RemoveLimitOverridesForType(string compressorType, bool clearRuntimeLimitEdits)
     {
         foreach (var key in _scenarioLimitOverrideKeys
-            .Where(key => string.Equals(key.Model, compressorType, StringComparison.OrdinalIgnoreCase))
+            .Where(key => string.Equals(key.compressorType, compressorType, StringComparison.OrdinalIgnoreCase))
             .ToArray())
         {
             _scenarioLimitOverrideKeys.Remove(key);
@@ -643,7 +643,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
             return;
 
         foreach (var key in _liveRuntimeLimitEditKeys
-            .Where(key => string.Equals(key.Model, compressorType, StringComparison.OrdinalIgnoreCase))
+            .Where(key => string.Equals(key.compressorType, compressorType, StringComparison.OrdinalIgnoreCase))
             .ToArray())
         {
             _liveRuntimeLimitEditKeys.Remove(key);

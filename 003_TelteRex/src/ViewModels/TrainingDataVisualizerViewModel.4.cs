@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using TelteRex.Models;
 using TelteRex.Services;
-using static TelteRex.Services.FaultLibraryManager;
 
 namespace TelteRex.ViewModels
 {
@@ -238,14 +237,14 @@ namespace TelteRex.ViewModels
 
                         // Counts the points beyond the threshold; values exactly equal to it do
                         // not count.
-                        int countOver = limit.Direction == LimitDirection.Above
+                        int countOver = limit.Direction == ThresholdDirection.Rising
                             ? allValues.Count(v => v > threshold)
                             : allValues.Count(v => v < threshold);
 
                         if (countOver > 0)
                         {
                             string displayName = GetQualityCheckDisplayName(varName);
-                            string comparison = limit.Direction == LimitDirection.Above ? ">" : "<";
+                            string comparison = limit.Direction == ThresholdDirection.Rising ? ">" : "<";
                             string explanation = $"{displayName} {comparison}{threshold:F0} ({countOver} pts)";
 
                             // Running-state superheat hits are reported under their own heading
@@ -256,7 +255,7 @@ namespace TelteRex.ViewModels
                             {
                                 superheatIssues.Add(explanation);
                             }
-                            else if (limit.Type == LimitType.Fault)
+                            else if (limit.Type == LimitLineType.Fault)
                                 faultIssues.Add(explanation);
                             else
                                 alarmIssues.Add(explanation);

@@ -74,7 +74,7 @@ namespace TelteRex.ViewModels
                 if (profile.IsFlat)
                 {
                     AddAnchorInternal(_xMin, s, lockStartToZero);
-                    AddAnchorInternal(_xMax, e, fixedAnchor: false);
+                    AddAnchorInternal(_xMax, e, isFixed: false);
                 }
                 else
                 {
@@ -205,9 +205,9 @@ namespace TelteRex.ViewModels
             if (column.Count == 0)
                 return false;
 
-            // OFF is treated as steady: one flat line at the rest value, which is 0 for
+            // IDLE is treated as steady: one flat line at the rest value, which is 0 for
             // zero-at-rest variables and otherwise the column average.
-            if (state == CompressorState.OFF)
+            if (state == CompressorState.IDLE)
             {
                 var restValue = IsZeroAtRestVariable(SelectedVariable)
                     ? 0.0
@@ -313,7 +313,7 @@ namespace TelteRex.ViewModels
                 };
             }
 
-            if (state == CompressorState.OFF || state == CompressorState.FAULT)
+            if (state == CompressorState.IDLE || state == CompressorState.FAULT)
                 return new AnchorDefaultProfile(nominalStopped, nominalStopped, true);
 
             // Non-zero quantities such as pressure and temperature are not dropped

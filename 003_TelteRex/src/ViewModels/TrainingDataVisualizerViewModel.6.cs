@@ -236,14 +236,14 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
         targetRaw = targetPoint.Values[behaviorPoint];
 
         if (sourceTable?.LookupMode == LookupMode.DemandBasedInterpolation
-            && targetTable is { LookupMode: LookupMode.TimeBasedTransition }
+            && targetTable is { LookupMode: LookupMode.TimeBasedInterpolation }
             && TryGetTableValueAtDemand(sourceTable, behaviorPoint, targetPoint.Demand, out var sourceAtTargetDemand))
         {
             sourceRaw = sourceAtTargetDemand;
             matchedDemand = targetPoint.Demand;
         }
         else if (targetTable?.LookupMode == LookupMode.DemandBasedInterpolation
-            && sourceTable is { LookupMode: LookupMode.TimeBasedTransition }
+            && sourceTable is { LookupMode: LookupMode.TimeBasedInterpolation }
             && TryGetTableValueAtDemand(targetTable, behaviorPoint, sourcePoint.Demand, out var targetAtSourceDemand))
         {
             targetRaw = targetAtSourceDemand;
@@ -431,11 +431,11 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
 
         StateDataPoint target;
         if (isExit)
-            target = table.LookupMode == LookupMode.TimeBasedTransition
+            target = table.LookupMode == LookupMode.TimeBasedInterpolation
                 ? candidates.OrderBy(p => p.TimeInState).Last()
                 : candidates.OrderBy(p => p.Demand).Last();
         else
-            target = table.LookupMode == LookupMode.TimeBasedTransition
+            target = table.LookupMode == LookupMode.TimeBasedInterpolation
                 ? candidates.OrderBy(p => p.TimeInState).First()
                 : candidates.OrderBy(p => p.Demand).First();
 

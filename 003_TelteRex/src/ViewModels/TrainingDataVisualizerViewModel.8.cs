@@ -422,9 +422,8 @@ namespace TelteRex.ViewModels
         [RelayCommand]
         private void DiscardChanges()
         {
-            // resetEditorMode is false so the editor keeps its mode while the data is reloaded
-            // from the behaviour-table file.
-            RefreshBehaviorData(resetEditorMode: false);
+            // Reloads the data from the behaviour-table file; the editor keeps its mode.
+            RefreshBehaviorData();
             StatusMessage =
                 $"Discarded unsaved editor changes and reloaded {BehaviorTablePath}.";
         }

@@ -196,7 +196,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
         static double MiniCx(double def, double xMin, double xMax, double plotLeft, double plotRight)
             => plotLeft + (xMax > xMin ? (def - xMin) / (xMax - xMin) * (plotRight - plotLeft) : 0);
         static string StateLabel(string name)
-            => name == nameof(CompressorTransition.POWER_INTERRUPTING) ? "POWER LOSS" : name;
+            => name == nameof(CompressorState.POWER_INTERRUPTING) ? "POWER LOSS" : name;
 
         // The list is cleared before the null check, so a missing table set leaves no panels
         // behind.
@@ -205,7 +205,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
 
         // Fault and power-loss panels are only included when enabled.
         var states = ShowFaultPowerLossInFullVariableView
-            ? new[] { "IDLE", "STARTING", "RUNNING", "FAULT", nameof(CompressorTransition.POWER_INTERRUPTING), "STOPPING" }
+            ? new[] { "IDLE", "STARTING", "RUNNING", "FAULT", nameof(CompressorState.POWER_INTERRUPTING), "STOPPING" }
             : new[] { "IDLE", "STARTING", "RUNNING", "STOPPING" };
 
         // Pass 1 — gather raw data for every state so a single shared Y-axis can be built first.
@@ -229,7 +229,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
         }
 
         // Shared Y-axis — includes shipped envelopes and current limit-line overlays.
-        var yValues = CollectEngineeringYAxisEnvelopeValues(SelectedVariable);
+        var yValues = CollectEngineeringYAxisEnvelopeValues(new[] { SelectedVariable });
         double yMin, yMax;
         if (yValues.Count > 0)
         {
@@ -271,6 +271,9 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
         }
         if (yMax <= yMin) yMax = yMin + 1;
 
+        // Shared Y scale of every mini plot: yMax maps to the plot top (12), yMin to its bottom (140).
+        double CyAt(double y) => 140.0 - (y - yMin) / (yMax - yMin) * (140.0 - 12.0);
+
         // Build shared limit line overlays (same for every state panel).
         var sharedLimitLines = new List<MiniLimitLine>();
         for (int i = 0; i < limitDefs.Count; i++)
@@ -306,6 +309,10 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
 
         var unit2 = GetDisplayUnit(SelectedVariable);
         var fmt   = Math.Abs(yMax) >= 10_000 ? "F0" : Math.Abs(yMax) >= 100 ? "F0" : "F1";
+        string FormatAxisLabel(double value) => value.ToString(fmt);
+        string FormatChartValueLabel(double x, double value, bool timeBased)
+            => (unit2.Length > 0 ? $"{value.ToString(fmt)} {unit2}" : value.ToString(fmt))
+               + (timeBased ? $"  |  t {x:F1} s" : $"  |  {x:F1} %");
 
         // Pass 2 — create one StateVariablePanel per state using the shared scale.
         foreach (var (stateName, table, pts, timeB) in stateData)
@@ -368,7 +375,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
                             : "Field Log";
                 dateLabel = sourceMeta?.TrainingDate?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? "Unknown";
             }
-            var (r, g, b) = GetStateColor(stateName);
+            var (r, g, b) = ResolveStateColor(stateName);
             var stateBrush = new SolidColorBrush(Color.FromRgb(r, g, b));
             var originBrush = originLabel switch
             {

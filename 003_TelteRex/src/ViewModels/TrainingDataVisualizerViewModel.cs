@@ -46,7 +46,7 @@ namespace TelteRex.ViewModels
         // ── Trained Model settings ───────────────────────────────────────────
         [ObservableProperty] private bool _isMetric = true;
         [ObservableProperty] private RefrigerantProperties.RefrigerantType _selectedRefrigerant =
-            RefrigerantProperties.RefrigerantType.R_410A;
+            RefrigerantProperties.RefrigerantType.R134a;
         [ObservableProperty] private bool _anchorEditMode;
         [ObservableProperty] private bool _isAnchorDragPopupVisible;
         [ObservableProperty] private bool _isChartHoverVisible;
