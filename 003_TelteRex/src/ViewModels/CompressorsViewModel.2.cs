@@ -13,7 +13,6 @@ using Microsoft.Extensions.DependencyInjection;
 using TelteRex.Helpers;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.ViewModels.Base;
  namespace TelteRex.ViewModels;
 
 public partial class CompressorsViewModel : ViewModelBase
@@ -102,9 +101,8 @@ public partial class CompressorsViewModel : ViewModelBase
                         foreach (var compressor in Compressors)
                         {
                             compressor.ReloadProjectSimulation(SelectedSimulationModeType);
-                            // persist: false re-applies the restored limits without saving them
-                            // back as new overrides.
-                            ApplyStoredLimitsToCompressor(compressor, persist: false);
+                            // Re-applies the restored limits without pushing them to Modbus.
+                            ApplyStoredLimitsToCompressor(compressor);
                         }
                     }
                     finally
@@ -383,16 +381,16 @@ public partial class CompressorsViewModel : ViewModelBase
             }
 
             var rule = new ModbusErrorSimulationRule(
-                isEnabled: true,
-                exceptionCode: SelectedErrorSimulationException.Code,
-                scope: SelectedErrorSimulationScope.Scope,
-                triggerMode: SelectedErrorSimulationTrigger.TriggerMode,
-                requestCount: ErrorSimulationRequestCount,
-                unitIdentifier: unitIdentifier,
-                addressStart: addressStart,
-                addressEnd: addressEnd,
-                action: SelectedErrorSimulationAction.Action,
-                delayMilliseconds: ErrorSimulationDelayMilliseconds);
+                IsEnabled: true,
+                ExceptionCode: SelectedErrorSimulationException.Code,
+                Scope: SelectedErrorSimulationScope.Scope,
+                TriggerMode: SelectedErrorSimulationTrigger.TriggerMode,
+                RequestCount: ErrorSimulationRequestCount,
+                UnitIdentifier: unitIdentifier,
+                AddressStart: addressStart,
+                AddressEnd: addressEnd,
+                Action: SelectedErrorSimulationAction.Action,
+                DelayMilliseconds: ErrorSimulationDelayMilliseconds);
 
             _modbusService.ConfigureErrorSimulation(rule);
             ErrorSimulationStatus = BuildErrorSimulationArmedStatus(rule);
@@ -595,7 +593,7 @@ public partial class CompressorsViewModel : ViewModelBase
                         // Limits are stored by compressor type, so a type change has to reload
                         // them.
                         if (e.PropertyName == nameof(CompressorInstanceViewModel.CompressorType))
-                            ApplyStoredLimitsToCompressor(c, persist: false);
+                            ApplyStoredLimitsToCompressor(c);
 
                         if (!_suppressWorkingConfigurationSynchronization &&
                             e.PropertyName is nameof(CompressorInstanceViewModel.IsTtMode)
@@ -634,7 +632,7 @@ public partial class CompressorsViewModel : ViewModelBase
                         OnExternalLimitUpdate?.Invoke(alertId, isAlarm, fmValue);
                     };
 
-                    ApplyStoredLimitsToCompressor(c, persist: false);
+                    ApplyStoredLimitsToCompressor(c);
                     Compressors.Add(c);
                     SelectedLiveCompressor ??= c;
                     SelectedBehaviorCompressor ??= c;

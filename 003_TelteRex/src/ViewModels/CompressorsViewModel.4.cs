@@ -1,4 +1,3 @@
-using TelteRex.Localization;
 using TelteRex.Models;
 using TelteRex.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -288,7 +288,7 @@ public partial class CompressorsViewModel : ViewModelBase
             {
                 // A JSON "null" document deserializes without throwing, but it is still reported
                 // as a read error.
-                return new BehaviorTableAnalysis(stateDetails, missingByState, TableLoaded: true, HasReadError: true);
+                return new BehaviorTableAnalysis(stateDetails, missingByState, HasTable: true, HasReadError: true);
             }
 
             // Metadata is ensured before the states are read, so the Origin values below reflect
@@ -336,13 +336,13 @@ public partial class CompressorsViewModel : ViewModelBase
                     state, idStr, cnt, origin, isOptional, minPts, demandMin, demandMax, duration, ""));
             }
 
-            return new BehaviorTableAnalysis(stateDetails, missingByState, TableLoaded: true, HasReadError: false);
+            return new BehaviorTableAnalysis(stateDetails, missingByState, HasTable: true, HasReadError: false);
         }
         catch
         {
             // Any failure while reading or parsing counts as a read error. The details collected
             // before the failure are kept, so the list can be partial.
-            return new BehaviorTableAnalysis(stateDetails, missingByState, TableLoaded: true, HasReadError: true);
+            return new BehaviorTableAnalysis(stateDetails, missingByState, HasTable: true, HasReadError: true);
         }
     }
 

@@ -33,9 +33,9 @@ namespace TelteRex.ViewModels
 
         private static readonly HashSet<string> AccessCodePropertyNames = new(StringComparer.Ordinal)
         {
-            nameof(TtOemAccessCode),
-            nameof(VtOemUserId),
-            nameof(VtOemAccessCode)
+            nameof(CompressorInstanceViewModel.TtOemAccessCode),
+            nameof(CompressorInstanceViewModel.VtOemUserId),
+            nameof(CompressorInstanceViewModel.VtOemAccessCode)
         };
 
         private sealed record BehaviorDataBackupManifest(

@@ -112,7 +112,7 @@ public partial class CompressorsViewModel : ViewModelBase
     public ObservableCollection<ModbusErrorSimulationTriggerOption> ErrorSimulationTriggerOptions { get; } = [];
     public ObservableCollection<ModbusErrorSimulationActionOption> ErrorSimulationActionOptions { get; } = [];
 
-    private readonly Dictionary<(string AssetId, string PointCode, bool IsLoadLimit), StoredRuntimeLimitOverride> _storedLimitOverrides = [];
+    private readonly Dictionary<(string CompressorType, string AlertId, bool IsAlarmLimit), StoredRuntimeLimitOverride> _storedLimitOverrides = [];
     private List<ProjectCompressorRuntimeLimit> _projectRuntimeLimits = [];
 
     public ObservableCollection<string> SimulationModeOptions { get; } = ["Off", ModeStateBasedLabel];
@@ -148,7 +148,7 @@ public partial class CompressorsViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private bool _useFastSerial;
 
-    private (string Title, string Message, object[] Arguments)? _captureMessage;
+    private (string Key, string Fallback, object[] Args)? _captureMessage;
     private FastModbusRtuSerialPort.Recording? _recording;
     private string? _lastCapturePath;
     [ObservableProperty] private CompressorInstanceViewModel? _selectedLiveCompressor;
