@@ -226,7 +226,7 @@ public partial class TrainedModelPage : Page
                 BehaviorTrendFocusMinCanvasHeight,
                 BehaviorTrendFocusMaxCanvasHeight);
 
-            Viz!.SetChartCanvasHeight(targetHeight, forceResize: true);
+            Viz!.SetChartCanvasHeight(targetHeight, allowFocusCompactHeight: true);
             ScheduleBehaviorTrendFocusFit();
             return;
         }
