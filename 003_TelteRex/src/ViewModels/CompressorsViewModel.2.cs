@@ -643,7 +643,7 @@ public partial class CompressorsViewModel : ViewModelBase
                         checked((byte)c.CompressorNumber),
                         c.SystemPointCatalog,
                         c.GetSystemPointObservationSnapshot(),
-                        wasStarting: false,
+                        refreshCatalog: false,
                         c.CaptureOverviewStatus());
                     RefreshPrimaryBehaviorStatus();
                 }

@@ -259,7 +259,7 @@ public partial class CompressorsViewModel : ViewModelBase
             checked((byte)compressor.CompressorNumber),
             compressor.SystemPointCatalog,
             compressor.GetSystemPointObservationSnapshot(),
-            serverRunning: true,
+            refreshCatalog: true,
             compressor.CaptureOverviewStatus());
     }
 
@@ -642,7 +642,7 @@ public partial class CompressorsViewModel : ViewModelBase
                     unitId,
                     comp.SystemPointCatalog,
                     comp.GetSystemPointObservationSnapshot(),
-                    serverRunning: false,
+                    refreshCatalog: false,
                     comp.CaptureOverviewStatus());
             }
         }
@@ -660,7 +660,7 @@ public partial class CompressorsViewModel : ViewModelBase
         // 7998 is VT-only in the LCD specification. Do not publish it for TT units.
         _modbusService.UpdateVtWritePrivilegeState(
             (byte)compressor.CompressorNumber,
-            enabled: !compressor.IsTtMode,
+            isVt: !compressor.IsTtMode,
             compressor.VtWritePrivilegeRegisterValue);
     }
 

@@ -470,7 +470,7 @@ public partial class CompressorsViewModel : ViewModelBase
             var dirtyRanges = comp.GetDirtyRegisterWriteRanges();
             if (dirtyRanges.Count > 0)
             {
-                _modbusService.WriteHoldingRegisterRanges(compressorId, dirtyRanges, forceSimulatorUpdate: true, forceClientUpdate: true);
+                _modbusService.WriteHoldingRegisterRanges(compressorId, dirtyRanges, true, true);
             }
             return;
         }
@@ -478,7 +478,7 @@ public partial class CompressorsViewModel : ViewModelBase
         var regDict = comp.GetRegisterValues();
         if (regDict.Count > 0)
         {
-            _modbusService.WriteHoldingRegisters(compressorId, regDict, forceSimulatorUpdate: true, forceClientUpdate: true);
+            _modbusService.WriteHoldingRegisters(compressorId, regDict, true, true);
         }
     }
 
