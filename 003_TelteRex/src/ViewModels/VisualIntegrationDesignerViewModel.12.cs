@@ -1,12 +1,9 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelteRex.Dialogs;
 using TelteRex.Helpers;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.ViewModels.Visual;
-using TelteRex.ViewModels.Wizard;
 
 namespace TelteRex.ViewModels;
 

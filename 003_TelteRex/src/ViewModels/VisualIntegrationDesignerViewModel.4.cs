@@ -7,7 +7,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Models;
-using TelteRex.Editors;
 using TelteRex.Helpers;
 using TelteRex.Licensing;
 using TelteRex.Services;
