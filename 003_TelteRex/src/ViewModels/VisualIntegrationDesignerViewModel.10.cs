@@ -82,7 +82,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             {
                 foreach (var option in stepperOptions)
                 {
-                    AddDistinctOption(economizer.FlashValveCommandPointOptions, option);
+                    AddPointOptionIfMissing(economizer.FlashValveCommandPointOptions, option);
                 }
             }
         }
@@ -201,7 +201,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             }
         }
         // Level publication is always forced on, and the level list has no "Not used" entry. So
-        // EnsureValue below is called with true, unlike the analog command call that passes false.
+        // EnsureValidPointSelection below is called with true, unlike the analog command call that passes false.
         economizer.PublishFlashLevelOutput = true;
         if (!economizer.SupportsAnalogValveCommand)
         {
@@ -209,7 +209,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         }
         else
         {
-            EnsureValue(
+            EnsureValidPointSelection(
                 economizer.FlashValveCommandPointOptions,
                 economizer.FlashValveCommandPointId,
                 value => economizer.FlashValveCommandPointId = value,
@@ -218,13 +218,13 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         // The solenoid selection is left as it is when the tank has no solenoid valve.
         if (economizer.HasSolenoidValve)
         {
-            EnsureValue(
+            EnsureValidPointSelection(
                 economizer.FlashSolenoidCommandPointOptions,
                 economizer.FlashSolenoidCommandPointId,
                 value => economizer.FlashSolenoidCommandPointId = value,
                 true);
         }
-        EnsureValue(
+        EnsureValidPointSelection(
             economizer.FlashLevelOutputPointOptions,
             economizer.FlashLevelOutputPointId,
             value => economizer.FlashLevelOutputPointId = value,
@@ -232,7 +232,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         // When publication is off, the id is cleared instead of being checked against the options.
         if (economizer.PublishFlashPressureOutput)
         {
-            EnsureValue(
+            EnsureValidPointSelection(
                 economizer.FlashPressureOutputPointOptions,
                 economizer.FlashPressureOutputPointId,
                 value => economizer.FlashPressureOutputPointId = value,
@@ -244,7 +244,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         }
         if (economizer.PublishFlashTemperatureOutput)
         {
-            EnsureValue(
+            EnsureValidPointSelection(
                 economizer.FlashTemperatureOutputPointOptions,
                 economizer.FlashTemperatureOutputPointId,
                 value => economizer.FlashTemperatureOutputPointId = value,

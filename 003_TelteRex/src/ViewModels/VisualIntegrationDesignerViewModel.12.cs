@@ -296,7 +296,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             return null;
         foreach (var root in LogicViewRoots)
         {
-            var match = Find(root, id);
+            var match = FindLogicViewItem(root, id);
             if (match is not null)
                 return match;
         }

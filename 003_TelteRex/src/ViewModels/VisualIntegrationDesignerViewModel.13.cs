@@ -354,7 +354,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             SelectedOverrideValueText = FormatOverrideValue(definition!, value);
         }
         // The log is kept so the override's effect is visible alongside the earlier entries.
-        Refresh(clearLog: false);
+        Refresh(false);
     }
 
     private string FormatOverrideValue(SystemPointDefinition definition, double value)

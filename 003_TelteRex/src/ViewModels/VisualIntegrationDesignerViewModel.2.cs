@@ -239,7 +239,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         LoadPlantConfiguration(_topologyService.Current);
         RebuildLogicViews();
         // keepPlan is false at construction because no earlier plan exists to preserve.
-        Refresh(keepPlan: false);
+        Refresh(false);
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         }
         try
         {
-            var topology = _topologyService.SyncFromLiveSystem(replaceWhenCatalogChanged: true);
+            var topology = _topologyService.SyncFromLiveSystem();
             var document = _graphComposer.Compose(topology, _service.GetDraftSnapshot());
             _service.LoadPackagedDraft("complete-chiller-plant", document, "Live System startup topology");
             _plantProgram?.UpdateFromGraph(document);
@@ -220,7 +220,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             // Set only after a fully successful load. A failure leaves it false, so a later call
             // can retry.
             _startupDraftInitialized = true;
-            Refresh(compileIfNeeded: true);
+            Refresh(true);
             return true;
         }
         catch (InvalidOperationException exception)
@@ -254,7 +254,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         if (!CanEditProject)
             return;
         var draft = CreatePlantTopologyFromEditor();
-        var synced = _topologyService.PreviewFromLiveSystem(draft, replaceWhenCatalogChanged: true);
+        var synced = _topologyService.PreviewFromLiveSystem(draft);
         LoadPlantConfiguration(synced);
         // Runs after LoadPlantConfiguration because it reads the compressors and circuits just
         // loaded from the preview.
@@ -314,16 +314,16 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             ConfigureFlashTankPointOptions(flashTankA);
             condenserLevelA.Enabled = true;
             condenserLevelA.MonitoringLocation = "Condenser";
-            // A physical level must mention "refrig" or "condenser" and not be estimated. The
-            // match is ordinal and case-sensitive, so it relies on NormalizeFunction producing
-            // lowercase text.
+            // A physical level must mention "refrig" or "condenser" and not be a flash-tank (FTE)
+            // function. The match is ordinal and case-sensitive, so it relies on
+            // NormalizeFunctionName producing lowercase text.
             var physicalLevel = FindFunctionOption(
                 condenserLevelA.LevelOutputPointOptions,
                 circuit.Number,
                 "A",
                 function => IsLevelFunction(function)
                     && (function.Contains("refrig", StringComparison.Ordinal) || function.Contains("condenser", StringComparison.Ordinal))
-                    && !IsEstimatedFunction(function),
+                    && !IsFlashTankFunction(function),
                 usedCommandPointIds);
             if (physicalLevel is not null)
             {
@@ -339,13 +339,13 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
                 condenserLevelA.PublishLevelOutput = false;
                 condenserLevelA.LevelOutputPointId = string.Empty;
             }
-            // The flash-tank level is the estimated counterpart, a level function marked
-            // estimated, unlike the physical condenser level above.
+            // The flash-tank level is the FTE counterpart, a level function of the flash tank,
+            // unlike the physical condenser level above.
             var flashLevel = FindFunctionOption(
                 flashTankA.FlashLevelOutputPointOptions,
                 circuit.Number,
                 "A",
-                function => IsLevelFunction(function) && IsEstimatedFunction(function),
+                function => IsLevelFunction(function) && IsFlashTankFunction(function),
                 usedCommandPointIds);
             flashTankA.FlashLevelOutputPointId = flashLevel?.Id ?? string.Empty;
             if (flashLevel is not null)
@@ -354,21 +354,21 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
                 levelOutputCount++;
             }
             // Both valve lists are looked up against the same used set before either is added to
-            // it. A function that is both a valve command and estimated could appear in both
-            // lists, because the two filters do not exclude each other.
+            // it. The condenser valves exclude flash-tank functions and the flash valves require
+            // them, so no function appears in both lists.
             var condenserValves = FindFunctionOptions(
                 EconomizerAnalogCommandPointOptions,
                 circuit.Number,
                 "A",
-                function => IsValveCommandFunction(function)
-                    && !IsEstimatedFunction(function),
+                function => IsValveFunction(function)
+                    && !IsFlashTankFunction(function),
                 usedCommandPointIds);
             var flashValves = FindFunctionOptions(
                 EconomizerAnalogCommandPointOptions,
                 circuit.Number,
                 "A",
                 function => !IsLevelFunction(function)
-                    && IsEstimatedFunction(function),
+                    && IsFlashTankFunction(function),
                 usedCommandPointIds);
             // Disables every valve in both groups first, so slots beyond the paired count stay off
             // instead of keeping stale assignments.
@@ -444,8 +444,8 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             .Where(option => !string.IsNullOrWhiteSpace(option.Id)
                 && !usedPointIds.Contains(option.Id)
                 && !string.IsNullOrWhiteSpace(option.Function))
-            .Select(option => (Option: option, Function: NormalizeFunction(option.Function)))
-            .Where(item => category(item.Function) && FunctionScopeMatches(item.Function, circuitNumber, normalizedSide))
+            .Select(option => (Option: option, Function: NormalizeFunctionName(option.Function)))
+            .Where(item => category(item.Function) && MatchesCircuitSide(item.Function, circuitNumber, normalizedSide))
             .GroupBy(item => item.Function, StringComparer.Ordinal)
             .Select(group => group.First().Option)
             .ToList();

@@ -511,7 +511,7 @@ namespace TelteRex.ViewModels
             // "exv2a" and "exv2b", but also "exv21", because a prefix test is used.
             var exvToken = $"exv{circuit.Number}";
             var proposedExVs = EconomizerAnalogCommandPointOptions
-                .Where(option => NormalizedToken(option.Function)
+                .Where(option => NormalizeFunctionName(option.Function)
                     .StartsWith(exvToken, StringComparison.Ordinal))
                 .Select(option => option.Id)
                 .Distinct(StringComparer.Ordinal)
@@ -522,7 +522,7 @@ namespace TelteRex.ViewModels
             var levelToken = circuit.Number.ToString(CultureInfo.InvariantCulture);
             var proposedLevel = WaterAnalogOutputPointOptions.FirstOrDefault(option =>
             {
-                var normalized = NormalizedToken(option.Function);
+                var normalized = NormalizeFunctionName(option.Function);
                 return (normalized.Contains("refriglevel", StringComparison.Ordinal)
                         || normalized.Contains("refrigerantlevel", StringComparison.Ordinal))
                     && normalized.Contains(levelToken, StringComparison.Ordinal);
