@@ -78,7 +78,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             var generatedPath = Path.Combine(Path.GetDirectoryName(path)!,
                 "Phase8RenderedProject.quavodor");
             DeleteGeneratedProject(generatedPath);
-            design.SavePortableProjectToPath(generatedPath, handoff: false);
+            design.SavePortableProjectToPath(generatedPath);
         }
         var viewModel = new SystemIntegrationViewModel(
             environment.Registry,

@@ -217,7 +217,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             using var configurationHost = CreateEnvironment();
             var designWorkspace = new VisualIntegrationDesignerViewModel(configurationHost.Graph, configurationHost.Library,
                 configurationHost.Packages, configurationHost.Topology, new PlantIntegrationGraphComposer(), configurationHost.Registry,
-                pointConfigFunctions: configurationHost.PointConfigFunctions, settings: configurationHost.Settings);
+                pointConfigFunctions: configurationHost.PointConfigFunctions, settingsService: configurationHost.Settings);
             designWorkspace.OpenPlantConfiguration();
             var designEditor = designWorkspace.SystemDesignEditor;
             designEditor.Capacity = 1406.74113682668;

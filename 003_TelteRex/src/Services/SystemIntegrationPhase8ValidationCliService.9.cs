@@ -154,9 +154,8 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
 		firstLevelForSwitch.DesignMassFlowKgPerSecond = 16.31;
 		designer.IsPlantConfigurationOpen = true;
 		var switchedPath = Path.Combine(work, "FiveVtxCondenserLevel.quavodor");
-		// onlyIfDirty is false so the file is written even if the designer thinks nothing has
-		// changed. The configurator is left open on purpose, so Save has to handle pending edits.
-		var switchedSaved = designer.SavePortableProjectToPath(switchedPath, onlyIfDirty: false);
+		// The configurator is left open on purpose, so Save has to handle pending edits.
+		var switchedSaved = designer.SavePortableProjectToPath(switchedPath);
 		var persistedSwitched = switchedSaved ? environment.Packages.Load(switchedPath, true).Package : null;
 		environment.Settings.LiveCompressorCount = 1;
 		// LiveCompressorCount is forced to 1 before reopening, so reading 5 afterwards proves the
@@ -184,7 +183,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
 		// the user to correct.
 		designer.IsPlantConfigurationOpen = true;
 		var duplicatePath = Path.Combine(work, "DuplicateVisibleLevels.quavodor");
-		var duplicateSaved = designer.SavePortableProjectToPath(duplicatePath, onlyIfDirty: false);
+		var duplicateSaved = designer.SavePortableProjectToPath(duplicatePath);
 		Add(
 			checks,
 			failures,
