@@ -2,8 +2,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TelteRex.ViewModels;
 
-/// <summary>One compressor point of a point group; its bit panel opens from the compressors page.</summary>
-public sealed partial class CompressorPointViewModel : ObservableObject
+/// <summary>
+/// One compressor point shown inside a PointGroupViewModel; its bit panel opens and closes from
+/// the compressors page.
+/// </summary>
+public partial class CompressorPointViewModel : ObservableObject
 {
-    [ObservableProperty] private bool _isBitPanelOpen;
+    [ObservableProperty]
+    private bool _isBitPanelOpen;
 }
