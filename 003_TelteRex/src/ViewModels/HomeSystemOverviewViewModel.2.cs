@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Media;
-using TelteRex.Localization;
 using TelteRex.Models;
 using TelteRex.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

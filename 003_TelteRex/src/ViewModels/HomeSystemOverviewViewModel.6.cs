@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using SystemPointFormatter = TelteRex.Models.SystemPointDisplayFormatter;
+using SystemPointFormatter = TelteRex.ViewModels.SystemPointDisplayFormatter;
 
 namespace TelteRex.ViewModels;
 

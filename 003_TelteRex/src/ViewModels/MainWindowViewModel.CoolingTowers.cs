@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TelteRex.Models;
-using PidPlantSimulator = Telrirel.SimulationModels.PlantSimulator;
 
 namespace TelteRex.ViewModels;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using TelteRex.Core;
 using TelteRex.Helpers;
 using TelteRex.Models;
 using PidLab.Core;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PidLab.Core.Algorithms;
 
 namespace TelteRex.ViewModels
 {

@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelteRex.Core;
 using TelteRex.Helpers;
-using TelteRex.Infrastructure;
 using TelteRex.Models;
 using TelteRex.Services;
 

@@ -7,7 +7,6 @@ using TelteRex.Models;
 using TelteRex.Services;
 using CommunityToolkit.Mvvm.Input;
 using PidLab.Core;
-using TelteRex.Simulation;
 
 namespace TelteRex.ViewModels
 {
