@@ -197,7 +197,7 @@ public static partial class SystemPointDisplayFormatter
     {
         // Canonical means stored units, so text passes through unchanged, and null or blank text
         // is returned as given.
-        if (unitSystem == SystemPointDisplayUnitSystem.Canonical || string.IsNullOrWhiteSpace(value))
+        if (unitSystem == SystemPointDisplayUnitSystem.Engineering || string.IsNullOrWhiteSpace(value))
         {
             return value;
         }

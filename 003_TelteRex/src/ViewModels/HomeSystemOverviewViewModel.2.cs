@@ -229,9 +229,9 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
 
     private IReadOnlyList<OverviewEvent> FilterEvents(IReadOnlyList<OverviewEvent> events, OverviewRunHeader? header, double start, double end)
     {
-        // Filter handlers are attached only once; each one resets paging and filters again against
-        // the current document and display window.
-        if (!_eventFiltersInitialized) { _eventFiltersInitialized = true; foreach (var f in EventFilters) f.PropertyChanged += (_, _) => { ResetEventPagination(); FilterEvents(_document is null ? [] : GetHistoryEvents(_document.Active), _displayRun?.Header, WindowStartSeconds, WindowEndSeconds); }; }
+        // Filter handlers are attached only once; showing or hiding a kind presents the history
+        // again, which filters the events of the displayed window anew.
+        if (!_eventFiltersInitialized) { _eventFiltersInitialized = true; foreach (var f in EventFilters) f.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(OverviewEventFilter.IsVisible)) RefreshHistoryPresentation(); }; }
         foreach (var filter in EventFilters) filter.RefreshLabel();
         // Switching to another run clears the selected event detail, so it never describes an
         // event from a different run.

@@ -83,7 +83,7 @@ namespace TelteRex.ViewModels
         public bool CanLoadHistory => !IsHistoryBusy;
         public bool CanSaveHistory => !IsHistoryBusy && HasHistory;
         public bool HasHistory => _displayRun?.Samples.Count > 0;
-        public bool CanFollowLive => _loadedRun is null && _displayRun?.State is PlantTestRunState.Preparing or PlantTestRunState.Running;
+        public bool CanFollowLive => _loadedRun is null && _displayRun?.State is PlantTestRunState.Ready or PlantTestRunState.Running;
         public bool IsCurrentSystemContext => _loadedRun is null && (_displayRun is null || CanFollowLive);
         public bool IsRecordedContext => _displayRun is not null && !CanFollowLive;
         public string RecordingContextText => IsRecordedContext ? Text("RecordingContext") : "";

@@ -158,24 +158,24 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
         // so a changed engineering selection does not back-propagate through hours of history.
         if (WaterTraceMode != WaterTraceMode.Model || !hasModeledLeaving)
         {
-            AddMeasured(Text(showControllerInputPoint ? "ControllerPv" : hasLiveMachineSource ? "SampledLeavingWater" : "LeavingWater"), LeavingBrush, false, s => s.LeavingCelsius, showControllerInputPoint || hasLiveMachineSource, 1);
+            AddMeasured(Text(showControllerInputPoint ? "ControllerPv" : hasLiveMachineSource ? "SampledLeavingWater" : "LeavingWater"), LeavingBrush, false, s => DisplayTemperature(s.LeavingCelsius), showControllerInputPoint || hasLiveMachineSource, 1);
         }            
 
         if (WaterTraceMode != WaterTraceMode.Measured && hasModeledLeaving)
         {
-            AddMeasured(Text("ModeledLeavingWater"), ModeledLeavingBrush, false, s => TraceValue(s.ModeledLeavingCelsius), false, 2);
+            AddMeasured(Text("ModeledLeavingWater"), ModeledLeavingBrush, false, s => DisplayTemperature(s.ModeledLeavingCelsius), false, 2);
         }
 
-        AddMeasured(Text(showControllerInputPoint ? "EffectiveSetpoint" : "Target"), TargetBrush, true, s => s.TargetCelsius, showControllerInputPoint || hasLiveMachineSource, 1);
+        AddMeasured(Text(showControllerInputPoint ? "EffectiveSetpoint" : "Target"), TargetBrush, true, s => DisplayTemperature(s.TargetCelsius), showControllerInputPoint || hasLiveMachineSource, 1);
         if (ShowEnteringWater)
         {
             if (WaterTraceMode != WaterTraceMode.Model || !hasModeledEntering)
             {
-                AddMeasured(Text(hasLiveMachineSource ? "SampledEnteringWater" : "EnteringWater"), EnteringBrush, false, s => TraceValue(s.EnteringCelsius), hasLiveMachineSource, 1);
+                AddMeasured(Text(hasLiveMachineSource ? "SampledEnteringWater" : "EnteringWater"), EnteringBrush, false, s => DisplayTemperature(s.EnteringCelsius), hasLiveMachineSource, 1);
             }
             if (WaterTraceMode != WaterTraceMode.Measured && hasModeledEntering)
             {
-                AddMeasured(Text("ModeledEnteringWater"), ModeledEnteringBrush, false, s => TraceValue(s.ModeledEnteringCelsius), false, 2);
+                AddMeasured(Text("ModeledEnteringWater"), ModeledEnteringBrush, false, s => DisplayTemperature(s.ModeledEnteringCelsius), false, 2);
             }
         }
         UpperPlot = CreatePlot(start, windowEnd, series, visibleEvents, leavingUnit, temperature: true);
@@ -340,6 +340,20 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
             OnPropertyChanged(nameof(LowerReadout));
         }
     }
+
+    private string SummaryMetric(double? kilowatts) => kilowatts is { } value ? Capacity(value) : "—";
+
+    /// <summary>
+    /// Each series' value at the instant, in its own unit; a series without a value there shows a
+    /// dash.
+    /// </summary>
+    private static IReadOnlyList<OverviewTrendReadout> SeriesReadouts(OverviewPlotFrame? plot, double seconds)
+        => plot is null ? [] : plot.Series.Select(series => new OverviewTrendReadout(series.Label,
+            series.ValueAt(seconds) is { } value ? series.FormatValue(value, series.SecondaryAxis ? plot.SecondaryUnit ?? plot.Unit : plot.Unit) : "—",
+            series.Brush)).ToArray();
+
+    private static string CursorReadout(OverviewPlotFrame? plot, double seconds)
+        => string.Join(" · ", SeriesReadouts(plot, seconds).Select(readout => readout.Label + " " + readout.Value));
 
     private void RefreshCursorReadouts()
     {

@@ -21,9 +21,9 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
         double end)
     {
         double interval = header?.SampleIntervalSeconds ?? 1;
-        List<OverviewTrendSeries> temperatures = (header?.Compressors ?? [])
+        List<OverviewTrendSeries> demands = (header?.Compressors ?? [])
             .Select((definition, index) => new OverviewTrendSeries(
-                $"{Text("Compressor")} {index + 1} {Text("DischargeTemperature")}",
+                $"{Text("Compressor")} {index + 1} {Text("Demand")}",
                 index switch
                 {
                     0 => MainBrush,
@@ -34,21 +34,21 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
                     _ => new SolidColorBrush(Color.FromRgb(97, 81, 190))
                 },
                 false,
-                Points(sample => sample.Compressors.ElementAtOrDefault(index)?.DischargeTemperatureCelsius)))
+                Points(sample => sample.Compressors.ElementAtOrDefault(index)?.Demand)))
             .ToList();
-        temperatures.Add(new OverviewTrendSeries(
+        demands.Add(new OverviewTrendSeries(
             Text("CommandBounds"),
             TargetBrush,
             true,
             [new(start, 100),
              new(end, 100)]));
-        LowerPlot = CreatePlot(start, end, temperatures, events, "%", false, 100);
+        LowerPlot = CreatePlot(start, end, demands, events, "%", false, 100);
 
         string powerUnit = SystemPointFormatter.PowerSymbol(Units);
         OverviewTrendSeries demand = new(CoolingQuantityLabel, CoolingBrush, false,
-            Points(sample => sample.CoolingDemandRaw), powerUnit);
+            Points(sample => Power(sample.CoolingKw)), powerUnit);
         OverviewTrendSeries power = new(AppliedLoadLabel, LoadBrush, true,
-            Points(sample => sample.LoadRaw), powerUnit);
+            Points(sample => Power(header?.MachineLoadKw(sample))), powerUnit);
         OverviewTrendSeries measuredPower = new(Text("CompressorPower"), PowerBrush, false,
             Points(sample => sample.PowerKw), "kW", true);
         double powerAxisMaximum = AutoMeterMaximum(range.Where(sample => sample.PowerKw.HasValue)
@@ -65,13 +65,15 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
             : new Dictionary<double, OverviewPidTerms>();
         PidPlot = CreatePlot(start, end, [
             new OverviewTrendSeries("P", LeavingBrush, false,
-                Points(sample => Integer(LogValue(sample, "CoolingPidP") ?? LogValue(sample, "Pid1P")))),
+                Points(sample => estimates.GetValueOrDefault(sample.Seconds)?.P)),
             new OverviewTrendSeries("I", CoolingBrush, false,
-                Points(sample => Integer(LogValue(sample, "CoolingPidI") ?? LogValue(sample, "Pid1I")))),
+                Points(sample => estimates.GetValueOrDefault(sample.Seconds)?.I)),
             new OverviewTrendSeries("D", LoadBrush, false,
-                Points(sample => Integer(LogValue(sample, "CoolingPidD") ?? LogValue(sample, "Pid1D"))))
+                Points(sample => estimates.GetValueOrDefault(sample.Seconds)?.D))
         ], events, Text("PercentagePoints"), false, 0);
 
+        // Cooling and load are stored in kW and drawn in the selected power unit.
+        double? Power(double? kilowatts) => kilowatts is { } value ? SystemPointFormatter.PowerFromKilowatts(value, Units) : null;
         IReadOnlyList<OverviewTrendPoint> Points(Func<OverviewSample, double?> value) =>
             range.Select(sample => new OverviewTrendPoint(sample.Seconds, value(sample))).ToArray();
     }

@@ -84,7 +84,7 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
         RefreshHistoryPresentation();
     }
 
-    partial void OnWaterTraceModeChanged(int value)
+    partial void OnWaterTraceModeChanged(WaterTraceMode value)
     {
         RefreshHistoryPresentation();
     }

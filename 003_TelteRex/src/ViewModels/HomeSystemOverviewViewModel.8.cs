@@ -15,6 +15,7 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
     /// Trend brushes are created once and frozen, so every chart shares the same instances and they
     /// can be used off the UI thread.
     /// </summary>
+    private static readonly Brush MainBrush = FreezeBrush(0, 120, 212);
     private static readonly Brush CoolingBrush = FreezeBrush(25, 185, 176);
     private static readonly Brush LeavingBrush = FreezeBrush(193, 138, 238);
     private static readonly Brush PowerBrush = FreezeBrush(227, 121, 135);

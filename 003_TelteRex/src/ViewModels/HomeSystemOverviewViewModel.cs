@@ -62,7 +62,7 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
     [ObservableProperty]
     private OverviewSavedRun? _selectedSavedRun;
     [ObservableProperty]
-    private int _waterTraceMode;
+    private WaterTraceMode _waterTraceMode;
     [ObservableProperty]
     private int _historyWindow;
     [ObservableProperty]
@@ -280,7 +280,7 @@ public sealed partial class HomeSystemOverviewViewModel : ObservableObject
             || !_signals.TryGetState(
                 PlantSystemSignalIds.CompressorCoolingContribution(number),
                 out SystemSignalState? state)
-            || state.Quality != SystemSignalQuality.Good
+            || state.Quality != SystemPointQuality.Good
             || state.Value is null)
         {
             return double.NaN;

@@ -63,10 +63,10 @@ public sealed class OperatingModuleStatus : ObservableObject
         Devices = devices;
         Channels = channels;
         // State precedence: any Fault wins, then Unavailable (a device, a missing sample or
-        // non-Normal quality), then Running, Starting, and Idle only when none apply.
+        // non-Good quality), then Running, Starting, and Idle only when none apply.
         string state = devices.Any(d => d.State == "Fault")
             ? "Fault"
-            : devices.Any(d => d.State == "Unavailable") || sample is null || sample.Quality != NormalizedSampleQuality.Normal
+            : devices.Any(d => d.State == "Unavailable") || sample is null || sample.Quality != SystemPointQuality.Good
                 ? "Unavailable"
                 : devices.Any(d => d.State == "Running")
                     ? "Running"

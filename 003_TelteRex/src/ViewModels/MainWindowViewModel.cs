@@ -508,7 +508,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // An undetermined lift mode is shown as Standard, so TT compressors always carry a
             // lift suffix such as "/Std".
-            var liftMode = FormatLiftMode(compressor.BehaviorIdentity.DisplayLiftMode == CompressorLiftMode.Undetermined
+            var liftMode = FormatLiftMode(compressor.BehaviorIdentity.DisplayLiftMode == CompressorLiftMode.Unknown
                 ? CompressorLiftMode.Standard
                 : compressor.BehaviorIdentity.DisplayLiftMode);
             if (!string.IsNullOrWhiteSpace(liftMode))
@@ -582,7 +582,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsCompressorsServerRunning = _compressorsViewModel.IsServerRunning;
         IsCompressorsLedOn = _compressorsViewModel.IsLedOn;
 
-        if (_compressorsViewModel.ConnectionType == ConnectionType.TCP)
+        if (_compressorsViewModel.ConnectionType == ModbusConnectionType.Tcp)
         {
             CompressorsConnectionDetails = $"{_compressorsViewModel.IpAddress}:{_compressorsViewModel.TcpPort}";
         }
@@ -629,7 +629,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsIoServerRunning = _ioModuleViewModel.IsServerRunning;
         IsIoLedOn = _ioModuleViewModel.IsLedOn;
 
-        if (_ioModuleViewModel.ConnectionType == ConnectionType.TCP)
+        if (_ioModuleViewModel.ConnectionType == ModbusConnectionType.Tcp)
         {
             IoConnectionDetails = $"{_ioModuleViewModel.IpAddress}:{_ioModuleViewModel.TcpPort}";
         }

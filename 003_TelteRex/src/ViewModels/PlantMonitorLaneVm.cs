@@ -44,8 +44,8 @@ public sealed partial class PlantMonitorLaneVm : ObservableObject
     [ObservableProperty] private double _cursorX = -1;
     [ObservableProperty] private string _cursorText = string.Empty;
 
-    public double Minimum { get; private set; }
-    public double Maximum { get; private set; } = 1;
+    public double Minimum { get; private set; } = double.NaN;
+    public double Maximum { get; private set; } = double.NaN;
 
     partial void OnIsEnabledChanged(bool value)
     {
@@ -53,8 +53,8 @@ public sealed partial class PlantMonitorLaneVm : ObservableObject
     }
 
     /// <summary>
-    /// Takes the lane's latest snapshot. The range texts follow the snapshot range, so an edit
-    /// that was not applied is replaced on the next update.
+    /// Takes the lane's latest snapshot. The range texts are rewritten only when the monitor's
+    /// range changed, so an edit being typed survives the periodic refresh.
     /// </summary>
     public void Update(PlantMonitorLaneSnapshot lane, DateTime? windowEndUtc, double windowSeconds)
     {
@@ -65,7 +65,8 @@ public sealed partial class PlantMonitorLaneVm : ObservableObject
         _windowEnd = windowEndUtc ?? (lane.Samples.Count > 0 ? lane.Samples[^1].SimulationTimestampUtc : null);
         _windowSeconds = windowSeconds > 0 ? windowSeconds : 60;
         // AcceptRange also redraws the trend from the samples taken above.
-        AcceptRange(lane.Minimum, lane.Maximum);
+        if (lane.Minimum != Minimum || lane.Maximum != Maximum) AcceptRange(lane.Minimum, lane.Maximum);
+        else Redraw();
         LatestText = lane.Samples.Count > 0 ? FormatValue(lane.Samples[^1].Value) : "—";
 
         if (lane.TestMinimum.HasValue || lane.TestMaximum.HasValue)
@@ -91,11 +92,16 @@ public sealed partial class PlantMonitorLaneVm : ObservableObject
     public void AcceptRange(double minimum, double maximum)
     {
         Minimum = minimum;
-        Maximum = maximum > minimum ? maximum : minimum + 1;
+        Maximum = maximum;
         MinimumText = minimum.ToString("G6", CultureInfo.CurrentCulture);
         MaximumText = maximum.ToString("G6", CultureInfo.CurrentCulture);
         Redraw();
     }
+
+    /// <summary>
+    /// Drops a range edit that was not applied, showing the current range again.
+    /// </summary>
+    public void DiscardRangeEdit() => AcceptRange(Minimum, Maximum);
 
     /// <summary>
     /// Shows the value at the last sample taken at or before the cursor time; null hides the
@@ -131,10 +137,11 @@ public sealed partial class PlantMonitorLaneVm : ObservableObject
         => Math.Clamp(1 - (end - at).TotalSeconds / _windowSeconds, 0, 1) * PlotWidth;
 
     /// <summary>
-    /// Values outside the display range are pinned to the lane edges.
+    /// Values outside the display range are pinned to the lane edges; an empty range draws at the
+    /// bottom.
     /// </summary>
     private double ToY(double value)
-        => PlotHeight - Math.Clamp((value - Minimum) / (Maximum - Minimum), 0, 1) * PlotHeight;
+        => PlotHeight - Math.Clamp((value - Minimum) / Math.Max(Maximum - Minimum, 1e-9), 0, 1) * PlotHeight;
 
     private string FormatValue(double value)
         => double.IsFinite(value) ? $"{value:0.##} {UnitId}".TrimEnd() : "—";

@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Helpers;
@@ -44,6 +45,13 @@ public partial class SystemMonitorViewModel
         foreach (MonitorWorkspaceSignal signal in _workspaceSignals.Values) signal.IsVisible = false;
         UpperPlot.Signals.Clear(); LowerPlot.Signals.Clear();
         MonitorWorkspaceSignal[] scope = _workspaceSignals.Values.Where(InMonitoringModule).ToArray();
+        // A preset view follows the equipment filter, so its picks come only from the chosen
+        // equipment; the order of the given keys decides the order on the plot.
+        MonitorWorkspaceSignal[] equipment = scope.Where(s => WorkspaceEquipmentFilter == "All equipment" || s.Group == WorkspaceEquipmentFilter).ToArray();
+        IEnumerable<MonitorWorkspaceSignal> Pick(params string[] categories) =>
+            categories.SelectMany(category => equipment.Where(s => s.Category == category));
+        IEnumerable<MonitorWorkspaceSignal> Take(params string[] idParts) =>
+            idParts.SelectMany(part => equipment.Where(s => s.Id.Contains(part, StringComparison.OrdinalIgnoreCase)));
         switch (WorkspaceView)
         {
             case "pressure":

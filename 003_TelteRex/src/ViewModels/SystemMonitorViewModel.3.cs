@@ -482,7 +482,7 @@ public partial class SystemMonitorViewModel : ViewModelBase
 
         // The name is settled before the start event is logged, so the event text carries the
         // final name.
-        var normalizedSessionName = EnsureTestSessionName(createNewSlotIfNeeded: true);
+        var normalizedSessionName = EnsureTestSessionName(refreshDefaultIfUnchanged: true);
         AddQualityEvent(CurrentNow, "Session", "All", FormatResource("Monitor_EventTestStartedFormat", "Test session started: {0}.", normalizedSessionName), "Green");
 
         // Starting a session also starts monitoring. StartMonitoring then logs its own "monitoring
@@ -508,8 +508,8 @@ public partial class SystemMonitorViewModel : ViewModelBase
 
         _sessionEndedAtSeconds = CurrentNow;
         IsTestSessionActive = false;
-        // The name is normalised here without creating a new slot, unlike StartTestSession.
-        EnsureTestSessionName(createNewSlotIfNeeded: false);
+        // The name is normalised here without regenerating an untouched default, unlike StartTestSession.
+        EnsureTestSessionName(refreshDefaultIfUnchanged: false);
         AddQualityEvent(CurrentNow, "Session", "All", GetResourceString("Monitor_EventTestEnded", "Test session ended. Review monitor evidence and export the report."), "Blue");
         RaiseControlQualityProperties();
         RaiseSessionProperties();

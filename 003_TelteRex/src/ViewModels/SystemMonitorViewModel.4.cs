@@ -36,8 +36,8 @@ namespace TelteRex.ViewModels
                 EndTestSession();
             }
 
-            // save is false, so resolving a name for the file does not store it.
-            string testName = EnsureTestSessionName(save: false);
+            // An untouched default name is kept, so the file is named after the session just ended.
+            string testName = EnsureTestSessionName(refreshDefaultIfUnchanged: false);
             string baseFolder = Path.Combine(Directory.GetCurrentDirectory(), "Reports");
             Directory.CreateDirectory(baseFolder);
             string safeName = MakeSafeFileName(testName);
@@ -549,7 +549,7 @@ namespace TelteRex.ViewModels
                 return;
             }
 
-            SetActivePreset(preset, updateVisiblePoints: true);
+            SetActivePreset(preset, resetSelection: true);
 
             // Only saved suffixes that still belong to the preset are restored; if none survive,
             // all preset points are selected.

@@ -226,7 +226,7 @@ namespace TelteRex.ViewModels
             foreach (var ch in _ioModule.TemperatureInputs)
             {
                 var captured = ch;
-                string unit = _ioModule.TemperatureUnit == TemperatureUnit.Fahrenheit ? "°F" : "°C";
+                string unit = _ioModule.TemperatureUnit == TemperatureUnit.Imperial ? "°F" : "°C";
                 Add($"IO_TI_{ch.ChannelIndex}", ch.Name, unit, ioGroup, () => captured.Value, 100, null, null, null);
             }
             // Only the first 12 digital inputs are offered as channels.

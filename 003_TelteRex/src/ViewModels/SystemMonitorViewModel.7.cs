@@ -259,7 +259,7 @@ public partial class SystemMonitorViewModel : ViewModelBase
         if (!_compressors.IsServerRunning)
             return "Modbus server stopped";
 
-        return _compressors.ConnectionType == MonitorConnectionType.TCP
+        return _compressors.ConnectionType == ModbusConnectionType.Tcp
             ? $"Modbus TCP {_compressors.IpAddress}:{_compressors.TcpPort}"
             : $"Modbus RTU {_compressors.SerialPortName} {_compressors.BaudRate} baud";
     }

@@ -652,7 +652,7 @@ namespace TelteRex.ViewModels
         /// Creates or updates a workspace signal by id and returns the same instance for that id.
         /// </summary>
         private MonitorWorkspaceSignal UpsertWorkspace(string id, string name, string group,
-            string unit, string role, string category, bool discrete)
+            string unit, string role, string category, bool discrete = false)
         {
             // This compares against the old unit before the metadata below overwrites it. Moving
             // this check after the assignment would stop it from ever firing.

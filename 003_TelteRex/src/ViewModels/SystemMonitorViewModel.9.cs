@@ -414,10 +414,10 @@ public partial class SystemMonitorViewModel : ViewModelBase
             return;
         }
         var context = _workspaceRunner?.MonitorContext;
-        WorkspacePhase = context is { Active: true } ? $"{context.Value.Module} · {context.Value.Phase} · {context.Value.Elapsed:0.0} s simulation" :
+        WorkspacePhase = context is { IsActive: true } ? $"{context.Value.State} · {context.Value.Phase} · {context.Value.Elapsed:0.0} s simulation" :
             string.Join(" · ", _compressors.Compressors.Select(c => $"C{c.CompressorNumber} {FormatStateName(c.CurrentStateName)}"));
         if (string.IsNullOrWhiteSpace(WorkspacePhase)) WorkspacePhase = "No active equipment";
-        string phase = context is { Active: true } ? $"{context.Value.Module} · {context.Value.Phase}" : WorkspacePhase;
+        string phase = context is { IsActive: true } ? $"{context.Value.State} · {context.Value.Phase}" : WorkspacePhase;
         // A Phase event is logged only when the phase text changes, not on every sample.
         if (phase != _workspaceLastPhase) { AddWorkspaceEvent(now, "Phase", phase, Brushes.SlateBlue); _workspaceLastPhase = phase; }
         int alarms = _compressors.Compressors.Count(c => c.HasAlarm);

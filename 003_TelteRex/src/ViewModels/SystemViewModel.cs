@@ -19,8 +19,8 @@ public sealed class AssemblyIoPoint : ObservableObject
     /// </summary>
     public bool State { get => double.IsFinite(_value)&&_value!=0; set => Value=value?1:0; }
     /// <summary>
-    /// Non-Ok quality or a null value stores NaN; the empty property name tells bindings to refresh
+    /// Non-Good quality or a null value stores NaN; the empty property name tells bindings to refresh
     /// every property.
     /// </summary>
-    internal void Update(SystemPointSnapshotEntry point,bool writable,string owner){_value=point.State is {Quality:TelteRex.Runtime.SamplingQuality.Ok,Value:not null}?Convert.ToDouble(point.State.Value):double.NaN;IsReadOnly=!writable;Detail=$"{point.State.Quality} · {owner}";OnPropertyChanged(string.Empty);}
+    internal void Update(SystemPointSnapshotEntry point,bool writable,string owner){_value=point.State is {Quality:SystemPointQuality.Good,Value:not null}?Convert.ToDouble(point.State.Value):double.NaN;IsReadOnly=!writable;Detail=$"{point.State.Quality} · {owner}";OnPropertyChanged(string.Empty);}
 }

@@ -19,13 +19,13 @@ namespace TelteRex.ViewModels
 
         /// <summary>
         /// Computed on every read from Unit, Category, Id and DisplayUnits, so it follows any
-        /// change to them. Si and discrete signals pass through unchanged.
+        /// change to them. Engineering (stored) units and discrete signals pass through unchanged.
         /// </summary>
         private (double Scale, double Offset, string Unit) DisplayConversion
         {
             get
             {
-                if (Discrete || DisplayUnits == SystemPointDisplayUnitSystem.Si) return (1, 0, Unit);
+                if (Discrete || DisplayUnits == SystemPointDisplayUnitSystem.Engineering) return (1, 0, Unit);
                 bool imperial = DisplayUnits == SystemPointDisplayUnitSystem.Imperial;
                 // Differences such as superheat, or values already in K/Δ°C/Δ°F, convert by scale
                 // alone; adding the 32 °F offset to a difference would be wrong.
