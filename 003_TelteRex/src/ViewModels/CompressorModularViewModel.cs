@@ -1,9 +1,4 @@
-using System.Text.Json;
-using Microsoft.Win32;
-using TelteRex.Diagnostics;
 using TelteRex.Models;
-using TelteRex.Modular;
-using TelteRex.Semantics;
 
 namespace TelteRex.ViewModels;
 

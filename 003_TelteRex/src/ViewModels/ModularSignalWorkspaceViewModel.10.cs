@@ -31,13 +31,13 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         foreach (var observation in Session.WaterLoopObservations(generation))
             WaterLoopRows.Add(new ModularWaterLoopRow(
                 observation.Definition.DisplayPath,
-                Format(observation.BasinTemperature, " °C"),
-                Format(observation.Flow, " kg/s"),
-                Format(observation.AppliedHeat, " kW"),
-                Format(observation.RejectedHeat, " kW"),
-                Format(observation.BasinStoragePower, " kW"),
-                Format(observation.TotalStoragePower, " kW"),
-                Format(observation.BalanceResidual, " kW"),
+                FormatQuantity(observation.BasinTemperature, " °C"),
+                FormatQuantity(observation.Flow, " kg/s"),
+                FormatQuantity(observation.AppliedHeat, " kW"),
+                FormatQuantity(observation.RejectedHeat, " kW"),
+                FormatQuantity(observation.BasinStoragePower, " kW"),
+                FormatQuantity(observation.TotalStoragePower, " kW"),
+                FormatQuantity(observation.BalanceResidual, " kW"),
                 "Basin: " + (observation.BasinTemperature?.Quality.ToString() ?? "Unobserved") + " · Balance interval: " + (observation.BalanceResidual?.Quality.ToString() ?? "Unobserved")));
     }
 
@@ -115,15 +115,15 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         var program = Session.CaptureDraft().Program;
         // Single throws if the selected valve's module is missing from the draft or appears twice;
         // the valve list and draft are expected to come from the same capture.
-        var module = program.Modules.Single(item => item.Id == SelectedWaterValve.ModuleId);
-        var open = ValveSource(module, SelectedWaterValve.OpenInput);
-        var stuck = ValveSource(module, SelectedWaterValve.StuckInput);
+        var module = program.Modules.Single(item => item.InstanceId == SelectedWaterValve.ModuleId);
+        var open = DescribeValveInput(module, SelectedWaterValve.OpenInput, program);
+        var stuck = DescribeValveInput(module, SelectedWaterValve.StuckInput, program);
         SelectedValveOpenSource = open.Source;
         SelectedValveStuckSource = stuck.Source;
         // When an input has no fixture value, the test toggles default to open and not stuck.
-        ValveTestOpen = open.Fixture ?? true;
-        ValveTestStuck = stuck.Fixture ?? false;
-        ValveConnectionStatus = "Open: " + open.Status + "\nStuck: " + stuck.Status;
+        ValveTestOpen = open.DirectCommand ?? true;
+        ValveTestStuck = stuck.DirectCommand ?? false;
+        ValveConnectionStatus = "Open: " + open.Label + "\nStuck: " + stuck.Label;
     }
 
     private void RefreshValveRuntime()
@@ -142,9 +142,9 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
             // Unavailable and the path state reads Unknown.
             ValveRows.Add(new ModularValveRow(
                 valve.DisplayPath,
-                position is { Quality: RuntimeValueQuality.Good } ? position.Value.ToString("0.#", CultureInfo.CurrentCulture) + "%" : "Unavailable",
-                position is null || position.Quality != RuntimeValueQuality.Good ? "Unknown" : position.Value >= valve.OpenThreshold ? "Passable" : "Blocks path",
-                flow is { Quality: RuntimeValueQuality.Good } ? flow.Value.ToString("0.###", CultureInfo.CurrentCulture) + " kg/s" : "Unavailable",
+                position is { Quality: SystemPointQuality.Good } ? position.Value.ToString("0.#", CultureInfo.CurrentCulture) + "%" : "Unavailable",
+                position is null || position.Quality != SystemPointQuality.Good ? "Unknown" : position.Value >= valve.OpenThreshold ? "Passable" : "Blocks path",
+                flow is { Quality: SystemPointQuality.Good } ? flow.Value.ToString("0.###", CultureInfo.CurrentCulture) + " kg/s" : "Unavailable",
                 "Position: " + (position?.Quality.ToString() ?? "Unobserved") + " · Flow: " + (flow?.Quality.ToString() ?? "Unobserved")));
         }
     }

@@ -66,7 +66,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         BehaviorState = $"Quality: {snapshot.Quality} · {BehaviorState}";
         // A non-complete cycle that still has a timestamp means the shown values are the last good
         // sample, so the state text warns that timing is frozen rather than live.
-        if (snapshot.Quality != ModularControllerCycleQuality.Complete && snapshot.TimestampUtc.HasValue)
+        if (snapshot.Quality != SystemPointQuality.Good && snapshot.TimestampUtc.HasValue)
         {
             BehaviorState += " · last sample retained; behavior timing paused";
         }

@@ -34,7 +34,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
     /// </summary>
     internal static bool IsCompatiblePort(ScopedIoPointSource source, ModularPortChoice port) =>
         port is not null
-        && port.SignalType == (source.Point.DataType == IoPointDataType.Boolean ? "Boolean" : "Number")
+        && port.SignalType == (source.Point.DataType == SystemPointDataType.Boolean ? "Boolean" : "Number")
         && port.Dimension == source.Point.EngineeringUnit.Dimension;
     internal static string FormatNumber(ReusableSignalValue value) =>
         value is not null && value.Quality == SystemPointQuality.Good

@@ -220,7 +220,7 @@ namespace TelteRex.ViewModels
                 return;
             // A reading with no observation shows "Unobserved" as its quality in the status text.
             foreach (var observation in Session.CoolingTowerObservations(active))
-                CoolingTowerRows.Add(new ModularCoolingTowerRow(observation.Definition.DisplayPath, Value(observation.EnteringTemperature, " °C"), Value(observation.LeavingTemperature, " °C"), Value(observation.Flow, " kg/s"), Value(observation.RejectedHeat, " kW"), $"Cooled outlet: {observation.LeavingTemperature?.Quality.ToString() ?? "Unobserved"} · Rejection: {observation.RejectedHeat?.Quality.ToString() ?? "Unobserved"} · Flow: {observation.Flow?.Quality.ToString() ?? "Unobserved"}"));
+                CoolingTowerRows.Add(new ModularCoolingTowerRow(observation.Definition.DisplayPath, FormatQuantity(observation.EnteringTemperature, " °C"), FormatQuantity(observation.LeavingTemperature, " °C"), FormatQuantity(observation.Flow, " kg/s"), FormatQuantity(observation.RejectedHeat, " kW"), $"Cooled outlet: {observation.LeavingTemperature?.Quality.ToString() ?? "Unobserved"} · Rejection: {observation.RejectedHeat?.Quality.ToString() ?? "Unobserved"} · Flow: {observation.Flow?.Quality.ToString() ?? "Unobserved"}"));
         }
 
         public TelteRex.Services.ModularSignalWorkspaceService Session { get; }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Sockets;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -197,6 +198,8 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         });
     }
 
+    public bool CanStep => Session.ActiveGeneration is not null;
+
     [RelayCommand]
     private void Step()
     {
@@ -237,7 +240,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         }
         Run(() =>
         {
-            object parsed = source.Point.DataType == SystemPointDataType.Bool
+            object parsed = source.Point.DataType == SystemPointDataType.Boolean
                 ? bool.Parse(TestValue.Trim())
                 : double.Parse(TestValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture);
             ScopedIoWriteResult result = Session.SubmitTestValue(generation, source.Reference, parsed, TestQuality);
@@ -473,13 +476,13 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         var sources = Session.Sources();
         foreach (ScopedIoPointSource source in sources)
         {
-            if (CompatibleWithInput(source, SelectedInput))
+            if (IsCompatiblePort(source, SelectedInput))
             {
                 InputSources.Add(source);
             }
             // Feedback targets must be integration outputs and compatible with the selected output
             // port. The same compatibility check used for inputs is applied to outputs.
-            if (source.Point.Access == SystemPointAccess.IntegrationOutput && CompatibleWithInput(source, SelectedOutput))
+            if (source.Point.Access == SystemPointAccess.IntegrationOutput && IsCompatiblePort(source, SelectedOutput))
             {
                 FeedbackTargets.Add(source);
             }

@@ -36,7 +36,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
                     .Single(point => point.Type == observation.Source.Reference.Type && point.Index == observation.Source.Reference.Index);
                 // Only outputs written by a non-native writer become settable test inputs; writers
                 // with the "native-io:" prefix are excluded.
-                if (point.Role == ProjectIoPointRole.Output && !string.IsNullOrWhiteSpace(point.ObservationWriterId)
+                if (point.Role == ProjectIoPointRole.ExternalObservation && !string.IsNullOrWhiteSpace(point.ObservationWriterId)
                     && !point.ObservationWriterId.StartsWith("native-io:", StringComparison.Ordinal))
                     TestInputs.Add(observation.Source);
                 // Model feedback points are always shown, and other points only when some writer
@@ -153,8 +153,8 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         if (Session.ActiveGeneration is not { } generation) return;
         foreach (var energy in Session.CompressorEnergyObservations(generation))
             EnergyRows.Add(new(energy.Definition.DisplayPath, energy.Definition.RatedCoolingCapacityKw.ToString(
-                    "0.###", System.Globalization.CultureInfo.CurrentCulture), Display(energy.Cooling),
-                Display(energy.ElectricalPower), Display(energy.EvaporatorHeat), Display(energy.CondenserHeat),
+                    "0.###", System.Globalization.CultureInfo.CurrentCulture), FormatNumber(energy.Cooling),
+                FormatNumber(energy.ElectricalPower), FormatNumber(energy.EvaporatorHeat), FormatNumber(energy.CondenserHeat),
                 energy.Cooling?.Quality.ToString() ?? "Unobserved",
                 $"Cycle: {Time(energy.EvaluationTimestampUtc)} · behavior sample: {Time(energy.BehaviorSampleTimestampUtc)}"));
     }

@@ -142,6 +142,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
 
 	public bool CanRunLocalPlant => CanRunPlant && _readiness!.LocalReady;
 	public bool CanRunControllerPlant => CanRunPlant && _readiness!.ControllerReady;
+	public bool CanStopPlant => Session.ActiveGeneration is not null;
 
 	[RelayCommand]
 	private void ShowReadiness()

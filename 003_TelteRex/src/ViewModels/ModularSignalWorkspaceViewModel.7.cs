@@ -215,7 +215,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         {
             // Local start calls RequireReadyToRun with local false, and controller start calls it
             // with true. That helper decides what each flag means.
-            RequireReadyToRun(local: false);
+            RequireReadyToRun(controller: false);
             try
             {
                 // The stimulus is applied before the clock starts, under this workspace's manual
@@ -245,7 +245,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
     {
         Run(() =>
         {
-            RequireReadyToRun(local: true);
+            RequireReadyToRun(controller: true);
             try
             {
                 Session.RequireNativeResources();

@@ -172,16 +172,16 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         }
         foreach (var observation in Session.ParallelWaterObservations(generation))
         {
-            ParallelRows.Add(new(observation.Definition.DisplayPath, Quantity(observation.Supply.MassFlow, " kg/s"),
-                Quantity(observation.MixedReturn.MassFlow, " kg/s"), Quantity(observation.MixedReturn.Temperature, " °C"),
-                Quantity(observation.FlowResidual, " kg/s"), Quantity(observation.MixingResidual, " kW"),
+            ParallelRows.Add(new(observation.Definition.DisplayPath, FormatQuantity(observation.Supply.MassFlow, " kg/s"),
+                FormatQuantity(observation.MixedReturn.MassFlow, " kg/s"), FormatQuantity(observation.MixedReturn.Temperature, " °C"),
+                FormatQuantity(observation.FlowResidual, " kg/s"), FormatQuantity(observation.MixingResidual, " kW"),
                 observation.Branches.Select(branch => new ModularParallelBranchRow(branch.Supply.DisplayPath + " → "
-                    + branch.Return.Reference.PortName, Quantity(branch.Supply.MassFlow, " kg/s"),
-                    Quantity(branch.Return.MassFlow, " kg/s"), Quantity(branch.Supply.Temperature, " °C"),
-                    Quantity(branch.Return.Temperature, " °C"))).ToArray(),
+                    + branch.Return.Reference.PortName, FormatQuantity(branch.Supply.MassFlow, " kg/s"),
+                    FormatQuantity(branch.Return.MassFlow, " kg/s"), FormatQuantity(branch.Supply.Temperature, " °C"),
+                    FormatQuantity(branch.Return.Temperature, " °C"))).ToArray(),
                 observation.Definition.PressureLimited
-                    ? "Branch header: " + Quantity(observation.BranchPressure, " kPa") + " · Required pump pressure: "
-                      + Quantity(observation.RequiredPumpPressure, " kPa") : "Prescribed weighted flow · no pressure model"));
+                    ? "Branch header: " + FormatQuantity(observation.BranchPressure, " kPa") + " · Required pump pressure: "
+                      + FormatQuantity(observation.RequiredPumpPressure, " kPa") : "Prescribed weighted flow · no pressure model"));
         }
     }
 
@@ -321,8 +321,8 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         PumpStopSeconds = selected?.StopSeconds.ToString(CultureInfo.CurrentCulture) ?? "";
         var program = Session.CaptureDraft().Program;
         var module = program.Modules.FirstOrDefault(item => item.InstanceId == selected?.ModuleId);
-        var (commandSource, commandText) = ResolvePumpInput("Command");
-        var (faultSource, faultText) = ResolvePumpInput("Fault");
+        var (commandSource, commandText) = DescribeInputSource(module, "Command", program);
+        var (faultSource, faultText) = DescribeInputSource(module, "Fault", program);
         // A pump with no bound command preselects the first Boolean source as a suggestion, while
         // the fault falls back to null, since an unconnected fault input is allowed.
         SelectedPumpSource = commandSource ?? PumpSources.FirstOrDefault();
@@ -342,11 +342,11 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
             var snapshot = Session.Snapshot;
             foreach (var pump in ModularSignalWorkspaceService.Pumps(program))
             {
-                AddPumpRuntime(pump.NodeId, pump.DisplayPath, false);
+                AddPumpRow(pump.NodeId, pump.DisplayPath, false, snapshot);
             }
             foreach (var proof in ModularSignalWorkspaceService.Proofs(program))
             {
-                AddPumpRuntime(proof.NodeId, proof.DisplayPath, true);
+                AddPumpRow(proof.NodeId, proof.DisplayPath, true, snapshot);
             }
         }
     }

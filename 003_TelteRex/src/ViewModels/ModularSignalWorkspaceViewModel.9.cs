@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using TelteRex.Models;
-using TelteRex.Runtime;
 using TelteRex.Services;
 
 namespace TelteRex.ViewModels;
@@ -126,7 +125,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
                 var primary = frame.Values.FirstOrDefault(v => v.SignalId == PrimaryTrend?.Id);
                 var comparison = frame.Values.FirstOrDefault(v => v.SignalId == ComparisonTrend?.Id);
                 // Any quality other than Valid plots as a gap (null) instead of a value.
-                static double? V(ModularRunValue? value) => value?.Quality == EngineeringSignalQuality.Valid ? value.Value : null;
+                static double? V(ModularRunValue? value) => value?.Quality == SystemPointQuality.Good ? value.Value : null;
                 // A point is flagged when either plotted signal has a manual owner in that frame.
                 return new ModularTrendPoint(frame.Seconds, V(primary), V(comparison), primary?.ManualOwner is not null || comparison?.ManualOwner is not null);
             }).ToArray(),
@@ -147,7 +146,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
             ? ModularCapacityReport.Inspect(_trendCapture, frame, _capacityTopologyProgram)
             : "No recorded water-capacity sample.";
         if (frame is null) { TrendReadout = "No recorded sample."; return; }
-        static string Line(ModularRunSignal? signal, ModularRunFrame frame) => signal is null ? "" : $"{signal.Name}: {FormatEngineering(frame.Values.FirstOrDefault(v => v.SignalId == signal.Id), signal.Unit, signal.Dimension)} · {SourceLabel(signal.Authority)}";
+        static string Line(ModularRunSignal? signal, ModularRunFrame frame) => signal is null ? "" : DescribeSample(frame, signal);
         TrendReadout = $"Cycle {frame.Cycle} · {frame.Seconds:0} s\n{Line(PrimaryTrend, frame)}{(ComparisonTrend is null ? "" : "\n" + Line(ComparisonTrend, frame))}";
     }
     /// <summary>
@@ -155,12 +154,12 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
     /// </summary>
     private static string SourceLabel(string source) => source switch
     {
-        nameof(SignalAuthority.SystemIntegration) => "Plant model",
-        nameof(SignalAuthority.ExternalProtocol) => "External controller",
-        nameof(SignalAuthority.ManualOverride) => "Manual override",
-        nameof(SignalAuthority.PlantTest) => "Test input",
-        nameof(SignalAuthority.StateTableLookup) => "Compressor behavior",
-        nameof(SignalAuthority.TransitionBlend) => "Compressor transition",
+        nameof(SystemPointValueSource.SystemIntegration) => "Plant model",
+        nameof(SystemPointValueSource.ExternalProtocol) => "External controller",
+        nameof(SystemPointValueSource.ManualOverride) => "Manual override",
+        nameof(SystemPointValueSource.PlantTest) => "Test input",
+        nameof(ValueSource.StateTableLookup) => "Compressor behavior",
+        nameof(ValueSource.TransitionBlend) => "Compressor transition",
         _ => source
     };
 
@@ -228,7 +227,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         WaterFixtures.Clear();
         foreach (var module in program.Modules)
         {
-            foreach (var port in module.WaterPorts.Where(port => port.Direction == nameof(ModuleWaterPortDirection.Output)))
+            foreach (var port in module.WaterPorts.Where(port => port.Direction == "Output"))
             {
                 var reference = new ModuleWaterPortReference(module.InstanceId, port.Name);
                 WaterSources.Add(new(reference, port.Side, port.FluidId, WaterPath(program, reference)));
@@ -276,7 +275,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         {
             // Targets are limited to inputs on the same side and fluid as the source.
             foreach (var port in module.WaterPorts.Where(port =>
-                port.Direction == nameof(ModuleWaterPortDirection.Input) &&
+                port.Direction == "Input" &&
                 port.Side == source.Side && port.FluidId == source.FluidId))
             {
                 var reference = new ModuleWaterPortReference(module.InstanceId, port.Name);
@@ -308,7 +307,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         foreach (var observation in Session.WaterObservations(generation))
         {
             WaterRows.Add(new(observation.DisplayPath, observation.Side.ToString(), observation.Direction,
-                Engineering(observation.Temperature), Engineering(observation.MassFlow),
+                FormatNumber(observation.Temperature), FormatNumber(observation.MassFlow),
                 $"T: {observation.Temperature?.Quality.ToString() ?? "Unobserved"} · Flow: {observation.MassFlow?.Quality.ToString() ?? "Unobserved"}"));
         }
     }
@@ -336,15 +335,15 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         if (Session.ActiveGeneration is not { } generation) { return; }
         foreach (var item in Session.WaterInventoryObservations(generation))
         {
-            var accumulated = item.Temperature?.Quality == EngineeringSignalQuality.Valid
+            var accumulated = item.Temperature?.Quality == SystemPointQuality.Good
                 ? (item.Temperature.Value - item.Definition.InitialTemperatureC) * item.Definition.WaterMassKg * 4.186
                 : double.NaN;
             WaterStorageRows.Add(new(
                 item.Definition.DisplayPath,
-                Engineering(item.Temperature, " °C"),
-                Engineering(item.Flow, " kg/s"),
+                FormatQuantity(item.Temperature, " °C"),
+                FormatQuantity(item.Flow, " kg/s"),
                 double.IsFinite(accumulated) ? accumulated.ToString("0.###", CultureInfo.CurrentCulture) + " kJ from initial" : "Unavailable",
-                $"Applied heat: {Engineering(item.Heat, " kW")} · Net flow heat: {Engineering(item.Advection, " kW")} · Storage rate: {Engineering(item.StoragePower, " kW")}",
+                $"Applied heat: {FormatQuantity(item.Heat, " kW")} · Net flow heat: {FormatQuantity(item.Advection, " kW")} · Storage rate: {FormatQuantity(item.StoragePower, " kW")}",
                 $"Temperature: {item.Temperature?.Quality.ToString() ?? "Unobserved"} · Flow: {item.Flow?.Quality.ToString() ?? "Unobserved"} · Completed interval: {item.StoragePower?.Quality.ToString() ?? "Unobserved"}"));
         }
     }

@@ -23,7 +23,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
         {
             // Only internal-feedback points can be local test inputs: every DO, and AO only when
             // its unit is percent. Points with no matching source are skipped.
-            foreach (var point in io.Points.Where(p => p.Role == IoPointRole.InternalFeedback && (p.Type == "DO" || (p.Type == "AO" && p.UnitId == "percent"))))
+            foreach (var point in io.Points.Where(p => p.Role == ProjectIoPointRole.ModelFeedback && (p.Type == "DO" || (p.Type == "AO" && p.UnitId == "percent"))))
             {
                 var reference = new ProjectIoPointReference(io.Id, point.Type, point.Index);
                 if (sourcesByReference.TryGetValue(reference, out var source))
@@ -280,7 +280,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
             var value = frame.Values.Single(v => v.SignalId == signal.Id);
             // 3.5168528420667 kW per refrigeration ton, so 35.17 kW reports as 10.00 TR. Only Good
             // samples with a value are formatted; anything else shows its Source.
-            rows.Add(new(signal.Name, "Delivered water (model)", value.Quality == RunQuality.Good && value.Value is { } kw ? $"{kw:0.00} kW / {kw / 3.5168528420667:0.00} TR at {frame.Seconds:0.###} s" : "Unavailable: " + value.Source, value.Quality.ToString()));
+            rows.Add(new(signal.Name, "Delivered water (model)", value.Quality == SystemPointQuality.Good && value.Value is { } kw ? $"{kw:0.00} kW / {kw / 3.5168528420667:0.00} TR at {frame.Seconds:0.###} s" : "Unavailable: " + value.Source, value.Quality.ToString()));
         }
     }
 

@@ -83,7 +83,7 @@ public sealed class ProtocolEndpointImageExplorerItem
     }
 
     /// <summary>
-    /// Projections are listed in register order. "←" marks inbound flow; any other flow shows "→".
+    /// Projections are listed in register order. "←" marks ingress flow; any other flow shows "→".
     /// </summary>
     public string ProjectionSummary => Projections.Count == 0
         ? "No mapped System Signals"
@@ -91,7 +91,7 @@ public sealed class ProtocolEndpointImageExplorerItem
             .OrderBy(item => item.RegisterOffset)
             .Select(item =>
             {
-                string direction = item.Flow == ProtocolSignalFlow.Inbound ? "←" : "→";
+                string direction = item.Flow == ProtocolProjectionFlow.Ingress ? "←" : "→";
                 return $"{direction} {item.DisplayAddress} {item.TargetId}";
             }));
 

@@ -194,8 +194,8 @@ public sealed partial class ProtocolMapEntryDraftItem : ObservableObject
 
     /// <summary>
     /// Any non-target source wipes all three target fields, so switching away and back to Target
-    /// loses them. Flow and Access are reset to defaults: RegisterOnly gets RegisterRead and
-    /// ReadOnly, every other source gets ProviderPublish and Initialize.
+    /// loses them. Flow and Access are reset to defaults: RegisterOnly gets Ingress and Write
+    /// (write/readback storage), every other source gets Egress and Read.
     /// </summary>
     partial void OnValueSourceChanged(ProtocolMapEntryValueSource value)
     {
@@ -208,9 +208,9 @@ public sealed partial class ProtocolMapEntryDraftItem : ObservableObject
         // Access assignment below only matters when Flow already held that value and no change
         // event was raised.
         Flow = value == ProtocolMapEntryValueSource.RegisterOnly
-            ? ProtocolProjectionFlow.RegisterRead : ProtocolProjectionFlow.ProviderPublish;
+            ? ProtocolProjectionFlow.Ingress : ProtocolProjectionFlow.Egress;
         Access = value == ProtocolMapEntryValueSource.RegisterOnly
-            ? ProtocolProjectionAccess.ReadOnly : ProtocolProjectionAccess.Initialize;
+            ? ProtocolProjectionAccess.Write : ProtocolProjectionAccess.Read;
         // Re-applies the coil defaults because a coil's value type, unit and codec may have been
         // edited while another source was active; the table itself did not change, so the handler
         // is called directly.
@@ -223,8 +223,8 @@ public sealed partial class ProtocolMapEntryDraftItem : ObservableObject
     }
 
     partial void OnFlowChanged(ProtocolProjectionFlow value) =>
-        Access = value == ProtocolProjectionFlow.RegisterRead
-            ? ProtocolProjectionAccess.ReadOnly : ProtocolProjectionAccess.Initialize;
+        Access = value == ProtocolProjectionFlow.Ingress
+            ? ProtocolProjectionAccess.Write : ProtocolProjectionAccess.Read;
 
     /// <summary>
     /// A coil holds a single bit, so it is forced to a plain Boolean: Unsigned16, linear codec with

@@ -50,7 +50,7 @@ public sealed partial class ProtocolMapProfileDraftItem : ObservableObject
     /// <summary>
     /// Upgrades an older revision of the bundled suction valve profile draft to the catalog revision.
     /// Missing spare rows are added; an existing row at a spare offset is only switched to a
-    /// register-only spare when it is point-only and has no signal or point binding.
+    /// register-only spare when it is a target row with no signal or point binding.
     /// </summary>
     public bool UpgradeSuctionIsoValveSpares()
     {
@@ -85,7 +85,7 @@ public sealed partial class ProtocolMapProfileDraftItem : ObservableObject
 
             // Any binding to a signal or equipment point keeps the row as it is, so user wiring is
             // never overwritten.
-            if (existing.ValueSource == ProtocolMapEntryValueSource.PointOnly &&
+            if (existing.ValueSource == ProtocolMapEntryValueSource.Target &&
                 string.IsNullOrWhiteSpace(existing.SignalId) &&
                 string.IsNullOrWhiteSpace(existing.SignalRole) &&
                 string.IsNullOrWhiteSpace(existing.EquipmentPointRole))

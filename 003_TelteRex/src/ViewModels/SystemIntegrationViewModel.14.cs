@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelteRex.Services;
 using TelteRex.Models;
-using PidLab.ViewModels;
 using IOException = System.IO.IOException;
 using MessageBox = System.Windows.MessageBox;
 using System.IO;

@@ -228,7 +228,7 @@ public sealed partial class SystemIntegrationViewModel
         // Only missing aliases that come with a suggested binding are added; conflicting or
         // unresolved ones are left out.
         var bindings = CompatibilityAliasMigrations
-            .Where(item => item.Analysis.State == CompatibilityAliasMigrationState.Missing &&
+            .Where(item => item.Analysis.State == CompatibilityAliasMigrationState.Ready &&
                            item.Analysis.SuggestedBinding is not null)
             .Select(item => item.Analysis.SuggestedBinding!)
             .ToArray();

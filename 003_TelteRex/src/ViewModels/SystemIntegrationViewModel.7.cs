@@ -79,7 +79,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
                         .OrderBy(item => item.ProjectionId, StringComparer.Ordinal)
                         .Select(item =>
                         {
-                            var direction = item.Flow == ProtocolProjectionFlow.EquipmentToSystem ? "←" : "→";
+                            var direction = item.Flow == ProtocolProjectionFlow.Ingress ? "←" : "→";
                             // Only holding registers, input registers and coils get short codes.
                             // Any other table falls back to its enum name.
                             var table = item.Table switch

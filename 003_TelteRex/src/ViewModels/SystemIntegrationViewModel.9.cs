@@ -10,12 +10,10 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelteRex.Controls;
 using TelteRex.Models;
 using TelteRex.Services;
 using Microsoft.Win32;
 using PidLab.Core;
-using TelteRex.DataSimulation;
 using SerialPorts;
 using FluentModbus;
 

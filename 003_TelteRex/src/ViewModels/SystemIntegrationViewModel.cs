@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelteRex.Infrastructure;
 using TelteRex.Models;
 using TelteRex.Services;
 using TelteRex.Views;
