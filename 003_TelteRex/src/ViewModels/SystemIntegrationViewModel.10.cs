@@ -431,7 +431,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
                         $"{item.DemandPercent:0.#}%",
                         $"{item.ContributionKw:0.#} kW",
                         item.Online && item.ContributionKw > 0,
-                        item.Quality == IntegrationQuality.Good
+                        item.Quality == SystemPointQuality.Good
                             ? SupervisoryHealth.Online
                             : SupervisoryHealth.Fault)
             }));

@@ -29,7 +29,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
             };
             foreach (var device in snapshot.Devices.Where(device => device.ConnectionId == connection.Id))
             {
-                var points = snapshot.Points.Where(point => point.DeviceId == device.Id).ToArray();
+                var points = snapshot.Points.Select(point => point.Definition).Where(point => point.DeviceId == device.Id).ToArray();
                 var deviceNode = new SystemPointTreeItem
                 {
                     DisplayName = device.UnitId is null ? device.DisplayName : $"{device.DisplayName} · Unit {device.UnitId}",
@@ -159,7 +159,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
         if (ModularWorkspace is null)
         {
             var workspaceService = new ModularSignalWorkspaceService();
-            workspaceService.CreateWaterExample();
+            workspaceService.CreateWaterExample(1);
             ModularWorkspace = new ModularSignalWorkspaceViewModel(workspaceService);
         }
         ModularWorkspace.CompactOperatorView = false;
@@ -387,10 +387,10 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
     private bool StageWorkflowEquipment()
     {
         if (!CanEditEquipmentManagementDraft || _projectPackages is null) return false;
-        // checkLocalAvailability is false here, so local transport availability is not checked at
+        // checkLocal is false here, so local transport availability is not checked at
         // the equipment stage. ContinueProtocol passes checkLocal true when it stages the
         // protocol.
-        if (!ReviewCommunicationSetup(checkLocalAvailability: false, attach: true))
+        if (!ReviewCommunicationSetup(checkLocal: false, equipmentOnly: true))
         {
             ReviewCommunicationIssue();
             return false;
@@ -474,7 +474,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
     private bool StageWorkflowProtocol(bool checkLocal = false)
     {
         if (!CanConfigureLocalTransport || _projectPackages is null) return false;
-        if (!ReviewCommunicationSetup(checkLocal, attach: false)) return false;
+        if (!ReviewCommunicationSetup(checkLocal)) return false;
         var configuration = BuildProtocolDraftConfiguration();
         // Only server channels with a non-blank Id are parsed here. The first transport-settings
         // error stops staging before StageProtocolConfiguration runs. If the parser gives no error

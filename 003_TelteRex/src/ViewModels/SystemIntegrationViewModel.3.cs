@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Threading;
@@ -275,6 +277,174 @@ namespace TelteRex.ViewModels
             SystemIntegrationSupervisoryService supervisoryService)
             : this(registry, licenseService, navigationService, waterLoopIntegration, visualDesigner, supervisoryService, null, null, null, null, null, null, null, null)
         {
+        }
+
+        /// <summary>
+        /// Services a host does not have may be null; each workspace that needs one stays
+        /// unavailable without it. The explorer is filled once before the first page refresh.
+        /// </summary>
+        public SystemIntegrationViewModel(
+            SystemPointRegistry registry,
+            ILicenseService licenseService,
+            INavigationService navigationService,
+            WaterLoopIntegrationService waterLoopIntegration,
+            VisualIntegrationDesignerViewModel visualDesigner,
+            SystemIntegrationSupervisoryService supervisoryService,
+            PlantTestWorkspaceViewModel plantTest,
+            ILocalizationService localizationService,
+            SystemSignalRegistry systemSignalRegistry,
+            EquipmentBindingRuntimeService equipmentBindingRuntime,
+            ProtocolProjectionRuntimeService protocolProjectionRuntime,
+            ProtocolEndpointTransportService protocolEndpointTransport,
+            SystemIntegrationProjectPackageService projectPackages,
+            AlarmFaultInjectionViewModel injection)
+        {
+            _registry = registry ?? throw new ArgumentNullException(nameof(registry));
+            _licenseService = licenseService ?? throw new ArgumentNullException(nameof(licenseService));
+            _navigationService = navigationService;
+            _waterLoopIntegration = waterLoopIntegration;
+            _supervisoryService = supervisoryService;
+            _localizationService = localizationService;
+            _systemSignalRegistry = systemSignalRegistry;
+            _equipmentBindingRuntime = equipmentBindingRuntime;
+            _protocolProjectionRuntime = protocolProjectionRuntime;
+            _protocolEndpointTransport = protocolEndpointTransport;
+            _projectPackages = projectPackages;
+            _protocolMapProfileFiles = new ProtocolMapProfileFileService();
+            _itemsById = new Dictionary<SystemPointId, SystemPointExplorerItem>();
+            _systemItemsById = new Dictionary<SystemSignalId, SystemSignalExplorerItem>();
+            VisualDesigner = visualDesigner;
+            PlantTest = plantTest;
+            Injection = injection;
+            CommunicationInputValidators = new Dictionary<string, Func<IReadOnlyList<CommunicationSetupIssue>>>(StringComparer.Ordinal);
+
+            Topology = new();
+            Points = new();
+            SystemSignals = new();
+            ProtocolChannels = new();
+            ProtocolEndpointImages = new();
+            ProtocolChannelDrafts = new();
+            ProtocolEndpointDrafts = new();
+            ProtocolMapProfileDrafts = new();
+            ProtocolSignalOptions = new();
+            ProtocolSystemObjectOptions = new();
+            ProtocolEquipmentDeviceOptions = new();
+            EquipmentBindingDrafts = new();
+            EquipmentDeviceInventory = new();
+            EquipmentConnectionDrafts = new();
+            EquipmentDeviceDrafts = new();
+            HostedEndpointAssignmentDrafts = new();
+            EquipmentProfileOptions = new();
+            EquipmentAggregateOptions = new();
+            EquipmentBindingSignalOptions = new();
+            EquipmentBindingPointOptions = new();
+            CompatibilityAliasMigrations = new();
+            LegacyRouteMigrations = new();
+            SupervisoryConnections = new();
+            SupervisoryContributions = new();
+            PointExplorerContributions = new();
+            SupervisoryDiagnostics = new();
+            SupervisorySearchResults = new();
+            EquipmentBindingDirectionOptions = Enum.GetValues<EquipmentBindingDirection>();
+            // The connection types CommunicationSetupValidation accepts, and the device kinds whose
+            // capabilities EquipmentDeviceClassificationService infers.
+            EquipmentConnectionTypeOptions = ["Tcp", "Rtu"];
+            EquipmentDeviceKindOptions = ["Compressor", "Fan", "EXV", "Pump", "Valve", "CoolingTower", "IoModule", "RemoteIo", "IoBridge", "Gateway", "PlcMirror"];
+            ProtocolKindOptions = Enum.GetValues<ProtocolKind>();
+            ProtocolChannelModeOptions = Enum.GetValues<ProtocolChannelMode>();
+            ProtocolFlowOptions = Enum.GetValues<ProtocolProjectionFlow>();
+            ProtocolValueSourceOptions = Enum.GetValues<ProtocolMapEntryValueSource>();
+            ProtocolTableOptions = Enum.GetValues<RawModbusTable>();
+            ProtocolValueTypeOptions = Enum.GetValues<RawRegisterValueType>();
+            ProtocolByteOrderOptions = Enum.GetValues<RawByteOrder>();
+            ProtocolWordOrderOptions = Enum.GetValues<RawWordOrder>();
+            ProtocolCodecOptions = Enum.GetValues<RawCodecKind>();
+            ProtocolAccessOptions = Enum.GetValues<ProtocolProjectionAccess>();
+            ProtocolMapProfileSourceTypeOptions = ProtocolMapProfileSourceTypes.All;
+            // The first option leaves a map without a target System object kind.
+            ProtocolMapTargetKindOptions = Enum.GetValues<SystemObjectKind>()
+                .Select(kind => new ProtocolMapTargetKindOption(kind, SystemPointDisplayFormatter.Humanize(kind.ToString())))
+                .Prepend(new ProtocolMapTargetKindOption(null, "No target object"))
+                .ToArray();
+            UnitSystems = new(Enum.GetValues<SystemPointDisplayUnitSystem>());
+            WorkspaceOptions = new(LocalizedWorkspaceOptions());
+            // Filter options hold the texts the explorer items show, so a selection compares equal
+            // to the item it keeps.
+            CategoryOptions = new(Enum.GetNames<SystemPointCategory>().Prepend(AllCategories));
+            QualityOptions = new(Enum.GetNames<SystemPointQuality>().Prepend(AllQualities));
+            SourceOptions = new(Enum.GetNames<SystemPointValueSource>().Select(SystemPointDisplayFormatter.Humanize).Prepend(AllSources));
+
+            // Every row added to a draft, by a load or by an edit, is tracked for later edits. The
+            // mark-dirty and refresh calls ignore changes made while a draft is loading.
+            TrackRows(EquipmentConnectionDrafts, TrackEquipmentManagementDraftItem, OnEquipmentManagementDraftRowsChanged);
+            TrackRows(EquipmentDeviceDrafts, TrackEquipmentDeviceDraftItem, OnEquipmentManagementDraftRowsChanged);
+            TrackRows(HostedEndpointAssignmentDrafts, TrackEquipmentManagementDraftItem, OnEquipmentManagementDraftRowsChanged);
+            TrackRows(EquipmentBindingDrafts, TrackEquipmentBindingDraftItem, () =>
+            {
+                MarkEquipmentBindingDraftDirty();
+                if (!_loadingEquipmentBindingDraft) RefreshCompatibilityAliasMigrationPreview();
+            });
+            TrackRows(ProtocolChannelDrafts, TrackProtocolDraftItem, OnProtocolDraftRowsChanged);
+            TrackRows(ProtocolEndpointDrafts, TrackProtocolDraftItem, OnProtocolDraftRowsChanged);
+            TrackRows(ProtocolMapProfileDrafts, TrackProtocolMapProfile, OnProtocolDraftRowsChanged);
+
+            if (PlantTest?.Analysis is { } analysis)
+            {
+                analysis.SignalLogicNodeFocusRequested += FocusSignalLogicNodeFromPlantTest;
+                analysis.TuningDraftOpenRequested += OpenTuningDraftFromPlantTest;
+            }
+            _licenseService.LicenseChanged += (_, _) => RefreshLicenseAccess();
+            if (_localizationService is not null) _localizationService.LanguageChanged += (_, _) => RefreshLocalizedText();
+            InitializeModularProjectRouting();
+            Title = Text("SimPage_SystemIntegrationTitle", "System Integration");
+            RefreshLicenseAccess();
+            Refresh();
+        }
+
+        private static void TrackRows<T>(ObservableCollection<T> rows, Action<T> track, Action changed)
+        {
+            rows.CollectionChanged += (_, args) =>
+            {
+                foreach (T item in args.NewItems ?? Array.Empty<T>())
+                    track(item);
+                changed();
+            };
+        }
+
+        private void OnEquipmentManagementDraftRowsChanged()
+        {
+            MarkEquipmentManagementDraftDirty();
+            RefreshHostedEndpointSummaries();
+            RefreshEquipmentManagementSummary();
+            RefreshEquipmentBrowser(null, refreshGroups: true);
+        }
+
+        private void OnProtocolDraftRowsChanged()
+        {
+            MarkProtocolDraftDirty();
+            RefreshProtocolEndpointCompatibility();
+            RefreshProtocolBrowser(null, refreshGroups: true);
+        }
+
+        /// <summary>
+        /// Groups the protocol browser's endpoints under the channel draft they name; an endpoint
+        /// whose channel is blank or unknown falls under the shared unassigned group.
+        /// </summary>
+        private sealed class ProtocolChannelGroup(SystemIntegrationViewModel owner) : GroupDescription
+        {
+            public override object GroupNameFromItem(object item, int level, CultureInfo culture) =>
+                owner.ProtocolChannelDrafts.FirstOrDefault(channel =>
+                    string.Equals(channel.Id, ((ProtocolEndpointDraftItem)item).ChannelId, StringComparison.Ordinal))
+                ?? owner._unassignedProtocolGroup;
+        }
+
+        /// <summary>
+        /// Groups the equipment browser's devices by refrigerant circuit, plant/shared or unassigned.
+        /// </summary>
+        private sealed class EquipmentCircuitGroup(SystemIntegrationViewModel owner) : GroupDescription
+        {
+            public override object GroupNameFromItem(object item, int level, CultureInfo culture) =>
+                owner.EquipmentGroupName((EquipmentDeviceDraftItem)item);
         }
 
         public ObservableCollection<SystemPointTreeItem> Topology { get; }

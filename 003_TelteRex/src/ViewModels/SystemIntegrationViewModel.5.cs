@@ -49,8 +49,7 @@ public sealed partial class SystemIntegrationViewModel
         }
         // The communication setup must pass review before staging; on failure the issue is shown
         // and nothing is staged.
-        if (!ReviewCommunicationSetup(verifyLegacyRouteFingerprint: false,
-                confirmCommunicationIdentityMigration: true))
+        if (!ReviewCommunicationSetup(checkLocal: false, equipmentOnly: true))
         {
             ReviewCommunicationIssue();
             return;
@@ -171,7 +170,7 @@ public sealed partial class SystemIntegrationViewModel
         // pair is deterministic.
         var signals = _systemSignalRegistry.CreateSnapshot().Signals
             .Select(item => item.Definition)
-            .OrderBy(item => item.Kind != SystemSignalKind.PhysicalOutput ? 1 : 0)
+            .OrderBy(item => item.Kind != SystemSignalKind.Command ? 1 : 0)
             .ThenBy(item => item.Id.Value, StringComparer.Ordinal)
             .ToArray();
         SystemSignalDefinition? selectedSignal = null;
@@ -181,7 +180,7 @@ public sealed partial class SystemIntegrationViewModel
         {
             var direction = SuggestedEquipmentBindingDirection(signal);
             // The first signal that has a compatible point wins; signals without one are skipped.
-            if (FindCompatibleEquipmentPoint(signal, direction) is not { } point)
+            if (FindCompatibleEquipmentPoint(signal, direction, null) is not { } point)
                 continue;
             selectedSignal = signal;
             selectedPoint = point;
@@ -206,7 +205,7 @@ public sealed partial class SystemIntegrationViewModel
             Direction = selectedDirection,
             Scale = 1,
             Priority = selectedDirection == EquipmentBindingDirection.FromSystem
-                && selectedSignal.Kind == SystemSignalKind.PhysicalOutput ? 100 : 0,
+                && selectedSignal.Kind == SystemSignalKind.Command ? 100 : 0,
             Enabled = true,
             Description = "Typed System-to-equipment route"
         });
@@ -275,7 +274,7 @@ public sealed partial class SystemIntegrationViewModel
             return;
         }
         var result = _projectPackages.StageReviewedLegacyRouteMigration(
-            legacyRouteRetainedReview: true,
+            retainUnresolved: true,
             "Reviewed in the legacy-route closure workspace and retained because no unambiguous canonical replacement is currently available.");
         // On success the editors are reloaded before the status is written, so the reload's own
         // status text is replaced by the result message.

@@ -329,12 +329,12 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
         entry.Dimension = signal.Dimension;
         // Raw measurements flow into the plant from the bus; every other signal kind is published
         // outward.
-        entry.Flow = signal.Kind == PlantSignalKind.RawMeasurement
+        entry.Flow = signal.Kind == SystemSignalKind.Measurement
             ? ProtocolProjectionFlow.Ingress
             : ProtocolProjectionFlow.Egress;
         // Numeric signals reset to a 1:1 linear unsigned 16-bit codec; other data types keep their
         // codec settings.
-        if (signal.DataType == SignalValueType.Numeric)
+        if (signal.DataType == SystemPointDataType.FloatingPoint)
         {
             entry.ValueType = RawRegisterValueType.Unsigned16;
             entry.CodecKind = RawCodecKind.Linear;
@@ -394,7 +394,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
         }
         // Validation runs without committing or blocking; on failure the issue is shown and
         // nothing is staged.
-        if (!ReviewCommunicationSetup(commit: false, block: false)) { ReviewCommunicationIssue(); return; }
+        if (!ReviewCommunicationSetup()) { ReviewCommunicationIssue(); return; }
         ProjectPackageOperationResult result = _projectPackages.StageProtocolConfiguration(BuildProtocolDraftConfiguration());
         ProtocolDraftStatus = ResultMessage(result);
         ProtocolDraftStatusBrush = result.Succeeded ? "#2E7D32" : "#C62828";

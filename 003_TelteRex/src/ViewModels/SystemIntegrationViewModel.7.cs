@@ -63,7 +63,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
                     group => group.Key,
                     group => string.Join(" · ", group
                         .OrderBy(item => item.BindingId, StringComparer.Ordinal)
-                        .Select(item => item.Direction == EquipmentBindingDirection.ReadIntoSystem
+                        .Select(item => item.Direction == EquipmentBindingDirection.ToSystem
                             ? $"← {item.EquipmentPointId.Value}"
                             : $"→ {item.EquipmentPointId.Value}")))
                 ?? new Dictionary<SystemSignalId, string>();
@@ -193,7 +193,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
 
         if (ShowVisualDesigner)
         {
-            VisualDesigner?.Refresh(preserveSchematicEditorState: false);
+            VisualDesigner?.Refresh(false);
         }
 
         if (ShowPlantTest)

@@ -15,40 +15,38 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
         var runtimeSignature = string.Join("|",
             projectionRuntime.ActiveSignature,
             endpointRuntime.ActiveSignature,
-            string.Join(';', endpointRuntime.Channels.OrderBy(static channel => channel.ChannelId, StringComparer.Ordinal).Select(static channel => $"{channel.ChannelId}:{channel.State}:{channel.LastError ?? ""}")),
-            string.Join(';', endpointImages.OrderBy(static image => image.Endpoint.DeviceAddress, StringComparer.Ordinal).ThenBy(static image => image.Endpoint.Table).Select(static image => $"{image.Endpoint.DeviceAddress}:{image.Endpoint.Table}:{string.Join(",", image.Values)}")));
-        // The signature covers both runtime snapshots, every channel's state and last error, and
-        // every register image's values, each in ordinal order. When nothing visible has changed,
-        // the collections are left untouched and the explorer keeps its selection and scroll
-        // state.
+            string.Join(';', endpointRuntime.Channels.OrderBy(static channel => channel.ChannelId.Value, StringComparer.Ordinal).Select(static channel => $"{channel.ChannelId.Value}:{channel.IsRunning}:{channel.Binding}:{channel.EndpointCount}:{channel.ExternalWriteEvents}:{channel.LastSynchronizedUtc:O}")),
+            string.Join(';', endpointImages.OrderBy(static image => image.EndpointId.Value, StringComparer.Ordinal).ThenBy(static image => image.Table).Select(static image => $"{image.EndpointId.Value}:{image.Table}:{string.Join(",", image.Registers)}")));
+        // The signature covers both runtime snapshots, every channel's shown state and counters,
+        // and every register image's values, each in ordinal order. When nothing visible has
+        // changed, the collections are left untouched and the explorer keeps its selection and
+        // scroll state.
         if (string.Equals(runtimeSignature, _communicationRuntimeSignature, StringComparison.Ordinal)) return;
         _communicationRuntimeSignature = runtimeSignature;
 
         Replace(ProtocolChannels, endpointRuntime.Channels
-            .OrderBy(static channel => channel.ChannelId, StringComparer.Ordinal)
-            .Select(static channel => new ProtocolChannelExplorerItem(channel)));
+            .OrderBy(static channel => channel.ChannelId.Value, StringComparer.Ordinal)
+            .Select(static channel => new ProtocolChannelExplorerItem { Snapshot = channel }));
         // ToDictionary throws on a duplicate endpoint id, so the projection snapshot must list
         // each endpoint once.
-        var endpointsById = projectionRuntime.Endpoints.ToDictionary(static endpoint => endpoint.Id);
+        var endpointsById = projectionRuntime.Endpoints.ToDictionary(static endpoint => endpoint.EndpointId);
         // Projections are keyed by endpoint id and table together. One endpoint can expose several
         // tables, and each image is matched only with the links for its own table.
         var projectionsByEndpoint = projectionRuntime.Projections
-            .GroupBy(static projection => (projection.Endpoint.Id, projection.Endpoint.Table))
-            .ToDictionary(static group => group.Key, static group => (IReadOnlyList<ProtocolProjectionRuntimeLink>)group.OrderBy(static projection => projection.Id.Value, StringComparer.Ordinal).ToArray());
-        // Images whose endpoint id is null or absent from the projection snapshot are dropped, so
-        // the dictionary lookup below cannot miss. Two separately captured snapshots may disagree
-        // for a moment.
+            .GroupBy(static projection => (projection.EndpointId, projection.Table))
+            .ToDictionary(static group => group.Key, static group => (IReadOnlyList<ProtocolProjectionRuntimeLink>)group.OrderBy(static projection => projection.ProjectionId, StringComparer.Ordinal).ToArray());
+        // Images whose endpoint is absent from the projection snapshot are dropped, so the
+        // dictionary lookup below cannot miss. Two separately captured snapshots may disagree for
+        // a moment.
         Replace(ProtocolEndpointImages, endpointImages
-            .Where(image => image.Endpoint.Id is { } id && endpointsById.ContainsKey(id))
-            .OrderBy(static image => image.Endpoint.Id?.Value, StringComparer.Ordinal)
-            .ThenBy(static image => image.Endpoint.Table)
-            .Select(image =>
+            .Where(image => endpointsById.ContainsKey(image.EndpointId))
+            .OrderBy(static image => image.EndpointId.Value, StringComparer.Ordinal)
+            .ThenBy(static image => image.Table)
+            .Select(image => new ProtocolEndpointImageExplorerItem
             {
-                // The null-forgiving operator holds because the filter above already required a
-                // non-null id present in endpointsById.
-                var endpoint = endpointsById[image.Endpoint.Id!];
-                return new ProtocolEndpointImageExplorerItem(endpoint, image,
-                    projectionsByEndpoint.TryGetValue((endpoint.Id, image.Endpoint.Table), out var linked) ? linked : Array.Empty<ProtocolProjectionRuntimeLink>());
+                Endpoint = endpointsById[image.EndpointId],
+                Image = image,
+                Projections = projectionsByEndpoint.TryGetValue((image.EndpointId, image.Table), out var linked) ? linked : Array.Empty<ProtocolProjectionRuntimeLink>()
             }));
         TotalProtocolChannelCount = ProtocolChannels.Count;
         TotalProtocolEndpointImageCount = ProtocolEndpointImages.Count;
@@ -128,7 +126,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
             // measurement selection is kept. A plain selection refresh is not enough here.
             if (args.PropertyName == nameof(EquipmentDeviceDraftItem.AggregateId))
             {
-                RefreshEquipmentBrowser(null, preserveMeasurementSelection: true);
+                RefreshEquipmentBrowser(null, refreshGroups: true);
                 return;
             }
             RefreshEquipmentSelection();

@@ -334,6 +334,12 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
         }
 
         var enabled = map.Entries.Where(item => item.Enabled).ToArray();
+        // Each table needs room for the last word of its highest enabled entry.
+        int RequiredCount(RawModbusTable table) => enabled
+            .Where(item => item.Table == table)
+            .Select(item => item.RegisterOffset + RawModbusCodec.WordCount(item.ValueType))
+            .DefaultIfEmpty(0)
+            .Max();
         var minimumHolding = RequiredCount(RawModbusTable.HoldingRegister);
         var minimumInput = RequiredCount(RawModbusTable.InputRegister);
         var minimumCoil = RequiredCount(RawModbusTable.Coil);
