@@ -181,9 +181,8 @@ public sealed partial class PlantProgramService
             // node port count as two drivers and are reported.
             foreach (var duplicate in drivers.GroupBy(driver => driver).Where(group => group.Count() > 1))
                 Add("MultipleModuleInputDrivers", $"Input '{duplicate.Key.TargetNodeId}:{duplicate.Key.TargetPort}' has multiple providers; use an explicit combining or selector block.", module.InstanceId);
-            // Every Input-direction port counts as required, and at least one driver must reach
-            // its node port.
-            foreach (ProjectPlantModulePortDefinition required in module.Ports.Where(port => string.Equals(port.Direction, PlantModulePortDirections.Input, StringComparison.Ordinal)))
+            // Every required Input-direction port needs at least one driver reaching its node port.
+            foreach (ProjectPlantModulePortDefinition required in module.Ports.Where(port => port.IsRequired && string.Equals(port.Direction, PlantModulePortDirections.Input, StringComparison.Ordinal)))
             {
                 if (!drivers.Contains((required.NodeId, required.NodePort)))
                     Add("MissingRequiredModuleInput", $"Required input '{required.Name}' has no provider in this program.", module.InstanceId);
