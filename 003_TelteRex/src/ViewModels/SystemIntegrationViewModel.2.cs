@@ -188,7 +188,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
     public IReadOnlyList<CommunicationSetupIssue> CommunicationSetupIssues => _communicationSetupIssues;
     public bool HasCommunicationSetupIssues => _communicationSetupIssues.Count > 0;
     internal Dictionary<string, Func<IReadOnlyList<CommunicationSetupIssue>>> CommunicationInputValidators { get; }
-    internal Func<CommunicationResourceInventory>? CommunicationInventoryProvider { get; set; }
+    internal Func<CommunicationResourceInventory>? CommunicationInventoryProvider { get; set; } = CommunicationChannelResources.Capture;
     internal Func<string, string?>? SerialAvailabilityProbe { get; set; }
     public event Action<CommunicationDraftItem, IReadOnlyList<string>>? CommunicationIssueFocusRequested;
 
@@ -219,8 +219,8 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
             .ToDictionary(c => c.ChannelId.Value, c => c.Binding);
 
         // Local resource checks run only when checkLocal is set: the inventory, the TCP bind probe
-        // and the serial probe are all null otherwise. CommunicationInventoryProvider must be
-        // assigned before a local check. With equipmentOnly, no protocol channels are reviewed.
+        // and the serial probe are all null otherwise. CommunicationInventoryProvider captures this
+        // PC unless a host replaces it. With equipmentOnly, no protocol channels are reviewed.
         // Input validator issues are appended after the resource issues, so resource issues come
         // first in the list.
         CommunicationSetupIssue[] resource = CommunicationSetupValidation.Review(

@@ -299,8 +299,8 @@ namespace TelteRex.ViewModels
             SystemIntegrationProjectPackageService projectPackages,
             AlarmFaultInjectionViewModel injection)
         {
-            _registry = registry ?? throw new ArgumentNullException(nameof(registry));
-            _licenseService = licenseService ?? throw new ArgumentNullException(nameof(licenseService));
+            _registry = registry;
+            _licenseService = licenseService;
             _navigationService = navigationService;
             _waterLoopIntegration = waterLoopIntegration;
             _supervisoryService = supervisoryService;
