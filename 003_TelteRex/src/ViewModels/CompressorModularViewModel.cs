@@ -1,3 +1,5 @@
+using System.Text.Json;
+using Microsoft.Win32;
 using TelteRex.Models;
 
 namespace TelteRex.ViewModels;

@@ -1,12 +1,9 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelteRex.Dialogs;
 using TelteRex.Helpers;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.ViewModels.Visual;
-using TelteRex.ViewModels.Wizard;
 
 namespace TelteRex.ViewModels;
 
@@ -299,7 +296,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
             return null;
         foreach (var root in LogicViewRoots)
         {
-            var match = Find(root, id);
+            var match = FindLogicViewItem(root, id);
             if (match is not null)
                 return match;
         }
