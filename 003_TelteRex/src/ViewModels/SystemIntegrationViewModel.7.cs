@@ -63,7 +63,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
                     group => group.Key,
                     group => string.Join(" · ", group
                         .OrderBy(item => item.BindingId, StringComparer.Ordinal)
-                        .Select(item => item.Direction == EquipmentBindingDirection.ReadIntoSystem
+                        .Select(item => item.Direction == EquipmentBindingDirection.ToSystem
                             ? $"← {item.EquipmentPointId.Value}"
                             : $"→ {item.EquipmentPointId.Value}")))
                 ?? new Dictionary<SystemSignalId, string>();
@@ -79,7 +79,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
                         .OrderBy(item => item.ProjectionId, StringComparer.Ordinal)
                         .Select(item =>
                         {
-                            var direction = item.Flow == ProtocolProjectionFlow.EquipmentToSystem ? "←" : "→";
+                            var direction = item.Flow == ProtocolProjectionFlow.Ingress ? "←" : "→";
                             // Only holding registers, input registers and coils get short codes.
                             // Any other table falls back to its enum name.
                             var table = item.Table switch
@@ -193,7 +193,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
 
         if (ShowVisualDesigner)
         {
-            VisualDesigner?.Refresh(preserveSchematicEditorState: false);
+            VisualDesigner?.Refresh(false);
         }
 
         if (ShowPlantTest)

@@ -10,12 +10,10 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelteRex.Controls;
 using TelteRex.Models;
 using TelteRex.Services;
 using Microsoft.Win32;
 using PidLab.Core;
-using TelteRex.DataSimulation;
 using SerialPorts;
 using FluentModbus;
 
@@ -336,6 +334,12 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
         }
 
         var enabled = map.Entries.Where(item => item.Enabled).ToArray();
+        // Each table needs room for the last word of its highest enabled entry.
+        int RequiredCount(RawModbusTable table) => enabled
+            .Where(item => item.Table == table)
+            .Select(item => item.RegisterOffset + RawModbusCodec.WordCount(item.ValueType))
+            .DefaultIfEmpty(0)
+            .Max();
         var minimumHolding = RequiredCount(RawModbusTable.HoldingRegister);
         var minimumInput = RequiredCount(RawModbusTable.InputRegister);
         var minimumCoil = RequiredCount(RawModbusTable.Coil);
