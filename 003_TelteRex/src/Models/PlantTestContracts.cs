@@ -44,7 +44,8 @@ public enum PlantTestCriterionKind
     MachineCoolingWithinBand,
     BuildingSupplyTemperatureWithinBand,
     ModuleStartSequence,
-    ScheduledModuleFault
+    ScheduledModuleFault,
+    EwtSetpointTracking
 }
 
 public enum PlantTestCriterionSeverity

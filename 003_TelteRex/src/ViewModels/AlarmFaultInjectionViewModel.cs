@@ -34,10 +34,12 @@ public sealed partial class AlarmFaultInjectionViewModel : ObservableObject
 
     /// <summary>
     /// Resolved by the container: drafts live in the Plant Test plan, edits are allowed while the
-    /// Plant Test may be edited, and the manual runtime is attached at once.
+    /// Plant Test may be edited, and the manual runtime is attached at once. The Plant Test process
+    /// timeline follows this wizard's manual runs and the plant injection coordinator.
     /// </summary>
     public AlarmFaultInjectionViewModel(ILicenseService license, AlarmFaultInjectionDraftService drafts,
-        AlarmFaultInjectionRuntimeService runtime, PlantTestWorkspaceViewModel plantTest)
+        AlarmFaultInjectionRuntimeService runtime, PlantTestWorkspaceViewModel plantTest,
+        PlantFaultInjectionCoordinator? coordinator = null)
         : this(license, drafts.CaptureContext, () => plantTest.InjectionDrafts,
             draft => plantTest.InjectionDrafts.Any(item => item.Id == draft.Id)
                 ? plantTest.ReplaceInjectionDraft(draft)
@@ -46,6 +48,9 @@ public sealed partial class AlarmFaultInjectionViewModel : ObservableObject
     {
         AttachRuntime(runtime);
         plantTest.InjectionDraftsChanged += (_, _) => OnPropertyChanged(nameof(Drafts));
+        plantTest.Process.Attach(this, runtime);
+        if (coordinator is not null)
+            plantTest.Process.AttachCoordinator(coordinator);
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using TelteRex.Helpers;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.Runtime;
 
 namespace TelteRex.ViewModels;
 

@@ -464,7 +464,7 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
         !IsBusy &&
         _summaries.TryGetValue(SelectedRun.EvidenceDirectory, out var summary) &&
         summary.ExternalControllerAcceptance.State !=
-            ExternalControllerAcceptanceState.NotAvailable;
+            PlantTestModbusAcceptanceState.NotAvailable;
 
     /// <summary>
     /// The run set is locked while any job is active, so calibration and validation roles cannot
@@ -506,11 +506,11 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
     /// blocked until the job stops or finishes.
     /// </summary>
     public bool HasActiveTuningJob => CurrentTuningJobState is
-        PlantTestTuningJobState.Queued or
+        PlantTestTuningJobState.Pending or
+        PlantTestTuningJobState.Starting or
         PlantTestTuningJobState.Running or
-        PlantTestTuningJobState.Pausing or
         PlantTestTuningJobState.Paused or
-        PlantTestTuningJobState.Stopping;
+        PlantTestTuningJobState.CancelRequested;
 
     /// <summary>
     /// The budget must be finite and between 0.05 h (3 minutes) and 168 h (one week). Checking

@@ -24,8 +24,8 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
     /// Cancelling stays cancellable, so the request can be sent again while the worker winds down.
     /// </summary>
     public bool CanCancelTuningJob => CurrentTuningJobState is
-        PlantTestTuningJobState.Queued or PlantTestTuningJobState.Running or
-        PlantTestTuningJobState.Pausing or PlantTestTuningJobState.Cancelling;
+        PlantTestTuningJobState.Pending or PlantTestTuningJobState.Starting or PlantTestTuningJobState.Running or
+        PlantTestTuningJobState.Paused or PlantTestTuningJobState.CancelRequested;
     public bool CanLoadTuningJobResult => CurrentTuningJobState == PlantTestTuningJobState.Completed;
     public bool CanLoadSelectedTuningJobHistory => SelectedTuningJobHistory?.CanLoadResult == true;
 

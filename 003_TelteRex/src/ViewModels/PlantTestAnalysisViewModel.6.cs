@@ -227,35 +227,35 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
         var independentValidationReady = _lastIndependentValidationRunCount > 0;
         var evidenceReady = selected != null && (Findings.Count > 0 || MetricComparison.Count > 0);
 
-        AddWorkflow(1, "Design the excitation", "Engineer review", "Outside Analyze / Tune: use timed startup, step/ramp, hold, unload, recovery, and shutdown phases with measurable acceptance criteria.", "Choose changes that independently excite the suspected response, scaling, flow, or vessel parameter.");
-        AddWorkflow(2, "Run the external-control Plant Test", selected == null ? "Required" : "Captured", selected == null ? "No evidence run is loaded." : $"{selected.DisplayName}; {selected.SampleCount:N0} samples; outcome {selected.Outcome}.", "Activate the reviewed System Integration project, start I/O and compressor communications, then run the unchanged Plant Test through completion.");
+        AddWorkflowStep(1, "Design the excitation", "Engineer review", "Outside Analyze / Tune: use timed startup, step/ramp, hold, unload, recovery, and shutdown phases with measurable acceptance criteria.", "Choose changes that independently excite the suspected response, scaling, flow, or vessel parameter.");
+        AddWorkflowStep(2, "Run the external-control Plant Test", selected == null ? "Required" : "Captured", selected == null ? "No evidence run is loaded." : $"{selected.DisplayName}; {selected.SampleCount:N0} samples; outcome {selected.Outcome}.", "Activate the reviewed System Integration project, start I/O and compressor communications, then run the unchanged Plant Test through completion.");
         // Step 3 is judged on the calibration run only; the other included runs enter only through
         // RunSetSummary and runSetReady.
-        AddWorkflow(3, "Verify evidence integrity and replay", !startupCompatible ? "Blocked" : replayVerified ? "Passed" : "Required",
+        AddWorkflowStep(3, "Verify evidence integrity and replay", !startupCompatible ? "Blocked" : replayVerified ? "Passed" : "Required",
             calibration == null ? RunSetSummary : !startupCompatible ? calibration.StudyStatus : replayVerified ? RunSetSummary : "Calibration is assigned but not replay verified. " + RunSetSummary,
             runSetReady ? "Continue to findings and response diagnostics." : "Assign explicit run roles, then select and Verify replay for every included run.");
-        AddWorkflow(4, "Diagnose before tuning",
+        AddWorkflowStep(4, "Diagnose before tuning",
             selected == null ? "Blocked" : evidenceReady ? "Review" : "Ready",
             selected == null ? "No evidence is selected." : $"Review {Findings.Count} finding(s), run metrics, response direction, controller provenance, thermal/flow evidence, and vessel mass balance.",
             "Resolve invalid mappings, wrong direction, stale data, ownership conflicts, or missing excitation before changing parameters.");
-        AddWorkflow(5, "Screen and fit bounded parameters",
+        AddWorkflowStep(5, "Screen and fit bounded parameters",
             !runSetReady ? "Blocked" : coordinatesReady ? "Complete" : HasActiveTuningJob ? "Running" : "Ready",
             coordinatesReady ? $"{TuningCandidates.Count} comparison result(s); {ParameterImportance.Count} importance result(s)."
                 : HasActiveTuningJob ? TuningJobStatus : "Only allow-listed compiled constants and parameters can be evaluated.",
             coordinatesReady ? "Compare sensitivity, importance, confidence, bounds, and parameter deltas." : "Run the validated study or start a persisted offline job.");
-        AddWorkflow(6, "Compare physical response", !coordinatesReady ? "Blocked" : HasCandidateTrend ? "Ready" : "Loading",
+        AddWorkflowStep(6, "Compare physical response", !coordinatesReady ? "Blocked" : HasCandidateTrend ? "Ready" : "Loading",
             HasCandidateTrend ? "Selected candidate has synchronized capacity, event, controller, thermal, flow, and vessel evidence where available." : "Select a retained candidate and wait for isolated trend replay.",
             "Reject opposite direction, excessive dead time, overshoot, settling error, integrated error, saturation, or unexplained provenance changes.");
-        AddWorkflow(7, "Validate on held-out evidence", !_hasValidatedStudy ? "Blocked" : independentValidationReady ? "Passed" : "Independent run required",
+        AddWorkflowStep(7, "Validate on held-out evidence", !_hasValidatedStudy ? "Blocked" : independentValidationReady ? "Passed" : "Independent run required",
             !_hasValidatedStudy ? "A validated coordinate study has not completed." : independentValidationReady
                 ? $"Validated against {_lastIndependentValidationRunCount} compatible independent evidence run(s), plus held-out time windows."
                 : "The study used held-out time windows only; no compatible independent evidence run was included.",
             independentValidationReady ? "Confirm the retained candidate improves calibration and independent validation without violating hard gates." : "Run a second unchanged Plant Test under a different useful load sequence, add it, and rerun the validated study.");
-        AddWorkflow(8, "Export a draft-only proposal", !proposalReady ? "Blocked" : string.IsNullOrWhiteSpace(_lastExportedProposalPath) ? "Ready" : "Exported",
+        AddWorkflowStep(8, "Export a draft-only proposal", !proposalReady ? "Blocked" : string.IsNullOrWhiteSpace(_lastExportedProposalPath) ? "Ready" : "Exported",
             !proposalReady ? _hasValidatedStudy ? "No candidate passed the validation gate." : "Complete validated tuning first."
                 : string.IsNullOrWhiteSpace(_lastExportedProposalPath) ? $"Proposal {_lastProposal!.ProposalId} is reviewable and cannot activate runtime." : _lastExportedProposalPath,
             proposalReady && string.IsNullOrWhiteSpace(_lastExportedProposalPath) ? "Export .modbustune and retain it with the source evidence and reports." : "Do not treat export as Apply or Activate.");
-        AddWorkflow(9, "Create and review a separate System draft",
+        AddWorkflowStep(9, "Create and review a separate System draft",
             _proposalDraftOpened ? "Draft opened" : draftPreviewReady ? "Verified preview" : proposalReady ? "Ready" : "Blocked",
             _proposalDraftOpened ? "A separate System draft was opened from the verified source snapshot. Analyze / Tune did not compile, Apply, or Activate it."
                 : draftPreviewReady ? $"Verified {_lastDraftImportPreview!.Changes.Count} bounded change(s); source and candidate signatures are recorded." : proposalReady ? "Use Draft import to verify the proposal against its hashed source graph, catalog, member identities, and bounds." : "A validated proposal is required before a separate draft can be created.",
@@ -305,11 +305,11 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
         ExternalControllerAcceptanceState = acceptance.State.ToString();
         ExternalControllerAcceptanceSummary = acceptance.Summary;
         ExternalControllerRecommendedAction = acceptance.RecommendedAction;
-        // Only a passed acceptance makes the run eligible; NotEvaluated defers to the other gates,
+        // Only a passed acceptance makes the run eligible; NotAvailable defers to the other gates,
         // and every other state blocks.
         ExternalControllerTuningGate = acceptance.State == PlantTestModbusAcceptanceState.Pass
             ? "Eligible · communication evidence passed."
-            : acceptance.State == PlantTestModbusAcceptanceState.NotEvaluated
+            : acceptance.State == PlantTestModbusAcceptanceState.NotAvailable
                 ? "Not evaluated · existing evidence and replay gates apply."
                 : $"Blocked · {acceptance.State} communication evidence is diagnostic only.";
         var reportPath = Path.Combine(summary.EvidenceDirectory, "external-controller", "acceptance-report.md");

@@ -1,6 +1,4 @@
 using TelteRex.Models;
-using TelteRex.Services.PlantTestModeling;
-using TelteRex.Services.PlantTestTuning;
 
 namespace TelteRex.ViewModels;
 

@@ -23,16 +23,16 @@ namespace TelteRex.ViewModels
         private readonly PlantTestAnalysisService _analysis = new();
         private readonly ExternalControllerModbusLogService _externalControllerLogs = new();
         private readonly ExternalControllerModbusAcceptanceReportService _externalControllerReports = new();
-        private readonly PlantTestReplayService _replay = new();
-        private readonly PlantTestTuningStudyService _tuning = new();
-        private readonly PlantTestTuningJobService _jobs = new();
-        private readonly PlantTestTuningTrendService _trends = new();
+        private readonly PlantTestReplayService _replay;
+        private readonly PlantTestTuningStudyService _tuning;
+        private readonly PlantTestTuningJobService _jobs;
+        private readonly PlantTestTuningTrendService _trends;
         private readonly PlantTestResponseEventService _responseEventAnalysis = new();
         private readonly PlantTestControllerEvidenceService _controllerEvidence = new();
         private readonly PlantTestThermalEvidenceService _thermalEvidence = new();
         private readonly PlantTestVesselTrendService _vessels = new();
-        private readonly PlantTestTuningProposalImportService _proposalImports = new();
-        private readonly PlantLoadTimelineDraftService _loadTimelineDrafts = new();
+        private readonly PlantTestTuningProposalImportService _proposalImports;
+        private readonly PlantLoadTimelineDraftService _loadTimelineDrafts;
         /// <summary>
         /// A DispatcherTimer raises Tick on the dispatcher thread it was created on, so its handler
         /// can touch bound properties directly.
@@ -64,7 +64,7 @@ namespace TelteRex.ViewModels
         private PlantTestTuningDraftImportPreview? _lastDraftImportPreview;
         private bool _proposalDraftOpened;
         private PlantLoadTimelineDraftPreview? _lastLoadTimelinePreview;
-        private SystemPointDisplayUnitSystem _displayUnitSystem = SystemPointDisplayUnitSystem.MetricSi;
+        private SystemPointDisplayUnitSystem _displayUnitSystem = SystemPointDisplayUnitSystem.Metric;
 
         /// <summary>
         /// CommunityToolkit.Mvvm generates a public property from each of these fields, for example
@@ -77,8 +77,8 @@ namespace TelteRex.ViewModels
         [ObservableProperty] private PlantTestControllerInputOption? selectedControllerInput;
         [ObservableProperty] private PlantLoadReferenceEstimate? selectedLoadReference;
         [ObservableProperty] private bool isBusy;
-        [ObservableProperty] private PlantTestTuningSearchLimits selectedTuningSearchProfile = PlantTestTuningSearchLimits.Default;
-        [ObservableProperty] private PlantTestTuningObjectiveWeights selectedTuningObjectiveProfile = PlantTestTuningObjectiveWeights.Balanced;
+        [ObservableProperty] private PlantTestTuningSearchLimits selectedTuningSearchProfile = PlantTestTuningSearchProfiles.Resolve(PlantTestTuningSearchProfile.Balanced);
+        [ObservableProperty] private PlantTestTuningObjectiveWeights selectedTuningObjectiveProfile = PlantTestTuningObjectiveProfiles.Resolve(PlantTestTuningObjectiveProfile.Balanced);
         /// <summary>
         /// The default is 25 ms per evaluation, so a job of 40 evaluations waits about 1 second in
         /// delays alone.

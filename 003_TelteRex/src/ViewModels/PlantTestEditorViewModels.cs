@@ -1,5 +1,6 @@
 using System.Globalization;
-using CommunityToolkit.Mvvm.ComponentModel;using TelteRex.Compatibility;
+using CommunityToolkit.Mvvm.ComponentModel;
+using TelteRex.Helpers;
 using TelteRex.Models;
 
 namespace TelteRex.ViewModels;

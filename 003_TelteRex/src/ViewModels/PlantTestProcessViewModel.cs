@@ -5,6 +5,7 @@ using TelteRex.Models;
 using TelteRex.Services;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 
 namespace TelteRex.ViewModels;
 
@@ -291,7 +292,7 @@ public sealed partial class PlantTestProcessViewModel : ObservableObject
                     // Phases past elapsed time are completed; the one containing it is active,
                     // paused or, after a terminal state, interrupted; later ones are upcoming or
                     // skipped.
-                    state = Elapsed >= end ? PlantTestProcessState.Completed
+                    state = Elapsed >= end ? PlantTestProcessState.Elapsed
                         : Elapsed >= draftStart ? (terminal ? PlantTestProcessState.Interrupted : _snapshot.State == PlantTestRunState.Paused ? PlantTestProcessState.Paused : PlantTestProcessState.Active)
                         : terminal ? PlantTestProcessState.Skipped : PlantTestProcessState.Upcoming;
                     // A finished run with no sample never started executing, so every phase is
@@ -353,7 +354,7 @@ public sealed partial class PlantTestProcessViewModel : ObservableObject
             "Upcoming" => PlantTestProcessState.Upcoming,
             "Active" => PlantTestProcessState.Active,
             "Recovery" => PlantTestProcessState.ObservingRecovery,
-            "Completed" => e.Verdict == InjectionVerdict.Pending ? PlantTestProcessState.Applied
+            "Completed" => e.Verdict == InjectionVerdict.NotExercised ? PlantTestProcessState.Released
                 : e.Verdict != InjectionVerdict.Failed ? PlantTestProcessState.Passed : PlantTestProcessState.Failed,
             "Skipped" => PlantTestProcessState.Skipped,
             _ => PlantTestProcessState.Interrupted,

@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using TelteRex.Compatibility;
 using TelteRex.Helpers;
 using TelteRex.Models;
 

@@ -112,9 +112,9 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
         // known kW phrases as TR, so any other kW figures in the report stay metric. The number
         // may use a dot or comma as decimal separator.
         report = Regex.Replace(report, "(?<value>[-+]?\\d+(?:[.,]\\d+)?) kg/s", m => SystemPointDisplayFormatter
-            .MassFlowFromKilogramsPerSecond(Parse(m.Groups["value"].Value), units).ToString("0.###") + " lb/s");
+            .MassFlowFromKilogramsPerSecond(ParseC(m.Groups["value"].Value), units).ToString("0.###") + " lb/s");
         report = Regex.Replace(report, "(?<prefix>Generated cooling model calibrated to |Entered GPM implies )(?<value>[-+]?\\d+(?:[.,]\\d+)?) kW",
-            m => m.Groups["prefix"].Value + SystemPointDisplayFormatter.PowerFromKilowatts(Parse(m.Groups["value"].Value), units)
+            m => m.Groups["prefix"].Value + SystemPointDisplayFormatter.PowerFromKilowatts(ParseC(m.Groups["value"].Value), units)
                 .ToString("0.###") + " TR");
         // Ordinal replace of one exact phrase; if the report wording changes, the unit label
         // silently stays in kJ/kg.
@@ -250,7 +250,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
             // Good-quality, non-null value counts; any non-zero value means closed.
             var signal = (_runner as AssemblyPlantTestRunner)?.CaptureSignals()
                 .FirstOrDefault(s => s.SignalId == EnablePointId);
-            string state = signal is not null && signal.Quality == PlantTestSignalQuality.Good && signal.Value is not null
+            string state = signal is not null && signal.Quality == SystemPointQuality.Good && signal.Value is not null
                 ? (Convert.ToDouble(signal.Value) != 0 ? "Closed · start requested" : "Open · waiting for start") : "Unavailable · check enable mapping";
             return $"Plant enable: {signal?.DisplayName ?? EnablePointId} · {state}";
         }

@@ -61,7 +61,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
             _topology.ActiveTopologyChanged += (_, context) =>
             {
                 SynchronizePlanToTopology(context, "activated System Project",
-                    synchronizeKeyedSignals: true);
+                    announce: true);
                 RefreshKeyedSignalOptions();
             };
         }
@@ -77,7 +77,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
         // run above.
         if (_topology is not null && _runner.HasActivatedSystem)
             SynchronizePlanToTopology(_topology.Active, "activated System Project",
-                synchronizeKeyedSignals: false);
+                announce: false);
         InitializePreview();
     }
     [ObservableProperty] private string _planPath = string.Empty;

@@ -54,8 +54,8 @@ public partial class PlantTestWorkspaceViewModel
             : null;
     }
 
-    private static string Text(string key, string fallback)
-        => Helpers.LocalizationResourceHelper.GetString(key, fallback);
+    private static string Text(string key, string? fallback = null)
+        => Helpers.LocalizationResourceHelper.GetString(key, fallback ?? key);
 
     /// <summary>
     /// Strips one trailing unit suffix, either a parenthesised part or °C/°F, before appending the
@@ -534,7 +534,7 @@ public partial class PlantTestWorkspaceViewModel
         Replace(Results, snapshot.Criteria.Select(item => new PlantTestCriterionResultItem(item, SelectedUnitSystem)));
         // Run diagnostics replace the validation diagnostics only once a run exists or has
         // reported something; before that, the list from ValidatePlan stays visible.
-        if (snapshot.Diagnostics.Count > 0 || snapshot.State != PlantTestRunState.NotRun)
+        if (snapshot.Diagnostics.Count > 0 || snapshot.State != PlantTestRunState.Draft)
         {
             Replace(Diagnostics, snapshot.Diagnostics.Select(item => new PlantTestDiagnosticItem(item)));
         }

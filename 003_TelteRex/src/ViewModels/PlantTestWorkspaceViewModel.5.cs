@@ -449,6 +449,17 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
         _cursorSeries = cursorSeries.ToArray();
         TrendDataUpdated?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>
+    /// One point per displayed sample, in chart pixels: X follows elapsed time across the trend
+    /// content width and Y runs from the chart height (minimum) up to 0 (minimum + span). A
+    /// non-finite value keeps its place with a NaN Y, so the cursor can match points to values by
+    /// index.
+    /// </summary>
+    private PointCollection PointsFor(Func<PlantTestSample, double> value, double height, double minimum, double span)
+        => new(_displayTrendSamples.Select(sample => new System.Windows.Point(
+            (sample.ElapsedSeconds - _trendFirstElapsedSeconds) / Math.Max(1, _trendSpanElapsedSeconds) * TrendContentWidth,
+            double.IsFinite(value(sample)) ? height - ((value(sample) - minimum) / span * height) : double.NaN)));
     public Action? EditSystemDesignRequested { get; set; }
     public Func<SystemIntegrationProjectPackage?>? SystemProjectProvider { get; set; }
     [RelayCommand]

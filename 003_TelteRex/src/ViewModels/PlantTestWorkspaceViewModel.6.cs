@@ -167,13 +167,13 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
     private void UpdateSummaryIndicators(PlantTestSample? sample)
     {
         _summarySample = sample;
-        EvaporatorIndicators = Indicators(30,
+        EvaporatorIndicators = BuildTemperatureIndicators(30,
             ("EWT", sample?.EvaporatorEnteringCelsius ?? double.NaN, double.NaN),
             ("LWT", sample?.EvaporatorLeavingCelsius ?? double.NaN, sample?.LeavingSetpointCelsius ?? double.NaN));
         CondenserIndicators = CondenserType == PlantTestCondenserType.AirCooled
-            ? Indicators(60,
+            ? BuildTemperatureIndicators(60,
                 (IntegrationDisplayText.Localize("Ambient"), sample?.AmbientCelsius ?? double.NaN, double.NaN))
-            : Indicators(60,
+            : BuildTemperatureIndicators(60,
                 (IntegrationDisplayText.Localize("Entering"), sample?.CondenserEnteringCelsius ?? double.NaN, double.NaN),
                 (IntegrationDisplayText.Localize("Leaving"), sample?.CondenserLeavingCelsius ?? double.NaN, double.NaN));
         FlowIndicatorPercent = sample?.EvaporatorFlowPercent ?? double.NaN;
@@ -195,14 +195,33 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
         // Mini trends cover only the last 120 seconds of elapsed time, measured from the newest
         // sample. With no samples the end is 0.
         var recent = samples.Where(sample => sample.ElapsedSeconds >= end - 120).ToArray();
-        EvaporatorMiniTrends = MiniTrends(FormatDuration,
+        // The series of one card share a vertical scale, so EWT, LWT and target stay comparable.
+        // X spans the 120 s window (0..1) and Y runs from the top (highest value) down; a
+        // non-finite reading becomes NaN, which the mini trend draws as a gap.
+        IReadOnlyList<PlantMiniTrendSeries> MiniTrends(Func<double, string> format,
+            params (string Label, string Color, Func<PlantTestSample, double> Value, bool IsTarget)[] series)
+        {
+            double[] finite = series.SelectMany(item => recent.Select(item.Value)).Where(double.IsFinite).ToArray();
+            double minimum = finite.DefaultIfEmpty(0).Min(), maximum = finite.DefaultIfEmpty(1).Max();
+            if (maximum - minimum < 0.1) { minimum -= 0.05; maximum += 0.05; }
+            return series.Select(item =>
+            {
+                var points = new PointCollection(recent.Select(sample => new System.Windows.Point(
+                    Math.Clamp((sample.ElapsedSeconds - (end - 120)) / 120, 0, 1),
+                    double.IsFinite(item.Value(sample)) ? (maximum - item.Value(sample)) / (maximum - minimum) : double.NaN)));
+                double latest = recent.Select(item.Value).Where(double.IsFinite).DefaultIfEmpty(double.NaN).Last();
+                return new PlantMiniTrendSeries(item.Label, points, CreateBrush(item.Color), item.IsTarget,
+                    double.IsFinite(latest) ? format(latest) : "—");
+            }).ToArray();
+        }
+        EvaporatorMiniTrends = MiniTrends(value => FormatTemperature(ToDisplayTemperature(value)),
             ("EWT", "#E67E22", static sample => sample.EvaporatorEnteringCelsius, false),
             ("LWT", "#00A8B5", static sample => sample.EvaporatorLeavingCelsius, false),
             (IntegrationDisplayText.Localize("target"), "#9C6ADE", static sample => sample.LeavingSetpointCelsius, true));
         CondenserMiniTrends = CondenserType == PlantTestCondenserType.AirCooled
-            ? MiniTrends(FormatDuration,
+            ? MiniTrends(value => FormatTemperature(ToDisplayTemperature(value)),
                 (IntegrationDisplayText.Localize("Ambient"), "#E67E22", static sample => sample.AmbientCelsius, false))
-            : MiniTrends(FormatDuration,
+            : MiniTrends(value => FormatTemperature(ToDisplayTemperature(value)),
                 (IntegrationDisplayText.Localize("Entering"), "#E67E22", static sample => sample.CondenserEnteringCelsius, false),
                 (IntegrationDisplayText.Localize("Leaving"), "#00A8B5", static sample => sample.CondenserLeavingCelsius, false));
         FlowMiniTrends = MiniTrends(value => value.ToString("0.#"),
@@ -340,7 +359,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
     /// <summary>
     /// A blank option with an empty key comes first, so a response signal can be left unselected.
     /// </summary>
-    public PlantTestKeyedSignalOption[] AssemblyResponseSignals => new[] { new PlantTestKeyedSignalOption("", "—", "") }.Concat(KeyedSignalOptions).ToArray();
+    public PlantTestKeyedSignalOption[] AssemblyResponseSignals => new[] { new PlantTestKeyedSignalOption("", "—", "", true) }.Concat(KeyedSignalOptions).ToArray();
     public string SequenceModuleLegend => string.Join("; ", OperatingPlant?.ActiveContext?.Modules.Select((module, index) => $"M{index + 1} = {module.Name}") ?? []);
     private void LoadAssemblyScenario(PlantTestPlan plan)
     {

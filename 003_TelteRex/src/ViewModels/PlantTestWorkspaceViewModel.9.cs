@@ -148,9 +148,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     }
     public IList<TelteRex.Models.PlantTestAcceptanceCriterion> Criteria => _runner.Criteria;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanOpenDesignFilePath))] private string designFilePath = "";
-    partial void OnDesignSizingChanged(PlantTestDesignSizing? value) => RaiseSizingDisplayProperties();
-    partial void OnDesignCalculationSummaryChanged(string? value) =>
-        OnPropertyChanged(nameof(DesignCalculationSummaryDisplay));
 
     [ObservableProperty]
     private string systemEnvironmentSummary = "";
@@ -170,126 +167,6 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     /// </summary>
     [ObservableProperty]
     private int selectedOperatingConditionIndex;
-    /// <summary>
-    /// While installingPreview is set, the process refresh is skipped. The preview is still entered
-    /// or paused, so a stage change always leaves playback matching IsPreview.
-    /// </summary>
-    partial void OnSelectedStageIndexChanged(int value)
-    {
-        if (!installingPreview)
-        {
-            RefreshProcess();
-        }
-        OnPropertyChanged(nameof(IsPreview));
-        OnPropertyChanged(nameof(CanStart));
-        OnPropertyChanged(nameof(HasEquipmentNotice));
-        if (Preview != null)
-        {
-            if (IsPreview)
-            {
-                Preview.Enter();
-            }
-            else
-            {
-                Preview.PausePlayback();
-            }
-        }
-    }
-    /// <summary>
-    /// Order matters here. The services and the criterion items switch units first, and then the
-    /// display, results, recent samples and trends are rebuilt from one runner snapshot in the new
-    /// unit.
-    /// </summary>
-    partial void OnSelectedUnitSystemChanged(SystemPointDisplayUnitSystem value)
-    {
-        Preview?.SetUnitSystem(value);
-        Analysis?.SetUnitSystem(value);
-        RaiseSizingDisplayProperties();
-        RaiseUnitProperties();
-
-        // 表示単位だけを切り替えても、監視条件より古い測定値が
-        // 新しい単位の結果として残らないよう、数値結果も同じ基準で再構成します。
-        foreach (PlantTestCriterionItem item in AcceptanceCriteria)
-        {
-            item.SetUnitSystem(value);
-        }
-
-        TelteRex.Models.PlantTestRunnerSnapshot snapshot = _runner.Snapshot;
-        UpdateCurrentDisplay(snapshot.CurrentSample);
-        Replace(
-            Results,
-            snapshot.Criteria.Select(item => new PlantTestCriterionResultItem(item, value)));
-        // Only the newest 120 samples are shown, newest first. For example, 500 stored samples
-        // give samples 381 to 500 listed from 500 down.
-        Replace(
-            RecentSamples,
-            snapshot.RecentSamples.TakeLast(120).Reverse().Select(item => CreateLiveSampleItem(item, value)));
-        // Trends are redrawn only when the snapshot holds samples, so an empty run keeps the
-        // existing trend points.
-        if (snapshot.RecentSamples.Count > 0)
-        {
-            UpdateTrends(snapshot.RecentSamples, snapshot.RecentSignalSamples);
-        }
-
-        // The summary is re-formatted only when a validation has already run. Before that,
-        // ValidationSummary is left as it is.
-        if (_lastValidation != null)
-        {
-            ValidationSummary = FormatValidationSummary(_lastValidation);
-        }
-    }
-    /// <summary>
-    /// Indicators and mini trends are refreshed on every change. Re-validation is skipped while a
-    /// plan is loading or a test is active, so a running measurement keeps its original plan.
-    /// </summary>
-    partial void OnCondenserTypeChanged(TelteRex.Models.PlantTestCondenserType value)
-    {
-        // 種別が変わると評価指標も変わるため、表示を更新して計画を再検証します。
-        UpdateSummaryIndicators(_summarySample);
-        UpdateMiniTrends(_displayTrendSamples);
-        if (_loadingPlan || IsActive)
-        {
-            return;
-        }
-
-        ValidatePlan();
-    }
-    partial void OnHeatCapacityChanged(double value) => OnPropertyChanged(nameof(HeatCapacityDisplay));
-    /// <summary>
-    /// Only the evaporator-side inputs and the full-load capacity rebuild the building from the
-    /// machine design. Condenser and ambient changes update only their display text.
-    /// </summary>
-    partial void OnFullLoadCapacityKwChanged(double value)
-    {
-        OnPropertyChanged(nameof(FullLoadCapacityDisplay));
-        RefreshBuildingFromMachineDesign();
-    }
-    partial void OnEvaporatorEnteringCelsiusChanged(double value)
-    {
-        OnPropertyChanged(nameof(EvaporatorEnteringDisplay));
-        RefreshBuildingFromMachineDesign();
-    }
-    partial void OnEvaporatorLeavingCelsiusChanged(double value)
-    {
-        OnPropertyChanged(nameof(EvaporatorLeavingDisplay));
-        RefreshBuildingFromMachineDesign();
-    }
-    partial void OnEvaporatorFlowKgPerSecondChanged(double value)
-    {
-        OnPropertyChanged(nameof(EvaporatorFlowDisplay));
-        RefreshBuildingFromMachineDesign();
-    }
-    partial void OnCondenserEnteringCelsiusChanged(double value) =>
-        OnPropertyChanged(nameof(CondenserEnteringDisplay));
-    partial void OnCondenserLeavingCelsiusChanged(double value) =>
-        OnPropertyChanged(nameof(CondenserLeavingDisplay));
-    partial void OnCondenserFlowKgPerSecondChanged(double value) =>
-        OnPropertyChanged(nameof(CondenserFlowDisplay));
-    partial void OnAmbientCelsiusChanged(double value) =>
-        OnPropertyChanged(nameof(AmbientTemperatureDisplay));
-    partial void OnAssemblyLoadSourceCelsiusChanged(double? value) =>
-        OnPropertyChanged(nameof(AssemblyLoadSourceDisplay));
-    partial void OnUseVariableEvaporatorFlowChanged(bool value) => NotifyBuildingFlowProperties();
     [ObservableProperty]
     private bool isFullScreenMode;
 

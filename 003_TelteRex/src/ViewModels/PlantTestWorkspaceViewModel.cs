@@ -7,16 +7,9 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PidLab.Core.Algorithms;
-using PidLab.Core.Models;
 using Microsoft.Win32;
-using TelteRex.Infrastructure;
 using TelteRex.Models;
 using TelteRex.Services;
-using TelteRex.Services.Visuals;
-using TelteRex.Services.Visuals.Designer;
-using TelteRex.Services.Visuals.Diagram;
-using TelteRex.Services.Visuals.Rendering;
 
 namespace TelteRex.ViewModels
 {
