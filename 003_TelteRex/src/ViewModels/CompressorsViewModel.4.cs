@@ -1,4 +1,3 @@
-using TelteRex.Localization;
 using TelteRex.Models;
 using TelteRex.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -471,7 +470,7 @@ public partial class CompressorsViewModel : ViewModelBase
             var dirtyRanges = comp.GetDirtyRegisterWriteRanges();
             if (dirtyRanges.Count > 0)
             {
-                _modbusService.WriteHoldingRegisterRanges(compressorId, dirtyRanges, forceSimulatorUpdate: true, forceClientUpdate: true);
+                _modbusService.WriteHoldingRegisterRanges(compressorId, dirtyRanges, true, true);
             }
             return;
         }
@@ -479,7 +478,7 @@ public partial class CompressorsViewModel : ViewModelBase
         var regDict = comp.GetRegisterValues();
         if (regDict.Count > 0)
         {
-            _modbusService.WriteHoldingRegisters(compressorId, regDict, forceSimulatorUpdate: true, forceClientUpdate: true);
+            _modbusService.WriteHoldingRegisters(compressorId, regDict, true, true);
         }
     }
 
