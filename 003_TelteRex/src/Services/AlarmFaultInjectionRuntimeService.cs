@@ -294,7 +294,7 @@ public sealed class AlarmFaultInjectionRuntimeService : IDisposable
         // The model value is read before release so the Released sample shows what the point
         // returned to.
         var model = _compressor?.InjectionModelValue;
-        _compressor?.ReleaseInjection(_draft?.Id, releaseBits: true);
+        _compressor?.ReleaseInjection(_draft?.Id, restore: true);
         if (_draft is not null)
         {
             RecordObservation((_releasedAt is null ? "Released:" : "ObservationEnded:") + statusKey,
