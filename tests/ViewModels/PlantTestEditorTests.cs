@@ -47,7 +47,7 @@ public class PlantTestEditorTests
         row.PhaseIds = "hold, , ramp ";
         var saved = row.ToModel();
         Assert.Equal(1, saved.Tolerance!.Value, 9);
-        Assert.Equal(["hold", "ramp"], saved.PhaseIds);
+        Assert.Equal(new[] { "hold", "ramp" }, saved.PhaseIds);
         Assert.Equal("lwt", saved.Id);
 
         // A flow band is a percentage: it passes through in every unit system.
