@@ -23,12 +23,13 @@ public sealed class PlantTestAnalysisService
 
     /// <summary>
     /// The identity a run-set decision needs: manifest, result and any injection events. Files
-    /// that are absent leave their fields at their defaults; a missing manifest throws.
+    /// that are absent (a writer without capture context writes no manifest) leave their fields at their defaults.
     /// </summary>
     internal static PlantTestEvidenceRunSummary ReadRunIdentity(string evidenceDirectory)
     {
         var root = Path.GetFullPath(evidenceDirectory);
-        var manifest = PlantTestTuningJobFileStore.Read<PlantTestEvidenceManifest>(Path.Combine(root, "evidence-manifest.json"));
+        var manifestPath = Path.Combine(root, "evidence-manifest.json");
+        var manifest = File.Exists(manifestPath) ? PlantTestTuningJobFileStore.Read<PlantTestEvidenceManifest>(manifestPath) : new PlantTestEvidenceManifest();
         var summary = new PlantTestEvidenceRunSummary
         {
             EvidenceDirectory = root,
