@@ -325,7 +325,7 @@ public partial class CompressorsPage : Page
             {
                 // The compressor is selected in the overview without navigating, so the user stays
                 // on this page while the context panel opens.
-                shell.SystemContext.SelectForOverview($"compressor-{compressor.CompressorNumber}", navigate: false);
+                shell.SystemContext.SelectForOverview($"compressor-{compressor.CompressorNumber}", shell.SystemContext.HasActiveTopology);
                 shell.SystemContext.IsOpen = true;
             }
         }

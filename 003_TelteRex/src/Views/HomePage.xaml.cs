@@ -48,8 +48,8 @@ public partial class HomePage : Page
         // Hover and pin both go to InspectHistory and differ only in the pinned flag.
         foreach (var plot in new[] { UpperTrend, LowerTrend, PowerTrend, PidTrend })
         {
-            plot.TimeHovered += seconds => viewModel.Overview.InspectHistory(seconds, pinned: false);
-            plot.TimePinned += seconds => viewModel.Overview.InspectHistory(seconds, pinned: true);
+            plot.TimeHovered += seconds => viewModel.Overview.InspectHistory(seconds, pin: false);
+            plot.TimePinned += seconds => viewModel.Overview.InspectHistory(seconds, pin: true);
             plot.EventSelected += viewModel.Overview.SelectEvent;
             plot.PanRequested += viewModel.Overview.PanHistory;
             plot.ZoomRequested += viewModel.Overview.ZoomHistory;

@@ -285,7 +285,7 @@ public partial class TrainedModelPage : Page
         if (Math.Abs(remainingOffset) <= 1d)
             return;
 
-        visualizer.SetChartCanvasHeight(visualizer.ChartCanvasHeight + remainingOffset, forceResize: true);
+        visualizer.SetChartCanvasHeight(visualizer.ChartCanvasHeight + remainingOffset, allowFocusCompactHeight: true);
     }
 
     private void CsvTrendLayoutGrid_SizeChanged(object sender, SizeChangedEventArgs e)

@@ -45,15 +45,15 @@ public sealed class PlantPreviewTrend : FrameworkElement
     /// a dark theme) picks the brighter green so it stays readable.
     /// </summary>
     private Brush ProfileBrush(PreviewResult? data) =>
-        data?.EffectiveNativePid?.RecoveryMode == KiltechRecoveryMode.EnhancedControl
+        data?.EffectiveNativePid?.RecoveryMode == KiltechRecoveryMode.EnhancedAutoRelease
             ? ThemeForeground is SolidColorBrush b && b.Color.R + b.Color.G + b.Color.B > 384
                 ? EnhancedDark : EnhancedLight
             : Water;
 
     /// <summary>
-    /// A start is a transition from Stopped to any other state for a device id. A device seen for
-    /// the first time also counts, because GetValueOrDefault returns the default phase, assuming
-    /// Stopped is that default. Several compressors starting in the same sample share one label,
+    /// A start is a transition from Off to any other state for a device id. A device seen for
+    /// the first time also counts, because GetValueOrDefault returns the default phase, which is
+    /// Off. Several compressors starting in the same sample share one label,
     /// such as "C1, C3 ↑".
     /// </summary>
     private static IReadOnlyList<CompressorStart> FindStarts(PreviewResult data)
@@ -65,7 +65,7 @@ public sealed class PlantPreviewTrend : FrameworkElement
             var labels = new List<int>();
             foreach (var compressor in sample.Compressors)
             {
-                if (compressor.State != CompressorPhase.Stopped && previous.GetValueOrDefault(compressor.DeviceId) == CompressorPhase.Stopped)
+                if (compressor.State != CompressorPhase.Off && previous.GetValueOrDefault(compressor.DeviceId) == CompressorPhase.Off)
                     labels.Add(compressor.Number);
                 previous[compressor.DeviceId] = compressor.State;
             }
