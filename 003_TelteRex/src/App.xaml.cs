@@ -468,7 +468,7 @@ public partial class App : Application
             .GetRequiredService<PlantFaultInjectionCoordinator>();
         // The integration runtime starts only once every service it depends on has been
         // constructed above.
-        _ = _serviceProvider.GetRequiredService<SystemIntegrationRuntimeService>()
+        _serviceProvider.GetRequiredService<SystemIntegrationRuntimeService>()
             .Start();
 
         // Create and configure main window
@@ -736,7 +736,7 @@ public partial class App : Application
     private static void InitializeLicenseManager()
     {
         // RSA public key
-        LicenseManager.SetPublicKey("MIIBCgKCAQEAs6MNw2iQCS+SipJmTb0cQZzSJ1h8irV2j9lX6jAsyy65zeUDtGff0aMWkH/1w9eWvxikQZ/N2bJPcmLW1drmY92vrBHLjnICzRThl3VHMN8eDdBD1H6aCueRE8mBOI+H0N3MYaQ9x8q2iDnA0CjZ/3qQShvkAao3KXzD9A7Lg7NEL4c7aH1nj0T42xBVlMSuiGt87Hd5p8kW1xwv0S5TuS92nw5NdSLH8pChRmy7t+ZoFWPqzEirXxPUOh2S4UyjtOdduXBxIqMhheJ6sWiKpAA+HHAAht95UdxMtnmuo5PWSU8F9fJsl4rVOfzJeCidxvKP2+qRWLc1C0oun/5GnMSIQGWL");
+        LicenseManager.SetPublicKey(ReleaseLicensePolicy.PublicKey);
         
         // Attempt to load stored license
         LicenseManager.LoadStoredLicense();

@@ -55,7 +55,7 @@ internal static class ReleaseNoticeService
     }
 
     internal static UpdateCoverage Inspect(PublishedRelease release, out LicenseData? license, string? keyPath) => ReleaseLicensePolicy.Inspect(
-        keyPath, release.Version, release.ReleaseDateUtc, new LicenseValidator("MIIBCgKCAQEAs6MNw2iQCS+SipJmTb0cQZzSJ1h8irV2j9lX6jAsyy65zeUDtGff0aMWkH/1w9eWvxikQZ/N2bJPcmLW1drmY92vrBHLjnICzRThl3VHMN8eDdBD1H6aCueRE8mBOI+H0N3MYaQ9x8q2iDnA0CjZ/3qQShvkAao3KXzD9A7Lg7NEL4c7aH1nj0T42xBVlMSuiGt87Hd5p8kW1xwv0S5TuS92nw5NdSLH8pChRmy7t+ZoFWPqzEirXxPUOh2S4UyjtOdduXBxIqMhheJ6sWiKpAA+HHAAht95UdxMtnmuo5PWSU8F9fJsl4rVOfzJeCidxvKP2+qRWLc1C0oun/5GnMSIQGWL", true, false), out license);
+        keyPath, release.Version, release.ReleaseDateUtc, new LicenseValidator(ReleaseLicensePolicy.PublicKey, true, false), out license);
 
     internal static void MarkSeen(PublishedRelease release)
     {
