@@ -20,7 +20,7 @@ public sealed class SettingsService : ObservableObject, ISettingsService
 
     public SettingsService() : this(Path.Combine(ConfigPaths.SettingsDirectory, "settings.json")) { }
 
-    internal SettingsService(string path)
+    public SettingsService(string path)
     {
         _path = path;
         LoadSettings();
