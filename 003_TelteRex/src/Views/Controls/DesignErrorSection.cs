@@ -13,7 +13,7 @@ namespace TelteRex.Views.Controls
         /// nested section; each element then runs Update with its own Key and LogicId.
         /// </summary>
         public static readonly DependencyProperty ErrorsProperty =
-            DependencyProperty.RegisterAttached(nameof(Errors), typeof(System.Collections.Generic.IReadOnlyList<PlantTopologyDiagnostic>),
+            DependencyProperty.RegisterAttached("Errors", typeof(System.Collections.Generic.IReadOnlyList<PlantTopologyDiagnostic>),
                 typeof(DesignErrorSection),
                 new FrameworkPropertyMetadata(default, FrameworkPropertyMetadataOptions.Inherits, Update));
         /// <summary>
