@@ -64,7 +64,7 @@ internal sealed class AssemblyEquipmentReadout : IMultiValueConverter
             binding.Bindings.Add(readout);
         // The unavailable set is added last, which Convert depends on.
         binding.Bindings.Add(new Binding(
-            nameof(AssemblyAnalyzerViewModel.AssemblyUnavailable))
+            nameof(CompressorInstanceViewModel.AssemblyUnavailable))
         {
             Mode = BindingMode.OneWay
         });
