@@ -7,8 +7,8 @@ public partial class PlantTestAnalysisWorkspace : UserControl
     public PlantTestAnalysisWorkspace() => InitializeComponent();
 
     /// <summary>
-    /// Tab indexes are positional and the tabs are not declared in this markup, so reordering or
-    /// inserting a tab silently retargets every Show method below.
+    /// Tab indexes are positional, so reordering or inserting a tab in the markup silently
+    /// retargets every Show method below.
     /// </summary>
     public void ShowWorkflow() => AnalysisDetailTabs.SelectedIndex = 0;
 
