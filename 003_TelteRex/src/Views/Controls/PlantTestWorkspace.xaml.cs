@@ -68,7 +68,7 @@ public partial class PlantTestWorkspace : UserControl
         => RunSummaryCards.Columns = e.NewSize.Width < 1100 ? 2 : 4;
 
     private bool? _compactRunLayout;
-    private bool _compactShowProcess;
+    private bool _compactShowProcess = true;
 
     private void OnCompactPaneClick(object sender, RoutedEventArgs e)
     {
