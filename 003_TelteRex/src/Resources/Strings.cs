@@ -1,11 +1,13 @@
+using TelteRex.Helpers;
+
 namespace TelteRex.Resources;
 
 /// <summary>
-/// Keys of the Strings.*.xaml dictionaries that code names with nameof, so a renamed key fails
-/// the build instead of showing an empty resource.
+/// Keys of Strings.*.xaml that code names through nameof, each reading its text in the active
+/// language.
 /// </summary>
-public static class Strings
+internal static class Strings
 {
-    public const string PlantTest_HideRunDetails = nameof(PlantTest_HideRunDetails);
-    public const string PlantTest_ShowRunDetails = nameof(PlantTest_ShowRunDetails);
+    public static string PlantTest_HideRunDetails => LocalizationResourceHelper.GetString(nameof(PlantTest_HideRunDetails), "Hide run details");
+    public static string PlantTest_ShowRunDetails => LocalizationResourceHelper.GetString(nameof(PlantTest_ShowRunDetails), "Show run details");
 }
