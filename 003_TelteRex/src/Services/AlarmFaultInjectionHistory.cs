@@ -97,7 +97,7 @@ public sealed class AlarmFaultInjectionHistoryStore:IDisposable
 {readonly string? _directory;
 public static string DefaultDirectory=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TelteRex","InjectionHistory");FileStream? _samples;StreamWriter? _index;
 public ObservableCollection<InjectionHistoryRun> Runs{get;}=new();public event EventHandler? Changed;public InjectionHistoryRun? Current{get;private set;}public string Error{get;private set;}=string.Empty;
-public AlarmFaultInjectionHistoryStore(string? directory){_directory=directory;if(directory is null||!Directory.Exists(directory))return;string[] folders;
+public AlarmFaultInjectionHistoryStore(string? directory=null){_directory=directory;if(directory is null||!Directory.Exists(directory))return;string[] folders;
  try{folders=Directory.GetDirectories(directory);}
  catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){Error=ex.Message;return;}
  foreach(var folder in folders.OrderByDescending(x=>x)){

@@ -1,4 +1,5 @@
 #nullable enable
+using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,10 +16,8 @@ internal static partial class AlarmFaultInjectionValidation
         LocalizationService localization, InjectionHistoryRun reportRun)
     {
         var model = new EquationEngine();
-        // Alarms are not raised, so alarm bits change only through the injection, the model and
-        // the manual faults set here.
         var compressor = new CompressorInstanceViewModel(1, model, new SimulationEngine(model), new SimulationSettingsLoader(),
-            new TableDrivenSimulationEngine(new SystemDataLoader()), raiseAlarms: false) { IsTtMode = true, IsRunning = true };
+            new TableDrivenSimulationEngine(new SystemDataLoader()), isMuted: false) { IsTtMode = true, IsRunning = true };
         var points = compressor.GetInjectionPoints();
         var pressure = points.Single(p => p.Id.EndsWith("/DischargePressure"));
         var response = points.First(p => p.Id.Contains("/CCAlarms/", StringComparison.Ordinal));
@@ -30,7 +29,7 @@ internal static partial class AlarmFaultInjectionValidation
             ExpectedResponse = "Observe selected response and recovery.",
             Acceptance = new InjectionAcceptanceCriteria { DetectionPointId = response.Id, RecoverySeconds = 1 } };
         check("Structured criteria validate against actual compressor catalog",
-            AlarmFaultInjectionDraftService.Validate(draft, context, injectionEnabled: true) == string.Empty);
+            AlarmFaultInjectionDraftService.Validate(draft, context, hasAccess: true) == string.Empty);
         // Points owned by another compressor must be refused both as the detection point and as an
         // allowed alarm.
         check("Cross-compressor detection and allowances are rejected",
@@ -167,7 +166,7 @@ internal static partial class AlarmFaultInjectionValidation
             && detection == response.Id && allowances.Contains(allowance.Point.Id));
 
         var theme = new ThemeService();
-        theme.ApplyTheme(dark: true);
+        theme.ApplyTheme(isDarkMode: true);
         var surface = new HwndSource(new HwndSourceParameters("Scope 6 offline results")
         { Width = 1280, Height = 820, WindowStyle = unchecked((int)0x80000000) });
         try
@@ -190,7 +189,7 @@ internal static partial class AlarmFaultInjectionValidation
                 tabs.SelectedIndex == 1
                 && Descendants<TextBlock>(panel).Any(t => t.IsVisible && t.Text == "Response detection"));
             localization.ApplyLanguage("ZH");
-            theme.ApplyTheme(dark: false);
+            theme.ApplyTheme(isDarkMode: false);
             viewModel.Results.Refresh();
             // A visual can have only one parent, so the old panel is detached before the localized
             // one becomes the root.

@@ -229,7 +229,7 @@ internal static partial class AlarmFaultInjectionValidation
     }
 
     /// <summary>Runs one engine pass with the publication callbacks disabled.</summary>
-    internal static ReusableGraphRuntimeSnapshot fev(ReusableGraphExecutionEngine engine, IReadOnlyDictionary<string, double>? factors = null)
+    internal static ReusableGraphRuntimeSnapshot ExecuteFixtureCycle(ReusableGraphExecutionEngine engine, IReadOnlyDictionary<string, double>? factors = null)
     {
         // Every publication callback throws, so any write during this pass fails the check. Both
         // lookups return null.
@@ -247,7 +247,7 @@ internal static partial class AlarmFaultInjectionValidation
     /// Synthetic history with a pre-start sample followed by one sample per interval from 0 to end
     /// inclusive. With the defaults that is 1 + 41 samples.
     /// </summary>
-    internal static InjectionHistorySample[] few(double arrival = 0, double detection = .5, double release = 2, double end = 4, double interval = .1)
+    internal static InjectionHistorySample[] Few(double arrival = 0, double detection = .5, double release = 2, double end = 4, double interval = .1)
     {
         var samples = new List<InjectionHistorySample> { new(0, AlarmFaultInjectionPhase.Entering, 100, 100, false, false, "IDLE", false, "BeforeStart", Array.Empty<string>(), Array.Empty<string>()) };
         for (int i = 0; i <= (int)Math.Round(end / interval); i++)

@@ -252,8 +252,8 @@ namespace TelteRex.Services
                     // end them.
                     check("Closing the panel keeps bounded manual injection alive", runtime.IsActive);
                     actionView.Open();
-                    new ThemeService().ApplyTheme(isDark: true); Render(actionView, directory, "manual-active-en-dark", 1180, 800);
-                    new ThemeService().ApplyTheme(isDark: false); Render(actionView, directory, "manual-active-en-small", 860, 600);
+                    new ThemeService().ApplyTheme(isDarkMode: true); Render(actionView, directory, "manual-active-en-dark", 1180, 800);
+                    new ThemeService().ApplyTheme(isDarkMode: false); Render(actionView, directory, "manual-active-en-small", 860, 600);
                     actionView.ReleaseNowCommand.Execute(null);
                     check("Release command returns ownership", !runtime.IsActive);
                     foreach (var language in new[] { "FR", "DE", "ES", "ZH" })

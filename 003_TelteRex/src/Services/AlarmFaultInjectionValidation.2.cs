@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -40,9 +41,9 @@ private static void ValidateScope7Presentation(Action<string, bool> check, strin
         new("repeat/0", "Compressor 1", "CommunicationLoss", 2, 5, "Completed",
             "Independent response recovered", InjectionVerdict.Passed, 2.1, 3.2, null),
         new("repeat/1", "Compressor 1", "CommunicationLoss", 12, 15, "Active",
-            "Waiting for observed response", InjectionVerdict.Pending, 12.3, null, null),
+            "Waiting for observed response", InjectionVerdict.NotExercised, 12.3, null, null),
         new("repeat/2", "Compressor 1", "CommunicationLoss", 22, 25, "Upcoming",
-            "", InjectionVerdict.Pending, null, null, null)
+            "", InjectionVerdict.NotExercised, null, null, null)
     };
     process.Update(PlantTestRunnerSnapshot.Empty with
     {
@@ -123,7 +124,8 @@ private static void ValidateInjectionTransport(Action<string, bool> check, strin
     server.AddUnit(1); server.AddUnit(2);
     // Each request is resolved by unit id, so a policy can target one unit while the other stays
     // on the same listener.
-    server.RequestInterception = (unit, _, _, _) => bus.Resolve(unit);
+    server.RequestInterception = (unit, function, address, count) =>
+        bus.Intercept($"compressor-{unit}", unit, function, address, count);
     server.Start(clients, true);
     int transaction = 0;
     // Clears any policy left over from earlier checks before the baseline traffic.

@@ -48,7 +48,7 @@ internal static partial class AlarmFaultInjectionValidation
             () => [],
             () => snapshot,
             new ProjectPlantTopologyDefinition(),
-            () => ReusableGraphRuntimeSnapshot.Empty);
+            () => ReusableGraphRuntimeSnapshot.Empty, new HashSet<string>());
         using var coordinator = new PlantFaultInjectionCoordinator(
             license, registry, activity, environment, () => now);
         var draft = new AlarmFaultInjectionDraft
@@ -281,7 +281,7 @@ internal static partial class AlarmFaultInjectionValidation
             new PlantFaultInjectionCoordinator.ValidationEnvironment(
                 () => context, () => [compressor], () => snapshot,
                 new ProjectPlantTopologyDefinition(),
-                () => ReusableGraphRuntimeSnapshot.Empty), () => now);
+                () => ReusableGraphRuntimeSnapshot.Empty, new HashSet<string>()), () => now);
         var draft = new AlarmFaultInjectionDraft
         {
             ProjectId = context.ProjectId,
@@ -338,7 +338,7 @@ internal static partial class AlarmFaultInjectionValidation
         // other checks would reach this server.
         bus.Reset();
         server.RequestInterception = (unit, functionCode, address, count) =>
-            bus.Intercept(draft.TargetId, unit, functionCode, address, count);
+            bus.Intercept($"compressor-{unit}", unit, functionCode, address, count);
         server.Start(port);
         // Writing 23 to unit 1 first means a later read can prove that the value survived the
         // fault.
@@ -356,5 +356,27 @@ internal static partial class AlarmFaultInjectionValidation
             port.IsOpen && QueryRtu(port, 1, 3, 1) is { } read && read[4] == 23);
         server.Stop();
         bus.Reset();
+    }
+
+    /// <summary>
+    /// Publishes the draft as the bus's transport rule for its target while active, and clears it
+    /// otherwise.
+    /// </summary>
+    private static void SetDraftState(AlarmFaultInjectionDraft draft, bool active, PlantFaultInjectionBus bus) =>
+        bus.Update(active ? draft : null);
+
+    /// <summary>
+    /// Sends one RTU frame (unit, function, register address 0, value or quantity, CRC low byte
+    /// first) over the fixture wire and waits up to 300 ms for the reply; silence gives null.
+    /// </summary>
+    private static byte[]? QueryRtu(DuplexSerialFixture port, byte unit, byte function, ushort valueOrQuantity)
+    {
+        var frame = new byte[8];
+        frame[0] = unit; frame[1] = function;
+        frame[4] = (byte)(valueOrQuantity >> 8); frame[5] = (byte)valueOrQuantity;
+        var crc = ModularNativeChannelHost.Crc(frame.AsSpan(0, 6));
+        frame[6] = (byte)crc; frame[7] = (byte)(crc >> 8);
+        port.Send(frame);
+        return port.Replies.TryTake(out var reply, 300) ? reply : null;
     }
 }

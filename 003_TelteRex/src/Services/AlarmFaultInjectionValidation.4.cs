@@ -1,6 +1,10 @@
 using System.IO;
 using System.Text.Json;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using TelteRex.Models;
 using TelteRex.ViewModels;
 using TelteRex.Views;
@@ -222,4 +226,26 @@ internal static partial class AlarmFaultInjectionValidation
 
     private static void Render(AlarmFaultInjectionViewModel vm, string directory, string name, int width, int height) =>
         RenderElement(new AlarmFaultInjectionPanel { DataContext = vm, Width = width, Height = height }, directory, name, width, height);
+
+    /// <summary>
+    /// Lays the element out at the given size, lets the dispatcher drain to ApplicationIdle so
+    /// bindings settle, and writes it at 96 DPI to name.png in the directory, replacing any older
+    /// file.
+    /// </summary>
+    private static void RenderElement(FrameworkElement element, string directory, string name, int width, int height)
+    {
+        element.Measure(new Size(width, height));
+        element.Arrange(new Rect(0, 0, width, height));
+        element.UpdateLayout();
+        element.Dispatcher.Invoke(static () => { }, DispatcherPriority.ApplicationIdle);
+        var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(element);
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using var stream = File.Create(Path.Combine(directory, name + ".png"));
+        encoder.Save(stream);
+    }
+
+    private static IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject =>
+        SystemIntegrationPhase8ValidationCliService.FindDescendants<T>(root);
 }

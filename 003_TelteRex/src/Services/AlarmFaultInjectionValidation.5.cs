@@ -28,7 +28,7 @@ internal static partial class AlarmFaultInjectionValidation
             Application.Current.TryFindResource("Injection_Defined") as string is "Defined draft" &&
             Application.Current.TryFindResource("Injection_Marker_TargetReached") as string is
                 "Target reached");
-        new ThemeService().ApplyTheme(darkMode: true);
+        new ThemeService().ApplyTheme(isDarkMode: true);
         var engine = new EquationEngine();
         CompressorInstanceViewModel? compressor = new(
             1,
@@ -254,7 +254,7 @@ internal static partial class AlarmFaultInjectionValidation
             RenderElement(view, directory, "graph-actual-en-dark", 1280, 800);
             // Renders in both themes and then in Chinese to check that resources switch at
             // runtime; English dark is restored afterwards.
-            new ThemeService().ApplyTheme(darkMode: false);
+            new ThemeService().ApplyTheme(isDarkMode: false);
             Render(panel, directory, "graph-actual-en-light", 1280, 800);
             localization.ApplyLanguage("ZH");
             graph.RefreshDefinition();
@@ -263,7 +263,7 @@ internal static partial class AlarmFaultInjectionValidation
                     "\u5B9E\u9645\u6267\u884C");
             Render(panel, directory, "graph-actual-zh-light", 1280, 800);
             localization.ApplyLanguage("EN");
-            new ThemeService().ApplyTheme(darkMode: true);
+            new ThemeService().ApplyTheme(isDarkMode: true);
             graph.DefinedCommand.Execute(null);
             var before = panel.BuildDraft();
             // Each edit checks the license and the plan signature again instead of trusting
@@ -301,7 +301,7 @@ internal static partial class AlarmFaultInjectionValidation
                 ]));
             panel.SelectedScenario = panel.Scenarios.First(x =>
                 x.Kind == AlarmFaultInjectionKind.PointOverride);
-            panel.SelectedPoint = panel.Points.First(x => x.IsStimulusNumeric);
+            panel.SelectedPoint = panel.Points.First(x => !x.IsBoolean);
             panel.TargetValue = "200";
             panel.TransitionInSeconds = "0";
             panel.ReturnSeconds = "0";

@@ -55,13 +55,13 @@ internal static partial class AlarmFaultInjectionValidation
         var signals = new SystemSignalRegistry();
         var topology = new ProjectPlantTopologyDefinition();
         // Builds a new topology each time so that a second call after the catalog reset registers
-        // its signals again and applies defaults to a fresh plant definition.
+        // its signals again, as the plant signal catalog service does on a topology change.
         void InitializeDefaults()
         {
             topology = new ProjectPlantTopologyDefinition();
-            signals.TryRegister(topology.SignalDefinitions);
-            topology.PlantDefinition.NormalizeControlAuthority();
-            topology.PlantDefinition.ApplySystemDefaults(signals, nameof(ValidateRefreshActivity));
+            signals.ReplaceCatalog(PlantSystemSignalCatalogService.BuildObjects(topology),
+                PlantSystemSignalCatalogService.BuildSignals(topology),
+                PlantSystemSignalCatalogService.BuildCompatibilityAliases(topology));
         }
 
         InitializeDefaults();

@@ -38,6 +38,22 @@ internal static partial class AlarmFaultInjectionValidation
                 RecoverySeconds = 2
             }
         };
+        // Records the samples through a history store (in memory, or on disk under folder) with the
+        // compressor's sixteen CCAlarms bits as the observed-bit catalog, then ends it with the
+        // given reason; a null definition stands for the criteria above.
+        InjectionHistoryRun Rmr(IEnumerable<InjectionHistorySample> samples, AlarmFaultInjectionDraft? definition,
+            string endReason, string? folder = null)
+        {
+            using var store = new AlarmFaultInjectionHistoryStore(folder);
+            store.Begin(definition ?? criteria, "Discharge pressure",
+                Enumerable.Range(0, 16).Select(bit => "compressor-1/points/CCAlarms/bits/" + bit).ToArray());
+            var run = store.Current!;
+            foreach (var sample in samples) store.Record(sample);
+            store.End(endReason);
+            return run;
+        }
+        InjectionEventResult Rms(IEnumerable<InjectionHistorySample> samples, AlarmFaultInjectionDraft? definition = null) =>
+            InjectionResultEvaluator.Evaluate(Rmr(samples, definition, "Injection_Released"));
         // This is the passing baseline: detection at 0.5 s and release at 2 s, observed to 4 s in
         // 0.1 s steps. The 0.5 s response sits inside the 1 s deadline, and the 2 s after release
         // match RecoverySeconds.
@@ -159,6 +175,7 @@ internal static partial class AlarmFaultInjectionValidation
         service.Export(disk);
         // Task.Run moves the export off the calling thread. The check that the file ends with
         // "</html>" proves the localized resources resolved and the write completed there.
+        string ReportLocalizationHarness() => service.Export(disk);
         var reportTask = Task.Run(() => ReportLocalizationHarness());
         var exported = reportTask.GetAwaiter().GetResult();
         check("Background report export resolves localized resources and persists complete output",

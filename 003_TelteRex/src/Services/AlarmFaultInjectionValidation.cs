@@ -204,7 +204,7 @@ internal static partial class AlarmFaultInjectionValidation
                 // A snapshot taken at the start of an outage with compressor-1 on capacitor
                 // backup, so its operating power is off.
                 bus.Publish(new PlantPowerEnvironment([profiles[0]])
-                    .Update(0, ["compressor-1"]), new Dictionary<string, (string, AlarmFaultInjectionDraft)>(), [], new Dictionary<string, string>(),
+                    .Update(0, new HashSet<string> { "compressor-1" }), new Dictionary<string, (string, AlarmFaultInjectionDraft)>(), [], new Dictionary<string, string>(),
                     graphTargets);
                 instance.ActualPower = 80; instance.ActualCurrent = 50;
                 instance.ApplyInjectedOperatingPower();

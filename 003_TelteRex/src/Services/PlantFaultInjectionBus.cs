@@ -47,6 +47,11 @@ public sealed class PlantFaultInjectionBus
     internal void SetFlowPolicies(IReadOnlyDictionary<string,AlarmFaultInjectionDraft> policies)=>_flowPolicies=policies;
     internal void Publish(IEnumerable<EquipmentSupplyState>power,IReadOnlyDictionary<string,(string Event,AlarmFaultInjectionDraft Draft)> transport,IEnumerable<string> lostFlows,IReadOnlyDictionary<string,string> watched,IReadOnlyDictionary<string,string> graphTargets){_image=new Image(power.ToDictionary(p=>p.TargetId),transport,lostFlows.ToHashSet(),watched,graphTargets);}internal void Reset(){_image=new Image(new Dictionary<string,EquipmentSupplyState>(),new Dictionary<string,(string,AlarmFaultInjectionDraft)>(),new HashSet<string>(),new Dictionary<string,string>(),new Dictionary<string,string>());BeginRecording();_flowPolicies=new Dictionary<string,AlarmFaultInjectionDraft>();_totals=new PlantInjectionPowerTotals(null,null,null,0,0);}
     /// <summary>
+    /// Replaces only the transport rules: the draft becomes the one rule for its target, or null
+    /// removes every rule; power, flows and graph targets stay as published.
+    /// </summary>
+    internal void Update(AlarmFaultInjectionDraft? draft)=>_image=_image with{Transport=draft is null?new Dictionary<string,(string,AlarmFaultInjectionDraft)>():new Dictionary<string,(string,AlarmFaultInjectionDraft)>{[draft.TargetId]=(draft.Id,draft)}};
+    /// <summary>
     /// Same seed, identity and ordinal always give the same draw. The top 53 bits of the hash
     /// become a double in [0,1); for example, 2^52 after the shift maps to 0.5.
     /// </summary>

@@ -8,7 +8,7 @@ internal sealed class PlantPowerEnvironment
     private readonly Dictionary<string,State> _states;
     private double _previous;
 
-    public PlantPowerEnvironment(IEnumerable<EquipmentPowerProfile> profiles,double now){
+    public PlantPowerEnvironment(IEnumerable<EquipmentPowerProfile> profiles,double now=0){
         _states=profiles.ToDictionary(p=>p.TargetId,p=>new State(p));
         _previous=now;
     }

@@ -237,6 +237,18 @@ public sealed class SystemPointRegistry
     }
 
     /// <summary>
+    /// Sets one point's value from the given source through its device, as a batch of one, so it
+    /// takes the next system version like any other publication.
+    /// </summary>
+    public void SetSimulationValue(SystemPointId pointId, object value, SystemPointValueSource source)
+    {
+        SystemPointDefinition definition;
+        lock (_syncRoot) definition = _definitions[pointId];
+        PublishDeviceValues(definition.DeviceId,
+            new Dictionary<string, object> { [definition.LocalPointId] = value }, source, "Simulation");
+    }
+
+    /// <summary>
     /// Publishes a device-owned observation batch with a per-point quality/source/timestamp.
     /// Incompatible values are stored with an invalid quality without blocking other points.
     /// Publication is atomic per device.
