@@ -64,7 +64,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         if (!string.IsNullOrWhiteSpace(logicViewId))
         {
             var logicView = design.LogicViewRoots
-                .SelectMany(Descendants)
+                .SelectMany(FlattenPlantLogicItems)
                 .FirstOrDefault(item => string.Equals(item.Id, logicViewId, StringComparison.Ordinal));
             design.SelectLogicView(logicView);
         }
@@ -115,7 +115,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         {
             // ToArray takes a snapshot first, because expanding a section can add new elements to
             // the visual tree while it is being enumerated.
-            foreach (var expander in AllVisualDescendants<System.Windows.Controls.Expander>(page)
+            foreach (var expander in FindDescendants<System.Windows.Controls.Expander>(page)
                 .Where(item => item.Name.EndsWith("Section", StringComparison.Ordinal)).ToArray())
                 expander.IsExpanded = true;
             page.UpdateLayout();
@@ -123,7 +123,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         // When there is no injection model, the fault-injection panels have nothing to show, so
         // their parent grids are collapsed to remove the empty space from the capture.
         if (viewModel.Injection is null)
-            foreach (var panel in AllVisualDescendants<AlarmFaultInjectionPanel>(page))
+            foreach (var panel in FindDescendants<AlarmFaultInjectionPanel>(page))
             {
                 if (System.Windows.Media.VisualTreeHelper.GetParent(panel) is System.Windows.Controls.Grid parent)
                     parent.Visibility = System.Windows.Visibility.Collapsed;
@@ -133,7 +133,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             // This uses the same predicate as the focus branch below, so expanding and focusing
             // both target the first compressor whose economizer is a heat exchanger with
             // heat-exchanger content.
-            var economizer = AllVisualDescendants<System.Windows.Controls.Expander>(page)
+            var economizer = FindDescendants<System.Windows.Controls.Expander>(page)
                 .FirstOrDefault(item => item.DataContext
                     is PlantCompressorConfigurationItem { IsHeatExchangerEconomizer: true } &&
                     item.Content is System.Windows.FrameworkElement
@@ -149,7 +149,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         // explicit offset.
         if (focusFirstHeatExchanger)
         {
-            AllVisualDescendants<System.Windows.Controls.Expander>(page)
+            FindDescendants<System.Windows.Controls.Expander>(page)
                 .FirstOrDefault(item => item.DataContext
                     is PlantCompressorConfigurationItem { IsHeatExchangerEconomizer: true } &&
                     item.Content is System.Windows.FrameworkElement
@@ -159,7 +159,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         }
         else if (focusFirstFlashTankLiquidLines)
         {
-            AllVisualDescendants<System.Windows.FrameworkElement>(page)
+            FindDescendants<System.Windows.FrameworkElement>(page)
                 .FirstOrDefault(item => item.DataContext is PlantEconomizerConfigurationItem
                 { IsFlashTank: true })
                 ?.BringIntoView();
@@ -167,21 +167,21 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         }
         else if (focusFirstCircuitRefrigerantLevel)
         {
-            AllVisualDescendants<System.Windows.FrameworkElement>(page)
+            FindDescendants<System.Windows.FrameworkElement>(page)
                 .FirstOrDefault(item => item.DataContext is PlantCondenserLevelConfigurationItem)
                 ?.BringIntoView();
             page.UpdateLayout();
         }
         else if (focusFirstPressureRatioRelief)
         {
-            AllVisualDescendants<System.Windows.FrameworkElement>(page)
+            FindDescendants<System.Windows.FrameworkElement>(page)
                 .FirstOrDefault(item => item.DataContext is PlantPressureRatioReliefConfigurationItem)
                 ?.BringIntoView();
             page.UpdateLayout();
         }
         else if (focusFirstCoolingTower)
         {
-            AllVisualDescendants<System.Windows.FrameworkElement>(page)
+            FindDescendants<System.Windows.FrameworkElement>(page)
                 .FirstOrDefault(item => item.DataContext is PlantCoolingTowerConfigurationItem)
                 ?.BringIntoView();
             page.UpdateLayout();
@@ -201,7 +201,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             // The button is matched by comparing its content with the localized resource for the
             // key, so it relies on the English resources loaded earlier and on the button content
             // being that same resource value.
-            var action = AllVisualDescendants<System.Windows.Controls.Button>(page)
+            var action = FindDescendants<System.Windows.Controls.Button>(page)
                 .FirstOrDefault(button => button.IsVisible &&
                     Equals(button.Content, System.Windows.Application.Current.FindResource(focusActionKey)))
                 ?? throw new InvalidOperationException("Missing visible section action: " + focusActionKey);
@@ -210,7 +210,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             // Bringing the button into view can scroll some viewers sideways; resetting every
             // horizontal offset to zero keeps the screenshot aligned to the left edge, and the
             // bounds check below then measures the button in that final position.
-            foreach (var scrollViewer in AllVisualDescendants<System.Windows.Controls.ScrollViewer>(page))
+            foreach (var scrollViewer in FindDescendants<System.Windows.Controls.ScrollViewer>(page))
                 scrollViewer.ScrollToHorizontalOffset(0);
             page.UpdateLayout();
             var bounds = action.TransformToAncestor(page).TransformBounds(
@@ -244,14 +244,14 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         SystemIntegrationViewModel viewModel,
         string path,
         int workspaceIndex,
-        bool darkTheme = true,
+        bool useDarkTheme = true,
         int width = 1600,
         int height = 980)
     {
         if (System.Windows.Application.Current is not null)
             System.Windows.Application.Current.ShutdownMode =
                 System.Windows.ShutdownMode.OnExplicitShutdown;
-        new ThemeService().ApplyTheme(darkTheme);
+        new ThemeService().ApplyTheme(useDarkTheme);
         EnsureEnglishResources();
         // The same background brush is given to both the page and the window, so transparent areas
         // do not render as black in the PNG. Black is used only when the resource cannot be found.
@@ -332,7 +332,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
     {
         if (System.Windows.Application.Current is not null)
             System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-        services.GetRequiredService<IThemeService>().ApplyTheme(darkTheme: true);
+        services.GetRequiredService<IThemeService>().ApplyTheme(isDarkMode: true);
         var quality = services.GetRequiredService<PlantControlQualityMonitorService>();
         // The quality monitor is reset to its recommended settings so every capture starts from
         // the same state, whatever an earlier check left behind.

@@ -83,7 +83,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
                 && revision == PreparedSystemRevision.Current, $"signals={verification.Signals.Count}; graph={verification.GraphFrames}; compressor steps={verification.CompressorFrames}");
             var tested = Path.Combine(work, "ReplayTestedSystem.quavodor");
             var save = packages.SaveTestedProject(tested);
-            var lifecycle = packages.Load(tested, startPublication: false);
+            var lifecycle = packages.Load(tested);
             var savedReference = lifecycle.Package?.ReferenceTest;
             Add(checks, failures, "Saved tested project verifies without external replay files", save.Succeeded && savedReference != null && PortableReplayVerifier.Verify(savedReference, CancellationToken.None).Succeeded, Describe(save));
             var designer = new VisualIntegrationDesignerViewModel(env.Graph, env.Library, packages, env.Topology, new PlantIntegrationGraphComposer(), env.Registry);
@@ -102,7 +102,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
                 {
                     case "power": records2.First(r => r.Behavior != null).Behavior!.Values["ActualPowerKW"] += 7; break;
                     case "state": records2.First(r => r.Behavior != null).Behavior!.State = CompressorState.FAULT; break;
-                    case "quality": var point = records2.First(r => r.Graph != null).Graph!.ExpectedOutputs.First(); point.Value.Quality = point.Value.Quality == SystemPointQuality.Good ? SystemPointQuality.BadSensor : SystemPointQuality.Good; break;
+                    case "quality": var point = records2.First(r => r.Graph != null).Graph!.ExpectedOutputs.First(); point.Value.Quality = point.Value.Quality == SystemPointQuality.Good ? SystemPointQuality.Bad : SystemPointQuality.Good; break;
                     case "missing-input": records2.First(r => r.Graph != null).Graph!.Inputs.Clear(); break;
                     case "missing-output": records2.First(r => r.Graph != null).Graph!.ExpectedOutputs.Clear(); break;
                     case "missing-frame": records2.RemoveAt(records2.Count - 1); break;
@@ -175,19 +175,21 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         {
             // Only time-based tables with at least one point are rescaled; a non-positive maximum
             // time would divide by zero or flip signs, so it is skipped.
-            if (table.LookupMode != StateLookupMode.TimeBased || table.DataPoints.Count == 0) return;
+            if (table.LookupMode != LookupMode.TimeBasedInterpolation || table.DataPoints.Count == 0) return;
             var scale = table.DataPoints.Max(p => p.TimeInState); if (scale <= 0) return;
             // Rescales every TimeInState so the longest becomes 2 seconds, e.g. points at 30 and
             // 60 become 1 and 2, letting all states be reached within a 70-second run.
             foreach (var point in table.DataPoints) point.TimeInState *= 2 / scale;
         }
         StateBasedSimulationEngine CreateEngine() =>
-            TelteRex.Services.StateBasedSimulationEngine.RestoreForReplay(tables, new EngineReplayState { CurrentState = CompressorState.STOPPED, TransitionArmed = false });
+            TelteRex.Services.StateBasedSimulationEngine.RestoreForReplay(tables, new BehaviorReplayState { Machine = new() { State = CompressorState.IDLE } });
         foreach (var table in tables.Tables.Values) Compress(table);
-        // Three copies of the running table become regimes with shifted demand mappings, e.g.
-        // index 0 maps demand 100 to 88 and index 2 maps it to 86, clamped to 0..100.
-        var template = tables.Tables[CompressorState.RUNNING]; template.Regimes = Enumerable.Range(0, 3).Select(index =>
-            { var r = ProjectSystemDesignService.Copy(template); r.Regimes = []; Compress(r); foreach (var point in r.DataPoints) point.Demand = Math.Clamp(24 + index + point.Demand * (64 - index) / 100, 0, 100); return r; }).ToList();
+        // Three copies of the running points are appended, each with a shifted demand mapping
+        // (e.g. index 0 maps demand 100 to 88 and index 2 maps it to 86, clamped to 0..100), and
+        // each copy becomes an equally weighted regime without load bounds, so regimes are drawn
+        // at random.
+        var template = tables.Tables[CompressorState.RUNNING]; var runningPoints = template.DataPoints.ToList(); template.Regimes = Enumerable.Range(0, 3).Select(index =>
+            { var start = template.DataPoints.Count; foreach (var point in ProjectSystemDesignService.Copy(runningPoints)) { point.Demand = Math.Clamp(24 + index + point.Demand * (64 - index) / 100, 0, 100); template.DataPoints.Add(point); } return new RunningRegime { Name = $"Regime {index + 1}", Weight = 1, PointIndexes = Enumerable.Range(start, runningPoints.Count).ToList() }; }).ToList();
         var first = CreateEngine();
         // The result is discarded; creating an engine here checks that restoring twice from the
         // same tables succeeds before the first engine starts consuming random draws.
@@ -214,7 +216,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         Add(checks, failures, "Warm replay restores all six states, blends, filters and random regime position independently of wall time", repeatable && observed.Count == 6 && first.CaptureReplayState().RandomDraws > 2,
             string.Join(",", observed));
         first.Reset(now);
-        // This engine is freshly restored in STOPPED state; after its reset, the first engine must
+        // This engine is freshly restored in IDLE state; after its reset, the first engine must
         // match it step for step despite the fault and power history.
         var cold = CreateEngine();
         bool coldRepeat = true;

@@ -1,3 +1,4 @@
+using System.IO;
 using TelteRex.Models;
 using TelteRex.ViewModels;
 #pragma warning disable CA1416

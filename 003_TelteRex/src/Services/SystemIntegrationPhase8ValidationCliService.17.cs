@@ -13,7 +13,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
  {
   // These providers let the package service capture the registry state and mapping readiness.
   // Recorded reference tests then carry the preparation they ran against.
-  var packages=env.Packages;packages.RuntimePreparationCheck=env.Registry.HasUnassignedMappings;packages.RuntimeInitialStateProvider=()=>JsonSerializer.SerializeToNode(env.Registry.CreateSnapshot(),JsonOptions)!;
+  var packages=env.Packages;packages.RuntimePreparationCheck=equipment=>compressors.Compressors.Select(c=>c.CheckReferencePreparation(equipment)).FirstOrDefault(s=>s!=null);packages.RuntimeInitialStateProvider=()=>JsonSerializer.SerializeToNode(env.Registry.CreateSnapshot(),JsonOptions)!;
   runner.ReferencePreparationProvider=packages.CaptureReferencePreparation;runner.ReferenceExecutionSignatureProvider=packages.ReferenceExecutionSignature;
   runner.ReferenceTestRecorded+=packages.RecordReferenceTest;
   // The plan is copied, so the caller's plan stays as it was. A single 5 s phase at 0% load with
@@ -22,6 +22,16 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
   plan.InjectionDrafts=[];plan.AcceptanceCriteria=[new(){Id="runtime",Name="No runtime failures",Kind=PlantTestCriterionKind.NoRuntimeFailures}];
   // At 0.1 s per sample, the 5 s phase gives about 50 samples per run.
   plan.Evidence.SampleIntervalSeconds=0.1;var previousPlan=packages.PlantTestPlanProvider;packages.PlantTestPlanProvider=()=>plan;
+  // One cycle at the start gives the preflight current values; 55 cycles of 100 ms then carry the
+  // run past the 5 s phase. The result is the reference the package service recorded, or null
+  // when the run did not start.
+  ProjectReferenceTest? ExecuteTest(CompressorsViewModel compressors,PlantTestRunnerService runner,SystemIntegrationProjectPackageService packages,PlantTestPlan plan,DateTime start)
+  {
+   env.Runtime.ExecuteCycle(start);
+   if(!runner.Start(plan,false,out var message)){Add(checks,failures,"Repeated reference test starts",false,message);return null;}
+   for(int tick=1;tick<=55;tick++)env.Runtime.ExecuteCycle(start.AddMilliseconds(tick*100.0));
+   return packages.LatestReferenceTest;
+  }
   try{
    var first=ExecuteTest(compressors,runner,packages,plan,now);
    Add(checks,failures,"Completed test captures all measured result samples",
@@ -70,7 +80,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
    for(int index=0;index<variations.Length;index++)
    {
     var id=variations[index];var changed=ProjectSystemDesignService.Copy(second);var trace=changed.ResultTrace;int Column(string channel)=>Array.IndexOf(trace.ChannelIds,channel);
-    var records=ProjectResultTraceRecorder.Read(trace).ToList();
+    var records=ProjectResultTraceRecorder.Read(trace,CancellationToken.None).ToList();
     // The default expectation is "Unavailable". Cases that change a measurement or outcome expect
     // "Different", and cases that break compatibility of preparation, engine, time grid or phase
     // expect "Incompatible".

@@ -311,7 +311,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "complete-chiller-plant",
             null,
             topology,
-            strict: true);
+            preflight: true);
 
         // Compile, save and load diagnostics are joined into one string in that order; an empty
         // string means none were reported.

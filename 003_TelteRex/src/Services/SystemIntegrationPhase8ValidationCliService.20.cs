@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Text.Json;

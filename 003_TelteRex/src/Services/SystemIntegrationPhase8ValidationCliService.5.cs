@@ -29,8 +29,8 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "VTX1600",
             "R134a",
             compressorCount: 3,
-            fanBankCapacities: new[] { 1, 1, 1 },
-            condenserType: "FlashTank");
+            circuitAssignments: new[] { 1, 1, 1 },
+            economizerType: "FlashTank");
         // Cleared before the flash-tank settings are replaced below, so this economizer is run
         // without a solenoid valve.
         modulatingFlashTank.Circuits[0].Economizers[0].HasSolenoidValve = false;
@@ -263,8 +263,8 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "VTS350",
             "R134a",
             compressorCount: 3,
-            fanBankCapacities: new[] { 1, 1, 1 },
-            condenserType: "HeatExchanger");
+            circuitAssignments: new[] { 1, 1, 1 },
+            economizerType: "HeatExchanger");
         // Each call gives a compressor two numbered slots and a temperature point, for example 1
         // and 2 for compressor 1 up to 5 and 6 for compressor 3; only compressor 1 has a bypass.
         ConfigureHeatInstance(air350.Compressors[0], 1, 1, "EnteringCondenserWaterTemperature", 2, bypass: true);
@@ -316,15 +316,15 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             "TTS350",
             "R515B",
             compressorCount: 4,
-            fanBankCapacities: new[] { 1, 1, 2, 2 },
-            condenserType: "HeatExchanger");
+            circuitAssignments: new[] { 1, 1, 2, 2 },
+            economizerType: "HeatExchanger");
         // The numbering continues the pattern of example 2, with slots 7 and 8 and the
         // TemperatureInput6 point added for the fourth compressor. None of the four has a bypass.
         ConfigureHeatInstance(tts350.Compressors[0], 1, 1, "EnteringCondenserWaterTemperature", 2, bypass: false);
         ConfigureHeatInstance(tts350.Compressors[1], 2, 3, "LeavingCondenserWaterTemperature", 4, bypass: false);
         ConfigureHeatInstance(tts350.Compressors[2], 3, 5, "AmbientTemperature", 6, bypass: false);
         ConfigureHeatInstance(tts350.Compressors[3], 4, 7, "TemperatureInput6", 8, bypass: false);
-        // One fan bank per circuit, whereas fanBankCapacities above holds four entries, grouping
+        // One fan bank per circuit, whereas circuitAssignments above holds four entries, grouping
         // compressors 1 and 2 and then 3 and 4.
         tts350.FanBanks =
         [

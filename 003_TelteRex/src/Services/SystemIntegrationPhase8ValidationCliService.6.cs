@@ -238,15 +238,15 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         int pressureAnalogInputChannel,
         string temperaturePoint,
         int superheatAnalogInputChannel,
-        bool hasSolenoid = false,
+        bool bypass = false,
         int solenoidChannel = 1)
     {
         // Every point id here is fixed to the first I/O module ("water-loop-io"), even when a
-        // second module exists. The solenoid command id is set even when hasSolenoid is false. The
+        // second module exists. The solenoid command id is set even when bypass is false. The
         // superheat id is set but not published.
         compressor.HeatExchangerEconomizer = new ProjectCompressorHeatExchangerEconomizerDefinition
         {
-            HasSolenoidValve = hasSolenoid,
+            HasSolenoidValve = bypass,
             Settings = new ProjectHeatExchangerEconomizerSettings
             {
                 StepperCommandPointId = $"water-loop-io/points/AnalogOutput{analogOutputChannel}",

@@ -374,7 +374,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             !viewModel.IsPlantConfigurationOpen &&
             viewModel.IsSignalCanvasVisible &&
             viewModel.IsEditMode &&
-            environment.Graph.State == ReusableGraphState.Active &&
+            environment.Graph.State == VisualGraphLifecycleState.Active &&
             viewModel.SignalNodes.Count > 0 &&
             environment.Graph.ActiveSignature == activeSignatureBeforeApply &&
             viewModel.PlantConfigurationStatus.StartsWith("Applied topology", StringComparison.Ordinal),
@@ -680,7 +680,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             },
             "percent",
             "Ratio",
-            ReusableBlockStatePolicy.Stateless);
+            ReusableBlockStatePolicy.Stateless, 0d, null);
         var lowLevel = ReusableBlockEvaluator.Evaluate(evaporatorExpression, new Dictionary<string, ReusableSignalValue>
         {
             ["MassFlow"] = ReusableSignalValue.Number(2, "kg_s", "MassFlow", SystemPointQuality.Good),

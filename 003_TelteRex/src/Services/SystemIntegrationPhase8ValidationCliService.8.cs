@@ -150,7 +150,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         environment.Runtime.QueueExternalWrite(
             iO,
             2,
-            NamedPointRegisterCodec.Encode(100, "PercentToRaw920"),
+            NamedPointRegisterCodec.Encode(100, "PercentToRaw920", null, 0),
             "CoolingTowerTemperatureValidation");
         environment.Runtime.QueueExternalWrite(iO, 3, 0, "CoolingTowerTemperatureValidation");
         environment.Runtime.QueueExternalWrite(iO, 20, IoRegisterCodec.EncodeTemperatureCelsius(24), "CoolingTowerTemperatureValidation");
@@ -189,12 +189,12 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         environment.Runtime.QueueExternalWrite(
             iO,
             3,
-            NamedPointRegisterCodec.Encode(100, "PercentToRaw920"),
+            NamedPointRegisterCodec.Encode(100, "PercentToRaw920", null, 0),
             "CoolingTowerTemperatureValidation");
         environment.Runtime.QueueExternalWrite(
             iO,
             31,
-            NamedPointRegisterCodec.Encode(100, "EngineeringToRawLinear"),
+            NamedPointRegisterCodec.Encode(100, "EngineeringToRawLinear", null, 0),
             "CoolingTowerTemperatureValidation");
         // Both closures are held for another 120 s before register 18 is read, so the reading
         // reflects the settled bypass state.
@@ -289,7 +289,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         environment.Runtime.QueueExternalWrite(
             iO,
             25,
-            NamedPointRegisterCodec.Encode(80, "EngineeringToRawLinear"),
+            NamedPointRegisterCodec.Encode(80, "EngineeringToRawLinear", null, 0),
             "CompleteSequenceValidation");
         var timestamp = DateTime.UnixEpoch;
         // The bound is inclusive, so this runs 1802 cycles, or 180.2 simulated seconds. That

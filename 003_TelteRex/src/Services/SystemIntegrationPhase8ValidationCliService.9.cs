@@ -281,7 +281,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
 									Demand = 50,
 									Values = new Dictionary<string, double>
 									{
-										[nameof(CompressorMonitorData.ActualPowerKW)] =
+										["ActualPowerKW"] =
 											state == CompressorState.IDLE ? 0 : 75
 									}
 								}
@@ -564,7 +564,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
 		var controlQuality = new PlantControlQualityMonitorService(
 			registry, runtime, reusableRuntime, topologyService, graph, signals);
 		var bindings = new EquipmentBindingCompiler(signals, registry);
-		var bindingRuntime = new EquipmentBindingRuntimeService(runtime, registry, signals, enableLive: true);
+		var bindingRuntime = new EquipmentBindingRuntimeService(runtime, registry, signals, trackPreparationChanges: true);
 		var protocolCompiler = new ProtocolProjectionCompiler(signals, registry);
 		var protocolRuntime = new ProtocolProjectionRuntimeService(runtime, signals, registry);
 		// offlineTransports inverts into the service's enable flag, so passing true turns off real

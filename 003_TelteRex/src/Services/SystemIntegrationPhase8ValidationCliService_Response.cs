@@ -21,7 +21,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         // link fails the whole run rather than one check.
         var outlet = graph.Links.Single(link => link.Id == "link-evaporator-circuit-1-b-level-flow-out");
         var reverseFlow = graph.Links
-            .Where(link => link.TargetNodeId == outlet.SourceNodeId && link.TargetSignal == "InflowKgPerSecond")
+            .Where(link => link.TargetNodeId == outlet.SourceNodeId && link.TargetPort == "InflowKgPerSecond")
             .ToArray();
         // Passes if the outlet draws straight from a suction-flow node, or from the circuit
         // outflow block when every inflow into that block comes from a suction-flow node. An
@@ -136,9 +136,9 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             => new CompiledReusableNode("component", "component", library.Get(block), [],
                 new Dictionary<string, int>(), parameters, unit, dimension,
                 ReusableBlockStatePolicy.ResetOnActivation, 0.25, null);
-        // Vessel outputs are read each call: Value is the raw inventory level, SecondaryValue the
-        // inlet flow and TertiaryValue the residual at the level bound. The published level comes
-        // from the sensor block.
+        // Vessel outputs are read each call: LevelPercent is the raw inventory level and
+        // BoundaryResidual the residual at the level bound; the inlet flow is the vessel's
+        // MassFlowIn input. The published level comes from the sensor block.
         double Step(double position, double suction, bool outlet)
         {
             // The simulated clock starts at the Unix epoch and moves 0.25 s per call, so 100 calls
@@ -148,10 +148,10 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
             var actual = ReusableBlockEvaluator.Evaluate(valveNode, inputs, new ReusableNodeState(), time).Value;
             actual = ReusableBlockEvaluator.Evaluate(actuator, inputs, actuatorState, time).Value;
             var measured = ReusableBlockEvaluator.Evaluate(sensor, inputs, sensorState, time).Value;
-            var outcome = ReusableBlockEvaluator.Evaluate(vessel, inputs, vesselState, time);
-            raw = outcome.Value;
-            inflow = outcome.SecondaryValue;
-            residual = outcome.TertiaryValue;
+            var outcome = ReusableBlockEvaluator.EvaluateOutputs(vessel, inputs, vesselState, time);
+            raw = outcome["LevelPercent"].Value;
+            inflow = inputs.TryGetValue("MassFlowIn", out var feed) ? feed.Value : 0;
+            residual = outcome["BoundaryResidual"].Value;
             level = measured;
             seconds += 0.25;
             return actual;
