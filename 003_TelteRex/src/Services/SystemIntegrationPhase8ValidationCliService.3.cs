@@ -59,7 +59,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
     /// <summary>
     /// The default run, with no mode option: a water-cooled three-compressor reference applied,
     /// composed, compiled and captured as the reference project, then the shared project contract,
-    /// the unified level editor, the equipment environment round trip, logical roles and protocol
+    /// the project folders and evidence paths, the unified level editor, the equipment environment round trip, logical roles and protocol
     /// adapters, the water-cooled fixture matrix, the circuit level response and the final-phase
     /// reference examples, and last the control-quality monitor render.
     /// </summary>
@@ -84,6 +84,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         referencePackage.PlantTopology = reference;
 
         ValidateSharedProjectContract(checks, failures, work);
+        ValidateProjectPaths(checks, failures, work);
         ValidateUnifiedLevelEditor(work, checks, failures);
         ValidateEquipmentEnvironmentRoundTrip(work, referencePackage, checks, failures);
         ValidateLogicalRolesAndProtocolAdapters(environment, referencePackage, prefix, checks, failures);
