@@ -198,7 +198,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
     {
         // Optional points that were never resolved are skipped.
         if (point is null) return;
-        var raw = NamedPointRegisterCodec.Encode(value, point.Encoding, point.BitIndex);
+        var raw = NamedPointRegisterCodec.Encode(value, point.Encoding, point.BitIndex, 0);
         // A refused write stops validation here, so later reads never run against unseeded
         // registers.
         if (!a.runtime.QueueExternalWrite(point.Target.DeviceId, point.Target.RegisterOffset, raw, "Phase10Seed"))

@@ -24,7 +24,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         }
 
         var plan = _plans.LoadDefaultOrCreate();
-        var validation = _plans.Validate(plan, validateProject: true);
+        var validation = _plans.Validate(plan, preflight: true);
         Check("Checked-in plant test plan passes schema and point preflight",
             validation.Succeeded,
             $"diagnostics={validation.Diagnostics.Count}; errors={validation.Diagnostics.Count(item => item.Severity == PlantTestDiagnosticSeverity.Error)}.");
@@ -80,7 +80,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         // Passing the plan through a project package checks the same load path the workspace uses
         // for saved projects.
         var unitPackage = new SystemIntegrationProjectPackage { SystemDesign = new ProjectSystemDesign() };
-        ProjectSystemDesignService.CaptureTest(unitPackage, plan, overwrite: true);
+        ProjectSystemDesignService.CaptureTest(unitPackage, plan, updateDesign: true);
         workspace.LoadProjectPlan(unitPackage, string.Empty);
         // Imperial is selected before the display values are read, so the display properties
         // return °F, TR and lb/s.
@@ -205,12 +205,12 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         var topologyPlan = _plans.Clone(plan);
         // The cloned plan is aligned to the active topology, including its condenser type, so the
         // corrected state below can validate cleanly.
-        PlantTestSystemDesign.Apply(topologyPlan, _topology.Active, applyTopologyControls: true);
+        PlantTestSystemDesign.Apply(topologyPlan, _topology.Active, includeMappings: true);
         topologyPlan.CondenserType = _topology.Active.CondenserType == PlantCondenserType.WaterCooled
             ? PlantTestCondenserType.WaterCooled
             : PlantTestCondenserType.AirCooled;
         var topologyPackage = new SystemIntegrationProjectPackage { SystemDesign = new ProjectSystemDesign() };
-        ProjectSystemDesignService.CaptureTest(topologyPackage, topologyPlan, overwrite: true);
+        ProjectSystemDesignService.CaptureTest(topologyPackage, topologyPlan, updateDesign: true);
         workspaceValidation.LoadProjectPlan(topologyPackage, string.Empty);
         // Clearing the required project id keeps validation from failing on a project mismatch, so
         // only the condenser type decides the badge.
@@ -341,6 +341,11 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         // within the 0.25 °C and 0.2 °C tolerances checked below.
         plan.ThermalResponse.EvaporatorReturnTimeConstantSeconds = 20;
         plan.ThermalResponse.CondenserLeavingTimeConstantSeconds = 20;
+        var a = new PointContext { registry = registry, runtime = runtime };
+        CompiledPlantTestPoint R(string value) => Point(value, ref a);
+        CompiledPlantTestPoint O(string value) => OptionalPoint(value, ref a);
+        void Write(CompiledPlantTestPoint point, double value) => Seed(point, value, ref a);
+        double Register(CompiledPlantTestPoint point) => Read(point, ref a);
         var compiled = new CompiledPlantTestPlan(
             R(plan.PointMappings.EvaporatorEnteringTemperature), R(plan.PointMappings.EvaporatorLeavingTemperature),
             R(plan.PointMappings.EvaporatorFlowPercent), O(plan.PointMappings.RefrigerantLevelPercent),
@@ -365,7 +370,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         var node = new PlantTestRuntimeNode(plan, compiled, owner, start);
         runtime.ConfigureProgram(new[] { node });
         for (var index = 1; index <= 3000; index++) runtime.ExecuteCycle(start.AddMilliseconds(index * 100.0));
-        var snapshot = runtime.CaptureRegisterSnapshot();
+        a.snapshot = runtime.CaptureRegisterSnapshot();
         var senseBefore = Register(compiled.EvaporatorEntering);
         var flow = Register(compiled.EvaporatorFlowPercent);
         // Null for air-cooled plants, which have no condenser leaving water to check.

@@ -15,7 +15,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         using var runtime = new SystemIntegrationRuntimeService(TimeSpan.FromMilliseconds(100d), 256);
         var registry = new SystemPointRegistry();
         // The instance is discarded and kept only for its constructor's effect on the registry and
-        // runtime. Registry.Require below depends on those points existing.
+        // runtime. The point lookups below depend on those points existing.
         _ = new SystemPointFoundationService(registry, runtime);
         var graphCompiler = new ReusableIntegrationGraphCompiler(
             registry,
@@ -118,7 +118,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         // The graph is activated before the Plant Test claims its points. The flow output is
         // therefore already driven by Signal Logic, and the trace can show it being overridden by
         // the Plant Test owner.
-        reusableRuntime.Activate(compile.Plan, force: false);
+        reusableRuntime.Activate(compile.Plan, preserveCompatibleState: false);
         var ioDevice = SystemPointFoundationService.IoDeviceId;
         // Works on a clone so the caller's plan keeps its own phases and thermal response.
         var plan = Clone(source);
@@ -138,33 +138,33 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         // A short flow time constant lets the flow stimulus move noticeably within one simulated
         // second.
         plan.ThermalResponse.EvaporatorFlowTimeConstantSeconds = .1d;
+        var a = new PointContext { registry = registry, runtime = runtime };
         var compiled = new CompiledPlantTestPlan(
-            registry.Require(plan.PointMappings.EvaporatorEnteringTemperature),
-            registry.Require(plan.PointMappings.EvaporatorLeavingTemperature),
-            registry.Require(plan.PointMappings.EvaporatorFlowPercent),
-            registry.Require(plan.PointMappings.RefrigerantLevelPercent),
-            registry.Require(plan.PointMappings.EnableRequest),
-            registry.Require(plan.PointMappings.ChillerReady),
-            registry.Require(plan.PointMappings.CondenserEnteringTemperature),
-            registry.Require(plan.PointMappings.CondenserLeavingTemperature),
-            registry.Require(plan.PointMappings.CondenserFlowPercent),
-            registry.Require(plan.PointMappings.AmbientTemperature),
+            Point(plan.PointMappings.EvaporatorEnteringTemperature, ref a),
+            Point(plan.PointMappings.EvaporatorLeavingTemperature, ref a),
+            Point(plan.PointMappings.EvaporatorFlowPercent, ref a),
+            OptionalPoint(plan.PointMappings.RefrigerantLevelPercent, ref a),
+            Point(plan.PointMappings.EnableRequest, ref a),
+            Point(plan.PointMappings.ChillerReady, ref a),
+            OptionalPoint(plan.PointMappings.CondenserEnteringTemperature, ref a),
+            OptionalPoint(plan.PointMappings.CondenserLeavingTemperature, ref a),
+            OptionalPoint(plan.PointMappings.CondenserFlowPercent, ref a),
+            OptionalPoint(plan.PointMappings.AmbientTemperature, ref a),
             true);
         var plantTestOwner = new OutputOwner(
             "phase10-plant-test-water-confirmation",
             OutputOwnerKind.PlantTest);
-        CompiledPlantTestClaim? claimDiagnostic = null;
+        OutputOwnershipDiagnostic? claimDiagnostic = null;
         // Stops at the first claim that fails because All short-circuits. claimDiagnostic
-        // therefore holds that first failing claim only.
+        // therefore holds the diagnostic of that first failing claim only.
         bool ClaimBoth(CompiledPlantTestClaim claim)
         {
-            var result = runtime.Ownership.Claim(claim.Target, plantTestOwner);
-            if (result.IsSuccess)
+            if (runtime.Ownership.Activate(claim.Target, plantTestOwner, claim.WriteMask, out var diagnostic))
             {
                 return true;
             }
 
-            claimDiagnostic = claim;
+            claimDiagnostic = diagnostic;
             return false;
         }
 

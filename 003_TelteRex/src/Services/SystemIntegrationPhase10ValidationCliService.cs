@@ -24,9 +24,9 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         var cold = new PlantTestPlan { Design = new PlantTestDesignDefinition
         {
             FullLoadCapacityKw = 1406.74113682668,
-            EvaporatorEnteringCelsius = F(88),
-            EvaporatorLeavingCelsius = F(74),
-            EvaporatorFlowKgPerSecond = SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial),
+            EvaporatorEnteringCelsius = Fahrenheit(88),
+            EvaporatorLeavingCelsius = Fahrenheit(74),
+            EvaporatorFlowKgPerSecond = ViewModels.SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial),
         }};
         cold.BuildingEnvironment.Enabled = true;
         // The assertions below read the clone, so seeding from the machine design is expected by
@@ -36,10 +36,10 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         // The campus is sized at three machines. 3 × 1406.74 = 4220.22 kW (1200 TR). Water volume
         // holds 600 seconds of campus flow at the design density.
         add("Campus design: 400 TR 88/74 F machine seeds matching temperatures and larger campus", building.UseMachineDesignTemperatures
-            && !building.InitializeFromMachineDesign && Near(building.DesignLoadKw, 4220.22341048004)
-            && Near(building.FlowKgPerSecond, 3 * cold.Design.EvaporatorFlowKgPerSecond)
-            && Near(building.WaterVolumeM3, building.FlowKgPerSecond * 600 / cold.Design.Sizing.WaterDensityKgPerM3)
-            && Near(building.InitialSupplyCelsius, F(74)) && Near(building.InitialReturnCelsius, F(88)) && Near(building.SupplySetpointCelsius, F(74)),
+            && !building.InitializeFromMachineDesign && IsClose(building.DesignLoadKw, 4220.22341048004)
+            && IsClose(building.FlowKgPerSecond, 3 * cold.Design.EvaporatorFlowKgPerSecond)
+            && IsClose(building.WaterVolumeM3, building.FlowKgPerSecond * 600 / cold.Design.Sizing.WaterDensityKgPerM3)
+            && IsClose(building.InitialSupplyCelsius, Fahrenheit(74)) && IsClose(building.InitialReturnCelsius, Fahrenheit(88)) && IsClose(building.SupplySetpointCelsius, Fahrenheit(74)),
             $"campus={building.DesignLoadKw / 3.5168528420667:0.###} TR; initial supply/return/target=74/88/74 F; volume={building.WaterVolumeM3:0.###} m3.");
         var coldProject = new SystemIntegrationProjectPackage { SystemDesign = new ProjectSystemDesign() };
         ProjectSystemDesignService.CaptureTest(coldProject, cold, true);
@@ -49,8 +49,8 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         vm.LoadProjectPlan(coldProject, string.Empty, true);
         vm.SelectedUnitSystem = SystemPointDisplayUnitSystem.Imperial;
         add("Campus design: shared Imperial view shows 74/88/74 F with temperature link",
-            Near(vm.BuildingInitialSupplyDisplay, 74) && Near(vm.BuildingInitialReturnDisplay, 88)
-            && Near(vm.BuildingSetpointDisplay, 74) && vm.UseMachineDesignTemperatures
+            IsClose(vm.BuildingInitialSupplyDisplay, 74) && IsClose(vm.BuildingInitialReturnDisplay, 88)
+            && IsClose(vm.BuildingSetpointDisplay, 74) && vm.UseMachineDesignTemperatures
             && vm.IsBuildingTemperatureReadOnly && string.IsNullOrEmpty(vm.BuildingTemperatureReview), vm.BuildingMachineDesignSummary);
         var warm = _plans.Clone(cold);
         warm.Design.EvaporatorEnteringCelsius = 12;
@@ -63,19 +63,19 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         vm.RefreshSystemDesign(warmProject);
         var warmEdited = vm.CaptureProjectPlan();
         add("Campus design: linked temperatures follow design edits without resizing campus",
-            Near(warmEdited.BuildingEnvironment.InitialSupplyCelsius, 7) && Near(warmEdited.BuildingEnvironment.InitialReturnCelsius, 12)
-            && Near(warmEdited.BuildingEnvironment.SupplySetpointCelsius, 7) && Near(warmEdited.BuildingEnvironment.DesignLoadKw, building.DesignLoadKw)
-            && Near(warmEdited.BuildingEnvironment.FlowKgPerSecond, building.FlowKgPerSecond) && Near(warmEdited.BuildingEnvironment.WaterVolumeM3, building.WaterVolumeM3),
+            IsClose(warmEdited.BuildingEnvironment.InitialSupplyCelsius, 7) && IsClose(warmEdited.BuildingEnvironment.InitialReturnCelsius, 12)
+            && IsClose(warmEdited.BuildingEnvironment.SupplySetpointCelsius, 7) && IsClose(warmEdited.BuildingEnvironment.DesignLoadKw, building.DesignLoadKw)
+            && IsClose(warmEdited.BuildingEnvironment.FlowKgPerSecond, building.FlowKgPerSecond) && IsClose(warmEdited.BuildingEnvironment.WaterVolumeM3, building.WaterVolumeM3),
             "Shared design changed to 12/7 C and twice the machine rating; campus sizing retained.");
         // The order cold → warm → cold checks both directions in one view model. The final cold
         // load is also asserted, so stale warm values would fail.
         vm.LoadProjectPlan(coldProject, string.Empty, true);
-        var restoredCold = Near(vm.BuildingInitialReturnDisplay, 88) && Near(vm.BuildingInitialSupplyDisplay, 74);
+        var restoredCold = IsClose(vm.BuildingInitialReturnDisplay, 88) && IsClose(vm.BuildingInitialSupplyDisplay, 74);
         vm.LoadProjectPlan(warmProject, string.Empty, true);
-        var reappliedWarm = Near(vm.BuildingEnvironment.InitialReturnCelsius, 12) && Near(vm.BuildingEnvironment.InitialSupplyCelsius, 7);
+        var reappliedWarm = IsClose(vm.BuildingEnvironment.InitialReturnCelsius, 12) && IsClose(vm.BuildingEnvironment.InitialSupplyCelsius, 7);
         vm.LoadProjectPlan(coldProject, string.Empty, true);
         add("Campus design: switching warm and cold projects restores each temperature basis", restoredCold && reappliedWarm
-            && Near(vm.BuildingInitialReturnDisplay, 88) && coldProject.SystemDesign.Fingerprint == coldFingerprint, "Warm → cold → warm in one view model; no machine fingerprint changes or activation.");
+            && IsClose(vm.BuildingInitialReturnDisplay, 88) && coldProject.SystemDesign.Fingerprint == coldFingerprint, "Warm → cold → warm in one view model; no machine fingerprint changes or activation.");
         // The link is turned off before display values are set. While linked, the temperatures are
         // read-only and follow the design.
         vm.UseMachineDesignTemperatures = false;
@@ -99,8 +99,8 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         vm.BuildingEnabled = false;
         vm.BuildingEnabled = true;
         add("Campus design: custom temperatures survive disk, package, design refresh and mode toggles",
-            !vm.UseMachineDesignTemperatures && Near(vm.BuildingInitialSupplyDisplay, 76)
-            && Near(vm.BuildingInitialReturnDisplay, 90) && Near(vm.BuildingSetpointDisplay, 75)
+            !vm.UseMachineDesignTemperatures && IsClose(vm.BuildingInitialSupplyDisplay, 76)
+            && IsClose(vm.BuildingInitialReturnDisplay, 90) && IsClose(vm.BuildingSetpointDisplay, 75)
             && vm.BuildingEnvironment.WaterVolumeM3 == 123 && vm.BuildingEnvironment.OtherChillersCapacityKw == 900
             && vm.BuildingEnvironment.MachineFlowPercent == 50, "76/90/75 F custom values and campus equipment/storage inputs retained.");
         // This JSON has no link or initialize flags, so both must default to off for files saved
@@ -128,8 +128,8 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         vm.UseMachineDesignTemperatures = true;
         var repairedPlan = vm.CaptureProjectPlan();
         add("Campus design: explicit temperature link repairs screenshot without changing campus sizing",
-            hadReview && string.IsNullOrEmpty(vm.BuildingTemperatureReview) && Near(vm.BuildingInitialSupplyDisplay, 74)
-            && Near(vm.BuildingInitialReturnDisplay, 88) && Near(vm.BuildingSetpointDisplay, 74)
+            hadReview && string.IsNullOrEmpty(vm.BuildingTemperatureReview) && IsClose(vm.BuildingInitialSupplyDisplay, 74)
+            && IsClose(vm.BuildingInitialReturnDisplay, 88) && IsClose(vm.BuildingSetpointDisplay, 74)
             && vm.BuildingEnvironment.DesignLoadKw == 6300 && vm.BuildingEnvironment.FlowKgPerSecond == 180
             && vm.BuildingEnvironment.WaterVolumeM3 == 100 && vm.BuildingEnvironment.MachineFlowPercent == 50
             && !_plans.Validate(repairedPlan).Diagnostics.Any(d => d.Code == PlantTestDiagnosticCode.BuildingSetpointDesignValuesMismatch),
@@ -140,8 +140,8 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         // and the stored SI Celsius must come back unchanged.
         vm.SelectedUnitSystem = SystemPointDisplayUnitSystem.Metric; vm.SelectedUnitSystem = SystemPointDisplayUnitSystem.Engineering; vm.SelectedUnitSystem = SystemPointDisplayUnitSystem.Imperial;
         add("Campus design: temperature link persists and display unit changes do not alter SI",
-            reloadedLinked.BuildingEnvironment.UseMachineDesignTemperatures && Near(reloadedLinked.BuildingEnvironment.InitialReturnCelsius, F(88))
-            && vm.UseMachineDesignTemperatures && Near(vm.BuildingInitialReturnDisplay, 88) && Near(vm.BuildingEnvironment.InitialSupplyCelsius, F(74)),
+            reloadedLinked.BuildingEnvironment.UseMachineDesignTemperatures && IsClose(reloadedLinked.BuildingEnvironment.InitialReturnCelsius, Fahrenheit(88))
+            && vm.UseMachineDesignTemperatures && IsClose(vm.BuildingInitialReturnDisplay, 88) && IsClose(vm.BuildingEnvironment.InitialSupplyCelsius, Fahrenheit(74)),
             "Linked .modbustest save/load and Metric → Engineering → Imperial round trip.");
         // Zero capacity and equal zero temperatures give no usable design. Validation must report
         // this and leave initialization pending instead of seeding.
@@ -158,7 +158,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         savedSeed.BuildingEnvironment.Enabled = true;
         PlantTestBuildingDesignService.Apply(savedSeed.BuildingEnvironment, savedSeed.Design);
         add("Campus design: first enable uses current machine design rather than earlier draft defaults",
-            Near(savedSeed.BuildingEnvironment.DesignLoadKw, 4220.22341048004) && Near(savedSeed.BuildingEnvironment.InitialReturnCelsius, F(88)),
+            IsClose(savedSeed.BuildingEnvironment.DesignLoadKw, 4220.22341048004) && IsClose(savedSeed.BuildingEnvironment.InitialReturnCelsius, Fahrenheit(88)),
             "Disabled environment remains uninitialized while machine design is edited.");
     }
 
@@ -170,7 +170,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         plan.Design.FullLoadCapacityKw = 1406.74113682668;
         plan.Design.EvaporatorEnteringCelsius = 31.11111111111111;
         plan.Design.EvaporatorLeavingCelsius = 23.333333333333332;
-        plan.Design.EvaporatorFlowKgPerSecond = SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial);
+        plan.Design.EvaporatorFlowKgPerSecond = ViewModels.SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial);
         // DesignLoadKw is twice the machine rating (800 TR). Together with OtherChillersCapacityKw
         // at one more machine rating, installed cooling matches the campus load. Flow is three
         // times machine flow, and only the other chillers' flow is zero.

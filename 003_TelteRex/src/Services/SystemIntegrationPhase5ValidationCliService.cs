@@ -233,7 +233,7 @@ public sealed class SystemIntegrationPhase5ValidationCliService
         // which share this environment.
         graph.ReloadReferenceDraft();
 
-        graph.UseNamedFlowPoint(replaceConstant: true);
+        graph.UseNamedFlowPoint(useNamedPoint: true);
         var flowResult = graph.CompileDraft();
         Add(checks, failures, "A flow constant can be replaced with the named Design Water Flow point",
             flowResult.Succeeded && flowResult.Plan!.FlowSourceName.Contains("Design Water Flow", StringComparison.Ordinal)

@@ -150,11 +150,11 @@ public sealed class SystemIntegrationPhase6ValidationCliService
             new("Selection", evaluate("Select", new() { ["Condition"] = B(true), ["A"] = N(8), ["B"] = N(2) }, 8)),
             new("Limits", evaluate("Clamp", new() { ["Input"] = N(12), ["Minimum"] = N(4), ["Maximum"] = N(10) }, 10)),
             new("Logic", evaluate("AND", new() { ["A"] = B(true), ["B"] = B(false) }, 0)),
-            new("Timing", evaluate("OnDelay", new() { ["Input"] = B(false), ["Delay"] = new(0, ReusableSignalType.Number, "s", "Time", good) }, 0)),
-            new("Dynamics", evaluate("Lag", new() { ["Input"] = N(10), ["TimeConstant"] = new(0, ReusableSignalType.Number, "s", "Time", good) }, 10)),
+            new("Timing", evaluate("OnDelay", new() { ["Input"] = B(false), ["Delay"] = new(0, ReusableSignalType.Number, "s", "Time", good, "") }, 0)),
+            new("Dynamics", evaluate("Lag", new() { ["Input"] = N(10), ["TimeConstant"] = new(0, ReusableSignalType.Number, "s", "Time", good, "") }, 10)),
             new("State", evaluate("Latch", new() { ["Set"] = B(true), ["Reset"] = B(false) }, 1)),
             new("Hvac", evaluate("WaterLoop", new() { ["EnteringTemperature"] = N(12), ["Cooling"] = N(1200), ["Flow"] = N(60) }, 7.222169135212614)),
-            new("Reliability", evaluate("Fallback", new() { ["Primary"] = new(1, ReusableSignalType.Number, "unitless", "None", SystemPointQuality.Invalid), ["Fallback"] = N(7) }, 7)),
+            new("Reliability", evaluate("Fallback", new() { ["Primary"] = new(1, ReusableSignalType.Number, "unitless", "None", SystemPointQuality.Invalid, ""), ["Fallback"] = N(7) }, 7)),
             new("Advanced", evaluate("Formula", new() { ["A"] = N(2), ["B"] = N(4) }, 6, expression: formulas.Compile("A+B", ["A", "B"])))];
     }
     /// <summary>
@@ -190,8 +190,9 @@ public sealed class SystemIntegrationPhase6ValidationCliService
     {
         registry.PublishDeviceValues(new SystemDeviceId("water-loop-io"), new Dictionary<string, object> { ["DigitalInput3"] = true, ["DigitalInput4"] = false }, SystemPointValueSource.Simulation, "Phase6StaleProbe", SystemPointQuality.Stale);
         runtime.Activate(plan);
-        // An absent output point reads as Missing, so the probe fails rather than throws.
-        SystemPointQuality actual = registry.TryGetState(new SystemPointId("water-loop-io/points/DigitalInput5"), out SystemPointState? state) ? state.Quality : SystemPointQuality.Missing;
+        // An absent output point reads as Disabled, as the runtime reads unknown points, so the
+        // probe fails rather than throws.
+        SystemPointQuality actual = registry.TryGetState(new SystemPointId("water-loop-io/points/DigitalInput5"), out SystemPointState? state) ? state.Quality : SystemPointQuality.Disabled;
         return (actual == SystemPointQuality.Stale, $"stale fault contact propagated to aggregate output as {actual}.");
     }
     /// <summary>

@@ -91,7 +91,7 @@ public sealed class SystemIntegrationPhase7ValidationCliService
         // The float is read back with LittleEndian and LowWordFirst, so the check fails unless the
         // compiled output honours the byte and word order set in the graph.
         var floatResponse = RawModbusCodec.Decode(
-            new ReadOnlySpan<ushort>(new[] { responseMap[39], responseMap[40] }),
+            new[] { responseMap[39], responseMap[40] },
             RawRegisterValueType.Float32, RawByteOrder.LittleEndian, RawWordOrder.LowWordFirst);
         // The register is reinterpreted as signed so it can be compared with the raw temperature
         // register copied through to 40042.
@@ -306,7 +306,7 @@ public sealed class SystemIntegrationPhase7ValidationCliService
     {
         // The dark theme is applied before the page is built, so its resources resolve to dark
         // brushes.
-        new ThemeService().ApplyTheme(useDarkTheme: true);
+        new ThemeService().ApplyTheme(isDarkMode: true);
         var runtime = new SystemIntegrationRuntimeService();
         var water = new WaterLoopIntegrationService(runtime);
         var reusableRuntime = new ReusableIntegrationRuntimeService(registry);
