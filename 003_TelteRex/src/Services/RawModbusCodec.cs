@@ -29,7 +29,7 @@ public static class RawModbusCodec
         return type switch
         {
             RawRegisterValueType.Signed32 => unchecked((int)combined),
-            RawRegisterValueType.Float32 => BitConverter.Int32BitsToSingle(unchecked((int)combined)),
+            RawRegisterValueType.Float32 => (double)BitConverter.Int32BitsToSingle(unchecked((int)combined)),
             _ => combined
         };
     }

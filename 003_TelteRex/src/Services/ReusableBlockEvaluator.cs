@@ -1344,8 +1344,9 @@ internal static class ReusableBlockEvaluator
                 // stays on.
                 s.Auxiliary += dt; result = s.Auxiliary >= Value("Delay") ? 1 : 0; break;
             case "OffDelay":
-                if (Bool("Input")) { s.Auxiliary = 0; result = 1; break; }
-                s.Auxiliary += dt; result = s.Auxiliary < Value("Delay") ? 1 : 0; break;
+                // The output holds only after the input has been on since activation or reset.
+                if (Bool("Input")) { s.Auxiliary = 0; s.Boolean = true; result = 1; break; }
+                s.Auxiliary += dt; result = s.Boolean && s.Auxiliary < Value("Delay") ? 1 : 0; break;
             case "Debounce":
                 // Any input change restarts the stability timer; the output turns on only after
                 // the input has held true for the delay.

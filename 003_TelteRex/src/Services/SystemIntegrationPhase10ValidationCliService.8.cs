@@ -80,6 +80,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
                 {
                     Id = "enable-proof",
                     SourceNodeId = "point-water-enable",
+                    SourcePort = "Value",
                     TargetNodeId = "block-water-proof",
                     TargetPort = "Input"
                 },
@@ -87,6 +88,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
                 {
                     Id = "delay-proof",
                     SourceNodeId = "constant-proof-delay",
+                    SourcePort = "Value",
                     TargetNodeId = "block-water-proof",
                     TargetPort = "Delay"
                 },
@@ -94,6 +96,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
                 {
                     Id = "proof-output",
                     SourceNodeId = "block-water-proof",
+                    SourcePort = "Value",
                     TargetNodeId = "output-water-proof",
                     TargetPort = "Value"
                 },
@@ -101,6 +104,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
                 {
                     Id = "flow-output",
                     SourceNodeId = "constant-simulated-flow",
+                    SourcePort = "Value",
                     TargetNodeId = "output-simulated-flow",
                     TargetPort = "Value"
                 }
