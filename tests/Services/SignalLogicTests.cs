@@ -1,0 +1,47 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using TelteRex.Models;
+using TelteRex.Services;
+
+namespace Tests.Services;
+
+/// <summary>
+/// Rules the Phase 6 and Phase 7 validation tools check, which cannot run here as they end in a
+/// WPF screenshot.
+/// </summary>
+public class SignalLogicTests
+{
+    [Fact]
+    public void Signed32_registers_decode_without_float_rounding()
+    {
+        var words = RawModbusCodec.Encode(-123456789, RawRegisterValueType.Signed32, RawByteOrder.LittleEndian, RawWordOrder.LowWordFirst);
+        Assert.Equal(-123456789d, RawModbusCodec.Decode(words, RawRegisterValueType.Signed32, RawByteOrder.LittleEndian, RawWordOrder.LowWordFirst));
+    }
+
+    [Fact]
+    public void The_aggregate_alarm_holds_for_its_off_delay_and_stays_off_after_a_reset()
+    {
+        var registry = new SystemPointRegistry();
+        using var runtime = new SystemIntegrationRuntimeService();
+        _ = new SystemPointFoundationService(registry, runtime);
+        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
+        var document = JsonSerializer.Deserialize<VisualIntegrationGraphDocument>(File.ReadAllText(VisualIntegrationGraphService.AggregateAlarmDocumentPath), options)!;
+        var compiled = new ReusableIntegrationGraphCompiler(registry, new ReusableBlockLibrary(), new ReusableFormulaCompiler()).Compile(document);
+        using var signalLogic = new ReusableIntegrationRuntimeService(registry);
+        var io = new SystemDeviceId("water-loop-io");
+        bool Alarm() => registry.TryGetState(new SystemPointId("water-loop-io/points/DigitalInput5"), out var state) && state.Value is true;
+
+        registry.PublishDeviceValues(io, new Dictionary<string, object> { ["DigitalInput3"] = true, ["DigitalInput4"] = false }, SystemPointValueSource.Simulation, "Test");
+        signalLogic.Activate(compiled.Plan!);
+        var activation = signalLogic.Snapshot.SimulationTimestampUtc!.Value;
+        Assert.True(Alarm());
+        registry.PublishDeviceValues(io, new Dictionary<string, object> { ["DigitalInput3"] = false }, SystemPointValueSource.Simulation, "Test");
+        signalLogic.Evaluate(activation.AddSeconds(4));
+        Assert.True(Alarm());
+        signalLogic.Evaluate(activation.AddSeconds(6));
+        Assert.False(Alarm());
+        signalLogic.ResetState();
+        signalLogic.Evaluate(activation.AddSeconds(7));
+        Assert.False(Alarm());
+    }
+}
