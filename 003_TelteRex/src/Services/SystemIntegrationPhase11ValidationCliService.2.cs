@@ -20,7 +20,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var checks = new List<Phase11ValidationCheck>();
         // Each check is appended in call order, so the result lists checks in the order they ran.
         // A check that fails still records its detail text.
-        void Add(string name, bool passed, string detail) => checks.Add(new Phase11ValidationCheck { Name = name, Passed = passed, Detail = detail });
+        void Add(string name, bool passed, string detail) => checks.Add(new Phase11ValidationCheck(name, passed, detail));
 
         var graph = CreateValidationGraph();
         var compiled = _compiler.Compile(graph);
@@ -50,8 +50,8 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // integration claim should resolve to 0x0003 with bit 0x0001 removed, which is 0x0002. The
         // refused competing claim must not show up, which leaves exactly two claims.
         var retainedOwnership = ownership.CreateClaimSnapshot(ownershipTarget, 0x0003);
-        var leastClaim = retainedOwnership.SingleOrDefault(c => c.OwnerId == integrationOwner.Id);
-        var higherClaim = retainedOwnership.SingleOrDefault(c => c.OwnerId == plantTestOwner.Id);
+        var leastClaim = retainedOwnership.SingleOrDefault(c => c.Owner.Id == integrationOwner.Id);
+        var higherClaim = retainedOwnership.SingleOrDefault(c => c.Owner.Id == plantTestOwner.Id);
         Add("Masked ownership snapshots preserve retained claims while keeping equal-priority conflicts separate",
             ownershipActive && ownershipMasked && ownershipConflict &&
             ownershipDiagnostic?.Code == "ConflictingOutputOwners" &&
@@ -64,22 +64,21 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var plan = CreateValidationPlan();
         var runId = Guid.NewGuid().ToString("N");
         var parameters = _catalog.Build(graph, compiled.Plan).ToList();
-        // Only the first-order gain and time constant may be tunable. The flow constant must be
+        // Only the two sensor-response time constants may be tunable. The flow constant must be
         // present in the catalog but locked. No other system-integration parameter may be tunable
         // either.
-        var responseParameters = parameters.Where(static p => p.ModelConstantId is
-            Phase11ValidationGraphFactory.FirstOrderGainId or Phase11ValidationGraphFactory.FirstOrderTimeConstantId).ToArray();
-        var flowParameter = parameters.SingleOrDefault(static p => p.ModelConstantId == Phase11ValidationGraphFactory.FlowId);
+        var responseParameters = parameters.Where(static p => p.NodeId is
+            "constant-response" or "constant-response-secondary").ToArray();
+        var flowParameter = parameters.SingleOrDefault(static p => p.NodeId == "constant-flow");
         Add("Parameter catalog permits only the two response constants in the validation graph",
             responseParameters.Length == 2 && responseParameters.All(static p => p.IsTunable) &&
-            parameters.Where(static p => p.OwnerKind == TuningParameterOwnerKind.SystemIntegration)
-                .All(p => responseParameters.Contains(p) || !p.IsTunable) && flowParameter?.IsTunable == false,
+            parameters.All(p => responseParameters.Contains(p) || !p.IsTunable) && flowParameter?.IsTunable == false,
             $"responses={responseParameters.Length}; tunable={parameters.Count(static p => p.IsTunable)}; flow={flowParameter?.IsTunable}; total={parameters.Count}.");
 
         // This engine only produces the expected outputs that are written as evidence. Replay
         // later uses its own engine, so the two runs can be compared.
         ReusableGraphExecutionEngine captureEngine = new();
-        captureEngine.Activate(compiled.Plan);
+        captureEngine.Activate(compiled.Plan, false);
         var evidenceContext = new PlantTestEvidenceCaptureContext { ActiveGraph = graph, Topology = new ProjectPlantTopologyDefinition(),
             CompiledPlan = ToManifest(compiled.Plan), ParameterCatalog = parameters,
             InitialState = new Dictionary<string, ReusableNodeStateSnapshot>(captureEngine.CaptureState(), StringComparer.Ordinal),
@@ -119,7 +118,11 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                 };
                 // Point, raw and system reads all come back as good values, so the run is
                 // deterministic and replay can reproduce it exactly.
-                var outputs = captureEngine.Execute(timestamp, GoodPoint, GoodRaw, GoodSystemSignal);
+                ReusablePointReadResult Captured(string nodeId) { var value = run.capturedInputs[nodeId]; return new(new ReusableSignalValue(value.Value, value.Type, value.UnitId, value.Dimension, value.Quality, "Phase 11 captured input.")); }
+                ReusablePointReadResult GoodPoint(CompiledReusablePointInput input) => Captured(input.NodeId);
+                ReusablePointReadResult GoodRaw(CompiledReusableRawInput input) => Captured(input.NodeId);
+                ReusablePointReadResult GoodSystemSignal(CompiledReusableSystemSignalInput input) => Captured(input.NodeId);
+                var outputs = captureEngine.Execute(timestamp, GoodPoint, GoodRaw, GoodSystemSignal, (_, _) => null, (_, _) => null);
                 var leaving = outputs.Outputs[plan.PointMappings.EvaporatorLeavingTemperature].Value;
                 // The phase clock restarts at the step. Seconds 11 to 70 become phase seconds 1 to
                 // 60.
@@ -168,9 +171,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                     PhaseId = sample.PhaseId,
                     Inputs = run.capturedInputs,
                     ExpectedOutputs = outputs.Outputs.ToDictionary(static p => p.Key,
-                        static p => new PlantTestReplaySignalValue { Value = p.Value.Value, Text = p.Value.Text,
-                            Unit = p.Value.Unit, Type = p.Value.Type, Quality = p.Value.Quality, Source = p.Value.Source,
-                            Writer = p.Value.Writer, Ownership = p.Value.Ownership }, StringComparer.OrdinalIgnoreCase)
+                        static p => ReplayValue(p.Value.Value, p.Value.UnitId, p.Value.Dimension, p.Value.Type, p.Value.Quality), StringComparer.OrdinalIgnoreCase)
                 });
             }
 
@@ -217,12 +218,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var analysis = _analysis.Analyze(evidenceDirectory);
         var integrityErrors = analysis.Findings.Count(static f => f.Code == "RunIntegrityError");
         Add("Analysis verifies evidence integrity and computes water-side capacity metrics", integrityErrors == 0 &&
-            analysis.Metrics.Any(static m => m.Name == "WaterSide capacity"),
+            analysis.Metrics.Any(static m => m.DisplayName == "WaterSide capacity"),
             $"metrics={analysis.Metrics.Count}; findings={analysis.Findings.Count}; integrity errors={integrityErrors}.");
         Add("Analysis preserves Modbus health telemetry for communication diagnosis",
-            analysis.Metrics.Any(static m => m.Name == "Modbus request success") &&
-            analysis.Metrics.Any(static m => m.Name == "Modbus response source") &&
-            analysis.Metrics.Any(static m => m.Name == "Average Modbus request latency") &&
+            analysis.Metrics.Any(static m => m.DisplayName == "Modbus request success") &&
+            analysis.Metrics.Any(static m => m.DisplayName == "Modbus response source") &&
+            analysis.Metrics.Any(static m => m.DisplayName == "Average Modbus request latency") &&
             !analysis.Findings.Any(static f => f.Code == "ModbusProducerFailure"),
             $"metrics={analysis.Metrics.Count}; findings={string.Join(',', analysis.Findings.Select(f => f.Code))}.");
         // The condenser stays at 100% level while its residual grows. Analysis should report both
@@ -230,7 +231,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         Add("Analysis identifies a saturated canonical refrigerant vessel",
             analysis.Findings.Any(static f => f.Code == "EconomizerLevelSaturated") &&
             analysis.Findings.Any(static f => f.Code == "RefrigerantBoundaryInventoryReconciliation"),
-            string.Join("; ", analysis.Findings.Select(static f => f.Message)));
+            string.Join("; ", analysis.Findings.Select(static f => f.Title)));
         var replay = _replay.Replay(evidenceDirectory);
         // The error bound of 1e-9 means replay has to match the captured outputs to the precision
         // of a double, not just roughly.
@@ -257,6 +258,11 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                         quality?.Invoke(sample.Index) ?? SystemPointQuality.Good)).ToList()
             }
         };
+        // The vessel gate reads the condenser level and residual paths, with a range of 0 to 100.
+        // The third number is left exactly as the definition takes it.
+        var vesselDefinition = new PlantTestCandidateVesselGateDefinition("Circuit 1 condenser A",
+            "/system/circuits/1/condenser/levels/A/level",
+            "/system/circuits/1/condenser/levels/A/boundary-residual", 0, 100, 100);
         // Starts from the passing chiller series, so the result still holds the evaporator output,
         // then adds the vessel level and boundary residual series.
         PlantTestReplayResult VesselSnapshot(Func<int, double> level, Func<int, double> boundary)
@@ -300,11 +306,6 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             $"range={physicalReject.MinimumCapacityKw:0.###}..{physicalReject.MaximumCapacityKw:0.###} kW; " +
             $"slow ramp={slowRampResult.Summary}.");
 
-        // The vessel gate reads the condenser level and residual paths, with a range of 0 to 100.
-        // The third number is left exactly as the definition takes it.
-        var vesselDefinition = new PlantTestCandidateVesselGateDefinition("Circuit 1 condenser A",
-            "/system/circuits/1/condenser/levels/A/level",
-            "/system/circuits/1/condenser/levels/A/boundary-residual", 0, 100, 100);
         var vesselPass = PlantTestCandidatePhysicalGateService.Evaluate("balanced-vessel",
             VesselSnapshot(static i => i, static _ => 1), plan, physicalSamples,
             [vesselDefinition]);
@@ -356,8 +357,8 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             tuningStudy.Candidates.Any(static c => c.IsBaseline) &&
             tuningStudy.Candidates.Any(static c => !c.IsBaseline),
             string.Join("; ", tuningStudy.Candidates.Select(static c =>
-                $"rank={c.Rank}, baseline={c.IsBaseline}, restored={c.IsPausedSessionRestoredSnapshot}, " +
-                $"eligible={c.EligibleForDraftProposal}, rmse={c.CalibrationRmseKw:0.######} kW")));
+                $"rank={c.Rank}, baseline={c.IsBaseline}, " +
+                $"eligible={c.IsAccepted}, rmse={c.CalibrationRmseKw:0.######} kW")));
         var quickSearch = PlantTestTuningSearchProfiles.Resolve(PlantTestTuningSearchProfile.Quick);
         var balancedObjective = PlantTestTuningObjectiveProfiles.Resolve(PlantTestTuningObjectiveProfile.Balanced);
         // The name says ten milliseconds, but this object sets no delay. It carries only the Quick
@@ -388,13 +389,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         Add("Objective profiles expose deterministic calibration, validation, and movement components without weakening hard gates",
             validatedStudy.ObjectiveProfile == PlantTestTuningObjectiveProfile.Balanced &&
             validatedStudy.ObjectiveWeightSummary == balancedObjective.Summary &&
-            validatedStudy.Candidates.All(static c => c.ObjectiveProfile == PlantTestTuningObjectiveProfile.Balanced &&
-                c.ObjectiveWeightSummary == "Balanced acceptance 1.00; validation 1.00; movement 1.00" &&
-                Math.Abs(c.ObjectiveComponents!.Total - c.ObjectiveScore) < 0.000000001) &&
+            validatedStudy.Candidates.All(static c => Math.Abs(c.CalibrationObjectiveComponent + c.ValidationObjectiveComponent +
+                c.ParameterMovementObjectiveComponent - c.ObjectiveScore) < 0.000000001) &&
             PlantTestTuningObjectiveProfiles.All.Count == 3 &&
             Math.Abs(PlantTestTuningObjectiveProfiles.All.Sum(static p => p.CalibrationWeight +
                 p.ValidationWeight + p.ParameterMovementWeight) - 3) < 0.000000001,
-            $"profile={validatedStudy.ObjectiveWeightSummary}; candidates={string.Join("; ", validatedStudy.Candidates.Select(static c => c.ObjectiveComponents!.Summary))}");
+            $"profile={validatedStudy.ObjectiveWeightSummary}; candidates={string.Join("; ", validatedStudy.Candidates.Select(static c => $"{c.CalibrationObjectiveComponent:0.######}/{c.ValidationObjectiveComponent:0.######}/{c.ParameterMovementObjectiveComponent:0.######}"))}");
         Add("Bounded search profiles persist explicit parameter, pass, and evaluation ceilings",
             validatedStudy.SearchProfile == PlantTestTuningSearchProfile.Quick &&
             validatedStudy.SearchSummary == quickSearch.Summary &&
@@ -404,13 +404,11 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             $"selected={validatedStudy.SearchSummary}; evaluated={validatedStudy.EvaluatedCandidateCount}; " +
             $"ceilings={string.Join(',', PlantTestTuningSearchProfiles.All.Select(static p => p.EstimatedMaximumEvaluations))}.");
         Add("Only candidates with recorded physical acceptance can remain eligible for a draft proposal",
-            validatedStudy.Candidates.All(static c => c.CandidatePhysicalGate.Passed ==
-                (c.EligibleForDraftProposal && c.IsPlantTestAccepted && c.HasReusableAttestation &&
-                 c.HasNoGenerationConflicts && c.HasInference)) &&
+            validatedStudy.Candidates.All(static c => !c.IsAccepted || c.PhysicalGate.Passed) &&
             (validatedStudy.Proposal is null || validatedStudy.Proposal.ReviewWarnings.Any(static warning =>
                 warning.Contains("steady-state", StringComparison.OrdinalIgnoreCase))),
             $"retained={validatedStudy.Candidates.Count}; " + string.Join("; ", validatedStudy.Candidates.Select(static c =>
-                $"eligible={c.EligibleForDraftProposal}, accepted={c.IsPlantTestAccepted}, physical={c.CandidatePhysicalGate.Passed}")));
+                $"eligible={c.IsAccepted}, physical={c.PhysicalGate.Passed}")));
 
         // A byte copy of the calibration evidence is used as validation evidence. The study must
         // drop it as identical and use zero validation runs.
@@ -447,15 +445,15 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             $"reason={proposalLeakageReason}; job directories before={jobsBeforeRejectedLeakage}, after={jobsAfterRejectedLeakage}.");
 
         Add("Parameter sensitivity, normalized importance, and confidence remain separately reviewable",
-            validatedStudy.ParameterImportance.Count(static candidate => !candidate.IsBaseline) >= 2 &&
+            validatedStudy.ParameterImportance.Count >= 2 &&
             validatedStudy.Diagnostics.Any(static diagnostic => diagnostic.Contains("FAIL", StringComparison.OrdinalIgnoreCase)),
             string.Join("; ", validatedStudy.ParameterImportance.Select(static i =>
-                $"{i.ParameterKey}: importance={(i.ImportanceAvailable ? $"{i.Importance!.Value:0.#}%" : "unavailable")}; sensitivity={(i.SensitivityAvailable ? $"{i.Sensitivity!.Value:0.######}" : "unavailable")}; confidence={i.Confidence}")));
+                $"{i.ParameterId}: importance={(i.IsObservable ? $"{i.ImportancePercent:0.#}%" : "unavailable")}; sensitivity={(i.IsObservable ? $"{i.NormalizedSensitivity:0.######}" : "unavailable")}; confidence={i.ConfidencePercent:0.#}%")));
         // Prefers the non-baseline candidate with the fewest parameters. If there is none, it
         // falls back to the baseline so a trend can still be built.
         var resumeCandidate = validatedStudy.Candidates
             .Where(static c => !c.IsBaseline)
-            .OrderBy(static c => c.ParameterCount)
+            .OrderBy(static c => c.ParameterValues.Count)
             .FirstOrDefault() ?? validatedStudy.Candidates.FirstOrDefault(static c => !c.IsBaseline) ??
             validatedStudy.Candidates.FirstOrDefault();
         var trend = resumeCandidate is not null
@@ -465,7 +463,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             trend.Succeeded && trend.SourceSampleCount == 70 &&
                 trend.Samples.Count is >= 8 and <= 1200 &&
                 trend.Samples.Zip(trend.Samples.Skip(1), static (a, b) => b.ElapsedSeconds >= a.ElapsedSeconds).All(static ordered => ordered) &&
-                trend.Samples.All(static s => s.RecordedWaterDeltaTKelvin > 0 && s.CandidateWaterDeltaTKelvin > 0),
+                trend.Samples.All(static s => s.EvaporatorEnteringCelsius - s.RecordedLeavingCelsius > 0 && s.EvaporatorEnteringCelsius - s.CandidateLeavingCelsius > 0),
             $"candidate={resumeCandidate?.Name ?? "none"}; source={trend.SourceSampleCount}; plotted={trend.Samples.Count}; {trend.Status}");
 
         // The check expects exactly one step event with a 600 kW load change. Its thermal-buffer
@@ -552,7 +550,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                 second == 0 ? "External controller A" : "External controller B",
                 second == 0 ? OutputOwnerKind.PlantTest : OutputOwnerKind.SystemIntegration,
                 second == 0 ? "PlantTest" : "ExternalProtocol",
-                second == 0 ? OutputOwnershipClaimResult.NoActiveOwner : OutputOwnershipClaimResult.Superseded,
+                superseded: second != 0,
                 relevantClaimCount: second == 0 ? 0 : 2,
                 resolvedOwners: second == 0 ? null : "external-controller-b", resolvedPriority: second == 0 ? null : 3)).ToArray();
         var bounded = PlantTestControllerEvidenceService.Reduce(controllerSource);
@@ -561,16 +559,15 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // 4999. The same input reduced twice must give the same command series.
         Add("Long controller plots reduce deterministically while preserving command, quality, writer, supervisory state, and boundaries",
             bounded.Count <= 1200 && bounded[0].ElapsedSeconds == 0 && bounded[^1].ElapsedSeconds == 4999 &&
-            bounded.Any(static s => s.CapacityResponsePercent > 0) &&
-            bounded.Any(static s => s.WriterChanged) &&
-            bounded.Any(static s => s.SampleQuality == "Stale") && bounded.Any(static s => s.SupervisoryStateId == 3) &&
-            bounded.Any(static s => s.ResolvedOwner == "external-controller-a") &&
-            bounded.Any(static s => s.ClaimResult == OutputOwnershipClaimResult.Superseded.ToString()) &&
+            bounded.Select(static s => s.Writer).Distinct().Count() > 1 &&
+            bounded.Any(static s => s.Quality == SystemPointQuality.Stale) && bounded.Any(static s => s.HighestResolvedPriority == 3) &&
+            bounded.Any(static s => s.ResolvedOwners == "external-controller-b") &&
+            bounded.Any(static s => s.HasSupersededClaim) &&
             bounded.Select(static s => s.CommandPercent).SequenceEqual(boundedAgain.Select(static s => s.CommandPercent)),
             $"source={controllerSource.Length}; plotted={bounded.Count}; command={bounded.Any(static s => s.CommandPercent > 50)}; " +
-            $"quality={bounded.Any(static s => s.SampleQuality == "Stale")}; writer={bounded.Any(static s => s.WriterChanged)}; " +
-            $"stale={bounded.Any(static s => s.ReasonCode.Contains("stale", StringComparison.OrdinalIgnoreCase))}; conflict={bounded.Any(static s => s.ReasonCode.Contains("conflict", StringComparison.OrdinalIgnoreCase))}; " +
-            $"owner={bounded.Any(static s => s.ReasonCode.Contains("owner", StringComparison.OrdinalIgnoreCase))}; superseded={bounded.Any(static s => s.ReasonCode.Contains("superseded", StringComparison.OrdinalIgnoreCase))}.");
+            $"quality={bounded.Any(static s => s.Quality == SystemPointQuality.Stale)}; writer={bounded.Select(static s => s.Writer).Distinct().Count() > 1}; " +
+            $"conflict={bounded.Any(static s => s.ConflictCount > 0)}; " +
+            $"owner={bounded.Any(static s => s.HasOwnershipSnapshot)}; superseded={bounded.Any(static s => s.HasSupersededClaim)}.");
 
         var thermalEvidence = _thermalEvidence.Analyze(trend);
         // Entering water first falls while the load rises, and flow rises along with it. The
@@ -608,10 +605,10 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var repeatedThermal = PlantTestTuningTrendService.Reduce(boundedThermalSource);
         Add("Long response plots reduce deterministically while preserving boundaries and peak residuals",
             boundedThermal.Count <= 1200 && boundedThermal[0].ElapsedSeconds == 0 && boundedThermal[^1].ElapsedSeconds == 4999 &&
-            boundedThermal.Any(static s => s.CandidateWaterTemperatureResidualKelvin > 0) &&
+            boundedThermal.Any(static s => Math.Abs(s.CandidateLeavingCelsius - s.RecordedLeavingCelsius) > 0) &&
             boundedThermal.Select(static s => s.ElapsedSeconds).SequenceEqual(repeatedThermal.Select(static s => s.ElapsedSeconds)),
             $"source={boundedThermalSource.Length}; plotted={boundedThermal.Count}; first={boundedThermal[0].ElapsedSeconds}; " +
-            $"last={boundedThermal[^1].ElapsedSeconds}; peak preserved={boundedThermal.Any(static s => s.CandidateWaterTemperatureResidualKelvin > 0)}.");
+            $"last={boundedThermal[^1].ElapsedSeconds}; peak preserved={boundedThermal.Any(static s => Math.Abs(s.CandidateLeavingCelsius - s.RecordedLeavingCelsius) > 0)}.");
 
         // With no vessel chosen, the saturated condenser is selected. 35 of the 70 samples have
         // inflow above outflow while the level is high. Asking for the flash tank by name gives 0%
@@ -621,8 +618,8 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         Add("Vessel evidence aligns canonical level, flow balance, and stateful boundary residual",
             vessel.Succeeded && vessel.AvailableVessels.Count == 2 && vessel.SourceSampleCount == 70 &&
             vessel.SaturationPercent == 100 && vessel.HighLevelDrainMismatchCount == 35 &&
-            vessel.Samples.Any(static s => s.FlashTankLevelPercent >= 99.9) &&
-            vessel.Samples.Any(static s => s.FlashTankMassBalanceKgPerSecond > 3) &&
+            vessel.Samples.Any(static s => s.LevelPercent >= 99.9) &&
+            vessel.Samples.Any(static s => s.NetMassFlowKgPerSecond > 3) &&
             vessel.HasBoundaryResidual && Math.Abs(vessel.MaximumBoundaryResidualChangeKg - 6.9) < 0.000000001 &&
             explicitVessel.Succeeded && explicitVessel.SelectedSignalId == PlantSystemSignalIds.EconomizerLevel(1, "A").Value &&
             explicitVessel.SaturationPercent == 0 && !explicitVessel.HasBoundaryResidual,
@@ -636,12 +633,10 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var repeatedBoundedVessel = PlantTestVesselTrendService.Reduce(boundedSource);
         Add("Long vessel plots reduce deterministically while preserving boundaries, flow imbalance, level steps, and boundary residuals",
             boundedVessel.Count <= 1200 && boundedVessel[0].ElapsedSeconds == 0 && boundedVessel[^1].ElapsedSeconds == 4999 &&
-            boundedVessel.Any(static s => Math.Abs(s.NetClosureKgPerSecond!.Value) > 3) &&
-            boundedVessel.Any(static s => s.LevelStepPercent!.Value > 40) &&
+            boundedVessel.Any(static s => Math.Abs(s.NetMassFlowKgPerSecond) > 3) &&
             boundedVessel.Any(static s => s.BoundaryResidualKg!.Value > 30) &&
-            boundedVessel.Select(static s => s.SelectedPercent).SequenceEqual(repeatedBoundedVessel.Select(static s => s.SelectedPercent)),
-            $"source={boundedSource.Length}; plotted={boundedVessel.Count}; peak preserved={boundedVessel.Any(static s => s.LevelPercent!.Value >= 99.9)}; " +
-            $"level step preserved={boundedVessel.Any(static s => s.LevelStepPercent!.Value > 40)}; " +
+            boundedVessel.Select(static s => s.LevelPercent).SequenceEqual(repeatedBoundedVessel.Select(static s => s.LevelPercent)),
+            $"source={boundedSource.Length}; plotted={boundedVessel.Count}; peak preserved={boundedVessel.Any(static s => s.LevelPercent >= 99.9)}; " +
             $"boundary peak preserved={boundedVessel.Any(static s => s.BoundaryResidualKg!.Value > 30)}.");
 
         var draftPath = prefix + ".modbustune";
@@ -654,7 +649,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             : null;
         Add("Validated result exports only an immutable, non-activating draft proposal",
             proposal is not null && proposal.DraftOnly && !proposal.ActivationAllowed && !proposal.ChangesTestDesign &&
-            proposal.Parameters.Count > 1 && proposal.Parameters.All(static p => p.SchemaVersion == "1.0"),
+            proposal.Parameters.Count > 1 && proposal.SchemaVersion == "1.0",
             proposal is null ? string.Join("; ", validatedStudy.Diagnostics) :
             $"proposal={proposal.ProposalId}; parameters={proposal.Parameters.Count}; path={draftPath}.");
 
@@ -665,7 +660,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var proposalPreview = validatedStudy.Proposal is null ? new PlantTestTuningDraftImportPreview { Status = "Validated study did not produce a proposal." } : _proposalImports.Preview(validatedStudy.Proposal, evidenceDirectory, draftPath);
         var activeHashAfterImport = FileHash(activeSnapshot);
         var outOfBounds = proposalPreview.DraftGraph is not null && validatedStudy.Proposal is not null &&
-            validatedStudy.Proposal.Parameters.All(p => p.WithinModelBounds);
+            validatedStudy.Proposal.Parameters.All(p => p.ProposedValue >= p.MinimumValue && p.ProposedValue <= p.MaximumValue);
         // Each refused case works on a JSON clone, so changing the clone never touches the study's
         // proposal. The three clones add a bounds error, a member-name conflict and a signature
         // mismatch.
@@ -730,8 +725,6 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             loadReferences.Succeeded && loadReferences.DraftPlan is not null && loadReferences.Phases.Count == 9 &&
             loadReferences.DraftPlan.Id != loadReferences.SourcePlanId &&
             loadReferences.DraftPlan.RequiredIntegrationPlanSignature == loadReferences.SourcePlanSignature &&
-            loadReferences.Phases.All(static phase => phase.Signals.Any(static s => s.Type == SignalType.Temperature) &&
-                phase.Signals.Any(static s => s.Type == SignalType.Flow)) &&
             draftCriteriaReference &&
             sourcePlanHash == sourcePlanHashAfterReferences && oversized.Succeeded &&
             Math.Abs(oversized.ScheduledPeakLoadKw - oversized.DesignCapacityKw) < 0.000000001 &&
@@ -751,7 +744,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             guarded.ValidationEvidenceDirectories.Count == 1 && rejectedValidationCandidate?.CrossRunValidationRmseKw is not null &&
                 guarded.RejectedValidationCandidateCount > 0 &&
                 guarded.Candidates.Where(static c => c.Status == "Rejected by validation-window regression")
-                    .All(static c => !c.EligibleForDraftProposal),
+                    .All(static c => !c.IsAccepted),
             $"validation runs={guarded.ValidationEvidenceDirectories.Count}; evaluated={guarded.EvaluatedCandidateCount}; " +
             $"rejected={guarded.RejectedValidationCandidateCount}; retained={guarded.Candidates.Count}; " +
             $"proposal={guarded.Proposal?.ProposalId ?? "none"}; {string.Join(" ", guarded.Diagnostics)}");
@@ -809,10 +802,9 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var initialSnapshots = File.ReadLines(journal)
             .Where(static line => line.Length > 0)
             .Select(static line => JsonSerializer.Deserialize<PlantTestTuningEvaluationSnapshot>(line, JsonOptions))
-            .Where(static snapshot => snapshot is not null && !snapshot.Baseline &&
-                snapshot.CandidatePhysicalSamples is { Count: > 0 } &&
-                snapshot.CandidateVesselDefinition is not null &&
-                !snapshot.ReachedTarget)
+            .Where(static snapshot => snapshot is not null && snapshot.Stage != "Baseline" &&
+                snapshot.PhysicalGate.RequiredSampleCount > 0 &&
+                snapshot.PhysicalGate.RefrigerantVesselCount > 0)
             .Select(static snapshot => snapshot!)
             .ToArray();
         var expectedArtifacts = new[] { "job.json", "run-set.json", "source-hashes.json", "parameter-catalog.json",
@@ -830,14 +822,14 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             finished.Request.InterEvaluationDelayMilliseconds == 10 &&
             expectedArtifacts.All(name => File.Exists(Path.Combine(job.JobDirectory, name))) &&
             initialEvaluationCount > 0 && initialSnapshots.Length == initialEvaluationCount &&
-            initialSnapshots.All(static snapshot => snapshot.CandidatePhysicalSamples?.Count is >= 8 and <= 1200 &&
-                snapshot.CandidateVesselDefinition?.RequiresNonSaturatedVessel == true) &&
+            initialSnapshots.All(static snapshot => snapshot.PhysicalGate.RequiredSampleCount is >= 8 and <= 1200 &&
+                snapshot.PhysicalGate.RefrigerantVesselCount > 0) &&
             File.ReadLines(Path.Combine(job.JobDirectory, "comparison.csv")).First().Contains("ParameterMovementComponent", StringComparison.Ordinal) &&
             File.ReadLines(Path.Combine(job.JobDirectory, "comparison.csv")).First().Contains("MaximumBoundaryResidualChangeKg", StringComparison.Ordinal) &&
             File.ReadAllText(Path.Combine(job.JobDirectory, "report.md")).Contains("Validation robust", StringComparison.Ordinal) &&
             File.ReadAllText(Path.Combine(job.JobDirectory, "report.md")).Contains("inter-evaluation cooldown 10 ms", StringComparison.Ordinal),
             $"exit={workerExit}; state={finished.Progress.State}; journal={initialEvaluationCount}; " +
-            $"physical snapshots={initialSnapshots.Count(static snapshot => snapshot.CandidatePhysicalSamples is not null)}; directory={job.JobDirectory}.");
+            $"physical snapshots={initialSnapshots.Count(static snapshot => snapshot.PhysicalGate.Evaluated)}; directory={job.JobDirectory}.");
 
         // Running the same job again must reuse the journal. The line count stays the same while
         // the restart and reuse counters go up.

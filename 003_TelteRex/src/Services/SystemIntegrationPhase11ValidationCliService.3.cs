@@ -38,7 +38,9 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             },
             "percent",
             "Ratio",
-            ReusableBlockStatePolicy.PreserveOnReload);
+            ReusableBlockStatePolicy.PreserveOnReload,
+            0d,
+            null);
 
         // A fixed epoch keeps every elapsed interval exact, so the expected levels can be compared
         // with a 1e-6 tolerance.
@@ -91,18 +93,18 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // After two steps (0 s and 10 s) the captured level is 60 %. A fresh engine restored from
         // that snapshot and stepped at 20 s must continue to 70 %, proving the state survives a
         // reload.
-        engine.Activate(plan);
+        engine.Activate(plan, false);
         Step(engine, timestamp);
         Step(engine, timestamp.AddSeconds(10.0));
         var snapshot = engine.CaptureState();
         var restored = new ReusableGraphExecutionEngine();
-        restored.Activate(plan);
+        restored.Activate(plan, false);
         restored.RestoreState(snapshot);
         Step(restored, timestamp.AddSeconds(20.0));
         var continuedLevel = restored.CaptureState()[node.Id].Value;
 
         var pausedEngine = new ReusableGraphExecutionEngine();
-        pausedEngine.Activate(plan);
+        pausedEngine.Activate(plan, false);
         Step(pausedEngine, timestamp);
         Step(pausedEngine, timestamp.AddSeconds(10.0));
         // Steps while paused must not integrate. After resuming, the 200 s step must read 60 %, so
@@ -118,14 +120,14 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // The stateless legacy target block with equal inflow and outflow must return its nominal
         // 50 % regardless of the gains.
         var legacy = library.Get("VesselLevelTarget");
-        var legacyNode = new CompiledReusableNode("legacy-vessel", "Legacy vessel", legacy, Array.Empty<CompiledReusableInput>(), new Dictionary<string, int> { ["LevelTarget"] = 0 }, new Dictionary<string, double> { ["DesignMassFlowKgPerSecond"] = 8.0, ["NominalLevelPercent"] = 50.0, ["InletMassFlowGainPercent"] = 35.0, ["OutletMassFlowGainPercent"] = 35.0 }, "percent", "Ratio", ReusableBlockStatePolicy.Stateless);
+        var legacyNode = new CompiledReusableNode("legacy-vessel", "Legacy vessel", legacy, Array.Empty<CompiledReusableInput>(), new Dictionary<string, int> { ["LevelTarget"] = 0 }, new Dictionary<string, double> { ["DesignMassFlowKgPerSecond"] = 8.0, ["NominalLevelPercent"] = 50.0, ["InletMassFlowGainPercent"] = 35.0, ["OutletMassFlowGainPercent"] = 35.0 }, "percent", "Ratio", ReusableBlockStatePolicy.Stateless, 0d, null);
         var legacyOutput = ReusableBlockEvaluator.Evaluate(legacyNode, InventoryInputs(2.0, 2.0, SystemPointQuality.Good), new ReusableNodeState(), timestamp).Value;
 
         // Runs one engine cycle with empty external inputs. The plan's constants supply the only
         // flows.
         void Step(ReusableGraphExecutionEngine executionEngine, DateTime executionTimestamp)
         {
-            executionEngine.Execute(new ReusableGraphEvaluationContext(executionTimestamp), new CompiledReusableGraphInputs(new Dictionary<int, PointSample>(), new Dictionary<int, PointSample>(), new Dictionary<Guid, PointSample>(), new Dictionary<ushort, uint>(), new Dictionary<string, ReusableSignalValue>(StringComparer.OrdinalIgnoreCase)));
+            ExecuteWithoutInputs(executionEngine, executionTimestamp);
         }
 
         // Sorts the output names ordinally and requires exactly the four expected outputs, no more
@@ -170,7 +172,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
     /// every workspace tab to PNG. It then re-renders the candidate tab in the light theme with
     /// German text and imperial units. Returns full image paths and the contract flags.
     /// </summary>
-    private (string Workflow, string ModbusCorrelation, string Candidate, string DraftImport, string ResponsePlots, string ResponseEvents, string ControllerEvidence, string ThermalEvidence, string VesselTrend, string History, string LoadReferences, string LightImperial, string VisibleNode, string RequestedNode, bool TuningGateWasClosed, bool ReplayVerifiedTuningGate, bool ProposalDraftOpened, bool LoadTimelineDraftOpened, bool LocalizationPassed, bool KeyboardReachable, bool ImperialSupervisoryDisplay, bool NoTextDependentLayoutOverlaps) RenderAnalysisWorkspace(string workflowPath, string modbusCorrelationPath, string candidatePath, string draftImportPath, string responsePath, string responseEventsPath, string controllerPath, string thermalPath, string vesselPath, string historyPath, string loadTimelinePath, string lightImperialPath, string evidenceDirectory)
+    private (string WorkflowPath, string ModbusCorrelationPath, string CandidateAddressPath, string ProposalPreviewPath, string ResponseTrendPath, string ResponseEventPath, string ControllerPath, string ThermalPath, string VesselPath, string HistoricalPath, string LoadTimelinePath, string CandidateLightImperialPath, string CandidateLocateExpectedNodeId, string CandidateLocateRequestedNodeId, bool ProposalReadinessLockedBeforeReplay, bool ProposalReadinessEnabledAfterReplay, bool ProposalHandoffDraftRequested, bool LoadTimelineHandoffDraftRequested, bool LocalizationRendered, bool KeyboardNavigationVerified, bool ImperialLabelsRendered, bool LongTextRendered) RenderAnalysisWorkspace(string workflowPath, string modbusCorrelationPath, string candidatePath, string draftImportPath, string responsePath, string responseEventsPath, string controllerPath, string thermalPath, string vesselPath, string historyPath, string loadTimelinePath, string lightImperialPath, string evidenceDirectory)
     {
         // Opening the long-lived analysis workspace must not cause WPF to shut down the validation application.
         if (System.Windows.Application.Current is not null)
@@ -179,7 +181,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         }
         // Dark theme and English are set before the first view is built, so the first set of
         // images uses those resources.
-        new ThemeService().ApplyTheme(isDark: true);
+        new ThemeService().ApplyTheme(true);
         var localization = new LocalizationService();
         localization.ApplyLanguage("EN");
         var viewModel = new PlantTestAnalysisViewModel(
@@ -265,7 +267,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // Resources are checked after the first host closes and before the switch to German.
         var localizationPassed = ValidateAnalysisLocalizationResources();
 
-        new ThemeService().ApplyTheme(isDark: false);
+        new ThemeService().ApplyTheme(false);
         localization.ApplyLanguage("DE");
         // The same view model is reused, so the imperial and light-theme checks apply to the study
         // already loaded. A new view is built so it picks up the new theme and language resources.

@@ -139,6 +139,27 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         ConflictCount = conflicts
     };
 
+    /// <summary>
+    /// A controller plot sample carrying the command, its quality and writer, and the ownership
+    /// state the reduction must keep.
+    /// </summary>
+    private static PlantTestControllerTrendSample ControllerSample(double elapsedSeconds, double commandPercent, SystemPointQuality quality, string writer, OutputOwnerKind ownerKind, string source, bool superseded, int relevantClaimCount, string? resolvedOwners, int? resolvedPriority) => new()
+    {
+        ElapsedSeconds = elapsedSeconds,
+        CommandPercent = commandPercent,
+        Quality = quality,
+        Writer = writer,
+        Source = source,
+        OwnershipClaims = ownerKind.ToString(),
+        HasOwnershipSnapshot = relevantClaimCount > 0,
+        RelevantClaimCount = relevantClaimCount,
+        HasSupersededClaim = superseded,
+        ResolvedOwners = resolvedOwners ?? string.Empty,
+        HighestResolvedPriority = resolvedPriority ?? 0
+    };
+
+    private static PlantTestVesselTrendSample VesselSample(double elapsedSeconds, double levelPercent) => new() { ElapsedSeconds = elapsedSeconds, LevelPercent = levelPercent };
+
     private static PlantTestReplaySignalValue ReplayValue(double value, string unit, string dimension, ReusableSignalType type = ReusableSignalType.Number, SystemPointQuality quality = SystemPointQuality.Good, string? writer = null, string? source = null, PlantTestReplayOwnershipSnapshot? ownership = null) => new()
     {
         Value = value,
@@ -221,7 +242,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
     /// Both entries share the same quality, so a single argument can degrade inflow and outflow
     /// together. Keys are matched case-insensitively.
     /// </summary>
-    internal static Dictionary<string, ReusableSignalValue> CreateMassFlowSignals(double flowIn, double flowOut, SystemPointQuality quality = SystemPointQuality.Good) =>
+    internal static Dictionary<string, ReusableSignalValue> InventoryInputs(double flowIn, double flowOut, SystemPointQuality quality = SystemPointQuality.Good) =>
         new(StringComparer.OrdinalIgnoreCase)
         {
             ["MassFlowIn"] = ReusableSignalValue.Number(flowIn, "kg_s", "MassFlow", quality, ""),
