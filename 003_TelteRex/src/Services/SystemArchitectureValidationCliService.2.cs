@@ -32,7 +32,7 @@ public sealed partial class SystemArchitectureValidationCliService
     private static string RenderCommunicationScreenshot(string outputPath, SystemIntegrationViewModel viewModel)
     {
         var themeService = new ThemeService();
-        themeService.ApplyTheme(useDarkTheme: true);
+        themeService.ApplyTheme(true);
         var languageService = new LocalizationService();
         languageService.ApplyLanguage("EN");
 
@@ -188,21 +188,7 @@ public sealed partial class SystemArchitectureValidationCliService
     /// A null list of compatible equipment profiles becomes an empty array rather than failing.
     /// </summary>
     private static ProtocolMapProfileDefinition RuntimeProfile(ProjectProtocolMapProfileDefinition profile) =>
-        new(
-            new ProtocolMapProfileId(profile.Id),
-            profile.DisplayName,
-            profile.Revision,
-            profile.Entries.Select(ProtocolProjectionMapProjectMigrationService.ToRuntimeEntry).ToArray(),
-            profile.TargetSystemObjectKind,
-            (profile.CompatibleEquipmentProfiles ?? new())
-                .Select(item => new EquipmentProfileCompatibilityContract(
-                    new SystemDeviceId(item.EquipmentProfileId),
-                    new SystemObjectId(item.EquipmentObjectId),
-                    item.RequiredSignalKinds,
-                    item.DataModel,
-                    item.UnitId,
-                    item.Notes))
-                .ToArray());
+        new SystemIntegrationProjectPackageService.ckz().ToProtocolMapProfile(profile);
 
     /// <summary>
     /// These checks run against real loopback sockets. Their order matters, because each step
@@ -226,7 +212,7 @@ public sealed partial class SystemArchitectureValidationCliService
                 });
             var endpoint = new ProtocolEndpointDefinition(
                 new ProtocolEndpointId("bind-failure-endpoint"), channel.Id,
-                "Bind failure endpoint", 1, new ProtocolMapProfileId("bind-failure-map"));
+                "Bind failure endpoint", 1, new ProtocolMapProfileId("bind-failure-map"), 0, 0);
             return new CompiledProtocolProjectionPlan(
                 Guid.NewGuid().ToString("N"), DateTime.UtcNow,
                 new[] { channel }, new[] { endpoint },
@@ -270,7 +256,7 @@ public sealed partial class SystemArchitectureValidationCliService
         // accepted because Windows may report either one for an exclusively held port.
         Add(checks, failures,
             "An occupied TCP listener produces actionable activation guidance",
-            bindFailure is { Kind: ProtocolTransportFailureKind.TcpPortAlreadyInUse or ProtocolTransportFailureKind.TcpAlreadyInUse }
+            bindFailure is { Kind: ProtocolTransportFailureKind.TcpAddressInUse or ProtocolTransportFailureKind.TcpAccessDenied }
             && bindFailure.Binding == "tcp:127.0.0.1:" + occupiedPort
             && bindFailure.SocketErrorCode is 10048 or 10013
             && bindFailure.Recovery.Contains("PLC/client", StringComparison.Ordinal)
@@ -338,7 +324,7 @@ public sealed partial class SystemArchitectureValidationCliService
             Plan(((System.Net.IPEndPoint)sourcePortOwner.LocalEndPoint!).Port));
         Add(checks, failures,
             "A client reserving the server port locally is diagnosed even without a listening server",
-            sourcePortConflict is { Kind: ProtocolTransportFailureKind.TcpPortAlreadyInUse or ProtocolTransportFailureKind.TcpAlreadyInUse },
+            sourcePortConflict is { Kind: ProtocolTransportFailureKind.TcpAddressInUse or ProtocolTransportFailureKind.TcpAccessDenied },
             sourcePortConflict?.Summary ?? "The client source port was unexpectedly shared.");
 
         var tcpChannel = blockedCandidate.Channels[0];
@@ -376,7 +362,7 @@ public sealed partial class SystemArchitectureValidationCliService
             unavailableFailure.Failure.Summary);
         Add(checks, failures,
             "Wrapped socket failures retain their native error code",
-            wrappedSocketFailure.Failure.Kind == ProtocolTransportFailureKind.TcpAlreadyInUse &&
+            wrappedSocketFailure.Failure.Kind == ProtocolTransportFailureKind.TcpAddressInUse &&
             wrappedSocketFailure.Failure.SocketErrorCode == 10048,
             wrappedSocketFailure.Failure.TechnicalMessage);
         Add(checks, failures,
