@@ -561,7 +561,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             bounded.Count <= 1200 && bounded[0].ElapsedSeconds == 0 && bounded[^1].ElapsedSeconds == 4999 &&
             bounded.Select(static s => s.Writer).Distinct().Count() > 1 &&
             bounded.Any(static s => s.Quality == SystemPointQuality.Stale) && bounded.Any(static s => s.HighestResolvedPriority == 3) &&
-            bounded.Any(static s => s.ResolvedOwners == "external-controller-b") &&
+            bounded.Any(static s => s.ResolvedOwners == "external-controller-a") &&
             bounded.Any(static s => s.HasSupersededClaim) &&
             bounded.Select(static s => s.CommandPercent).SequenceEqual(boundedAgain.Select(static s => s.CommandPercent)),
             $"source={controllerSource.Length}; plotted={bounded.Count}; command={bounded.Any(static s => s.CommandPercent > 50)}; " +
