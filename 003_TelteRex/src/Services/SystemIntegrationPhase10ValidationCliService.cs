@@ -26,7 +26,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
             FullLoadCapacityKw = 1406.74113682668,
             EvaporatorEnteringCelsius = Fahrenheit(88),
             EvaporatorLeavingCelsius = Fahrenheit(74),
-            EvaporatorFlowKgPerSecond = ViewModels.SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial),
+            EvaporatorFlowKgPerSecond = SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial),
         }};
         cold.BuildingEnvironment.Enabled = true;
         // The assertions below read the clone, so seeding from the machine design is expected by
@@ -170,7 +170,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
         plan.Design.FullLoadCapacityKw = 1406.74113682668;
         plan.Design.EvaporatorEnteringCelsius = 31.11111111111111;
         plan.Design.EvaporatorLeavingCelsius = 23.333333333333332;
-        plan.Design.EvaporatorFlowKgPerSecond = ViewModels.SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial);
+        plan.Design.EvaporatorFlowKgPerSecond = SystemPointDisplayFormatter.MassFlowToKilogramsPerSecond(95.833, SystemPointDisplayUnitSystem.Imperial);
         // DesignLoadKw is twice the machine rating (800 TR). Together with OtherChillersCapacityKw
         // at one more machine rating, installed cooling matches the campus load. Flow is three
         // times machine flow, and only the other chillers' flow is zero.
