@@ -319,7 +319,7 @@ public sealed class PlantSystemSignalCatalogService
                 "circuit.mass-balance-residual"));
             // These relief signals name the pressure-relief object as owner. BuildObjects creates
             // that object only for a non-null relief whose Type is not "NotUsed".
-            if (circuit.PressureRatioRelief?.Type != "NotUsed")
+            if (circuit.PressureRatioRelief is { Type: not "NotUsed" })
             {
                 var valveId = new SystemObjectId($"circuit-{circuit.Number}-pressure-relief");
                 result.Add(Result(PlantSystemSignalIds.CircuitPressureRatioBeforeRelief(circuit.Number), valveId,
