@@ -4,8 +4,8 @@ using TelteRex.Services;
 namespace Tests.Tools;
 
 /// <summary>
-/// The study the --analyze-plant-test-tuning worker runs, on its own: while the worker waits for
-/// the Plant Test runner to compile, this covers the search, the run-set rules and the proposal.
+/// The study the --analyze-plant-test-tuning worker runs, on its own: the run-set rule that a copy
+/// of the calibration run is not independent evidence, the search and the proposal.
 /// </summary>
 public sealed class PlantTestTuningStudyTests : IDisposable
 {
