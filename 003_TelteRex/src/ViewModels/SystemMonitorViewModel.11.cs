@@ -189,4 +189,93 @@ namespace TelteRex.ViewModels
         [ObservableProperty]
         private double _overlayPinnedX = 0;
     }
+
+    /// <summary>
+    /// SystemMonitorViewModel.13.cs's one-line command wrappers: another version of the commands the
+    /// built pieces declare, over helpers (ToggleRecording, StartSampling, AskExportReport and the rest)
+    /// that no file holds.
+    /// </summary>
+    public partial class SystemMonitorViewModel
+    {
+        [RelayCommand] private void RecordWorkspace() => ToggleRecording();
+        [RelayCommand] private void ExportWorkspaceReport() => ExportHistoryReport();
+
+        [RelayCommand] private void StartMonitoring() => StartSampling();
+        [RelayCommand] private void StopMonitoring() => StopSampling();
+        /// <summary>
+        /// Passes the opposite of the current pause state, so each call flips between paused and
+        /// running.
+        /// </summary>
+        [RelayCommand] private void TogglePause() => PauseSampling(!IsSamplingPaused);
+        [RelayCommand] private void StartTestSession() => StartTesting();
+        [RelayCommand] private void EndTestSession() => EndTesting();
+        [RelayCommand] private void ExportTestReport() => AskExportReport();
+
+        [RelayCommand] private void ClearHistory() => ClearSamples();
+        [RelayCommand] private void ToggleNormalized() => IsNormalized = !IsNormalized;
+        [RelayCommand] private void ToggleOverlayMode() => ChartMixed = !ChartMixed;
+
+        [RelayCommand] private void JumpToLive() => WorkspaceLive();
+
+        [RelayCommand]
+        private void SetTimeWindow(object? parameter)
+        {
+            // Parameters that are not a numeric string are ignored and the time window stays as it is.
+            if (parameter is string text && int.TryParse(text, out var secs))
+                SetWindow(secs);
+        }
+
+        [RelayCommand] private void ResetPanelYAxisScale(ChartPanelVm panel) => panel.ResetYAxisZoom();
+        /// <summary>
+        /// Zoom factors 0.8 and 1.25 are reciprocals, so one increase followed by one decrease returns
+        /// the axis to where it started.
+        /// </summary>
+        [RelayCommand] private void IncreasePanelYAxisScale(ChartPanelVm panel) => panel.AdjustYAxisZoom(0.8);
+        [RelayCommand] private void DecreasePanelYAxisScale(ChartPanelVm panel) => panel.AdjustYAxisZoom(1.25);
+
+        [RelayCommand]
+        private void ToggleGroup(string? name) => SelectGroup(name);
+
+        [RelayCommand] private void ToggleChannel(MonitorChannel channel) => ToggleChannelVisibility(channel);
+
+        [RelayCommand] private void AddDefaultChannels() => AddSelectedMonitorChannels();
+
+        [RelayCommand]
+        private void ApplyChannelPreset(string? name) => ApplyPresetByName(name);
+
+        [RelayCommand] private void TogglePresetPointFilter(PresetPointFilterVm point) => TogglePresetPoint(point);
+
+        [RelayCommand] private void SelectAllPresetPoints() => SetPresetPointsOn();
+
+        [RelayCommand] private void ClearPresetPoints() => SetPresetPointsOn(false);
+
+        [RelayCommand] private void TogglePresetCompressorFilter(PresetCompressorFilterVm compressor) => TogglePresetCompressor(compressor);
+
+        [RelayCommand] private void SelectAllPresetCompressors() => SetPresetCompressorsOn();
+
+        [RelayCommand] private void ClearPresetCompressors() => SetPresetCompressorsOn(false);
+
+        [RelayCommand] private void TogglePresetComparePoint(PresetPointFilterVm point) => TogglePresetCompare(point);
+        [RelayCommand] private void SaveCurrentMonitorLayout() => SaveCurrentMonitorLayoutRecipe();
+        [RelayCommand] private void ApplySavedMonitorLayout(SavedMonitorLayoutVm layout) => ApplySavedMonitorLayoutRecipe(layout);
+        [RelayCommand] private void DeleteSavedMonitorLayout(SavedMonitorLayoutVm layout) => DeleteSavedMonitorLayoutRecipe(layout);
+        [RelayCommand] private void ApplyPlantMonitorRange(PlantMonitorLaneVm lane) => ApplyPlantSignalRange(lane);
+        [RelayCommand] private void ResetPlantMonitorDefaults() => ResetPlantSignalDefaults();
+        [RelayCommand] private void OpenWorkspaceColorPicker() => OpenWorkspacePicker();
+        [RelayCommand] private void CloseWorkspaceColorPicker() => CloseWorkspacePicker();
+        [RelayCommand] private void ChooseWorkspaceColor(string? hex) => ChooseWorkspaceSignalColor(hex);
+        [RelayCommand] private void ApplyWorkspaceColor() => ApplyWorkspaceSignalColor();
+        [RelayCommand] private void ResetWorkspaceColor() => ResetWorkspaceSignalColor();
+
+        [RelayCommand] private void SelectWorkspacePlot(MonitorWorkspacePlot plot) => SelectWorkspacePanel(plot);
+        [RelayCommand] private void ApplyWorkspaceView() => ApplyWorkspaceRange();
+        [RelayCommand] private void RestoreWorkspaceView() => RestoreWorkspaceTimeRange();
+        [RelayCommand] private void ToggleWorkspaceFreeze() => ToggleWorkspaceTimeRangePause();
+        [RelayCommand] private void WorkspaceLive() => FollowWorkspaceLive();
+        [RelayCommand] private void ToggleWorkspaceDrawer() => WorkspaceDrawerOpen = !WorkspaceDrawerOpen;
+        [RelayCommand] private void OpenWorkspaceInjection() => OpenWorkspaceFaultInjection();
+        [RelayCommand] private void FitWorkspaceSignal() => FitSelectedWorkspaceSignal();
+        [RelayCommand] private void FitWorkspaceLimits() => FitSelectedWorkspaceLimits();
+        [RelayCommand] private void ApplyWorkspaceRange() => ApplySelectedWorkspaceSignalRange();
+    }
 }

@@ -70,9 +70,12 @@ public partial class SystemMonitorViewModel
     /// <summary>
     /// A null input encodes as an empty string, so callers always get a string back.
     /// </summary>
-    internal static string Esc(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+    internal static string Markup_Escape(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+    internal static string Esc(string? s) => Markup_Escape(s);
 
-    internal static void Fit(int plot, System.Collections.Generic.IEnumerable<MonitorWorkspaceSignal> signals, int count = 4)
+    internal static void Fit(int plot, System.Collections.Generic.IEnumerable<MonitorWorkspaceSignal> signals, int count = 4) => Markup_Fill(plot, signals, count);
+
+    internal static void Markup_Fill(int plot, System.Collections.Generic.IEnumerable<MonitorWorkspaceSignal> signals, int count = 4)
     {
         // Duplicate Ids count only once, and at most count distinct signals, four by default, are
         // put on the plot and made visible and logged; the rest are left as they were.
