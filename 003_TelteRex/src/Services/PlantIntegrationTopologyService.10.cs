@@ -56,7 +56,7 @@ public sealed partial class PlantIntegrationTopologyService
                 item.Number,
                 item.Model,
                 item.StableDeviceId,
-                !string.Equals(source.SchemaVersion, "1.13", StringComparison.Ordinal));
+                migrateHotGasV114: !string.Equals(source.SchemaVersion, "1.13", StringComparison.Ordinal));
             string interstageSlot = PlantInterstageSourceTypes.Slot(interstage.Source);
             string liquidSlot = PlantMainLiquidPathTypes.Slot(mainLiquidPath);
 
@@ -298,6 +298,13 @@ public sealed partial class PlantIntegrationTopologyService
     }
 
     /// <summary>
+    /// The major and minor numbers are compared; for example, "1.12.5" is older than 1.13 but
+    /// "1.13" is not.
+    /// </summary>
+    private static bool IsSchemaOlderThan(string? schemaVersion, int major, int minor) =>
+        Version.TryParse(schemaVersion, out var version) && (version.Major < major || version.Major == major && version.Minor < minor);
+
+    /// <summary>
     /// Clears points bound to the plant-based flow source, then keeps the source id only if the
     /// settings are enabled, match the current id, have trimmed non-blank ids and can bind again.
     /// </summary>
@@ -374,6 +381,54 @@ public sealed partial class PlantIntegrationTopologyService
     };
 
     /// <summary>
+    /// The type, fan exponent, minimum speed and response time are always reset to fixed behavior
+    /// constants. Heat values outside 0..100000 kW, or not finite, become 0.
+    /// </summary>
+    private static ProjectCoolingTowerDefinition NormalizeCoolingTower(ProjectCoolingTowerDefinition item, int circuitCount) => item with
+    {
+        CircuitNumber = Math.Clamp(item.CircuitNumber, 1, circuitCount),
+        EconomizerSlot = PlantEconomizerSlots.Installed.Contains(item.EconomizerSlot, StringComparer.Ordinal) ? item.EconomizerSlot : PlantEconomizerSlots.A,
+        Type = CoolingTowerTypes.TwoStage,
+        StableDeviceId = string.IsNullOrWhiteSpace(item.StableDeviceId) ? $"cooling-tower-{item.Number}" : item.StableDeviceId,
+        PreheatSetpointC = PlantTemperatureLimits.ClampOptionalC(item.PreheatSetpointC),
+        PreheatEnableWhenOutdoorWetBulbTemperatureBelowC = PlantTemperatureLimits.ClampOptionalC(item.PreheatEnableWhenOutdoorWetBulbTemperatureBelowC),
+        FanPowerExponent = PlantCoolingTowerBehavior.FanPowerExponent,
+        MinimumFanSpeedPercent = PlantCoolingTowerBehavior.MinimumFanSpeedPercent,
+        FluidSetpointC = PlantTemperatureLimits.ClampRequiredC(item.FluidSetpointC),
+        ResponseSeconds = PlantCoolingTowerBehavior.ResponseTimeSeconds,
+        HeatRejectionKw = double.IsFinite(item.HeatRejectionKw) && item.HeatRejectionKw is >= 0 and <= 100000 ? item.HeatRejectionKw : 0d,
+        FullLoadDrainageKw = double.IsFinite(item.FullLoadDrainageKw) && item.FullLoadDrainageKw is >= 0 and <= 100000 ? item.FullLoadDrainageKw : 0d
+    };
+
+    /// <summary>
+    /// The type is always forced to a water plate exchanger. Relay delays outside (0, 300] s become
+    /// 1 s.
+    /// </summary>
+    private static ProjectEconomizerDefinition NormalizeEconomizer(ProjectEconomizerDefinition? existing, string slot, int number)
+    {
+        var item = existing ?? new ProjectEconomizerDefinition();
+        return item with
+        {
+            Slot = slot,
+            Type = CircuitEconomizerTypes.WaterPlateExchanger,
+            StableDeviceId = string.IsNullOrWhiteSpace(item.StableDeviceId) ? $"c{number}-economizer-{slot.ToLowerInvariant()}" : item.StableDeviceId,
+            AirRelay = item.AirRelay with
+            {
+                StableDeviceId = string.IsNullOrWhiteSpace(item.AirRelay.StableDeviceId) ? $"c{number}-economizer-{slot.ToLowerInvariant()}-relay" : item.AirRelay.StableDeviceId,
+                DelaySeconds = item.AirRelay.DelaySeconds is > 0 and <= 300 ? item.AirRelay.DelaySeconds : 1d
+            },
+            Pid = PlantAdvancedPidDefaults.Normalize(item.Pid, PlantAdvancedPidDefaults.DefaultEconomizer()),
+            Physical = NormalizePhysical(item.Physical, PlantTemperatureLimits.DefaultEconomizerSetpointC),
+            Water = ProjectPlantBehaviorDefaults.NormalizeWater(item.Water),
+            Refrigerant = ProjectPlantBehaviorDefaults.NormalizeRefrigerant(item.Refrigerant),
+            Auxiliary = ProjectPlantBehaviorDefaults.NormalizeAuxiliary(item.Auxiliary),
+            Geometry = ProjectPlantNormalizer.NormalizeLegacyPlateGeometry(item.Geometry),
+            Solenoid = item.Solenoid is null ? null : ProjectPlantNormalizer.NormalizeSolenoid(item.Solenoid),
+            UsesBypassValve = item.UsesBypassValve
+        };
+    }
+
+    /// <summary>
     /// Enable flags and options default to off only when the staging valve was never saved. Each
     /// schedule keeps one day, with a fixed fallback id and range.
     /// </summary>
@@ -407,6 +462,58 @@ public sealed partial class PlantIntegrationTopologyService
         };
     }
 
+    private static ProjectCompressorInterstageConnectionDefinition NormalizeInterstageConnection(
+        ProjectCompressorInterstageConnectionDefinition? existing,
+        int compressorNumber,
+        string? compressorModel,
+        string? compressorStableDeviceId,
+        bool migrateHotGasV114)
+    {
+        existing ??= new ProjectCompressorInterstageConnectionDefinition();
+        // Unknown sources become None, except in migration, where a Manifold source with a
+        // solenoid valve becomes active hot-gas defrost.
+        var source = NormalizeCurrentInterstageSource(existing.Source) ??
+            (migrateHotGasV114 &&
+                string.Equals(existing.Source, PlantInterstageSourceTypes.Manifold, StringComparison.Ordinal) &&
+                existing.HasSolenoidValve
+                    ? PlantInterstageSourceTypes.HotGasActiveDefrost
+                    : PlantInterstageSourceTypes.None);
+        // Index 0 is the economizer valve and index 1 the hot-gas/solenoid valve; the assignments
+        // below depend on this order.
+        var devices = (new[] {
+                new InterstageDeviceNormalizationSpecification(
+                    source == PlantInterstageSourceTypes.None && existing.HasEconomizerValve,
+                    existing.EconomizerValve,
+                    $"{compressorStableDeviceId}-interstage-economizer",
+                    $"C{compressorNumber} {compressorModel} INT ECON Valve"),
+                new InterstageDeviceNormalizationSpecification(
+                    source is PlantInterstageSourceTypes.HotGasActiveDefrost or PlantInterstageSourceTypes.HotGasPassiveDefrost,
+                    source == PlantInterstageSourceTypes.HotGasActiveDefrost ? existing.SolenoidValve : existing.HotGasValve,
+                    $"{compressorStableDeviceId}-{(source == PlantInterstageSourceTypes.HotGasPassiveDefrost ? "interstage-hot-gas-valve" : "interstage-solenoid")}",
+                    $"C{compressorNumber} {(source == PlantInterstageSourceTypes.HotGasPassiveDefrost ? "INT-HOT-GAS" : "INT-SOL")} Valve")
+            }).Select((item, index) => NormalizeDevice(item.Installed, item.SourceDevice, item.Id, item.Name)).ToArray();
+        // The existing valet is only kept for Manifold or None sources; every other source gets a
+        // fresh one.
+        ProjectInterstageValetDefinition? valet = source == PlantInterstageSourceTypes.Manifold || string.Equals(source, PlantInterstageSourceTypes.None, StringComparison.Ordinal)
+            ? existing.Valet?.Copy() ?? new ProjectInterstageValetDefinition()
+            : new ProjectInterstageValetDefinition();
+        var visual = PlantIntegrationTopologyService.NormalizeVisual(existing.Visual, devices);
+        // Motor valves with a left-to-right crossover get a mirrored visual.
+        var motorVisual = PlantCircuitMotorValetCatalog.IsMotorValve(valet.Type) && visual.CrossoverLeftToRight
+            ? PlantCircuitMotorValetCatalog.CreateMirroredVisual(visual)
+            : visual;
+
+        return new ProjectCompressorInterstageConnectionDefinition
+        {
+            Source = source,
+            EconomizerValve = devices[0],
+            SolenoidValve = devices[1],
+            HotGasValve = source == PlantInterstageSourceTypes.HotGasPassiveDefrost ? devices[1] : null,
+            Valet = valet,
+            Visual = motorVisual
+        };
+    }
+
     private static string? NormalizeCurrentInterstageSource(string? value) =>
         string.Equals(value, PlantInterstageSourceTypes.EconomizerA, StringComparison.Ordinal) ||
         string.Equals(value, PlantInterstageSourceTypes.EconomizerB, StringComparison.Ordinal) ||
@@ -415,6 +522,59 @@ public sealed partial class PlantIntegrationTopologyService
         string.Equals(value, PlantInterstageSourceTypes.HotGasPassiveDefrost, StringComparison.Ordinal) ||
         string.Equals(value, PlantInterstageSourceTypes.None, StringComparison.Ordinal)
             ? value : null;
+
+    private static ProjectCompressorHeatExchangerEconomizerDefinition? NormalizeCompressorHeatExchanger(
+        ProjectCompressorHeatExchangerEconomizerDefinition? existing,
+        ProjectEconomizerDefinition? circuitHeatExchanger)
+    {
+        // No heat exchanger on the circuit means the compressor has none either, whatever it
+        // stored.
+        if (circuitHeatExchanger is null)
+            return null;
+
+        existing ??= new ProjectCompressorHeatExchangerEconomizerDefinition();
+        // With arrangement 3, only retained arrangement-3 ids and the arrangement-2 P1 id survive.
+        // Otherwise only the retired reverse-flow bypass is removed.
+        var valves = existing.HasArrangement2Valves
+            ? existing.Valves.HasArrangement3Valve
+                ? existing.Valves
+                    .Where(valve => PlantCompressorHeatExchangerEconomizerDevices.RetainedArrangement3Ids.Contains(valve.Id) || valve.Id == PlantCompressorHeatExchangerEconomizerDevices.RetainedArrangement2P1Id)
+                    .ToList()
+                : existing.Valves
+                    .Where(valve => valve.Id != PlantCompressorHeatExchangerEconomizerDevices.RetiredArrangement2ReverseFlowBypassId)
+                    .ToList()
+            : new List<ProjectPlantPipingDeviceDefinition>();
+        if (valves.Count == 0)
+        {
+            return existing with
+            {
+                HasArrangement23Valves = false,
+                Visual = NormalizeVisual(existing.Visual, valves)
+            };
+        }
+
+        for (var valveIndex = 0; valveIndex < valves.Count; valveIndex++)
+        {
+            if (valves[valveIndex].Id == PlantCompressorHeatExchangerEconomizerDevices.RetiredArrangement2ReverseFlowBypassId)
+                continue;
+            // Retained arrangement-3 ids are renamed to their arrangement-three ids.
+            valves[valveIndex] = NormalizeDevice(true, valves[valveIndex],
+                PlantCompressorHeatExchangerEconomizerDevices.RetainedArrangement3Ids.Contains(valves[valveIndex].Id) ?
+                    PlantCompressorHeatExchangerEconomizerDevices.ArrangementThreeId(valves[valveIndex].Id) :
+                    valves[valveIndex].Id,
+                valves[valveIndex].Name);
+        }
+
+        return existing with
+        {
+            HasArrangement2Valves = true,
+            HasArrangement23Valves = false,
+            Rows = NormalizeRows(existing.Rows, valves),
+            Columns = NormalizeColumns(existing.Columns, valves.Count),
+            Valves = valves,
+            Visual = NormalizeVisual(existing.Visual, valves)
+        };
+    }
 
     private static ProjectChecksEquipmentVisual NormalizeVisual(ProjectChecksEquipmentVisual? visual, IReadOnlyList<ProjectPlantPipingDeviceDefinition> devices) =>
         NormalizeVisual(visual);
