@@ -23,10 +23,16 @@ public class ExperimentAndCatalogTests
     }
 
     [Fact]
-    public void Catalog_returns_a_text_and_falls_back_to_english_for_every_text_a_report_asks_for()
+    public void Each_display_language_reads_a_key_in_its_own_language()
     {
-        Assert.Equal("Setpoint", TextCatalog.Get("setpoint", "en"));
-        Assert.Equal("Setpoint", TextCatalog.Get("setpoint", "de"));
+        Assert.Equal(["Setpoint", "Consigne", "Sollwert", "Consigna", "设定值"],
+            DisplayContext.Languages.Select(language => new DisplayContext(language).T("setpoint")));
+    }
+
+    [Fact]
+    public void Catalog_falls_back_to_english_and_has_every_text_a_report_asks_for()
+    {
+        Assert.Equal("Setpoint", TextCatalog.Get("setpoint", "ja"));
         Assert.Throws<ArgumentException>(() => TextCatalog.Get("no.such.key", "en"));
 
         var report = RecommendationReport.Create(HvacScenario.All[0], new DisplayContext("fr", UnitSystem.Imperial));
@@ -34,7 +40,7 @@ public class ExperimentAndCatalogTests
         var text = string.Join("\n", recommendation.Why, recommendation.Condition, recommendation.Settings, recommendation.Coefficients,
             recommendation.Alternatives, report.ComparisonMethod, report.Sequence, report.Metrics(true), context.ScenarioName(scenario),
             context.Actuator(scenario), context.LoadName(scenario), context.Model(scenario));
-        Assert.Contains("Setpoint = 44,6 °F", text);
-        Assert.Contains("end at 750 s", text);
+        Assert.Contains("Consigne = 44,6 °F", text);
+        Assert.Contains("fin à 750 s", text);
     }
 }
