@@ -352,7 +352,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool hasLegacyEvidenceWarning;
 
-    // PlantTestWorkspaceViewModel.10.cs's own versions of these commands; they use _staging,
+    // PlantTestWorkspaceViewModel.10.cs's own versions of the commands below; they use _staging,
     // PlantTestDesignSupport and ValidateDeviceReferences, which no file holds.
     /// <summary>Partially implements UseEnvironmentAcceptance.</summary>
     [RelayCommand]
