@@ -104,7 +104,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                 // response-event check expects LoadDeltaKw of 600.
                 var demand = second <= 10 ? 20.0 : 80.0;
                 var timestamp = DateTime.UnixEpoch.AddSeconds(second);
-                var run = new
+                var run = new ckd
                 {
                     capturedInputs = new Dictionary<string, PlantTestReplaySignalValue>(StringComparer.OrdinalIgnoreCase)
                     {
@@ -116,13 +116,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                             "Temperature", ReusableSignalType.Number, SystemPointQuality.Good, "Plant Test", "PlantTest", null)
                     }
                 };
-                // Point, raw and system reads all come back as good values, so the run is
-                // deterministic and replay can reproduce it exactly.
-                ReusablePointReadResult Captured(string nodeId) { var value = run.capturedInputs[nodeId]; return new(new ReusableSignalValue(value.Value, value.Type, value.UnitId, value.Dimension, value.Quality, "Phase 11 captured input.")); }
-                ReusablePointReadResult GoodPoint(CompiledReusablePointInput input) => Captured(input.NodeId);
-                ReusablePointReadResult GoodRaw(CompiledReusableRawInput input) => Captured(input.NodeId);
-                ReusablePointReadResult GoodSystemSignal(CompiledReusableSystemSignalInput input) => Captured(input.NodeId);
-                var outputs = captureEngine.Execute(timestamp, GoodPoint, GoodRaw, GoodSystemSignal, (_, _) => null, (_, _) => null);
+                // Point reads come back as the captured good values (ckd.agsd), so the run is
+                // deterministic and replay can reproduce it exactly. The graph reads no raw
+                // register or System Signal.
+                var outputs = captureEngine.Execute(timestamp, run.agsd,
+                    _ => throw new InvalidOperationException("No raw input is expected."),
+                    _ => throw new InvalidOperationException("No System Signal input is expected."), (_, _) => null, (_, _) => null);
                 var leaving = outputs.Outputs[plan.PointMappings.EvaporatorLeavingTemperature].Value;
                 // The phase clock restarts at the step. Seconds 11 to 70 become phase seconds 1 to
                 // 60.
@@ -245,35 +244,11 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // chiller, a constant 10 kg/s and 10 C entering water.
         var physicalSamples = Enumerable.Range(0, 12).Select(static i => new PlantTestCandidatePhysicalSample(
             i, i, 50 + 7 * i, true, 10, 10)).ToArray();
-        // The replayed evaporator leaving temperature for a capacity per sample index: 10 -
-        // capacity / (10 * heat capacity), so capacity 42 with heat capacity 4.2 gives 9. Quality
-        // is Good unless a quality function is given.
-        PlantTestReplayResult Snapshot(Func<int, double> capacity, Func<int, SystemPointQuality>? quality = null) => new()
-        {
-            Succeeded = true,
-            OutputSeries =
-            {
-                [plan.PointMappings.EvaporatorLeavingTemperature] = physicalSamples.Select(sample =>
-                    new PlantTestReplayOutputPoint(sample.ElapsedSeconds, 10 - (capacity(sample.Index) / (10 * plan.Fluid.HeatCapacityKjPerKgK)),
-                        quality?.Invoke(sample.Index) ?? SystemPointQuality.Good)).ToList()
-            }
-        };
-        // The vessel gate reads the condenser level and residual paths, with a range of 0 to 100.
-        // The third number is left exactly as the definition takes it.
-        var vesselDefinition = new PlantTestCandidateVesselGateDefinition("Circuit 1 condenser A",
-            "/system/circuits/1/condenser/levels/A/level",
-            "/system/circuits/1/condenser/levels/A/boundary-residual", 0, 100, 100);
-        // Starts from the passing chiller series, so the result still holds the evaporator output,
-        // then adds the vessel level and boundary residual series.
-        PlantTestReplayResult VesselSnapshot(Func<int, double> level, Func<int, double> boundary)
-        {
-            var result = Snapshot(static _ => 1);
-            result.OutputSeries[vesselDefinition.LevelOutputId] = physicalSamples.Select(sample =>
-                new PlantTestReplayOutputPoint(sample.ElapsedSeconds, level(sample.Index), SystemPointQuality.Good)).ToList();
-            result.OutputSeries[vesselDefinition.BoundaryResidualOutputId] = physicalSamples.Select(sample =>
-                new PlantTestReplayOutputPoint(sample.ElapsedSeconds, boundary(sample.Index), SystemPointQuality.Good)).ToList();
-            return result;
-        }
+        // The replayed series come from the closure's agrw (evaporator leaving temperature) and
+        // agry (that series plus the vessel level and boundary residual).
+        var replays = new ckc { plan = plan, physicalSamples = physicalSamples };
+        PlantTestReplayResult Snapshot(Func<int, double> capacity, Func<int, SystemPointQuality>? quality = null) => replays.agrw(capacity, quality);
+        PlantTestReplayResult VesselSnapshot(Func<int, double> level, Func<int, double> boundary) => replays.agry(level, boundary);
         var physicalPass = PlantTestCandidatePhysicalGateService.Evaluate("canonical-physical",
             Snapshot(static _ => 1), plan, physicalSamples);
         // A hostile replay. Index 6 is NaN, 7 is 1000, 9 and 10 are negative, and index 8 has bad
@@ -306,6 +281,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             $"range={physicalReject.MinimumCapacityKw:0.###}..{physicalReject.MaximumCapacityKw:0.###} kW; " +
             $"slow ramp={slowRampResult.Summary}.");
 
+        // The vessel gate reads the condenser level and residual paths, with a range of 0 to 100.
+        // The third number is left exactly as the definition takes it.
+        var vesselDefinition = new PlantTestCandidateVesselGateDefinition("Circuit 1 condenser A",
+            "/system/circuits/1/condenser/levels/A/level",
+            "/system/circuits/1/condenser/levels/A/boundary-residual", 0, 100, 100);
+        replays.vesselDefinition = vesselDefinition;
         var vesselPass = PlantTestCandidatePhysicalGateService.Evaluate("balanced-vessel",
             VesselSnapshot(static i => i, static _ => 1), plan, physicalSamples,
             [vesselDefinition]);
