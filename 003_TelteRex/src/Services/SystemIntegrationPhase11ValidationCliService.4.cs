@@ -141,7 +141,8 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
 
     /// <summary>
     /// A controller plot sample carrying the command, its quality and writer, and the ownership
-    /// state the reduction must keep.
+    /// state the reduction must keep. Without resolved owners the writer owns the command, named
+    /// as the ownership fixtures name owners: "External controller A" is "external-controller-a".
     /// </summary>
     private static PlantTestControllerTrendSample ControllerSample(double elapsedSeconds, double commandPercent, SystemPointQuality quality, string writer, OutputOwnerKind ownerKind, string source, bool superseded, int relevantClaimCount, string? resolvedOwners, int? resolvedPriority) => new()
     {
@@ -154,11 +155,30 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         HasOwnershipSnapshot = relevantClaimCount > 0,
         RelevantClaimCount = relevantClaimCount,
         HasSupersededClaim = superseded,
-        ResolvedOwners = resolvedOwners ?? string.Empty,
+        ResolvedOwners = resolvedOwners ?? writer.ToLowerInvariant().Replace(' ', '-'),
         HighestResolvedPriority = resolvedPriority ?? 0
     };
 
-    private static PlantTestVesselTrendSample VesselSample(double elapsedSeconds, double levelPercent) => new() { ElapsedSeconds = elapsedSeconds, LevelPercent = levelPercent };
+    /// <summary>
+    /// A vessel plot sample. At a full (100 %) level the vessel is still filling, 4.0 kg/s in
+    /// against 0.2 kg/s out, and carries a 40 kg boundary residual; below full the flows balance at
+    /// 1.0 kg/s and the residual is zero.
+    /// </summary>
+    private static PlantTestVesselTrendSample VesselSample(double elapsedSeconds, double levelPercent)
+    {
+        var full = levelPercent >= 100;
+        var inflow = full ? 4.0 : 1.0;
+        var outflow = full ? 0.2 : 1.0;
+        return new()
+        {
+            ElapsedSeconds = elapsedSeconds,
+            LevelPercent = levelPercent,
+            MassFlowInKgPerSecond = inflow,
+            MassFlowOutKgPerSecond = outflow,
+            NetMassFlowKgPerSecond = inflow - outflow,
+            BoundaryResidualKg = full ? 40.0 : 0.0
+        };
+    }
 
     private static PlantTestReplaySignalValue ReplayValue(double value, string unit, string dimension, ReusableSignalType type = ReusableSignalType.Number, SystemPointQuality quality = SystemPointQuality.Good, string? writer = null, string? source = null, PlantTestReplayOwnershipSnapshot? ownership = null) => new()
     {
