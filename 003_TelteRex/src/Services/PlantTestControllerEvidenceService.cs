@@ -202,7 +202,7 @@ public sealed class PlantTestControllerEvidenceService
             LoadBeforePercent = Percent(source.LoadBeforeKw),
             LoadAfterPercent = Percent(source.LoadAfterKw),
             RequiredDirection = source.RequiredDirection,
-            InitialDirection = "None",
+            InitialDirection = "No movement",
             RecordedCapacityTime90Seconds = source.RecordedTime90Seconds,
             CandidateCapacityTime90Seconds = source.CandidateTime90Seconds,
             GoodQualityPercent = stats.GoodQualityPercent,
@@ -231,7 +231,8 @@ public sealed class PlantTestControllerEvidenceService
         var band = Math.Abs(move) * DeadBandFraction;
         var first = window.FirstOrDefault(sample => Math.Abs(sample.CommandValue - start) > band && Math.Abs(sample.CommandValue - start) > 1e-9);
         if (first is null) return result;
-        result.InitialDirection = first.CommandValue > start ? "Increase" : "Decrease";
+        // The first move out of the dead band is "Same" when it follows the load change.
+        result.InitialDirection = Math.Sign(first.CommandValue - start) == Math.Sign(source.LoadAfterKw - source.LoadBeforeKw) ? "Same" : "Opposite";
         result.DeadTimeSeconds = first.ElapsedSeconds - source.StartElapsedSeconds;
         double? Reached(double fraction) => Math.Abs(move) <= 1e-9 ? null
             : window.FirstOrDefault(sample => (sample.CommandValue - start) / move >= fraction)?.ElapsedSeconds - source.StartElapsedSeconds;
