@@ -69,7 +69,9 @@ public sealed class PlantTestAnalysisService
         void Finding(PlantTestAnalysisSeverity severity, string code, string title, double? observed = null)
             => summary.Findings.Add(new PlantTestAnalysisFinding { Severity = severity, Code = code, Title = title, ObservedValue = observed });
 
+        VerifyIntegrity(root, Finding);
         AnalyzeSamples(root, summary, Metric, Finding);
+        AnalyzeVessels(root, Finding);
         Metric("keyed-signal-samples", "Keyed signal samples", summary.KeyedSignalSampleCount, "count", "Samples of the keyed system signal catalog.");
         Metric("replay-input-frames", "Replay input frames", CountLines(Path.Combine(root, "replay-inputs.jsonl")), "count", "Frames available for isolated replay.");
         if (summary.Compatibility != PlantTestEvidenceCompatibility.ReplayCompatible)
@@ -110,8 +112,10 @@ public sealed class PlantTestAnalysisService
         if (lines.Length < 2) return;
         var header = PlantTestTuningTrendService.ParseCsv(lines[0]).Select((name, index) => (name, index))
             .ToDictionary(item => item.name, item => item.index, StringComparer.OrdinalIgnoreCase);
-        double squared = 0, maximumStale = 0, maximumConflicts = 0, lastElapsed = 0;
+        double absolute = 0, maximumStale = 0, maximumConflicts = 0, lastElapsed = 0;
         long compared = 0, rows = 0;
+        var capacity = new List<PlantTestTuningTrendSample>();
+        ModbusServerHealth[] servers = [new("IoModbus", "I/O module server"), new("CompressorModbus", "compressor server")];
         foreach (var line in lines.Skip(1).Where(item => !string.IsNullOrWhiteSpace(item)))
         {
             var fields = PlantTestTuningTrendService.ParseCsv(line);
@@ -121,20 +125,119 @@ public sealed class PlantTestAnalysisService
             if (double.IsFinite(Number("ElapsedSeconds"))) lastElapsed = Number("ElapsedSeconds");
             maximumStale = Math.Max(maximumStale, double.IsFinite(Number("StalePointCount")) ? Number("StalePointCount") : 0);
             maximumConflicts = Math.Max(maximumConflicts, double.IsFinite(Number("ConflictCount")) ? Number("ConflictCount") : 0);
-            var error = Number("EvaporatorFlowKgPerSecond") * heatCapacity * (Number("EvaporatorEnteringCelsius") - Number("EvaporatorLeavingCelsius")) - Number("LoadKw");
-            if (!double.IsFinite(error)) continue;
-            squared += error * error;
+            foreach (var server in servers) server.Read(Text, Number);
+            var recorded = Number("EvaporatorFlowKgPerSecond") * heatCapacity * (Number("EvaporatorEnteringCelsius") - Number("EvaporatorLeavingCelsius"));
+            var error = recorded - Number("LoadKw");
+            if (!double.IsFinite(error) || !double.IsFinite(Number("ElapsedSeconds"))) continue;
+            absolute += Math.Abs(error);
             compared++;
+            capacity.Add(new PlantTestTuningTrendSample { ElapsedSeconds = Number("ElapsedSeconds"), PhaseId = Text("PhaseId"),
+                ScheduledLoadKw = Number("LoadKw"), RecordedCapacityKw = recorded, CandidateCapacityKw = recorded });
         }
         if (summary.SampleCount == 0) summary.SampleCount = rows;
         if (summary.DurationSeconds == 0) summary.DurationSeconds = lastElapsed;
         metric("samples", "Recorded samples", rows, "count", "Rows of samples.csv.");
         metric("duration", "Run duration", summary.DurationSeconds, "s", "Elapsed test time.");
         if (compared > 0)
-            metric("capacity-tracking-rmse", "Capacity tracking RMSE", Math.Sqrt(squared / compared), "kW",
-                "Recorded cooling capacity (flow × cp × ΔT) against the scheduled load.");
+            metric("water-capacity-mae", "WaterSide capacity", absolute / compared, "kW",
+                "Mean absolute difference between the water-side cooling capacity (flow × cp × ΔT) and the scheduled load.");
+        // The recorded capacity's response to the largest scheduled load change, as the response
+        // event analysis measures it.
+        var step = new PlantTestResponseEventService().Analyze(new PlantTestTuningTrendResult
+            {
+                Succeeded = true, FluidHeatCapacityKjPerKgK = heatCapacity, AnalysisSamples = capacity
+            }, 0, 0, 0).Events.Where(item => item.RecordedTime63Seconds is not null)
+            .OrderByDescending(item => Math.Abs(item.LoadDeltaKw)).FirstOrDefault();
+        if (step is not null)
+            metric("capacity-step-response", "Capacity step response", step.RecordedTime63Seconds!.Value, "s",
+                $"Time for the water-side capacity to cover 63% of the {step.LoadDeltaKw:0.#} kW load change at {step.StartElapsedSeconds:0.#} s.");
         if (maximumStale > 0) finding(PlantTestAnalysisSeverity.Warning, "StalePoints", $"Up to {maximumStale:0} stale point(s) were recorded during the run.", maximumStale);
         if (maximumConflicts > 0) finding(PlantTestAnalysisSeverity.Warning, "OwnershipConflicts", $"Up to {maximumConflicts:0} output ownership conflict(s) were recorded during the run.", maximumConflicts);
+
+        // The health snapshots of the simulator's own Modbus servers, recorded with every sample.
+        var requests = servers.Sum(item => item.Requests);
+        if (requests > 0)
+        {
+            metric("modbus-request-success", "Modbus request success", (requests - servers.Sum(item => item.Rejected)) * 100.0 / requests, "%",
+                "Requests the simulator's Modbus servers answered without an exception, from their cumulative health counters.");
+            var answering = servers.Where(item => item.Requests > item.Rejected).ToList();
+            metric("modbus-response-source", "Modbus response source", answering.Count, "count",
+                "Simulator Modbus servers that answered requests: " + (answering.Count == 0 ? "none" : string.Join(", ", answering.Select(item => item.Name))) + ".");
+            var ages = servers.Sum(item => item.AgeCount);
+            if (ages > 0)
+                metric("modbus-request-latency", "Average Modbus request latency", servers.Sum(item => item.AgeSum) / ages, "s",
+                    "Mean age of the last request a running server answered, over all samples; the request interval the simulator sees, not controller round-trip latency.");
+        }
+        foreach (var server in servers.Where(item => item.Stopped))
+            finding(PlantTestAnalysisSeverity.Error, "ModbusProducerFailure", $"The simulator's Modbus {server.Name} stopped during the run; later requests had no answer.", null);
+    }
+
+    /// <summary>
+    /// One simulator Modbus server's health columns in samples.csv: the request and rejection
+    /// counts are cumulative from the run start, so the last finite value is the run total.
+    /// </summary>
+    private sealed class ModbusServerHealth(string prefix, string name)
+    {
+        public string Name { get; } = name;
+        public double Requests { get; private set; }
+        public double Rejected { get; private set; }
+        public double AgeSum { get; private set; }
+        public long AgeCount { get; private set; }
+        /// <summary>The server was running in one sample and not running in a later one.</summary>
+        public bool Stopped { get; private set; }
+        private bool _running;
+
+        public void Read(Func<string, string> text, Func<string, double> number)
+        {
+            var running = bool.TryParse(text(prefix + "ServerRunning"), out var value) && value;
+            if (_running && !running) Stopped = true;
+            _running |= running;
+            if (double.IsFinite(number(prefix + "RequestCount"))) Requests = number(prefix + "RequestCount");
+            if (double.IsFinite(number(prefix + "RejectedRequestCount"))) Rejected = number(prefix + "RejectedRequestCount");
+            if (!running || !double.IsFinite(number(prefix + "RequestAgeSeconds"))) return;
+            AgeSum += number(prefix + "RequestAgeSeconds");
+            AgeCount++;
+        }
+    }
+
+    /// <summary>
+    /// Every artifact the manifest lists must still match its recorded SHA-256; a bundle without a
+    /// manifest lists none.
+    /// </summary>
+    private static void VerifyIntegrity(string root, Action<PlantTestAnalysisSeverity, string, string, double?> finding)
+    {
+        var manifestPath = Path.Combine(root, "evidence-manifest.json");
+        if (!File.Exists(manifestPath)) return;
+        var manifest = PlantTestTuningJobFileStore.Read<PlantTestEvidenceManifest>(manifestPath);
+        foreach (var artifact in manifest.Artifacts)
+        {
+            try { PlantTestTuningTrendService.VerifyArtifact(root, manifest, artifact.RelativePath); }
+            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+            {
+                finding(PlantTestAnalysisSeverity.Error, "RunIntegrityError", exception.Message, null);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The canonical refrigerant vessels of the keyed signal catalog: a level resting on its 0 or
+    /// 100% boundary, and a stateful vessel whose boundary residual moved (mass the inventory
+    /// could not hold), are both reported.
+    /// </summary>
+    private static void AnalyzeVessels(string root, Action<PlantTestAnalysisSeverity, string, string, double?> finding)
+    {
+        var vessels = new PlantTestVesselTrendService();
+        foreach (var vessel in vessels.Build(root, null).AvailableVessels)
+        {
+            if (vessel.SaturationPercent > 0)
+                finding(PlantTestAnalysisSeverity.Warning, "EconomizerLevelSaturated",
+                    $"{vessel.DisplayName} rests at its level boundary in {vessel.SaturationPercent:0.#}% of the samples.", vessel.SaturationPercent);
+            if (!vessel.HasBoundaryResidual) continue;
+            var residual = vessels.Build(root, vessel.SignalId).MaximumBoundaryResidualChangeKg;
+            if (residual > 0)
+                finding(PlantTestAnalysisSeverity.Warning, "RefrigerantBoundaryInventoryReconciliation",
+                    $"{vessel.DisplayName}: the boundary residual moved by {residual:0.###} kg, so the vessel inventory does not reconcile.", residual);
+        }
     }
 
     /// <summary>
