@@ -22,6 +22,7 @@ public sealed class PlantTestTuningStudyService
     /// </summary>
     private const int CalibrationWindowCount = 10;
     private const double Tolerance = 1e-12;
+    private const string ImprovedStatus = "Improves the objective over the baseline";
     private readonly PlantTestReplayService _replay;
 
     /// <summary>
@@ -108,6 +109,11 @@ public sealed class PlantTestTuningStudyService
                 EvidenceRun run;
                 try { run = EvidenceRun.Load(directory); }
                 catch (Exception exception) { result.Diagnostics.Add($"Validation evidence '{directory}' could not be read: {exception.Message}"); continue; }
+                if (string.Equals(run.ManifestSha256, calibration.ManifestSha256, StringComparison.Ordinal))
+                {
+                    result.Diagnostics.Add($"Validation evidence '{directory}' is identical to the calibration evidence (same manifest SHA-256); a copied folder is not independent evidence.");
+                    continue;
+                }
                 var gate = PlantTestTuningRunSetPolicy.EvaluateValidation(calibration.Summary, run.Summary);
                 if (!gate.Compatible) { result.Diagnostics.Add($"Validation evidence '{directory}' was not used: {gate.Reason}"); continue; }
                 validation.Add(run);
@@ -132,7 +138,7 @@ public sealed class PlantTestTuningStudyService
         foreach (var parameter in screened)
             foreach (var value in Probes(parameter, parameter.CurrentValue, parameter.SuggestedStep))
                 search.Request("Screening", With(new Dictionary<string, double>(StringComparer.Ordinal), parameter, value));
-        result.ParameterImportance = Importance(screened, search, baseline);
+        result.ParameterImportance = Importance(screened, search, baseline, result.Diagnostics);
 
         if (validated)
         {
@@ -186,8 +192,12 @@ public sealed class PlantTestTuningStudyService
         return values;
     }
 
+    /// <summary>
+    /// Each screening probe is also reported as a sensitivity check: PASS when it replays, passes
+    /// the physical gate and lowers the calibration RMSE, FAIL otherwise.
+    /// </summary>
     private static List<PlantTestParameterImportanceResult> Importance(IReadOnlyList<PlantTestTuningParameterDescriptor> screened,
-        Search search, PlantTestTuningEvaluationSnapshot baseline)
+        Search search, PlantTestTuningEvaluationSnapshot baseline, List<string> diagnostics)
     {
         var baselineRmse = Rmse(baseline.Calibration) ?? 0;
         var output = new List<PlantTestParameterImportanceResult>();
@@ -205,6 +215,9 @@ public sealed class PlantTestTuningStudyService
             }
             var bestProbe = usable.OrderBy(item => Rmse(item.Calibration)).FirstOrDefault();
             var improves = bestProbe is not null && Rmse(bestProbe.Calibration) < baselineRmse - Tolerance;
+            diagnostics.Add($"Sensitivity check {parameter.DisplayName}: " + string.Join(", ", probes.Select(item =>
+                $"{item.Values[parameter.Id]:0.####} {parameter.UnitId} {(item.Succeeded && item.PhysicalGate.Passed && Rmse(item.Calibration) < baselineRmse - Tolerance ? "PASS" : "FAIL")}"))
+                + $" against calibration RMSE {baselineRmse:0.###} kW.");
             output.Add(new PlantTestParameterImportanceResult
             {
                 ParameterId = parameter.Id,
@@ -233,20 +246,32 @@ public sealed class PlantTestTuningStudyService
         result.BaselineCalibrationRmseKw = baseline is null ? null : Rmse(baseline.Calibration);
         result.BaselineValidationRmseKw = baseline is null ? null : Rmse(Validation(baseline));
         var candidates = search.Evaluations.Select(item => Candidate(item, search, calibration, result, mode)).ToList();
-        foreach (var candidate in candidates.Where(item => !item.IsBaseline))
-        {
-            if (candidate.Status.StartsWith("Rejected by the physical gate", StringComparison.Ordinal)) result.RejectedPhysicalCandidateCount++;
-            else if (candidate.Status.StartsWith("Rejected by validation", StringComparison.Ordinal)) result.RejectedValidationCandidateCount++;
-        }
+        result.RejectedPhysicalCandidateCount = candidates.Count(item => !item.IsBaseline && item.Status.StartsWith("Rejected by the physical gate", StringComparison.Ordinal));
         // Replayed candidates come first, best objective first; the evaluation order breaks ties.
         var ranked = candidates.Select((item, index) => (item, index))
             .OrderBy(pair => pair.item.CalibrationRmseKw is null)
             .ThenBy(pair => pair.item.ObjectiveScore).ThenBy(pair => pair.index).Select(pair => pair.item).ToList();
         for (var i = 0; i < ranked.Count; i++) ranked[i].Rank = i + 1;
         result.Candidates = ranked;
+        // Only the best-ranked improvement is judged on the held-out evidence. When it regresses
+        // there, the calibration gain did not carry over and nothing is proposed.
         if (mode == PlantTestTuningStudyMode.ValidatedCoordinateSearch && baseline is not null
-            && ranked.FirstOrDefault(item => item.IsAccepted) is { } chosen)
-            result.Proposal = Proposal(result, chosen, calibration, weights, baseline);
+            && ranked.FirstOrDefault(item => item.Status == ImprovedStatus) is { } chosen)
+        {
+            if (chosen.CrossRunValidationRmseKw is { } validation && result.BaselineValidationRmseKw is { } baselineValidation
+                && validation > baselineValidation + Tolerance)
+            {
+                chosen.Status = "Rejected by validation-window regression";
+                result.RejectedValidationCandidateCount++;
+                result.Diagnostics.Add($"{chosen.Name}: held-out RMSE {validation:0.###} kW exceeds the baseline {baselineValidation:0.###} kW, so no proposal was made.");
+            }
+            else
+            {
+                chosen.IsAccepted = true;
+                chosen.Status = "Accepted for a draft-only proposal";
+                result.Proposal = Proposal(result, chosen, calibration, weights, baseline);
+            }
+        }
         if (mode == PlantTestTuningStudyMode.ValidatedCoordinateSearch && result.ValidationEvidenceDirectories.Count == 0)
             result.Diagnostics.Add("No independent validation run was used; validation rests on the held-out windows of the calibration run.");
         result.CompletedUtc = DateTime.UtcNow;
@@ -266,10 +291,10 @@ public sealed class PlantTestTuningStudyService
             IsBaseline = baseline,
             PhysicalGate = snapshot.PhysicalGate,
             CalibrationRmseKw = Rmse(snapshot.Calibration),
-            ValidationRmseKw = Rmse(Validation(snapshot)),
-            CrossRunValidationRmseKw = Rmse(snapshot.CrossRunValidation),
+            ValidationRmseKw = Rmse(snapshot.Validation),
+            CrossRunValidationRmseKw = Rmse(Validation(snapshot)),
             CalibrationSampleCount = snapshot.Calibration.Count,
-            ValidationSampleCount = Validation(snapshot).Count,
+            ValidationSampleCount = snapshot.Validation.Count,
             ParameterValues = snapshot.Values.OrderBy(item => item.Key, StringComparer.Ordinal).Select(item => new PlantTestTuningParameterValue
             {
                 ParameterId = item.Key,
@@ -302,15 +327,7 @@ public sealed class PlantTestTuningStudyService
         candidate.ImprovementPercent = baselineScore.Total > Tolerance ? (baselineScore.Total - score.Total) * 100 / baselineScore.Total : 0;
         if (baseline) { candidate.Status = "Baseline: recorded parameter values"; return candidate; }
         if (!snapshot.PhysicalGate.Passed) { candidate.Status = "Rejected by the physical gate: " + snapshot.PhysicalGate.Summary; return candidate; }
-        if (score.Total >= baselineScore.Total - Tolerance) { candidate.Status = "No objective improvement over the baseline"; return candidate; }
-        if (candidate.ValidationRmseKw is { } validationRmse && result.BaselineValidationRmseKw is { } baselineValidation
-            && validationRmse > baselineValidation + Tolerance)
-        {
-            candidate.Status = $"Rejected by validation: held-out RMSE {validationRmse:0.###} kW exceeds the baseline {baselineValidation:0.###} kW";
-            return candidate;
-        }
-        candidate.IsAccepted = true;
-        candidate.Status = "Accepted for a draft-only proposal";
+        candidate.Status = score.Total >= baselineScore.Total - Tolerance ? "No objective improvement over the baseline" : ImprovedStatus;
         return candidate;
     }
 
@@ -334,7 +351,7 @@ public sealed class PlantTestTuningStudyService
             BaselineCalibrationRmseKw = Rmse(baseline.Calibration) ?? 0,
             CandidateCalibrationRmseKw = chosen.CalibrationRmseKw ?? 0,
             BaselineValidationRmseKw = result.BaselineValidationRmseKw,
-            CandidateValidationRmseKw = chosen.ValidationRmseKw,
+            CandidateValidationRmseKw = chosen.CrossRunValidationRmseKw,
             Parameters = chosen.ParameterValues.Select(item => descriptors[item.ParameterId]).Select(descriptor => new PlantTestTuningProposalParameter
             {
                 ParameterId = descriptor.Id,
