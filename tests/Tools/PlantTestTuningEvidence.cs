@@ -39,8 +39,10 @@ internal static class PlantTestTuningEvidence
     /// A 70 s run: demand steps from 20 to 80% at 11 s, the entering water stays at 15 °C, and the
     /// leaving water the plant recorded follows the cooling through a 20 s sensor response. The
     /// study service must be resolved first, so the I/O points the graph names are registered.
+    /// With a scheduled load given, the schedule claims that load throughout while the captured
+    /// demand still steps: evidence that contradicts the calibration run.
     /// </summary>
-    public static string Write(IServiceProvider provider, string directory, string runId)
+    public static string Write(IServiceProvider provider, string directory, string runId, double? scheduledLoadKw = null)
     {
         var graph = Graph();
         var compiled = provider.GetRequiredService<ReusableIntegrationGraphCompiler>().Compile(graph);
@@ -61,7 +63,7 @@ internal static class PlantTestTuningEvidence
         {
             var demand = second <= 10 ? 20.0 : 80.0;
             leaving += (15 - demand * 10 / (60 * 4.186) - leaving) / 20;
-            samples.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{second},\"{(second <= 10 ? "low" : "step")}\",{demand},{demand * 10},True,60,15,{leaving:0.###}"));
+            samples.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{second},\"{(second <= 10 ? "low" : "step")}\",{demand},{scheduledLoadKw ?? demand * 10},True,60,15,{leaving:0.###}"));
             frames.AppendLine(JsonSerializer.Serialize(new PlantTestReplayFrame
             {
                 TimestampUtc = DateTime.UnixEpoch.AddSeconds(second),
