@@ -169,7 +169,7 @@ public sealed class PlantTestAnalysisService
                     "Mean age of the last request a running server answered, over all samples; the request interval the simulator sees, not controller round-trip latency.");
         }
         foreach (var server in servers.Where(item => item.Stopped))
-            finding(PlantTestAnalysisSeverity.Error, "ModbusProducerFailure", $"The simulator's Modbus {server.Name} stopped during the run; later requests had no answer.", null);
+            finding(PlantTestAnalysisSeverity.Error, "ModbusProducerFailure", $"The simulator's Modbus {server.Name} stopped answering during the run.", null);
     }
 
     /// <summary>
