@@ -58,7 +58,7 @@ public sealed partial class SystemIntegrationViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private PlantCompositionViewModel? _plantComposition;
 
-    [ObservableProperty] private string? _editingPlantMachine;
+    [ObservableProperty] private string? _editingPlantMachine = string.Empty;
     /// <summary>
     /// Identifier and folder of the machine being edited; both stay null while no plant machine
     /// edit is in progress.
