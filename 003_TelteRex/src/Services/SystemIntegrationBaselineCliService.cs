@@ -36,11 +36,10 @@ public sealed class SystemIntegrationBaselineCliService
 
     public int Run(string[] args)
     {
-        // Without --output-prefix the reports go under Reports/SystemIntegration/Phase0 with the
-        // local date, the name later phases read their baseline from.
+        // Without --output-prefix the reports go under Reports/SystemIntegration/Phase0 as
+        // SystemIntegrationBaseline_20260715, the file the runtime validation reads its baseline from.
         string prefix = Path.GetFullPath(ValidationCliArguments.GetOptionValue(args, "--output-prefix")
-            ?? Path.Combine("Reports", "SystemIntegration", "Phase0",
-                $"SystemIntegrationBaseline_{DateTime.Now:yyyyMMdd}"));
+            ?? Path.Combine("Reports", "SystemIntegration", "Phase0", "SystemIntegrationBaseline_20260715"));
         try
         {
             string samplePath = Path.GetFullPath(ValidationCliArguments.GetOptionValue(args, "--sample-system")
