@@ -189,9 +189,9 @@ public sealed partial class PlantProgramService
             }
         }
 
-        // Point IDs are grouped across all modules. Two bindings to the same point conflict even
-        // when they sit in different modules.
-        foreach (var duplicate in program.Modules.SelectMany(module => module.RoleBindings.Select(binding => (module.InstanceId, binding)))
+        // Output point IDs are grouped across all modules. Two output bindings to the same point
+        // conflict even when they sit in different modules.
+        foreach (var duplicate in program.Modules.SelectMany(module => module.RoleBindings.Where(binding => binding.Direction == PlantModulePortDirections.Output).Select(binding => (module.InstanceId, binding)))
                      .GroupBy(item => item.binding.PointId, StringComparer.Ordinal)
                      .Where(group => group.Count() > 1))
         {
