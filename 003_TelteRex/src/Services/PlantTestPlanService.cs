@@ -308,12 +308,15 @@ public sealed class PlantTestPlanService
         }
     }
 
-    /// <summary>The plan's design must have been applied to the activated system project.</summary>
+    /// <summary>The plan's design must have been applied to the activated system project; a cooling capacity only where the test calibrates it.</summary>
     private static void ValidateSystemDesign(PlantTestPlan plan, ProjectPlantTopologyDefinition topology, Action<string, string> error)
     {
         var design = plan.Design;
         if (!(topology.DesignCoolingCapacityKw > 0))
-            error("SystemCoolingDesignNotApplied", "The activated system holds no design cooling capacity; apply the test design to the system first.");
+        {
+            if (design.Sizing?.CalibrateCoolingCapacity == true)
+                error("SystemCoolingDesignNotApplied", "The activated system holds no design cooling capacity; apply the test design to the system first.");
+        }
         else if (Math.Abs(topology.DesignCoolingCapacityKw - design.FullLoadCapacityKw) > Math.Max(0.01, design.FullLoadCapacityKw * 0.01))
             error("SystemCoolingDesignMismatch", $"The activated system is designed for {topology.DesignCoolingCapacityKw:0.#} kW, the test for {design.FullLoadCapacityKw:0.#} kW.");
         var fanPower = design.Sizing?.FanPowerKw ?? 0;
