@@ -57,11 +57,12 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
     }
 
     /// <summary>
-    /// The default run, with no mode option: a water-cooled three-compressor reference applied,
-    /// composed, compiled and captured as the reference project, then the shared project contract,
-    /// the project folders and evidence paths, the unified level editor, the equipment environment round trip, logical roles and protocol
-    /// adapters, the water-cooled fixture matrix, the circuit level response and the final-phase
-    /// reference examples, and last the control-quality monitor render.
+    /// The default run, with no mode option: the Phase 8 water-loop release evidence. The
+    /// checked-in water-loop reference is saved as a project package, reopened in a fresh
+    /// environment and run against the reference outputs; the final-phase reference examples are
+    /// built; the complete sequence and TI-2 flow fallback run against the water-loop package and
+    /// the cooling tower scenario against the water-cooled example; last the control-quality
+    /// monitor render.
     /// </summary>
     private static Phase8ValidationResult Validate(string prefix, IServiceProvider services)
     {
@@ -70,36 +71,40 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         var work = prefix + "_Work";
         Directory.CreateDirectory(work);
         using var environment = CreateEnvironment();
-        var topologyService = new PlantIntegrationTopologyService();
-        var applied = topologyService.Apply(CreateTopology("VTX1600", "R134a", 3, new[] { 1, 1, 1 }, "FlashTank"));
-        if (!applied.Succeeded)
-            throw new InvalidOperationException(string.Join("; ", applied.Diagnostics.Select(item => item.Code + ": " + item.Message)));
-        var reference = topologyService.Current;
-        environment.SynchronizeSystemSignals(reference);
-        var graph = new PlantIntegrationGraphComposer().Compose(reference, null);
-        var compiled = environment.ReusableCompiler.Compile(graph);
-        Add(checks, failures, "Water-cooled reference composes and compiles", compiled.Succeeded,
-            $"nodes={graph.Nodes.Count}; links={graph.Links.Count}; " + string.Join("; ", compiled.Diagnostics.Select(item => item.Code)));
-        var referencePackage = environment.Packages.CaptureCurrent("Phase 8 reference", "Water-cooled reference project", environment.Graph.ProjectId);
-        referencePackage.PlantTopology = reference;
+        var reference = ExecuteReference(environment.Graph.CompileDraft().Plan
+            ?? throw new InvalidOperationException("The water-loop reference graph does not compile."));
+        var referencePackage = environment.Packages.CaptureCurrent("Phase 8 reference", "Water-loop reference project", environment.Graph.ProjectId);
+        var projectPath = Path.Combine(work, "WaterLoopReference.vmpkg");
+        var saved = environment.Packages.Save(projectPath, referencePackage);
+        using (var reopened = CreateEnvironment())
+        {
+            var opened = reopened.Packages.OpenAsCompiledDraft(projectPath);
+            var packaged = opened.Succeeded && reopened.Graph.CompileDraft().Plan is { } plan ? ExecuteReference(plan) : [];
+            Add(checks, failures, "Packaged water-loop project reproduces the reference outputs",
+                saved.Succeeded && reference.SequenceEqual(packaged),
+                $"reference=[{string.Join(",", reference)}]; packaged=[{string.Join(",", packaged)}]; {saved.Message} {opened.Message}");
+        }
 
-        ValidateSharedProjectContract(checks, failures, work);
-        ValidateProjectPaths(checks, failures, work);
-        ValidateUnifiedLevelEditor(work, checks, failures);
-        ValidateEquipmentEnvironmentRoundTrip(work, referencePackage, checks, failures);
-        ValidateLogicalRolesAndProtocolAdapters(environment, referencePackage, prefix, checks, failures);
-        AddWaterCooledFixtureMatrix(checks, failures, environment, reference);
-        ValidateCircuitLevelResponse(graph, reference, checks, failures);
         var examples = CreateFinalPhaseReferenceExamples(environment, referencePackage, Path.Combine(work, "ReferenceExamples"));
         Add(checks, failures, "Final-phase reference examples save, reload and carry valid Plant Tests",
             examples.Count == 3 && examples.All(IsReferenceExampleValid),
             string.Join(" | ", examples.Select(FormatReferenceExample)));
+        foreach (var (name, project, scenario) in new (string, string, Func<string, (bool Succeeded, string Message)>)[]
+        {
+            ("Complete water-loop sequence proves its outputs and timers", projectPath, ExecuteCompleteSequence),
+            ("TI-2 follows the effective loop flow without the indicated flow", projectPath, ExecuteTi2FlowFallbackScenario),
+            ("Cooling tower temperatures follow proof loss, recovery, bypass and ambient", examples[0].ProjectPath, ExecuteCoolingTowerTemperatureScenario)
+        })
+        {
+            var (succeeded, message) = scenario(project);
+            Add(checks, failures, name, succeeded, message);
+        }
 
         return new Phase8ValidationResult
         {
             Passed = failures.Count == 0,
             SchemaVersion = referencePackage.SchemaVersion,
-            SampleProjectPath = examples.FirstOrDefault()?.ProjectPath ?? string.Empty,
+            SampleProjectPath = projectPath,
             ControlQualityScreenshotPath = RenderControlQualityMonitor(services, prefix + "_ControlQuality.png"),
             Checks = checks,
             Failures = failures,

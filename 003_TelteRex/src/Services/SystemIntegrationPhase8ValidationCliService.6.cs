@@ -278,6 +278,9 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         // on entry. Each device is registered only when its id is absent, so repeated calls add
         // nothing.
         var snapshot = environment.Registry.CreateSnapshot();
+        // All three topologies also use compressor-3, which the validation environment lacks.
+        if (snapshot.Devices.All(item => item.Id.Value != "compressor-3"))
+            environment.Foundation.PublishCompressor(3, "VT", "VTX1600", 3, new VTPointCatalog(), new Dictionary<string, RuntimePointObservation>());
         if (snapshot.Devices.All(item => item.Id.Value != "compressor-4"))
         {
             var id = new SystemDeviceId("compressor-4");
