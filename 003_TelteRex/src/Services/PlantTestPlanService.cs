@@ -38,8 +38,8 @@ public sealed class PlantTestPlanService
     /// <summary>Set by the runner once a coordinator can execute scheduled injections.</summary>
     public bool SupportsScheduledInjections { get; set; }
 
-    /// <summary>File used by <see cref="LoadDefaultOrCreate"/>, beside the application.</summary>
-    public string DefaultPlanPath => Path.Combine(AppContext.BaseDirectory, "PlantTests", "default.modbustest");
+    /// <summary>File used by <see cref="LoadDefaultOrCreate"/>: the checked-in plan in the configuration folder.</summary>
+    public string DefaultPlanPath => Path.Combine(ConfigPaths.Dir, "PlantTests", "default.modbustest");
 
     /// <summary>SHA-256 (lowercase hex) of the plan as it would be saved.</summary>
     public static string ComputeHash(PlantTestPlan plan)
