@@ -106,7 +106,7 @@ public sealed class ProjectPlantCompressorDefinition
     public CompressorInjectionResponseSettings InjectionResponse { get; set; } = new();
 
     [JsonPropertyName("interstageConnection")]
-    public ProjectCompressorInterstageConnectionDefinition? InterstageConnection { get; set; }
+    public ProjectCompressorInterstageConnectionDefinition? InterstageConnection { get; set; } = new();
 
     [JsonPropertyName("stagingValve")]
     public ProjectCompressorStagingValveDefinition? StagingValve { get; set; }
@@ -289,7 +289,7 @@ public sealed class ProjectRefrigerantCircuitDefinition
     public List<ProjectEconomizerDefinition> Economizers { get; set; } = [];
 
     [JsonPropertyName("pressureRatioRelief")]
-    public ProjectPressureRatioReliefDefinition? PressureRatioRelief { get; set; }
+    public ProjectPressureRatioReliefDefinition? PressureRatioRelief { get; set; } = new();
 }
 
 /// <summary>
@@ -311,10 +311,10 @@ public sealed class ProjectEconomizerDefinition
     public bool HasSolenoidValve { get; set; }
 
     [JsonPropertyName("flashTank")]
-    public ProjectFlashTankEconomizerSettings? FlashTank { get; set; }
+    public ProjectFlashTankEconomizerSettings? FlashTank { get; set; } = new();
 
     [JsonPropertyName("heatExchanger")]
-    public ProjectHeatExchangerEconomizerSettings? HeatExchanger { get; set; }
+    public ProjectHeatExchangerEconomizerSettings? HeatExchanger { get; set; } = new();
 }
 
 /// <summary>
@@ -418,7 +418,7 @@ public sealed class ProjectEvaporatorLevelSettings
 public sealed class ProjectPressureRatioReliefDefinition
 {
     [JsonPropertyName("type")]
-    public string Type { get; set; } = string.Empty;
+    public string Type { get; set; } = "NotUsed";
 
     [JsonPropertyName("commandMode")]
     public string CommandMode { get; set; } = "AutomaticPressureRatio";
