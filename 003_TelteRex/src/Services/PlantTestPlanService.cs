@@ -17,6 +17,8 @@ public sealed class PlantTestPlanService
     public const string BaseSchemaVersion = "10.0";
     /// <summary>Schema of plans that carry alarm/fault injection drafts, so an older runner refuses them.</summary>
     public const string InjectionSchemaVersion = "10.1";
+    /// <summary>Schema of plans that run the machine inside a shared building loop.</summary>
+    public const string BuildingSchemaVersion = "10.3";
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
@@ -47,7 +49,8 @@ public sealed class PlantTestPlanService
 
     /// <summary>
     /// The complete design-load test: start-up at part load, ramp to design load, hold, unload;
-    /// judged on start-up, leaving water, flow and the run's health.
+    /// judged on start-up, leaving water, flow and the run's health. Phases and criteria carry the
+    /// names the display text translates (IntegrationDisplayText).
     /// </summary>
     public static PlantTestPlan CreateDefaultPlan()
     {
@@ -60,28 +63,28 @@ public sealed class PlantTestPlanService
             Description = "Starts the chiller at part load, ramps to the design load, holds it and unloads.",
             Phases =
             [
-                Phase("startup", "Start-up", 300, 25, 25, PlantTestInterpolation.Step),
+                Phase("startup", "Startup and proof", 300, 25, 25, PlantTestInterpolation.Step),
                 Phase("ramp-up", "Ramp to design load", 600, 25, 100, PlantTestInterpolation.Ramp),
-                Phase("design-load", "Design load", 900, 100, 100, PlantTestInterpolation.Ramp),
-                Phase("unload", "Unload", 600, 100, 25, PlantTestInterpolation.Ramp)
+                Phase("design-load", "Design-load hold", 900, 100, 100, PlantTestInterpolation.Ramp),
+                Phase("unload", "Unload and recovery", 600, 100, 25, PlantTestInterpolation.Ramp)
             ]
         };
-        var startup = Criterion("startup-ready", "Chiller ready after enable", PlantTestCriterionKind.StartupReadyWithinSeconds);
-        startup.Maximum = 300;
-        var leaving = Criterion("leaving-water", "Leaving water at design", PlantTestCriterionKind.LeavingTemperatureWithinBand);
-        leaving.Tolerance = 0.5;
+        var startup = Criterion("startup-ready", "Chiller ready within 210 seconds", PlantTestCriterionKind.StartupReadyWithinSeconds);
+        startup.Maximum = 210;
+        var leaving = Criterion("leaving-water", "Leaving water within +/-0.56 C", PlantTestCriterionKind.LeavingTemperatureWithinBand);
+        leaving.Tolerance = 0.56;
         leaving.PhaseIds = ["design-load"];
         leaving.SettlingSeconds = 300;
-        var flow = Criterion("evaporator-flow", "Evaporator flow near design", PlantTestCriterionKind.EvaporatorFlowWithinDesignBand, PlantTestCriterionSeverity.Watch);
+        var flow = Criterion("evaporator-flow", "Evaporator flow remains near design", PlantTestCriterionKind.EvaporatorFlowWithinDesignBand, PlantTestCriterionSeverity.Watch);
         flow.Minimum = 90;
         flow.Maximum = 110;
         plan.AcceptanceCriteria =
         [
             startup, leaving, flow,
-            Criterion("no-alarms", "No active alarms or faults", PlantTestCriterionKind.NoActiveAlarmsOrFaults),
-            Criterion("no-stale-points", "No stale critical points", PlantTestCriterionKind.NoStaleCriticalPoints),
-            Criterion("no-ownership-conflicts", "No output ownership conflicts", PlantTestCriterionKind.NoOwnershipConflicts),
-            Criterion("no-runtime-failures", "No runtime cycle failures", PlantTestCriterionKind.NoRuntimeFailures)
+            Criterion("no-alarms", "No active alarm or fault", PlantTestCriterionKind.NoActiveAlarmsOrFaults),
+            Criterion("no-stale-points", "No stale critical point", PlantTestCriterionKind.NoStaleCriticalPoints),
+            Criterion("no-ownership-conflicts", "No output ownership conflict", PlantTestCriterionKind.NoOwnershipConflicts),
+            Criterion("no-runtime-failures", "No failed deterministic cycle", PlantTestCriterionKind.NoRuntimeFailures)
         ];
         return plan;
     }
@@ -117,18 +120,27 @@ public sealed class PlantTestPlanService
         => Normalize(JsonSerializer.Deserialize<PlantTestPlan>(JsonSerializer.Serialize(plan, JsonOptions), JsonOptions)!);
 
     /// <summary>
-    /// Plans with injection drafts need at least schema 10.1 (a later one, such as the preview
-    /// schema 10.6, stays); the others keep what they have.
+    /// Plans with injection drafts need at least schema 10.1 and plans with an enabled building
+    /// loop at least 10.3 (a later one, such as the preview schema 10.6, stays); the others keep
+    /// what they have. The building loop is sized from the machine design as the project load does.
     /// </summary>
     private static PlantTestPlan Normalize(PlantTestPlan plan)
     {
         plan.Phases ??= [];
         plan.AcceptanceCriteria ??= [];
         plan.InjectionDrafts ??= [];
+        plan.BuildingEnvironment ??= PlantTestBuildingEnvironment.CreateUnconfigured();
+        PlantTestBuildingDesignService.Apply(plan.BuildingEnvironment, plan.Design);
         if (string.IsNullOrWhiteSpace(plan.SchemaVersion)) plan.SchemaVersion = BaseSchemaVersion;
-        if (plan.InjectionDrafts.Count > 0 && (!Version.TryParse(plan.SchemaVersion, out var version) || version < Version.Parse(InjectionSchemaVersion)))
-            plan.SchemaVersion = InjectionSchemaVersion;
+        if (plan.InjectionDrafts.Count > 0) RaiseSchema(plan, InjectionSchemaVersion);
+        if (plan.BuildingEnvironment.Enabled) RaiseSchema(plan, BuildingSchemaVersion);
         return plan;
+    }
+
+    private static void RaiseSchema(PlantTestPlan plan, string minimum)
+    {
+        if (!Version.TryParse(plan.SchemaVersion, out var version) || version < Version.Parse(minimum))
+            plan.SchemaVersion = minimum;
     }
 
     /// <summary>
@@ -188,7 +200,7 @@ public sealed class PlantTestPlanService
                 Error("InvalidPhaseLoad", $"Phase '{phase.Name}' needs loads from 0 to 150% of design.");
             if (phase.OtherChillersStartPercent is < 0 or > 100 || phase.OtherChillersEndPercent is < 0 or > 100
                 || !double.IsFinite(phase.OtherChillersStartPercent) || !double.IsFinite(phase.OtherChillersEndPercent))
-                Error("InvalidOtherChillersLoad", $"Phase '{phase.Name}' needs other-chiller outputs from 0 to 100%.");
+                Error("InvalidOtherChillerSchedule", $"Phase '{phase.Name}' needs other-chiller outputs from 0 to 100%.");
             if (new[] { phase.CondenserEnteringStartCelsius, phase.CondenserEnteringEndCelsius, phase.AmbientStartCelsius, phase.AmbientEndCelsius }
                 .Any(value => value is { } number && !double.IsFinite(number)))
                 Error("InvalidPhaseTemperature", $"Phase '{phase.Name}' has a temperature that is not a number.");
@@ -246,22 +258,24 @@ public sealed class PlantTestPlanService
                 warning(PlantTestDiagnosticCode.BuildingSetpointDesignValuesMismatch,
                     "The campus supply, return or supply target differs from the machine design temperatures.");
         }
-        if (!(building.DesignLoadKw > 0) || !(building.FlowKgPerSecond > 0) || !(building.WaterVolumeM3 > 0)
-            || !double.IsFinite(building.DesignLoadKw + building.FlowKgPerSecond + building.WaterVolumeM3)
+        if (!(building.DesignLoadKw > 0) || !(building.FlowKgPerSecond > 0)
+            || !double.IsFinite(building.DesignLoadKw + building.FlowKgPerSecond)
             || building.MachineFlowPercent is <= 0 or > 100)
-            error("InvalidBuildingEnvironment", "The campus needs a positive design load, flow and water volume, and a machine flow share above 0 and up to 100%.");
-        foreach (var phase in plan.Phases)
-        {
-            // A step uses the end value for the whole phase, so a step down to zero switches the
-            // other chillers off at the phase start.
-            if (phase.Interpolation == PlantTestInterpolation.Step && phase.OtherChillersStartPercent > 0 && phase.OtherChillersEndPercent <= 0)
-                warning("OtherChillersScheduledOff", $"Phase '{phase.Name}' switches the other chillers off at its start.");
-            if (!PlantTestBuildingDesignService.RequestsOtherCooling(phase.Interpolation, phase.OtherChillersStartPercent, phase.OtherChillersEndPercent)) continue;
-            if (!(building.OtherChillersCapacityKw > 0))
-                error("OtherChillerCapacityRequired", $"Phase '{phase.Name}' asks the other chillers for cooling, but their capacity is not set.");
-            if (!(building.OtherChillersFlowKgPerSecond > 0))
-                error("OtherChillerFlowRequired", $"Phase '{phase.Name}' asks the other chillers for cooling, but their flow is not set.");
-        }
+            error("InvalidBuildingEnvironment", "The campus needs a positive design load and flow, and a machine flow share above 0 and up to 100%.");
+        if (!(building.WaterVolumeM3 > 0) || !double.IsFinite(building.WaterVolumeM3))
+            error("InvalidBuildingStorage", "The campus needs a positive stored water volume.");
+        // The evaporator ΔT would judge the machine against the whole building's load.
+        if (plan.AcceptanceCriteria.Any(item => item.Enabled && item.Kind == PlantTestCriterionKind.EvaporatorDeltaWithinBand))
+            error("BuildingAcceptanceRequired", "A shared-building test judges the machine's cooling contribution and the building supply, not the evaporator ΔT; use the building acceptance criteria.");
+        // Installed other chillers need their water flow; a step uses its end value for the whole
+        // phase, so a step down to zero requests nothing.
+        var requesting = plan.Phases.Where(phase => PlantTestBuildingDesignService.RequestsOtherCooling(phase.Interpolation, phase.OtherChillersStartPercent, phase.OtherChillersEndPercent)).ToList();
+        if (building.OtherChillersCapacityKw > 0 && !(building.OtherChillersFlowKgPerSecond > 0))
+            error("OtherChillerFlowRequired", "The other chillers have a cooling capacity but no water flow; enter or estimate their flow.");
+        if (building.OtherChillersCapacityKw > 0 && requesting.Count == 0)
+            warning("OtherChillersScheduledOff", "The other chillers are installed, but no phase asks them for cooling.");
+        foreach (var phase in requesting.Where(_ => !(building.OtherChillersCapacityKw > 0)))
+            warning("OtherChillerCapacityRequired", $"Phase '{phase.Name}' asks the other chillers for cooling, but their capacity is zero, so they deliver none.");
     }
 
     /// <summary>
