@@ -294,12 +294,12 @@ internal sealed class PlantTestRuntimeNode : ISystemIntegrationNode, IResettable
                     phase.LoadPercent,
                     condenserFlow)
                 : _condenserLeaving;
-            // For air-cooled plants with a building model, the condenser target comes from the
+            // For water-cooled plants with a building model, the condenser target comes from the
             // machine's heat rejection instead. Rejection depends on cooling plus the power read,
             // or NaN when no reader exists. The target is entering plus kW / (kg/s × kJ/kgK), for
             // example 30 °C + 500 / (25 × 4.18) ≈ 34.8 °C.
             if (buildingSample is not null &&
-                _plan.CondenserType == PlantTestCondenserType.AirCooled)
+                _plan.CondenserType == PlantTestCondenserType.WaterCooled)
             {
                 var externalWaterLoadKw = PlantThermalModel.MachineHeatRejectionKw(
                     _plan,
@@ -373,9 +373,9 @@ internal sealed class PlantTestRuntimeNode : ISystemIntegrationNode, IResettable
         }
         // A null or true request writes 1, and only an explicit false writes 0.
         Write(context, _compiled.EnableRequest, stimulus.EnableRequested == false ? 0 : 1);
-        // Condenser temperatures are written only for air-cooled plants without a virtual full
-        // flow.
-        if (_plan.CondenserType == PlantTestCondenserType.AirCooled)
+        // Condenser water temperatures are written only for water-cooled plants without a virtual
+        // full flow.
+        if (_plan.CondenserType == PlantTestCondenserType.WaterCooled)
         {
             if (_compiled.VirtualCondenserFullFlow is null)
             {
