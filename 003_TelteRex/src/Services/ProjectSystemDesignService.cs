@@ -18,6 +18,7 @@ public static class ProjectSystemDesignService
     internal static readonly JsonSerializerOptions Options = new()
     {
         PropertyNameCaseInsensitive = true,
+        IncludeFields = true,
         Converters = { new JsonStringEnumConverter() },
     };
 
