@@ -60,9 +60,10 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
     /// The default run, with no mode option: the Phase 8 water-loop release evidence. The
     /// checked-in water-loop reference is saved as a project package, reopened in a fresh
     /// environment and run against the reference outputs; the final-phase reference examples are
-    /// built; the complete sequence and TI-2 flow fallback run against the water-loop package and
-    /// the cooling tower scenario against the water-cooled example; last the control-quality
-    /// monitor render.
+    /// built; the complete sequence and TI-2 flow fallback read the reusable runtime's trace, so
+    /// they run against a package of the checked-in complete-chiller-plant project (chiller enable,
+    /// isolation valve, pump proof, measured flow, TI-2 response), and the cooling tower scenario
+    /// against the water-cooled example; last the control-quality monitor render.
     /// </summary>
     private static Phase8ValidationResult Validate(string prefix, IServiceProvider services)
     {
@@ -89,10 +90,13 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         Add(checks, failures, "Final-phase reference examples save, reload and carry valid Plant Tests",
             examples.Count == 3 && examples.All(IsReferenceExampleValid),
             string.Join(" | ", examples.Select(FormatReferenceExample)));
+        environment.Graph.SelectProject("complete-chiller-plant");
+        var plantPath = Path.Combine(work, "CompleteChillerPlant.vmpkg");
+        environment.Packages.Save(plantPath, environment.Packages.CaptureCurrent("Phase 8 complete chiller plant", "Checked-in complete chiller plant", environment.Graph.ProjectId));
         foreach (var (name, project, scenario) in new (string, string, Func<string, (bool Succeeded, string Message)>)[]
         {
-            ("Complete water-loop sequence proves its outputs and timers", projectPath, ExecuteCompleteSequence),
-            ("TI-2 follows the effective loop flow without the indicated flow", projectPath, ExecuteTi2FlowFallbackScenario),
+            ("Complete water-loop sequence proves its outputs and timers", plantPath, ExecuteCompleteSequence),
+            ("TI-2 follows the effective loop flow without the indicated flow", plantPath, ExecuteTi2FlowFallbackScenario),
             ("Cooling tower temperatures follow proof loss, recovery, bypass and ambient", examples[0].ProjectPath, ExecuteCoolingTowerTemperatureScenario)
         })
         {
