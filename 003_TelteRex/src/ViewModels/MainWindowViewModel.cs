@@ -31,6 +31,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private Page? _currentPage;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(GoBackCommand))]
     private bool _canNavigateBack;
 
     [ObservableProperty]
