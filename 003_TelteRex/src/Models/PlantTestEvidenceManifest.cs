@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace TelteRex.Models;
 
 /// <summary>
@@ -55,7 +57,15 @@ public sealed class PlantTestTuningParameterDescriptor
     public bool IsTunable { get; set; }
     public string SafetyReason { get; set; } = string.Empty;
     public List<string> AffectedNodeIds { get; set; } = [];
+    /// <summary>
+    /// The catalog lists the parameters of the integration graph only, so every descriptor is
+    /// owned by the system integration.
+    /// </summary>
+    [JsonIgnore]
+    public TuningParameterOwnerKind OwnerKind => TuningParameterOwnerKind.SystemIntegration;
 }
+
+public enum TuningParameterOwnerKind { SystemIntegration }
 
 /// <summary>
 /// One recorded signal value of a replay frame, with its quality, owner and last writer.
@@ -79,6 +89,8 @@ public sealed class PlantTestAnalysisFinding
 {
     public PlantTestAnalysisSeverity Severity { get; set; }
     public string Title { get; set; } = string.Empty;
+    [JsonIgnore]
+    public string Message => Title;
     public string Code { get; set; } = string.Empty;
     public double? ObservedValue { get; set; }
 }
@@ -90,6 +102,8 @@ public sealed class PlantTestAnalysisMetric
 {
     public string Id { get; set; } = string.Empty;
     public string DisplayName { get; set; } = string.Empty;
+    [JsonIgnore]
+    public string Name => DisplayName;
     public double Value { get; set; }
     public string UnitId { get; set; } = string.Empty;
     public string Interpretation { get; set; } = string.Empty;

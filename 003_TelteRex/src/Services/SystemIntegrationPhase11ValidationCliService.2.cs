@@ -72,7 +72,8 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var flowParameter = parameters.SingleOrDefault(static p => p.NodeId == "constant-flow");
         Add("Parameter catalog permits only the two response constants in the validation graph",
             responseParameters.Length == 2 && responseParameters.All(static p => p.IsTunable) &&
-            parameters.All(p => responseParameters.Contains(p) || !p.IsTunable) && flowParameter?.IsTunable == false,
+            parameters.Where(static p => p.OwnerKind == TuningParameterOwnerKind.SystemIntegration)
+                .All(p => responseParameters.Contains(p) || !p.IsTunable) && flowParameter?.IsTunable == false,
             $"responses={responseParameters.Length}; tunable={parameters.Count(static p => p.IsTunable)}; flow={flowParameter?.IsTunable}; total={parameters.Count}.");
 
         // This engine only produces the expected outputs that are written as evidence. Replay
@@ -217,12 +218,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         var analysis = _analysis.Analyze(evidenceDirectory);
         var integrityErrors = analysis.Findings.Count(static f => f.Code == "RunIntegrityError");
         Add("Analysis verifies evidence integrity and computes water-side capacity metrics", integrityErrors == 0 &&
-            analysis.Metrics.Any(static m => m.DisplayName == "WaterSide capacity"),
+            analysis.Metrics.Any(static m => m.Name == "WaterSide capacity"),
             $"metrics={analysis.Metrics.Count}; findings={analysis.Findings.Count}; integrity errors={integrityErrors}.");
         Add("Analysis preserves Modbus health telemetry for communication diagnosis",
-            analysis.Metrics.Any(static m => m.DisplayName == "Modbus request success") &&
-            analysis.Metrics.Any(static m => m.DisplayName == "Modbus response source") &&
-            analysis.Metrics.Any(static m => m.DisplayName == "Average Modbus request latency") &&
+            analysis.Metrics.Any(static m => m.Name == "Modbus request success") &&
+            analysis.Metrics.Any(static m => m.Name == "Modbus response source") &&
+            analysis.Metrics.Any(static m => m.Name == "Average Modbus request latency") &&
             !analysis.Findings.Any(static f => f.Code == "ModbusProducerFailure"),
             $"metrics={analysis.Metrics.Count}; findings={string.Join(',', analysis.Findings.Select(f => f.Code))}.");
         // The condenser stays at 100% level while its residual grows. Analysis should report both
@@ -230,7 +231,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         Add("Analysis identifies a saturated canonical refrigerant vessel",
             analysis.Findings.Any(static f => f.Code == "EconomizerLevelSaturated") &&
             analysis.Findings.Any(static f => f.Code == "RefrigerantBoundaryInventoryReconciliation"),
-            string.Join("; ", analysis.Findings.Select(static f => f.Title)));
+            string.Join("; ", analysis.Findings.Select(static f => f.Message)));
         var replay = _replay.Replay(evidenceDirectory);
         // The error bound of 1e-9 means replay has to match the captured outputs to the precision
         // of a double, not just roughly.
@@ -240,8 +241,8 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             $"frames={replay.FrameCount}; outputs={replay.ComparedOutputCount}; missing={replay.MissingInputCount}; " +
             $"max error={replay.MaximumAbsoluteError:0.############}.");
 
-        // Evaporator load rises 7 kW each second, from 50 to 127 kW over 12 samples, with a ready
-        // chiller, a constant 10 kg/s and 10 C entering water.
+        // Evaporator capacity rises 7 kW each second, from 50 to 127 kW over 12 samples, with
+        // constant flow.
         var physicalSamples = Enumerable.Range(0, 12).Select(static i => new PlantTestCandidatePhysicalSample(
             i, i, 50 + 7 * i, true, 10, 10)).ToArray();
         // The replayed series come from the closure's agrw (evaporator leaving temperature) and
@@ -531,7 +532,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                 second == 0 ? "External controller A" : "External controller B",
                 second == 0 ? OutputOwnerKind.PlantTest : OutputOwnerKind.SystemIntegration,
                 second == 0 ? "PlantTest" : "ExternalProtocol",
-                superseded: second != 0,
+                second == 0 ? OutputOwnershipClaimResult.NoActiveOwner : OutputOwnershipClaimResult.Superseded,
                 relevantClaimCount: second == 0 ? 0 : 2,
                 resolvedOwners: second == 0 ? null : "external-controller-b", resolvedPriority: second == 0 ? null : 3)).ToArray();
         var bounded = PlantTestControllerEvidenceService.Reduce(controllerSource);

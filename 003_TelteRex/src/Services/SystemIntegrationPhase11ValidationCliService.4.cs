@@ -144,7 +144,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
     /// state the reduction must keep. Without resolved owners the writer owns the command, named
     /// as the ownership fixtures name owners: "External controller A" is "external-controller-a".
     /// </summary>
-    private static PlantTestControllerTrendSample ControllerSample(double elapsedSeconds, double commandPercent, SystemPointQuality quality, string writer, OutputOwnerKind ownerKind, string source, bool superseded, int relevantClaimCount, string? resolvedOwners, int? resolvedPriority) => new()
+    private static PlantTestControllerTrendSample ControllerSample(double elapsedSeconds, double commandPercent, SystemPointQuality quality, string writer, OutputOwnerKind ownerKind, string source, OutputOwnershipClaimResult claimResult, int relevantClaimCount, string? resolvedOwners, int? resolvedPriority) => new()
     {
         ElapsedSeconds = elapsedSeconds,
         CommandPercent = commandPercent,
@@ -154,10 +154,16 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         OwnershipClaims = ownerKind.ToString(),
         HasOwnershipSnapshot = relevantClaimCount > 0,
         RelevantClaimCount = relevantClaimCount,
-        HasSupersededClaim = superseded,
+        HasSupersededClaim = claimResult == OutputOwnershipClaimResult.Superseded,
         ResolvedOwners = resolvedOwners ?? writer.ToLowerInvariant().Replace(' ', '-'),
         HighestResolvedPriority = resolvedPriority ?? 0
     };
+
+    /// <summary>
+    /// How a controller plot sample's command stands against the ownership claims: no owner was
+    /// active, or a higher-priority claim superseded the writer.
+    /// </summary>
+    private enum OutputOwnershipClaimResult { NoActiveOwner, Superseded }
 
     /// <summary>
     /// A vessel plot sample. At a full (100 %) level the vessel is still filling, 4.0 kg/s in
