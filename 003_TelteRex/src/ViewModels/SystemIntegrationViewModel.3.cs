@@ -393,6 +393,18 @@ namespace TelteRex.ViewModels
                 analysis.SignalLogicNodeFocusRequested += FocusSignalLogicNodeFromPlantTest;
                 analysis.TuningDraftOpenRequested += OpenTuningDraftFromPlantTest;
             }
+            // Plant Test reads the open project and edits its design in System Setup; an opened
+            // project brings its saved test, and a captured project takes the Plant Test plan.
+            if (PlantTest is not null)
+            {
+                PlantTest.SystemProjectProvider = () => _projectPackages?.PendingPackage;
+                PlantTest.EditSystemDesignRequested = OpenDesignWorkspace;
+                if (_projectPackages is not null)
+                {
+                    _projectPackages.PlantTestPlanProvider = () => PlantTest.CaptureProjectPlan();
+                    _projectPackages.ProjectDraftOpened += package => PlantTest.LoadProjectPlan(package, _projectPackages.PendingProjectPath);
+                }
+            }
             _licenseService.LicenseChanged += (_, _) => RefreshLicenseAccess();
             if (_localizationService is not null) _localizationService.LanguageChanged += (_, _) => RefreshLocalizedText();
             InitializeModularProjectRouting();
