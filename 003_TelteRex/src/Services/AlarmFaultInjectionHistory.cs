@@ -120,7 +120,7 @@ public void Begin(AlarmFaultInjectionDraft definition,string pointName,IReadOnly
  catch(Exception ex)when(ex is IOException or UnauthorizedAccessException)
  {
     Error=ex.Message;
-    folder=null;
+    throw;
  }
 // Snapshot mutable evaluation collections so later UI edits cannot rewrite
 // the persisted criteria for this recorded test.
