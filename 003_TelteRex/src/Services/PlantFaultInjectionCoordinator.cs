@@ -407,6 +407,7 @@ public sealed class PlantFaultInjectionCoordinator : IDisposable
         e.Started = e.LastSample = now; e.HasStarted = true; e.State = "Active";
         switch (draft.Kind)
         {
+            case AlarmFaultInjectionKind.PointOverride:
             case AlarmFaultInjectionKind.AlarmBit:
                 var runtime = new AlarmFaultInjectionRuntimeService(_license, CaptureContext, id => CompressorInstances.FirstOrDefault(c => "compressor-" + c.CompressorNumber == id), action => action(), new(), _now,
                     new AlarmFaultInjectionHistoryStore(EvidenceDirectory));
@@ -559,7 +560,7 @@ public sealed class PlantFaultInjectionCoordinator : IDisposable
         var totals = CapturePower(supplies);
         PlantFaultInjectionBus.Shared.SetPowerTotals(totals);
         PublishSystemPower(supplies, totals);
-        if (_running) Write("Supply", new { t = now - _started, supplies, totals });
+        if (_running) Write("Supply", new { elapsed = now - _started, supplies, totals });
     }
 
     private void PublishSystemPower(
