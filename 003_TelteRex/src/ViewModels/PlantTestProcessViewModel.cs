@@ -291,10 +291,10 @@ public sealed partial class PlantTestProcessViewModel : ObservableObject
                     var terminal = _snapshot.State is PlantTestRunState.Completed or PlantTestRunState.Aborted or PlantTestRunState.Failed;
                     // Phases past elapsed time are completed; the one containing it is active,
                     // paused or, after a terminal state, interrupted; later ones are upcoming or
-                    // skipped.
+                    // not reached.
                     state = Elapsed >= end ? PlantTestProcessState.Elapsed
                         : Elapsed >= draftStart ? (terminal ? PlantTestProcessState.Interrupted : _snapshot.State == PlantTestRunState.Paused ? PlantTestProcessState.Paused : PlantTestProcessState.Active)
-                        : terminal ? PlantTestProcessState.Skipped : PlantTestProcessState.Upcoming;
+                        : terminal ? PlantTestProcessState.NotReached : PlantTestProcessState.Upcoming;
                     // A finished run with no sample never started executing, so every phase is
                     // shown as not reached.
                     if (terminal && _snapshot.CurrentSample is null)
