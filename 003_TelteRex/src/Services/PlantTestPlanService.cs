@@ -224,7 +224,10 @@ public sealed class PlantTestPlanService
         }
 
         if (plan.InjectionDrafts.Count > 0 && !SupportsScheduledInjections)
-            Error("alarm-injection-preflight-unavailable", "This plan schedules alarm/fault injections, but no injection coordinator can execute them.");
+        {
+            Error("alarm-injection-preflight-unavailable", "This plan schedules alarm/fault injections, but no injection coordinator can check them before the run.");
+            Error("InjectionExecutionUnavailable", "This plan schedules alarm/fault injections, but no injection coordinator can execute them.");
+        }
         if (!Positive(plan.Evidence.SampleIntervalSeconds) || plan.Evidence.SampleIntervalSeconds > 60 || plan.Evidence.MaximumUiSamples < 1)
             Error("InvalidEvidenceSettings", "Use a sample interval above 0 and up to 60 s, and keep at least one sample on screen.");
 
