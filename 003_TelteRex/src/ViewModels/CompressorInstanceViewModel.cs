@@ -146,6 +146,8 @@ public partial class CompressorInstanceViewModel : ObservableObject, IDisposable
         _simulationSettings = _simulationSettingsLoader.GetDefaultModelSettings(CompressorType, false);
         InitializeDefaultRegisters();
         InitializeCalculatedValues();
+        // Idle until its simulation starts, as StopSimulation leaves it.
+        CurrentStateName = "IDLE";
     }
 
     // Services
