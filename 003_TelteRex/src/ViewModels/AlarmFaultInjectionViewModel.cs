@@ -31,6 +31,7 @@ public sealed partial class AlarmFaultInjectionViewModel : ObservableObject
     private AlarmFaultInjectionRuntimeService? _runtime;
     private string _draftId = Guid.NewGuid().ToString("N");
     private bool _wasInjectionActive;
+    private PlantFaultInjectionCoordinator? _coordinator;
 
     /// <summary>
     /// Resolved by the container: drafts live in the Plant Test plan, edits are allowed while the
@@ -49,6 +50,7 @@ public sealed partial class AlarmFaultInjectionViewModel : ObservableObject
         AttachRuntime(runtime);
         plantTest.InjectionDraftsChanged += (_, _) => OnPropertyChanged(nameof(Drafts));
         plantTest.Process.Attach(this, runtime);
+        _coordinator = coordinator;
         if (coordinator is not null)
             plantTest.Process.AttachCoordinator(coordinator);
     }
@@ -141,6 +143,10 @@ public sealed partial class AlarmFaultInjectionViewModel : ObservableObject
         }
     }
     public string PointDetails => SelectedPoint?.Details ?? string.Empty;
+    /// <summary>Each profiled target's supply as the plant injection environment last published it.</summary>
+    public IReadOnlyList<EquipmentSupplyState> LiveSupplies => PlantFaultInjectionBus.Shared.Supplies;
+    /// <summary>The plant injection coordinator's events; empty without a coordinator.</summary>
+    public IReadOnlyList<CoordinatedInjectionEventState> PlantEvents => _coordinator?.Events ?? [];
     public bool IsInjectionActive => _runtime?.IsActive == true;
     public bool CanStartNow => HasAccess && _runtime is { IsActive: false };
     /// <summary>
@@ -210,18 +216,21 @@ public sealed partial class AlarmFaultInjectionViewModel : ObservableObject
     /// </summary>
     public void RefreshRuntimeState()
     {
-        bool active = IsInjectionActive;
-        if (active != _wasInjectionActive)
+        bool active = IsInjectionActive, changed = active != _wasInjectionActive;
+        if (changed)
         {
             _wasInjectionActive = active;
             OnPropertyChanged(nameof(IsInjectionActive));
         }
         if (!IsOpen)
             return;
-        foreach (var name in new[] { nameof(PointDetails), nameof(ManualStatus), nameof(MonitorPhase), nameof(CanStartNow) })
+        foreach (var name in new[] { nameof(PointDetails), nameof(LiveSupplies), nameof(PlantEvents), nameof(ManualStatus), nameof(MonitorPhase), nameof(CanStartNow) })
             OnPropertyChanged(name);
-        Graph.RefreshDefinition();
-        Results.Refresh();
+        // One notification each redraws the graph and results; a run that just started or ended
+        // is reviewed again.
+        Graph.RefreshLive();
+        if (changed) Results.Refresh();
+        else Results.RefreshLive();
     }
 
     /// <summary>

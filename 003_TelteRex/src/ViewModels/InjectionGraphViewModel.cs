@@ -151,6 +151,9 @@ public sealed partial class InjectionGraphViewModel : ObservableObject
         Read();
     }
 
+    /// <summary>One notification for every bound value, so a live runtime change redraws once.</summary>
+    internal void RefreshLive() => OnPropertyChanged(string.Empty);
+
     public void RefreshDefinition()
     {
         OnPropertyChanged(nameof(Definition)); OnPropertyChanged(nameof(Markers));

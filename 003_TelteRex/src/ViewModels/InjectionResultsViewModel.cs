@@ -119,6 +119,9 @@ public sealed partial class InjectionResultsViewModel : ObservableObject
         if (run is not null) PendingReview = ReviewSelected();
     }
 
+    /// <summary>One notification for every bound value, so a live runtime change redraws once.</summary>
+    internal void RefreshLive() => OnPropertyChanged(string.Empty);
+
     /// <summary>The in-flight review, for callers and tests that must observe
     /// the off-thread load this view model dispatches rather than race it.</summary>
     public Task PendingReview { get; private set; } = Task.CompletedTask;
