@@ -241,8 +241,8 @@ public sealed class PlantTestAnalysisService
     }
 
     /// <summary>
-    /// Each controller error change is matched to the nearest simulator request of the same unit
-    /// within the correlation window: a rejected request explains it, an accepted one does not.
+    /// Each controller error change is matched to a simulator request of the same unit within the
+    /// correlation window, the nearest rejected one first: a rejection explains it, an acceptance does not.
     /// </summary>
     private static void AnalyzeExternalController(ExternalControllerModbusLogAnalysis log, IReadOnlyList<RequestRecord> requests,
         PlantTestEvidenceRunSummary summary, Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string, string, double?> finding)
@@ -260,7 +260,7 @@ public sealed class PlantTestAnalysisService
         {
             var match = requests.Where(item => item.UnitId == error.UnitId
                     && Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds) <= CorrelationWindowSeconds)
-                .OrderBy(item => Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds)).FirstOrDefault();
+                .OrderBy(item => item.Accepted).ThenBy(item => Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds)).FirstOrDefault();
             var item = new PlantTestExternalControllerCorrelationItem
             {
                 TimestampUtc = error.TimestampUtc,
@@ -278,7 +278,7 @@ public sealed class PlantTestAnalysisService
                     ? "No simulator request of this unit was traced near the controller error."
                     : match.Accepted
                         ? "The simulator accepted the nearest request; look for the cause outside the simulator."
-                        : "The simulator rejected the nearest request of this unit."
+                        : "The simulator rejected a request of this unit within the correlation window."
             };
             summary.ExternalControllerCorrelations.Add(item);
         }
