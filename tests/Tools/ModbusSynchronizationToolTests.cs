@@ -46,4 +46,15 @@ public sealed class ModbusSynchronizationToolTests : IDisposable
         Assert.Equal(25, correlation.RequestOffsetMilliseconds!.Value, 6);
         Assert.Equal(PlantTestModbusAcceptanceState.Fail, summary.ExternalControllerAcceptance.State);
     }
+
+    [Fact]
+    public void Rejections_of_several_units_within_one_second_are_synchronized_across_a_clock_second()
+    {
+        var directory = Record((-5, 1, ModbusExceptionCode.ServerDeviceFailure), (25, 2, ModbusExceptionCode.ServerDeviceFailure),
+            (1200, 3, ModbusExceptionCode.ServerDeviceFailure));
+
+        var summary = new PlantTestAnalysisService().Analyze(directory);
+
+        Assert.Equal(2, Assert.Single(summary.Findings, item => item.Code == "CompressorModbusSynchronizedRejections").ObservedValue);
+    }
 }

@@ -86,11 +86,12 @@ public sealed class PlantTestAnalysisService
             "Server request-validator records; overflowed drains are reported as a gap finding.");
         if (droppedRecords > 0)
             Finding(PlantTestAnalysisSeverity.Warning, "ModbusRequestEvidenceGap", $"The Modbus request journal overflowed; {droppedRecords} request record(s) are missing from the evidence.", droppedRecords);
-        var rejected = requests.Where(item => !item.Accepted && item.Endpoint.Contains("compressor", StringComparison.OrdinalIgnoreCase)).ToList();
+        var rejected = requests.Where(item => !item.Accepted && item.Endpoint.Contains("compressor", StringComparison.OrdinalIgnoreCase))
+            .OrderBy(item => item.TimestampUtc).ToList();
         // Rejections of several units within one second point at a shared cause, such as one
-        // synchronized controller write.
-        var synchronizedUnits = rejected.GroupBy(item => item.TimestampUtc.Ticks / TimeSpan.TicksPerSecond)
-            .Select(group => group.Select(item => item.UnitId).Distinct().Count()).DefaultIfEmpty().Max();
+        // synchronized controller write; the second runs from each rejection, not from a clock second.
+        var synchronizedUnits = rejected.Select((first, index) => rejected.Skip(index).TakeWhile(item => item.TimestampUtc - first.TimestampUtc < TimeSpan.FromSeconds(1))
+            .Select(item => item.UnitId).Distinct().Count()).DefaultIfEmpty().Max();
         if (synchronizedUnits > 1)
             Finding(PlantTestAnalysisSeverity.Warning, "CompressorModbusSynchronizedRejections", $"The compressor Modbus server rejected requests of {synchronizedUnits} units within one second.", synchronizedUnits);
         else if (rejected.Count > 0)
