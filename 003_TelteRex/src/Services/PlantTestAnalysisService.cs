@@ -86,11 +86,12 @@ public sealed class PlantTestAnalysisService
             "Server request-validator records; overflowed drains are reported as a gap finding.");
         if (droppedRecords > 0)
             Finding(PlantTestAnalysisSeverity.Warning, "ModbusRequestEvidenceGap", $"The Modbus request journal overflowed; {droppedRecords} request record(s) are missing from the evidence.", droppedRecords);
-        var rejected = requests.Where(item => !item.Accepted && item.Endpoint.Contains("compressor", StringComparison.OrdinalIgnoreCase)).ToList();
+        var rejected = requests.Where(item => !item.Accepted && item.Endpoint.Contains("compressor", StringComparison.OrdinalIgnoreCase))
+            .OrderBy(item => item.TimestampUtc).ToList();
         // Rejections of several units within one second point at a shared cause, such as one
-        // synchronized controller write.
-        var synchronizedUnits = rejected.GroupBy(item => item.TimestampUtc.Ticks / TimeSpan.TicksPerSecond)
-            .Select(group => group.Select(item => item.UnitId).Distinct().Count()).DefaultIfEmpty().Max();
+        // synchronized controller write; the second runs from each rejection, not from a clock second.
+        var synchronizedUnits = rejected.Select((first, index) => rejected.Skip(index).TakeWhile(item => item.TimestampUtc - first.TimestampUtc < TimeSpan.FromSeconds(1))
+            .Select(item => item.UnitId).Distinct().Count()).DefaultIfEmpty().Max();
         if (synchronizedUnits > 1)
             Finding(PlantTestAnalysisSeverity.Warning, "CompressorModbusSynchronizedRejections", $"The compressor Modbus server rejected requests of {synchronizedUnits} units within one second.", synchronizedUnits);
         else if (rejected.Count > 0)
@@ -241,8 +242,8 @@ public sealed class PlantTestAnalysisService
     }
 
     /// <summary>
-    /// Each controller error change is matched to the nearest simulator request of the same unit
-    /// within the correlation window: a rejected request explains it, an accepted one does not.
+    /// Each controller error change is matched to a simulator request of the same unit within the
+    /// correlation window, the nearest rejected one first: a rejection explains it, an acceptance does not.
     /// </summary>
     private static void AnalyzeExternalController(ExternalControllerModbusLogAnalysis log, IReadOnlyList<RequestRecord> requests,
         PlantTestEvidenceRunSummary summary, Action<string, string, double, string, string> metric, Action<PlantTestAnalysisSeverity, string, string, double?> finding)
@@ -260,7 +261,7 @@ public sealed class PlantTestAnalysisService
         {
             var match = requests.Where(item => item.UnitId == error.UnitId
                     && Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds) <= CorrelationWindowSeconds)
-                .OrderBy(item => Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds)).FirstOrDefault();
+                .OrderBy(item => item.Accepted).ThenBy(item => Math.Abs((item.TimestampUtc - error.TimestampUtc).TotalSeconds)).FirstOrDefault();
             var item = new PlantTestExternalControllerCorrelationItem
             {
                 TimestampUtc = error.TimestampUtc,
@@ -278,7 +279,7 @@ public sealed class PlantTestAnalysisService
                     ? "No simulator request of this unit was traced near the controller error."
                     : match.Accepted
                         ? "The simulator accepted the nearest request; look for the cause outside the simulator."
-                        : "The simulator rejected the nearest request of this unit."
+                        : "The simulator rejected a request of this unit within the correlation window."
             };
             summary.ExternalControllerCorrelations.Add(item);
         }
