@@ -67,10 +67,10 @@ public partial class HomeViewModel : ViewModelBase
     /// </summary>
     private void RestoreProjectTrendPanel(HomeCompressorPanelViewModel panel)
     {
-        // A compressor with no saved entry gets a fresh default preference object, so its signals
-        // are hidden unless the default lists them.
+        // A compressor with no saved entry gets a fresh default preference object, which lists no
+        // signal (null reads as no list), so its signals are hidden.
         var saved = _projectTrendPreferences.GetValueOrDefault(panel.Compressor.CompressorNumber) ?? new ProjectHomeTrendPreferences();
-        foreach (var signal in panel.TrendSignals) signal.IsVisible = saved.VisibleSignals.Contains(signal.Id);
+        foreach (var signal in panel.TrendSignals) signal.IsVisible = saved.VisibleSignals?.Contains(signal.Id) == true;
         panel.ShowTrendAxes = saved.ShowAxes;
         // Maps the saved window length to the zoom slider on a log scale: the window is clamped to
         // 10..3600 s, so 10 s gives 0, 3600 s gives 100 (3600/10 = 360), and 60 s gives
