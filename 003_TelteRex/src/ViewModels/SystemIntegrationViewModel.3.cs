@@ -393,18 +393,35 @@ namespace TelteRex.ViewModels
                 analysis.SignalLogicNodeFocusRequested += FocusSignalLogicNodeFromPlantTest;
                 analysis.TuningDraftOpenRequested += OpenTuningDraftFromPlantTest;
             }
-            // Plant Test reads the open project and edits its design in System Setup; an opened
-            // project brings its saved test, and a captured project takes the Plant Test plan.
+            // Plant Test reads the open project and edits and reviews its design in System Setup;
+            // an opened project brings its saved test, a captured project takes the Plant Test
+            // plan, and a saved one is the Plant Test's new save point.
             if (PlantTest is not null)
             {
                 PlantTest.SystemProjectProvider = () => _projectPackages?.PendingPackage;
                 PlantTest.EditSystemDesignRequested = OpenDesignWorkspace;
+                PlantTest.ReviewSystemRequested = OpenDesignWorkspace;
                 if (_projectPackages is not null)
                 {
                     _projectPackages.PlantTestPlanProvider = () => PlantTest.CaptureProjectPlan();
                     _projectPackages.ProjectDraftOpened += package => PlantTest.LoadProjectPlan(package, _projectPackages.PendingProjectPath);
+                    _projectPackages.ProjectDraftSaved += _ => PlantTest.MarkProjectPlanSaved();
+                }
+                // System Setup calculates and stages the Plant Test's design, opens and saves its
+                // project, hears of its unsaved changes, hands it staged designs and keeps its
+                // project while a test is active.
+                if (VisualDesigner is not null)
+                {
+                    PlantTest.DesignCalculationRequested = VisualDesigner.CalculatePlantTestDesign;
+                    PlantTest.OpenSystemProjectRequested = VisualDesigner.OpenPortableProject;
+                    PlantTest.SaveSystemProjectRequested = VisualDesigner.SavePortableProject;
+                    PlantTest.ProjectPlanDirtyChanged += VisualDesigner.SetPlantTestDraftDirty;
+                    VisualDesigner.SystemDesignStaged += PlantTest.RefreshSystemDesign;
+                    VisualDesigner.ProjectReplacementAllowed = () => !PlantTest.IsActive;
                 }
             }
+            // A saved project records the display units chosen here.
+            if (_projectPackages is not null) _projectPackages.DisplayUnitSystemProvider = () => SelectedUnitSystem.ToString();
             _licenseService.LicenseChanged += (_, _) => RefreshLicenseAccess();
             if (_localizationService is not null) _localizationService.LanguageChanged += (_, _) => RefreshLocalizedText();
             InitializeModularProjectRouting();
