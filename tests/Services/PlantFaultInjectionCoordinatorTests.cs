@@ -27,7 +27,7 @@ public sealed class PlantFaultInjectionCoordinatorTests : IDisposable
         void Set(string name, object value) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(coordinator, value);
         Set("_gate", new object());
         Set("_events", Activator.CreateInstance(type.GetField("_events", BindingFlags.NonPublic | BindingFlags.Instance)!.FieldType)!);
-        Set("_license", new EngineeringLicence());
+        Set("_license", new TestLicenseService("EngineeringTuning"));
         Set("_activity", new AlarmFaultInjectionActivity());
         Set("_now", (Func<double>)(() => 10));
         Set("_validation", Activator.CreateInstance(type.GetNestedType("ValidationEnvironment", BindingFlags.NonPublic)!,
@@ -43,25 +43,5 @@ public sealed class PlantFaultInjectionCoordinatorTests : IDisposable
         var report = File.ReadAllText(Path.Combine(_root, "injections", "report.html"));
         Assert.Contains("Actual electrical input", report);
         Assert.DoesNotContain("No complete power measurement", report);
-    }
-
-    /// <summary>The Engineering Tuning edition the injection tools need.</summary>
-    private sealed class EngineeringLicence : ILicenseService
-    {
-        public bool HasValidLicense => true;
-        public bool IsTrial => false;
-        public int DaysRemaining => 0;
-        public string CustomerName => "";
-        public string LicenseType => "";
-        public bool IsFullLicense => true;
-        public bool HasFeature(string featureName) => featureName == "EngineeringTuning";
-        public List<string> GetLicensedFeatures() => ["EngineeringTuning"];
-        public List<string> GetUnlicensedFeatures() => [];
-        public bool IsFeatureLocked(string featureName) => !HasFeature(featureName);
-        public string GetLicenseStatusMessage() => "";
-        public bool DetectTimeManipulation() => false;
-        public bool DetectDebugging() => false;
-        public event EventHandler? LicenseChanged { add { } remove { } }
-        public void NotifyLicenseChanged() { }
     }
 }

@@ -12,7 +12,7 @@ public class AlarmFaultInjectionViewModelTests
 {
     private readonly List<AlarmFaultInjectionDraft> _saved = [];
 
-    private AlarmFaultInjectionViewModel Wizard() => new(new UnlicensedService(),
+    private AlarmFaultInjectionViewModel Wizard() => new(new TestLicenseService(),
         () => new AlarmFaultInjectionContext("project", "signature", true, []), () => _saved,
         draft => { _saved.Add(draft); return ""; }, _ => true, () => true, () => { });
 

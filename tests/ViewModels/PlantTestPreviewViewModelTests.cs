@@ -12,7 +12,7 @@ public class PlantTestPreviewViewModelTests
         var project = new SystemIntegrationProjectPackage { SchemaVersion = "10.0", System = new() { Id = "chiller", Name = "Chiller" } };
         project.SystemDesign = new() { Basis = new() { CoolingCapacityKw = 2100, EvaporatorLeavingCelsius = 6.67 } };
         var plan = new PlantTestPlan { RequiredIntegrationProjectId = "chiller" };
-        var preview = new PlantTestPreviewViewModel(new PlantTestPreviewService(new UnlicensedService()), () => project, () => plan);
+        var preview = new PlantTestPreviewViewModel(new PlantTestPreviewService(new TestLicenseService()), () => project, () => plan);
 
         preview.ReloadCommand.Execute(null);
 
