@@ -178,11 +178,18 @@ public sealed class ModbusTcpClient(IByteChannel channel) : ModbusClient
 {
     private readonly IByteChannel _channel = channel;
     private ushort _transaction;
+    private bool _midFrame;
 
     protected override int PduOffset => 7;
 
     protected override async ValueTask<int> ExchangeAsync(byte unit, int pduLength, CancellationToken cancellationToken)
     {
+        // A reply abandoned part-way leaves an unknown number of its bytes in the stream, which
+        // cannot be resynced.
+        if (_midFrame)
+        {
+            throw new IOException("Modbus TCP stream is no longer frame-aligned.");
+        }
         // The id wraps at 65535 back to 0; a match only has to differ from recent requests.
         var transaction = ++_transaction;
         BinaryPrimitives.WriteUInt16BigEndian(Tx, transaction);
@@ -198,7 +205,9 @@ public sealed class ModbusTcpClient(IByteChannel channel) : ModbusClient
         int length;
         do
         {
-            await _channel.ReadExactlyAsync(header, cancellationToken).ConfigureAwait(false);
+            await _channel.ReadExactlyAsync(header.AsMemory(0, 1), cancellationToken).ConfigureAwait(false);
+            _midFrame = true;
+            await _channel.ReadExactlyAsync(header.AsMemory(1), cancellationToken).ConfigureAwait(false);
             length = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(4)) - 1;
             // 253 is the largest PDU, and a zero length would leave no function byte to check.
             if (length is < 1 or > 253)
@@ -209,6 +218,7 @@ public sealed class ModbusTcpClient(IByteChannel channel) : ModbusClient
             // The body is always consumed, even for a stale transaction, so the next header read
             // stays aligned with the stream.
             await _channel.ReadExactlyAsync(Rx.AsMemory(0, length), cancellationToken).ConfigureAwait(false);
+            _midFrame = false;
         }
         while (BinaryPrimitives.ReadUInt16BigEndian(header) != transaction);
         return length;
