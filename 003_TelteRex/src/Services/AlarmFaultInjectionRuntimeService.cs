@@ -339,6 +339,7 @@ internal sealed class AlarmFaultInjectionTransition
     private readonly double _initial;
     private double _returnStart;
     private double _returnEnd;
+    private double _returnDeadline;
     private double _returnFrom;
     private double _returnTarget;
     public double Value { get; private set; }
@@ -379,6 +380,7 @@ internal sealed class AlarmFaultInjectionTransition
         if (Phase is AlarmFaultInjectionPhase.Returning or AlarmFaultInjectionPhase.Completed) return;
         _returnStart = now;
         _returnEnd = now + _draft.ReturnSeconds;
+        _returnDeadline = _returnEnd + Math.Min(0.2, _draft.ReturnSeconds);
         _returnFrom = Value;
         _returnTarget = model;
         Phase = AlarmFaultInjectionPhase.Returning;
@@ -400,11 +402,12 @@ internal sealed class AlarmFaultInjectionTransition
                 _returnFrom = Value;
                 _returnTarget = model;
                 _returnStart = now;
-                // The return end only moves later, by at most 0.2 s past now; with ReturnSeconds =
-                // 5 and the model changing at t = 4.9, the end becomes max(5, 5.1) = 5.1.
-                _returnEnd = Math.Max(_returnEnd, now + Math.Min(0.2, _draft.ReturnSeconds));
+                // The return end only moves later, by at most 0.2 s past now and never more than
+                // 0.2 s past the originally scheduled end; with ReturnSeconds = 5 and the model
+                // changing at t = 4.9, the end becomes max(5, 5.1) = 5.1.
+                _returnEnd = Math.Min(_returnDeadline, Math.Max(_returnEnd, now + Math.Min(0.2, _draft.ReturnSeconds)));
             }
-            else if (now >= _returnEnd)
+            if (now >= _returnEnd)
             { Value = model; Phase = AlarmFaultInjectionPhase.Completed; }
             return;
         }
