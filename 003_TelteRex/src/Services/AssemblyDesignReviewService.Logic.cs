@@ -33,12 +33,12 @@ public static partial class AssemblyDesignReviewService
                 if (member.ContentSha256 != Digest(member.ProjectJson))
                     throw new InvalidDataException("Embedded module content does not match its saved hash.");
                 var package = PlantCompositionService.ReadMachine(member.ProjectJson);
-                packages.Add(member.InstanceId, package);
                 // Called only so that an unsupported compressor family throws here and is reported
                 // as a ModulePackage finding. The result is discarded.
                 foreach (var compressor in package.Devices.Where(d => d.DeviceKind == "Compressor")) ModularCompressorBehaviorService.Family(compressor);
                 foreach (var diag in ProjectSystemDesignService.CheckTopologyConsistency(package))
                     Add(diag.Code, "Saved design/topology differ", "Consistent embedded design", "", diag.Message, "Review the module design and stage its calculated water settings before testing.", AssemblyDesignSeverity.ReviewNeeded, "Module", member.InstanceId, "DesignBasisSection");
+                packages.Add(member.InstanceId, package);
                 if (validate is not null)
                     foreach (var diag in validate(package).Diagnostics.Where(d => d.Severity == ProjectDiagnosticSeverity.Error))
                         Add(diag.Code, "Invalid package", "Valid embedded module", "", diag.Message, "Open the affected module and correct its preparation.", AssemblyDesignSeverity.ConfigurationInvalid, "Module", member.InstanceId, "SystemSetup");
@@ -67,7 +67,7 @@ public static partial class AssemblyDesignReviewService
             var condenser = loopId == "Condenser";
             var loop = Loop(project, loopId);
             // For the condenser, only water-cooled modules that loaded successfully are members.
-            var members = project.Machines.Where(m => packages.ContainsKey(m.InstanceId) && (!condenser || packages[m.InstanceId].PlantTopology.CondenserType == PlantCondenserType.WaterCooled)).ToArray();
+            var members = project.Machines.Where(m => packages.ContainsKey(m.InstanceId) && (!condenser || packages[m.InstanceId].PlantTopology.CondenserType == PlantCondenserType.WaterCooled)).DistinctBy(m => m.InstanceId).ToArray();
             // Severity is Ok when air-cooled modules have no condenser assignments, and
             // ConfigurationInvalid when leftover assignments exist.
             if (members.Length == 0)
@@ -150,7 +150,7 @@ public static partial class AssemblyDesignReviewService
                 // The stored allocation is stale if the water settings or any member's content
                 // hash changed since it was applied.
                 if (loop.Design is { } design && (design.WaterConfigurationFingerprint != WaterFingerprint(loop) ||
-                    points.Any(p => !design.ModuleFingerprints.TryGetValue(p.MachineId, out var hash) || hash != project.Machines.Single(m => m.InstanceId == p.MachineId).ContentSha256)))
+                    points.Any(p => !design.ModuleFingerprints.TryGetValue(p.MachineId, out var hash) || hash != members.Single(m => m.InstanceId == p.MachineId).ContentSha256)))
                     Add("AppliedDesignChanged", "Module or water settings changed since apply", "Current design review", "", "The saved allocation is retained, but its dependencies have changed.", "Preview/apply the allocation again or revert it; retain any deliberate off-design reason in the new proposal.", AssemblyDesignSeverity.ReviewNeeded, loopId, null, "Design");
                 ReviewRelations(loopId, loop, points, findings);
                 double totalDuty = points.Sum(p => p.AllocatedDutyKw);
