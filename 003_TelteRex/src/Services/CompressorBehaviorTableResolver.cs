@@ -94,7 +94,7 @@ public sealed class CompressorBehaviorTableResolver
         }
 
         // The candidates come in priority order and the first existing file wins. An unknown model
-        // or refrigerant yields no candidates, so the method goes straight to the None result.
+        // or refrigerant yields only the series or type folder candidate.
         foreach (var candidate in GetSelectedModelBehaviorTableCandidates(identity))
         {
             if (!File.Exists(candidate.Path))
@@ -333,6 +333,14 @@ public sealed class CompressorBehaviorTableResolver
                 CompressorBehaviorTableResolutionLevel.ExactModelRefrigerant);
         }
 
+        if (IsUnknown(identity.Model) || IsUnknown(identity.Refrigerant))
+        {
+            yield return new BehaviorTableCandidate(
+                GetPreferredSavePath(identity),
+                IsUnknown(identity.Series)
+                    ? CompressorBehaviorTableResolutionLevel.CompressorType
+                    : CompressorBehaviorTableResolutionLevel.Series);
+        }
     }
 
     public static string GetGlobalFallbackTablePath(string compressorType)
