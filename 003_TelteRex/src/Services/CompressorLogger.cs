@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -87,24 +88,24 @@ public sealed class CompressorLogger : IDisposable
                 Q(snap.Refrigerant),
                 snap.IsMetricUnit ? "SI" : "IP",
                 snap.StateName,
-                snap.StateDurationSeconds.ToString("F1"),
+                snap.StateDurationSeconds.ToString("F1", CultureInfo.InvariantCulture),
                 Q(stateChange),
-                snap.Demand.ToString("F2"),
-                snap.ActualSpeedRPM.ToString("F0"),
-                snap.ChokeSpeedRPM.ToString("F0"),
-                snap.SurgeSpeedRPM.ToString("F0"),
-                snap.ActualPowerKW.ToString("F2"),
-                snap.ActualCurrentA.ToString("F2"),
-                snap.SuctionPressurePSIG.ToString("F2"),
-                snap.DischargePressurePSIG.ToString("F2"),
-                snap.SuctionTemperature.ToString("F2"),
-                snap.DischargeTemperature.ToString("F2"),
-                snap.SuctionSuperheat.ToString("F2"),
-                snap.DischargeSuperheat.ToString("F2"),
-                snap.InverterTemperature.ToString("F2"),
-                snap.CavityTemperature.ToString("F2"),
-                snap.MainsVoltageV.ToString("F1"),
-                snap.IGVPositionPct.ToString("F1"),
+                snap.Demand.ToString("F2", CultureInfo.InvariantCulture),
+                snap.ActualSpeedRPM.ToString("F0", CultureInfo.InvariantCulture),
+                snap.ChokeSpeedRPM.ToString("F0", CultureInfo.InvariantCulture),
+                snap.SurgeSpeedRPM.ToString("F0", CultureInfo.InvariantCulture),
+                snap.ActualPowerKW.ToString("F2", CultureInfo.InvariantCulture),
+                snap.ActualCurrentA.ToString("F2", CultureInfo.InvariantCulture),
+                snap.SuctionPressurePSIG.ToString("F2", CultureInfo.InvariantCulture),
+                snap.DischargePressurePSIG.ToString("F2", CultureInfo.InvariantCulture),
+                snap.SuctionTemperature.ToString("F2", CultureInfo.InvariantCulture),
+                snap.DischargeTemperature.ToString("F2", CultureInfo.InvariantCulture),
+                snap.SuctionSuperheat.ToString("F2", CultureInfo.InvariantCulture),
+                snap.DischargeSuperheat.ToString("F2", CultureInfo.InvariantCulture),
+                snap.InverterTemperature.ToString("F2", CultureInfo.InvariantCulture),
+                snap.CavityTemperature.ToString("F2", CultureInfo.InvariantCulture),
+                snap.MainsVoltageV.ToString("F1", CultureInfo.InvariantCulture),
+                snap.IGVPositionPct.ToString("F1", CultureInfo.InvariantCulture),
                 snap.CompressorStatus,
                 snap.FaultWord1,
                 snap.BearingFaults,
@@ -172,6 +173,7 @@ public sealed class CompressorLogger : IDisposable
         if (w.Writer == null || now.Date != w.CurrentDate.Date)
         {
             try { w.Writer?.Flush(); w.Writer?.Close(); w.Writer?.Dispose(); } catch { }
+            w.Writer = null;
 
             string fileName = $"Comp{compressorNo}_{series}_{now:yyyy-MM-dd}.csv";
             string filePath = Path.Combine(LogDirectory, fileName);
