@@ -874,6 +874,7 @@ namespace TelteRex.Services
             _tcpPort = port;
             _tcpCompressorCount = compressorCount;
             _server.RegistersChanged += Server_RegistersChanged;
+            WriteTiming.StartChannel("compressors");
 
             _vtWritePrivilegeStates.Clear();
             foreach (var state in vtWritePrivilegeStates)
