@@ -58,13 +58,16 @@ public class DataComparisonEngine
         }
 
         // Compute overall metrics
-        result.OverallMAE = result.ParameterMetrics.Values.Average(m => m.MeanAbsoluteError);
-        // Overall RMSE is the root of the mean squared RMSE, not the mean of the RMSEs. Example: 1
-        // and 3 give sqrt((1+9)/2) = 2.24, not 2.
-        result.OverallRMSE = Math.Sqrt(result.ParameterMetrics.Values.Average(m => m.RootMeanSquareError * m.RootMeanSquareError));
-        // A parameter with no usable samples still adds its zero scores here, lowering every
-        // average. If no columns are common, Average throws on the empty set.
-        result.OverallCorrelation = result.ParameterMetrics.Values.Average(m => m.CorrelationCoefficient);
+        if (result.ParameterMetrics.Count > 0)
+        {
+            result.OverallMAE = result.ParameterMetrics.Values.Average(m => m.MeanAbsoluteError);
+            // Overall RMSE is the root of the mean squared RMSE, not the mean of the RMSEs. Example: 1
+            // and 3 give sqrt((1+9)/2) = 2.24, not 2.
+            result.OverallRMSE = Math.Sqrt(result.ParameterMetrics.Values.Average(m => m.RootMeanSquareError * m.RootMeanSquareError));
+            // A parameter with no usable samples still adds its zero scores here, lowering every
+            // average. If no columns are common, the overall scores stay at zero.
+            result.OverallCorrelation = result.ParameterMetrics.Values.Average(m => m.CorrelationCoefficient);
+        }
 
         result.EndTime = DateTime.Now;
         return result;
