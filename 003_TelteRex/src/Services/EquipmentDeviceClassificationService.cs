@@ -199,9 +199,9 @@ public static class EquipmentDeviceClassificationService
                     }
                 }
             }
-            foreach (var economizer in circuit.Economizers.Where(item => item.Type == "FlashTank"))
+            foreach (var economizer in (circuit.Economizers ?? []).Where(item => item.Type == "FlashTank"))
             {
-                var group = economizer.FlashTank.EvaporatorFeedValveGroup;
+                var group = economizer.FlashTank?.EvaporatorFeedValveGroup;
                 foreach (var valve in group?.Valves ?? [])
                 {
                     if (valve.Enabled)
