@@ -354,12 +354,12 @@ public sealed class EquipmentProfileCatalog
                 }
 
                 // A point must match the role exactly on data type, access, unit ID and dimension,
-                // all compared ordinally. A point with a null unit fails this check because the
-                // role's unit is never null.
+                // all compared ordinally. A point with a null unit is compared as unitless, the
+                // same substitution Create applies when building the role.
                 if (point.DataType != role.DataType ||
                     point.Access != role.Access ||
-                    !string.Equals(point.EngineeringUnit?.Id, role.EngineeringUnit.Id, StringComparison.Ordinal) ||
-                    !string.Equals(point.EngineeringUnit?.Dimension, role.EngineeringUnit.Dimension, StringComparison.Ordinal))
+                    !string.Equals((point.EngineeringUnit ?? EngineeringUnits.Unitless).Id, role.EngineeringUnit.Id, StringComparison.Ordinal) ||
+                    !string.Equals((point.EngineeringUnit ?? EngineeringUnits.Unitless).Dimension, role.EngineeringUnit.Dimension, StringComparison.Ordinal))
                 {
                     diagnostics.Add(Error(
                         "EquipmentProfilePointContractMismatch",
