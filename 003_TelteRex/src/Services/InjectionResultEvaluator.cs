@@ -127,7 +127,8 @@ internal static class InjectionResultEvaluator
                             sample.State == acceptance.ProtectionState)
                             protectionObserved ??= sample.Seconds;
                         if (sample.AssertedBits?.Any(
-                            id => IsPublicAlarmScope(id) && !allowed.Contains(id)) == true)
+                            id => IsPublicAlarmScope(id) && !allowed.Contains(id) &&
+                                (baseline is null || !SampleBit(baseline, id))) == true)
                             unexpected ??= sample.Seconds;
                     }
                     // Recovery must hold continuously: any non-recovered sample after release
