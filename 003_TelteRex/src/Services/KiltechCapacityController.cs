@@ -88,7 +88,7 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
         {
             Clear("Controller simulation clock reset");
             controller.Reset();
-            reading = reading with { Available = false, Fault = "Controller simulation clock reset" };
+            reading = reading with { SimulationUtc = simulationUtc, Available = false, Fault = "Controller simulation clock reset" };
             return reading;
         }
         // Scans that arrive sooner than one scan period after the last one return the previous
@@ -129,6 +129,7 @@ public sealed class KiltechCapacityController : IPlantTestCapacityController
     private void Clear(string reason)
     {
         pending = null;
+        owner = null;
         // After a clear, the controller is told again about the last scanned inputs with no
         // scheduled demand, tracking the last applied percent, so its state name reflects the
         // release at once instead of on the next scan.
