@@ -244,6 +244,7 @@ public sealed class LegacyRouteMigrationService
                 nodes,
                 workingBindings,
                 $"plantTopology.protocolAdapters/{adapter.Id}");
+            candidate = RejectOverlappingProjection(candidate, candidates);
             candidates.Add(candidate);
             if (candidate.Binding is not null &&
                 workingBindings.All(item => item.Id != candidate.Binding.Id))
@@ -278,6 +279,7 @@ public sealed class LegacyRouteMigrationService
                 [node],
                 workingBindings,
                 $"integration.graph.nodes/{node.Id}");
+            candidate = RejectOverlappingProjection(candidate, candidates);
             candidates.Add(candidate);
             if (candidate.Binding is not null &&
                 workingBindings.All(item => item.Id != candidate.Binding.Id))
@@ -557,6 +559,34 @@ public sealed class LegacyRouteMigrationService
             string.Empty,
             source + $" resolves to '{signal.Id}', but no unique endpoint projection or profile-proven native register/bit replacement is available.",
             nodes);
+    }
+
+    /// <summary>
+    /// A new projection that overlaps one already staged by an earlier candidate in the same run
+    /// on the same map profile and table leaves the later route without a disposition.
+    /// </summary>
+    private static RouteCandidate RejectOverlappingProjection(RouteCandidate candidate, IReadOnlyList<RouteCandidate> staged)
+    {
+        if (candidate.Projection is not { IsExisting: false } projection ||
+            !staged.Any(item => item.Projection is { IsExisting: false } other &&
+                ReferenceEquals(other.Profile, projection.Profile) &&
+                other.Entry.Table == projection.Entry.Table &&
+                RangesOverlap(
+                    projection.Entry.RegisterOffset,
+                    RawModbusCodec.WordCount(projection.Entry.ValueType),
+                    other.Entry.RegisterOffset,
+                    RawModbusCodec.WordCount(other.Entry.ValueType))))
+        {
+            return candidate;
+        }
+
+        return candidate with
+        {
+            Disposition = null,
+            ReplacementId = string.Empty,
+            Projection = null,
+            Message = $"Route '{candidate.SourceId}' resolves to '{candidate.CanonicalSignalId}', but its protocol projection overlaps one staged by another route; no unique endpoint projection is available."
+        };
     }
 
     /// <summary>
