@@ -674,6 +674,7 @@ public class ModbusServerService : IModbusServerService, IDisposable
         _currentConnection = ModbusConnectionType.Tcp;
         _tcpAddress = address;
         _tcpPort = port;
+        StartWriteTiming($"TCP {address}:{port}");
 
         var registers = GetHoldingRegisterSpan();
         EnsureCapacity(registers);
