@@ -81,13 +81,13 @@ public sealed class ModularNativeChannelHost : IDisposable
                 // plus the request. A length of 6 means a unit byte and a 5-byte request, so the
                 // body read is always length - 1. A length outside 2..254 ends the connection. The
                 // reply length is response.Length + 1 to count the echoed unit byte.
-                try { client.NoDelay = true; client.ReceiveTimeout = 5000; stream = client.GetStream(); var token = _stop.Token; while (!token.IsCancellationRequested && client.Connected) { header = new byte[7]; await stream.ReadExactlyAsync(header, token); if (header[2] != 0 || header[3] != 0) return; int length = (header[4] << 8) | header[5]; if (length is < 2 or > 254) return; body = new byte[length - 1]; await stream.ReadExactlyAsync(body.AsMemory(0, length - 1), token); response = Process(header[6], body.AsSpan(0, length - 1)); byte[] reply = new byte[7 + response.Length]; Array.Copy(header, 0, reply, 0, 4); reply[4] = (byte)(((response.Length + 1) >> 8) & 0xff); reply[5] = (byte)((response.Length + 1) & 0xff); reply[6] = header[6]; Array.Copy(response, 0, reply, 7, response.Length); await stream.WriteAsync(reply, token); } }
+                try { client.NoDelay = true; client.ReceiveTimeout = 5000; stream = client.GetStream(); using var idle = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token); var token = idle.Token; while (!token.IsCancellationRequested && client.Connected) { idle.CancelAfter(client.ReceiveTimeout); header = new byte[7]; await stream.ReadExactlyAsync(header, token); if (header[2] != 0 || header[3] != 0) break; int length = (header[4] << 8) | header[5]; if (length is < 2 or > 254) break; body = new byte[length - 1]; await stream.ReadExactlyAsync(body.AsMemory(0, length - 1), token); response = Process(header[6], body.AsSpan(0, length - 1)); byte[] reply = new byte[7 + response.Length]; Array.Copy(header, 0, reply, 0, 4); reply[4] = (byte)(((response.Length + 1) >> 8) & 0xff); reply[5] = (byte)((response.Length + 1) & 0xff); reply[6] = header[6]; Array.Copy(response, 0, reply, 7, response.Length); await stream.WriteAsync(reply, token); } }
                 catch { /* controller disconnected/timed out; close and accept another client */ }
             }
             _client = null;
             // The session is disposed under the shared gate when a controller leaves, so its
             // values become invalid.
-            lock (_gate) Disconnect();
+            lock (_gate) { Disconnect(); if (!_disposed && !_stop.IsCancellationRequested) _session = _open(); }
         }
     }
     void SerialLoop(SerialPort serial) => ReadSerialFrames(serial.ReadByte, serial.Write);
