@@ -113,6 +113,10 @@ public sealed partial class ModularSignalWorkspaceService
                                                  link.SourcePort == connection.SourcePort))
             {
                 fixture.Ports.Remove(source);
+                // The constant node behind the dropped port goes with it unless a graph link still uses it.
+                fixture.Graph.Nodes.RemoveAll(node => node.Id == connection.SourcePort &&
+                    node.Kind == VisualGraphNodeKind.Constant && node.ModuleId == fixture.InstanceId &&
+                    !fixture.Graph.Links.Any(link => link.SourceNodeId == node.Id || link.TargetNodeId == node.Id));
                 // The fixture's own nodes are cleared only when it has no ports and no graph links
                 // left; the empty module stays in the program.
                 if (!fixture.Ports.Any() && !fixture.Graph.Links.Any())
