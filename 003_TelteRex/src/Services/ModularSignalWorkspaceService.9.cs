@@ -94,8 +94,10 @@ public sealed partial class ModularSignalWorkspaceService
             // The source port is kept while another connection still reads it.
             if (program.Connections.Any(link => link.SourceModuleId == fixture.InstanceId && link.SourcePort == source.Name)) continue;
             fixture.Ports.Remove(source);
-            // Nodes are dropped only when the fixture has no ports and no graph links left, so a
-            // fixture still wired elsewhere keeps its constants.
+            // The removed port's own constant node goes with it when the fixture has no graph links.
+            if (!fixture.Graph.Links.Any()) fixture.Graph.Nodes.RemoveAll(node => node.Id == source.NodeId);
+            // All nodes are dropped only when the fixture has no ports and no graph links left, so a
+            // fixture still wired elsewhere keeps its other constants.
             if (!fixture.Ports.Any() && !fixture.Graph.Links.Any()) fixture.Graph.Nodes.RemoveAll(node => node.ModuleId == fixture.InstanceId);
         }
         // Runs after fixture links are removed so the generic disconnect sees only what remains on
