@@ -135,6 +135,17 @@ public sealed class OutputOwnershipRegistry
                 return true;
             }
 
+            // A denied write leaves no implicit claim behind; the previous claim is restored.
+            if (!alreadyOwnsMask)
+            {
+                var ownerClaims = _claims[target];
+                var ownerIndex = ownerClaims.FindIndex(item => string.Equals(item.Owner.Id, owner.Id, StringComparison.Ordinal));
+                if (activeClaim is null)
+                    ownerClaims.RemoveAt(ownerIndex);
+                else
+                    ownerClaims[ownerIndex] = activeClaim;
+            }
+
             diagnostic = CreateDiagnostic(
                 target,
                 "OwnershipDenied",
