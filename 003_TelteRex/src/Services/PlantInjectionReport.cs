@@ -52,9 +52,9 @@ internal static class PlantInjectionReport
             double time = data.GetProperty("elapsed").GetDouble(); duration = Math.Max(duration, time);
             // A sample counts only when both inputs are numeric; a null or missing total is
             // tallied as rejected rather than read as zero.
-            if (!data.TryGetProperty("totals", out var totals) ||
-                totals.GetProperty("GridInputKw").ValueKind != JsonValueKind.Number ||
-                totals.GetProperty("BackupInputKw").ValueKind != JsonValueKind.Number)
+            if (!data.TryGetProperty("totals", out var totals) || totals.ValueKind != JsonValueKind.Object ||
+                !totals.TryGetProperty("GridInputKw", out var gridKw) || gridKw.ValueKind != JsonValueKind.Number ||
+                !totals.TryGetProperty("BackupInputKw", out var backupKw) || backupKw.ValueKind != JsonValueKind.Number)
             { rejected++; continue; }
             double gridInput = totals.GetProperty("GridInputKw").GetDouble();
             double backupInput = totals.GetProperty("BackupInputKw").GetDouble();
