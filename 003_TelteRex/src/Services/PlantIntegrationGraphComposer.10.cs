@@ -105,8 +105,8 @@ public sealed partial class PlantIntegrationGraphComposer
 
     private static void AddPressureRatioRelief(VisualIntegrationGraphDocument graph, ProjectPlantTopologyDefinition topology)
     {
-        // Only circuits whose relief type is "NotUsed" are excluded.
-        var circuits = topology.Circuits.Where(item => item.PressureRatioRelief?.Type != "NotUsed").OrderBy(item => item.Number).ToArray();
+        // Circuits with no relief definition, or whose relief type is "NotUsed", are excluded.
+        var circuits = topology.Circuits.Where(item => item.PressureRatioRelief != null && item.PressureRatioRelief.Type != "NotUsed").OrderBy(item => item.Number).ToArray();
         if (circuits.Length == 0)
         {
             return;
