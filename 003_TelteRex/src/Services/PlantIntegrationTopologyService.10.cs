@@ -101,9 +101,8 @@ public sealed partial class PlantIntegrationTopologyService
             var circuitNumber = compressors[index].CircuitNumber;
             // Always true at this point, because compressors without a design flow or off
             // DirectValveY were skipped above. The loop below can only clear it.
-            var hasNormalLiquidPeer = compressors[index].MainLiquidPath != PlantMainLiquidPathTypes.DirectValveY ||
-                (compressors[index].MainLiquidDesignMassFlowKgPerSecond.HasValue &&
-                 compressors[index].MainLiquidDesignMassFlowKgPerSecond!.Value > 0d);
+            var hasNormalLiquidPeer = compressors[index].MainLiquidPath == PlantMainLiquidPathTypes.DirectValveY &&
+                !compressors[index].MainLiquidDesignMassFlowKgPerSecond.HasValue;
             // The loop stops at the first peer on the same circuit that is DirectValveY without a
             // positive flow.
             for (var compressorIndex = 0; compressorIndex < compressors.Count && hasNormalLiquidPeer; compressorIndex++)
@@ -472,12 +471,11 @@ public sealed partial class PlantIntegrationTopologyService
         existing ??= new ProjectCompressorInterstageConnectionDefinition();
         // Unknown sources become None, except in migration, where a Manifold source with a
         // solenoid valve becomes active hot-gas defrost.
-        var source = NormalizeCurrentInterstageSource(existing.Source) ??
-            (migrateHotGasV114 &&
+        var source = migrateHotGasV114 &&
                 string.Equals(existing.Source, PlantInterstageSourceTypes.Manifold, StringComparison.Ordinal) &&
                 existing.HasSolenoidValve
                     ? PlantInterstageSourceTypes.HotGasActiveDefrost
-                    : PlantInterstageSourceTypes.None);
+                    : NormalizeCurrentInterstageSource(existing.Source) ?? PlantInterstageSourceTypes.None;
         // Index 0 is the economizer valve and index 1 the hot-gas/solenoid valve; the assignments
         // below depend on this order.
         var devices = (new[] {
