@@ -688,7 +688,9 @@ public sealed partial class PlantIntegrationTopologyService
         section = "CompressorInterstageSection";
         // Compressors are matched to circuits by number for the interstage and heat-exchanger
         // checks.
-        var circuitsByNumber = topology.Circuits.ToDictionary(item => item.Number);
+        var circuitsByNumber = topology.Circuits
+            .GroupBy(item => item.Number)
+            .ToDictionary(group => group.Key, group => group.First());
         foreach (var compressor in topology.Compressors)
         {
             section = "CompressorInterstageSection";
