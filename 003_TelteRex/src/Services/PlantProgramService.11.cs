@@ -75,9 +75,9 @@ public sealed partial class PlantProgramService
                 ConnectScoped(availability + "/input", source.NodeId, source.NodePort, manifold.SplitNodeId, "Available" + branch.Branch.Index);
             }
             // Single throws unless exactly one water connection feeds the manifold supply and
-            // exactly one graph link leaves that source port.
+            // exactly one graph link feeds the split's Flow input.
             var incoming = program.WaterConnections.Single(link => link.Target == manifold.Supply).Source;
-            VisualGraphLink boundary = graph.Links.Single(link => link.SourceNodeId == incoming.ModuleId && link.SourcePort == incoming.PortName);
+            VisualGraphLink boundary = graph.Links.Single(link => link.TargetNodeId == manifold.SplitNodeId && link.TargetPort == "Flow");
             // Other consumers of the supply's source signal are rerouted to the split's MassFlow,
             // so they read the flow after branch gating.
             foreach (var downstream in graph.Links.Where(link => !ReferenceEquals(link, boundary) && link.SourceNodeId == boundary.SourceNodeId && link.SourcePort == boundary.SourcePort))
@@ -161,7 +161,7 @@ public sealed partial class PlantProgramService
         var branches = path.Branches;
         var group = ScopedIdentity(loop.Supply.ModuleId, "thermal-loop", loop.Id);
         var allocation = group + "/allocation";
-        var module = program.Modules.Single(module => module.InstanceId == loop.Supply.ModuleId);
+        var module = program.Modules.Single(module => module.InstanceId == manifold.ModuleId);
         var split = module.Graph.Nodes.Single(node => node.Id == manifold.SplitNodeId);
         var mixedReturn = module.Graph.Nodes.Single(node => node.Id == manifold.MixNodeId);
         // ToDictionary throws on a duplicate id, so a node that appears twice among segments,
@@ -221,14 +221,14 @@ public sealed partial class PlantProgramService
             }
         }
         // Captured before any removal: links leaving the removed nodes for the rest of the graph
-        // are later re-added as inputs of the allocation block, keeping their rescoped sources.
+        // are later re-added with rescoped sources, keeping their original targets.
         var externalLinks = graph.Links.Where(link => removed.ContainsKey(link.SourceNodeId) && !removed.ContainsKey(link.TargetNodeId)).ToArray();
         // Checked before the graph is modified, so a clash throws with the graph still intact.
         if (graph.Nodes.Any(node => node.Id == group || node.Id == allocation))
             throw new InvalidOperationException("Coupled parallel identity is already used.");
-        // Links internal to the removed set are dropped before the remaining links are rescoped,
-        // so only boundary links and outside links get remapped through ScopedSignal.
-        graph.Links.RemoveAll(link => removed.ContainsKey(link.SourceNodeId) && removed.ContainsKey(link.TargetNodeId));
+        // Links leaving the removed set are dropped before the remaining links are rescoped,
+        // so only links with outside sources get remapped through ScopedSignal here.
+        graph.Links.RemoveAll(link => removed.ContainsKey(link.SourceNodeId));
         foreach (var link in graph.Links)
         {
             var scoped = ScopedSignal(link.SourceNodeId, link.SourcePort);
@@ -245,7 +245,6 @@ public sealed partial class PlantProgramService
             var source = ScopedSignal(link.SourceNodeId, link.SourcePort);
             link.SourceNodeId = source.Item1;
             link.SourcePort = source.Item2;
-            link.TargetNodeId = allocation;
             graph.Links.Add(link);
         }
         foreach (var pair in inputs)
