@@ -151,9 +151,10 @@ public sealed partial class PlantProgramService
             var root = program.Modules.Single(module => module.InstanceId == path.Supply.ModuleId);
             var water = FindWaterPort(program, path.Supply);
             var flow = root.Ports.Single(port => port.Name == water!.MassFlowPort);
-            // The supply name must match exactly one output port on the root module; zero or
-            // several matches would alias one flow output across paths.
-            if (root.WaterPorts.Where(port => port.Direction == "Output").Count(port => port.Name == path.Supply.PortName) != 1)
+            // The supply's flow node port must belong to exactly one output water port on the root
+            // module; zero or several matches would alias one flow output across paths.
+            if (root.WaterPorts.Where(port => port.Direction == "Output").Count(port => root.Ports.Any(signal => signal.Direction == port.Direction
+                && signal.Name == port.MassFlowPort && signal.NodeId == flow.NodeId && signal.NodePort == flow.NodePort)) != 1)
                 throw new InvalidOperationException("Each valve-controlled water supply needs its own flow boundary; two physical paths cannot alias the same flow output.");
             var conditions = path.Inlets.Where(inlet => FindWaterPort(program, inlet)?.IsolationValvePort != null).Select(inlet =>
             {
