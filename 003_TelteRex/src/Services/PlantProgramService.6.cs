@@ -152,8 +152,10 @@ public sealed partial class PlantProgramService
             if (target.Ports.All(port => !string.Equals(port.Name, connection.TargetPort, StringComparison.Ordinal)))
                 Add("UnknownConnectionPort", $"Connection '{connection.LinkId}' refers to missing input '{connection.TargetPort}'.", target.InstanceId);
 
-            ProjectPlantModulePortDefinition? output = source.Ports.FirstOrDefault(port => string.Equals(port.Name, connection.SourcePort, StringComparison.Ordinal));
-            ProjectPlantModulePortDefinition? input = target.Ports.FirstOrDefault(port => string.Equals(port.Name, connection.TargetPort, StringComparison.Ordinal));
+            ProjectPlantModulePortDefinition? output = source.Ports.FirstOrDefault(port => string.Equals(port.Name, connection.SourcePort, StringComparison.Ordinal)
+                && !string.Equals(port.Direction, PlantModulePortDirections.Input, StringComparison.Ordinal));
+            ProjectPlantModulePortDefinition? input = target.Ports.FirstOrDefault(port => string.Equals(port.Name, connection.TargetPort, StringComparison.Ordinal)
+                && string.Equals(port.Direction, PlantModulePortDirections.Input, StringComparison.Ordinal));
             // Signal type and dimension are compared only when at least one end is an authored
             // port. A missing port was already reported above.
             if (output is null || input is null || (!output.IsAuthored && !input.IsAuthored)) continue;
@@ -174,7 +176,8 @@ public sealed partial class PlantProgramService
                          item => string.Equals(item.TargetModuleId, module.InstanceId, StringComparison.Ordinal)))
             {
                 ProjectPlantModulePortDefinition? input = module.Ports.FirstOrDefault(
-                    port => string.Equals(port.Name, connection.TargetPort, StringComparison.Ordinal));
+                    port => string.Equals(port.Name, connection.TargetPort, StringComparison.Ordinal)
+                        && string.Equals(port.Direction, PlantModulePortDirections.Input, StringComparison.Ordinal));
                 if (input is not null) drivers.Add((input.NodeId, input.NodePort));
             }
             // For example, an internal link and an external connection that both feed the same
