@@ -296,9 +296,13 @@ internal static class PlantTestPdfWriter
         var content = NewPageTitle("Acceptance, diagnostics, and traceability", "Configured criteria determine Pass or Fail; evidence paths preserve the detailed sample and event record.");
         AddText(content, "Acceptance results", 11, Margin, 664, "#263238", true);
         var y = 642d;
-        // Eleven criteria fit on one page, and the rest are only counted below. This limit and the
-        // 11 in that count must change together.
-        foreach (var criterion in result.Criteria.Take(11))
+        var diagnosticsHeight = result.Diagnostics.Count == 0 ? 22 : 28 * Math.Min(3, result.Diagnostics.Count);
+        var bundleHeight = string.IsNullOrWhiteSpace(result.ModbusRequestsPath) ? 56 : 69;
+        var lowestDiagnosticsTop = Margin + 10 + 24 + diagnosticsHeight + bundleHeight;
+        var shownCriteria = Math.Clamp((int)((y - 18 - lowestDiagnosticsTop) / 47), 0, 11);
+        // At most eleven criteria are listed, fewer when the diagnostics and evidence bundle need
+        // the room above the footer, and the rest are only counted below.
+        foreach (var criterion in result.Criteria.Take(shownCriteria))
         {
             var color = criterion.Outcome == PlantTestOutcome.Pass ? "#2E7D32" : "#C62828";
             AddText(content, criterion.Outcome.ToString().ToUpperInvariant(), 8.5, Margin, y, color, true);
@@ -308,15 +312,14 @@ internal static class PlantTestPdfWriter
             StrokeLine(content, Margin, y - 35, 566, y - 35, "#D9E1E8", 0.5);
             y -= 47;
         }
-        if (result.Criteria.Count > 11)
+        if (result.Criteria.Count > shownCriteria)
         {
-            AddText(content, $"{result.Criteria.Count - 11} additional criteria remain in result.json.", 8, Margin, y, "#607D8B", false);
+            AddText(content, $"{result.Criteria.Count - shownCriteria} additional criteria remain in result.json.", 8, Margin, y, "#607D8B", false);
         }
 
-        // Diagnostics start at 184 or lower, and they move down further when the criteria list
-        // reaches past that point. Eleven criteria at 47 points each from 642 end at 125, which
-        // pushes diagnostics to 107.
-        var diagnosticsTop = Math.Min(y - 18, 184d);
+        // Diagnostics start at 184, or higher when the diagnostics and evidence bundle need more
+        // room above the footer, and they move down when the criteria list reaches past that point.
+        var diagnosticsTop = Math.Min(y - 18, Math.Max(184d, lowestDiagnosticsTop));
         SectionTitle(content, "Diagnostics", diagnosticsTop);
         y = diagnosticsTop - 24;
         if (result.Diagnostics.Count == 0)
@@ -780,6 +783,8 @@ internal static class PlantTestPdfWriter
         var value = TimeSpan.FromSeconds(Math.Max(0, seconds));
         // Durations of an hour or more get an hours field. Shorter ones show as m:ss, for example
         // 754 s is 12:34.
-        return value.ToString(seconds >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
+        return seconds >= 3600
+            ? ((long)value.TotalHours).ToString(CultureInfo.InvariantCulture) + value.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture)
+            : value.ToString(@"m\:ss", CultureInfo.InvariantCulture);
     }
 }
