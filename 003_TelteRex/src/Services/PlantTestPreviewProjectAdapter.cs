@@ -226,7 +226,7 @@ public static class PlantTestPreviewProjectAdapter
             };
             // A conflict is reported only when both sources exist. The comparison ignores case,
             // matching the upper-casing used for the family.
-            if (equipment is not null
+            if (equipment?.CompressorType is not null
                 && definition?.DeviceMapOverrides.TryGetValue("compressorType", out var duplicateType) == true
                 && !string.Equals(equipment.CompressorType, duplicateType, StringComparison.OrdinalIgnoreCase))
                 Error("EquipmentFamilyConflict", id, "Selected equipment and device compressor families disagree.");
@@ -525,7 +525,7 @@ public static class PlantTestPreviewProjectAdapter
     private static bool ValidParameter(PreviewParameter key, double value)
         => key is PreviewParameter.TargetCelsius or PreviewParameter.CondenserEnteringCelsius
             or PreviewParameter.AmbientCelsius or PreviewParameter.PartLoadFluidTargetCelsius
-                or PreviewParameter.CoolingDisableCelsius
+                or PreviewParameter.CoolingEnableCelsius or PreviewParameter.CoolingDisableCelsius
             ? true : key is PreviewParameter.MinimumEvaporatorFlowPercent or PreviewParameter.TtStartupPercent
                 or PreviewParameter.VtStartupPercent
                 or PreviewParameter.StageUpRemainingPercent or PreviewParameter.StageDownRemainingPercent
