@@ -101,8 +101,11 @@ internal sealed class PlantTestReportEvidence
         {
             if (string.IsNullOrWhiteSpace(line)) { continue; }
             // Each line must be a complete JSON object; a malformed line throws out of this method
-            // rather than being skipped.
-            using var document = JsonDocument.Parse(line);
+            // rather than being skipped, except a partly written last line, which ends reading.
+            JsonDocument parsed;
+            try { parsed = JsonDocument.Parse(line); }
+            catch (JsonException) when (reader.Peek() < 0) { break; }
+            using var document = parsed;
             var root = document.RootElement;
             // Lines without a numeric elapsed time or a signals array are dropped whole, so every
             // stored point has a real time.
