@@ -1128,9 +1128,8 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
     {
         try
         {
-            // A timeout downgrades the run to Failed and Incomplete. Any other exception from the
-            // release task propagates and CompleteRun is not reached, which leaves the run in
-            // Stopping.
+            // A timeout or any other exception from the release task downgrades the run to Failed
+            // and Incomplete, and CompleteRun still runs.
             await release.WaitAsync(StandaloneModuleEnableCommand.ReleaseTimeout).ConfigureAwait(false);
         }
         catch (TimeoutException)
@@ -1138,6 +1137,12 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
             terminalState = PlantTestRunState.Failed;
             result.Outcome = PlantTestOutcome.Incomplete;
             result.CompletionReason += " The controller did not confirm module enable OFF. Check the controller register.";
+        }
+        catch (Exception ex)
+        {
+            terminalState = PlantTestRunState.Failed;
+            result.Outcome = PlantTestOutcome.Incomplete;
+            result.CompletionReason += " Module enable OFF could not be confirmed: " + ex.Message;
         }
         // This continuation runs off the caller's thread, so it must take the lock before it
         // touches run state.
@@ -1151,8 +1156,12 @@ public sealed class PlantTestRunnerService : IDisposable, IPlantTestRunner
         _writer.WriteEvent("RunEnded", $"{result.Outcome}: {result.CompletionReason}", result.DurationSeconds);
         if (_reportEnabled)
         {
-            _writer.Flush();
-            result.ReportPath = _reports.SavePdf(_activePlan, result);
+            try
+            {
+                _writer.Flush();
+                result.ReportPath = _reports.SavePdf(_activePlan, result);
+            }
+            catch (Exception ex) { result.Diagnostics.Add("Report could not be saved: " + ex.Message); }
         }
         _writer.WriteOverviewState(terminalState);
         _overviewTerminalState = terminalState;
