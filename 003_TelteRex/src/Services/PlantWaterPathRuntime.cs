@@ -245,7 +245,7 @@ internal sealed class PlantWaterPathRuntime
         // CoolingKw values are known to be present.
         double? cooling2 = pathQuality == SystemPointQuality.Good ? samples.Sum(s => s.Delivered.CoolingKw!.Value) : null;
         double? applied2 = samples.All(s => s.AppliedCoolingKw != null) ? samples.Sum(s => s.AppliedCoolingKw!.Value) : null;
-        double? storage2 = samples.All(s => s.IntervalQuality == SystemPointQuality.Good) ? samples.Sum(s => s.StoragePowerKw!.Value) : null;
+        double? storage2 = samples.All(s => s.IntervalQuality == SystemPointQuality.Good && s.StoragePowerKw != null) ? samples.Sum(s => s.StoragePowerKw!.Value) : null;
         // Compares summed delivered cooling with m·cp·(path inlet − last outlet). Example: 2 kg/s,
         // 4.18 kJ/kgK, 12 to 7 °C gives 41.8 kW, so a 41.8 kW sum yields 0. With zero flow the
         // whole delivered sum is reported as the mismatch.
