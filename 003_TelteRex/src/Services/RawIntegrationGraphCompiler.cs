@@ -140,7 +140,7 @@ public sealed class RawIntegrationGraphCompiler
 
     private static void ValidateOperation(VisualGraphNode node, ICollection<VisualGraphDiagnostic> diagnostics)
     {
-        switch (node.BlockType)
+        switch (RequiredPorts.Keys.FirstOrDefault(key => string.Equals(key, node.BlockType, StringComparison.OrdinalIgnoreCase)))
         {
             case "BitExtract":
                 // A missing BitIndex defaults to bit 0. Values more than 1e-9 away from a whole
