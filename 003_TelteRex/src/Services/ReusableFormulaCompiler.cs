@@ -58,9 +58,20 @@ public sealed class ReusableFormulaCompiler
             output.Add(operatorToken);
         }
         var compiled = new CompiledRpnExpression(output.ToArray());
-        // Evaluates once with every input set to 1 so operand-count errors such as "a +" or "a b"
-        // fail at compile time; a constant zero divisor like "a / 0" also throws here.
-        _ = compiled.Evaluate(allowedVariables.ToDictionary(name => name, _ => 1d, StringComparer.OrdinalIgnoreCase));
+        // Counts operands so errors such as "a +" or "a b" fail at compile time, and rejects a
+        // constant zero divisor like "a / 0"; then evaluates once with every input set to 1, where
+        // any other zero divisor is left to runtime, as inputs vary.
+        var depth = 0;
+        for (var index = 0; index < output.Count; index++)
+        {
+            var token = output[index];
+            if (token.Kind == FormulaTokenKind.Operator && depth < 2) throw new InvalidOperationException("Formula operator is missing an operand.");
+            if (token.Text == "/" && output[index - 1] is { Kind: FormulaTokenKind.Number } divisor && Math.Abs(divisor.Number) <= 1e-12) throw new DivideByZeroException("Formula attempted to divide by zero.");
+            depth += token.Kind == FormulaTokenKind.Operator ? -1 : 1;
+        }
+        if (depth != 1) throw new InvalidOperationException("Formula is incomplete.");
+        try { _ = compiled.Evaluate(allowedVariables.ToDictionary(name => name, _ => 1d, StringComparer.OrdinalIgnoreCase)); }
+        catch (DivideByZeroException) { }
         return compiled;
     }
 
