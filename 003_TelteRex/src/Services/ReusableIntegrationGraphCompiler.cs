@@ -213,9 +213,11 @@ public sealed class ReusableIntegrationGraphCompiler
                 outputs.Add(new(node.Id, node.DisplayName, pointId, definition, slots[(link.SourceNodeId, link.SourcePort)], projection.Target.Value, projection.Encoding, projection.BitIndex));
             }
         }
-        // Two outputs conflict only when they share both the register and the bit index. Different
-        // bits of the same register are allowed.
+        // Two outputs conflict when they share both the register and the bit index, or when one
+        // writes the whole register and another writes a bit of it. Different bits of the same
+        // register are allowed.
         foreach (var conflict in outputs.GroupBy(item => (item.RegisterTarget, item.BitIndex)).Where(group => group.Count() > 1)) diagnostics.Add(Error("ConflictingPhysicalOutput", $"Physical output {conflict.Key.RegisterTarget}{(conflict.Key.BitIndex is int bit ? $" bit {conflict.Key.BitIndex}" : string.Empty)} is driven by {string.Join(", ", conflict.Select(item => item.DisplayName))}."));
+        foreach (var overlap in outputs.GroupBy(item => item.RegisterTarget).Where(group => group.Any(item => item.BitIndex is null) && group.Select(item => item.BitIndex).Distinct().Count() > 1)) diagnostics.Add(Error("ConflictingPhysicalOutput", $"Physical output {overlap.Key} is driven as a whole register and by bit writes from {string.Join(", ", overlap.Select(item => item.DisplayName))}."));
         // The hash covers the name, revision, execution order and every node's configuration. Link
         // endpoints are only covered through the order. Parameters are sorted by key, and doubles
         // use round-trip format, so the same content gives the same hash.
