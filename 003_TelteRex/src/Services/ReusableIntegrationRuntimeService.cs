@@ -19,7 +19,7 @@ public sealed class ReusableIntegrationRuntimeService(
     /// </summary>
     private static readonly OutputOwner PlanOwner = new("system-integration-active-plan", OutputOwnerKind.SystemIntegration);
     private readonly object _syncRoot = new();
-    private readonly ReusableGraphExecutionEngine _manualEngine = new(null);
+    private ReusableGraphExecutionEngine _manualEngine = new(null);
     private readonly SignalLogicCommissioningOverrideStore _commissioningOverrides = new();
     private ReusableIntegrationRuntimeNode? _runtimeNode;
     private IReadOnlyList<RegisterTarget> _claimedTargets = Array.Empty<RegisterTarget>();
@@ -102,6 +102,7 @@ public sealed class ReusableIntegrationRuntimeService(
             if (scheduler == null)
             {
                 var oldSignals = _claimedSignals;
+                var oldPlan = _manualEngine.Plan;
                 try
                 {
                     _manualEngine.Activate(plan, preserveCompatibleState);
@@ -117,9 +118,13 @@ public sealed class ReusableIntegrationRuntimeService(
                 }
                 catch
                 {
-                    // Restores the previous signal set; the manual engine itself is not returned
-                    // to its previous plan here.
+                    // Restores the previous signal set and returns the manual engine to its
+                    // previous plan, or to no plan when none was active.
                     _claimedSignals = oldSignals;
+                    if (oldPlan != null)
+                        _manualEngine.Activate(oldPlan, true);
+                    else
+                        _manualEngine = new(null);
                     foreach (var acquired in claimedSignals)
                         systemSignals?.ReleaseProducer(acquired, PlanOwner.Id);
                     throw;
@@ -366,6 +371,7 @@ public sealed class ReusableIntegrationRuntimeService(
                 systemSignals?.ReleaseProducer(signal, PlanOwner.Id);
             _claimedSignals = Array.Empty<SystemSignalId>();
             _runtimeNode = null;
+            _manualEngine = new(null);
             _commissioningOverrides.Clear();
         }
     }
