@@ -299,7 +299,7 @@ namespace TelteRex.Services
             row.Add(demand?.ToString("F2", CultureInfo.InvariantCulture) ?? "");
 
             // Process values with metadata
-            var parameterNames = valuesWithMetadata.Keys.OrderBy(k => k).ToList();
+            var parameterNames = _columnNames.Skip(4).Where((c, i) => i % 3 == 0).ToList();
             foreach (var param in parameterNames)
             {
                 if (valuesWithMetadata.TryGetValue(param, out var value))
