@@ -193,12 +193,12 @@ namespace TelteRex.Services
 
             // Handle edge cases
             if (speedRPM <= lookupTable[0].SpeedRPM)
-                return (lookupTable[0].ActualKW, lookupTable[0].RequestedKW);
+                return (lookupTable[0].RequestedKW, lookupTable[0].ActualKW);
 
             if (speedRPM >= lookupTable[lookupTable.Count - 1].SpeedRPM)
             {
                 var last = lookupTable[lookupTable.Count - 1];
-                return (last.ActualKW, last.RequestedKW);
+                return (last.RequestedKW, last.ActualKW);
             }
 
             // Find surrounding points for interpolation
@@ -214,7 +214,7 @@ namespace TelteRex.Services
                     double actual = p1.ActualKW + (p2.ActualKW - p1.ActualKW) * ratio;
                     double requested = p1.RequestedKW + (p2.RequestedKW - p1.RequestedKW) * ratio;
 
-                    return (actual, requested);
+                    return (requested, actual);
                 }
             }
 
@@ -233,7 +233,7 @@ namespace TelteRex.Services
             double requested = actual + 2.0; // Requested is typically slightly higher by ~2 kW
 
             // Negative polynomial results are floored at 0 kW.
-            return (Math.Max(0, actual), Math.Max(0, requested));
+            return (Math.Max(0, requested), Math.Max(0, actual));
         }
 
         /// <summary>
