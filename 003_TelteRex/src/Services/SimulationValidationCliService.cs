@@ -48,8 +48,17 @@ public sealed class SimulationValidationCliService
             return 2;
         }
 
-        var scenarioJson = File.ReadAllText(scenarioPath);
-        var scenario = JsonSerializer.Deserialize<SimulationValidationScenario>(scenarioJson, ScenarioJsonOptions);
+        SimulationValidationScenario? scenario;
+        try
+        {
+            var scenarioJson = File.ReadAllText(scenarioPath);
+            scenario = JsonSerializer.Deserialize<SimulationValidationScenario>(scenarioJson, ScenarioJsonOptions);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Could not read scenario: {scenarioPath}: {ex.Message}");
+            return 2;
+        }
         if (scenario is null)
         {
             Console.WriteLine($"Could not deserialize scenario: {scenarioPath}");
@@ -59,7 +68,15 @@ public sealed class SimulationValidationCliService
         // Relative paths inside the scenario file resolve against the scenario's own folder, while
         // paths given on the command line resolve against the working directory.
         var scenarioDirectory = Path.GetDirectoryName(Path.GetFullPath(scenarioPath)) ?? Directory.GetCurrentDirectory();
-        ResolveScenarioPaths(scenario, scenarioDirectory);
+        try
+        {
+            ResolveScenarioPaths(scenario, scenarioDirectory);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Validation failed: {ex.Message}");
+            return 2;
+        }
 
         var workingDirectory = Directory.GetCurrentDirectory();
         var saveBaselinePath = ResolveOptionalPath(GetOptionValue(args, "--save-baseline"), workingDirectory);
