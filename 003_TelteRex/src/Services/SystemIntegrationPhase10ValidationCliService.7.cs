@@ -33,15 +33,15 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
             $"declared={plan.Design.FullLoadCapacityKw:0.###} kW; calculated={validation.CalculatedEvaporatorCapacityKw:0.###} kW; difference={validation.EvaporatorCapacityDifferencePercent:0.###}%.");
         var requiredAnalogSignals = new[]
         {
-            "water-loop-io/points/EnteringWaterTemperature",
-            "water-loop-io/points/LeavingWaterTemperature",
-            "water-loop-io/points/EnteringCondenserWaterTemperature",
-            "water-loop-io/points/LeavingCondenserWaterTemperature",
+            plan.PointMappings.EvaporatorEnteringTemperature,
+            plan.PointMappings.EvaporatorLeavingTemperature,
+            plan.PointMappings.CondenserEnteringTemperature,
+            plan.PointMappings.CondenserLeavingTemperature,
             plan.PointMappings.AmbientTemperature
         };
         var analogSignalsPresent = requiredAnalogSignals.All(value => !string.IsNullOrWhiteSpace(value)
             && value.StartsWith("water-loop-io/points/", StringComparison.OrdinalIgnoreCase)
-            && value.Contains("AnalogInput", StringComparison.OrdinalIgnoreCase));
+            && value.Contains("Temperature", StringComparison.OrdinalIgnoreCase));
         Check("TI-1 through TI-4 and the validated Oat / TI-7 ambient input have stable mappings",
             analogSignalsPresent,
             string.Join(", ", requiredAnalogSignals.Select(value => value.Split('/')[^1])));
