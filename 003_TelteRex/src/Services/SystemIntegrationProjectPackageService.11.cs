@@ -54,10 +54,10 @@ public sealed partial class SystemIntegrationProjectPackageService
         var bypassAggregates = (candidate.PlantTopology.CoolingTowers ?? [])
             .Where(item => item.Enabled && (item.BypassValve?.Enabled ?? false))
             .ToDictionary(item => $"cooling-tower-{item.Number}-bypass", item => item.BypassValve!, StringComparer.Ordinal);
-        // A circuit whose PressureRatioRelief is null also passes this filter, because null
-        // differs from "NotUsed".
+        // A circuit whose PressureRatioRelief is null is skipped by this filter, like one whose
+        // Type is "NotUsed".
         var reliefAggregates = candidate.PlantTopology.Circuits
-            .Where(item => item.PressureRatioRelief?.Type != "NotUsed")
+            .Where(item => item.PressureRatioRelief is not null && item.PressureRatioRelief.Type != "NotUsed")
             .ToDictionary(item => $"circuit-{item.Number}-pressure-relief", item => item.PressureRatioRelief!, StringComparer.Ordinal);
         var valveAggregates = ActiveValveGroups(candidate.PlantTopology)
             .ToDictionary(item => item.Id, item => item, StringComparer.Ordinal);
