@@ -179,7 +179,10 @@ public sealed partial class SystemIntegrationProjectPackageService
         if (incomplete.Length > 0)
             return new EquipmentBindingCompileResult(false, null, incomplete);
         var model = suppliedModel ?? package.SystemModel ?? new();
-        var definitions = (package.EquipmentBindings ?? new())
+        EquipmentBindingDefinition[] definitions;
+        try
+        {
+            definitions = (package.EquipmentBindings ?? new())
             .Select(item => new EquipmentBindingDefinition(
                 item.Id,
                 new SystemSignalId(item.SignalId),
@@ -190,6 +193,15 @@ public sealed partial class SystemIntegrationProjectPackageService
                 item.Enabled,
                 item.Description))
             .ToArray();
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            return new EquipmentBindingCompileResult(false, null, new[]
+            {
+                new EquipmentBindingDiagnostic(EquipmentBindingDiagnosticSeverity.Error,
+                    "InvalidEquipmentBinding", ex.Message, null)
+            });
+        }
         // A package with no bindings succeeds with an empty plan.
         if (definitions.Length == 0)
             return new EquipmentBindingCompileResult(true,
