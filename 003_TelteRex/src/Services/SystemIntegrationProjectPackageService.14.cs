@@ -75,7 +75,7 @@ public sealed partial class SystemIntegrationProjectPackageService
             if (selection.FrequencyHz.HasValue) device.DeviceMapOverrides["frequencyHz"] = selection.FrequencyHz.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // This second lookup replaces any profile chosen above, since the compressor overrides
             // now take part in resolution.
-            if (_equipmentProfiles.TryResolveBuiltInReference(definition.DeviceKind, definition.Model, device.DeviceMapOverrides, out var compressorReference))
+            if (_equipmentProfiles.TryResolveBuiltInReference(definition.DeviceKind, device.Model, device.DeviceMapOverrides, out var compressorReference))
             {
                 device.EquipmentProfileId = compressorReference.Id.Value;
                 device.EquipmentProfileRevision = compressorReference.Revision;
