@@ -199,9 +199,9 @@ public sealed partial class SystemIntegrationProjectPackageService
                 DisplayName = item.DisplayName + " Bypass Valve",
                 RequiredDeviceKind = "Valve"
             }));
-        // A null relief also passes this filter, so the DisplayName call below relies on
-        // PressureRatioRelief being set for every circuit reaching it.
-        targets.AddRange(source.PlantTopology.Circuits.Where(item => item.PressureRatioRelief?.Type != "NotUsed").Select(
+        // A null relief is treated as not configured and produces no target, so the DisplayName
+        // call below always sees a PressureRatioRelief.
+        targets.AddRange(source.PlantTopology.Circuits.Where(item => item.PressureRatioRelief != null && item.PressureRatioRelief.Type != "NotUsed").Select(
             item => new ProjectEquipmentAggregateTarget
             {
                 AggregateId = $"circuit-{item.Number}-pressure-relief",
