@@ -367,14 +367,14 @@ public sealed partial class SystemIntegrationProjectPackageService
                 }
             }
             // This gathers bypass valves of enabled towers and circuit relief valves into one list
-            // of (label, device id) pairs. A circuit with a null relief passes the NotUsed filter
-            // and would be dereferenced by the null-forgiving access. Blank device ids are dropped
+            // of (label, device id) pairs. A circuit with a null relief is skipped, as is one of
+            // type NotUsed. Blank device ids are dropped
             // afterwards.
             foreach (var reference in (package.PlantTopology!.CoolingTowers ?? [])
                 .Where(item => item.Enabled && item.BypassValve?.Enabled == true)
                 .Select(item => ($"Cooling tower {item.Number} bypass", item.BypassValve!.EquipmentDeviceId))
                 .Concat((package.PlantTopology.Circuits)
-                    .Where(item => item.PressureRatioRelief?.Type != "NotUsed")
+                    .Where(item => item.PressureRatioRelief is not null && item.PressureRatioRelief.Type != "NotUsed")
                     .Select(item => ($"Circuit {item.Number} pressure-ratio relief", item.PressureRatioRelief!.EquipmentDeviceId)))
                 .Where(item => !string.IsNullOrWhiteSpace(item.Item2)))
             {
