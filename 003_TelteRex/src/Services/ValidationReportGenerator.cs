@@ -338,8 +338,8 @@ namespace TelteRex.Services
 
         /// <summary>
         /// Rows are sorted by name so exports can be compared with a diff. Names are not quoted, so
-        /// a comma in a name shifts the columns. Numbers use the current culture, so a comma
-        /// decimal separator would break the columns too.
+        /// a comma in a name shifts the columns. Numbers use the invariant culture, so the
+        /// decimal separator is always a period.
         /// </summary>
         private string GenerateCsvMetrics(ComparisonResult result)
         {
@@ -349,7 +349,7 @@ namespace TelteRex.Services
             {
                 // Six decimals keep more precision for spreadsheet work than the 4-decimal display
                 // formats.
-                sb.AppendLine($"{metric.ParameterName},{metric.SampleCount},{metric.MeanAbsoluteError:F6},{metric.RootMeanSquareError:F6},{metric.MaxAbsoluteError:F6},{metric.MeanError:F6},{metric.StandardDeviation:F6},{metric.MeanAbsolutePercentageError:F6},{metric.CorrelationCoefficient:F6},{metric.RSquared:F6},{metric.AccuracyScore:F2}");
+                sb.AppendLine(FormattableString.Invariant($"{metric.ParameterName},{metric.SampleCount},{metric.MeanAbsoluteError:F6},{metric.RootMeanSquareError:F6},{metric.MaxAbsoluteError:F6},{metric.MeanError:F6},{metric.StandardDeviation:F6},{metric.MeanAbsolutePercentageError:F6},{metric.CorrelationCoefficient:F6},{metric.RSquared:F6},{metric.AccuracyScore:F2}"));
             }
             return sb.ToString();
         }
