@@ -219,6 +219,7 @@ public sealed class VisualIntegrationGraphService
                 // and the active snapshot file are left alone, so whatever plan was running before
                 // is still the one reported.
                 if (!_rawRuntime.Activate(_lastCompiledRawPlan, out message)) { State = VisualGraphLifecycleState.Invalid; LastAction = message; return false; }
+                _reusableRuntime.Deactivate();
                 _activeRawPlan = true; _activeReusablePlan = false; State = VisualGraphLifecycleState.Active; PreparedSystemRevision.Changed();
                 Directory.CreateDirectory(Path.GetDirectoryName(ActiveDocumentPath)!);
                 // The active snapshot is written only after the runtime accepted the plan. The
