@@ -32,7 +32,8 @@ internal static class BehaviorCsvTrendPdfExporter
         var pdf = BuildPdfDocument(pages);
         // A bare file name has no directory part, and CreateDirectory on the current directory
         // does nothing.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? Directory.GetCurrentDirectory());
+        var directory = Path.GetDirectoryName(outputPath);
+        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? Directory.GetCurrentDirectory() : directory);
         File.WriteAllBytes(outputPath, Encoding.ASCII.GetBytes(pdf));
     }
 
