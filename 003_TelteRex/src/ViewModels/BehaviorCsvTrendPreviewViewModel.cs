@@ -880,7 +880,7 @@ public partial class BehaviorCsvTrendPreviewViewModel : ViewModelBase
         var centeredStart = min - (Math.Max(0, window - selectionWidth) / 2.0);
         // Keeps the whole window inside the data, so a selection near either end is shown flush
         // against that end instead of centered.
-        centeredStart = Math.Clamp(centeredStart, _xAxisMinimum, _xAxisMaximum - window);
+        centeredStart = Math.Clamp(centeredStart, _xAxisMinimum, Math.Max(_xAxisMinimum, _xAxisMaximum - window));
 
         VisibleStartPercent = Math.Clamp(((centeredStart - _xAxisMinimum) / XAxisRange) * 100.0, 0, VisibleStartMaximum);
         RefreshOverlayTrendPanel();
