@@ -393,7 +393,7 @@ internal static class BehaviorLogCandidateCompositeExporter
     {
         // Invariant culture is tried first so dot decimals parse the same on every machine; the
         // current culture is only a fallback for locally formatted values.
-        return double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out result)
+        return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result)
                || double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out result);
     }
 
