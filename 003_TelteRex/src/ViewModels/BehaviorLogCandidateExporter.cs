@@ -37,7 +37,11 @@ internal static class BehaviorLogCandidateExporter
         }
 
         // A bare file name has no directory part, so the file is written to the current directory.
-        var directoryPath = Path.GetDirectoryName(targetPath) ?? Directory.GetCurrentDirectory();
+        var directoryPath = Path.GetDirectoryName(targetPath);
+        if (string.IsNullOrEmpty(directoryPath))
+        {
+            directoryPath = Directory.GetCurrentDirectory();
+        }
         Directory.CreateDirectory(directoryPath);
 
         using var writer = new StreamWriter(targetPath, false, Encoding.UTF8);
