@@ -97,13 +97,13 @@ public partial class ChartPanelVm : ObservableObject
     internal double ResolveStripHeight(double baseHeight)
     {
         // Floors the base at 80 so a tiny or zero base still yields a usable strip; the result
-        // lies between the base and 620, e.g. base 130 at scale 3 gives 390, and base 250 at scale
-        // 3 caps at 620.
+        // lies between the base and 620 (or is the base when it exceeds 620), e.g. base 130 at
+        // scale 3 gives 390, and base 250 at scale 3 caps at 620.
         var safeBase = Math.Max(80, baseHeight);
         return Math.Clamp(
             safeBase * Math.Clamp(YAxisScale, MinYAxisScale, MaxYAxisScale),
             safeBase,
-            MaxScaledStripHeight);
+            Math.Max(safeBase, MaxScaledStripHeight));
     }
 
     internal void UpdateChannel(MonitorChannel ch)
@@ -237,9 +237,9 @@ public partial class ChartPanelVm : ObservableObject
                     var limitMin = limitMarkers.Select(limit => limit.Value).DefaultIfEmpty(yMin).Min();
                     if (limitMin < yMin)
                     {
-                        // NiceFloor returns 0 for negative input, so a negative limit below a hint
-                        // pulls the axis bottom to 0, not to the limit itself.
-                        yMin = NiceFloor(limitMin);
+                        // A negative limit below a hint moves the axis bottom to a rounded value
+                        // at or below the limit, so the limit stays inside the plot.
+                        yMin = limitMin < 0 ? -NiceRound(-limitMin) : NiceFloor(limitMin);
                     }
                 }
             }
