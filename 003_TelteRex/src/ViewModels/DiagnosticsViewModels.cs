@@ -231,6 +231,17 @@ public static partial class SystemPointDisplayFormatter
             return currentCulture;
         }
 
+        // A single group separator followed by three digits is read as grouping, as FormatNumber
+        // writes values of 1000 or more.
+        var groupSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator;
+        var separatorIndex = value.IndexOf(groupSeparator, StringComparison.Ordinal);
+        if (separatorIndex > 0
+            && value.Length - separatorIndex - groupSeparator.Length == 3
+            && double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var grouped))
+        {
+            return grouped;
+        }
+
         if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariant))
         {
             return invariant;
