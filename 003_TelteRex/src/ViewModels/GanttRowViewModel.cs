@@ -223,9 +223,9 @@ public partial class VtCapacityStatusMarker : CommunityToolkit.Mvvm.ComponentMod
 
     /// <summary>
     /// LabelLeft is a computed property, so it needs this explicit notification to follow a drag.
-    /// TriLeft is not notified here.
+    /// TriLeft is notified here as well.
     /// </summary>
-    partial void OnCanvasXChanged(double value) => OnPropertyChanged(nameof(LabelLeft));
+    partial void OnCanvasXChanged(double value) { OnPropertyChanged(nameof(LabelLeft)); OnPropertyChanged(nameof(TriLeft)); }
 
     /// <summary>
     /// The label sits 4 px right of the marker. TriLeft is CanvasX − 5, which centers the 10 px
