@@ -100,7 +100,7 @@ public sealed partial class InjectionGraphViewModel : ObservableObject
     {
         _history = history; history.Changed += (_, _) => { OnPropertyChanged(nameof(Runs)); OnPropertyChanged(nameof(HistorySummary));
             if (IsActual && FollowLatest && history.Current is not null && !ReferenceEquals(SelectedRun, history.Current))
-                SelectedRun = history.Current;
+                Follow();
             // Reload only once the run has grown by at least a second since the last read, or has
             // ended, so frequent history changes don't start a read each time.
             if (IsActual && SelectedRun is { } run && (run.Metadata.Duration - _lastReadTime >= 1d || run.Metadata.EndReason.Length > 0))
