@@ -322,7 +322,10 @@ public static class LimitLineRegistry
             // A point with no chart variable name is reported under its RuntimeId, which may not
             // be a name GetLimits accepts.
             var variable = definition.ChartVariableName ?? definition.RuntimeId;
-            yield return (variable, compressorType, thresholds.Select(ConvertThreshold).ToArray());
+            var defs = definition.ChartVariableName is not null
+                ? GetCatalogLimits(catalog, variable)
+                : thresholds.Select(ConvertThreshold).ToArray();
+            yield return (variable, compressorType, defs);
         }
     }
 
