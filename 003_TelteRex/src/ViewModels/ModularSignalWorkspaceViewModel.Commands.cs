@@ -83,8 +83,9 @@ public sealed partial class ModularSignalWorkspaceViewModel
                     // accepted the value.
                     if (_plantState is not null)
                         EnergyPlantOutputMapper.ApplyCommittedChannel(_plantState, entry.Key, formatted);
-                    // TestValue is normalized to the formatted text that was actually sent.
-                    TestValue = formatted;
+                    // TestValue is normalized to the value that was actually sent, shown in the
+                    // operator's culture so it parses back to the same value.
+                    TestValue = physical.ToString("G", System.Globalization.CultureInfo.CurrentCulture);
                     var engineeringHardware = ForcesEngineeringToHardware ? " (physical forced)" : "";
                     AppendOutput($"Test value queued through equipment: {entry.Name} -> {physical:G6}{engineeringHardware}.");
                 }
