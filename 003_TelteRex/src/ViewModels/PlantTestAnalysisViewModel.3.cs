@@ -113,8 +113,9 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
             Multiselect = false
         };
         if (dialog.ShowDialog() != true) return;
-        // The selection, its role and its index are captured before the awaits, because the user
-        // can change SelectedRun while the import and analysis run in the background.
+        // The selection and its role are captured before the awaits, because the user can change
+        // SelectedRun while the import and analysis run in the background; the index is looked
+        // up again afterwards because the run list can change too.
         PlantTestAnalysisRunItem selected = SelectedRun;
         PlantTestAnalysisRunRole role = selected.StudyRole;
         int index = Runs.IndexOf(selected);
@@ -128,6 +129,8 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
             // than the cached one.
             PlantTestEvidenceRunSummary summary = await Task.Run(() => _analysis.Analyze(selected.EvidenceDirectory));
             ExternalControllerModbusAcceptanceReportResult report = await Task.Run(() => _externalControllerReports.Write(selected.EvidenceDirectory, summary));
+            index = Runs.IndexOf(selected);
+            if (index < 0) return;
             _summaries[selected.EvidenceDirectory] = summary;
             PlantTestAnalysisRunItem replacement = new(summary, role);
             // The item is replaced in place at its old index with the role it had before, so list
@@ -272,14 +275,15 @@ public partial class PlantTestAnalysisViewModel : ObservableObject
     {
         if (SelectedRun is null) return;
         IsBusy = true;
+        PlantTestAnalysisRunItem run = SelectedRun;
         ReplayStatus = "Replaying captured inputs in an isolated engine…";
         try
         {
-            PlantTestReplayResult result = await Task.Run(() => _replay.Replay(SelectedRun.EvidenceDirectory));
+            PlantTestReplayResult result = await Task.Run(() => _replay.Replay(run.EvidenceDirectory));
             // A failed replay removes an earlier verification, so the run set cannot stay ready on
             // a stale successful check.
-            if (result.Succeeded) _verifiedReplayDirectories.Add(SelectedRun.EvidenceDirectory);
-            else _verifiedReplayDirectories.Remove(SelectedRun.EvidenceDirectory);
+            if (result.Succeeded) _verifiedReplayDirectories.Add(run.EvidenceDirectory);
+            else _verifiedReplayDirectories.Remove(run.EvidenceDirectory);
             ReplayStatus = result.Succeeded
                 ? $"{result.Status} MAE {result.MeanAbsoluteError:0.####}; RMSE {result.RootMeanSquareError:0.####}; max {result.MaximumAbsoluteError:0.####}."
                 : "Replay unavailable: " + result.Status + " " + string.Join(" ", result.Diagnostics);
