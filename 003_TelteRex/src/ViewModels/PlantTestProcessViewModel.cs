@@ -24,6 +24,7 @@ public sealed partial class PlantTestProcessViewModel : ObservableObject
     private IReadOnlyList<AlarmFaultInjectionDraft> _drafts = [];
     private string _lastRunId = "";
     private string _lastManualId = "";
+    private bool _coordinatedManualShown;
     [ObservableProperty] private string _selectedId = "";
     [ObservableProperty] private string _error = "";
 
@@ -34,8 +35,15 @@ public sealed partial class PlantTestProcessViewModel : ObservableObject
         _coordinator = coordinator;
         coordinator.Changed += (_, _) =>
         {
-            if (coordinator.IsManualActive && HasInjectionAccess)
+            // The manual view is forced only once per coordinated session, so a user who switches
+            // away is not pulled back on every coordinator change.
+            if (coordinator.IsManualActive && HasInjectionAccess && !_coordinatedManualShown)
+            {
+                _coordinatedManualShown = true;
                 View = PlantTestProcessView.Manual;
+            }
+            else if (!coordinator.IsManualActive)
+                _coordinatedManualShown = false;
             Rebuild();
         };
     }
