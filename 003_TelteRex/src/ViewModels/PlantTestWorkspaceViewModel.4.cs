@@ -303,9 +303,9 @@ public partial class PlantTestWorkspaceViewModel
             Status = EditLockedMessage;
             return;
         }
-        // Numbering uses the count plus one, so after removals a new Id can repeat an existing
-        // phase Id.
+        // Numbering starts at the count plus one and skips any number whose Id is already used.
         var number = Phases.Count + 1;
+        while (Phases.Any(p => p.Id == $"phase-{number}")) number++;
         // A newly appended phase steps from the previous ending by default rather than
         // silently repeating the whole plan; the engineer then edits each boundary as
         // required. This reflects the accurate, step-mode test procedure.
@@ -341,8 +341,9 @@ public partial class PlantTestWorkspaceViewModel
             Status = EditLockedMessage;
             return;
         }
-        // Criterion numbering follows the count, so Ids can repeat after removals, as with phases.
+        // Criterion numbering follows the count and skips Ids already in use, as with phases.
         var number = AcceptanceCriteria.Count + 1;
+        while (AcceptanceCriteria.Any(c => c.Id == $"criterion-{number}")) number++;
         AcceptanceCriteria.Add(new PlantTestCriterionItem(new TelteRex.Models.PlantTestCriterionDefinition
         {
             Id = $"criterion-{number}",
