@@ -136,7 +136,14 @@ namespace TelteRex.ViewModels
                 MaxPanOffsetSec = Math.Max(0, value);
                 PanOffsetSec = Math.Min(Math.Max(0, value), MaxPanOffsetSec);
             }
-            _ = DecimateSelected(ViewStartSec, ViewEndSec);
+            if (IsNormalized)
+            {
+                _ = DecimateNormalized(ViewStartSec, ViewEndSec);
+            }
+            else
+            {
+                _ = DecimateSelected(ViewStartSec, ViewEndSec);
+            }
             RefreshChart();
         }
 
