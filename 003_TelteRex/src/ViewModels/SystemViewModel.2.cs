@@ -89,6 +89,7 @@ namespace TelteRex.ViewModels
         private readonly ILicenseService _licenseService;
         private readonly ILocalizationService _localizationService;
         private SimulationConfiguration _simulationConfig;
+        private bool _isLoadingSimulationSettings;
 
         // Table Simulation Settings
         [ObservableProperty]
@@ -447,12 +448,12 @@ namespace TelteRex.ViewModels
 
         private void LoadSimulationSettings()
         {
+            _isLoadingSimulationSettings = true;
             try
             {
                 // Each table-simulation property set below also fires its changed hook, which
-                // calls SaveSimulationSettings. That copies every current view-model field back
-                // into this same config object, so fields not yet assigned are written with their
-                // current view-model values.
+                // calls SaveSimulationSettings. Saving is skipped while loading, so fields not yet
+                // assigned are not written back into this same config object.
                 _simulationConfig = _simulationSettingsLoader.LoadSimulationConfiguration(false);
                 if (_simulationConfig?.TableSimulation != null)
                 {
@@ -474,10 +475,15 @@ namespace TelteRex.ViewModels
                 Console.WriteLine($"[SystemViewModel] Failed to load simulation settings: {ex.Message}");
                 CsvFileStatus = $"Error: {ex.Message}";
             }
+            finally
+            {
+                _isLoadingSimulationSettings = false;
+            }
         }
 
         private void SaveSimulationSettings()
         {
+            if (_isLoadingSimulationSettings) return;
             try
             {
                 // When the config or its TableSimulation section is missing, nothing is saved and
