@@ -349,8 +349,14 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
             // The save directory may not exist yet for a new model, so it is created before the
             // copy.
             Directory.CreateDirectory(initialDirectory);
-            // The restored file is copied first and then read back from the save path, so the
-            // portable table always matches what is on disk.
+            // The restored file is parsed first, so an invalid file throws before anything is
+            // overwritten; it is then copied and read back from the save path, so the portable
+            // table always matches what is on disk.
+            StateSimulationTableSet? restoredTable = JsonSerializer.Deserialize<StateSimulationTableSet>(
+                File.ReadAllText(dlg.FileName),
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            if (restoredTable == null)
+                throw new InvalidDataException("The behavior table file is empty.");
             File.Copy(dlg.FileName, savePath, overwrite: true);
             UpdatePortableBehaviorTable(File.ReadAllText(savePath));
 
