@@ -524,10 +524,11 @@ namespace TelteRex.ViewModels
             // Fritsch-Carlson slopes
             m[0] = delta[0];
             // The end slopes copy the adjacent secant and interior slopes average the two secants
-            // before clamping. Two anchors therefore give a straight line.
+            // (or are zero where the secants change sign) before clamping. Two anchors therefore
+            // give a straight line.
             m[n - 1] = delta[n - 2];
             for (int i = 1; i < n - 1; i++)
-                m[i] = (delta[i - 1] + delta[i]) / 2.0;
+                m[i] = delta[i - 1] * delta[i] <= 0 ? 0.0 : (delta[i - 1] + delta[i]) / 2.0;
 
             // Monotonicity constraint
             for (int i = 0; i < n - 1; i++)
