@@ -116,12 +116,9 @@ public partial class CompressorsPage : Page
     private void ApplyAssemblyEditorPermissions()
     {
         // Edits are limited only when the shown content is a compressor presented as part of an
-        // assembly; standalone compressors, or content of any other type, keep every control as
-        // the template defines it.
-        if (SelectedCompressorContent.Content is not CompressorInstanceViewModel compressor || !compressor.IsAssemblyPresentation)
-        {
-            return;
-        }
+        // assembly; standalone compressors, or content of any other type, have every control
+        // returned to what the template defines.
+        bool limit = SelectedCompressorContent.Content is CompressorInstanceViewModel { IsAssemblyPresentation: true };
 
         // Children are visited before the element itself, so every nested control in the live
         // panel is reached however deeply the template nests it.
@@ -135,6 +132,25 @@ public partial class CompressorsPage : Page
 
             if (parent is not FrameworkElement element)
             {
+                return;
+            }
+
+            if (!limit)
+            {
+                // Only the values the assembly branch below sets are cleared, so a binding a
+                // control declares itself, as in CompressorLimitsPanel, stays in place.
+                if (element is Slider or TextBox or ComboBox or ListBox or (ButtonBase and not RepeatButton)
+                    && (element.ReadLocalValue(UIElement.IsEnabledProperty) is false
+                        || BindingOperations.GetBinding(element, UIElement.IsEnabledProperty)?.Path?.Path == "CanCommandAssembly"))
+                {
+                    element.ClearValue(UIElement.IsEnabledProperty);
+                }
+
+                if (element is ListBox && ReferenceEquals(element.ReadLocalValue(Control.BackgroundProperty), Brushes.Transparent))
+                {
+                    element.ClearValue(Control.BackgroundProperty);
+                }
+
                 return;
             }
 
