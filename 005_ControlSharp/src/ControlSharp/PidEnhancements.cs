@@ -57,7 +57,7 @@ internal sealed class PidEnhancements
         runningPreviously = running;
         previousDirection = forward;
         // A zero filter time passes the raw derivative straight through.
-        if (filterSeconds == 0)
+        if (filterSeconds == 0 && !resetFilter)
         {
             filteredDerivative = rawDerivative;
             return rawDerivative;
