@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Xml.Serialization;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
     namespace SharedTypes
@@ -1338,7 +1339,7 @@ using System.Linq;
             string[] values = s.Split(delimiter);
 
             for (int i = 0; i < size; i++) {
-                this.trend[i] = Convert.ToDouble(values[i]);
+                this.trend[i] = Convert.ToDouble(values[i], CultureInfo.InvariantCulture);
             }
             }
             catch { }
@@ -1347,13 +1348,13 @@ using System.Linq;
 
         /// <summary>
         /// Builds the inverse of the string constructor: values joined by commas with no trailing
-        /// separator, e.g. {1.5, 2} gives "1.5,2". Convert.ToString uses the current culture, so a
-        /// comma decimal separator would split values when the text is parsed back.
+        /// separator, e.g. {1.5, 2} gives "1.5,2". Values are written with the invariant culture,
+        /// so the decimal separator is always a period and never splits a value.
         /// </summary>
         public string getXMLrecords() {
         String records = String.Empty;
             foreach (double d in trend) {
-            records += Convert.ToString(d) + ",";
+            records += Convert.ToString(d, CultureInfo.InvariantCulture) + ",";
         }
 
 
