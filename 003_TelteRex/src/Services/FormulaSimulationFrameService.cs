@@ -78,7 +78,7 @@ namespace TelteRex.Services
 
             if (context.SimulationSettings.PowerCalculation is not null)
             {
-                var (actualPowerKW, requestedPower) = _simulationEngine.CalculatePowerFromSpeed(
+                var (requestedPower, actualPowerKW) = _simulationEngine.CalculatePowerFromSpeed(
                     speed,
                     context.SimulationSettings.PowerCalculation);
                 values["ActualPowerKW"] = actualPowerKW;
