@@ -60,4 +60,21 @@ public class ModbusTests
         var unknown = await Assert.ThrowsAsync<ModbusException>(() => client.ReadHoldingRegistersAsync(6, 0, new ushort[1]).AsTask());
         Assert.Equal(ModbusResponder.GatewayTargetFailed, unknown.Code);
     }
+
+    [Fact]
+    public async Task Tcp_client_does_not_read_the_tail_of_a_timed_out_reply_as_the_next_header()
+    {
+        var (master, slave) = LoopbackChannel.CreatePair();
+        var client = new ModbusTcpClient(master) { Timeout = TimeSpan.FromMilliseconds(200) };
+        // The reply to 3 registers stops after its function byte; the rest arrives after the timeout.
+        var first = client.ReadHoldingRegistersAsync(1, 0, new ushort[3]).AsTask();
+        await slave.ReadExactlyAsync(new byte[12]);
+        await slave.WriteAsync(new byte[] { 0, 1, 0, 0, 0, 9, 1, 3 });
+        await Assert.ThrowsAsync<TimeoutException>(() => first);
+        await slave.WriteAsync(new byte[] { 6, 0, 0, 0, 0, 12, 0 });
+
+        var second = client.ReadHoldingRegistersAsync(1, 0, new ushort[1]).AsTask();
+        await slave.WriteAsync(new byte[] { 0, 2, 0, 0, 0, 5, 1, 3, 2, 0, 99 });
+        await Assert.ThrowsAsync<IOException>(() => second);
+    }
 }
