@@ -39,4 +39,28 @@ public class CpidTests
         for (int i = 0; i < 60; i++) outputs.Add(pid.loop(4, 7, 1).Value);
         Assert.Equal(20, outputs[^1], 1);
     }
+
+    [Fact]
+    public void A_direction_flip_gives_no_derivative_kick_with_a_zero_filter_time()
+    {
+        var pid = Configured(20, 70);
+        pid.DerivativeFilterSeconds = 0;
+        for (int i = 0; i < 5; i++) pid.loop(12, 7, 1);
+        pid.ForwardActing = false;
+        pid.loop(12, 7, 1);
+        Assert.Equal(0, pid.DerivativeTerm);
+    }
+
+    [Fact]
+    public void Trend_records_round_trip_under_a_comma_decimal_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var text = new TrendPoint(new System.Collections.ArrayList { 1.5, 2.0 }).getXMLrecords();
+            Assert.Equal(new[] { 1.5, 2.0 }, new TrendPoint(text).trend);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
 }
