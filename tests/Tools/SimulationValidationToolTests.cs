@@ -60,6 +60,20 @@ public class SimulationValidationToolTests
     }
 
     [Fact]
+    public void A_scenario_without_its_csv_paths_or_with_broken_json_gives_the_input_error_exit()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var empty = Path.Combine(directory, "empty.json");
+        File.WriteAllText(empty, "{}");
+        var broken = Path.Combine(directory, "broken.json");
+        File.WriteAllText(broken, "{ not json");
+        var tool = new SimulationValidationCliService();
+
+        Assert.Equal(2, tool.Run(["--validation-scenario", empty]));
+        Assert.Equal(2, tool.Run(["--validation-scenario", broken]));
+    }
+
+    [Fact]
     public void The_engineering_report_is_written_and_an_unknown_chiller_model_fails_it()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
