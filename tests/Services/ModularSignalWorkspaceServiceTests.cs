@@ -53,4 +53,21 @@ public class ModularSignalWorkspaceServiceTests
         Assert.Equal(("VTX1600", "R134a"), (behavior.Model, behavior.Refrigerant));
         Assert.NotEmpty(ModularCompressorBehaviorService.Read(behavior, device).Tables);
     }
+
+    [Fact]
+    public void A_tower_test_input_can_be_changed_while_another_input_keeps_its_constant()
+    {
+        var session = new ModularSignalWorkspaceService();
+        session.CreateWaterExample(1);
+        session.AddModule(ModularSignalWorkspaceService.CoolingTowerTemplate(50, 500, 3), "tower-1", "Tower");
+        var tower = Assert.Single(session.CoolingTowerDefinitions());
+        session.SetCoolingTowerTestInput(tower.NodeId, "FanSpeed", 50);
+        session.SetCoolingTowerTestInput(tower.NodeId, "Bypass", 10);
+
+        session.SetCoolingTowerTestInput(tower.NodeId, "FanSpeed", 60);
+
+        var constants = session.CaptureDraft().Program.Modules.SelectMany(module => module.Graph.Nodes)
+            .Where(node => node.Kind == VisualGraphNodeKind.Constant && node.DisplayName.StartsWith("tower-1 / ")).ToArray();
+        Assert.Equal(new double?[] { 10, 60 }, constants.Select(node => node.Value).Order());
+    }
 }
