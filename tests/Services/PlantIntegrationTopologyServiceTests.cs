@@ -39,4 +39,26 @@ public class PlantIntegrationTopologyServiceTests
         Assert.Equal(("SystemSignal", "system/plant/relief-command"), (bindings["Circuit1.PressureRelief.CommandPublication"].SourceKind, bindings["Circuit1.PressureRelief.CommandPublication"].PointId));
         Assert.Equal(("NamedPoint", ""), (bindings["Circuit1.PressureRelief.PositionFeedback"].SourceKind, bindings["Circuit1.PressureRelief.PositionFeedback"].ProtocolAdapterId));
     }
+
+    [Fact]
+    public void Duplicate_circuit_numbers_are_reported_rather_than_thrown()
+    {
+        var topology = Topology();
+        topology.Circuits.Add(new() { Number = 1 });
+
+        var result = PlantIntegrationTopologyService.Validate(topology);
+
+        Assert.Contains(result.Diagnostics, item => item.Code == "DuplicateCircuit");
+    }
+
+    [Fact]
+    public void A_circuit_without_a_relief_definition_composes_without_a_relief_module()
+    {
+        var topology = new PlantIntegrationTopologyService().PreviewFromLiveSystem(Topology());
+        topology.Circuits[0].PressureRatioRelief = null;
+
+        var graph = new PlantIntegrationGraphComposer().Compose(topology);
+
+        Assert.DoesNotContain(graph.Nodes, node => node.ModuleId == "circuit-1-pressure-relief");
+    }
 }
