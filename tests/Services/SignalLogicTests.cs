@@ -44,4 +44,41 @@ public class SignalLogicTests
         signalLogic.Evaluate(activation.AddSeconds(7));
         Assert.False(Alarm());
     }
+
+    [Fact]
+    public void A_formula_that_divides_by_zero_only_when_all_inputs_are_one_compiles()
+    {
+        var formula = new ReusableFormulaCompiler().Compile("(A - B) / (A - C)", ["A", "B", "C"]);
+
+        Assert.Equal(2d, formula.Evaluate(new Dictionary<string, double> { ["A"] = 3, ["B"] = 1, ["C"] = 2 }));
+    }
+
+    [Fact]
+    public void A_raw_operation_typed_in_lower_case_is_still_checked_for_its_codec()
+    {
+        var registry = new SystemPointRegistry();
+        using var runtime = new SystemIntegrationRuntimeService();
+        var document = new VisualIntegrationGraphDocument { Nodes = [new() { Id = "decode", DisplayName = "Decode", Kind = VisualGraphNodeKind.Block, BlockType = "rawtoengineering" }] };
+
+        var result = new RawIntegrationGraphCompiler(runtime, registry).Compile(document);
+
+        Assert.Contains(result.Diagnostics, item => item.Code == "MissingRawCodec");
+    }
+
+    [Fact]
+    public void A_deactivated_manual_plan_is_no_longer_active()
+    {
+        var registry = new SystemPointRegistry();
+        using var runtime = new SystemIntegrationRuntimeService();
+        _ = new SystemPointFoundationService(registry, runtime);
+        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
+        var document = JsonSerializer.Deserialize<VisualIntegrationGraphDocument>(File.ReadAllText(VisualIntegrationGraphService.AggregateAlarmDocumentPath), options)!;
+        var compiled = new ReusableIntegrationGraphCompiler(registry, new ReusableBlockLibrary(), new ReusableFormulaCompiler()).Compile(document);
+        using var signalLogic = new ReusableIntegrationRuntimeService(registry);
+
+        signalLogic.Activate(compiled.Plan!);
+        signalLogic.Deactivate();
+
+        Assert.Null(signalLogic.CaptureActivePlan());
+    }
 }
