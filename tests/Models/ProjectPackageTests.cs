@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using TelteRex.Models;
 using TelteRex.Services;
 
@@ -61,5 +62,18 @@ public class ProjectPackageTests
         var read = JsonSerializer.Deserialize<SystemIntegrationProjectPackage>(saved, PackageOptions)!;
 
         Assert.Contains("\"laterFeature\"", JsonSerializer.Serialize(read, PackageOptions));
+    }
+
+    [Fact]
+    public void A_circuit_without_a_pressure_relief_is_validated_rather_than_throwing()
+    {
+        var package = Package();
+        package.PlantTopology!.Circuits[0].PressureRatioRelief = null;
+        package.PlantTopology.WaterConfirmation = new();
+        using var services = Tests.Tools.ToolServices.Create();
+
+        var result = services.GetRequiredService<SystemIntegrationProjectPackageService>().Validate(package);
+
+        Assert.DoesNotContain(result.Diagnostics, item => item.Message.Contains("pressure-ratio relief"));
     }
 }
