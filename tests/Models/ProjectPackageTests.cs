@@ -76,4 +76,17 @@ public class ProjectPackageTests
 
         Assert.DoesNotContain(result.Diagnostics, item => item.Message.Contains("pressure-ratio relief"));
     }
+
+    [Fact]
+    public void A_binding_with_a_malformed_signal_id_is_reported_rather_than_thrown()
+    {
+        var package = Package();
+        package.PlantTopology!.WaterConfirmation = new();
+        package.EquipmentBindings = [new() { Id = "binding-1", SignalId = "pump-flow", EquipmentPointId = "compressor-1/flow" }];
+        using var services = Tests.Tools.ToolServices.Create();
+
+        var result = services.GetRequiredService<SystemIntegrationProjectPackageService>().Validate(package);
+
+        Assert.Contains(result.Diagnostics, item => item.Code == "InvalidEquipmentBinding");
+    }
 }
