@@ -177,6 +177,6 @@ public sealed class PlantTestLiveSampleItem
     private static string FormatDuration(double seconds)
     {
         TimeSpan time = TimeSpan.FromSeconds(Math.Max(0, seconds));
-        return time.ToString(seconds >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
+        return seconds >= 3600 ? (long)time.TotalHours + time.ToString(@"\:mm\:ss") : time.ToString(@"m\:ss");
     }
 }
