@@ -156,7 +156,7 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject
         var span = TimeSpan.FromSeconds(Math.Max(0, seconds));
         // Runs shorter than an hour show m:ss, for example 754 s as "12:34", and an hour or more
         // switches to h:mm:ss. Negative input is floored at zero first.
-        return span.ToString(seconds >= 3600 ? "h\\:mm\\:ss" : "m\\:ss");
+        return seconds >= 3600 ? (long)span.TotalHours + span.ToString("\\:mm\\:ss") : span.ToString("m\\:ss");
     }
     private static void Replace<T>(ObservableCollection<T> target, IEnumerable<T> values)
     {
