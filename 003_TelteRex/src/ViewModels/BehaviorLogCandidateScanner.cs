@@ -689,9 +689,9 @@ internal static class BehaviorLogCandidateScanner
         }
 
         var raw = fields[index];
-        // Invariant parsing is tried first, then the current culture. NumberStyles.Any also
-        // accepts thousands separators and currency symbols.
-        return double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var invariant) ||
+        // Invariant parsing without thousands separators is tried first, then the current
+        // culture, where NumberStyles.Any also accepts thousands separators and currency symbols.
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariant) ||
                double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out invariant)
             ? invariant
             : null;
