@@ -273,11 +273,11 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
         if (evidence is not null)
         {
             // The retained evidence is parsed only for its header fields. GetProperty throws if
-            // RunId, PlantTick or Status is missing, so the snapshot JSON must always carry them.
+            // RunId, LastCommittedTick or Status is missing, so the snapshot JSON must always carry them.
             using var document = JsonDocument.Parse(evidence);
             var root = document.RootElement;
             MachineEvidenceStatus = $"Retained snapshot (frozen run configuration): {root.GetProperty("RunId").GetString()} " +
-                $"| committed tick {root.GetProperty("PlantTick")} | {root.GetProperty("Status").GetString()}";
+                $"| committed tick {root.GetProperty("LastCommittedTick")} | {root.GetProperty("Status").GetString()}";
         }
         else MachineEvidenceStatus = "No committed run snapshot.";
         // The CanExecute checks depend on LogicTest state and on the selection, and neither of
