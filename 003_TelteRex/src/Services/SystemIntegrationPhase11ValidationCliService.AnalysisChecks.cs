@@ -105,7 +105,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                 // response-event check expects LoadDeltaKw of 600.
                 var demand = second <= 10 ? 20.0 : 80.0;
                 var timestamp = DateTime.UnixEpoch.AddSeconds(second);
-                var run = new ckd
+                var run = new CapturedInputReader
                 {
                     capturedInputs = new Dictionary<string, PlantTestReplaySignalValue>(StringComparer.OrdinalIgnoreCase)
                     {
@@ -117,10 +117,10 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
                             "Temperature", ReusableSignalType.Number, SystemPointQuality.Good, "Plant Test", "PlantTest", null)
                     }
                 };
-                // Point reads come back as the captured good values (ckd.agsd), so the run is
-                // deterministic and replay can reproduce it exactly. The graph reads no raw
+                // Point reads come back as the captured good values (ReadCapturedInput), so the run
+                // is deterministic and replay can reproduce it exactly. The graph reads no raw
                 // register or System Signal.
-                var outputs = captureEngine.Execute(timestamp, run.agsd,
+                var outputs = captureEngine.Execute(timestamp, run.ReadCapturedInput,
                     _ => throw new InvalidOperationException("No raw input is expected."),
                     _ => throw new InvalidOperationException("No System Signal input is expected."), (_, _) => null, (_, _) => null);
                 var leaving = outputs.Outputs[plan.PointMappings.EvaporatorLeavingTemperature].Value;
@@ -245,11 +245,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         // constant flow.
         var physicalSamples = Enumerable.Range(0, 12).Select(static i => new PlantTestCandidatePhysicalSample(
             i, i, 50 + 7 * i, true, 10, 10)).ToArray();
-        // The replayed series come from the closure's agrw (evaporator leaving temperature) and
-        // agry (that series plus the vessel level and boundary residual).
-        var replays = new ckc { plan = plan, physicalSamples = physicalSamples };
-        PlantTestReplayResult Snapshot(Func<int, double> capacity, Func<int, SystemPointQuality>? quality = null) => replays.agrw(capacity, quality);
-        PlantTestReplayResult VesselSnapshot(Func<int, double> level, Func<int, double> boundary) => replays.agry(level, boundary);
+        // The replayed series come from the closure's CreateEvaporatorReplay (evaporator leaving
+        // temperature) and CreateVesselReplay (that series plus the vessel level and boundary
+        // residual).
+        var replays = new TuningCheckScope { plan = plan, physicalSamples = physicalSamples };
+        PlantTestReplayResult Snapshot(Func<int, double> capacity, Func<int, SystemPointQuality>? quality = null) => replays.CreateEvaporatorReplay(capacity, quality);
+        PlantTestReplayResult VesselSnapshot(Func<int, double> level, Func<int, double> boundary) => replays.CreateVesselReplay(level, boundary);
         var physicalPass = PlantTestCandidatePhysicalGateService.Evaluate("canonical-physical",
             Snapshot(static _ => 1), plan, physicalSamples);
         // A hostile replay. Index 6 is NaN, 7 is 1000, 9 and 10 are negative, and index 8 has bad

@@ -10,7 +10,7 @@ namespace TelteRex.Services;
 
 public sealed partial class SystemIntegrationPhase11ValidationCliService
 {
-    private sealed partial class ckc
+    private sealed partial class TuningCheckScope
     {
         public TelteRex.Models.PlantTestTuningParameterDescriptor[] responseParameters;
         public TelteRex.Models.PlantTestEvidenceManifest manifest;
@@ -19,7 +19,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         public TelteRex.Services.PlantTestCandidateVesselGateDefinition vesselDefinition;
         public TelteRex.Models.PlantTestTuningDraftImportPreview proposalPreview;
         public TelteRex.Models.PlantTestTuningStudyResult guarded;
-        public SystemIntegrationPhase11ValidationCliService agrq;
+        public SystemIntegrationPhase11ValidationCliService service;
         public TelteRex.Models.PlantTestTuningJobHandle cancelledJob;
         public TelteRex.Models.PlantTestTuningJobHandle job;
 
@@ -27,12 +27,12 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         /// Checks by equality against the response-parameter set, so a descriptor matches only if
         /// the set holds an equal instance or record value.
         /// </summary>
-        internal bool agru(TelteRex.Models.PlantTestTuningParameterDescriptor item)
+        internal bool IsResponseParameter(TelteRex.Models.PlantTestTuningParameterDescriptor item)
         {
             return responseParameters.Contains(item);
         }
 
-        internal bool agrv(string name)
+        internal bool HasFullHashArtifact(string name)
         {
             // An artifact counts only when its path matches exactly and its SHA-256 is the full
             // 64-character hex form; a blank or truncated hash fails.
@@ -45,7 +45,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
         /// the value is 10 - 42 / 42 = 9. Quality defaults to Good for every sample unless a
         /// quality function is given.
         /// </summary>
-        internal TelteRex.Models.PlantTestReplayResult agrw(System.Func<int, double> capacity, System.Func<int, TelteRex.Models.SystemPointQuality>? quality = null)
+        internal TelteRex.Models.PlantTestReplayResult CreateEvaporatorReplay(System.Func<int, double> capacity, System.Func<int, TelteRex.Models.SystemPointQuality>? quality = null)
         {
             return new TelteRex.Models.PlantTestReplayResult
             {
@@ -58,25 +58,25 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             };
         }
 
-        internal TelteRex.Models.PlantTestReplayOutputPoint agrx(TelteRex.Services.PlantTestCandidatePhysicalSample sample)
+        internal TelteRex.Models.PlantTestReplayOutputPoint CreateFallingCapacityPoint(TelteRex.Services.PlantTestCandidatePhysicalSample sample)
         {
             // Same formula with capacity fixed at 100 - index. Index 0 with heat capacity 4.2
             // gives 10 - 100 / 42, about 7.62.
             return new TelteRex.Models.PlantTestReplayOutputPoint(sample.ElapsedSeconds, 10 - ((100 - sample.Index) / (10 * plan.Fluid.HeatCapacityKjPerKgK)), TelteRex.Models.SystemPointQuality.Good);
         }
 
-        internal TelteRex.Models.PlantTestReplayResult agry(System.Func<int, double> level, System.Func<int, double> boundary)
+        internal TelteRex.Models.PlantTestReplayResult CreateVesselReplay(System.Func<int, double> level, System.Func<int, double> boundary)
         {
             var series = new VesselReplaySeries { level = level, boundary = boundary };
             // Starts from the chiller series so the result still holds the evaporator output, then
             // adds or replaces the vessel level and boundary residual series.
-            var result = agrw(static _ => 1);
+            var result = CreateEvaporatorReplay(static _ => 1);
             result.OutputSeries[vesselDefinition.LevelOutputId] = physicalSamples.Select(series.CreateLevelPoint).ToList();
             result.OutputSeries[vesselDefinition.BoundaryResidualOutputId] = physicalSamples.Select(series.CreateBoundaryPoint).ToList();
             return result;
         }
 
-        internal bool agrz(TelteRex.Models.PlantTestTuningProposalParameter parameter)
+        internal bool DraftNodeHoldsProposedValue(TelteRex.Models.PlantTestTuningProposalParameter parameter)
         {
             // SingleOrDefault throws if two draft nodes share the id. A missing node fails the
             // check.
@@ -86,7 +86,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             return node is not null && (parameter.MemberName == "Value" ? node.Value.HasValue && Math.Abs(node.Value.Value - parameter.ProposedValue) < 1e-9 : node.Parameters.TryGetValue(parameter.MemberName, out var value) && Math.Abs(value - parameter.ProposedValue) < 1e-9);
         }
 
-        internal bool agsa(TelteRex.Models.PlantTestTuningCandidateResult item)
+        internal bool IsNearGuardedBaseline(TelteRex.Models.PlantTestTuningCandidateResult item)
         {
             // Accepts a candidate whose validation RMSE is at most 2% above the guarded baseline,
             // plus 1e-9 to allow for rounding when the two are equal. A baseline of 50 kW allows
@@ -94,22 +94,22 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             return item.ValidationRmseKw <= guarded.BaselineValidationRmseKw * 1.02 + 1.0e-9;
         }
 
-        internal int agsb()
+        internal int RunCancelledJob()
         {
-            return agrq._tuningWorker.Run(["--analyze-plant-test-tuning", "--job", cancelledJob.JobFilePath]);
+            return service._tuningWorker.Run(["--analyze-plant-test-tuning", "--job", cancelledJob.JobFilePath]);
         }
 
-        internal bool agsc(string name)
+        internal bool JobFileExists(string name)
         {
             return File.Exists(Path.Combine(job.JobDirectory, name));
         }
     }
 
-    private sealed class ckd
+    private sealed class CapturedInputReader
     {
         public Dictionary<string, TelteRex.Models.PlantTestReplaySignalValue> capturedInputs;
 
-        internal TelteRex.Services.ReusablePointReadResult agsd(TelteRex.Models.CompiledReusablePointInput input)
+        internal TelteRex.Services.ReusablePointReadResult ReadCapturedInput(TelteRex.Models.CompiledReusablePointInput input)
         {
             // The indexer throws if no input was captured for the node, so every compiled input
             // needs a fixed value.
