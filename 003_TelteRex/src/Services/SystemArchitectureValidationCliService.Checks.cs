@@ -188,7 +188,7 @@ public sealed partial class SystemArchitectureValidationCliService
     /// A null list of compatible equipment profiles becomes an empty array rather than failing.
     /// </summary>
     private static ProtocolMapProfileDefinition RuntimeProfile(ProjectProtocolMapProfileDefinition profile) =>
-        new SystemIntegrationProjectPackageService.ckz().ToProtocolMapProfile(profile);
+        new SystemIntegrationProjectPackageService.ProtocolConversions().ToProtocolMapProfile(profile);
 
     /// <summary>
     /// These checks run against real loopback sockets. Their order matters, because each step

@@ -83,7 +83,7 @@ public sealed partial class SystemIntegrationProjectPackageService
         }
     }
 
-    internal sealed partial class ckz
+    internal sealed partial class ProtocolConversions
     {
 
         internal TelteRex.Models.ProtocolMapProfileDefinition ToProtocolMapProfile(TelteRex.Models.ProjectProtocolMapProfileDefinition profile)

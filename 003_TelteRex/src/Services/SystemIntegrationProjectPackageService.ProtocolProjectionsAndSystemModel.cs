@@ -38,7 +38,7 @@ public sealed partial class SystemIntegrationProjectPackageService
         {
             // Saved channels, map profiles and endpoints are turned into their runtime
             // definitions; a blank signal or equipment id stays unlinked rather than empty.
-            var conversions = new ckz();
+            var conversions = new ProtocolConversions();
             var authoredDefinition = new ProtocolConfigurationDefinition(
                 (protocol.Channels ?? []).Select(x => new ProtocolChannelDefinition(
                     new ProtocolChannelId(x.Id), x.DisplayName, x.Protocol, x.Mode, x.TransportSettings)).ToArray(),
