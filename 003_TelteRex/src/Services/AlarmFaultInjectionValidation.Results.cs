@@ -41,7 +41,7 @@ internal static partial class AlarmFaultInjectionValidation
         // Records the samples through a history store (in memory, or on disk under folder) with the
         // compressor's sixteen CCAlarms bits as the observed-bit catalog, then ends it with the
         // given reason; a null definition stands for the criteria above.
-        InjectionHistoryRun Rmr(IEnumerable<InjectionHistorySample> samples, AlarmFaultInjectionDraft? definition,
+        InjectionHistoryRun RecordRun(IEnumerable<InjectionHistorySample> samples, AlarmFaultInjectionDraft? definition,
             string endReason, string? folder = null)
         {
             using var store = new AlarmFaultInjectionHistoryStore(folder);
@@ -52,102 +52,102 @@ internal static partial class AlarmFaultInjectionValidation
             store.End(endReason);
             return run;
         }
-        InjectionEventResult Rms(IEnumerable<InjectionHistorySample> samples, AlarmFaultInjectionDraft? definition = null) =>
-            InjectionResultEvaluator.Evaluate(Rmr(samples, definition, "Injection_Released"));
+        InjectionEventResult EvaluateRun(IEnumerable<InjectionHistorySample> samples, AlarmFaultInjectionDraft? definition = null) =>
+            InjectionResultEvaluator.Evaluate(RecordRun(samples, definition, "Injection_Released"));
         // This is the passing baseline: detection at 0.5 s and release at 2 s, observed to 4 s in
         // 0.1 s steps. The 0.5 s response sits inside the 1 s deadline, and the 2 s after release
         // match RecoverySeconds.
-        var history = Few(0, .5, 2, 4, .1);
-        var evaluated = Rms(history);
+        var history = SyntheticHistory(0, .5, 2, 4, .1);
+        var evaluated = EvaluateRun(history);
         check("Scope 6 complete stimulus, independent detection, state and stable recovery pass", evaluated.Applied
             && evaluated.Verdict == InjectionVerdict.Passed && evaluated.Checks.All(c => c.Verdict == InjectionVerdict.Passed));
         check("Result stores exact detection and release times", Item(evaluated, "Detection").ObservedSeconds == .5
             && evaluated.ReleasedSeconds == 2 && evaluated.SamplesRead == history.Length);
         // The with-expression keeps every draft field except Acceptance, so this case differs from
         // the baseline only by the missing structured criteria.
-        var prose = Rms(history, criteria with { Acceptance = null });
+        var prose = EvaluateRun(history, criteria with { Acceptance = null });
         check("Applied legacy prose-only event remains incomplete", prose.Applied && prose.Verdict == InjectionVerdict.Incomplete
             && Item(prose, "Detection").Verdict == InjectionVerdict.NotExercised);
-        var unselected = Rms(history, criteria with { Acceptance = criteria.Acceptance with { ProtectionState = "", RequireRecovery = false } });
+        var unselected = EvaluateRun(history, criteria with { Acceptance = criteria.Acceptance with { ProtectionState = "", RequireRecovery = false } });
         check("Unselected optional protection/recovery are visibly not exercised", unselected.Verdict == InjectionVerdict.Passed
             && Item(unselected, "Protection").Verdict == InjectionVerdict.NotExercised
             && Item(unselected, "Recovery").Verdict == InjectionVerdict.NotExercised);
         // A detection at 1.2 s falls 0.2 s past the 1 s deadline counted from target arrival at 0
         // s.
-        check("Late response fails the detection deadline", Item(Rms(Few(0, 1.2, 2, 4, .1)), "Detection").Verdict == InjectionVerdict.Failed);
-        check("Missing response with full deadline coverage fails", Item(Rms(Few(0, 20, 2, 4, .1)), "Detection").Verdict == InjectionVerdict.Failed);
+        check("Late response fails the detection deadline", Item(EvaluateRun(SyntheticHistory(0, 1.2, 2, 4, .1)), "Detection").Verdict == InjectionVerdict.Failed);
+        check("Missing response with full deadline coverage fails", Item(EvaluateRun(SyntheticHistory(0, 20, 2, 4, .1)), "Detection").Verdict == InjectionVerdict.Failed);
         // Entry is at 2.5 s and the ramp takes 1 s, so the target is reached at 3.5 s. A detection
         // at 3.4 s is still inside the deadline.
-        check("Deadline uses actual target arrival, including delayed entry", Item(Rms(Few(2.5, 3.4, 4.5, 6.5, .1), criteria with { TransitionInSeconds = 1 }), "Detection").Verdict == InjectionVerdict.Passed);
-        check("Pre-target detection during a smooth ramp is observed", Item(Rms(Few(1, .5, 3, 5, .1), criteria with { TransitionInSeconds = 1 }), "Detection").Verdict == InjectionVerdict.Passed);
+        check("Deadline uses actual target arrival, including delayed entry", Item(EvaluateRun(SyntheticHistory(2.5, 3.4, 4.5, 6.5, .1), criteria with { TransitionInSeconds = 1 }), "Detection").Verdict == InjectionVerdict.Passed);
+        check("Pre-target detection during a smooth ramp is observed", Item(EvaluateRun(SyntheticHistory(1, .5, 3, 5, .1), criteria with { TransitionInSeconds = 1 }), "Detection").Verdict == InjectionVerdict.Passed);
         // With a 10 s deadline but only 2 s of hold observed, the window is never fully covered,
         // so a missing response cannot yet count as a failure.
         check("Insufficient deadline coverage is incomplete, not failed detection",
-            Item(Rms(Few(0, 20, 2, 4, .1), criteria with { ResponseDeadlineSeconds = 10 }), "Detection").Verdict == InjectionVerdict.Incomplete);
+            Item(EvaluateRun(SyntheticHistory(0, 20, 2, 4, .1), criteria with { ResponseDeadlineSeconds = 10 }), "Detection").Verdict == InjectionVerdict.Incomplete);
         // The detection bit and the protection state are already present before start, so their
         // later presence proves nothing about the injection.
         var preexisting = history.Select(s => s.Event == "BeforeStart" ? s with { AssertedBits = [criteria.Acceptance!.DetectionPointId], Alarm = true, State = criteria.Acceptance.ProtectionState } : s).ToArray();
-        check("Preexisting response is not exercised", Item(Rms(preexisting), "Detection").Verdict == InjectionVerdict.NotExercised
-            && Item(Rms(preexisting), "Protection").Verdict == InjectionVerdict.NotExercised);
+        check("Preexisting response is not exercised", Item(EvaluateRun(preexisting), "Detection").Verdict == InjectionVerdict.NotExercised
+            && Item(EvaluateRun(preexisting), "Protection").Verdict == InjectionVerdict.NotExercised);
         var forced = history.Select(s => s with { ForcedBitIds = [criteria.Acceptance!.DetectionPointId] });
-        check("Operator-forced response cannot prove independent detection", Item(Rms(forced), "Detection").Verdict == InjectionVerdict.NotExercised);
+        check("Operator-forced response cannot prove independent detection", Item(EvaluateRun(forced), "Detection").Verdict == InjectionVerdict.NotExercised);
         // Marks the alarm bit itself as the injected point, so its value comes from the injection
         // rather than an independent response.
         var direct = history.Select(s => s with { Effective = s.Owned != false ? 1 : 0, Model = null });
-        check("Directly injected indication cannot certify detection", Item(Rms(direct, criteria with
+        check("Directly injected indication cannot certify detection", Item(EvaluateRun(direct, criteria with
         {
             Kind = AlarmFaultInjectionKind.AlarmBit, PointId = criteria.Acceptance!.DetectionPointId, Unit = "bool", TargetValue = 1
         }), "Detection").Verdict == InjectionVerdict.NotExercised);
-        check("Early release fails requested hold delivery", Item(Rms(Few(0, .5, 1, 3, .1)), "Stimulus").Verdict == InjectionVerdict.Failed);
+        check("Early release fails requested hold delivery", Item(EvaluateRun(SyntheticHistory(0, .5, 1, 3, .1)), "Stimulus").Verdict == InjectionVerdict.Failed);
         // The 1 s sample falls inside the 0 to 2 s hold. Setting it to 150 means the target of 200
         // was not held throughout.
-        check("Target departure during the hold fails delivery", Item(Rms(history.Select(s => s.Seconds != 1 ? s : s with { Effective = 150 })), "Stimulus").Verdict == InjectionVerdict.Failed);
-        check("An unchanged baseline target is not an exercised stimulus", Item(Rms(history.Select(s => s.Event == "BeforeStart" ? s with { Effective = 200 } : s)), "Stimulus").Verdict == InjectionVerdict.NotExercised);
-        check("Cancelled events remain incomplete", InjectionResultEvaluator.Evaluate(Rmr(history, null, "Injection_Cancelled")).Verdict == InjectionVerdict.Incomplete);
-        check("Never-started event is not exercised", Item(Rms(history.Take(1)), "Stimulus").Verdict == InjectionVerdict.NotExercised);
-        check("Missing baseline cannot pass", Rms(history.Skip(1)).Verdict == InjectionVerdict.Incomplete);
-        check("Missing release boundary cannot pass", Rms(history.Where(s => !s.Event.StartsWith("Released:"))).Verdict == InjectionVerdict.Incomplete);
+        check("Target departure during the hold fails delivery", Item(EvaluateRun(history.Select(s => s.Seconds != 1 ? s : s with { Effective = 150 })), "Stimulus").Verdict == InjectionVerdict.Failed);
+        check("An unchanged baseline target is not an exercised stimulus", Item(EvaluateRun(history.Select(s => s.Event == "BeforeStart" ? s with { Effective = 200 } : s)), "Stimulus").Verdict == InjectionVerdict.NotExercised);
+        check("Cancelled events remain incomplete", InjectionResultEvaluator.Evaluate(RecordRun(history, null, "Injection_Cancelled")).Verdict == InjectionVerdict.Incomplete);
+        check("Never-started event is not exercised", Item(EvaluateRun(history.Take(1)), "Stimulus").Verdict == InjectionVerdict.NotExercised);
+        check("Missing baseline cannot pass", EvaluateRun(history.Skip(1)).Verdict == InjectionVerdict.Incomplete);
+        check("Missing release boundary cannot pass", EvaluateRun(history.Where(s => !s.Event.StartsWith("Released:"))).Verdict == InjectionVerdict.Incomplete);
         // Removing the samples between 0.5 s and 2 s leaves a 1.5 s hole, which is larger than the
         // permitted one-second gap.
-        check("Observation gaps larger than one second cannot pass", Rms(history.Where(s => s.Seconds <= .5 || s.Seconds >= 2)).Verdict == InjectionVerdict.Incomplete);
-        check("Out-of-order raw evidence cannot pass", Rms(history.Reverse()).Verdict == InjectionVerdict.Incomplete);
-        check("Missing numeric model evidence cannot pass", Rms(history.Select(s => s.Seconds != 1 ? s : s with { Model = null })).Verdict == InjectionVerdict.Incomplete);
-        check("Missing exact bit observations cannot pass", Rms(history.Select(s => s with { AssertedBits = null })).Verdict != InjectionVerdict.Passed);
-        check("Missing override provenance cannot pass", Rms(history.Select(s => s with { ForcedBitIds = null })).Verdict != InjectionVerdict.Passed);
-        var missingCatalog = Rmr(history, null, "Injection_Released");
+        check("Observation gaps larger than one second cannot pass", EvaluateRun(history.Where(s => s.Seconds <= .5 || s.Seconds >= 2)).Verdict == InjectionVerdict.Incomplete);
+        check("Out-of-order raw evidence cannot pass", EvaluateRun(history.Reverse()).Verdict == InjectionVerdict.Incomplete);
+        check("Missing numeric model evidence cannot pass", EvaluateRun(history.Select(s => s.Seconds != 1 ? s : s with { Model = null })).Verdict == InjectionVerdict.Incomplete);
+        check("Missing exact bit observations cannot pass", EvaluateRun(history.Select(s => s with { AssertedBits = null })).Verdict != InjectionVerdict.Passed);
+        check("Missing override provenance cannot pass", EvaluateRun(history.Select(s => s with { ForcedBitIds = null })).Verdict != InjectionVerdict.Passed);
+        var missingCatalog = RecordRun(history, null, "Injection_Released");
         missingCatalog.Metadata = missingCatalog.Metadata with { ObservedBitIds = null };
         check("Older history without observed-bit catalog is incomplete", InjectionResultEvaluator.Evaluate(missingCatalog).Verdict == InjectionVerdict.Incomplete);
         // The metadata claims 1000 samples while the raw history holds about 41, so the evaluator
         // has to compare the two counts.
-        var countMismatch = Rmr(history, null, "Injection_Released"); countMismatch.Metadata = countMismatch.Metadata with { SampleCount = 1000 };
+        var countMismatch = RecordRun(history, null, "Injection_Released"); countMismatch.Metadata = countMismatch.Metadata with { SampleCount = 1000 };
         check("Metadata/raw count mismatch prevents pass", InjectionResultEvaluator.Evaluate(countMismatch).Verdict == InjectionVerdict.Incomplete);
         // From release onward the detection bit and the FAULT state stay set, which is a latch
         // that never clears within the recovery window.
         var retained = history.Select(s => s.Seconds >= 2 ? s with { AssertedBits = [criteria.Acceptance!.DetectionPointId], State = criteria.Acceptance.ProtectionState } : s);
-        check("Retained latch fails configured recovery without reset", Item(Rms(retained), "Recovery").Verdict == InjectionVerdict.Failed);
+        check("Retained latch fails configured recovery without reset", Item(EvaluateRun(retained), "Recovery").Verdict == InjectionVerdict.Failed);
         // Cutting the history at 3 s leaves only 1 s after release, while RecoverySeconds requires
         // 2 s.
-        check("Insufficient post-release observation is incomplete", Item(Rms(history.Where(s => s.Seconds <= 3)), "Recovery").Verdict == InjectionVerdict.Incomplete);
-        check("Last-second recovery relapse fails", Item(Rms(history.Select(s => s.Seconds == 3.5 ? s with { Effective = 120 } : s)), "Recovery").Verdict == InjectionVerdict.Failed);
+        check("Insufficient post-release observation is incomplete", Item(EvaluateRun(history.Where(s => s.Seconds <= 3)), "Recovery").Verdict == InjectionVerdict.Incomplete);
+        check("Last-second recovery relapse fails", Item(EvaluateRun(history.Select(s => s.Seconds == 3.5 ? s with { Effective = 120 } : s)), "Recovery").Verdict == InjectionVerdict.Failed);
         // These values differ from a baseline of 100 by 0.4 and 0.6 psi, which puts the recovery
         // tolerance between them in point units.
-        check("Recovery tolerance is in the selected point units", Item(Rms(history.Select(s => s.Seconds >= 2 ? s with { Effective = 100.4 } : s)), "Recovery").Verdict == InjectionVerdict.Passed
-            && Item(Rms(history.Select(s => s.Seconds >= 2 ? s with { Effective = 100.6 } : s)), "Recovery").Verdict == InjectionVerdict.Failed);
+        check("Recovery tolerance is in the selected point units", Item(EvaluateRun(history.Select(s => s.Seconds >= 2 ? s with { Effective = 100.4 } : s)), "Recovery").Verdict == InjectionVerdict.Passed
+            && Item(EvaluateRun(history.Select(s => s.Seconds >= 2 ? s with { Effective = 100.6 } : s)), "Recovery").Verdict == InjectionVerdict.Failed);
         var unrelated = history.Select(s => s.Seconds != .7 ? s : s with { AssertedBits = [criteria.Acceptance!.DetectionPointId, "compressor-1/points/CCAlarms/bits/1"] }).ToArray();
-        check("Unrelated alarm bit fails within expected alarm window", Item(Rms(unrelated), "UnexpectedAlarms").Verdict == InjectionVerdict.Failed);
-        check("Exact additional allowance permits only selected same-target bits", Rms(unrelated, criteria with { Acceptance = criteria.Acceptance! with { AllowedAlarmPointIds = ["compressor-1/points/CCAlarms/bits/1"] } }).Verdict == InjectionVerdict.Passed);
+        check("Unrelated alarm bit fails within expected alarm window", Item(EvaluateRun(unrelated), "UnexpectedAlarms").Verdict == InjectionVerdict.Failed);
+        check("Exact additional allowance permits only selected same-target bits", EvaluateRun(unrelated, criteria with { Acceptance = criteria.Acceptance! with { AllowedAlarmPointIds = ["compressor-1/points/CCAlarms/bits/1"] } }).Verdict == InjectionVerdict.Passed);
         // Sampling every 0.01 s over 50 s gives about 5000 rows. The single unrelated bit at 17.37
         // s must still be found, which proves that verdicts are not computed from downsampled
         // graph data.
-        var rawRows = Few(0, .5, 20, 50, .01)
+        var rawRows = SyntheticHistory(0, .5, 20, 50, .01)
             .Select(s => s.Seconds != 17.37 ? s : s with { AssertedBits = [criteria.Acceptance!.DetectionPointId, "compressor-1/points/CCAlarms/bits/1"] }).ToArray();
-        var oversized = Rmr(rawRows, criteria with { HoldSeconds = 20, Acceptance = criteria.Acceptance! with { RecoverySeconds = 30 } }, "Injection_Released");
+        var oversized = RecordRun(rawRows, criteria with { HoldSeconds = 20, Acceptance = criteria.Acceptance! with { RecoverySeconds = 30 } }, "Injection_Released");
         check("Verdicts use all raw rows beyond the graph budget", InjectionResultEvaluator.Evaluate(oversized).SamplesRead > 5000
             && Item(InjectionResultEvaluator.Evaluate(oversized), "UnexpectedAlarms").ObservedSeconds == 17.37);
 
         // Writes the evidence to disk so that the export, hashing and later tamper cases can read
         // real files.
-        var disk = Rmr(history, null, "Injection_Released", Path.Combine(directory, "result-evidence"));
+        var disk = RecordRun(history, null, "Injection_Released", Path.Combine(directory, "result-evidence"));
         var service = new InjectionResultReportService(() => true);
         var reportPath = service.Export(disk);
         check("Dedicated HTML report and structured JSON persist beside full evidence",
@@ -156,7 +156,7 @@ internal static partial class AlarmFaultInjectionValidation
         check("Report includes planned/actual plots, response lanes, frozen criteria and evidence hashes",
             report.Contains("<svg") && report.Contains("SHA-256") && report.Contains("DetectionPointId")
             && report.Contains("Response detection") && report.Contains("not certified"));
-        var escaped = Rmr(history, criteria with { ExpectedResponse = "<script>alert('x')</script>" }, "Injection_Released");
+        var escaped = RecordRun(history, criteria with { ExpectedResponse = "<script>alert('x')</script>" }, "Injection_Released");
         check("Report escapes user-supplied content", !InjectionResultReportService.BuildHtml(escaped, InjectionResultEvaluator.Evaluate(escaped)).Contains("<script>"));
         var deniedAccess = false;
         // The licence delegate returns false, and export is expected to refuse with an
@@ -171,7 +171,7 @@ internal static partial class AlarmFaultInjectionValidation
 
         // A fresh folder is used because the previous folder now contains the corrupted samples
         // file.
-        disk = Rmr(history, null, "Injection_Released", Path.Combine(directory, "result-report"));
+        disk = RecordRun(history, null, "Injection_Released", Path.Combine(directory, "result-report"));
         service.Export(disk);
         // Task.Run moves the export off the calling thread. The check that the file ends with
         // "</html>" proves the localized resources resolved and the write completed there.

@@ -97,87 +97,87 @@ internal static partial class AlarmFaultInjectionValidation
         // Record equality compares every draft field, covering both shapes and all timings after
         // the save/load round trip.
         check("Plan save/open preserves independent curve shapes and timings", planService.Load(path).InjectionDrafts.Single() == shaped);
-        foreach (var tt in new[] { "TT", "VT" })
+        foreach (var family in new[] { "TT", "VT" })
         {
             var engine = new EquationEngine();
-            var compressor = new CompressorInstanceViewModel(1, engine, new SimulationEngine(engine), new SimulationSettingsLoader(), new TableDrivenSimulationEngine(new SystemDataLoader())) { IsTtMode = tt == "TT", IsRunning = true };
+            var compressor = new CompressorInstanceViewModel(1, engine, new SimulationEngine(engine), new SimulationSettingsLoader(), new TableDrivenSimulationEngine(new SystemDataLoader())) { IsTtMode = family == "TT", IsRunning = true };
             // Seeds the model value the injection returns to. Without it there is no return
             // endpoint.
             compressor.DischargePressure = 100; Invoke(compressor, "RememberAutoPointValue", "DischargePressure", 100d);
-            var context = new AlarmFaultInjectionContext("transition-fixture", "active", true, new[] { new AlarmFaultInjectionTarget("compressor-1", "Compressor 1 " + tt, AlarmFaultTargetKind.Compressor, compressor.GetInjectionPoints()) });
+            var context = new AlarmFaultInjectionContext("transition-fixture", "active", true, new[] { new AlarmFaultInjectionTarget("compressor-1", "Compressor 1 " + family, AlarmFaultTargetKind.Compressor, compressor.GetInjectionPoints()) });
             var point = context.Targets.Single().Points.Single(p => p.Id.EndsWith("/DischargePressure"));
             var draft = linear with { ProjectId = context.ProjectId, PlanSignature = context.PlanSignature, TargetId = "compressor-1", TargetName = context.Targets.Single().DisplayName, PointId = point.Id, Unit = point.Unit, StartSeconds = 0, EntryShape = AlarmFaultTransitionShape.Smooth, ReturnShape = AlarmFaultTransitionShape.Smooth, ExpectedResponse = "Observe the configured pressure protection and recovery." };
             var license = new FixtureLicense { Enabled = true }; double clock = 0; var activity = new AlarmFaultInjectionActivity();
             // The start delegate runs work inline and time comes from the local clock, so each
             // Poll is deterministic.
             using var runtime = new AlarmFaultInjectionRuntimeService(license, () => context, _ => compressor, start => start(), activity, () => clock);
-            check(tt + " invalid transition enum rejected", runtime.StartNow(draft with { EntryShape = (AlarmFaultTransitionShape)999 }).Length > 0);
+            check(family + " invalid transition enum rejected", runtime.StartNow(draft with { EntryShape = (AlarmFaultTransitionShape)999 }).Length > 0);
             var boolPoint = context.Targets.Single().Points.First(p => p.IsBoolean);
-            check(tt + " bits cannot acquire a numeric ramp", runtime.StartNow(draft with { Kind = AlarmFaultInjectionKind.AlarmBit, PointId = boolPoint.Id, Unit = boolPoint.Unit, TargetValue = 1 }).Length > 0 && !runtime.IsActive);
+            check(family + " bits cannot acquire a numeric ramp", runtime.StartNow(draft with { Kind = AlarmFaultInjectionKind.AlarmBit, PointId = boolPoint.Id, Unit = boolPoint.Unit, TargetValue = 1 }).Length > 0 && !runtime.IsActive);
             // Start only acquires the lease. The published value stays 100 until the first Poll
             // advances the curve.
-            check(tt + " smooth Start acquires the initial value without a jump", runtime.StartNow(draft) == "" && compressor.DischargePressure == 100 && runtime.Phase == AlarmFaultInjectionPhase.Entering);
+            check(family + " smooth Start acquires the initial value without a jump", runtime.StartNow(draft) == "" && compressor.DischargePressure == 100 && runtime.Phase == AlarmFaultInjectionPhase.Entering);
             clock = 1; runtime.Poll();
-            check(tt + " effective observation follows the entry curve", Near(compressor.DischargePressure, 115.625) && Near(Convert.ToDouble(compressor.GetPointValue("DischargePressure")), 115.625));
+            check(family + " effective observation follows the entry curve", Near(compressor.DischargePressure, 115.625) && Near(Convert.ToDouble(compressor.GetPointValue("DischargePressure")), 115.625));
             var definition = compressor.SystemPointCatalog.GetDefinition("DischargePressure"); var encoder = new RegisterBindingRegistry(); encoder.TryConvertPointValueToRegisterRaw(definition, compressor.DischargePressure, out var expectedRaw);
             // Holding registers are 4xxxx addresses, so the array index is the address minus
             // 40001.
-            check(tt + " protocol publishes the intermediate value", compressor.GetRegisterValues()[definition.ModbusAddress!.Value - 40001] == expectedRaw);
+            check(family + " protocol publishes the intermediate value", compressor.GetRegisterValues()[definition.ModbusAddress!.Value - 40001] == expectedRaw);
             Invoke(compressor, "OnSimulationTick", null, null);
             // A simulation tick would normally overwrite the point. The lease must keep the ramp
             // value in place.
-            check(tt + " model cycle cannot steal ramp ownership", compressor.HasInjectionLease && Near(compressor.DischargePressure, 115.625));
+            check(family + " model cycle cannot steal ramp ownership", compressor.HasInjectionLease && Near(compressor.DischargePressure, 115.625));
             clock = 4; runtime.Poll();
-            check(tt + " target reached before hold countdown starts", compressor.DischargePressure == 200 && runtime.Phase == AlarmFaultInjectionPhase.Holding && runtime.RemainingSeconds == 2);
+            check(family + " target reached before hold countdown starts", compressor.DischargePressure == 200 && runtime.Phase == AlarmFaultInjectionPhase.Holding && runtime.RemainingSeconds == 2);
             var faults = Field<FaultManager>(compressor, "_faultManager");
-            var expectedBit = tt == "TT" ? "FaultWord1_Bit3" : "VtTFault1_Bit3";
+            var expectedBit = family == "TT" ? "FaultWord1_Bit3" : "VtTFault1_Bit3";
             // Latches a fault before the return so the later check can show that the return does
             // not clear it.
             faults.SetManualFault(expectedBit);
             Invoke(compressor, "RememberAutoPointValue", "DischargePressure", 100d);
             clock = 6; runtime.Poll();
-            check(tt + " return starts without clearing the override flag", runtime.Phase == AlarmFaultInjectionPhase.Returning && compressor.DischargePressure == 200 && compressor.IsDischargePressureOverride && activity.IsActive);
+            check(family + " return starts without clearing the override flag", runtime.Phase == AlarmFaultInjectionPhase.Returning && compressor.DischargePressure == 200 && compressor.IsDischargePressureOverride && activity.IsActive);
             Invoke(compressor, "RememberAutoPointValue", "DischargePressure", 80d);
             clock = 8; runtime.Poll();
             // Same re-anchoring as the transition test: halfway from 200 back to 100 is 150. The
             // model value of 80 applies only to the rest of the return.
-            check(tt + " live-model return remains continuous", Near(compressor.DischargePressure, 150) && runtime.IsActive);
+            check(family + " live-model return remains continuous", Near(compressor.DischargePressure, 150) && runtime.IsActive);
             clock = 10; runtime.Poll();
-            check(tt + " ownership is released only at the model endpoint", !runtime.IsActive && !activity.IsActive && !compressor.IsDischargePressureOverride && Near(compressor.DischargePressure, 80));
-            check(tt + " return preserves existing fault latch", faults.IsAlertActive(expectedBit));
+            check(family + " ownership is released only at the model endpoint", !runtime.IsActive && !activity.IsActive && !compressor.IsDischargePressureOverride && Near(compressor.DischargePressure, 80));
+            check(family + " return preserves existing fault latch", faults.IsAlertActive(expectedBit));
             // Second run: start at 20 s and sample at 21 s, a quarter into the entry.
             clock = 20; runtime.StartNow(draft); clock = 21; runtime.Poll();
             var releaseValue = compressor.DischargePressure;
             runtime.Release();
-            check(tt + " early Release begins return from the applied value", runtime.Phase == AlarmFaultInjectionPhase.Returning && compressor.DischargePressure == releaseValue);
+            check(family + " early Release begins return from the applied value", runtime.Phase == AlarmFaultInjectionPhase.Returning && compressor.DischargePressure == releaseValue);
             runtime.Release();
             // The 4 s return ends at 25 s, counted from the first Release at 21 s.
             clock = 25; runtime.Poll();
-            check(tt + " repeated Release does not extend ownership", !runtime.IsActive && Near(compressor.DischargePressure, 80));
+            check(family + " repeated Release does not extend ownership", !runtime.IsActive && Near(compressor.DischargePressure, 80));
             runtime.StartNow(draft); runtime.Release();
             // The next operator write during return must take over immediately.
             compressor.DischargePressure = 123; runtime.Poll();
-            check(tt + " manual takeover during return preserves the operator value", !runtime.IsActive && compressor.DischargePressure == 123 && compressor.IsDischargePressureOverride);
+            check(family + " manual takeover during return preserves the operator value", !runtime.IsActive && compressor.DischargePressure == 123 && compressor.IsDischargePressureOverride);
             // Clears the operator override and any pending auto-return so the next start begins
             // from the model.
             compressor.IsDischargePressureOverride = false; Invoke(compressor, "CancelAutoReturnTransition", "DischargePressure");
             runtime.StartNow(draft); runtime.Release(); license.Enabled = false; license.NotifyLicenseChanged();
-            check(tt + " license revocation ends return immediately", !runtime.IsActive && !compressor.HasInjectionLease);
+            check(family + " license revocation ends return immediately", !runtime.IsActive && !compressor.HasInjectionLease);
             // A changed plan signature means the context no longer matches the draft, so the next
             // Poll must drop the lease.
             license.Enabled = true; runtime.StartNow(draft); runtime.Release(); context = context with { PlanSignature = "changed" }; runtime.Poll();
-            check(tt + " invalid system cannot retain a returning lease", !runtime.IsActive && !compressor.HasInjectionLease);
+            check(family + " invalid system cannot retain a returning lease", !runtime.IsActive && !compressor.HasInjectionLease);
             context = context with { PlanSignature = "active" }; runtime.StartNow(draft); compressor.IsRunning = false; runtime.Poll();
-            check(tt + " simulation stop cleans up an entry ramp", !runtime.IsActive && !compressor.HasInjectionLease);
+            check(family + " simulation stop cleans up an entry ramp", !runtime.IsActive && !compressor.HasInjectionLease);
             compressor.IsRunning = true; runtime.StartNow(draft); runtime.Release(); var heldValue = compressor.DischargePressure;
             // NaN marks the model value as unavailable. The point must keep its last finite value.
             Invoke(compressor, "RememberAutoPointValue", "DischargePressure", double.NaN); runtime.Poll();
-            check(tt + " unavailable model cancels without publishing NaN", !runtime.IsActive && !compressor.HasInjectionLease && compressor.DischargePressure == heldValue && double.IsFinite(Convert.ToDouble(compressor.GetPointValue("DischargePressure"))));
-            check(tt + " unavailable model blocks new ramp acquisition", runtime.StartNow(draft).Length > 0 && !runtime.IsActive);
+            check(family + " unavailable model cancels without publishing NaN", !runtime.IsActive && !compressor.HasInjectionLease && compressor.DischargePressure == heldValue && double.IsFinite(Convert.ToDouble(compressor.GetPointValue("DischargePressure"))));
+            check(family + " unavailable model blocks new ramp acquisition", runtime.StartNow(draft).Length > 0 && !runtime.IsActive);
             Invoke(compressor, "RememberAutoPointValue", "DischargePressure", 80d);
             // Exercise the same VM commands the window binds, rather than
             // inferring command success only from the final lease state above.
-            if (tt == "VT")
+            if (family == "VT")
             {
                 compressor.IsRunning = true;
                 // Plan save and load delegates are stubs. The window is exercised only through its
@@ -214,7 +214,7 @@ internal static partial class AlarmFaultInjectionValidation
             // Disposing the compressor while its lease is in the return phase must let the next
             // Poll drop the lease.
             runtime.StartNow(draft); runtime.Release(); compressor.Dispose(); runtime.Poll();
-            check(tt + " disposing a compressor releases its returning lease", !runtime.IsActive && !compressor.HasInjectionLease);
+            check(family + " disposing a compressor releases its returning lease", !runtime.IsActive && !compressor.HasInjectionLease);
         }
     }
 
@@ -222,7 +222,7 @@ internal static partial class AlarmFaultInjectionValidation
     /// Returns true only when schedule expansion rejects the draft with an ArgumentException. Any
     /// other exception propagates.
     /// </summary>
-    internal static bool feu(AlarmFaultInjectionDraft draft, double duration)
+    internal static bool ScheduleRejects(AlarmFaultInjectionDraft draft, double duration)
     {
         try { PlantInjectionSchedule.Expand(new[] { draft }, duration); return false; }
         catch (ArgumentException) { return true; }
@@ -247,7 +247,7 @@ internal static partial class AlarmFaultInjectionValidation
     /// Synthetic history with a pre-start sample followed by one sample per interval from 0 to end
     /// inclusive. With the defaults that is 1 + 41 samples.
     /// </summary>
-    internal static InjectionHistorySample[] Few(double arrival = 0, double detection = .5, double release = 2, double end = 4, double interval = .1)
+    internal static InjectionHistorySample[] SyntheticHistory(double arrival = 0, double detection = .5, double release = 2, double end = 4, double interval = .1)
     {
         var samples = new List<InjectionHistorySample> { new(0, AlarmFaultInjectionPhase.Entering, 100, 100, false, false, "IDLE", false, "BeforeStart", Array.Empty<string>(), Array.Empty<string>()) };
         for (int i = 0; i <= (int)Math.Round(end / interval); i++)
