@@ -54,8 +54,8 @@ public static class ChillerRecommender
         // Usable capacity with the first n units running. The power limit is first reduced by Band
         // times their electrical draw, then divided by .85 and converted to kW of cooling; the
         // result is clamped to 0..the installed capacity of those units.
-        double Acv(int n) { var cap = ordered.Take(n).Sum(); var electrical = cap / model.CapacityKw * model.ElectricalKw; return Math.Max(0, Math.Min(cap, (powerLimitKw - Band * electrical) / .85 * model.CapacityKw / model.ElectricalKw)); }
-        var maximumCapacity = Enumerable.Range(1, model.Compressors).Max(Acv);
+        double UsableCapacityKw(int n) { var cap = ordered.Take(n).Sum(); var electrical = cap / model.CapacityKw * model.ElectricalKw; return Math.Max(0, Math.Min(cap, (powerLimitKw - Band * electrical) / .85 * model.CapacityKw / model.ElectricalKw)); }
+        var maximumCapacity = Enumerable.Range(1, model.Compressors).Max(UsableCapacityKw);
         // The largest target load across the starting, increasing and running phases must stay
         // below the best reachable capacity. Otherwise no gain setting could hold temperature, so
         // the search is skipped.

@@ -105,18 +105,18 @@ public static partial class AssemblyDesignReviewService
             // The visited sets stop the mutual recursion from looping forever on cyclic graphs or
             // links.
             var source = new HashSet<(string Machine, string Point)>(); var nodes = new HashSet<(string Machine, string Node)>();
-            bool Point1(string owner, string id)
+            bool PointReachesFlow(string owner, string id)
             {
                 // A point outside the loaded packages is treated as a dead end, not as a flow
                 // dependency.
                 if (!source.Add((owner, id)) || !packages.TryGetValue(owner, out var p)) return false;
                 // Assembly runtime flow points count as flow proof.
                 if (id.StartsWith("assembly-runtime/points/") && (id.EndsWith("Flow") || id.EndsWith("FlowPercent"))) return true;
-                return p.Integration.Graph.Nodes.Where(n => n.Kind == VisualGraphNodeKind.Output && n.SystemPointId == id).Any(n => Node1(owner, n.Id)) ||
-                    p.EquipmentBindings.Where(b => b.Enabled && b.Direction == EquipmentBindingDirection.FromSystem && b.EquipmentPointId == id).Any(b => Point1(owner, b.SignalId)) ||
-                    project.SignalLinks.Where(l => l.TargetMachineId == owner && l.TargetInputId == id).Any(l => Point1(l.SourceMachineId, l.SourceOutputId));
+                return p.Integration.Graph.Nodes.Where(n => n.Kind == VisualGraphNodeKind.Output && n.SystemPointId == id).Any(n => NodeReachesFlow(owner, n.Id)) ||
+                    p.EquipmentBindings.Where(b => b.Enabled && b.Direction == EquipmentBindingDirection.FromSystem && b.EquipmentPointId == id).Any(b => PointReachesFlow(owner, b.SignalId)) ||
+                    project.SignalLinks.Where(l => l.TargetMachineId == owner && l.TargetInputId == id).Any(l => PointReachesFlow(l.SourceMachineId, l.SourceOutputId));
             }
-            bool Node1(string owner, string id)
+            bool NodeReachesFlow(string owner, string id)
             {
                 if (!nodes.Add((owner, id))) return false;
                 var g = packages[owner].Integration.Graph; var n = g.Nodes.FirstOrDefault(n => n.Id == id);
@@ -124,10 +124,10 @@ public static partial class AssemblyDesignReviewService
                 // when the module belongs to a loop that has a service assigned.
                 if ((id == "block-water-proof-delay" || id == "block-water-flow-select") && project.WaterAssembly?.Evaporator.Service is not null && project.WaterAssembly.Evaporator.MachineOrder.Contains(owner) ||
                     (id == "condenser-block-water-proof-delay" || id == "condenser-block-water-flow-select") && project.WaterAssembly?.Condenser.Service is not null && project.WaterAssembly.Condenser.MachineOrder.Contains(owner)) return true;
-                return n is { Kind: VisualGraphNodeKind.SystemPoint, SystemPointId: not null } && Point1(owner, n.SystemPointId) ||
-                    g.Links.Where(l => l.TargetNodeId == id).Any(l => Node1(owner, l.SourceNodeId));
+                return n is { Kind: VisualGraphNodeKind.SystemPoint, SystemPointId: not null } && PointReachesFlow(owner, n.SystemPointId) ||
+                    g.Links.Where(l => l.TargetNodeId == id).Any(l => NodeReachesFlow(owner, l.SourceNodeId));
             }
-            return Point1(machine, point);
+            return PointReachesFlow(machine, point);
         }
         void MapRole(string loopId, string machine, string? point, string role, bool analog, bool writer = false, bool command = false, bool feedback = false)
         {
