@@ -80,20 +80,20 @@ public sealed class PreviewSchedule : IChillerInputSchedule
         // No capacity action is reported at or after the end of the run.
         if (seconds < DurationSeconds - Tolerance && actions.Length > 0)
         {
-            // Upper-bound search: low2 ends as the count of actions started by seconds, so
-            // actions[low2 - 1] is the latest one started.
-            var low2 = 0;
-            var high2 = actions.Length;
-            while (low2 < high2)
+            // Upper-bound search: actionLow ends as the count of actions started by seconds, so
+            // actions[actionLow - 1] is the latest one started.
+            var actionLow = 0;
+            var actionHigh = actions.Length;
+            while (actionLow < actionHigh)
             {
-                var middle = (low2 + high2) / 2;
-                if (actions[middle].Start <= seconds + Tolerance) low2 = middle + 1;
-                else high2 = middle;
+                var middle = (actionLow + actionHigh) / 2;
+                if (actions[middle].Start <= seconds + Tolerance) actionLow = middle + 1;
+                else actionHigh = middle;
             }
-            var candidate = low2 == 0 ? (default, double.NegativeInfinity, double.NegativeInfinity) : actions[low2 - 1];
+            var candidate = actionLow == 0 ? (default, double.NegativeInfinity, double.NegativeInfinity) : actions[actionLow - 1];
             // Only the latest-started action is checked; actions that overlap are not supported,
             // and validation rejects them.
-            if (low2 > 0 && seconds < candidate.End - Tolerance)
+            if (actionLow > 0 && seconds < candidate.End - Tolerance)
                 capacity = new(
                     candidate.Action.Id,
                     (KiltechDemandEventMode)candidate.Action.Mode,

@@ -104,8 +104,8 @@ public static class ModbusResponder
                     return Exception(response, function, IllegalDataAddress);
                 }
                 // The coil is passed as a packed bit, with bit 0 of the byte holding the state.
-                Span<byte> byte1 = stackalloc byte[1] { (byte)(value == 0xFF00 ? 1 : 0) };
-                bank.WriteCoilsFromWire((ushort)(request[1] << 8 | request[2]), 1, byte1);
+                Span<byte> coilByte = stackalloc byte[1] { (byte)(value == 0xFF00 ? 1 : 0) };
+                bank.WriteCoilsFromWire((ushort)(request[1] << 8 | request[2]), 1, coilByte);
                 request.CopyTo(response);    // echo
                 return 5;
             }

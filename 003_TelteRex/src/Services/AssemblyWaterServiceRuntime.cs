@@ -149,11 +149,11 @@ internal sealed class AssemblyWaterServiceRuntime
         var definition = target.CapturePoints().Points.SingleOrDefault(p => p.Definition.Id.Value == point)?.Definition;
         Require(definition is not null, role + ": unknown point " + point);
         var endpoint = new Point(target, definition);
-        bool bool1 = definition.DataType == SystemPointDataType.Boolean && definition.EngineeringUnit?.Id == "boolean";
+        bool isBoolean = definition.DataType == SystemPointDataType.Boolean && definition.EngineeringUnit?.Id == "boolean";
         bool pct = definition.DataType == SystemPointDataType.FloatingPoint && definition.EngineeringUnit?.Id == "percent";
         // Any other kind accepts either a Boolean or a percent point; the pump command uses this,
         // so speed is 0/1 or 0–100%.
-        bool compatible = kind switch { "boolean" or "digital-command" => bool1, "percent" or "analog-command" => pct, _ => bool1 || pct };
+        bool compatible = kind switch { "boolean" or "digital-command" => isBoolean, "percent" or "analog-command" => pct, _ => isBoolean || pct };
         Require(compatible, role + ": incompatible type/unit; use Boolean or engineering 0–100% as appropriate (raw volts/register counts need an explicit adapter).");
         // Command roles must not be equipment inputs; feedback roles below must not be equipment
         // outputs.

@@ -458,7 +458,7 @@ public sealed class ModbusSynchronizationValidationCliService
             snapshot.Devices.TryGetValue(unit1, out var image) &&
             image[123] == 456,
             $"queued delta={afterRepeatedValue.ExternalWritesQueued - baseline.ExternalWritesQueued}; " +
-            $"cycle={cycle.Succeeded}; image r123={(snapshot.Devices.TryGetValue(unit1, out var image2) ? image2[123] : (ushort)65535)}.");
+            $"cycle={cycle.Succeeded}; image r123={(snapshot.Devices.TryGetValue(unit1, out var evidenceImage) ? evidenceImage[123] : (ushort)65535)}.");
     }
     /// <summary>
     /// Builds evidence from the captured diagnostics plus three synthetic rejected requests, one

@@ -340,8 +340,8 @@ public static class SystemOverviewRunFile
                     // and phase. It must also carry a Good numeric reading for the mapped leaving
                     // point, or the line is ignored.
                     if (sample.Seconds != time ||
-                        !root.TryGetProperty("TimestampUtc", out var time2) ||
-                        !time2.TryGetDateTime(out var timestamp) ||
+                        !root.TryGetProperty("TimestampUtc", out var timestampProperty) ||
+                        !timestampProperty.TryGetDateTime(out var timestamp) ||
                         sample.TimestampUtc != timestamp ||
                         !root.TryGetProperty("PhaseId", out var p) ||
                         p.GetString() != sample.PhaseId ||

@@ -94,9 +94,9 @@ public sealed partial class EquipmentDeviceDraftItem : ObservableObject
         };
         // A missing override map is treated as empty; keys are copied into a case-insensitive
         // dictionary, so keys differing only in case collapse to the last one.
-        foreach (var item2 in definition.DeviceMapOverrides ?? new Dictionary<string, string>())
+        foreach (var mapOverride in definition.DeviceMapOverrides ?? new Dictionary<string, string>())
         {
-            item._deviceMapOverrides[item2.Key] = item2.Value;
+            item._deviceMapOverrides[mapOverride.Key] = mapOverride.Value;
         }
 
         return item;

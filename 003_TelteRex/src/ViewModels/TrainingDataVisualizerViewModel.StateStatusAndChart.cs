@@ -177,12 +177,12 @@ namespace TelteRex.ViewModels
 
             if (state == CompressorState.STOPPING)
             {
-                var pts2 = pts.Where(p => p.Values.ContainsKey("ActualSpeedRPM")).ToList();
-                if (pts2.Count > 0)
+                var pointsWithSpeed = pts.Where(p => p.Values.ContainsKey("ActualSpeedRPM")).ToList();
+                if (pointsWithSpeed.Count > 0)
                 {
                     // Uses the three latest points by time in state. With speeds 1500, 800 and 400
                     // the average is 900, which passes the under-1000 check.
-                    double finalSpeed = pts2.OrderByDescending(p => p.TimeInState).Take(3)
+                    double finalSpeed = pointsWithSpeed.OrderByDescending(p => p.TimeInState).Take(3)
                                             .Average(p => p.Values["ActualSpeedRPM"]);
                     if (finalSpeed > 1000)
                         issues.Add($"⚠  Speed not reaching zero at end of sequence: {finalSpeed:F0} RPM  (expect <1000)");
