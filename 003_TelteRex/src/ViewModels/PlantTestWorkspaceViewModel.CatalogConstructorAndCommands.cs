@@ -352,8 +352,8 @@ public partial class PlantTestWorkspaceViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool hasLegacyEvidenceWarning;
 
-    // PlantTestWorkspaceViewModel.10.cs's own versions of the commands below; they use _staging,
-    // PlantTestDesignSupport and ValidateDeviceReferences, which no file holds.
+    // PlantTestWorkspaceViewModel.ChangeHandlers.cs's own versions of the commands below; they use
+    // _staging, PlantTestDesignSupport and ValidateDeviceReferences, which no file holds.
     /// <summary>Partially implements UseEnvironmentAcceptance.</summary>
     [RelayCommand]
     private void UseEnvironmentAcceptance()
