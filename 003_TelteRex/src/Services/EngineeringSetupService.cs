@@ -224,11 +224,11 @@ public static class EngineeringSetupService
         {
             // This is the id the point would have at its old position. Overrides and replacements
             // are keyed by it.
-            var source2 = PointId(io[0].StableId, channel.Type, channel.Index);
+            var oldPointId = PointId(io[0].StableId, channel.Type, channel.Index);
             var spare = string.IsNullOrWhiteSpace(channel.RawFunction) || channel.RawFunction.Equals("Spare", StringComparison.OrdinalIgnoreCase);
             // A spare channel is only carried over if something outside identities, devices and
             // connections still refers to it. Unused spares are left out of the mapping.
-            if (!spare || Used(source2))
+            if (!spare || Used(oldPointId))
             {
             var matches = incoming.Where(p => p.Type == channel.Type && Normalize(p.RawFunction) == Normalize(channel.RawFunction)).ToArray();
             // A spare has no function to match on, so it needs the same index and the same raw
@@ -243,13 +243,13 @@ public static class EngineeringSetupService
             }
             // A user override beats automatic matching. It is accepted only if it names an
             // incoming channel of the same type.
-            if (overrides != null && overrides.TryGetValue(source2, out var chosen))
+            if (overrides != null && overrides.TryGetValue(oldPointId, out var chosen))
             {
-                if (incoming.Any(p => p.Type == channel.Type && PointId(io[0].StableId, p.Type, p.Index) == chosen)) replacements[source2] = chosen;
-                else decisions.Add(new("Map:" + source2, "The selected mapping is not a matching channel type in this I/O map: " + chosen, "DesignBasisSection"));
+                if (incoming.Any(p => p.Type == channel.Type && PointId(io[0].StableId, p.Type, p.Index) == chosen)) replacements[oldPointId] = chosen;
+                else decisions.Add(new("Map:" + oldPointId, "The selected mapping is not a matching channel type in this I/O map: " + chosen, "DesignBasisSection"));
             }
-            else if (matches.Length == 1) replacements[source2] = PointId(io[0].StableId, matches[0].Type, matches[0].Index);
-            else if (Used(source2)) decisions.Add(new("Map:" + source2, $"{channel.RawFunction} ({source2}): found {matches.Length} matches. Select the correct {channel.Type} channel in Mapping decisions.", "DesignBasisSection"));
+            else if (matches.Length == 1) replacements[oldPointId] = PointId(io[0].StableId, matches[0].Type, matches[0].Index);
+            else if (Used(oldPointId)) decisions.Add(new("Map:" + oldPointId, $"{channel.RawFunction} ({oldPointId}): found {matches.Length} matches. Select the correct {channel.Type} channel in Mapping decisions.", "DesignBasisSection"));
             }
         }
         // A referenced point whose new id is not a known system identity would leave the package

@@ -85,13 +85,13 @@ public static class PlantTestPreviewContract
             // as an error regardless of its own severity.
             foreach (var group in plan.CapacityActions.GroupBy(a => a.ScopeId)) foreach (var diagnostic in PreviewScheduleValidation.Validate(phases, ImmutableArray.ToImmutableArray(group), group.Key, plan.PreviewPreparation is null ? null : ImmutableDictionary.GetValueOrDefault(plan.PreviewPreparation.Settings.Assumptions, PreviewParameter.ScanSeconds)?.Value)) add(PlantTestDiagnosticSeverity.Error, diagnostic.Code, diagnostic.Message + " (" + diagnostic.Field + ")");
         }
-        var p2 = plan.PreviewPreparation;
-        if (p2 is not null)
+        var preparation = plan.PreviewPreparation;
+        if (preparation is not null)
         {
-            if (p2.Settings.ThermalPidProjection) add(PlantTestDiagnosticSeverity.Warning, "PreviewProtectionScope", "Accepted Preview estimates thermal/PID response. Native compressor protection trips and recovery are not simulated. Retain project limits and verify protection behavior in the full Plant Test.");
+            if (preparation.Settings.ThermalPidProjection) add(PlantTestDiagnosticSeverity.Warning, "PreviewProtectionScope", "Accepted Preview estimates thermal/PID response. Native compressor protection trips and recovery are not simulated. Retain project limits and verify protection behavior in the full Plant Test.");
             add(PlantTestDiagnosticSeverity.Warning, "PreviewControllerUnverified", "Preview PID and startup/staging settings are reference settings. Actual controller profile and tuning are unverified.");
             // Staleness only warns; execution is still allowed.
-            if (p2.ScheduleFingerprint != ScheduleHash(plan)) add(PlantTestDiagnosticSeverity.Warning, "PreviewPreparationStale", "Plan phases or capacity actions changed after the accepted estimate. Recalculate Preview.");
+            if (preparation.ScheduleFingerprint != ScheduleHash(plan)) add(PlantTestDiagnosticSeverity.Warning, "PreviewPreparationStale", "Plan phases or capacity actions changed after the accepted estimate. Recalculate Preview.");
             foreach (var criterion in plan.AcceptanceCriteria.Where(c => c.Enabled))
             {
                 if (criterion.PhaseIds.Any(id => plan.Phases.All(p => p.Id != id))) add(PlantTestDiagnosticSeverity.Error, "PreviewCriterionPhase", "Retained criterion '" + criterion.Name + "' references a missing phase.");

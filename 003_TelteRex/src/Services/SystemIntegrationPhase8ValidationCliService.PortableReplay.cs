@@ -97,15 +97,15 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
                 // Each tampering case works on its own copy, so one mutation never leaks into the
                 // next case.
                 var copy = ProjectSystemDesignService.Copy(result!);
-                var records2 = PortableReplayVerifier.ReadRecords(copy.Replay, CancellationToken.None).ToList();
+                var tamperedRecords = PortableReplayVerifier.ReadRecords(copy.Replay, CancellationToken.None).ToList();
                 switch (kind)
                 {
-                    case "power": records2.First(r => r.Behavior != null).Behavior!.Values["ActualPowerKW"] += 7; break;
-                    case "state": records2.First(r => r.Behavior != null).Behavior!.State = CompressorState.FAULT; break;
-                    case "quality": var point = records2.First(r => r.Graph != null).Graph!.ExpectedOutputs.First(); point.Value.Quality = point.Value.Quality == SystemPointQuality.Good ? SystemPointQuality.Bad : SystemPointQuality.Good; break;
-                    case "missing-input": records2.First(r => r.Graph != null).Graph!.Inputs.Clear(); break;
-                    case "missing-output": records2.First(r => r.Graph != null).Graph!.ExpectedOutputs.Clear(); break;
-                    case "missing-frame": records2.RemoveAt(records2.Count - 1); break;
+                    case "power": tamperedRecords.First(r => r.Behavior != null).Behavior!.Values["ActualPowerKW"] += 7; break;
+                    case "state": tamperedRecords.First(r => r.Behavior != null).Behavior!.State = CompressorState.FAULT; break;
+                    case "quality": var point = tamperedRecords.First(r => r.Graph != null).Graph!.ExpectedOutputs.First(); point.Value.Quality = point.Value.Quality == SystemPointQuality.Good ? SystemPointQuality.Bad : SystemPointQuality.Good; break;
+                    case "missing-input": tamperedRecords.First(r => r.Graph != null).Graph!.Inputs.Clear(); break;
+                    case "missing-output": tamperedRecords.First(r => r.Graph != null).Graph!.ExpectedOutputs.Clear(); break;
+                    case "missing-frame": tamperedRecords.RemoveAt(tamperedRecords.Count - 1); break;
                     case "build": copy.Replay!.EngineBuildSha256 = "another build"; break;
                     case "fingerprint": copy.Replay!.ContentSha256 = "changed"; break;
                     case "truncated": copy.Replay!.UncompressedBytes++; break;
@@ -113,7 +113,7 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
                 }
                 // Only record-level tampering needs the archive rebuilt; the build, fingerprint,
                 // truncation and no-replay cases alter metadata directly and must stay mismatched.
-                if (kind is "power" or "state" or "quality" or "missing-input" or "missing-output" or "missing-frame") RewriteReplay(copy.Replay!, records2);
+                if (kind is "power" or "state" or "quality" or "missing-input" or "missing-output" or "missing-frame") RewriteReplay(copy.Replay!, tamperedRecords);
                 // The integrity hash is recomputed so rejection comes from the replay check itself
                 // and not from an outer integrity mismatch.
                 copy.IntegritySha256 = ProjectReferenceTestService.IntegrityHash(copy);

@@ -176,18 +176,18 @@ public sealed partial class SystemIntegrationProjectPackageService
         return SaveCore(path, tested, false);
     }
 
-    private static void VerifyProjection(ProtocolEndpointDefinition endpoint, RawModbusTable table, int registerCount, ref DeviceCheckScope a)
+    private static void VerifyProjection(ProtocolEndpointDefinition endpoint, RawModbusTable table, int registerCount, ref DeviceCheckScope scope)
     {
         // Tables with no registers contribute no runtime device and cannot collide.
         if (registerCount <= 0) return;
         var id = ProtocolProjectionAddressing.RuntimeDeviceId(endpoint.Id, table);
         // A projected protocol image must not reuse a device id already taken by packaged
         // equipment; a clash is an error, not a warning.
-        if (a.deviceIds.Contains(id.Value)) Verify("ProtocolEquipmentIdentityConflict", $"Protocol endpoint '{endpoint.Id}' {table} image identity '{id}' collides with packaged equipment.", ref a);
+        if (scope.deviceIds.Contains(id.Value)) Verify("ProtocolEquipmentIdentityConflict", $"Protocol endpoint '{endpoint.Id}' {table} image identity '{id}' collides with packaged equipment.", ref scope);
     }
-    private static void Verify(string code, string message, ref DeviceCheckScope a) => a.diagnostics.Add(new(ProjectDiagnosticSeverity.Error, code, message));    private static void Warn(string code, string message, ref DeviceCheckScope a) => a.diagnostics.Add(new(ProjectDiagnosticSeverity.Warning, code, message));
-    private static void Validate(IEnumerable<VisualGraphDiagnostic> graphDiagnostics, ref DiagnosticScope a)
+    private static void Verify(string code, string message, ref DeviceCheckScope scope) => scope.diagnostics.Add(new(ProjectDiagnosticSeverity.Error, code, message));    private static void Warn(string code, string message, ref DeviceCheckScope scope) => scope.diagnostics.Add(new(ProjectDiagnosticSeverity.Warning, code, message));
+    private static void Validate(IEnumerable<VisualGraphDiagnostic> graphDiagnostics, ref DiagnosticScope scope)
     {
-        foreach (var d in graphDiagnostics) a.diagnostics.Add(ToPackageDiagnostic(d));
+        foreach (var d in graphDiagnostics) scope.diagnostics.Add(ToPackageDiagnostic(d));
     }
 }

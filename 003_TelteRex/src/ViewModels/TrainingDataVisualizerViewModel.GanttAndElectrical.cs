@@ -258,10 +258,10 @@ namespace TelteRex.ViewModels
             // The sorted set de-duplicates bits, so each bit gets exactly one lane, ordered by bit
             // number.
             var laneBitNumbers = new SortedSet<int>();
-            bool isVt2 = SelectedCompressorType == "VT";
+            bool isVt = SelectedCompressorType == "VT";
             foreach (var state in states)
             {
-                ushort defBits = isVt2 ? GanttDefaultBitsVt(state) : GanttDefaultBits(state);
+                ushort defBits = isVt ? GanttDefaultBitsVt(state) : GanttDefaultBits(state);
                 for (int b = 0; b < 16; b++)
                     if ((defBits & (1 << b)) != 0)
                         laneBitNumbers.Add(b);
@@ -273,7 +273,7 @@ namespace TelteRex.ViewModels
             }
 
             // --- VT capacity-status lane: extra row height ---
-            double capRowH = isVt2 ? 32.0 : 0.0;
+            double capRowH = isVt ? 32.0 : 0.0;
             // The height adds 6 px of bottom padding below the lanes and the optional capacity
             // row.
             double canvasH = TlHeaderH + laneBitNumbers.Count * TlLanePitch + capRowH + 6;
@@ -346,7 +346,7 @@ namespace TelteRex.ViewModels
                     }
 
                     // Default-bits sets the bit’s value at state entry
-                    bool mask = ((isVt2 ? GanttDefaultBitsVt(state) : GanttDefaultBits(state)) & (1 << bit)) != 0;
+                    bool mask = ((isVt ? GanttDefaultBitsVt(state) : GanttDefaultBits(state)) & (1 << bit)) != 0;
 
                     // Determine starting condition for this state
                     var events = tbl?.StatusEvents?
@@ -405,7 +405,7 @@ namespace TelteRex.ViewModels
             }
 
             // VT capacity-status lane: per-state status-value markers
-            if (isVt2)
+            if (isVt)
             {
                 // The capacity row starts 4 px below the last bit lane.
                 var capLaneTop = TlHeaderH + laneBitNumbers.Count * TlLanePitch + 4;
