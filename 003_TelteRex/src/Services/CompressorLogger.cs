@@ -138,17 +138,17 @@ public sealed class CompressorLogger : IDisposable
     /// <summary>Flush and close all writers.</summary>
     public void CloseAll()
     {
-        foreach (var w2 in _writers.Values)
+        foreach (var entry in _writers.Values)
         {
             try
             {
-                w2.Writer?.Flush();
-                w2.Writer?.Close();
-                w2.Writer?.Dispose();
+                entry.Writer?.Flush();
+                entry.Writer?.Close();
+                entry.Writer?.Dispose();
             }
             catch { }
             // The writer is cleared even if closing threw, so the next write opens a fresh one.
-            w2.Writer = null;
+            entry.Writer = null;
         }
     }
 

@@ -243,22 +243,22 @@ internal sealed class PlantWaterPathRuntime
         var pathQuality = Worst(samples.Select(s => s.Delivered.Quality).ToArray());
         // Delivered cooling is only summed when every segment's delivered quality is Good, so the
         // CoolingKw values are known to be present.
-        double? cooling2 = pathQuality == SystemPointQuality.Good ? samples.Sum(s => s.Delivered.CoolingKw!.Value) : null;
-        double? applied2 = samples.All(s => s.AppliedCoolingKw != null) ? samples.Sum(s => s.AppliedCoolingKw!.Value) : null;
-        double? storage2 = samples.All(s => s.IntervalQuality == SystemPointQuality.Good && s.StoragePowerKw != null) ? samples.Sum(s => s.StoragePowerKw!.Value) : null;
+        double? deliveredCoolingKw = pathQuality == SystemPointQuality.Good ? samples.Sum(s => s.Delivered.CoolingKw!.Value) : null;
+        double? appliedCoolingKw = samples.All(s => s.AppliedCoolingKw != null) ? samples.Sum(s => s.AppliedCoolingKw!.Value) : null;
+        double? storageKw = samples.All(s => s.IntervalQuality == SystemPointQuality.Good && s.StoragePowerKw != null) ? samples.Sum(s => s.StoragePowerKw!.Value) : null;
         // Compares summed delivered cooling with m·cp·(path inlet − last outlet). Example: 2 kg/s,
         // 4.18 kJ/kgK, 12 to 7 °C gives 41.8 kW, so a 41.8 kW sum yields 0. With zero flow the
         // whole delivered sum is reported as the mismatch.
-        var mismatch = cooling2 != null && totalMass != 0 ? cooling2 - (totalMass * basis.HeatCapacityKjPerKgK) * (samples[0].InletC - samples[^1].OutletC) : cooling2;
-        if (cooling2 != null && !double.IsFinite(cooling2.Value)) { cooling2 = null; pathQuality = SystemPointQuality.Invalid; }
-        if (applied2 is { } appliedPower && !double.IsFinite(appliedPower)) applied2 = null;
-        if (storage2 is { } storagePower && !double.IsFinite(storagePower)) storage2 = null;
-        if (mismatch is { } residual && !double.IsFinite(residual)) { mismatch = null; pathQuality = SystemPointQuality.Invalid; cooling2 = null; }
+        var mismatch = deliveredCoolingKw != null && totalMass != 0 ? deliveredCoolingKw - (totalMass * basis.HeatCapacityKjPerKgK) * (samples[0].InletC - samples[^1].OutletC) : deliveredCoolingKw;
+        if (deliveredCoolingKw != null && !double.IsFinite(deliveredCoolingKw.Value)) { deliveredCoolingKw = null; pathQuality = SystemPointQuality.Invalid; }
+        if (appliedCoolingKw is { } appliedPower && !double.IsFinite(appliedPower)) appliedCoolingKw = null;
+        if (storageKw is { } storagePower && !double.IsFinite(storagePower)) storageKw = null;
+        if (mismatch is { } residual && !double.IsFinite(residual)) { mismatch = null; pathQuality = SystemPointQuality.Invalid; deliveredCoolingKw = null; }
         // Energy closure is delivered minus applied minus storage; any null term makes it null.
-        var closure = cooling2 - applied2 - storage2;
+        var closure = deliveredCoolingKw - appliedCoolingKw - storageKw;
         if (closure is { } closurePower && !double.IsFinite(closurePower)) closure = null;
         Snapshot = new(_configuration.Id, _configuration.Name, basis.FluidId, basis.FluidDescription, basis.HeatCapacityKjPerKgK, basis.DensityKgPerM3,
-            commonFlowQuality == SystemPointQuality.Good ? totalMass : null, commonFlowQuality, flow.SourceTimeUtc, now, cooling2, cooling2 / TonneOfRefrigerationKw, pathQuality, applied2, storage2, closure, mismatch, samples.AsReadOnly(), [inlet, flow], Limitations);
+            commonFlowQuality == SystemPointQuality.Good ? totalMass : null, commonFlowQuality, flow.SourceTimeUtc, now, deliveredCoolingKw, deliveredCoolingKw / TonneOfRefrigerationKw, pathQuality, appliedCoolingKw, storageKw, closure, mismatch, samples.AsReadOnly(), [inlet, flow], Limitations);
 
         WaterCoolingSample Sample(double value, string unit) => new(value, unit, SystemPointQuality.Good, now);
     }

@@ -283,7 +283,7 @@ public sealed class ReusableIntegrationGraphCompiler
         // A BitIndex parameter makes the adapter a Boolean, whatever unit its codec has.
         if (node.Kind == VisualGraphNodeKind.RawRegisterInput) { var isBit = node.Parameters.ContainsKey("BitIndex"); var unit = ResolveUnit(isBit ? "boolean" : node.UnitId ?? node.RawCodec?.UnitId); return new(name, isBit ? ReusableSignalType.Boolean : SignalType(unit), isBit ? "Boolean" : unit.Dimension, false); }
         if (node.Kind == VisualGraphNodeKind.Constant) { var unit = ResolveUnit(node.UnitId); return new(name, SignalType(unit), unit.Dimension, false); }
-        return node.Kind == VisualGraphNodeKind.Block && _library.TryGet(node.BlockType ?? "", out var definition2) ? definition2.Outputs.FirstOrDefault(port => string.Equals(port.Name, name, StringComparison.OrdinalIgnoreCase)) : null;
+        return node.Kind == VisualGraphNodeKind.Block && _library.TryGet(node.BlockType ?? "", out var blockDefinition) ? blockDefinition.Outputs.FirstOrDefault(port => string.Equals(port.Name, name, StringComparison.OrdinalIgnoreCase)) : null;
     }
     private ReusableBlockPortDefinition? InputPort(VisualGraphNode node, string name)
     {
@@ -297,7 +297,7 @@ public sealed class ReusableIntegrationGraphCompiler
             if (TryResolveSystemSignal(node.SystemPointId, out _, out var signal)) return new(name, SignalType(signal!.DataType), signal.EngineeringUnit.Dimension, false);
             if (_registry.TryGetDefinition(new SystemPointId(node.SystemPointId), out var definition)) return new(name, SignalType(definition.EngineeringUnit), definition.EngineeringUnit?.Dimension ?? "None", false);
         }
-        return node.Kind == VisualGraphNodeKind.Block && _library.TryGet(node.BlockType ?? "", out var definition2) ? definition2.Inputs.FirstOrDefault(port => string.Equals(port.Name, name, StringComparison.OrdinalIgnoreCase)) : null;
+        return node.Kind == VisualGraphNodeKind.Block && _library.TryGet(node.BlockType ?? "", out var blockDefinition) ? blockDefinition.Inputs.FirstOrDefault(port => string.Equals(port.Name, name, StringComparison.OrdinalIgnoreCase)) : null;
     }
     /// <summary>
     /// Types must always match exactly. Dimensions only need to match when neither side is a

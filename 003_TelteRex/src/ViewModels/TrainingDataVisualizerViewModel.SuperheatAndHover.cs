@@ -307,11 +307,11 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
             });
         }
 
-        var unit2 = GetDisplayUnit(SelectedVariable);
+        var displayUnit = GetDisplayUnit(SelectedVariable);
         var fmt   = Math.Abs(yMax) >= 10_000 ? "F0" : Math.Abs(yMax) >= 100 ? "F0" : "F1";
         string FormatAxisLabel(double value) => value.ToString(fmt);
         string FormatChartValueLabel(double x, double value, bool timeBased)
-            => (unit2.Length > 0 ? $"{value.ToString(fmt)} {unit2}" : value.ToString(fmt))
+            => (displayUnit.Length > 0 ? $"{value.ToString(fmt)} {displayUnit}" : value.ToString(fmt))
                + (timeBased ? $"  |  t {x:F1} s" : $"  |  {x:F1} %");
 
         // Pass 2 — create one StateVariablePanel per state using the shared scale.
@@ -407,7 +407,7 @@ public partial class TrainingDataVisualizerViewModel : ViewModelBase
                 TrainingDate        = dateLabel,
                 XAxisLabel          = timeB ? "Time (s)" : "Demand (%)",
                 IsTimeBased         = timeB,
-                UnitLabel           = unit2,
+                UnitLabel           = displayUnit,
                 PanelWidth          = panelWidth + 8,
                 ChartWidth          = panelWidth,
                 ChartHeight         = ChartCanvasFocusMinHeight,
