@@ -244,7 +244,7 @@ public partial class VtCapacityStatusMarker : CommunityToolkit.Mvvm.ComponentMod
 
 /// <summary>
 /// One bit value lane in the VT_Status Gantt — shows a step pulse (0/1) over time,
-/// labeled with the bit name. [REF: GANTT-VT_Status-Design.md §Risks #5]
+/// labeled with the bit name.
 /// </summary>
 public class BitLane
 {

@@ -198,7 +198,7 @@ namespace TelteRex.ViewModels
     }
 
     /// <summary>
-    /// SystemMonitorViewModel.13.cs's one-line command wrappers: another version of the commands the
+    /// SystemMonitorViewModel.WorkspaceHandlersAndMarkup.cs's one-line command wrappers: another version of the commands the
     /// built pieces declare, over helpers (ToggleRecording, StartSampling, AskExportReport and the rest)
     /// that no file holds.
     /// </summary>
