@@ -40,7 +40,7 @@ public sealed partial class SystemIntegrationPhase10ValidationCliService
             && IsClose(building.FlowKgPerSecond, 3 * cold.Design.EvaporatorFlowKgPerSecond)
             && IsClose(building.WaterVolumeM3, building.FlowKgPerSecond * 600 / cold.Design.Sizing.WaterDensityKgPerM3)
             && IsClose(building.InitialSupplyCelsius, Fahrenheit(74)) && IsClose(building.InitialReturnCelsius, Fahrenheit(88)) && IsClose(building.SupplySetpointCelsius, Fahrenheit(74)),
-            $"campus={building.DesignLoadKw / 3.5168528420667:0.###} TR; initial supply/return/target=74/88/74 F; volume={building.WaterVolumeM3:0.###} m3.");
+            $"campus={building.DesignLoadKw / AssemblyDesignReviewService.KwPerTon:0.###} TR; initial supply/return/target=74/88/74 F; volume={building.WaterVolumeM3:0.###} m3.");
         var coldProject = new SystemIntegrationProjectPackage { SystemDesign = new ProjectSystemDesign() };
         ProjectSystemDesignService.CaptureTest(coldProject, cold, true);
         var coldFingerprint = coldProject.SystemDesign.Fingerprint;

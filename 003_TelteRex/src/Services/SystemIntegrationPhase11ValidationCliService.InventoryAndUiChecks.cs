@@ -288,7 +288,7 @@ public sealed partial class SystemIntegrationPhase11ValidationCliService
             && viewModel.TuningCandidates.All(item => item.DisplayCapacityUnit == "TR"
                 && (item.CalibrationRmseKw is null
                     || item.CalibrationRmseDisplay is { } display
-                        && Math.Abs(display * 3.516852842066700d - item.CalibrationRmseKw.Value) < 1.0e-9))
+                        && Math.Abs(display * AssemblyDesignReviewService.KwPerTon - item.CalibrationRmseKw.Value) < 1.0e-9))
             && viewModel.ProposalSummary.Contains(" TR", StringComparison.Ordinal);
         var keyboardNavigationEveryView = view.HasKeyboardNavigationContract;
         // The German title and start-job text confirm that the second view really uses the DE

@@ -280,7 +280,7 @@ public sealed partial class ModularSignalWorkspaceViewModel : ObservableObject
             var value = frame.Values.Single(v => v.SignalId == signal.Id);
             // 3.5168528420667 kW per refrigeration ton, so 35.17 kW reports as 10.00 TR. Only Good
             // samples with a value are formatted; anything else shows its Source.
-            rows.Add(new(signal.Name, "Delivered water (model)", value.Quality == SystemPointQuality.Good && value.Value is { } kw ? $"{kw:0.00} kW / {kw / 3.5168528420667:0.00} TR at {frame.Seconds:0.###} s" : "Unavailable: " + value.Source, value.Quality.ToString()));
+            rows.Add(new(signal.Name, "Delivered water (model)", value.Quality == SystemPointQuality.Good && value.Value is { } kw ? $"{kw:0.00} kW / {kw / SystemPointDisplayFormatter.KilowattsPerRefrigerationTon:0.00} TR at {frame.Seconds:0.###} s" : "Unavailable: " + value.Source, value.Quality.ToString()));
         }
     }
 

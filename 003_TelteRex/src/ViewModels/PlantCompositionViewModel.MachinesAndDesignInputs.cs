@@ -249,7 +249,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
     /// <summary>
     /// One ton of refrigeration is about 3.517 kW, so 351.7 kW is shown as about 100 TR.
     /// </summary>
-    private double ShowDuty(double value) => DesignUseUsUnits ? value / 3.5168528420667 : value;
+    private double ShowDuty(double value) => DesignUseUsUnits ? value / SystemPointDisplayFormatter.KilowattsPerRefrigerationTon : value;
     /// <summary>
     /// The mass flow is turned into volume with the module's fluid density, then into US gallons
     /// per minute. At 1000 kg/m³, 1 kg/s is 0.001 m³/s, which is about 15.85 US GPM.
@@ -284,7 +284,7 @@ public sealed partial class PlantCompositionViewModel : ObservableObject
                 // Same round-trip guard for duties. An untouched duty keeps its stored kW value,
                 // and only an edited entry is parsed and multiplied back from TR.
                 if (_displayedDesignRequest?.DutiesKw.TryGetValue(row.MachineId, out var display) is true && row.Duty == Number(ShowDuty(display))) return display;
-                return ParseDesign(row.Duty, "module duty") * (DesignUseUsUnits ? 3.5168528420667 : 1);
+                return ParseDesign(row.Duty, "module duty") * (DesignUseUsUnits ? SystemPointDisplayFormatter.KilowattsPerRefrigerationTon : 1);
             }),
             BranchFlowsKgPerSecond = DesignInputs.ToDictionary(r => r.MachineId, r => ParseDesignFlow(r.Flow, r.Density, _displayedDesignRequest?.BranchFlowsKgPerSecond.TryGetValue(r.MachineId, out var single) == true ? single : null)),
             AllowOutsideFlowLimits = DesignAllowOutsideLimits,
