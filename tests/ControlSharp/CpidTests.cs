@@ -54,13 +54,8 @@ public class CpidTests
     [Fact]
     public void Trend_records_round_trip_under_a_comma_decimal_culture()
     {
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-        try
-        {
-            var text = new TrendPoint(new System.Collections.ArrayList { 1.5, 2.0 }).getXMLrecords();
-            Assert.Equal(new[] { 1.5, 2.0 }, new TrendPoint(text).trend);
-        }
-        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        using var culture = new CultureScope("de-DE");
+        var text = new TrendPoint(new System.Collections.ArrayList { 1.5, 2.0 }).getXMLrecords();
+        Assert.Equal(new[] { 1.5, 2.0 }, new TrendPoint(text).trend);
     }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using TelteRex.Models;
 using TelteRex.Services;
 
@@ -28,10 +27,7 @@ public class DataComparisonEngineTests
         var result = new ComparisonResult();
         result.ParameterMetrics["Suction Pressure"] = new ParameterMetrics { ParameterName = "Suction Pressure", SampleCount = 3, MeanAbsoluteError = 0.5 };
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "metrics.csv");
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try { new ValidationReportGenerator().ExportMetricsToCsv(result, path); }
-        finally { CultureInfo.CurrentCulture = culture; }
+        using (new CultureScope("de-DE")) new ValidationReportGenerator().ExportMetricsToCsv(result, path);
 
         var lines = File.ReadAllLines(path);
         Assert.Equal(lines[0].Split(',').Length, lines[1].Split(',').Length);

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Reflection;
 using TelteRex.ViewModels;
 
@@ -9,17 +8,9 @@ public class BehaviorLogCandidateParsingTests
     private static object? Invoke(string typeName, string method, params object?[] args)
     {
         var type = typeof(BehaviorLogCandidateVm).Assembly.GetType("TelteRex.ViewModels." + typeName)!;
-        var previous = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try
-        {
-            var result = type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
-            return method == "TryParseDouble" ? args[1] : result;
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = previous;
-        }
+        using var culture = new CultureScope("de-DE");
+        var result = type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+        return method == "TryParseDouble" ? args[1] : result;
     }
 
     [Fact]
