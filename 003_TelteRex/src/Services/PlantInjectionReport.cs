@@ -56,8 +56,8 @@ internal static class PlantInjectionReport
                 !totals.TryGetProperty("GridInputKw", out var gridKw) || gridKw.ValueKind != JsonValueKind.Number ||
                 !totals.TryGetProperty("BackupInputKw", out var backupKw) || backupKw.ValueKind != JsonValueKind.Number)
             { rejected++; continue; }
-            double gridInput = totals.GetProperty("GridInputKw").GetDouble();
-            double backupInput = totals.GetProperty("BackupInputKw").GetDouble();
+            double gridInput = gridKw.GetDouble();
+            double backupInput = backupKw.GetDouble();
             Append(grid, time, gridInput); Append(backup, time, backupInput);
             Append(total, time, gridInput + backupInput);
         }
