@@ -113,7 +113,7 @@ public static class LimitLineRegistry
         [("DischargePressure", "VT")] =
             new[]
             {
-                new LimitLineDef(340, LimitLineType.Alarm, ThresholdDirection.Rising, AlertId: "VTWarning1_DischargePressure", IsAlarmLimit: true),
+                new LimitLineDef(172.5, LimitLineType.Alarm, ThresholdDirection.Rising, AlertId: "VTWarning1_DischargePressure", IsAlarmLimit: true),
                 new LimitLineDef(179.8, LimitLineType.Fault, ThresholdDirection.Rising, AlertId: "VtTFault1_Bit3"),
             },
         [("DischargeTemperature", "VT")] =
