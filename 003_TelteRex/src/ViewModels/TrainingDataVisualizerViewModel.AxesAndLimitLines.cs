@@ -187,10 +187,9 @@ namespace TelteRex.ViewModels
 
             if (state == CompressorState.RUNNING && !timeBased)
             {
-                // A demand-based running table needs a wide enough demand range; the span is
-                // compared with ChartBottomPadding.
+                // A demand-based running table needs a demand range of at least 40 %.
                 var demandSpan = pts.Max(p => p.Demand) - pts.Min(p => p.Demand);
-                if (demandSpan < ChartBottomPadding)
+                if (demandSpan < 40)
                 {
                     SetQuality("Limited demand coverage", Color.FromRgb(255, 152, 0));
                     return;

@@ -153,9 +153,7 @@ namespace TelteRex.ViewModels
             {
                 double minD = pts.Min(p => p.Demand);
                 double maxD = pts.Max(p => p.Demand);
-                // The span is compared against ChartBottomPadding, while the message asks for a 40
-                // % span; the two agree only while that constant is 40.
-                if (maxD - minD < ChartBottomPadding)
+                if (maxD - minD < 40)
                     issues.Add($"⚠  Limited demand range: {minD:F0}..{maxD:F0} %  (need ≥40 % span)");
             }
 
