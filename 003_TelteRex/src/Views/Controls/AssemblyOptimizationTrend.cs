@@ -56,8 +56,9 @@ public sealed class AssemblyOptimizationTrend:FrameworkElement{
  /// <summary>
  /// Offsets 54 and 65 mirror the plot rectangle's left edge and width margin. The tooltip maps the
  /// fraction onto the baseline's own duration, not the shared axis, and shows the nearest sample of
- /// each run with candidate minus baseline water temperature in K.
+ /// each run's plotted trend (the module's when ModuleId is set) with candidate minus baseline
+ /// water temperature in K.
  /// </summary>
- protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);_cursor=Math.Clamp((e.GetPosition(this).X-54)/Math.Max(1,ActualWidth-65),0,1);if(Baseline?.Trend.Count>0){double time=_cursor.Value*Baseline.Trend.Last().Seconds;var basePoint=Baseline.Trend.MinBy(p=>Math.Abs(p.Seconds-time));var candidatePoint=Candidate?.Trend.MinBy(p=>Math.Abs(p.Seconds-time));ToolTip=$"{basePoint.Seconds:0.##} s · Baseline: {basePoint.SupplyCelsius:0.###} °C, {basePoint.PowerKw:0.###} kW{(candidatePoint is null?"":$"\nCandidate: {candidatePoint.SupplyCelsius:0.###} °C, {candidatePoint.PowerKw:0.###} kW · Δ water {candidatePoint.SupplyCelsius-basePoint.SupplyCelsius:+0.000;-0.000;0.000} K")}";}InvalidateVisual();}
+ protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);_cursor=Math.Clamp((e.GetPosition(this).X-54)/Math.Max(1,ActualWidth-65),0,1);var baseline=ModuleId is null?Baseline?.Trend:Baseline?.ModuleTrends.GetValueOrDefault(ModuleId);var candidate=ModuleId is null?Candidate?.Trend:Candidate?.ModuleTrends.GetValueOrDefault(ModuleId);if(baseline?.Count>0){double time=_cursor.Value*baseline.Last().Seconds;var basePoint=baseline.MinBy(p=>Math.Abs(p.Seconds-time));var candidatePoint=candidate?.MinBy(p=>Math.Abs(p.Seconds-time));ToolTip=$"{basePoint.Seconds:0.##} s · Baseline: {basePoint.SupplyCelsius:0.###} °C, {basePoint.PowerKw:0.###} kW{(candidatePoint is null?"":$"\nCandidate: {candidatePoint.SupplyCelsius:0.###} °C, {candidatePoint.PowerKw:0.###} kW · Δ water {candidatePoint.SupplyCelsius-basePoint.SupplyCelsius:+0.000;-0.000;0.000} K")}";}InvalidateVisual();}
  protected override void OnMouseLeave(MouseEventArgs e){base.OnMouseLeave(e);_cursor=null;InvalidateVisual();}
 }
