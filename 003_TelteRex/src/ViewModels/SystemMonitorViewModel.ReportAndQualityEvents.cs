@@ -526,8 +526,8 @@ public partial class SystemMonitorViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Once the workspace is ready, events go only to the workspace feed. They are not added to
-    /// _sessionEventLog, so the report timeline and result do not see them.
+    /// Once the workspace is ready, the visible event goes to the workspace feed. It is still added
+    /// to _sessionEventLog, so the report timeline and result see it.
     /// </summary>
     private void AddQualityEvent(
         double timestampSeconds,
@@ -539,6 +539,7 @@ public partial class SystemMonitorViewModel : ViewModelBase
         if (_workspaceReady)
         {
             AddWorkspaceEvent(timestampSeconds, eventType, $"{compressorText} · {message}", GetStatusBrush(statusColor));
+            _sessionEventLog.Add(new ControlQualityEventVm { TimestampSeconds = timestampSeconds, TimeText = FormatElapsed(timestampSeconds), EventType = eventType, CompressorText = compressorText, Message = message, StatusColor = statusColor });
             return;
         }
 
