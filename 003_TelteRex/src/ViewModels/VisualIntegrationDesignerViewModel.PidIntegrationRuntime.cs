@@ -154,7 +154,7 @@ public sealed partial class VisualIntegrationDesignerViewModel : ObservableObjec
         // When the compiled definition differs from the stored package hash, it is installed as
         // the new intent before saving, so the saved package matches what was compiled.
         if (SystemDesignCompiler.DefinitionHash != _service.Document.PackageProjectDefinitionHash)
-            InstallPackageProjectIntent(StashMigratedPlantControls(SystemDesignCompiler.Definition), _service.Document.PackageProjectDefinitionHash);
+            InstallPackageProjectIntent(StashMigratedPlantControls(SystemDesignCompiler.Definition), SystemDesignCompiler.DefinitionHash);
         // Saving always happens under the package project profile, so a reference project is
         // switched over first.
         if (SelectedProject.Id != VisualIntegrationService.PackageProjectProfileId)
