@@ -81,4 +81,40 @@ public class SignalLogicTests
 
         Assert.Null(signalLogic.CaptureActivePlan());
     }
+
+    [Fact]
+    public void Lead_lag_uses_the_lag_input_while_the_lead_input_is_invalid()
+    {
+        var registry = new SystemPointRegistry();
+        using var runtime = new SystemIntegrationRuntimeService();
+        _ = new SystemPointFoundationService(registry, runtime);
+        var document = new VisualIntegrationGraphDocument
+        {
+            Nodes =
+            [
+                new() { Id = "lead", Kind = VisualGraphNodeKind.SystemPoint, DisplayName = "Lead", SystemPointId = "water-loop-io/points/EnteringWaterTemperature" },
+                new() { Id = "lag", Kind = VisualGraphNodeKind.SystemPoint, DisplayName = "Lag", SystemPointId = "water-loop-io/points/LeavingWaterTemperature" },
+                new() { Id = "select", Kind = VisualGraphNodeKind.Block, DisplayName = "Lead / Lag", BlockType = "LeadLag" },
+                new() { Id = "out", Kind = VisualGraphNodeKind.Output, DisplayName = "Out", SystemPointId = "water-loop-io/points/AmbientTemperature" }
+            ],
+            Links =
+            [
+                new() { Id = "l1", SourceNodeId = "lead", SourcePort = "Value", TargetNodeId = "select", TargetPort = "Lead" },
+                new() { Id = "l2", SourceNodeId = "lag", SourcePort = "Value", TargetNodeId = "select", TargetPort = "Lag" },
+                new() { Id = "l3", SourceNodeId = "select", SourcePort = "Value", TargetNodeId = "out", TargetPort = "Value" }
+            ]
+        };
+        var compiled = new ReusableIntegrationGraphCompiler(registry, new ReusableBlockLibrary(), new ReusableFormulaCompiler()).Compile(document);
+        using var signalLogic = new ReusableIntegrationRuntimeService(registry);
+        var io = new SystemDeviceId("water-loop-io");
+
+        registry.PublishDeviceValues(io, new Dictionary<string, object> { ["EnteringWaterTemperature"] = 12.0 }, SystemPointValueSource.Simulation, "Test", SystemPointQuality.Invalid);
+        registry.PublishDeviceValues(io, new Dictionary<string, object> { ["LeavingWaterTemperature"] = 7.0 }, SystemPointValueSource.Simulation, "Test");
+        signalLogic.Activate(compiled.Plan!);
+
+        Assert.True(registry.TryGetState(new SystemPointId("water-loop-io/points/AmbientTemperature"), out var state));
+        Assert.Equal(SystemPointQuality.Good, state.Quality);
+        Assert.Equal(7.0, Convert.ToDouble(state.Value));
+    }
+
 }

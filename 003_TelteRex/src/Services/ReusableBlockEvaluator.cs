@@ -1196,9 +1196,10 @@ internal static class ReusableBlockEvaluator
 
         SystemPointQuality quality = WorstQuality(inputs.Values.Select(value => value.Quality));
         // Invalid, disabled or configuration-error inputs stop evaluation and clear the timer
-        // timestamp, except Fallback and HoldLastGood, which must run on bad inputs.
+        // timestamp, except Fallback, HoldLastGood and the lead/lag selections, which must run on
+        // bad inputs.
         if (quality is SystemPointQuality.Invalid or SystemPointQuality.Disabled or SystemPointQuality.ConfigurationError &&
-            node.Definition.Type is not "Fallback" and not "HoldLastGood")
+            node.Definition.Type is not "Fallback" and not "HoldLastGood" and not "LeadLag" and not "FirstAvailable" and not "Priority")
         {
             // Clearing the timestamp makes the first good sample after recovery run with dt zero.
             state.TimestampUtc = null;
@@ -1210,12 +1211,14 @@ internal static class ReusableBlockEvaluator
         string explanation;
         double result = EvaluateValue(node, inputs, state, dt, timestampUtc, out explanation);
         state.TimestampUtc = timestampUtc;
-        // Fallback takes the quality of the value it passed on; HoldLastGood reports stale while
-        // it holds an earlier good value.
+        // Fallback and the lead/lag selections take the quality of the value they passed on;
+        // HoldLastGood reports stale while it holds an earlier good value.
         quality = node.Definition.Type switch
         {
             "Fallback" when inputs.TryGetValue("Primary", out var primary) && primary.Quality == SystemPointQuality.Good => primary.Quality,
             "Fallback" when inputs.TryGetValue("Fallback", out var fallback) => fallback.Quality,
+            "LeadLag" or "FirstAvailable" or "Priority" when inputs.TryGetValue(node.Definition.Type == "LeadLag" ? "Lead" : "A", out var lead) && lead.Quality == SystemPointQuality.Good => lead.Quality,
+            "LeadLag" or "FirstAvailable" or "Priority" when inputs.TryGetValue(node.Definition.Type == "LeadLag" ? "Lag" : "B", out var lag) => lag.Quality,
             "HoldLastGood" when inputs.TryGetValue("Input", out var held) && held.Quality == SystemPointQuality.Good => held.Quality,
             "HoldLastGood" when state.Initialized => SystemPointQuality.Stale,
             _ => quality
