@@ -117,4 +117,15 @@ public class SignalLogicTests
         Assert.Equal(7.0, Convert.ToDouble(state.Value));
     }
 
+    [Fact]
+    public void A_single_cycle_publishes_its_committed_snapshot()
+    {
+        using var runtime = new SystemIntegrationRuntimeService();
+        var published = 0;
+        runtime.SnapshotPublished += (_, _) => published++;
+
+        runtime.ExecuteCycle(DateTime.UtcNow);
+
+        Assert.Equal(1, published);
+    }
 }

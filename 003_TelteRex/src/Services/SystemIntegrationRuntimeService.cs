@@ -521,12 +521,7 @@ public sealed class SystemIntegrationRuntimeService : IDisposable, IAsyncDisposa
             failure);
         RecordMetrics(result);
 
-        // Raise the committed snapshot every other cycle; per-cycle metrics are
-        // still available from CycleCompleted.
-        if (cycleNumber % 2 == 0)
-        {
-            SnapshotPublished?.Invoke(this, committedSnapshot);
-        }
+        SnapshotPublished?.Invoke(this, committedSnapshot);
         CycleCompleted?.Invoke(this, result);
         return result;
     }
