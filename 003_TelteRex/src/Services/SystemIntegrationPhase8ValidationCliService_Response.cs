@@ -130,28 +130,40 @@ public sealed partial class SystemIntegrationPhase8ValidationCliService
         var raw = 50d;
         var inflow = 4d;
         var residual = 0d;
-        // All blocks share a 0.25 s sample period and are reset on activation, matching the 0.25 s
-        // clock advance in Step.
+        // All blocks are reset on activation with a reset value of zero, so the actuator and the
+        // sensor start at their first input rather than at a fixed value.
         CompiledReusableNode Compile(string block, IReadOnlyDictionary<string, double> parameters, string unit, string dimension)
             => new CompiledReusableNode("component", "component", library.Get(block), [],
                 new Dictionary<string, int>(), parameters, unit, dimension,
-                ReusableBlockStatePolicy.ResetOnActivation, 0.25, null);
+                ReusableBlockStatePolicy.ResetOnActivation, 0, null);
+        // The EXV position reaches the valve through the actuator's 5 s response; the valve flow
+        // fills the vessel against the suction draw, or drains it for a condenser outlet EXV.
         // Vessel outputs are read each call: LevelPercent is the raw inventory level and
         // BoundaryResidual the residual at the level bound; the inlet flow is the vessel's
-        // MassFlowIn input. The published level comes from the sensor block.
+        // MassFlowIn input. The published level is the raw level through the sensor block's 20 s
+        // response.
         double Step(double position, double suction, bool outlet)
         {
             // The simulated clock starts at the Unix epoch and moves 0.25 s per call, so 100 calls
             // cover 25 s.
             var time = DateTime.UnixEpoch.AddSeconds(seconds);
-            var inputs = new Dictionary<string, ReusableSignalValue>();
-            var actual = ReusableBlockEvaluator.Evaluate(valveNode, inputs, new ReusableNodeState(), time).Value;
-            actual = ReusableBlockEvaluator.Evaluate(actuator, inputs, actuatorState, time).Value;
-            var measured = ReusableBlockEvaluator.Evaluate(sensor, inputs, sensorState, time).Value;
+            var inputs = new Dictionary<string, ReusableSignalValue>
+            {
+                ["Input"] = ReusableSignalValue.Number(position, "percent", "Ratio"),
+                ["TimeConstant"] = ReusableSignalValue.Number(5, "s", "Time")
+            };
+            var actual = ReusableBlockEvaluator.Evaluate(actuator, inputs, actuatorState, time).Value;
+            inputs["ValvePosition"] = ReusableSignalValue.Number(actual, "percent", "Ratio");
+            var flow = ReusableBlockEvaluator.Evaluate(valveNode, inputs, new ReusableNodeState(), time).Value;
+            inputs[outlet ? "MassFlowOut" : "MassFlowIn"] = ReusableSignalValue.Number(flow, "kg_s", "MassFlow");
+            inputs[outlet ? "MassFlowIn" : "MassFlowOut"] = ReusableSignalValue.Number(suction, "kg_s", "MassFlow");
             var outcome = ReusableBlockEvaluator.EvaluateOutputs(vessel, inputs, vesselState, time);
             raw = outcome["LevelPercent"].Value;
             inflow = inputs.TryGetValue("MassFlowIn", out var feed) ? feed.Value : 0;
             residual = outcome["BoundaryResidual"].Value;
+            inputs["Input"] = ReusableSignalValue.Number(raw, "percent", "Ratio");
+            inputs["TimeConstant"] = ReusableSignalValue.Number(20, "s", "Time");
+            var measured = ReusableBlockEvaluator.Evaluate(sensor, inputs, sensorState, time).Value;
             level = measured;
             seconds += 0.25;
             return actual;
