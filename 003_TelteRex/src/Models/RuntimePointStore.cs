@@ -63,7 +63,7 @@ public sealed class RuntimePointValue
     public bool HasValue => Value is not null;
 
     /// <summary>
-    /// Applies an update only when no existing observation has higher priority. This uses the
+    /// Applies an update only when no existing observation has equal or higher priority. This uses the
     /// priority ordering from <see cref="RuntimePointSourceExtensions"/>.
     /// </summary>
     public bool TryUpdate(object? value, RuntimePointSource source, string? lastWriter = null)
