@@ -30,4 +30,36 @@ public class PlantProgramServiceTests
 
         Assert.DoesNotContain(result.Diagnostics, item => item.Code == "ModuleConnectionTypeMismatch");
     }
+
+    [Fact]
+    public void Connecting_water_heat_refuses_two_energy_models_for_one_compressor()
+    {
+        const string id = "m";
+        VisualGraphNode Energy(string node) => new()
+        {
+            Id = node, ModuleId = id, Kind = VisualGraphNodeKind.Block, BlockType = "CompressorHeatBalance", CompressorEnergyDeviceId = "c1"
+        };
+        ProjectPlantModulePortDefinition Heat(ModuleWaterSide side) =>
+            new() { Name = side + "HeatToWater", Direction = "Input", NodeId = id + "/heat", NodePort = side.ToString(), SignalType = "Number", Dimension = "None" };
+        var program = new ProjectPlantProgramDefinition
+        {
+            Modules =
+            [
+                new()
+                {
+                    InstanceId = id, NodeNamespace = id, TemplateId = ModularCompressorEnergyPhysics.TemplateId,
+                    Equipment = [new() { StableId = "c1", DeviceKind = ModularCompressorEnergyPhysics.CompressorKindId }],
+                    Graph = new()
+                    {
+                        Nodes = [Energy("e1"), Energy("e2"), new() { Id = id + "/heat", ModuleId = id, Kind = VisualGraphNodeKind.Block, BlockType = "Limit" }]
+                    },
+                    Ports = [Heat(ModuleWaterSide.Evaporator), Heat(ModuleWaterSide.Condenser)]
+                }
+            ]
+        };
+
+        var error = Assert.Throws<InvalidOperationException>(() =>
+            new PlantProgramService(new SystemPointRegistry(), new ReusableBlockLibrary()).ConnectCompressorEnergyToWater(program, id));
+        Assert.StartsWith("Configure one energy model for every compressor", error.Message);
+    }
 }

@@ -37,8 +37,9 @@ public sealed partial class PlantProgramService
             .ToHashSet(StringComparer.Ordinal);
         // Each compressor owned by the module needs exactly one energy model, and no model may
         // point at a compressor the module lacks. Otherwise the summed heat would leave some units
-        // out or count unknown ones.
-        if (energy.Length == 0 || !compressorIds.SetEquals(
+        // out or count unknown ones. The count check catches a second model for one compressor,
+        // which SetEquals alone would miss because it ignores duplicates.
+        if (energy.Length == 0 || energy.Length != compressorIds.Count || !compressorIds.SetEquals(
             energy.Select(candidate => candidate.DeviceId)))
         {
             throw new InvalidOperationException(
