@@ -72,9 +72,9 @@ public static class PlantThermalModel
         // without carrying a non-finite state.
         if (!double.IsFinite(current))
             return target;
-        // A zero or negative time constant or time step means there is no lag, and the value snaps
-        // to the target.
-        if (timeConstantSeconds <= 0 || elapsedSeconds <= 0)
+        // A zero or negative time constant means there is no lag, and the value snaps to the
+        // target. A zero or negative time step gives an alpha of zero below, so the value holds.
+        if (timeConstantSeconds <= 0)
             return target;
         // This is the exact discrete step of a first-order lag, not a linear approximation; e.g. a
         // step equal to one time constant covers 1 − e⁻¹ ≈ 63% of the gap.
