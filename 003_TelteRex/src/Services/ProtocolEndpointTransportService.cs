@@ -544,9 +544,7 @@ public sealed class ProtocolEndpointTransportService : IDisposable
                 // SingleOrDefault throws if two endpoints on this channel share an Id.
                 var endpoint = _endpoints.Values.SingleOrDefault(item => item.Id == endpointId);
                 if (endpoint is null) return;
-                // Server.Update below can raise the changed events on this thread while the lock
-                // is held. The flag tells those handlers that these changes came from the
-                // simulation and not from a client.
+                // The flag marks the buffer writes below as the simulation's own, not a client's.
                 _suppressRegisterEvents = true;
                 try
                 {
@@ -581,7 +579,9 @@ public sealed class ProtocolEndpointTransportService : IDisposable
                             }
                         }
                     }
-                    // Commits the changed buffers before the synchronization time is stamped.
+                    // Update serves the client requests that wait for it. Their changed events are
+                    // what forwards a client write to the simulation, so the flag is cleared first.
+                    _suppressRegisterEvents = false;
                     _server.Update();
                     _lastSynchronizedUtc = DateTime.UtcNow;
                 }
