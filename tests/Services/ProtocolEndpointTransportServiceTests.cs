@@ -9,7 +9,7 @@ namespace Tests.Services;
 public class ProtocolEndpointTransportServiceTests
 {
     [Fact]
-    public void A_client_write_served_while_the_simulation_publishes_reaches_the_simulation()
+    public async Task A_client_write_served_while_the_simulation_publishes_reaches_the_simulation()
     {
         var topology = new ProjectPlantTopologyDefinition { CircuitCount = 1, WaterConfirmation = new() };
         var registry = new SystemSignalRegistry();
@@ -43,7 +43,7 @@ public class ProtocolEndpointTransportServiceTests
         var publisher = Task.Run(() => { while (Volatile.Read(ref publishing)) transports.Activate(compile.Plan); });
         client.WriteSingleRegister(7, 0, 42);
         Volatile.Write(ref publishing, false);
-        publisher.Wait();
+        await publisher;
 
         Assert.Equal(1, transports.Snapshot.Channels.Single().ExternalWriteEvents);
     }
