@@ -536,13 +536,6 @@ public partial class SystemMonitorViewModel : ViewModelBase
         string message,
         string statusColor)
     {
-        if (_workspaceReady)
-        {
-            AddWorkspaceEvent(timestampSeconds, eventType, $"{compressorText} · {message}", GetStatusBrush(statusColor));
-            _sessionEventLog.Add(new ControlQualityEventVm { TimestampSeconds = timestampSeconds, TimeText = FormatElapsed(timestampSeconds), EventType = eventType, CompressorText = compressorText, Message = message, StatusColor = statusColor });
-            return;
-        }
-
         var item = new ControlQualityEventVm
         {
             TimestampSeconds = timestampSeconds,
@@ -553,6 +546,13 @@ public partial class SystemMonitorViewModel : ViewModelBase
             StatusColor = statusColor,
             AccentBrush = GetStatusBrush(statusColor)
         };
+
+        if (_workspaceReady)
+        {
+            AddWorkspaceEvent(timestampSeconds, eventType, $"{compressorText} · {message}", item.AccentBrush);
+            _sessionEventLog.Add(item);
+            return;
+        }
 
         // _sessionEventLog keeps every event for the report. ControlQualityEvents is a
         // newest-first view capped at 80 entries, trimmed from the oldest end.
